@@ -1,0 +1,6 @@
+namespace InternetCafeIdle
+{
+    public static partial class CafeLogMessageCatalog
+    {
+    }
+}
