@@ -4,24 +4,23 @@ using System.Globalization;
 namespace InternetCafeIdle.Numbers
 {
     /// <summary>
-    /// A number beyond the range of double: a mantissa and a base-10 exponent. Non-zero values keep
-    /// the mantissa's magnitude in [1, 10), so 1,500 is 1.5e3 and -0.25 is -2.5e-1. Zero is
-    /// (0, 0), which is also default(BigDouble).
+    /// A number beyond the range of double: a mantissa and a base-10 exponent. Between 1e-300 and
+    /// 1e300 (and at zero) the value is held as the double itself, with exponent 0, so everyday
+    /// amounts add, multiply and compare exactly as doubles do; beyond that the mantissa is kept
+    /// in [1, 10), so 1.5e400 is (1.5, 400). Mantissa and Exponent always report the normalised
+    /// pair: 1,500 gives 1.5 and 3. default(BigDouble) is zero.
     /// </summary>
     [Serializable]
     public struct BigDouble : IComparable<BigDouble>, IEquatable<BigDouble>
     {
+        /// <summary>Magnitudes from 10^300 on (and below 10^-300) leave the double form.</summary>
+        const long DoubleFormExponent = 300;
+
         /// <summary>
         /// Operands further apart than this many decades cannot change each other in a sum, so
         /// the smaller one is dropped.
         /// </summary>
         const long MaxSignificantDecades = 17;
-
-        /// <summary>
-        /// Values whose exponent stays within this range are computed as plain doubles, so sums
-        /// and products of everyday amounts give exactly what double arithmetic gives.
-        /// </summary>
-        const long DoubleSafeExponent = 300;
 
         /// <summary>Exact powers of ten: double holds every one of them up to 1e22.</summary>
         static readonly double[] PowersOfTen =
@@ -33,76 +32,54 @@ namespace InternetCafeIdle.Numbers
         public static readonly BigDouble Zero = new BigDouble(0d);
         public static readonly BigDouble One = new BigDouble(1d);
 
-        // Field names match BigDoubleSaveData, so a reflective serializer writes the same shape.
+        // In the double form exponent is 0 and mantissa is the whole value; otherwise
+        // |exponent| >= 300 and mantissa is normalised.
         double mantissa;
         long exponent;
 
+        /// <summary>NaN and infinities cannot be held; they read as zero.</summary>
         public BigDouble(double value)
         {
-            mantissa = 0d;
-            exponent = 0L;
-            // NaN and infinities cannot be held; they read as zero, as the save checks expect a
-            // finite mantissa.
-            if (value == 0d || double.IsNaN(value) || double.IsInfinity(value))
-            {
-                return;
-            }
-
-            long e = (long)Math.Floor(Math.Log10(Math.Abs(value)));
-            double m = ScaleByPowerOfTen(value, -e);
-            Normalize(ref m, ref e);
-            // Nudges the mantissa by one unit in the last place when that makes ToDouble give back
-            // exactly the value given, so 57.6 stays 57.6 and not 57.599999999999994.
-            if (ScaleByPowerOfTen(m, e) != value)
-            {
-                double up = Math.BitIncrement(m);
-                double down = Math.BitDecrement(m);
-                if (ScaleByPowerOfTen(up, e) == value && Math.Abs(up) < 10d)
-                {
-                    m = up;
-                }
-                else if (ScaleByPowerOfTen(down, e) == value && Math.Abs(down) >= 1d)
-                {
-                    m = down;
-                }
-            }
-
-            mantissa = m;
-            exponent = e;
+            this = FromParts(value, 0L);
         }
 
-        /// <summary>The value mantissa × 10^exponent; any mantissa is normalised, e.g. (25, 2) is 2.5e3.</summary>
+        /// <summary>
+        /// The value mantissa × 10^exponent; the pair need not be normalised, so (25, 2) is 2,500
+        /// and (57.6, 0) is 57.6. Within double's range the pair is read as the decimal it spells,
+        /// so (5.76, 1) is exactly the double 57.6 too.
+        /// </summary>
         public BigDouble(double mantissa, long exponent)
         {
-            this.mantissa = 0d;
-            this.exponent = 0L;
-            if (mantissa == 0d || double.IsNaN(mantissa) || double.IsInfinity(mantissa))
-            {
-                return;
-            }
-
-            // Folds the mantissa's own decades into the exponent first.
-            long shift = (long)Math.Floor(Math.Log10(Math.Abs(mantissa)));
-            double m = ScaleByPowerOfTen(mantissa, -shift);
-            long e = exponent + shift;
-            Normalize(ref m, ref e);
-            this.mantissa = m;
-            this.exponent = e;
+            this = FromParts(mantissa, exponent);
         }
 
         public double Mantissa
         {
-            get { return mantissa; }
+            get
+            {
+                SplitExact(out double m, out long e);
+                return m;
+            }
         }
 
         public long Exponent
         {
-            get { return exponent; }
+            get
+            {
+                SplitExact(out double m, out long e);
+                return e;
+            }
         }
 
         public bool IsZero
         {
             get { return mantissa == 0d; }
+        }
+
+        /// <summary>True within 1e-300..1e300 and at zero, where the value is the double itself.</summary>
+        internal bool IsDoubleForm
+        {
+            get { return exponent == 0L; }
         }
 
         public static implicit operator BigDouble(double value)
@@ -123,22 +100,17 @@ namespace InternetCafeIdle.Numbers
         /// <summary>Beyond double's range this gives ±infinity, and below it 0.</summary>
         public double ToDouble()
         {
-            if (mantissa == 0d)
+            if (exponent == 0L)
             {
-                return 0d;
+                return mantissa;
             }
 
-            if (exponent > 308)
+            if (exponent > 400L)
             {
                 return mantissa > 0d ? double.PositiveInfinity : double.NegativeInfinity;
             }
 
-            if (exponent < -324)
-            {
-                return 0d;
-            }
-
-            return ScaleByPowerOfTen(mantissa, exponent);
+            return exponent < -400L ? 0d : ScaleByPowerOfTen(mantissa, exponent);
         }
 
         /// <summary>
@@ -182,8 +154,9 @@ namespace InternetCafeIdle.Numbers
         }
 
         /// <summary>
-        /// Base to a power. Results that fit a double are computed as doubles, so 1.15^2 gives
-        /// the same 1.3225 that Math.Pow gives; larger ones go through logarithms.
+        /// Base to a power. Results that fit a double come from Math.Pow, so 1.15^2 is the same
+        /// double there as here; larger ones go through logarithms. A negative base keeps its sign
+        /// for odd whole powers only.
         /// </summary>
         public static BigDouble Pow(BigDouble value, double power)
         {
@@ -197,18 +170,17 @@ namespace InternetCafeIdle.Numbers
                 return Zero;
             }
 
-            if (IsDoubleSafe(value))
+            if (value.exponent == 0L)
             {
-                double direct = Math.Pow(value.ToDouble(), power);
-                if (direct != 0d && !double.IsInfinity(direct) && Math.Abs(Math.Log10(Math.Abs(direct))) < DoubleSafeExponent)
+                double direct = Math.Pow(value.mantissa, power);
+                if (double.IsFinite(direct) && direct != 0d)
                 {
-                    return new BigDouble(direct);
+                    return FromParts(direct, 0L);
                 }
             }
 
-            // |value|^power = 10^(power × log10|value|); the sign follows for whole powers only.
-            double log = power * (value.exponent + Math.Log10(Math.Abs(value.mantissa)));
-            BigDouble result = Pow10(log);
+            // |value|^power = 10^(power × log10|value|).
+            BigDouble result = Pow10(power * Log10(Abs(value)));
             bool negative = value.mantissa < 0d && Math.Abs(power % 2d) == 1d;
             return negative ? -result : result;
         }
@@ -216,19 +188,19 @@ namespace InternetCafeIdle.Numbers
         /// <summary>10 to a power that need not be whole: Pow10(2.5) is about 316.23.</summary>
         public static BigDouble Pow10(double power)
         {
-            if (double.IsNaN(power) || double.IsInfinity(power))
+            if (!double.IsFinite(power))
             {
                 return Zero;
             }
 
             double whole = Math.Floor(power);
-            return new BigDouble(Math.Pow(10d, power - whole), (long)whole);
+            return FromParts(Math.Pow(10d, power - whole), (long)whole);
         }
 
-        /// <summary>log10 of the value: 3 for 1,000, -infinity for zero and NaN below zero, as Math.Log10.</summary>
+        /// <summary>log10 of the value: 3 for 1,000; -infinity for zero and NaN below zero, as Math.Log10.</summary>
         public static double Log10(BigDouble value)
         {
-            if (value.mantissa <= 0d)
+            if (value.exponent == 0L || value.mantissa <= 0d)
             {
                 return Math.Log10(value.mantissa);
             }
@@ -248,17 +220,23 @@ namespace InternetCafeIdle.Numbers
         }
 
         /// <summary>
-        /// Text that TryParseSaveString reads back to the same value under any culture, e.g.
-        /// "1.5e3" for 1,500 and "0e0" for zero.
+        /// Culture-invariant text that TryParseSaveString reads back to the very same value: the
+        /// double's round-trip digits within double's range ("57.6", "1E+20"), else mantissa and
+        /// exponent ("1.5e400").
         /// </summary>
         public string ToSaveString()
         {
+            if (IsDoubleForm)
+            {
+                return mantissa.ToString("R", CultureInfo.InvariantCulture);
+            }
+
             return mantissa.ToString("R", CultureInfo.InvariantCulture) + "e" + exponent.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// Reads "mantissa e exponent" text; a plain number such as "1500" reads too. Empty,
-        /// malformed, NaN or infinite text gives false and zero.
+        /// Reads a plain number ("1500", "1E+20") or "mantissa e exponent" beyond double's range
+        /// ("1.5e400"). Empty, malformed, NaN or infinite text gives false and zero.
         /// </summary>
         public static bool TryParseSaveString(string text, out BigDouble value)
         {
@@ -269,16 +247,23 @@ namespace InternetCafeIdle.Numbers
             }
 
             int split = text.LastIndexOfAny(new[] { 'e', 'E' });
-            string mantissaText = split < 0 ? text : text.Substring(0, split);
-            long parsedExponent = 0L;
-            if (split >= 0 && !long.TryParse(text.Substring(split + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out parsedExponent))
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double whole) && double.IsFinite(whole))
             {
-                return false;
+                // Text beyond the double form, such as "1.5e-400" (read as 0) or "2e305", goes
+                // through the pair below so no digit is lost.
+                BigDouble parsed = new BigDouble(whole);
+                if (parsed.IsDoubleForm && (whole != 0d || split < 0))
+                {
+                    value = parsed;
+                    return true;
+                }
             }
 
-            if (!double.TryParse(mantissaText, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedMantissa)
-                || double.IsNaN(parsedMantissa)
-                || double.IsInfinity(parsedMantissa))
+            // Beyond double's range: split at the exponent mark and keep both parts.
+            if (split <= 0
+                || !double.TryParse(text.Substring(0, split), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedMantissa)
+                || !double.IsFinite(parsedMantissa)
+                || !long.TryParse(text.Substring(split + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long parsedExponent))
             {
                 return false;
             }
@@ -289,11 +274,9 @@ namespace InternetCafeIdle.Numbers
 
         public int CompareTo(BigDouble other)
         {
-            // Within double's range the doubles decide, so two values that read back as the same
-            // double are equal even if their mantissas differ in the last place.
-            if (IsDoubleSafe(this) && IsDoubleSafe(other))
+            if (exponent == 0L && other.exponent == 0L)
             {
-                return ToDouble().CompareTo(other.ToDouble());
+                return mantissa.CompareTo(other.mantissa);
             }
 
             int sign = Math.Sign(mantissa);
@@ -303,20 +286,23 @@ namespace InternetCafeIdle.Numbers
                 return sign.CompareTo(otherSign);
             }
 
-            if (exponent == other.exponent)
+            SplitFast(this, out double m, out long e);
+            SplitFast(other, out double otherM, out long otherE);
+            if (e == otherE)
             {
-                return mantissa.CompareTo(other.mantissa);
+                return m.CompareTo(otherM);
             }
 
             // Same sign, different exponent: the larger exponent is the larger magnitude, which
             // is the smaller value for negatives.
-            int byExponent = exponent.CompareTo(other.exponent);
+            int byExponent = e.CompareTo(otherE);
             return sign > 0 ? byExponent : -byExponent;
         }
 
+        /// <summary>Each value has one form (double or normalised pair), so equal values have equal fields.</summary>
         public bool Equals(BigDouble other)
         {
-            return CompareTo(other) == 0;
+            return mantissa == other.mantissa && exponent == other.exponent;
         }
 
         public override bool Equals(object obj)
@@ -326,8 +312,7 @@ namespace InternetCafeIdle.Numbers
 
         public override int GetHashCode()
         {
-            // Equal values must hash alike, so values in double's range hash as their double.
-            return IsDoubleSafe(this) ? ToDouble().GetHashCode() : HashCode.Combine(mantissa, exponent);
+            return HashCode.Combine(mantissa, exponent);
         }
 
         public static BigDouble operator -(BigDouble value)
@@ -349,20 +334,26 @@ namespace InternetCafeIdle.Numbers
                 return a;
             }
 
-            if (IsDoubleSafe(a) && IsDoubleSafe(b))
+            if (a.exponent == 0L && b.exponent == 0L)
             {
-                return new BigDouble(a.ToDouble() + b.ToDouble());
+                // Both below 1e300, so the sum stays finite.
+                return FromParts(a.mantissa + b.mantissa, 0L);
             }
 
-            BigDouble larger = a.exponent >= b.exponent ? a : b;
-            BigDouble smaller = a.exponent >= b.exponent ? b : a;
-            long gap = larger.exponent - smaller.exponent;
-            if (gap > MaxSignificantDecades)
+            SplitFast(a, out double aM, out long aE);
+            SplitFast(b, out double bM, out long bE);
+            if (aE - bE > MaxSignificantDecades)
             {
-                return larger;
+                return a;
             }
 
-            return new BigDouble(larger.mantissa + ScaleByPowerOfTen(smaller.mantissa, -gap), larger.exponent);
+            if (bE - aE > MaxSignificantDecades)
+            {
+                return b;
+            }
+
+            long top = Math.Max(aE, bE);
+            return FromParts(ScaleByPowerOfTen(aM, aE - top) + ScaleByPowerOfTen(bM, bE - top), top);
         }
 
         public static BigDouble operator -(BigDouble a, BigDouble b)
@@ -377,12 +368,19 @@ namespace InternetCafeIdle.Numbers
                 return Zero;
             }
 
-            if (IsDoubleSafe(a) && IsDoubleSafe(b) && Math.Abs(a.exponent + b.exponent) < DoubleSafeExponent)
+            if (a.exponent == 0L && b.exponent == 0L)
             {
-                return new BigDouble(a.ToDouble() * b.ToDouble());
+                double product = a.mantissa * b.mantissa;
+                // Overflow and underflow fall through to the mantissa-exponent path.
+                if (double.IsFinite(product) && product != 0d)
+                {
+                    return FromParts(product, 0L);
+                }
             }
 
-            return new BigDouble(a.mantissa * b.mantissa, a.exponent + b.exponent);
+            SplitFast(a, out double aM, out long aE);
+            SplitFast(b, out double bM, out long bE);
+            return FromParts(aM * bM, aE + bE);
         }
 
         /// <summary>Dividing by zero gives zero rather than an infinity the struct cannot hold.</summary>
@@ -393,12 +391,18 @@ namespace InternetCafeIdle.Numbers
                 return Zero;
             }
 
-            if (IsDoubleSafe(a) && IsDoubleSafe(b) && Math.Abs(a.exponent - b.exponent) < DoubleSafeExponent)
+            if (a.exponent == 0L && b.exponent == 0L)
             {
-                return new BigDouble(a.ToDouble() / b.ToDouble());
+                double quotient = a.mantissa / b.mantissa;
+                if (double.IsFinite(quotient) && quotient != 0d)
+                {
+                    return FromParts(quotient, 0L);
+                }
             }
 
-            return new BigDouble(a.mantissa / b.mantissa, a.exponent - b.exponent);
+            SplitFast(a, out double aM, out long aE);
+            SplitFast(b, out double bM, out long bE);
+            return FromParts(aM / bM, aE - bE);
         }
 
         public static bool operator ==(BigDouble a, BigDouble b)
@@ -431,23 +435,108 @@ namespace InternetCafeIdle.Numbers
             return a.CompareTo(b) >= 0;
         }
 
-        static bool IsDoubleSafe(BigDouble value)
+        /// <summary>
+        /// Builds the one form of mantissa × 10^exponent. A pair that lands in the double form is
+        /// read as the decimal it spells, so (5.76, 1) gives 57.6 and not 57.599999999999994.
+        /// </summary>
+        static BigDouble FromParts(double m, long e)
         {
-            return Math.Abs(value.exponent) < DoubleSafeExponent;
+            BigDouble result = default(BigDouble);
+            if (m == 0d || !double.IsFinite(m))
+            {
+                return result;
+            }
+
+            long shift = (long)Math.Floor(Math.Log10(Math.Abs(m)));
+            long normalExponent = e + shift;
+            if (normalExponent > -DoubleFormExponent - 2 && normalExponent < DoubleFormExponent + 2)
+            {
+                double whole = e == 0L ? m : ParseDecimal(m, e);
+                double size = Math.Abs(whole);
+                if (size < 1e300 && size >= 1e-300)
+                {
+                    result.mantissa = whole;
+                    return result;
+                }
+            }
+
+            double normal = ScaleByPowerOfTen(m, -shift);
+            // Log10 can land a hair off at a power of ten, leaving 10 or just under 1.
+            if (Math.Abs(normal) >= 10d)
+            {
+                normal /= 10d;
+                normalExponent++;
+            }
+            else if (Math.Abs(normal) < 1d)
+            {
+                normal *= 10d;
+                normalExponent--;
+            }
+
+            result.mantissa = normal;
+            result.exponent = normalExponent;
+            return result;
+        }
+
+        /// <summary>Reads m × 10^e as the decimal its shortest digits spell.</summary>
+        static double ParseDecimal(double m, long e)
+        {
+            string digits = m.ToString("R", CultureInfo.InvariantCulture);
+            // Round-trip text may carry its own exponent, as in "1.5E-05".
+            int split = digits.IndexOf('E');
+            if (split >= 0)
+            {
+                e += long.Parse(digits.Substring(split + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+                digits = digits.Substring(0, split);
+            }
+
+            return double.Parse(digits + "E" + e.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Normalised pair for arithmetic; the double form's last digit may be off.</summary>
+        static void SplitFast(BigDouble value, out double m, out long e)
+        {
+            if (value.exponent != 0L || value.mantissa == 0d)
+            {
+                m = value.mantissa;
+                e = value.exponent;
+                return;
+            }
+
+            e = (long)Math.Floor(Math.Log10(Math.Abs(value.mantissa)));
+            m = ScaleByPowerOfTen(value.mantissa, -e);
+        }
+
+        /// <summary>Normalised pair from the double's decimal digits, so 1,000 gives exactly 1 and 3.</summary>
+        void SplitExact(out double m, out long e)
+        {
+            if (exponent != 0L || mantissa == 0d)
+            {
+                m = mantissa;
+                e = exponent;
+                return;
+            }
+
+            // "E16" prints 17 significant digits with the decimal exponent, e.g. 57.6 gives
+            // "5.7600000000000001E+001".
+            string text = mantissa.ToString("E16", CultureInfo.InvariantCulture);
+            int split = text.IndexOf('E');
+            m = double.Parse(text.Substring(0, split), NumberStyles.Float, CultureInfo.InvariantCulture);
+            e = long.Parse(text.Substring(split + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// Applies a whole-number rounding. From 1e16 on every double is already whole, so those
-        /// values are returned unchanged.
+        /// Applies a whole-number rounding. Values of 1e300 and up are already whole, so they are
+        /// returned unchanged.
         /// </summary>
         static BigDouble ToWhole(BigDouble value, Func<double, double> round)
         {
-            if (value.mantissa == 0d || value.exponent >= 16)
+            if (value.exponent > 0L)
             {
                 return value;
             }
 
-            return new BigDouble(round(value.ToDouble()));
+            return FromParts(round(value.ToDouble()), 0L);
         }
 
         /// <summary>
@@ -469,21 +558,6 @@ namespace InternetCafeIdle.Numbers
             }
 
             return power >= 0 ? value * PowersOfTen[power] : value / PowersOfTen[-power];
-        }
-
-        /// <summary>Brings a mantissa that rounding left at 10 or just under 1 back into [1, 10).</summary>
-        static void Normalize(ref double m, ref long e)
-        {
-            if (Math.Abs(m) >= 10d)
-            {
-                m /= 10d;
-                e++;
-            }
-            else if (Math.Abs(m) < 1d)
-            {
-                m *= 10d;
-                e--;
-            }
         }
     }
 }

@@ -94,7 +94,8 @@ namespace InternetCafeIdle.Numbers
         /// <summary>A plain number in the notation, without a currency sign: 1.5K, 12.25.</summary>
         public static string FormatCompact(BigDouble value, int decimals)
         {
-            return FormatScaled(value, Math.Max(0, decimals), false, false, null);
+            string digits = FormatScaled(value, Math.Max(0, decimals), false, false, null, out bool negative);
+            return (negative ? "-" : string.Empty) + digits;
         }
 
         /// <summary>
@@ -120,18 +121,18 @@ namespace InternetCafeIdle.Numbers
 
         static string WithCurrency(BigDouble value, int decimals, bool padDecimals, bool roundUp, CultureInfo culture)
         {
-            string digits = FormatScaled(BigDouble.Abs(value), decimals, padDecimals, roundUp, culture);
-            return (value < BigDouble.Zero ? "-" : string.Empty) + CurrencySymbol + digits;
+            string digits = FormatScaled(value, decimals, padDecimals, roundUp, culture, out bool negative);
+            return (negative ? "-" : string.Empty) + CurrencySymbol + digits;
         }
 
         /// <summary>
-        /// Picks the suffix or exponent, then rounds. Rounding can carry into the next step
-        /// (999.996 with two decimals would read 1000.00), so the scale is chosen again from the
-        /// rounded number: $999.996K becomes $1M, not $1000K.
+        /// The magnitude's digits and unit. Picks the suffix or exponent, then rounds; rounding
+        /// can carry into the next step (999.996 with two decimals would read 1000.00), so the
+        /// scale is chosen again from the rounded number: 999,996 reads 1M, not 1000K. negative
+        /// is false when the value rounds to zero, so -0.001 never shows as "-0".
         /// </summary>
-        static string FormatScaled(BigDouble value, int decimals, bool padDecimals, bool roundUp, CultureInfo culture)
+        static string FormatScaled(BigDouble value, int decimals, bool padDecimals, bool roundUp, CultureInfo culture, out bool negative)
         {
-            string sign = value < BigDouble.Zero ? "-" : string.Empty;
             BigDouble magnitude = BigDouble.Abs(value);
             long exponent = magnitude.Exponent;
             if (magnitude.IsZero || exponent < 3)
@@ -139,7 +140,8 @@ namespace InternetCafeIdle.Numbers
                 double plain = RoundAt(magnitude.ToDouble(), decimals, roundUp);
                 if (plain < 1000d)
                 {
-                    return sign + Digits(plain, decimals, padDecimals, culture);
+                    negative = value < BigDouble.Zero && plain != 0d;
+                    return Digits(plain, decimals, padDecimals, culture);
                 }
 
                 exponent = 3;
@@ -160,28 +162,34 @@ namespace InternetCafeIdle.Numbers
             string unit = scientific || scaleExponent / 3 >= Suffixes.Length
                 ? "e" + scaleExponent.ToString(CultureInfo.InvariantCulture)
                 : Suffixes[scaleExponent / 3];
-            return sign + Digits(scaled, decimals, padDecimals, culture) + unit;
+            negative = value < BigDouble.Zero;
+            return Digits(scaled, decimals, padDecimals, culture) + unit;
         }
 
         /// <summary>The value divided by 10^scaleExponent, e.g. 12,345 over 10^3 is 12.345.</summary>
         static double ScaledMantissa(BigDouble magnitude, long scaleExponent)
         {
-            return magnitude.Mantissa * Math.Pow(10d, magnitude.Exponent - scaleExponent);
+            return (magnitude / BigDouble.Pow10(scaleExponent)).ToDouble();
         }
 
         /// <summary>
-        /// Rounds half away from zero, or up when asked. The round-up forgives a billionth of the
-        /// last digit, so 1.2000000001 stays 1.20 and is not pushed to 1.21.
+        /// Rounds half away from zero, or up when asked, on the number's decimal digits: the
+        /// double 1.005 is a hair below 1.005, yet it rounds to 1.01, and 1.2 rounded up stays
+        /// 1.2. Values here are below 10,000, well inside decimal's range.
         /// </summary>
         static double RoundAt(double value, int decimals, bool roundUp)
         {
-            double factor = Math.Pow(10d, decimals);
+            int places = Math.Min(decimals, 15);
+            // The conversion keeps 15 significant digits, which drops binary dust such as the
+            // tail of 57.599999999999994.
+            decimal exact = (decimal)value;
             if (roundUp)
             {
-                return Math.Ceiling(value * factor - 1e-9) / factor;
+                decimal factor = (decimal)Math.Pow(10d, places);
+                return (double)(Math.Ceiling(exact * factor) / factor);
             }
 
-            return Math.Round(value * factor, MidpointRounding.AwayFromZero) / factor;
+            return (double)Math.Round(exact, places, MidpointRounding.AwayFromZero);
         }
 
         static string Digits(double value, int decimals, bool padDecimals, CultureInfo culture)

@@ -3,7 +3,7 @@ using System;
 namespace InternetCafeIdle.Numbers
 {
     /// <summary>
-    /// The save-file form of a BigDouble: its mantissa and base-10 exponent as plain fields. A new
+    /// The save-file form of a BigDouble, the amount mantissa × 10^exponent as plain fields. A new
     /// instance reads as zero.
     /// </summary>
     [Serializable]
@@ -14,7 +14,11 @@ namespace InternetCafeIdle.Numbers
 
         public static BigDoubleSaveData FromBigDouble(BigDouble value)
         {
-            return new BigDoubleSaveData { mantissa = value.Mantissa, exponent = value.Exponent };
+            // Within double's range the double itself is stored with exponent 0, so a load gives
+            // back the very same amount; beyond it, the normalised pair.
+            return value.IsDoubleForm
+                ? new BigDoubleSaveData { mantissa = value.ToDouble(), exponent = 0L }
+                : new BigDoubleSaveData { mantissa = value.Mantissa, exponent = value.Exponent };
         }
 
         /// <summary>A hand-edited or damaged mantissa is normalised; NaN or infinity reads as zero.</summary>

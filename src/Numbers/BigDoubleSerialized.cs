@@ -34,8 +34,9 @@ namespace InternetCafeIdle.Numbers
 
         public void Set(BigDouble value)
         {
-            mantissa = value.Mantissa;
-            exponent = value.Exponent;
+            // As in BigDoubleSaveData: the double itself with exponent 0 while it fits.
+            mantissa = value.IsDoubleForm ? value.ToDouble() : value.Mantissa;
+            exponent = value.IsDoubleForm ? 0L : value.Exponent;
         }
     }
 }
