@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using InternetCafeIdle.Numbers;
 
 namespace InternetCafeIdle
 {

@@ -87,16 +87,6 @@ namespace InternetCafeIdle.Numbers
             return new BigDouble(value);
         }
 
-        public static explicit operator double(BigDouble value)
-        {
-            return value.ToDouble();
-        }
-
-        public static explicit operator float(BigDouble value)
-        {
-            return (float)value.ToDouble();
-        }
-
         /// <summary>Beyond double's range this gives ±infinity, and below it 0.</summary>
         public double ToDouble()
         {

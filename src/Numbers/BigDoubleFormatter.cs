@@ -7,13 +7,20 @@ namespace InternetCafeIdle.Numbers
     /// Money and number text for BigDouble values. Below 1,000 a value shows as it is; from 1,000
     /// on, Standard notation divides by thousands and adds a suffix ($1.5K, $80.92T) and
     /// Scientific notation shows mantissa and exponent ($1.5e3). Past the last suffix Standard
-    /// falls back to the scientific form. Digits follow the player's regional settings through
-    /// RegionalFormat; the suffixes and the "$" do not change with the culture.
+    /// falls back to the scientific form. Digits follow the player's regional settings (decimal
+    /// and group separators); the suffixes and the "$" do not change with the culture.
     /// </summary>
     public static class BigDoubleFormatter
     {
         const string CurrencySymbol = "$";
         const int MoneyDecimals = 2;
+        const string FallbackCultureName = "en-US";
+
+        /// <summary>
+        /// The device's regional settings at startup; an invariant or neutral culture gives en-US,
+        /// as in RegionalFormat.SystemCulture.
+        /// </summary>
+        static readonly CultureInfo systemCulture = ResolveCulture(CultureInfo.CurrentCulture);
 
         /// <summary>Index i stands for 1,000^i: K is 1e3, M 1e6, B 1e9, T 1e12 ... Dc 1e33.</summary>
         static readonly string[] Suffixes =
@@ -87,7 +94,16 @@ namespace InternetCafeIdle.Numbers
             }
 
             double amount = value.ToDouble();
-            string digits = RegionalFormat.FormatFixed(Math.Abs(amount), decimals, true, null, fallbackGroupSeparator);
+            CultureInfo culture = ResolveCulture(null);
+            // Some cultures define an empty group separator; only then is the caller's fallback
+            // used, on a clone, because shared culture instances are read-only.
+            if (string.IsNullOrEmpty(culture.NumberFormat.NumberGroupSeparator) && !string.IsNullOrEmpty(fallbackGroupSeparator))
+            {
+                culture = (CultureInfo)culture.Clone();
+                culture.NumberFormat.NumberGroupSeparator = fallbackGroupSeparator;
+            }
+
+            string digits = Math.Abs(amount).ToString("N" + Math.Max(0, decimals), culture);
             return (amount < 0d ? "-" : string.Empty) + CurrencySymbol + digits;
         }
 
@@ -192,15 +208,28 @@ namespace InternetCafeIdle.Numbers
             return (double)Math.Round(exact, places, MidpointRounding.AwayFromZero);
         }
 
+        /// <summary>"F2" pads 1.5 to "1.50"; "0.##" trims it to "1.5".</summary>
         static string Digits(double value, int decimals, bool padDecimals, CultureInfo culture)
         {
-            if (padDecimals)
+            string format = padDecimals ? "F" + decimals
+                : decimals > 0 ? "0." + new string('#', decimals)
+                : "0";
+            return value.ToString(format, ResolveCulture(culture));
+        }
+
+        static CultureInfo ResolveCulture(CultureInfo culture)
+        {
+            if (culture == null)
             {
-                return RegionalFormat.FormatFixed(value, decimals, false, culture);
+                return systemCulture;
             }
 
-            string format = decimals > 0 ? "0." + new string('#', decimals) : "0";
-            return RegionalFormat.FormatNumber(value, format, culture);
+            if (Equals(culture, CultureInfo.InvariantCulture) || culture.IsNeutralCulture)
+            {
+                return CultureInfo.GetCultureInfo(FallbackCultureName);
+            }
+
+            return culture;
         }
     }
 }
