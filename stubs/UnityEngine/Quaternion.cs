@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -33,40 +33,40 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         // The angles Euler would take to give this rotation, each in [0, 360).
         public Vector3 eulerAngles
         {
             get
             {
-                float m00 = 1f - 2f * (y * y + z * z);
-                float m02 = 2f * (x * z + w * y);
-                float m10 = 2f * (x * y + w * z);
-                float m11 = 1f - 2f * (x * x + z * z);
-                float m12 = 2f * (y * z - w * x);
-                float m20 = 2f * (x * z - w * y);
-                float m22 = 1f - 2f * (x * x + y * y);
+                // Rotation matrix terms, in double to keep the angles near +-90 degrees exact.
+                double qx = x, qy = y, qz = z, qw = w;
+                double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
+                double m02 = 2.0 * (qx * qz + qw * qy);
+                double m10 = 2.0 * (qx * qy + qw * qz);
+                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m20 = 2.0 * (qx * qz - qw * qy);
+                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
 
-                float sinX = Mathf.Clamp(-m12, -1f, 1f);
-                float ax = (float)Math.Asin(sinX);
-                float ay;
-                float az;
-                if (Math.Abs(sinX) < 0.9999f)
+                double cosX = Math.Sqrt(m02 * m02 + m22 * m22);
+                double ax = Math.Atan2(-m12, cosX);
+                double ay;
+                double az;
+                if (cosX > 1e-6)
                 {
-                    ay = (float)Math.Atan2(m02, m22);
-                    az = (float)Math.Atan2(m10, m11);
+                    ay = Math.Atan2(m02, m22);
+                    az = Math.Atan2(m10, m11);
                 }
                 else
                 {
                     // Looking straight up or down: y and z turn about the same axis; keep z at 0.
-                    ay = (float)Math.Atan2(-m20, m00);
-                    az = 0f;
+                    ay = Math.Atan2(-m20, m00);
+                    az = 0.0;
                 }
 
-                return new Vector3(Wrap(ax * Mathf.Rad2Deg), Wrap(ay * Mathf.Rad2Deg), Wrap(az * Mathf.Rad2Deg));
+                const double toDegrees = 180.0 / Math.PI;
+                return new Vector3(Wrap((float)(ax * toDegrees)), Wrap((float)(ay * toDegrees)), Wrap((float)(az * toDegrees)));
             }
-            set => this = Euler(value);
         }
 
         private static float Wrap(float degrees)
@@ -77,7 +77,8 @@ namespace UnityEngine
                 r += 360f;
             }
 
-            return r >= 360f ? 0f : r;
+            // Adding 0 turns -0 into 0.
+            return r >= 360f ? 0f : r + 0f;
         }
 
         public static Quaternion Inverse(Quaternion rotation)
@@ -91,7 +92,7 @@ namespace UnityEngine
             return new Quaternion(-rotation.x / n, -rotation.y / n, -rotation.z / n, rotation.w / n);
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -112,8 +113,6 @@ namespace UnityEngine
             Vector3 u = Vector3.Cross(f, r);
             return FromBasis(r, u, f);
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         // The rotation whose matrix has the columns r, u, f.
         private static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
@@ -209,20 +208,6 @@ namespace UnityEngine
                 (1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
                 (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
                 (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
-        }
-
-        // Unity treats rotations as equal when they are within float error of each other.
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 0.999999f;
-
-        public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-
-        public override int GetHashCode()
-        {
-            return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
         }
 
         public override string ToString()

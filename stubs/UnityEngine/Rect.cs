@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         private float m_XMin;
         private float m_YMin;
@@ -26,8 +26,6 @@ namespace UnityEngine
             m_Width = size.x;
             m_Height = size.y;
         }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
         {
@@ -56,16 +54,6 @@ namespace UnityEngine
         {
             get => m_Height;
             set => m_Height = value;
-        }
-
-        public Vector2 position
-        {
-            get => new Vector2(m_XMin, m_YMin);
-            set
-            {
-                m_XMin = value.x;
-                m_YMin = value.y;
-            }
         }
 
         public Vector2 size
@@ -148,11 +136,6 @@ namespace UnityEngine
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         }
 
-        public bool Contains(Vector3 point)
-        {
-            return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        }
-
         public bool Overlaps(Rect other)
         {
             return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
@@ -165,12 +148,7 @@ namespace UnityEngine
 
         public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);
 
-        public bool Equals(Rect other)
-        {
-            return x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
-        }
-
-        public override bool Equals(object other) => other is Rect r && Equals(r);
+        public override bool Equals(object other) => other is Rect r && this == r;
 
         public override int GetHashCode()
         {

@@ -16,10 +16,14 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public int xMin => x;
-        public int yMin => y;
-        public int xMax => x + width;
         public int yMax => y + height;
+
+        // Inside when on the min edges, outside on the max edges; a negative size counts from the other end.
+        public bool Contains(Vector2Int position)
+        {
+            return position.x >= System.Math.Min(x, x + width) && position.x < System.Math.Max(x, x + width)
+                && position.y >= System.Math.Min(y, y + height) && position.y < System.Math.Max(y, y + height);
+        }
 
         public override string ToString() => "(x:" + x + ", y:" + y + ", width:" + width + ", height:" + height + ")";
     }
