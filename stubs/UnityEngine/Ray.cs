@@ -6,19 +6,20 @@ namespace UnityEngine
         private Vector3 m_Origin;
         private Vector3 m_Direction;
 
-        public Ray(Vector3 origin, Vector3 direction)
+        // Made by the stand-in (cameras); the game only reads points off rays.
+        internal Ray(Vector3 origin, Vector3 direction)
         {
             m_Origin = origin;
             m_Direction = direction.normalized;
         }
 
-        public Vector3 origin
+        internal Vector3 origin
         {
             get => m_Origin;
             set => m_Origin = value;
         }
 
-        public Vector3 direction
+        internal Vector3 direction
         {
             get => m_Direction;
             set => m_Direction = value.normalized;
