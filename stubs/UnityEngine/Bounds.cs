@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: axis-aligned boxes (not Unity itself; see README).
-using System;
-
 namespace UnityEngine
 {
     public struct Bounds

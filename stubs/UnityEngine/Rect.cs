@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: rectangles (not Unity itself; see README).
-using System;
 using System.Globalization;
 
 namespace UnityEngine
