@@ -44,7 +44,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles
         {
             get => localRotationValue.eulerAngles;
-            set => localRotationValue = Quaternion.Euler(value);
+            set => localRotationValue = Quaternion.Euler(value.x, value.y, value.z);
         }
 
         public Vector3 position
