@@ -237,9 +237,7 @@ namespace UnityEngine
             {
                 // Other collections (dictionaries, sets) of stand-in state: a new collection
                 // holding the same items.
-                object collectionCopy = value is IEnumerable && type.GetConstructor(new[] { type }) != null
-                    ? Activator.CreateInstance(type, value)
-                    : value;
+                object collectionCopy = CopyCollection(value, type);
                 context.copies[value] = collectionCopy;
                 return collectionCopy;
             }
@@ -251,6 +249,23 @@ namespace UnityEngine
             context.copies[value] = instance;
             CopyFields(value, instance, context, depth + 1);
             return instance;
+        }
+
+        // A dictionary or set gets a new instance through its copy constructor; anything else
+        // is shared.
+        private static object CopyCollection(object value, Type type)
+        {
+            if (!type.IsGenericType)
+            {
+                return value;
+            }
+            Type definition = type.GetGenericTypeDefinition();
+            Type[] arguments = type.GetGenericArguments();
+            Type source = definition == typeof(Dictionary<,>) ? typeof(IDictionary<,>).MakeGenericType(arguments)
+                : definition == typeof(HashSet<>) ? typeof(IEnumerable<>).MakeGenericType(arguments)
+                : null;
+            ConstructorInfo constructor = source != null ? type.GetConstructor(new[] { source }) : null;
+            return constructor != null ? constructor.Invoke(new[] { value }) : value;
         }
 
         // A value type whose fields are all primitives, enums or such value types (Vector3,
