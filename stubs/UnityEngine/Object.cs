@@ -129,9 +129,9 @@ namespace UnityEngine
             return (T)Cloner.Instantiate(original, parent, false);
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            return (T)Cloner.Instantiate(original, parent, worldPositionStays);
+            return (T)Cloner.Instantiate(original, parent, instantiateInWorldSpace);
         }
 
         /// Destroys the object at the end of the current frame (or after t seconds of game time).
