@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: game objects (not Unity itself; see README).
 using System;
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -33,8 +32,6 @@ namespace UnityEngine
         public Transform transform => transformComponent;
 
         public int layer { get; set; }
-
-        public Scene scene => isPrefabAsset ? default(Scene) : SceneManager.GetActiveScene();
 
         public bool activeSelf => activeSelfFlag;
 

@@ -132,54 +132,26 @@ namespace UnityEngine
                 || type == typeof(Sprite)
                 || type == typeof(AudioClip)
                 || typeof(Font).IsAssignableFrom(type)
-                || typeof(Material).IsAssignableFrom(type)
+                || type.FullName == "UnityEngine.Material"
                 || typeof(TMPro.TMP_FontAsset).IsAssignableFrom(type);
         }
 
         // ---- Placeholders: blank stand-ins for art that the game's files name ----
 
-        /// A clear texture or sprite of the given size, a silent clip, an empty font, font asset
-        /// or material, named as asked.
+        // PENDING the misc part (Texture2D, Sprite, AudioClip, Font and Material members): until
+        // those land, a placeholder is a bare instance of the asked type with its name; then this
+        // method makes a clear texture of the size (new Texture2D(w, h), SetPixels32 of clear
+        // pixels, Apply), a sprite over it (Sprite.Create(texture, new Rect(0, 0, w, h),
+        // new Vector2(0.5f, 0.5f))), a silent clip (AudioClip.Create(name, 1, 1, 44100, false)),
+        // new Font(name), new Material(Shader.Find("UI/Default")), and
+        // ScriptableObject.CreateInstance for TMP_FontAsset.
         private static Object CreatePlaceholder(Type type, string name, int width, int height)
         {
-            width = Math.Max(1, width);
-            height = Math.Max(1, height);
-            Object placeholder;
-            if (type == typeof(Sprite))
-            {
-                placeholder = Sprite.Create(ClearTexture(name, width, height), new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f));
-            }
-            else if (typeof(Texture).IsAssignableFrom(type))
-            {
-                placeholder = ClearTexture(name, width, height);
-            }
-            else if (type == typeof(AudioClip))
-            {
-                placeholder = AudioClip.Create(name, 1, 1, 44100, false);
-            }
-            else if (typeof(Font).IsAssignableFrom(type))
-            {
-                placeholder = new Font(name);
-            }
-            else if (typeof(TMPro.TMP_FontAsset).IsAssignableFrom(type))
-            {
-                placeholder = ScriptableObject.CreateInstance(type);
-            }
-            else
-            {
-                placeholder = new Material(Shader.Find("UI/Default"));
-            }
+            Object placeholder = typeof(ScriptableObject).IsAssignableFrom(type)
+                ? ScriptableObject.CreateInstance(type)
+                : (Object)Activator.CreateInstance(type == typeof(Texture) ? typeof(Texture2D) : type, true);
             placeholder.name = name;
             return placeholder;
-        }
-
-        private static Texture2D ClearTexture(string name, int width, int height)
-        {
-            var texture = new Texture2D(width, height);
-            texture.SetPixels32(new Color32[width * height]);
-            texture.Apply();
-            texture.name = name;
-            return texture;
         }
 
         // ---- JSON to objects ----
