@@ -110,7 +110,8 @@ internal static class ES3Storage
         byte[] json;
         using (MemoryStream stream = new MemoryStream())
         {
-            using (Utf8JsonWriter writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = settings.prettyPrint }))
+            JsonWriterOptions writerOptions = new JsonWriterOptions { Indented = settings.prettyPrint };
+            using (Utf8JsonWriter writer = new Utf8JsonWriter(stream, writerOptions))
             {
                 writer.WriteStartObject();
                 foreach (KeyValuePair<string, JsonElement> entry in data)
@@ -186,7 +187,8 @@ internal static class ES3Storage
         using (Aes aes = Aes.Create())
         {
             aes.Key = DeriveKey(password, salt);
-            return aes.DecryptCbc(new ReadOnlySpan<byte>(bytes, SaltSize + IvSize, cipherLength), iv, PaddingMode.PKCS7);
+            ReadOnlySpan<byte> cipher = new ReadOnlySpan<byte>(bytes, SaltSize + IvSize, cipherLength);
+            return aes.DecryptCbc(cipher, iv, PaddingMode.PKCS7);
         }
     }
 
@@ -251,7 +253,7 @@ internal static class ES3Storage
         for (int index = typeInfo.Properties.Count - 1; index >= 0; index--)
         {
             JsonPropertyInfo property = typeInfo.Properties[index];
-            if (property.AttributeProvider is FieldInfo field && field.IsNotSerialized)
+            if (property.AttributeProvider is FieldInfo field && field.IsDefined(typeof(NonSerializedAttribute), false))
             {
                 typeInfo.Properties.RemoveAt(index);
                 continue;
@@ -278,11 +280,15 @@ internal static class ES3Storage
 
         for (Type type = typeInfo.Type; type != null && type != typeof(object); type = type.BaseType)
         {
-            FieldInfo[] fields = type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            FieldInfo[] fields = type.GetFields(
+                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
             for (int index = 0; index < fields.Length; index++)
             {
                 FieldInfo field = fields[index];
-                if (field.IsInitOnly || field.IsNotSerialized || !HasSerializeField(field) || !names.Add(field.Name))
+                if (field.IsInitOnly ||
+                    field.IsDefined(typeof(NonSerializedAttribute), false) ||
+                    !HasSerializeField(field) ||
+                    !names.Add(field.Name))
                 {
                     continue;
                 }
