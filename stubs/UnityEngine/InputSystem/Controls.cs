@@ -62,6 +62,13 @@ namespace UnityEngine.InputSystem.Controls
 
             pressed = down;
         }
+
+        /// <summary>Stand-in: up, with no press on record (when the host resets between runs).</summary>
+        internal void Clear()
+        {
+            pressed = false;
+            pressFrame = int.MinValue;
+        }
     }
 
     public class KeyControl : ButtonControl
@@ -151,6 +158,12 @@ namespace UnityEngine.InputSystem.Controls
             int next = InputFrame.Next;
             value = perFrame && frame == next ? value + newValue : newValue;
             frame = next;
+        }
+
+        internal void Clear()
+        {
+            value = Vector2.zero;
+            frame = int.MinValue;
         }
     }
 }

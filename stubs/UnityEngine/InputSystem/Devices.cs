@@ -36,7 +36,7 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// The mouse. Its state is set by the host or a test before a frame through the stand-in's
-    /// own methods below (SetPosition, SetButton, SetScroll); they are not package API.
+    /// own methods below (SetPosition, SetButton, SetScroll, ResetState); they are not package API.
     /// </summary>
     public class Mouse : Pointer
     {
@@ -87,6 +87,20 @@ namespace UnityEngine.InputSystem
             scroll.Set(scrollDelta);
         }
 
+        /// <summary>
+        /// Stand-in API: all buttons up, at (0, 0), no movement on record (between tests, as
+        /// Time restarts its frame count).
+        /// </summary>
+        public void ResetState()
+        {
+            leftButton.Clear();
+            rightButton.Clear();
+            middleButton.Clear();
+            position.Clear();
+            delta.Clear();
+            scroll.Clear();
+        }
+
         internal Vector2 ScrollThisFrame
         {
             get { return scroll.ReadValue(); }
@@ -106,7 +120,7 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// The keyboard, with a US layout. Its state is set by the host or a test before a frame
-    /// through the stand-in's own methods below (SetKey, ReleaseAll, TypeText); they are not
+    /// through the stand-in's own methods below (SetKey, TypeText, ResetState); they are not
     /// package API.
     /// </summary>
     public class Keyboard
@@ -228,13 +242,19 @@ namespace UnityEngine.InputSystem
             this[key].Set(down);
         }
 
-        /// <summary>Stand-in API: releases every key (between tests).</summary>
-        public void ReleaseAll()
+        /// <summary>
+        /// Stand-in API: every key up with no press on record, no typed text (between tests, as
+        /// Time restarts its frame count).
+        /// </summary>
+        public void ResetState()
         {
             for (int i = 0; i < keyList.Length; i++)
             {
-                keyList[i].Set(false);
+                keyList[i].Clear();
             }
+
+            typedText = string.Empty;
+            typedFrame = int.MinValue;
         }
 
         /// <summary>
