@@ -89,20 +89,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
         }
-
-        // As in Unity, a source that plays on awake starts when it is enabled.
-        private void OnEnable()
-        {
-            if (playOnAwake && clip != null && !playing)
-            {
-                Play();
-            }
-        }
-
-        private void OnDisable()
-        {
-            Stop();
-        }
     }
 
     public static class AudioListener

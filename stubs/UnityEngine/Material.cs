@@ -48,7 +48,7 @@ namespace UnityEngine
         public static Vector4 GetGlobalVector(int nameID)
         {
             Vector4 value;
-            return globalVectors.TryGetValue(nameID, out value) ? value : Vector4.zero;
+            return globalVectors.TryGetValue(nameID, out value) ? value : default(Vector4);
         }
 
         public static void SetGlobalVector(int nameID, Vector4 value)

@@ -38,12 +38,12 @@ namespace UnityEngine
         /// <param name="pivot">Normalized: (0.5, 0.5) is the centre of the rect.</param>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.FullRect, Vector4.zero);
+            return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.FullRect, default(Vector4));
         }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
         {
-            return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+            return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, default(Vector4));
         }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)

@@ -38,6 +38,26 @@ namespace UnityEngine.SceneManagement
             return handle != 0;
         }
 
+        public static bool operator ==(Scene lhs, Scene rhs)
+        {
+            return lhs.handle == rhs.handle;
+        }
+
+        public static bool operator !=(Scene lhs, Scene rhs)
+        {
+            return lhs.handle != rhs.handle;
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is Scene scene && scene.handle == handle;
+        }
+
+        public override int GetHashCode()
+        {
+            return handle;
+        }
+
         /// <summary>The objects without a parent, inactive ones included.</summary>
         public GameObject[] GetRootGameObjects()
         {
