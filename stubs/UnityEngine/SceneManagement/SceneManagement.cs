@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: scenes (not Unity itself; see README).
 using System;
 using System.Collections.Generic;
-using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
@@ -84,7 +83,9 @@ namespace UnityEngine.SceneManagement
     {
         private static readonly Scene activeScene = new Scene(1);
 
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        // Unity types this event as UnityAction<Scene, LoadSceneMode>; the game only adds and
+        // removes method groups, so a System.Action of the same shape serves.
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         /// <summary>
         /// Stand-in API for the host: told when the game asks for a scene load (build index,
@@ -122,7 +123,7 @@ namespace UnityEngine.SceneManagement
         /// </summary>
         public static void NotifySceneLoaded()
         {
-            UnityAction<Scene, LoadSceneMode> handler = sceneLoaded;
+            Action<Scene, LoadSceneMode> handler = sceneLoaded;
             if (handler != null)
             {
                 handler(activeScene, LoadSceneMode.Single);
