@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: game objects (not Unity itself; see README).
 using System;
 using System.Collections.Generic;
+using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -30,6 +31,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
+
+        public Scene scene => isPrefabAsset ? default(Scene) : SceneManager.GetActiveScene();
 
         public int layer { get; set; }
 

@@ -138,18 +138,39 @@ namespace UnityEngine
 
         // ---- Placeholders: blank stand-ins for art that the game's files name ----
 
-        // PENDING the misc part (Texture2D, Sprite, AudioClip, Font and Material members): until
-        // those land, a placeholder is a bare instance of the asked type with its name; then this
-        // method makes a clear texture of the size (new Texture2D(w, h), SetPixels32 of clear
-        // pixels, Apply), a sprite over it (Sprite.Create(texture, new Rect(0, 0, w, h),
-        // new Vector2(0.5f, 0.5f))), a silent clip (AudioClip.Create(name, 1, 1, 44100, false)),
-        // new Font(name), new Material(Shader.Find("UI/Default")), and
-        // ScriptableObject.CreateInstance for TMP_FontAsset.
+        // A blank placeholder for art, audio or a font: a clear texture of the size, a sprite over
+        // it, a silent clip, a named font or material; other asset types are bare named instances.
         private static Object CreatePlaceholder(Type type, string name, int width, int height)
         {
-            Object placeholder = typeof(ScriptableObject).IsAssignableFrom(type)
-                ? ScriptableObject.CreateInstance(type)
-                : (Object)Activator.CreateInstance(type == typeof(Texture) ? typeof(Texture2D) : type, true);
+            Object placeholder;
+            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Sprite))
+            {
+                Texture2D texture = new Texture2D(width, height);
+                texture.SetPixels32(new Color32[width * height]);
+                texture.Apply();
+                texture.name = name;
+                placeholder = type == typeof(Sprite)
+                    ? Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f))
+                    : texture;
+            }
+            else if (type == typeof(AudioClip))
+            {
+                placeholder = AudioClip.Create(name, 1, 1, 44100, false);
+            }
+            else if (type == typeof(Font))
+            {
+                placeholder = new Font(name);
+            }
+            else if (type == typeof(Material))
+            {
+                placeholder = new Material(Shader.Find("UI/Default"));
+            }
+            else
+            {
+                placeholder = typeof(ScriptableObject).IsAssignableFrom(type)
+                    ? ScriptableObject.CreateInstance(type)
+                    : (Object)Activator.CreateInstance(type, true);
+            }
             placeholder.name = name;
             return placeholder;
         }

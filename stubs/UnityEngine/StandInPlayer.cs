@@ -29,6 +29,8 @@ namespace UnityEngine
             Time.Reset();
             Application.Reset(persistentDataPath);
             Resources.ClearCache();
+            InputSystem.Keyboard.current.ResetState();
+            InputSystem.Mouse.current.ResetState();
             QuitRequested = false;
             if (!string.IsNullOrEmpty(persistentDataPath))
             {
