@@ -83,6 +83,16 @@ namespace TMPro
 
         public event Action<TMP_TextInfo> OnPreRenderText;
 
+        public override Color color
+        {
+            get { return base.color; }
+            set
+            {
+                base.color = value;
+                dirty = true;
+            }
+        }
+
         public virtual string text
         {
             get { return m_text; }
@@ -538,8 +548,8 @@ namespace TMPro
                         }
 
                         vertex += 4;
-                        min = any ? Vector3.Min(min, bottomLeft) : bottomLeft;
-                        max = any ? Vector3.Max(max, topRight) : topRight;
+                        min = any ? new Vector3(Mathf.Min(min.x, bottomLeft.x), Mathf.Min(min.y, bottomLeft.y), 0f) : bottomLeft;
+                        max = any ? new Vector3(Mathf.Max(max.x, topRight.x), Mathf.Max(max.y, topRight.y), 0f) : topRight;
                         any = true;
                     }
 

@@ -112,7 +112,6 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Color32 color;
-        public Vector4 uv0;
 
         public static UIVertex simpleVert
         {
@@ -121,8 +120,7 @@ namespace UnityEngine
                 return new UIVertex
                 {
                     position = Vector3.zero,
-                    color = new Color32(255, 255, 255, 255),
-                    uv0 = Vector4.zero
+                    color = new Color32(255, 255, 255, 255)
                 };
             }
         }

@@ -9,7 +9,7 @@ namespace UnityEngine.Sprites
             Texture2D texture = sprite != null ? sprite.texture : null;
             if (texture == null || texture.width <= 0 || texture.height <= 0)
             {
-                return Vector4.zero;
+                return new Vector4(0f, 0f, 0f, 0f);
             }
 
             Rect rect = sprite.rect;

@@ -254,12 +254,12 @@ namespace UnityEngine.UI
             indices.Clear();
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
+        // Texture coordinates are not kept: nothing is drawn.
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
         {
             UIVertex vertex = UIVertex.simpleVert;
             vertex.position = position;
             vertex.color = color;
-            vertex.uv0 = uv0;
             vertices.Add(vertex);
         }
 
@@ -276,14 +276,18 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Hits the raycast targets of its own canvas, topmost first.</summary>
+    /// <summary>
+    /// Hits the raycast targets of its own canvas, topmost first. Screen points are read as in an
+    /// overlay (see RectTransformUtility).
+    /// </summary>
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
+            // A world-space canvas needs a camera to be hit; the stand-in has no camera view.
             Canvas canvas = GetComponent<Canvas>();
-            if (canvas == null)
+            if (canvas == null || canvas.rootCanvas.renderMode == RenderMode.WorldSpace)
             {
                 return;
             }
