@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: the UI event system (not Unity itself; see README).
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -184,6 +185,7 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> systems = new List<EventSystem>();
 
+        [NonSerialized]
         private GameObject selected;
 
         // As in Unity, the first enabled event system is the current one.

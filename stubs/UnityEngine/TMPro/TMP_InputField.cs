@@ -77,7 +77,10 @@ namespace TMPro
         [SerializeField]
         private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
+        [NonSerialized]
         private int anchor;
+
+        [NonSerialized]
         private int focus;
 
         public OnValidateInput onValidateInput { get; set; }

@@ -76,9 +76,17 @@ namespace TMPro
         [SerializeField]
         private bool m_enableExtraPadding;
 
+        // Generated state: a copy made by Instantiate generates its own.
+        [NonSerialized]
         private TMP_TextInfo info;
+
+        [NonSerialized]
         private bool dirty = true;
+
+        [NonSerialized]
         private bool overflowing;
+
+        [NonSerialized]
         private Bounds bounds;
 
         public event Action<TMP_TextInfo> OnPreRenderText;

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: UI graphics (not Unity itself; see README).
+using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -25,6 +26,7 @@ namespace UnityEngine.UI
         [SerializeField]
         private Vector4 m_RaycastPadding;
 
+        [NonSerialized]
         private CanvasRenderer cachedCanvasRenderer;
 
         public virtual Color color

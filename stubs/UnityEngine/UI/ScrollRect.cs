@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine: the scroll view (not Unity itself; see README).
+using System;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -52,8 +53,13 @@ namespace UnityEngine.UI
         [SerializeField]
         private ScrollbarVisibility m_VerticalScrollbarVisibility;
 
+        [NonSerialized]
         private bool dragging;
+
+        [NonSerialized]
         private Vector2 pointerStart;
+
+        [NonSerialized]
         private Vector2 contentStart;
 
         public RectTransform content
