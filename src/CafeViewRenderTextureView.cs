@@ -874,7 +874,7 @@ namespace InternetCafeIdle
                 return false;
             }
 
-            ManualClickResult result = context.ManualClick.ClickPc(slotIndex, source);
+            RuntimeActionResult result = context.ManualClick.ClickPc(slotIndex, source);
             return !result.Failed;
         }
 

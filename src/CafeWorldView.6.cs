@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using InternetCafeIdle.Numbers;
-using InternetCafeIdle.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using InternetCafeIdle.MarketEvents;
 using InternetCafeIdle.Numbers;
 using UnityEngine;
 using UnityEngine.EventSystems;
