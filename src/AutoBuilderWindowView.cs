@@ -580,7 +580,7 @@ namespace InternetCafeIdle
 
             InternetCafeUiRoot root = InternetCafeUiRoot.Instance;
 
-            if (finished.Job.Kind == AutoBuilderJobKind.PartUpgrade && root != null)
+            if (finished.Job.Kind == AutoBuilderJobKind.Part && root != null)
             {
                 Sprite newSprite;
 
@@ -703,7 +703,7 @@ namespace InternetCafeIdle
             {
                 IReadOnlyList<AutoBuilderJobInfo> jobs = service.ActiveJobs;
 
-                if (jobs.Count > 0 && jobs[0].Kind == AutoBuilderJobKind.PartUpgrade)
+                if (jobs.Count > 0 && jobs[0].Kind == AutoBuilderJobKind.Part)
                 {
                     componentId = jobs[0].ToComponentId;
                 }
@@ -714,7 +714,7 @@ namespace InternetCafeIdle
 
                 if (service.Status == AutoBuilderStatus.SavingUp
                     && service.TryGetNextJob(out next)
-                    && next.Kind == AutoBuilderJobKind.PartUpgrade)
+                    && next.Kind == AutoBuilderJobKind.Part)
                 {
                     componentId = next.ToComponentId;
                 }

@@ -1,0 +1,11 @@
+namespace InternetCafeIdle
+{
+    /// <summary>
+    /// Which job the auto builder plans first. Saved as its int value.
+    /// </summary>
+    public enum AutoBuilderOrder
+    {
+        WeakestPcFirst,
+        CheapestPartFirst
+    }
+}
