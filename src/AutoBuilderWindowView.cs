@@ -805,7 +805,7 @@ namespace InternetCafeIdle
                     statusIconFx.Apply(installing
                         ? AutoBuilderStatusIconFx.Look.Installing
                         : service.Status == AutoBuilderStatus.SavingUp && shownStatusHasNext
-                            ? AutoBuilderStatusIconFx.Look.SavingUp
+                            ? AutoBuilderStatusIconFx.Look.Saving
                             : AutoBuilderStatusIconFx.Look.None, partSprite);
                 }
             }

@@ -663,7 +663,7 @@ namespace InternetCafeIdle
         public string Resolve(ResearchService research, string plainTitle, bool advance)
         {
             ResearchWaitState state = research != null ? research.GetResearchWaitState() : default;
-            if (state.Kind == ResearchWaitKind.NotWaiting)
+            if (state.Kind == ResearchWaitKind.None)
             {
                 hasFrames = false;
                 // Resetting the index makes the next wait start again from one dot.

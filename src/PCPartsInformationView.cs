@@ -57,7 +57,7 @@ namespace InternetCafeIdle
                     SetIcon(worseIcon);
                     SetText(Info_TXT, Loc.Get(DecreasedTextKey));
                     break;
-                // NoSelection and any unlisted value both fall here.
+                // Unknown and any unlisted value both fall here.
                 default:
                     SetIcon(equalIcon);
                     SetText(Info_TXT, Loc.Get(SelectTargetTextKey));
@@ -82,9 +82,9 @@ namespace InternetCafeIdle
                 return;
             }
 
-            // From a model, NoSelection shows the unavailable text. Render(delta) alone would show
+            // From a model, Unknown shows the unavailable text. Render(delta) alone would show
             // the select-target prompt.
-            if (model.PerformanceDelta == PcPartsPerformanceDelta.NoSelection)
+            if (model.PerformanceDelta == PcPartsPerformanceDelta.Unknown)
             {
                 RenderUnavailable();
                 return;

@@ -1,6 +1,5 @@
 using System;
 using TMPro;
-using UI.Localization;
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
