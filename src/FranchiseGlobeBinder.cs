@@ -327,7 +327,7 @@ namespace InternetCafeIdle
                     // Each announces its own arrival rather than washing the whole estate.
                     break;
                 default:
-                    effects.Wave(e.Kind == FranchiseWorldActionKind.Generators ? FranchiseGlobeWaveKind.Still : FranchiseGlobeWaveKind.Sweep,
+                    effects.Wave(e.Kind == FranchiseWorldActionKind.Generators ? FranchiseGlobeWaveKind.Generators : FranchiseGlobeWaveKind.Sweep,
                                  scratch, count, now);
                     break;
             }

@@ -140,10 +140,10 @@ namespace InternetCafeIdle
                 if (market < 0 || postcards[card] == null) continue;
                 bool mailed = state.PostcardMailed[market];
                 bool read = state.PostcardRead[market];
-                // The read check runs only for a mailed, unread card; other cards use Granted as a
+                // The read check runs only for a mailed, unread card; other cards use Read as a
                 // placeholder that the key ignores.
                 FranchiseWorldPostcardResult teaser = !mailed || read
-                    ? FranchiseWorldPostcardResult.Granted : FranchiseWorldPostcards.CheckRead(sim, market);
+                    ? FranchiseWorldPostcardResult.Read : FranchiseWorldPostcards.CheckRead(sim, market);
                 // 0 not mailed, 1 read, 2 plus the read result when unread, so a change in why the
                 // card cannot be read also redraws its tooltip.
                 int key = !mailed ? 0 : read ? 1 : 2 + (int)teaser;
@@ -318,7 +318,7 @@ namespace InternetCafeIdle
             if (source.State.PostcardRead[market]) { HandleMarketClicked(market); return; }
             // Only a granted read outside the preview asks for a save; refused reads do not
             // request one.
-            if (source.TryReadPostcard(market) == FranchiseWorldPostcardResult.Granted && !source.IsPreview &&
+            if (source.TryReadPostcard(market) == FranchiseWorldPostcardResult.Read && !source.IsPreview &&
                 InternetCafeGameRoot.HasInstance) InternetCafeGameRoot.Instance.RequestSave();
         }
 

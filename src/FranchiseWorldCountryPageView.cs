@@ -519,7 +519,7 @@ namespace InternetCafeIdle
                 if (panel.FocusArrived)
                 {
                     focusButton.SetAction(FranchiseWorldActionKind.Focus, i);
-                    focusButton.Render(focused ? FranchiseWorldButtonState.Active : FranchiseWorldButtonState.Ready, Loc.Get("franchiseworld.country.focus.label"), flagSprite);
+                    focusButton.Render(focused ? FranchiseWorldButtonState.On : FranchiseWorldButtonState.Ready, Loc.Get("franchiseworld.country.focus.label"), flagSprite);
                     if (force) { focusButton.SetTooltip(Loc.Get("franchiseworld.country.focus.title"), Loc.Get("franchiseworld.country.focus.tooltip")); }
                     if (focusFlagAnimator != null && focusFlagAnimator.enabled != focused) { focusFlagAnimator.enabled = focused; }
                 }
