@@ -2519,8 +2519,8 @@ namespace InternetCafeIdle
                 {
                     bool run = gait == Dunk98Gait.Run;
                     want = holder
-                        ? (run ? Dunk98Motion.RunDribble : Dunk98Motion.JogDribble)
-                        : (run ? Dunk98Motion.RunNoBall : Dunk98Motion.JogNoBall);
+                        ? (run ? Dunk98Motion.DribbleRun : Dunk98Motion.JogDribble)
+                        : (run ? Dunk98Motion.Run : Dunk98Motion.Jog);
                     float want_yaw = Dunk98SimMath.YawOf(p.DirX, p.DirZ);
                     p.Yaw = Dunk98SimMath.TurnTowards(p.Yaw, want_yaw, TurnRate * dt);
                     speed = Speed(want) * p.Scale;
@@ -2655,7 +2655,7 @@ namespace InternetCafeIdle
                 return;
             }
 
-            Dunk98Motion run = (p.Gait == Dunk98Gait.Run && !p.Exhausted) ? Dunk98Motion.RunDribble : Dunk98Motion.JogDribble;
+            Dunk98Motion run = (p.Gait == Dunk98Gait.Run && !p.Exhausted) ? Dunk98Motion.DribbleRun : Dunk98Motion.JogDribble;
 
             float speed = Speed(run) * p.Scale;
             float dx = p.GatherX - p.X;

@@ -95,7 +95,7 @@ internal sealed class Dunk98MatchSession
     {
         // Any interruption resets the tracker, so a bounce only sounds after two consecutive
         // dribbling steps by the same player and motion.
-        int holder = Match.BallState == Dunk98BallState.Dribbled ? Match.BallHolder : -1;
+        int holder = Match.BallState == Dunk98BallState.Held ? Match.BallHolder : -1;
         if (holder < 0) { dribbleHolder = -1; return; }
         Dunk98SimPlayer player = Match.Players[holder];
         if (player.Motion != Dunk98Motion.StandDribble && player.Motion != Dunk98Motion.DribbleRun && player.Motion != Dunk98Motion.JogDribble) { dribbleHolder = -1; return; }
