@@ -156,7 +156,7 @@ namespace InternetCafeIdle
         public readonly Dunk98TeamDef[] Teams = new Dunk98TeamDef[2];
 
         private readonly Dunk98SimEvent[] events = new Dunk98SimEvent[MaxEvents];
-        private readonly Dunk98Rng rng;
+        private Dunk98Rng rng;
 
         private float phaseTimer;
         private int inboundTeam;
