@@ -23,8 +23,8 @@ internal sealed class Dunk98MenuItem
     internal TextMeshProUGUI ValueText;
     internal Dunk98Hotspot Hotspot;
 
-    public static Dunk98MenuItem Command(string labelKey, Action activate, bool enabled = true) => new Dunk98MenuItem { LabelKey = labelKey, Activate = activate, Enabled = enabled };
-    public static Dunk98MenuItem Option(string labelKey, Func<string> value, Action<int> change, bool enabled = true) => new Dunk98MenuItem { LabelKey = labelKey, Value = value, Change = change, Enabled = enabled };
+    public static Dunk98MenuItem Command(string labelKey, Action activate, bool available = true) => new Dunk98MenuItem { LabelKey = labelKey, Activate = activate, Enabled = available };
+    public static Dunk98MenuItem Option(string labelKey, Func<string> value, Action<int> change, bool available = true) => new Dunk98MenuItem { LabelKey = labelKey, Value = value, Change = change, Enabled = available };
 }
 
 /// <summary>
@@ -46,7 +46,7 @@ internal sealed class Dunk98Menu
 
     /// <summary>Builds a hotspot with a label, and a value text for option rows, per item. An option row's
     /// label takes the <c>valueSplit</c> fraction of the row width and the value the rest.</summary>
-    public void Build(Transform parent, TMP_FontAsset font, float fontSize, float x, float y, float width, float rowHeight, float valueSplit, bool centred)
+    public void Build(Transform parent, TMP_FontAsset font, float fontSize, float x, float y, float width, float rowHeight, float valueSplit, bool centred = false)
     {
         ClampSelection();
         for (int i = 0; i < Items.Count; i++)
