@@ -117,6 +117,22 @@ namespace InternetCafeIdle
             box.anchoredPosition = new Vector2(Mathf.Round(push.x), Mathf.Round(push.y));
         }
 
+        /// <summary>
+        /// Shows the dialog above its siblings with the current field filled in; OK hands the
+        /// clamped field to <paramref name="onConfirmed"/>.
+        /// </summary>
+        public void Show(BombdusterBoardConfig current, Action<BombdusterBoardConfig> onConfirmed)
+        {
+            confirmed = onConfirmed;
+            heightField.text = current.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            widthField.text = current.Width.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            minesField.text = current.MineCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            RefreshTexts();
+            root.SetActive(true);
+            root.transform.SetAsLastSibling();
+            KeepBoxOnScreen();
+        }
+
         public void Hide()
         {
             if (root != null)

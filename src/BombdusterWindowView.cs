@@ -831,6 +831,56 @@ namespace InternetCafeIdle
             }
         }
 
+        // The picker's options show their name and field, with the best time and reward in the
+        // tooltip; the custom option is cloned on first use and shows the player's field.
+        private void RefreshDifficultyOptions()
+        {
+            if (!InternetCafeGameRoot.HasInstance || InternetCafeGameRoot.Instance.Localization == null)
+            {
+                return;
+            }
+
+            BombdusterService service = context != null ? context.Bombduster : null;
+            for (int index = 0; difficultyOptions != null && index < difficultyOptions.Length; index++)
+            {
+                BombdusterDifficultyOptionView option = difficultyOptions[index];
+                if (option == null)
+                {
+                    continue;
+                }
+
+                BombdusterBoardConfig config = BombdusterBoard.GetConfig(option.Difficulty);
+                string name = Loc.Get(GetDifficultyLocalizationKey(option.Difficulty));
+                option.SetTexts(name, FormatField(config));
+                if (service != null)
+                {
+                    option.SetTooltip(name, BuildBestTimeText(service, option.Difficulty) + "\n" + BuildRewardText(service, option.Difficulty));
+                }
+            }
+
+            if (customOption == null)
+            {
+                customOption = CreateCustomOption();
+            }
+            if (customOption != null)
+            {
+                string name = Loc.Get(CustomLocalizationKey);
+                customOption.SetTexts(name, FormatField(customField));
+                if (service != null)
+                {
+                    customOption.SetTooltip(name, BuildCustomRewardText(service, customField.Width, customField.Height, customField.MineCount));
+                }
+            }
+        }
+
+        private static string FormatField(BombdusterBoardConfig config)
+        {
+            return Loc.Format(CustomSizeLocalizationKey,
+                config.Width.ToString(CultureInfo.InvariantCulture),
+                config.Height.ToString(CultureInfo.InvariantCulture),
+                config.MineCount.ToString(CultureInfo.InvariantCulture));
+        }
+
         // The picker owns an extra option: the player's custom field. It is a clone of the last
         // option ("CustomOption") with its selection wiring disabled and routed to the field
         // dialog instead.

@@ -35,6 +35,16 @@ namespace InternetCafeIdle
         public DefragFileRecovered(string fileId, BigDouble bonusMegabytes) { FileId = fileId ?? string.Empty; BonusMegabytes = bonusMegabytes; }
     }
 
+    /// <summary>The automation state at a desk changed: a pass started, stopped or moved on.</summary>
+    public readonly struct DefragAutomationChanged
+    {
+    }
+
+    /// <summary>Defrag was unlocked through the debug path.</summary>
+    public readonly struct DefragUnlockedForDebug
+    {
+    }
+
     /// <summary>
     /// The twenty-five found files. Ids run from file_01 to file_25.
     /// </summary>

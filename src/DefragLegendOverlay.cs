@@ -14,8 +14,8 @@ namespace InternetCafeIdle
         /// </summary>
         private static readonly (DefragCellState State, string Key)[] Rows =
         {
-            (DefragCellState.Allocated, "defrag.legend.clean"),
-            (DefragCellState.Fragmented, "defrag.legend.junk"),
+            (DefragCellState.Clean, "defrag.legend.clean"),
+            (DefragCellState.Junk, "defrag.legend.junk"),
             (DefragCellState.Free, "defrag.legend.free"),
             (DefragCellState.Reading, "defrag.legend.reading"),
             (DefragCellState.Writing, "defrag.legend.writing"),

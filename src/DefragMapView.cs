@@ -690,7 +690,7 @@ namespace InternetCafeIdle
                 {
                     look = (byte)DefragCellState.Free;
                 }
-                else if (hovered != null && look == (byte)DefragCellState.Used && model.GetMovableFileAt(cell) == hovered)
+                else if (hovered != null && look == (byte)DefragCellState.Junk && model.GetMovableFileAt(cell) == hovered)
                 {
                     look = LookHot;
                 }

@@ -1,4 +1,3 @@
-using InternetCafeIdle.Ecs;
 
 namespace InternetCafeIdle
 {

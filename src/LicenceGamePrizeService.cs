@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using InternetCafeIdle.Ecs;
 using InternetCafeIdle.Numbers;
 
 namespace InternetCafeIdle

@@ -1,4 +1,3 @@
-using InternetCafeIdle.Ecs;
 using InternetCafeIdle.Numbers;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -68,4 +68,11 @@ public enum SolitairePileKind
     Foundation,
     Tableau,
 }
+
+public enum FreeCellPileKind
+{
+    Cell,
+    Foundation,
+    Column,
+}
 }

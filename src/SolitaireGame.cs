@@ -355,7 +355,7 @@ namespace InternetCafeIdle
             return true;
         }
 
-        static bool CanPlaceOnFoundation(int card, IReadOnlyList<int> foundation)
+        internal static bool CanPlaceOnFoundation(int card, IReadOnlyList<int> foundation)
         {
             if (foundation.Count == 0)
                 return SolitaireCard.GetRank(card) == 1;

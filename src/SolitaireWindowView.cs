@@ -99,8 +99,8 @@ namespace InternetCafeIdle
         /// <summary>
         /// Indexed by card id, from 0 to CardCount - 1.
         /// </summary>
-        private readonly SolitaireCardView[] cardViews = new SolitaireCardView[SolitaireGame.CardCount];
-        private readonly Image[] cardImages = new Image[SolitaireGame.CardCount];
+        private readonly SolitaireCardView[] cardViews = new SolitaireCardView[SolitaireCard.Count];
+        private readonly Image[] cardImages = new Image[SolitaireCard.Count];
         private readonly List<int> dragCards = new List<int>();
         /// <summary>
         /// -1 marks "nothing drawn yet" and forces a redraw on the next Update. statusSecond uses
@@ -368,7 +368,7 @@ namespace InternetCafeIdle
             // Cards are created after the slots so they draw over them. The dialog is built after
             // the cards so it covers them.
             cardsRect = SyveTraUi.Stretch(SyveTraUi.CreateRect("Cards", table));
-            for (int card = 0; card < SolitaireGame.CardCount; card++)
+            for (int card = 0; card < SolitaireCard.Count; card++)
             {
                 var image = SyveTraUi.CreateImage("Card" + card.ToString(CultureInfo.InvariantCulture), cardsRect, theme.CardBackSprite, Color.white, true);
                 image.rectTransform.sizeDelta = new Vector2(CardWidth, CardHeight) * Px;
