@@ -242,7 +242,7 @@ namespace InternetCafeIdle
                 BigDouble grant = PreviewReward(difficulty);
                 if (grant > BigDouble.Zero)
                 {
-                    PayoutResult result = wallet.Earn(grant, RewardSource);
+                    RuntimeActionResult result = wallet.Earn(grant, RewardSource);
                     if (result.Succeeded)
                     {
                         reward = grant;
@@ -352,7 +352,7 @@ namespace InternetCafeIdle
                 BigDouble grant = PreviewCustomReward(width, height, mines);
                 if (grant > BigDouble.Zero)
                 {
-                    PayoutResult result = wallet.Earn(grant, RewardSource);
+                    RuntimeActionResult result = wallet.Earn(grant, RewardSource);
                     if (result.Succeeded)
                     {
                         reward = grant;

@@ -261,7 +261,9 @@ namespace InternetCafeIdle
                     continue;
                 }
 
-                Vector2 position = Vector2.MoveTowards(guppyPositions[i], target.Position, SyveTraCatalog.GuppySwimSpeedPixels * Px * delta);
+                Vector2 offset = target.Position - guppyPositions[i];
+                float step = SyveTraCatalog.GuppySwimSpeedPixels * Px * delta;
+                Vector2 position = offset.magnitude <= step ? target.Position : guppyPositions[i] + offset.normalized * step;
                 guppyPositions[i] = position;
                 image.rectTransform.anchoredPosition = position;
                 if (Vector2.Distance(position, target.Position) <= SyveTraCatalog.GuppyPopReachPixels * Px + BubbleSize * 0.5f)
