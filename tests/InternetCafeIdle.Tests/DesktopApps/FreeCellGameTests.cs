@@ -80,5 +80,47 @@ namespace InternetCafeIdle.Tests
                     game.CanMove(FreeCellPile.Column(from), source.Count - 1, FreeCellPile.Foundation(0)));
             }
         }
+
+        [Fact]
+        public void RunsLongerThanTheFreeCellsAllowStayPut()
+        {
+            // The first deal with a column ending in a two-card run.
+            FreeCellGame game = null;
+            int runColumn = -1;
+            for (int deal = 1; runColumn < 0; deal++)
+            {
+                game = new FreeCellGame(deal);
+                for (int column = 0; column < FreeCellGame.ColumnCount && runColumn < 0; column++)
+                {
+                    IReadOnlyList<int> cards = game.GetCards(FreeCellPile.Column(column));
+                    int upper = cards[cards.Count - 2];
+                    int lower = cards[cards.Count - 1];
+                    if (SolitaireCard.IsRed(upper) != SolitaireCard.IsRed(lower)
+                        && SolitaireCard.GetRank(lower) == SolitaireCard.GetRank(upper) - 1)
+                    {
+                        runColumn = column;
+                    }
+                }
+            }
+
+            FreeCellPile pile = FreeCellPile.Column(runColumn);
+            int runStart = game.GetCards(pile).Count - 2;
+            Assert.True(game.CanPickUp(pile, runStart));
+
+            // Filling every free cell leaves room to move one card only.
+            for (int cell = 0, column = 0; cell < FreeCellGame.CellCount; column++)
+            {
+                if (column == runColumn)
+                {
+                    continue;
+                }
+
+                FreeCellPile source = FreeCellPile.Column(column);
+                Assert.True(game.TryMove(source, game.GetCards(source).Count - 1, FreeCellPile.Cell(cell++)));
+            }
+
+            Assert.False(game.CanPickUp(pile, runStart));
+            Assert.True(game.CanPickUp(pile, runStart + 1));
+        }
     }
 }
