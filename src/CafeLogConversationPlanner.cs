@@ -322,7 +322,7 @@ namespace InternetCafeIdle
                 CafeLogActivity.None,
                 CafeLogKnowledgeLevel.System,
                 CafeLogLoreFact.None,
-                CustomerCommentPhase.None,
+                CustomerCommentPhase.Any,
                 record.CustomerId,
                 record.SlotIndex,
                 0,

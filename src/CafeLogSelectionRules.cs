@@ -242,8 +242,8 @@ namespace InternetCafeIdle
             }
 
             // Generic on either side matches any trigger.
-            if (context.Trigger != CafeLogTrigger.Generic
-                && definition.Trigger != CafeLogTrigger.Generic
+            if (context.Trigger != CafeLogEventType.Generic
+                && definition.Trigger != CafeLogEventType.Generic
                 && definition.Trigger != context.Trigger
                 && Reject(reasons, definition.Id, CafeLogSelectionRejectionReason.TriggerMismatch, "trigger is not observable now"))
             {
@@ -397,7 +397,9 @@ namespace InternetCafeIdle
                 return false;
             }
 
-            if (required == actual || (required == CafeLogObservability.SystemOnly && actual == CafeLogObservability.SystemOnly))
+            // A SystemOnly requirement is also met by the shared room view that the selection
+            // engine gives every non-customer channel.
+            if (required == actual || (required == CafeLogObservability.SystemOnly && actual == CafeLogObservability.SharedSpatial))
             {
                 return true;
             }
