@@ -62,6 +62,34 @@ namespace InternetCafeIdle
         }
 
         /// <summary>
+        /// Yaw about Y, then pitch about X, then roll about Z, each in the frame the one before
+        /// left: RotY(yaw)·RotX(pitch)·RotZ(roll).
+        /// </summary>
+        public static Dunk98Mat3 YawPitchRoll(float yaw, float pitch, float roll)
+        {
+            return RotY(yaw).Mul(RotX(pitch)).Mul(RotZ(roll));
+        }
+
+        /// <summary>A facing below zero mirrors X across the wall plane; any other keeps it.</summary>
+        public static Dunk98Mat3 Mirror(int facing)
+        {
+            return facing < 0
+                ? new Dunk98Mat3(new Dunk98Vec3(-1f, 0f, 0f), new Dunk98Vec3(0f, 1f, 0f), new Dunk98Vec3(0f, 0f, 1f))
+                : Identity;
+        }
+
+        /// <summary>
+        /// <paramref name="v"/> turned by <paramref name="degrees"/> about the unit
+        /// <paramref name="axis"/>, the same hand as RotX/RotY/RotZ (Rodrigues' formula).
+        /// </summary>
+        public static Dunk98Vec3 RotateAbout(Dunk98Vec3 v, Dunk98Vec3 axis, float degrees)
+        {
+            float r = degrees * Dunk98SimMath.Rad;
+            float c = (float)Math.Cos(r), s = (float)Math.Sin(r);
+            return v * c + Dunk98Vec3.Cross(axis, v) * s + axis * (Dunk98Vec3.Dot(axis, v) * (1f - c));
+        }
+
+        /// <summary>
         /// A bone frame whose -Y runs along <paramref name="down"/> (limbs hang along local -Y) and
         /// whose Z leans toward <paramref name="front"/>. A front parallel to down falls back to
         /// world +Z, then +X.

@@ -59,7 +59,7 @@ namespace InternetCafeIdle
 
         /// <summary>Grow the box so it covers the point, with a margin, which is what gives a
         /// thin limb a hurtable width.</summary>
-        public FatalFightBox Include(FatalFightVec3 p, float margin)
+        public FatalFightBox Include(Dunk98Vec3 p, float margin)
         {
             // A struct copy: the result has to be assigned, because this box is left unchanged.
             var box = this;

@@ -86,9 +86,9 @@ namespace InternetCafeIdle
             float pan = X - FollowX;
             float zoom = Distance - FollowDistance;
 
-            FollowDistance = FatalFightUtil.Approach(FollowDistance,
+            FollowDistance = Dunk98Util.Approach(FollowDistance,
                 WantedDistance(x1, x2), FollowRate, dt);
-            FollowX = FatalFightUtil.Approach(FollowX,
+            FollowX = Dunk98Util.Approach(FollowX,
                 WantedX(x1, x2, FollowDistance), FollowRate, dt);
 
             // following the fighters and staying between the walls are two
@@ -100,8 +100,8 @@ namespace InternetCafeIdle
             // both offsets decay to nothing.
             if (!Containing)
             {
-                pan = Settle(FatalFightUtil.Approach(pan, 0f, FollowRate, dt));
-                zoom = Settle(FatalFightUtil.Approach(zoom, 0f, FollowRate, dt));
+                pan = Settle(Dunk98Util.Approach(pan, 0f, FollowRate, dt));
+                zoom = Settle(Dunk98Util.Approach(zoom, 0f, FollowRate, dt));
             }
             // The zoom offset may lift Distance above FollowDistance only up to MaxDistance, or up
             // to FollowDistance if that is larger. There is no lower bound here.
@@ -121,16 +121,16 @@ namespace InternetCafeIdle
                 if (rightBy > 0f && leftBy <= 0f)
                 {
                     // This removes one easing step of the excess, not all of it.
-                    X -= rightBy - Settle(FatalFightUtil.Approach(rightBy, 0f, FollowRate, dt));
+                    X -= rightBy - Settle(Dunk98Util.Approach(rightBy, 0f, FollowRate, dt));
                 }
                 else if (leftBy > 0f && rightBy <= 0f)
                 {
-                    X += leftBy - Settle(FatalFightUtil.Approach(leftBy, 0f, FollowRate, dt));
+                    X += leftBy - Settle(Dunk98Util.Approach(leftBy, 0f, FollowRate, dt));
                 }
             }
 
             // and finally the stage's own end, with the overshoot allowed
-            X = FatalFightUtil.Clamp(X, StageLeft - BodyOvershoot + HalfWidth, StageRight + BodyOvershoot - HalfWidth);
+            X = Dunk98SimMath.Clamp(X, StageLeft - BodyOvershoot + HalfWidth, StageRight + BodyOvershoot - HalfWidth);
         }
 
         // Keeps the span minX..maxX (plus BodyPad) inside the picture, standing
@@ -199,7 +199,7 @@ namespace InternetCafeIdle
             // When the bounds cross, the view centres on the allowed span.
             X = seen > max
                 ? (allowLeft + allowRight) * 0.5f
-                : FatalFightUtil.Clamp(target, seen, max);
+                : Dunk98SimMath.Clamp(target, seen, max);
         }
 
         void Cut()
@@ -229,7 +229,7 @@ namespace InternetCafeIdle
         {
             // How far back to stand: half the gap between the fighters plus
             // the breathing room, converted through the focal length.
-            return FatalFightUtil.Clamp(
+            return Dunk98SimMath.Clamp(
                 (System.Math.Abs(x2 - x1) * 0.5f + EdgeMargin) * Focal
                     / (ScreenWidth * 0.5f),
                 MinDistance, MaxDistance);
@@ -255,7 +255,7 @@ namespace InternetCafeIdle
             float lo = StageLeft + half, hi = StageRight - half;
             // When the picture is wider than the stage, both ends cannot be hidden, so the view
             // sits at the stage centre.
-            return lo > hi ? (StageLeft + StageRight) * 0.5f : FatalFightUtil.Clamp(x, lo, hi);
+            return lo > hi ? (StageLeft + StageRight) * 0.5f : Dunk98SimMath.Clamp(x, lo, hi);
         }
 
         // The camera looks down by PitchDown, lifted so that the floor row
@@ -277,18 +277,18 @@ namespace InternetCafeIdle
             }
         }
 
-        public FatalFightVec3 Eye
+        public Dunk98Vec3 Eye
         {
-            get { return new FatalFightVec3(X, EyeHeight, -Distance); }
+            get { return new Dunk98Vec3(X, EyeHeight, -Distance); }
         }
 
-        public FatalFightVec3 Target
+        public Dunk98Vec3 Target
         {
             get
             {
                 double theta = PitchDown * System.Math.PI / 180.0;
                 // This is a unit step along +z, pitched down by PitchDown.
-                return Eye + new FatalFightVec3(0f,
+                return Eye + new Dunk98Vec3(0f,
                     -(float)System.Math.Sin(theta), (float)System.Math.Cos(theta));
             }
         }
@@ -464,8 +464,8 @@ namespace InternetCafeIdle
                 // Fitted keys then count as having boxes, so a repeat call leaves them alone
                 // unless the fit returned none.
                 if (hurtCount[i] > 0) continue;  // authored: leave it
-                solver.Solve(keyPoses[i], body);
-                int n = solver.FitHurtBoxes(fit);
+                solver.Solve(keyPoses[i], body, 0f, 0f, 1);
+                int n = solver.FitHurtBoxes(fit, 0);
                 hurtStart[i] = boxCount;
                 for (int j = 0; j < n; j++) PushBox(fit[j]);
                 hurtCount[i] = n;

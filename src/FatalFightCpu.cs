@@ -948,10 +948,10 @@ namespace InternetCafeIdle
             // Pick the quickest move that fits before recovery ends with Lead + 2 frames to spare.
             // Moves with 10 more frames to spare score damage/10 lower. E.g. remaining 20: startup
             // 5 with damage 80 scores -3; startup 12 with damage 150 scores 12.
-            for (FatalFightMove m = FatalFightMove.LightPunch; m <= FatalFightMove.Random;
+            for (FatalFightMove m = FatalFightMove.LightPunch; m <= FatalFightMove.Throw;
                  m = (FatalFightMove)((int)m + 1))
             {
-                if (m >= FatalFightMove.Special1 && m <= FatalFightMove.ArcanePurge
+                if (m >= FatalFightMove.Special1 && m <= FatalFightMove.Special2
                     || m == FatalFightMove.CrouchHeavyPunch)
                 {
                     continue;
@@ -1938,7 +1938,7 @@ namespace InternetCafeIdle
             }
             switch (s.State)
             {
-                case FatalFightFighterState.Stand:
+                case FatalFightFighterState.Idle:
                 case FatalFightFighterState.Walk:
                 case FatalFightFighterState.Crouch:
                 case FatalFightFighterState.Landing:

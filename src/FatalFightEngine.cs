@@ -25,10 +25,10 @@ namespace InternetCafeIdle
 
 		// Drawn faces right; facing left is one mirror about the wall-plane, so the
 		// two sides are the same code and cannot end up different.
-		private static readonly FatalFightMat3 BodyBase = FatalFightMat3.RotY(90f);
+		private static readonly Dunk98Mat3 BodyBase = Dunk98Mat3.RotY(90f);
 
-		public readonly FatalFightXform[] Local = new FatalFightXform[BoneCount];
-		public readonly FatalFightXform[] Bones = new FatalFightXform[BoneCount];
+		public readonly Dunk98Xform[] Local = new Dunk98Xform[BoneCount];
+		public readonly Dunk98Xform[] Bones = new Dunk98Xform[BoneCount];
 		public FatalFightBody Body;
 		public int Facing = 1;
 		public float RootX, RootY;
@@ -46,23 +46,23 @@ namespace InternetCafeIdle
 			// Each segment multiplies onto its parent's Local, so pelvis, abdomen, chest and head
 			// must be solved before the arms, which hang off Chest, and the legs, which hang off
 			// Pelvis.
-			FatalFightMat3 pelvisOrientation = BodyBase.Mul(FatalFightMat3.YawPitchRoll(pose.PelvisYaw, pose.PelvisPitch, pose.PelvisRoll));
-			Local[Pelvis] = new FatalFightXform(pelvisOrientation, new FatalFightVec3(pose.RootX, pose.RootY + pose.PelvisY, 0f));
-			Local[Abdomen] = Local[Pelvis].Mul(new FatalFightXform(FatalFightMat3.YawPitchRoll(pose.AbdomenYaw, pose.AbdomenPitch, pose.AbdomenRoll), new FatalFightVec3(0f, body.PelvisTop, 0f)));
-			Local[Chest] = Local[Abdomen].Mul(new FatalFightXform(FatalFightMat3.YawPitchRoll(pose.ChestYaw, pose.ChestPitch, pose.ChestRoll), new FatalFightVec3(0f, body.Abdomen, 0f)));
-			Local[Head] = Local[Chest].Mul(new FatalFightXform(FatalFightMat3.YawPitchRoll(pose.HeadYaw, pose.HeadPitch, pose.HeadRoll), new FatalFightVec3(0f, body.NeckY, 0f)));
+			Dunk98Mat3 pelvisOrientation = BodyBase.Mul(Dunk98Mat3.YawPitchRoll(pose.PelvisYaw, pose.PelvisPitch, pose.PelvisRoll));
+			Local[Pelvis] = new Dunk98Xform(pelvisOrientation, new Dunk98Vec3(pose.RootX, pose.RootY + pose.PelvisY, 0f));
+			Local[Abdomen] = Local[Pelvis].Mul(new Dunk98Xform(Dunk98Mat3.YawPitchRoll(pose.AbdomenYaw, pose.AbdomenPitch, pose.AbdomenRoll), new Dunk98Vec3(0f, body.PelvisTop, 0f)));
+			Local[Chest] = Local[Abdomen].Mul(new Dunk98Xform(Dunk98Mat3.YawPitchRoll(pose.ChestYaw, pose.ChestPitch, pose.ChestRoll), new Dunk98Vec3(0f, body.Abdomen, 0f)));
+			Local[Head] = Local[Chest].Mul(new Dunk98Xform(Dunk98Mat3.YawPitchRoll(pose.HeadYaw, pose.HeadPitch, pose.HeadRoll), new Dunk98Vec3(0f, body.NeckY, 0f)));
 
 			SolveArm(RUpperArm, 1f, pose.RArmFwd, pose.RArmOut, pose.RArmTwist, pose.RElbow, pose.RWrist, body);
 			SolveArm(LUpperArm, -1f, pose.LArmFwd, pose.LArmOut, pose.LArmTwist, pose.LElbow, pose.LWrist, body);
 
 			// Both feet are placed relative to the pose's root position.
-			FatalFightVec3 root = new FatalFightVec3(pose.RootX, pose.RootY, 0f);
+			Dunk98Vec3 root = new Dunk98Vec3(pose.RootX, pose.RootY, 0f);
 			RFootError = SolveLeg(RThigh, 1f, pose.RFoot + root, pose.RFootOut, pose.RFootPitch, pose.RKneeOut, body);
 			LFootError = SolveLeg(LThigh, -1f, pose.LFoot + root, pose.LFootOut, pose.LFootPitch, pose.LKneeOut, body);
 
 			// Local stays in the fighter's own unmirrored frame, and every point and hurt-box
 			// query below reads it. Only Bones carries the facing flip and the root.
-			FatalFightXform facingFlip = new FatalFightXform(FatalFightMat3.Mirror(Facing), new FatalFightVec3(rootX, rootY, 0f));
+			Dunk98Xform facingFlip = new Dunk98Xform(Dunk98Mat3.Mirror(Facing), new Dunk98Vec3(rootX, rootY, 0f));
 			for (int bone = 0; bone < BoneCount; bone++)
 				Bones[bone] = facingFlip.Mul(Local[bone]);
 		}
@@ -71,39 +71,39 @@ namespace InternetCafeIdle
 		{
 			// The arm hangs straight down at rest and every animation drives it from
 			// that line.
-			FatalFightMat3 shoulder = FatalFightMat3.RotX(-fwd).Mul(FatalFightMat3.RotZ(side * outward)).Mul(FatalFightMat3.RotY(side * twist));
+			Dunk98Mat3 shoulder = Dunk98Mat3.RotX(-fwd).Mul(Dunk98Mat3.RotZ(side * outward)).Mul(Dunk98Mat3.RotY(side * twist));
 			// side mirrors the shoulder offset, spread and twist, so equal values on both arms
 			// give a symmetric pair.
-			Local[upperIndex] = Local[Chest].Mul(new FatalFightXform(shoulder, new FatalFightVec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f)));
+			Local[upperIndex] = Local[Chest].Mul(new Dunk98Xform(shoulder, new Dunk98Vec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f)));
 			// Forearm and fist are found at upperIndex + 1 and + 2. Each limb's three bones must
 			// therefore stay consecutive in the index constants, and SolveLeg relies on the same
 			// for thigh, shin and foot.
-			Local[upperIndex + 1] = Local[upperIndex].Mul(new FatalFightXform(FatalFightMat3.RotX(-elbow), new FatalFightVec3(0f, -body.UpperArm, 0f)));
-			Local[upperIndex + 2] = Local[upperIndex + 1].Mul(new FatalFightXform(FatalFightMat3.RotX(-wrist), new FatalFightVec3(0f, -body.Forearm, 0f)));
+			Local[upperIndex + 1] = Local[upperIndex].Mul(new Dunk98Xform(Dunk98Mat3.RotX(-elbow), new Dunk98Vec3(0f, -body.UpperArm, 0f)));
+			Local[upperIndex + 2] = Local[upperIndex + 1].Mul(new Dunk98Xform(Dunk98Mat3.RotX(-wrist), new Dunk98Vec3(0f, -body.Forearm, 0f)));
 		}
 
 		// Two-bone solve from the hip to the ankle that puts the sole on its target.
 		// The knee bends toward the foot's facing, turned by kneeOut. Returns how far
 		// the ankle ended up from where the sole asked for it.
-		private float SolveLeg(int thighIndex, float side, FatalFightVec3 sole, float footOut, float footPitch, float kneeOut, FatalFightBody body)
+		private float SolveLeg(int thighIndex, float side, Dunk98Vec3 sole, float footOut, float footPitch, float kneeOut, FatalFightBody body)
 		{
-			FatalFightVec3 hip = Local[Pelvis].Apply(new FatalFightVec3(side * body.HipHalfWidth, 0f, 0f));
+			Dunk98Vec3 hip = Local[Pelvis].Apply(new Dunk98Vec3(side * body.HipHalfWidth, 0f, 0f));
 
-			FatalFightMat3 foot = FatalFightMat3.RotY(90f + side * footOut);
-			FatalFightMat3 footAngle = foot.Mul(FatalFightMat3.RotX(footPitch));
+			Dunk98Mat3 foot = Dunk98Mat3.RotY(90f + side * footOut);
+			Dunk98Mat3 footAngle = foot.Mul(Dunk98Mat3.RotX(footPitch));
 
 			// Pivot point along the foot: positive pitch rolls on the toe, negative on the heel,
 			// and zero on the point under the ankle.
 			float heelZ = footPitch > 0f ? body.ToeFront : (footPitch < 0f ? -body.HeelBack : 0f);
-			FatalFightVec3 ankleToMiddle = new FatalFightVec3(0f, -body.AnkleHeight, heelZ);
-			FatalFightVec3 realise = new FatalFightVec3(0f, 0f, heelZ);
+			Dunk98Vec3 ankleToMiddle = new Dunk98Vec3(0f, -body.AnkleHeight, heelZ);
+			Dunk98Vec3 realise = new Dunk98Vec3(0f, 0f, heelZ);
 			// Places the ankle so the pitched foot's pivot lands exactly where the flat foot's
 			// pivot would sit over the sole target. Lifting the heel therefore rolls the foot over
 			// a fixed toe, and at zero pitch the ankle is simply AnkleHeight above the sole.
-			FatalFightVec3 ankle = sole + foot.Mul(realise) - footAngle.Mul(ankleToMiddle);
+			Dunk98Vec3 ankle = sole + foot.Mul(realise) - footAngle.Mul(ankleToMiddle);
 
 			float thigh = body.Thigh, shin = body.Shin;
-			FatalFightVec3 hipToAnkle = ankle - hip;
+			Dunk98Vec3 hipToAnkle = ankle - hip;
 			float distance = hipToAnkle.Length();
 			// Reach stops just short of thigh + shin so the knee always keeps a slight bend and
 			// across stays above zero. With 0.45 + 0.4 = 0.85, reach is capped at about 0.8496.
@@ -112,9 +112,9 @@ namespace InternetCafeIdle
 			// on the hip.
 			float reach = distance > maxReach ? maxReach : (distance < 0.05f ? 0.05f : distance);
 			// A target on the hip gives no direction, so the leg then points straight down.
-			FatalFightVec3 axis = distance > 0.00001f
+			Dunk98Vec3 axis = distance > 0.00001f
 				? hipToAnkle * (1f / distance)
-				: new FatalFightVec3(0f, -1f, 0f);
+				: new Dunk98Vec3(0f, -1f, 0f);
 
 			// Law of cosines: along is the knee's distance from the hip, measured along the
 			// hip-to-ankle line. With thigh 0.45, shin 0.4 and reach 0.6, along = (0.2025 - 0.16 +
@@ -126,65 +126,65 @@ namespace InternetCafeIdle
 			float across = (float)Math.Sqrt(Math.Max(0f, thigh * thigh - along * along));
 			// The knee bends toward the foot's forward axis, with the part along the leg removed
 			// so the bend is square to the leg.
-			FatalFightVec3 pivot = foot.Az;
-			FatalFightVec3 front = pivot - axis * FatalFightVec3.Dot(pivot, axis);
+			Dunk98Vec3 pivot = foot.Az;
+			Dunk98Vec3 front = pivot - axis * Dunk98Vec3.Dot(pivot, axis);
 			// A foot pointing along the leg leaves nothing after that, so world X, squared to the
 			// leg, is used instead.
 			if (front.Length() < 0.0001f)
-				front = new FatalFightVec3(1f, 0f, 0f) - axis * axis.X;
+				front = new Dunk98Vec3(1f, 0f, 0f) - axis * axis.X;
 			front = front.Normalized();
 			if (kneeOut != 0f)
-				front = FatalFightMat3.RotateAbout(front, axis, -side * kneeOut);
+				front = Dunk98Mat3.RotateAbout(front, axis, -side * kneeOut);
 
-			FatalFightVec3 knee = hip + axis * along + front * across;
+			Dunk98Vec3 knee = hip + axis * along + front * across;
 			// crossing is the ankle the chain actually reaches. It differs from ankle only when
 			// reach was clamped, and that gap is the returned error.
-			FatalFightVec3 crossing = hip + axis * reach;
+			Dunk98Vec3 crossing = hip + axis * reach;
 
 			// Thigh and shin take their frames from their own direction and the bend plane. The
 			// foot takes its orientation straight from the pose.
-			Local[thighIndex] = new FatalFightXform(FatalFightMat3.FromDownFront(knee - hip, front), hip);
-			Local[thighIndex + 1] = new FatalFightXform(FatalFightMat3.FromDownFront(crossing - knee, front), knee);
-			Local[thighIndex + 2] = new FatalFightXform(footAngle, crossing);
+			Local[thighIndex] = new Dunk98Xform(Dunk98Mat3.FromDownFront(knee - hip, front), hip);
+			Local[thighIndex + 1] = new Dunk98Xform(Dunk98Mat3.FromDownFront(crossing - knee, front), knee);
+			Local[thighIndex + 2] = new Dunk98Xform(footAngle, crossing);
 
 			return (crossing - ankle).Length();
 		}
 
-		public FatalFightVec3 FistCentre(bool right)
+		public Dunk98Vec3 FistCentre(bool right)
 		{
-			return Local[right ? RFist : LFist].Apply(new FatalFightVec3(0f, -Body.Fist * 0.5f, 0f));
+			return Local[right ? RFist : LFist].Apply(new Dunk98Vec3(0f, -Body.Fist * 0.5f, 0f));
 		}
 
-		public FatalFightVec3 FootTip(bool right)
+		public Dunk98Vec3 FootTip(bool right)
 		{
-			return Local[right ? RFoot : LFoot].Apply(new FatalFightVec3(0f, -Body.AnkleHeight * 0.5f, Body.ToeFront));
+			return Local[right ? RFoot : LFoot].Apply(new Dunk98Vec3(0f, -Body.AnkleHeight * 0.5f, Body.ToeFront));
 		}
 
 		// The heel is the other end of the sole from the toe.
-		public FatalFightVec3 Heel(bool right)
+		public Dunk98Vec3 Heel(bool right)
 		{
-			return Local[right ? RFoot : LFoot].Apply(new FatalFightVec3(0f, -Body.AnkleHeight * 0.5f, -Body.HeelBack));
+			return Local[right ? RFoot : LFoot].Apply(new Dunk98Vec3(0f, -Body.AnkleHeight * 0.5f, -Body.HeelBack));
 		}
 
 		// The knee joint is where the shin begins.
-		public FatalFightVec3 Knee(bool right)
+		public Dunk98Vec3 Knee(bool right)
 		{
 			return Local[right ? RShin : LShin].T;
 		}
 
-		public FatalFightVec3 HeadCentre()
+		public Dunk98Vec3 HeadCentre()
 		{
-			return Local[Head].Apply(new FatalFightVec3(0f, Body.HeadHeight * 0.55f, 0f));
+			return Local[Head].Apply(new Dunk98Vec3(0f, Body.HeadHeight * 0.55f, 0f));
 		}
 
 		// Height of a foot's lowest point among heel, ball and toe.
 		public float SoleHeight(bool right)
 		{
-			FatalFightXform f = Local[right ? RFoot : LFoot];
+			Dunk98Xform f = Local[right ? RFoot : LFoot];
 			float y = -Body.AnkleHeight;
-			float heel = f.Apply(new FatalFightVec3(0f, y, -Body.HeelBack)).Y;
-			float ball = f.Apply(new FatalFightVec3(0f, y, Body.BallFront)).Y;
-			float toe = f.Apply(new FatalFightVec3(0f, y, Body.ToeFront)).Y;
+			float heel = f.Apply(new Dunk98Vec3(0f, y, -Body.HeelBack)).Y;
+			float ball = f.Apply(new Dunk98Vec3(0f, y, Body.BallFront)).Y;
+			float toe = f.Apply(new Dunk98Vec3(0f, y, Body.ToeFront)).Y;
 			return Math.Min(heel, Math.Min(ball, toe));
 		}
 
@@ -204,10 +204,10 @@ namespace InternetCafeIdle
 			return lowest;
 		}
 
-		public FatalFightVec3 ToWorld(FatalFightVec3 local)
+		public Dunk98Vec3 ToWorld(Dunk98Vec3 local)
 		{
 			// Only X follows facing; Z passes through unchanged.
-			return new FatalFightVec3(RootX + Facing * local.X, RootY + local.Y, local.Z);
+			return new Dunk98Vec3(RootX + Facing * local.X, RootY + local.Y, local.Z);
 		}
 
 		// Writes three boxes from `start`: the head, the torso, and the lower body.
@@ -216,7 +216,7 @@ namespace InternetCafeIdle
 		{
 			// destination needs room up to start + 2. The boxes are built from Local, in the
 			// fighter's unmirrored frame.
-			FatalFightVec3 head = HeadCentre();
+			Dunk98Vec3 head = HeadCentre();
 			// With HeadHeight 0.24 this gives 0.14, and 0.119 for the narrower extent.
 			float capsule = Body.HeadHeight * 0.5f + 0.02f;
 			destination[start] = FatalFightBox.Around(head.X, head.Y, capsule * 0.85f, capsule);
@@ -224,7 +224,7 @@ namespace InternetCafeIdle
 			FatalFightBox torso = FatalFightBox.Empty;
 			torso = torso.Include(Local[Pelvis].T, 0.12f);
 			torso = torso.Include(Local[Chest].T, 0.13f);
-			torso = torso.Include(Local[Chest].Apply(new FatalFightVec3(0f, Body.ShoulderY, 0f)), 0.12f);
+			torso = torso.Include(Local[Chest].Apply(new Dunk98Vec3(0f, Body.ShoulderY, 0f)), 0.12f);
 			// Both shoulders widen the torso box.
 			torso = torso.Include(Local[RUpperArm].T, 0.06f);
 			torso = torso.Include(Local[LUpperArm].T, 0.06f);
@@ -429,13 +429,13 @@ namespace InternetCafeIdle
 				FatalFightSpark spark = scene.Sparks[i];
 				// Odd-numbered sparks are mirrored, so neighbouring sparks of one kind don't look
 				// identical.
-				DrawOne(raster, spark.Kind, spark.Age, new FatalFightVec3(spark.X, spark.Y, spark.Z), (i & 1) == 1);
+				DrawOne(raster, spark.Kind, spark.Age, new Dunk98Vec3(spark.X, spark.Y, spark.Z), (i & 1) == 1);
 			}
 		}
 
 		// The same blit Draw makes for one spark, by arguments, so a caller can draw
 		// a burst without building a scene around it.
-		public void DrawOne(FatalFightRaster raster, int kind, float age, FatalFightVec3 world, bool flipX)
+		public void DrawOne(FatalFightRaster raster, int kind, float age, Dunk98Vec3 world, bool flipX)
 		{
 			if (kind < 0 || kind >= sheets.Length || age < 0f)
 				return;
@@ -605,17 +605,17 @@ namespace InternetCafeIdle
 					// Depth rows start at -3.5, -1.5, 0.5, 2.5 and 4.5. The last one is clamped to
 					// FloorFar and is only 0.5 deep.
 					float z1 = Math.Min(z0 + 2f, FloorFar);
-					FatalFightVec3 centre = new FatalFightVec3(x0 + 1f, -1f, z0 + 0.5f);
+					Dunk98Vec3 centre = new Dunk98Vec3(x0 + 1f, -1f, z0 + 0.5f);
 					// The depth-scaled arguments come out at 16 - 8 * 2 = 0 for a full row and 16
 					// - 8 * 0.5 = 12 for the last row.
-					floor.AddQuadTex(new FatalFightVec3(x0, 0f, z0), new FatalFightVec3(x0 + 2f, 0f, z0),
-						new FatalFightVec3(x0 + 2f, 0f, z1), new FatalFightVec3(x0, 0f, z1), centre, texture, 0,
+					floor.AddQuadTex(new Dunk98Vec3(x0, 0f, z0), new Dunk98Vec3(x0 + 2f, 0f, z0),
+						new Dunk98Vec3(x0 + 2f, 0f, z1), new Dunk98Vec3(x0, 0f, z1), centre, texture, 0,
 						0f, pale, pale, pale, pale, pale - (8f * (z1 - z0)), 0f, pale - (8f * (z1 - z0)), shade);
 				}
 			}
 			// One 0.4-deep block per 2-unit column, standing on the floor's far edge.
 			for (float x0 = sweepL; x0 < sweepR - 0.01f; x0 += 2f)
-				FatalFightShapes.Box(wall, new FatalFightVec3(x0, 0f, FloorFar), new FatalFightVec3(x0 + 2f, WallHeight, FloorFar + 0.4f), 1, 2, -1);
+				FatalFightShapes.Box(wall, new Dunk98Vec3(x0, 0f, FloorFar), new Dunk98Vec3(x0 + 2f, WallHeight, FloorFar + 0.4f), 1, 2, -1);
 		}
 
 		public override void DrawBackdrop(FatalFightRaster raster, FatalFightScene scene)
@@ -632,8 +632,8 @@ namespace InternetCafeIdle
 
 		public override void DrawFloor(FatalFightRaster raster, FatalFightScene scene)
 		{
-			FatalFightMesh.Draw(raster, floor, FatalFightXform.Identity, palette, textures);
-			FatalFightMesh.Draw(raster, wall, FatalFightXform.Identity, palette, textures);
+			FatalFightMesh.Draw(raster, floor, Dunk98Xform.Identity, palette, textures);
+			FatalFightMesh.Draw(raster, wall, Dunk98Xform.Identity, palette, textures);
 		}
 
 		// Two courses of stone with offset seams.

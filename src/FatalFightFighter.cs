@@ -160,9 +160,9 @@ namespace InternetCafeIdle {
             }
             // Boxes spanning -0.2 to 0.3 give half-width 0.25 and offset 0.05. The offset is
             // clamped to ±0.15.
-            float halfWidth = pushHalfWidthOverride > 0f ? pushHalfWidthOverride : FatalFightUtil.Clamp((globalRight - globalLeft) * 0.5f, 0.22f, 0.46f);
+            float halfWidth = pushHalfWidthOverride > 0f ? pushHalfWidthOverride : Dunk98SimMath.Clamp((globalRight - globalLeft) * 0.5f, 0.22f, 0.46f);
             PushHalfWidth = Um(halfWidth);
-            PushOffset = Um(FatalFightUtil.Clamp((globalLeft + globalRight) * 0.5f, -0.15f, 0.15f));
+            PushOffset = Um(Dunk98SimMath.Clamp((globalLeft + globalRight) * 0.5f, -0.15f, 0.15f));
             // This is the negated root X of the GetUp clip's first tick.
             GetUpOffset = -Um(Def.Clip(FatalFightMove.GetUp).SampleTick(0).RootX);
             // Built last, after every field above is set, because it receives this tuning.

@@ -110,7 +110,7 @@ namespace InternetCafeIdle
             FatalFightShapes.Loft(m.Piece(5), 6, new[] { -body.Forearm, 0.03f }, new[] { 0.052f, 0.068f }, new[] { 0.055f, 0.070f }, new float[2], null, none, -1, -1);
             // The fist block runs from Fist + 0.015 below the wrist to 0.025 above it. With Fist
             // 0.11 that is y −0.125 to 0.025.
-            FatalFightShapes.Box(m.Piece(6), new FatalFightVec3(-0.058f, -body.Fist - 0.015f, -0.05f), new FatalFightVec3(0.058f, 0.025f, 0.065f), Tape, Tape, Pad);
+            FatalFightShapes.Box(m.Piece(6), new Dunk98Vec3(-0.058f, -body.Fist - 0.015f, -0.05f), new Dunk98Vec3(0.058f, 0.025f, 0.065f), Tape, Tape, Pad);
             FatalFightShapes.Loft(m.Piece(10), 6, new[] { -body.Thigh - 0.01f, 0.05f }, new[] { 0.080f, 0.125f }, new[] { 0.085f, 0.130f }, new[] { 0f, 0.010f }, null, sing, -1, -1);
             FatalFightShapes.Loft(m.Piece(11), 6, new[] { -body.Shin + 0.03f, -0.13f, 0.05f }, new[] { 0.065f, 0.085f, 0.080f }, new[] { 0.068f, 0.088f, 0.086f }, new[] { -0.005f, -0.012f, 0.012f }, null, (band, face) => band == 0 ? Boot : Trim, -1, -1);
             BuildBoot(m.Piece(12), body);
@@ -156,15 +156,15 @@ namespace InternetCafeIdle
             float by = -body.HeelBack;
             float cy = body.ToeFront;
             float hw = body.FootHalfWidth;
-            FatalFightVec3 a = new FatalFightVec3(-hw, ay, by);
-            FatalFightVec3 b = new FatalFightVec3(hw, ay, by);
-            FatalFightVec3 c = new FatalFightVec3(-hw * 0.88f, ay, cy);
-            FatalFightVec3 d = new FatalFightVec3(hw * 0.88f, ay, cy);
-            FatalFightVec3 e = new FatalFightVec3(-hw * 0.95f, 0.045f, by + 0.005f);
-            FatalFightVec3 f = new FatalFightVec3(hw * 0.95f, 0.045f, by + 0.005f);
-            FatalFightVec3 g = new FatalFightVec3(-hw * 0.8f, ay + 0.045f, cy);
-            FatalFightVec3 h = new FatalFightVec3(hw * 0.8f, ay + 0.045f, cy);
-            FatalFightVec3 centre = new FatalFightVec3(0f, ay + 0.05f, 0.05f);
+            Dunk98Vec3 a = new Dunk98Vec3(-hw, ay, by);
+            Dunk98Vec3 b = new Dunk98Vec3(hw, ay, by);
+            Dunk98Vec3 c = new Dunk98Vec3(-hw * 0.88f, ay, cy);
+            Dunk98Vec3 d = new Dunk98Vec3(hw * 0.88f, ay, cy);
+            Dunk98Vec3 e = new Dunk98Vec3(-hw * 0.95f, 0.045f, by + 0.005f);
+            Dunk98Vec3 f = new Dunk98Vec3(hw * 0.95f, 0.045f, by + 0.005f);
+            Dunk98Vec3 g = new Dunk98Vec3(-hw * 0.8f, ay + 0.045f, cy);
+            Dunk98Vec3 h = new Dunk98Vec3(hw * 0.8f, ay + 0.045f, cy);
+            Dunk98Vec3 centre = new Dunk98Vec3(0f, ay + 0.05f, 0.05f);
             int mat = 7;
             mesh.AddQuad(a, b, d, c, centre, 9, mat);
             mesh.AddQuad(e, f, h, g, centre, 8, mat);
@@ -1902,7 +1902,7 @@ namespace InternetCafeIdle
             return clip;
         }
 
-        private static FatalFightVec3 V(float x, float y, float z) { return new FatalFightVec3(x, y, z); }
+        private static Dunk98Vec3 V(float x, float y, float z) { return new Dunk98Vec3(x, y, z); }
 
         // Moves the free foot back along the shin until the solver reaches the written target.
         private static FatalFightPose Reach(FatalFightPose p, FatalFightBody body, bool right)
@@ -1923,7 +1923,7 @@ namespace InternetCafeIdle
                 // bone b + 2, by the current error plus 0.002. The extra 0.002 keeps each step
                 // from shrinking with the error. Bones 10 and 13 are the right and left leg roots,
                 // the same ones HurtLeg uses.
-                FatalFightVec3 back = (sk.Local[b + 2].T - sk.Local[b].T).Normalized() * (err + 0.002f);
+                Dunk98Vec3 back = (sk.Local[b + 2].T - sk.Local[b].T).Normalized() * (err + 0.002f);
                 if (right)
                 {
                     p.RFoot = p.RFoot - back;
@@ -1946,8 +1946,8 @@ namespace InternetCafeIdle
             for (int b = 0; b < 2; b++)
             {
                 int n = b == 0 ? 10 : 13;
-                FatalFightVec3 toKnee = sk.Local[n + 2].T - sk.Local[n].T;
-                FatalFightVec3 out0 = sk.Local[n + 1].T - sk.Local[n].T;
+                Dunk98Vec3 toKnee = sk.Local[n + 2].T - sk.Local[n].T;
+                Dunk98Vec3 out0 = sk.Local[n + 1].T - sk.Local[n].T;
                 // This is the sign of the side-view cross product of (bone n+2 − bone n) and (bone
                 // n+1 − bone n). It shows which side of the line the middle joint lies on. The
                 // −0.002 tolerance keeps a nearly straight leg from being flipped back and forth.
@@ -2759,22 +2759,22 @@ namespace InternetCafeIdle
                 Clip.Key(tick, p, segment);
                 sk.Solve(p, body, 0f, 0f, 1);
 
-                FatalFightVec3 head = sk.HeadCentre();
+                Dunk98Vec3 head = sk.HeadCentre();
                 // Example: with HeadHeight 0.25 the head box is 0.145 half-high and 0.123
                 // half-wide around the head centre.
                 float headHalf = body.HeadHeight * 0.5f + 0.02f;
                 Clip.Hurt(FatalFightBox.Around(head.X, head.Y, headHalf * 0.85f, headHalf));
 
-                FatalFightXform pelvis = sk.Local[0];
-                FatalFightXform chest = sk.Local[2];
+                Dunk98Xform pelvis = sk.Local[0];
+                Dunk98Xform chest = sk.Local[2];
                 FatalFightBox torso = FatalFightBox.Empty;
                 // The torso box grows around the pelvis, a point 0.12 along bone 1, the chest, the
                 // chest's shoulder height and the two arm roots (bones 4 and 7). This keeps the
                 // box covering the shoulders when the chest twists.
                 torso = torso.Include(pelvis.T, 0.15f);
-                torso = torso.Include(sk.Local[1].Apply(new FatalFightVec3(0f, 0f, 0.12f)), 0.1f);
+                torso = torso.Include(sk.Local[1].Apply(new Dunk98Vec3(0f, 0f, 0.12f)), 0.1f);
                 torso = torso.Include(chest.T, 0.16f);
-                torso = torso.Include(chest.Apply(new FatalFightVec3(0f, body.ShoulderY, 0f)), 0.14f);
+                torso = torso.Include(chest.Apply(new Dunk98Vec3(0f, body.ShoulderY, 0f)), 0.14f);
                 torso = torso.Include(sk.Local[4].T, 0.08f);
                 torso = torso.Include(sk.Local[7].T, 0.08f);
                 Clip.Hurt(torso);
@@ -2794,7 +2794,7 @@ namespace InternetCafeIdle
 
             public Cb HitFist(bool right, float halfWidth, float halfHeight)
             {
-                FatalFightVec3 fist = sk.FistCentre(right);
+                Dunk98Vec3 fist = sk.FistCentre(right);
                 Clip.Hit(FatalFightBox.Around(fist.X, fist.Y, halfWidth, halfHeight));
                 return this;
             }
@@ -2824,9 +2824,9 @@ namespace InternetCafeIdle
             public Cb HitShoulder(float margin)
             {
                 // Bones 7 and 8 are the pair HurtArm(false) uses.
-                FatalFightVec3 shoulder = sk.Local[7].T;
-                FatalFightVec3 elbow = sk.Local[8].T;
-                FatalFightVec3 head = sk.HeadCentre();
+                Dunk98Vec3 shoulder = sk.Local[7].T;
+                Dunk98Vec3 elbow = sk.Local[8].T;
+                Dunk98Vec3 head = sk.HeadCentre();
                 FatalFightBox box = FatalFightBox.Empty;
                 box = box.Include(shoulder, margin);
                 box = box.Include(elbow, margin * 0.8f);

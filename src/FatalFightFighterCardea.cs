@@ -196,13 +196,13 @@ namespace InternetCafeIdle
             int normal = 7;
             for (int band = 0; band + 1 < ys.Length; band++)
             {
-                var axis = new FatalFightVec3(0f, (ys[band] + ys[band + 1]) * 0.5f, (zs[band] + zs[band + 1]) * 0.5f);
+                var axis = new Dunk98Vec3(0f, (ys[band] + ys[band + 1]) * 0.5f, (zs[band] + zs[band + 1]) * 0.5f);
                 for (int face = 0; face < sides; face++)
                 {
-                    FatalFightVec3 a = FatalFightShapes.RingPoint(sides, face, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 bb = FatalFightShapes.RingPoint(sides, (face + 1) % sides, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 c = FatalFightShapes.RingPoint(sides, (face + 1) % sides, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
-                    FatalFightVec3 d = FatalFightShapes.RingPoint(sides, face, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 a = FatalFightShapes.RingPoint(sides, face, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 bb = FatalFightShapes.RingPoint(sides, (face + 1) % sides, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 c = FatalFightShapes.RingPoint(sides, (face + 1) % sides, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 d = FatalFightShapes.RingPoint(sides, face, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
                     int t = texture(band, face);
                     // A negative texture index gives a plain, untextured quad in the slot colour.
                     if (t < 0) { mesh.AddQuad(a, bb, c, d, axis, slot(band, face), normal); continue; }
@@ -218,12 +218,12 @@ namespace InternetCafeIdle
         private static void Cap(FatalFightMesh mesh, int sides, float y, float w, float d, float z, float insideY, int slot)
         {
             const int normal = 7;
-            var inside = new FatalFightVec3(0f, insideY, z);
-            FatalFightVec3 first = FatalFightShapes.RingPoint(sides, 0, y, w, d, z, 0f);
+            var inside = new Dunk98Vec3(0f, insideY, z);
+            Dunk98Vec3 first = FatalFightShapes.RingPoint(sides, 0, y, w, d, z, 0f);
             for (int face = 1; face + 1 < sides; face++)
             {
-                FatalFightVec3 e1 = FatalFightShapes.RingPoint(sides, face, y, w, d, z, 0f);
-                FatalFightVec3 e2 = FatalFightShapes.RingPoint(sides, face + 1, y, w, d, z, 0f);
+                Dunk98Vec3 e1 = FatalFightShapes.RingPoint(sides, face, y, w, d, z, 0f);
+                Dunk98Vec3 e2 = FatalFightShapes.RingPoint(sides, face + 1, y, w, d, z, 0f);
                 // Fans from ring point 0, giving sides − 2 triangles: 6 for an eight-sided ring.
                 mesh.AddTriFacing(first, e1, e2, inside, slot, normal);
             }
@@ -232,12 +232,12 @@ namespace InternetCafeIdle
         // The knot at the back of the head.
         private static void Knot(FatalFightMesh mesh)
         {
-            var axis = new FatalFightVec3(0f, 0.1125f, -0.086f);
+            var axis = new Dunk98Vec3(0f, 0.1125f, -0.086f);
             const int normal = 7;
-            FatalFightVec3 a = new FatalFightVec3(-0.034f, 0.075f, -0.112f), b = new FatalFightVec3(0.034f, 0.075f, -0.112f);
-            FatalFightVec3 a1 = new FatalFightVec3(-0.034f, 0.15f, -0.100f), b1 = new FatalFightVec3(0.034f, 0.15f, -0.100f);
-            FatalFightVec3 a2 = new FatalFightVec3(-0.034f, 0.075f, -0.060f), b2 = new FatalFightVec3(0.034f, 0.075f, -0.060f);
-            FatalFightVec3 a3 = new FatalFightVec3(-0.034f, 0.15f, -0.060f), b3 = new FatalFightVec3(0.034f, 0.15f, -0.060f);
+            Dunk98Vec3 a = new Dunk98Vec3(-0.034f, 0.075f, -0.112f), b = new Dunk98Vec3(0.034f, 0.075f, -0.112f);
+            Dunk98Vec3 a1 = new Dunk98Vec3(-0.034f, 0.15f, -0.100f), b1 = new Dunk98Vec3(0.034f, 0.15f, -0.100f);
+            Dunk98Vec3 a2 = new Dunk98Vec3(-0.034f, 0.075f, -0.060f), b2 = new Dunk98Vec3(0.034f, 0.075f, -0.060f);
+            Dunk98Vec3 a3 = new Dunk98Vec3(-0.034f, 0.15f, -0.060f), b3 = new Dunk98Vec3(0.034f, 0.15f, -0.060f);
             mesh.AddQuad(a, b, b1, a1, axis, Scarf, normal);
             mesh.AddQuad(a, b, b2, a2, axis, Scarf, normal);
             mesh.AddQuad(a1, b1, b3, a3, axis, Scarf, normal);
@@ -249,12 +249,12 @@ namespace InternetCafeIdle
         private static void BuildMitt(FatalFightMesh mesh, FatalFightBody body)
         {
             float wrist = -body.Fist - 0.006f;
-            var axis = new FatalFightVec3(0f, (0.012f + wrist) * 0.5f, 0.002f);
+            var axis = new Dunk98Vec3(0f, (0.012f + wrist) * 0.5f, 0.002f);
             const int normal = 7;
-            FatalFightVec3 a1 = new FatalFightVec3(-0.033f, 0.012f, -0.042f), b1 = new FatalFightVec3(0.033f, 0.012f, -0.042f);
-            FatalFightVec3 c1 = new FatalFightVec3(0.033f, 0.012f, 0.046f), d1 = new FatalFightVec3(-0.033f, 0.012f, 0.046f);
-            FatalFightVec3 a0 = new FatalFightVec3(-0.033f, wrist, -0.042f), b0 = new FatalFightVec3(0.033f, wrist, -0.042f);
-            FatalFightVec3 c0 = new FatalFightVec3(0.033f, wrist, 0.046f), d0 = new FatalFightVec3(-0.033f, wrist, 0.046f);
+            Dunk98Vec3 a1 = new Dunk98Vec3(-0.033f, 0.012f, -0.042f), b1 = new Dunk98Vec3(0.033f, 0.012f, -0.042f);
+            Dunk98Vec3 c1 = new Dunk98Vec3(0.033f, 0.012f, 0.046f), d1 = new Dunk98Vec3(-0.033f, 0.012f, 0.046f);
+            Dunk98Vec3 a0 = new Dunk98Vec3(-0.033f, wrist, -0.042f), b0 = new Dunk98Vec3(0.033f, wrist, -0.042f);
+            Dunk98Vec3 c0 = new Dunk98Vec3(0.033f, wrist, 0.046f), d0 = new Dunk98Vec3(-0.033f, wrist, 0.046f);
             mesh.AddQuad(a1, b1, b0, a0, axis, Wrap, normal);
             mesh.AddQuad(b1, c1, c0, b0, axis, Wrap, normal);
             mesh.AddQuad(c1, d1, d0, c0, axis, Wrap, normal);
@@ -272,9 +272,9 @@ namespace InternetCafeIdle
             for (int face = 0; face < 4; face++)
             {
                 // The shaft stops 10 mm short of each end so that its ends sit inside the rings.
-                FatalFightVec3 c0 = Corner(face, StaffHalf, wrist, back + 0.010f), c1 = Corner(face + 1, StaffHalf, wrist, back + 0.010f);
-                FatalFightVec3 c2 = Corner(face + 1, StaffHalf, wrist, front - 0.010f), c3 = Corner(face, StaffHalf, wrist, front - 0.010f);
-                var axis = new FatalFightVec3(0f, wrist, (c0.Z + c2.Z) * 0.5f);
+                Dunk98Vec3 c0 = Corner(face, StaffHalf, wrist, back + 0.010f), c1 = Corner(face + 1, StaffHalf, wrist, back + 0.010f);
+                Dunk98Vec3 c2 = Corner(face + 1, StaffHalf, wrist, front - 0.010f), c3 = Corner(face, StaffHalf, wrist, front - 0.010f);
+                var axis = new Dunk98Vec3(0f, wrist, (c0.Z + c2.Z) * 0.5f);
                 mesh.AddQuad(c0, c1, c2, c3, axis, Staff, normal);
             }
             BuildRing(mesh, wrist, back, back + RingLength, back);          // at the butt
@@ -285,26 +285,26 @@ namespace InternetCafeIdle
         private static void BuildRing(FatalFightMesh mesh, float cy, float z0, float z1, float capZ)
         {
             const int normal = 7;
-            var axis = new FatalFightVec3(0f, cy, (z0 + z1) * 0.5f);
+            var axis = new Dunk98Vec3(0f, cy, (z0 + z1) * 0.5f);
             for (int face = 0; face < 4; face++)
             {
-                FatalFightVec3 a = Corner(face, RingHalf, cy, z0), b = Corner(face + 1, RingHalf, cy, z0);
-                FatalFightVec3 c = Corner(face + 1, RingHalf, cy, z1), d = Corner(face, RingHalf, cy, z1);
+                Dunk98Vec3 a = Corner(face, RingHalf, cy, z0), b = Corner(face + 1, RingHalf, cy, z0);
+                Dunk98Vec3 c = Corner(face + 1, RingHalf, cy, z1), d = Corner(face, RingHalf, cy, z1);
                 mesh.AddQuad(a, b, c, d, axis, Ring, normal);
             }
             mesh.AddQuad(Corner(0, RingHalf, cy, capZ), Corner(1, RingHalf, cy, capZ), Corner(2, RingHalf, cy, capZ), Corner(3, RingHalf, cy, capZ), axis, Ring, normal);
         }
 
         // The four corners of a square shaft section, taken in one order so its four faces are four quads.
-        private static FatalFightVec3 Corner(int index, float half, float cy, float z)
+        private static Dunk98Vec3 Corner(int index, float half, float cy, float z)
         {
             // index & 3 wraps, so face + 1 = 4 returns corner 0 and closes the fourth face.
             switch (index & 3)
             {
-                case 0: return new FatalFightVec3(half, cy + half, z);
-                case 1: return new FatalFightVec3(-half, cy + half, z);
-                case 2: return new FatalFightVec3(-half, cy - half, z);
-                default: return new FatalFightVec3(half, cy - half, z);
+                case 0: return new Dunk98Vec3(half, cy + half, z);
+                case 1: return new Dunk98Vec3(-half, cy + half, z);
+                case 2: return new Dunk98Vec3(-half, cy - half, z);
+                default: return new Dunk98Vec3(half, cy - half, z);
             }
         }
 
@@ -312,12 +312,12 @@ namespace InternetCafeIdle
         private static void BuildBoot(FatalFightMesh mesh, FatalFightBody body)
         {
             float sole = -body.AnkleHeight, heel = -body.HeelBack, toe = body.ToeFront, half = body.FootHalfWidth;
-            FatalFightVec3 pn = new FatalFightVec3(-half, sole, heel), pn2 = new FatalFightVec3(half, sole, heel);
+            Dunk98Vec3 pn = new Dunk98Vec3(-half, sole, heel), pn2 = new Dunk98Vec3(half, sole, heel);
             // The toe narrows to 84% of the foot's width at the sole and 70% on top.
-            FatalFightVec3 ln = new FatalFightVec3(-half * 0.84f, sole, toe), ln2 = new FatalFightVec3(half * 0.84f, sole, toe);
-            FatalFightVec3 pu = new FatalFightVec3(-half * 0.9f, 0.03f, heel + 0.012f), pu2 = new FatalFightVec3(half * 0.9f, 0.03f, heel + 0.012f);
-            FatalFightVec3 ut = new FatalFightVec3(-half * 0.7f, sole + 0.036f, toe), ut2 = new FatalFightVec3(half * 0.7f, sole + 0.036f, toe);
-            var axis = new FatalFightVec3(0f, sole + 0.045f, 0.05f);
+            Dunk98Vec3 ln = new Dunk98Vec3(-half * 0.84f, sole, toe), ln2 = new Dunk98Vec3(half * 0.84f, sole, toe);
+            Dunk98Vec3 pu = new Dunk98Vec3(-half * 0.9f, 0.03f, heel + 0.012f), pu2 = new Dunk98Vec3(half * 0.9f, 0.03f, heel + 0.012f);
+            Dunk98Vec3 ut = new Dunk98Vec3(-half * 0.7f, sole + 0.036f, toe), ut2 = new Dunk98Vec3(half * 0.7f, sole + 0.036f, toe);
+            var axis = new Dunk98Vec3(0f, sole + 0.045f, 0.05f);
             int normal = 7;
             mesh.AddQuad(pn, pn2, ln2, ln, axis, Sole, normal);       // sole
             mesh.AddQuad(pu, pu2, ut2, ut, axis, Boot, normal);        // vamp up to the toe
@@ -328,14 +328,14 @@ namespace InternetCafeIdle
         }
 
         // The staff's two ends, read through the right hand's matrix.
-        public static void StaffEnds(FatalFightSkeleton s, out FatalFightVec3 back, out FatalFightVec3 front)
+        public static void StaffEnds(FatalFightSkeleton s, out Dunk98Vec3 back, out Dunk98Vec3 front)
         {
             // Piece 6 is the right hand, which also carries the staff mesh, so the ends are read
             // in the frame BuildStaff builds in.
-            FatalFightXform wrist = s.Local[6];
+            Dunk98Xform wrist = s.Local[6];
             float wristY = -s.Body.Fist * 0.5f;
-            back = wrist.Apply(new FatalFightVec3(0f, wristY, -0.42f));
-            front = wrist.Apply(new FatalFightVec3(0f, wristY, StaffFront));
+            back = wrist.Apply(new Dunk98Vec3(0f, wristY, -0.42f));
+            front = wrist.Apply(new Dunk98Vec3(0f, wristY, StaffFront));
         }
 
         // The lowest point of the two iron rings.
@@ -365,11 +365,11 @@ namespace InternetCafeIdle
         // How far the left fist is from the staff's line.
         public static float HandGap(FatalFightSkeleton s)
         {
-            FatalFightVec3 back, front; StaffEnds(s, out back, out front);
-            FatalFightVec3 far = s.FistCentre(false), axis = front - back;
+            Dunk98Vec3 back, front; StaffEnds(s, out back, out front);
+            Dunk98Vec3 far = s.FistCentre(false), axis = front - back;
             // Unlike ReadGrip, the projection is clamped to the segment between the staff's ends,
             // so a hand beyond either end is measured to that end.
-            float t = FatalFightUtil.Clamp01(FatalFightVec3.Dot(far - back, axis) / FatalFightVec3.Dot(axis, axis));
+            float t = Dunk98Util.Clamp01(Dunk98Vec3.Dot(far - back, axis) / Dunk98Vec3.Dot(axis, axis));
             return (back + axis * t - far).Length();
         }
 
@@ -413,18 +413,18 @@ namespace InternetCafeIdle
                 p = KneesForward(p, body);
                 Clip.Key(tick, p, segment);
                 s.Solve(p, body, 0f, 0f, 1);
-                FatalFightVec3 head = s.HeadCentre();
+                Dunk98Vec3 head = s.HeadCentre();
                 // hr is half the head height plus 2 cm, 0.1375 for this body. The box is 0.85 of
                 // that the other way, about 0.117.
                 float hr = body.HeadHeight * 0.5f + 0.02f;
                 Clip.Hurt(FatalFightBox.Around(head.X, head.Y, hr * 0.85f, hr));
-                FatalFightXform pelvis = s.Local[0], chest = s.Local[2];
+                Dunk98Xform pelvis = s.Local[0], chest = s.Local[2];
                 FatalFightBox core = FatalFightBox.Empty;
                 // The core box spans the pelvis, the chest base, the shoulder line and both
                 // upper-arm roots (pieces 4 and 7).
                 core = core.Include(pelvis.T, 0.13f);
                 core = core.Include(chest.T, 0.13f);
-                core = core.Include(chest.Apply(new FatalFightVec3(0f, body.ShoulderY, 0f)), 0.12f);
+                core = core.Include(chest.Apply(new Dunk98Vec3(0f, body.ShoulderY, 0f)), 0.12f);
                 core = core.Include(s.Local[4].T, 0.065f);
                 core = core.Include(s.Local[7].T, 0.065f);
                 Clip.Hurt(core);
@@ -443,8 +443,8 @@ namespace InternetCafeIdle
             /// <summary>Struck with the tip of the staff, over the reach of the strike.</summary>
             public Cb HitTip(float length, float margin)
             {
-                FatalFightVec3 back, front; StaffEnds(s, out back, out front);
-                FatalFightVec3 axis = (front - back).Normalized();
+                Dunk98Vec3 back, front; StaffEnds(s, out back, out front);
+                Dunk98Vec3 axis = (front - back).Normalized();
                 var box = FatalFightBox.Empty;
                 // The box runs from the tip back along the staff by length, padded by margin on
                 // every side.
@@ -457,8 +457,8 @@ namespace InternetCafeIdle
             /// <summary>Struck with the butt.</summary>
             public Cb HitButt(float length, float margin)
             {
-                FatalFightVec3 back, front; StaffEnds(s, out back, out front);
-                FatalFightVec3 axis = (front - back).Normalized();
+                Dunk98Vec3 back, front; StaffEnds(s, out back, out front);
+                Dunk98Vec3 axis = (front - back).Normalized();
                 var box = FatalFightBox.Empty;
                 box = box.Include(back, margin);
                 box = box.Include(back + axis * length, margin);
@@ -494,7 +494,7 @@ namespace InternetCafeIdle
 
             public Cb HitKnee(bool right, float half)
             {
-                FatalFightVec3 k = s.Knee(right);
+                Dunk98Vec3 k = s.Knee(right);
                 // Centred 2 cm ahead of the knee.
                 Clip.Hit(FatalFightBox.Around(k.X + 0.02f, k.Y, half, half));
                 return this;
@@ -608,8 +608,8 @@ namespace InternetCafeIdle
             // one keyed. KneesForward matches what Key stored.
             var s = new FatalFightSkeleton();
             s.Solve(KneesForward(p, body), body, 0f, 0f, 1);
-            FatalFightVec3 back, front; StaffEnds(s, out back, out front);
-            FatalFightVec3 axis = (front - back).Normalized();
+            Dunk98Vec3 back, front; StaffEnds(s, out back, out front);
+            Dunk98Vec3 axis = (front - back).Normalized();
             // The 0.84 m of staff nearest the tip is hurtable, padded by 4 cm.
             float length = 0.84f;
             FatalFightClip clip = c.Clip;
@@ -1229,7 +1229,7 @@ namespace InternetCafeIdle
             float moved = speed * tick * 0.06666667f;
             if (!float.IsNaN(plant))
             {
-                FatalFightVec3 lFoot = q.LFoot, rFoot = q.RFoot;
+                Dunk98Vec3 lFoot = q.LFoot, rFoot = q.RFoot;
                 // With the staff pointing down at plantAngle, the grip sits StaffFront ×
                 // sin(−plantAngle) above the tip: 1.26 × sin 40° ≈ 0.81 at −40°.
                 float gripY = StaffFront * (float)Q.Sin(-plantAngle * Q.PI / 180.0);
@@ -1603,14 +1603,14 @@ namespace InternetCafeIdle
             def.Set(move, build());
             gripContext = "";
         }
-        private static FatalFightVec3 V(float x, float y, float z) => new FatalFightVec3(x, y, z);
+        private static Dunk98Vec3 V(float x, float y, float z) => new Dunk98Vec3(x, y, z);
 
-        private static FatalFightVec3 Dir(float degreesUp, float z)
+        private static Dunk98Vec3 Dir(float degreesUp, float z)
         {
             double r = degreesUp * Q.PI / 180.0;
             // Example: the guard's Dir(34, 0.37) starts as (0.829, 0.559, 0.37) and normalises to
             // about (0.78, 0.52, 0.35).
-            return new FatalFightVec3((float)Q.Cos(r), (float)Q.Sin(r), z).Normalized();
+            return new Dunk98Vec3((float)Q.Cos(r), (float)Q.Sin(r), z).Normalized();
         }
 
         // -------- the two-hand IK
@@ -1618,12 +1618,12 @@ namespace InternetCafeIdle
         private sealed class ArmGoal
         {
             public bool Right;
-            public FatalFightVec3 Target;       // the fist centre
-            public FatalFightVec3 Axis;         // the direction the fist's axis should take
+            public Dunk98Vec3 Target;       // the fist centre
+            public Dunk98Vec3 Axis;         // the direction the fist's axis should take
             public float AxisWeight;
             public bool EitherSign;
             public float Reg;
-            public FatalFightXform Pelvis, Abdomen, Chest;   // filled by SolveArm
+            public Dunk98Xform Pelvis, Abdomen, Chest;   // filled by SolveArm
             public readonly float[] Seed = new float[5];
             public float PosWeight = 100f;
             public bool Restarts = true;
@@ -1652,46 +1652,46 @@ namespace InternetCafeIdle
         private static readonly float[] ArmHi = { 196f, 140f, 100f, 150f, 82f };
 
         // The pelvis, abdomen and chest frames of a pose.
-        private static void Spine(FatalFightPose p, FatalFightBody body, out FatalFightXform pelvis, out FatalFightXform abdomen, out FatalFightXform chest)
+        private static void Spine(FatalFightPose p, FatalFightBody body, out Dunk98Xform pelvis, out Dunk98Xform abdomen, out Dunk98Xform chest)
         {
-            pelvis = new FatalFightXform(FatalFightMat3.RotY(90f).Mul(FatalFightMat3.YawPitchRoll(p.PelvisYaw, p.PelvisPitch, p.PelvisRoll)), new FatalFightVec3(p.RootX, p.RootY + p.PelvisY, 0f));
-            abdomen = pelvis.Mul(new FatalFightXform(FatalFightMat3.YawPitchRoll(p.AbdomenYaw, p.AbdomenPitch, p.AbdomenRoll), new FatalFightVec3(0f, body.PelvisTop, 0f)));
-            chest = abdomen.Mul(new FatalFightXform(FatalFightMat3.YawPitchRoll(p.ChestYaw, p.ChestPitch, p.ChestRoll), new FatalFightVec3(0f, body.Abdomen, 0f)));
+            pelvis = new Dunk98Xform(Dunk98Mat3.RotY(90f).Mul(Dunk98Mat3.YawPitchRoll(p.PelvisYaw, p.PelvisPitch, p.PelvisRoll)), new Dunk98Vec3(p.RootX, p.RootY + p.PelvisY, 0f));
+            abdomen = pelvis.Mul(new Dunk98Xform(Dunk98Mat3.YawPitchRoll(p.AbdomenYaw, p.AbdomenPitch, p.AbdomenRoll), new Dunk98Vec3(0f, body.PelvisTop, 0f)));
+            chest = abdomen.Mul(new Dunk98Xform(Dunk98Mat3.YawPitchRoll(p.ChestYaw, p.ChestPitch, p.ChestRoll), new Dunk98Vec3(0f, body.Abdomen, 0f)));
         }
 
-        private static void ArmFk(FatalFightXform chest, FatalFightBody body, bool right, float[] a, out FatalFightXform upper, out FatalFightXform fore, out FatalFightXform fist)
+        private static void ArmFk(Dunk98Xform chest, FatalFightBody body, bool right, float[] a, out Dunk98Xform upper, out Dunk98Xform fore, out Dunk98Xform fist)
         {
             float side = right ? 1f : -1f;
             // The shoulder applies the forward raise, then out, then twist. The elbow and the
             // wrist turn only about x, so the whole arm bends in one plane; PerpResidual relies on
             // this.
-            FatalFightMat3 over = FatalFightMat3.RotX(-a[0]).Mul(FatalFightMat3.RotZ(side * a[1])).Mul(FatalFightMat3.RotY(side * a[2]));
-            upper = chest.Mul(new FatalFightXform(over, new FatalFightVec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f)));
-            fore = upper.Mul(new FatalFightXform(FatalFightMat3.RotX(-a[3]), new FatalFightVec3(0f, -body.UpperArm, 0f)));
-            fist = fore.Mul(new FatalFightXform(FatalFightMat3.RotX(-a[4]), new FatalFightVec3(0f, -body.Forearm, 0f)));
+            Dunk98Mat3 over = Dunk98Mat3.RotX(-a[0]).Mul(Dunk98Mat3.RotZ(side * a[1])).Mul(Dunk98Mat3.RotY(side * a[2]));
+            upper = chest.Mul(new Dunk98Xform(over, new Dunk98Vec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f)));
+            fore = upper.Mul(new Dunk98Xform(Dunk98Mat3.RotX(-a[3]), new Dunk98Vec3(0f, -body.UpperArm, 0f)));
+            fist = fore.Mul(new Dunk98Xform(Dunk98Mat3.RotX(-a[4]), new Dunk98Vec3(0f, -body.Forearm, 0f)));
         }
 
         // How deep a point lies inside the torso, measured in the same ellipse sections the mesh is lofted with.
-        private static float TorsoDepth(ArmGoal g, FatalFightVec3 point, float margin)
+        private static float TorsoDepth(ArmGoal g, Dunk98Vec3 point, float margin)
         {
             float depth = 0f;
             for (int b = 0; b < 3; b++)
             {
-                FatalFightXform part = b == 0 ? g.Pelvis : b == 1 ? g.Abdomen : g.Chest;
+                Dunk98Xform part = b == 0 ? g.Pelvis : b == 1 ? g.Abdomen : g.Chest;
                 float[] ys = b == 0 ? PelvisYs : b == 1 ? AbdomenYs : ChestYs;
                 float[] ws = b == 0 ? PelvisWs : b == 1 ? AbdomenWs : ChestWs;
                 float[] ds = b == 0 ? PelvisDs : b == 1 ? AbdomenDs : ChestDs;
                 float[] zs = b == 0 ? PelvisZs : b == 1 ? AbdomenZs : ChestZs;
                 // The point is taken into the part's frame, where each section is an ellipse
                 // across x and z at a height y.
-                FatalFightVec3 l = part.R.MulT(point - part.T);
+                Dunk98Vec3 l = part.R.MulT(point - part.T);
                 // A point more than the margin above or below this part's sections is not tested
                 // against it.
                 if (l.Y < ys[0] - margin || l.Y > ys[ys.Length - 1] + margin) continue;
                 int sec = 0;
                 while (sec + 2 < ys.Length && l.Y > ys[sec + 1]) sec++;
-                FatalFightVec3 lower = new FatalFightVec3(0, ys[sec], zs[sec]), upper = new FatalFightVec3(0, ys[sec + 1], zs[sec + 1]);
-                float blend = FatalFightUtil.Clamp01((l.Y - lower.Y) / (upper.Y - lower.Y));
+                Dunk98Vec3 lower = new Dunk98Vec3(0, ys[sec], zs[sec]), upper = new Dunk98Vec3(0, ys[sec + 1], zs[sec + 1]);
+                float blend = Dunk98Util.Clamp01((l.Y - lower.Y) / (upper.Y - lower.Y));
                 float hw = ws[sec] + (ws[sec + 1] - ws[sec]) * blend + margin;
                 float hd = ds[sec] + (ds[sec + 1] - ds[sec]) * blend + margin;
                 float cz = zs[sec] + (zs[sec + 1] - zs[sec]) * blend;
@@ -1708,9 +1708,9 @@ namespace InternetCafeIdle
 
         private static int ArmResiduals(ArmGoal g, FatalFightBody body, float[] a, float[] r)
         {
-            FatalFightXform upper, fore, fist;
+            Dunk98Xform upper, fore, fist;
             ArmFk(g.Chest, body, g.Right, a, out upper, out fore, out fist);
-            FatalFightVec3 at = fist.Apply(new FatalFightVec3(0, -body.Fist * 0.5f, 0));
+            Dunk98Vec3 at = fist.Apply(new Dunk98Vec3(0, -body.Fist * 0.5f, 0));
             int n = 0;
             // Position residuals are in metres times PosWeight, which Descend sets to 100 or 1000
             // depending on the stage.
@@ -1719,11 +1719,11 @@ namespace InternetCafeIdle
             r[n++] = (at.Z - g.Target.Z) * g.PosWeight;
             if (g.AxisWeight > 0f)
             {
-                FatalFightVec3 z = fist.R.Az;
-                FatalFightVec3 want = g.Axis;
+                Dunk98Vec3 z = fist.R.Az;
+                Dunk98Vec3 want = g.Axis;
                 // For an EitherSign goal, whichever sign of the axis is nearer the fist's z
                 // becomes the target, so a flipped grip is not penalised.
-                if (g.EitherSign && FatalFightVec3.Dot(z, want) < 0f) want = -want;
+                if (g.EitherSign && Dunk98Vec3.Dot(z, want) < 0f) want = -want;
                 r[n++] = (z.X - want.X) * g.AxisWeight;
                 r[n++] = (z.Y - want.Y) * g.AxisWeight;
                 r[n++] = (z.Z - want.Z) * g.AxisWeight;
@@ -1732,7 +1732,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < 5; i++) r[n++] = (a[i] - g.Seed[i]) * g.Reg;
 
             // The arm stays outside the torso.
-            FatalFightVec3 forearm = fore.Apply(new FatalFightVec3(0, -body.Forearm * 0.5f, 0));
+            Dunk98Vec3 forearm = fore.Apply(new Dunk98Vec3(0, -body.Forearm * 0.5f, 0));
             // Elbow, mid-forearm and fist centre cost 300, 300 and 150 per metre of depth inside
             // the grown torso. A point outside adds nothing.
             r[n++] = TorsoDepth(g, fore.T, 0.052f) * 300f;
@@ -1795,7 +1795,7 @@ namespace InternetCafeIdle
                 for (int b = 0; b < bases.Length && best > 0.25f; b++)
                 {
                     // Each offset start is clamped into the joint range before it is descended.
-                    for (int i = 0; i < 5; i++) probe[i] = FatalFightUtil.Clamp(seed[i] + bases[b][i], ArmLo[i], ArmHi[i]);
+                    for (int i = 0; i < 5; i++) probe[i] = Dunk98SimMath.Clamp(seed[i] + bases[b][i], ArmLo[i], ArmHi[i]);
                     // During a restart the regularisation pulls toward that restart's own start,
                     // not toward the pose's angles.
                     System.Array.Copy(probe, g.Seed, 5);
@@ -1812,19 +1812,19 @@ namespace InternetCafeIdle
         private static bool AnalyticArm(ArmGoal g, FatalFightBody body, float[] seed, float[] result)
         {
             float side = g.Right ? 1f : -1f;
-            FatalFightVec3 shoulder = g.Chest.Apply(new FatalFightVec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f));
+            Dunk98Vec3 shoulder = g.Chest.Apply(new Dunk98Vec3(side * body.ShoulderHalfWidth, body.ShoulderY, 0f));
             float best = float.MaxValue;
             var angles = new float[5];
             // With EitherSign the fist may face along the staff or against it, so both directions
             // of the axis are searched.
             for (int sign = 0; sign < (g.EitherSign ? 2 : 1); sign++)
             {
-                FatalFightVec3 z = (sign == 0 ? g.Axis : -g.Axis).Normalized();
+                Dunk98Vec3 z = (sign == 0 ? g.Axis : -g.Axis).Normalized();
                 // Any two unit vectors across z will serve as the base for phi. The world-up
                 // helper is swapped for x when z is within about 26° of vertical (|z.Y| ≥ 0.9),
                 // where the cross product with up would get short.
-                FatalFightVec3 e1 = FatalFightVec3.Cross(z, Q.Abs(z.Y) < 0.9f ? new FatalFightVec3(0f, 1f, 0f) : new FatalFightVec3(1f, 0f, 0f)).Normalized();
-                FatalFightVec3 e2 = FatalFightVec3.Cross(z, e1);
+                Dunk98Vec3 e1 = Dunk98Vec3.Cross(z, Q.Abs(z.Y) < 0.9f ? new Dunk98Vec3(0f, 1f, 0f) : new Dunk98Vec3(1f, 0f, 0f)).Normalized();
+                Dunk98Vec3 e2 = Dunk98Vec3.Cross(z, e1);
                 for (int branch = 0; branch < 2; branch++)
                 {
                     float prev = float.NaN, prevPhi = 0f;
@@ -1871,28 +1871,28 @@ namespace InternetCafeIdle
         }
 
         // The grip frame. z along the fist, x and y across it at the search angle phi.
-        private static void FistFrame(FatalFightVec3 z, FatalFightVec3 e1, FatalFightVec3 e2, float phi, out FatalFightVec3 x, out FatalFightVec3 y)
+        private static void FistFrame(Dunk98Vec3 z, Dunk98Vec3 e1, Dunk98Vec3 e2, float phi, out Dunk98Vec3 x, out Dunk98Vec3 y)
         {
             double r = phi * Q.PI / 180.0;
             x = e1 * (float)Q.Cos(r) + e2 * (float)Q.Sin(r);
-            y = FatalFightVec3.Cross(z, x);
+            y = Dunk98Vec3.Cross(z, x);
         }
 
         // For a search angle, places the elbow so both arm lengths are met and returns how far the
         // upper arm leaves the plane it must lie in; w is the wrist angle that placement needs.
-        private static float PerpResidual(FatalFightBody body, FatalFightVec3 shoulder, FatalFightVec3 target, FatalFightVec3 z, FatalFightVec3 e1, FatalFightVec3 e2, float phi, int branch, out float w)
+        private static float PerpResidual(FatalFightBody body, Dunk98Vec3 shoulder, Dunk98Vec3 target, Dunk98Vec3 z, Dunk98Vec3 e1, Dunk98Vec3 e2, float phi, int branch, out float w)
         {
-            FatalFightVec3 e, f; FistFrame(z, e1, e2, phi, out e, out f);
+            Dunk98Vec3 e, f; FistFrame(z, e1, e2, phi, out e, out f);
             // The fist centre sits half a fist down the fist's y axis from the wrist. Going the
             // other way, the wrist is half a fist up along f from the target.
-            FatalFightVec3 wrist = target + f * (body.Fist * 0.5f);
-            FatalFightVec3 d = wrist - shoulder;
+            Dunk98Vec3 wrist = target + f * (body.Fist * 0.5f);
+            Dunk98Vec3 d = wrist - shoulder;
             float m = body.Forearm;
-            float a = FatalFightVec3.Dot(d, f), b = FatalFightVec3.Dot(d, z);
+            float a = Dunk98Vec3.Dot(d, f), b = Dunk98Vec3.Dot(d, z);
             // k is the value d · radial must take for the upper arm to come out exactly UpperArm
             // long. From |d + radial × Forearm|² = UpperArm² it follows that d · radial =
             // (UpperArm² − |d|² − Forearm²) / (2 × Forearm).
-            float k = (body.UpperArm * body.UpperArm - FatalFightVec3.Dot(d, d) - m * m) / (2f * m);
+            float k = (body.UpperArm * body.UpperArm - Dunk98Vec3.Dot(d, d) - m * m) / (2f * m);
             float h = (float)Q.Sqrt(a * a + b * b);
             w = 0f;
             // At this phi no elbow exists. Either the wrist is farther from the shoulder than the
@@ -1907,44 +1907,44 @@ namespace InternetCafeIdle
             w = (float)(free * 180.0 / Q.PI);
             while (w > 180f) w -= 360f;
             while (w < -180f) w += 360f;
-            FatalFightVec3 radial = f * (float)Q.Cos(free) + z * (float)Q.Sin(free);
-            FatalFightVec3 el = wrist + radial * m;
+            Dunk98Vec3 radial = f * (float)Q.Cos(free) + z * (float)Q.Sin(free);
+            Dunk98Vec3 el = wrist + radial * m;
             // The elbow and the wrist turn only about the fist's x axis, so the upper arm must lie
             // in the plane of f and z. Its component along e, as a fraction of the upper arm's
             // length, is the residual the search drives to zero.
-            return FatalFightVec3.Dot(shoulder - el, e) / body.UpperArm;
+            return Dunk98Vec3.Dot(shoulder - el, e) / body.UpperArm;
         }
 
         // Reads all five angles off the chain. Returns false where any would leave its range.
-        private static bool Angles(ArmGoal g, FatalFightBody body, FatalFightVec3 shoulder, FatalFightVec3 z, FatalFightVec3 e1, FatalFightVec3 e2, float phi, float w, float side, float[] a)
+        private static bool Angles(ArmGoal g, FatalFightBody body, Dunk98Vec3 shoulder, Dunk98Vec3 z, Dunk98Vec3 e1, Dunk98Vec3 e2, float phi, float w, float side, float[] a)
         {
             // The wrist range is the cheapest test, so it is checked before any other angle is
             // derived.
             if (w < ArmLo[4] || w > ArmHi[4]) return false;
-            FatalFightVec3 e, f; FistFrame(z, e1, e2, phi, out e, out f);
-            FatalFightVec3 wrist = g.Target + f * (body.Fist * 0.5f);
+            Dunk98Vec3 e, f; FistFrame(z, e1, e2, phi, out e, out f);
+            Dunk98Vec3 wrist = g.Target + f * (body.Fist * 0.5f);
             double r = w * Q.PI / 180.0;
-            FatalFightVec3 radial = f * (float)Q.Cos(r) + z * (float)Q.Sin(r);
-            FatalFightVec3 elbow = wrist + radial * body.Forearm;
-            FatalFightVec3 dir = (shoulder - elbow).Normalized();
+            Dunk98Vec3 radial = f * (float)Q.Cos(r) + z * (float)Q.Sin(r);
+            Dunk98Vec3 elbow = wrist + radial * body.Forearm;
+            Dunk98Vec3 dir = (shoulder - elbow).Normalized();
 
             // ew is the fist's x axis made square to the upper arm; the elbow bends about this
             // axis.
-            FatalFightVec3 ew = (e - dir * FatalFightVec3.Dot(e, dir)).Normalized();
-            FatalFightVec3 v = FatalFightVec3.Cross(ew, dir);
-            float x = FatalFightVec3.Dot(radial, dir), y = -FatalFightVec3.Dot(radial, v);
+            Dunk98Vec3 ew = (e - dir * Dunk98Vec3.Dot(e, dir)).Normalized();
+            Dunk98Vec3 v = Dunk98Vec3.Cross(ew, dir);
+            float x = Dunk98Vec3.Dot(radial, dir), y = -Dunk98Vec3.Dot(radial, v);
             float bend = (float)(Q.Atan2(y, x) * 180.0 / Q.PI);
             if (bend < ArmLo[3] || bend > ArmHi[3]) return false;
 
-            FatalFightMat3 chest = g.Chest.R;
-            FatalFightVec3 au = chest.MulT(dir), av = chest.MulT(ew);
-            float roll = (float)(Q.Asin(FatalFightUtil.Clamp(-au.X, -1f, 1f)) * 180.0 / Q.PI);
+            Dunk98Mat3 chest = g.Chest.R;
+            Dunk98Vec3 au = chest.MulT(dir), av = chest.MulT(ew);
+            float roll = (float)(Q.Asin(Dunk98SimMath.Clamp(-au.X, -1f, 1f)) * 180.0 / Q.PI);
             float pitch = (float)(Q.Atan2(-au.Z, au.Y) * 180.0 / Q.PI);
             // atan2 returns −180..180. Pitches under −70° are read a full turn higher, so −170°
             // becomes 190°, and raises past overhead up to the 196° limit can be reached.
             if (pitch < ArmLo[0]) pitch += 360f;
-            FatalFightMat3 without = FatalFightMat3.RotZ(roll);
-            FatalFightVec3 post = without.MulT(FatalFightMat3.RotX(-pitch).MulT(av));
+            Dunk98Mat3 without = Dunk98Mat3.RotZ(roll);
+            Dunk98Vec3 post = without.MulT(Dunk98Mat3.RotX(-pitch).MulT(av));
             float twist = (float)(Q.Atan2(-post.Z, post.X) * 180.0 / Q.PI);
             // As in ArmFk, side mirrors the out and twist angles for the left arm.
             float yaw = side * roll, outward = side * twist;
@@ -1959,9 +1959,9 @@ namespace InternetCafeIdle
         // Prefers little wrist and twist, no torso contact, a moderate bend and staying near the seed.
         private static float Score(ArmGoal g, FatalFightBody body, float[] a, float[] seed)
         {
-            FatalFightXform upper, fore, fist;
+            Dunk98Xform upper, fore, fist;
             ArmFk(g.Chest, body, g.Right, a, out upper, out fore, out fist);
-            FatalFightVec3 forearm = fore.Apply(new FatalFightVec3(0, -body.Forearm * 0.5f, 0));
+            Dunk98Vec3 forearm = fore.Apply(new Dunk98Vec3(0, -body.Forearm * 0.5f, 0));
             // Per-degree weights are 0.03 for the wrist and 0.015 for the twist, so a 10° wrist
             // adds 0.3. Elbow and mid-forearm cost 400 per metre inside the torso, bend past 140°
             // costs 0.1 per degree, and each angle costs 0.006 per degree away from the seed.
@@ -1975,25 +1975,25 @@ namespace InternetCafeIdle
         // True when no part of the arm lies inside the torso.
         private static bool ArmClear(ArmGoal g, FatalFightBody body, float[] a)
         {
-            FatalFightXform upper, fore, fist;
+            Dunk98Xform upper, fore, fist;
             ArmFk(g.Chest, body, g.Right, a, out upper, out fore, out fist);
-            FatalFightVec3 forearm = fore.Apply(new FatalFightVec3(0, -body.Forearm * 0.5f, 0));
-            FatalFightVec3 at = fist.Apply(new FatalFightVec3(0, -body.Fist * 0.5f, 0));
+            Dunk98Vec3 forearm = fore.Apply(new Dunk98Vec3(0, -body.Forearm * 0.5f, 0));
+            Dunk98Vec3 at = fist.Apply(new Dunk98Vec3(0, -body.Fist * 0.5f, 0));
             // Uses the same three test points and margins as the torso residuals in ArmResiduals.
             return TorsoDepth(g, fore.T, 0.052f) <= 0 && TorsoDepth(g, forearm, 0.052f) <= 0 && TorsoDepth(g, at, 0.05f) <= 0;
         }
 
         private static float GoalError(ArmGoal g, FatalFightBody body, float[] a)
         {
-            FatalFightXform upper, fore, fist;
+            Dunk98Xform upper, fore, fist;
             ArmFk(g.Chest, body, g.Right, a, out upper, out fore, out fist);
             // Position error in centimetres. When the axis is scored, each degree off adds 0.2, so
             // a 1 cm miss with a 5° tilt scores 2.
-            float pos = (fist.Apply(new FatalFightVec3(0, -body.Fist * 0.5f, 0)) - g.Target).Length() * 100f;
+            float pos = (fist.Apply(new Dunk98Vec3(0, -body.Fist * 0.5f, 0)) - g.Target).Length() * 100f;
             // EitherSign goals are scored on position alone, because either direction of the axis
             // is accepted.
             if (g.AxisWeight <= 0 || g.EitherSign) return pos;
-            float c = FatalFightUtil.Clamp(FatalFightVec3.Dot(fist.R.Az, g.Axis.Normalized()), -1f, 1f);
+            float c = Dunk98SimMath.Clamp(Dunk98Vec3.Dot(fist.R.Az, g.Axis.Normalized()), -1f, 1f);
             return pos + (float)(Q.Acos(c) * 180.0 / Q.PI) * 0.2f;
         }
 
@@ -2056,7 +2056,7 @@ namespace InternetCafeIdle
                     {
                         // Every trial step is clamped into ArmLo..ArmHi, so the descent never
                         // leaves the joint limits.
-                        test[k] = FatalFightUtil.Clamp(a[k] + delta[k], ArmLo[k], ArmHi[k]);
+                        test[k] = Dunk98SimMath.Clamp(a[k] + delta[k], ArmLo[k], ArmHi[k]);
                         biggest = Q.Max(biggest, Q.Abs(test[k] - a[k]));
                     }
                     int m = ArmResiduals(g, body, test, r1);
@@ -2104,27 +2104,27 @@ namespace InternetCafeIdle
         }
 
         // The right hand's grip point and axis, how far along that axis the left hand is, and how far off it.
-        private static void ReadGrip(FatalFightPose p, FatalFightBody body, out FatalFightVec3 grip, out FatalFightVec3 dir, out float slide, out float gap)
+        private static void ReadGrip(FatalFightPose p, FatalFightBody body, out Dunk98Vec3 grip, out Dunk98Vec3 dir, out float slide, out float gap)
         {
-            Spine(p, body, out FatalFightXform pelvis, out FatalFightXform abdomen, out FatalFightXform chest);
+            Spine(p, body, out Dunk98Xform pelvis, out Dunk98Xform abdomen, out Dunk98Xform chest);
             var a = new float[5];
             ReadArm(p, true, a);
-            ArmFk(chest, body, true, a, out FatalFightXform u, out FatalFightXform f, out FatalFightXform fist);
-            grip = fist.Apply(new FatalFightVec3(0, -body.Fist * 0.5f, 0));
+            ArmFk(chest, body, true, a, out Dunk98Xform u, out Dunk98Xform f, out Dunk98Xform fist);
+            grip = fist.Apply(new Dunk98Vec3(0, -body.Fist * 0.5f, 0));
             dir = fist.R.Az;
             ReadArm(p, false, a);
-            ArmFk(chest, body, false, a, out u, out f, out FatalFightXform other);
-            FatalFightVec3 far = other.Apply(new FatalFightVec3(0, -body.Fist * 0.5f, 0));
+            ArmFk(chest, body, false, a, out u, out f, out Dunk98Xform other);
+            Dunk98Vec3 far = other.Apply(new Dunk98Vec3(0, -body.Fist * 0.5f, 0));
             // slide is the far fist's signed distance along the unbounded staff line from the near
             // grip; it may be negative. gap is how far the fist sits off that line.
-            slide = FatalFightVec3.Dot(far - grip, dir);
+            slide = Dunk98Vec3.Dot(far - grip, dir);
             gap = (grip + dir * slide - far).Length();
         }
 
         // Grips the staff with the near hand at one point and the far hand at another.
-        private static FatalFightPose Grip(FatalFightPose p, FatalFightBody body, FatalFightVec3 near, FatalFightVec3 far, bool farInFront = true)
+        private static FatalFightPose Grip(FatalFightPose p, FatalFightBody body, Dunk98Vec3 near, Dunk98Vec3 far, bool farInFront = true)
         {
-            FatalFightVec3 axis = far - near;
+            Dunk98Vec3 axis = far - near;
             float len = axis.Length();
             // With the far hand behind, the axis and the slide are both negated, so the far hand
             // still ends up at far.
@@ -2133,7 +2133,7 @@ namespace InternetCafeIdle
 
         // Puts the near hand on the grip line and the far hand at the slide along it (none when the slide
         // is NaN). When the near hand misses, nearby points on the same line are tried.
-        private static FatalFightPose GripLine(FatalFightPose p, FatalFightBody body, FatalFightVec3 grip, FatalFightVec3 dir, float slide, bool canSlide = true)
+        private static FatalFightPose GripLine(FatalFightPose p, FatalFightBody body, Dunk98Vec3 grip, Dunk98Vec3 dir, float slide, bool canSlide = true)
         {
             dir = dir.Normalized();
             FatalFightPose q = SolveGrip(p, body, grip, dir, slide, true, out float err, out float pe, out float ae);
@@ -2174,7 +2174,7 @@ namespace InternetCafeIdle
         }
 
         // One grip solve, with the error in metres and degrees and the combined score.
-        private static FatalFightPose SolveGrip(FatalFightPose p, FatalFightBody body, FatalFightVec3 grip, FatalFightVec3 dir, float slide, bool restarts, out float error, out float posError, out float axisError)
+        private static FatalFightPose SolveGrip(FatalFightPose p, FatalFightBody body, Dunk98Vec3 grip, Dunk98Vec3 dir, float slide, bool restarts, out float error, out float posError, out float axisError)
         {
             // Cleared first so that a one-hand solve reports no far-hand gap.
             lastFarGap = 0f;
@@ -2182,10 +2182,10 @@ namespace InternetCafeIdle
             // strongly, at 40.
             var q = new ArmGoal { Right = true, Target = grip, Axis = dir, AxisWeight = 40f, Restarts = restarts };
             SolveArm(ref p, body, q);
-            ReadGrip(p, body, out FatalFightVec3 near, out FatalFightVec3 actual, out float got, out float gap);
-            FatalFightVec3 travel = near - grip;
+            ReadGrip(p, body, out Dunk98Vec3 near, out Dunk98Vec3 actual, out float got, out float gap);
+            Dunk98Vec3 travel = near - grip;
             posError = travel.Length();
-            axisError = (float)(Q.Acos(FatalFightUtil.Clamp(FatalFightVec3.Dot(actual, dir), -1f, 1f)) * 180.0 / Q.PI);
+            axisError = (float)(Q.Acos(Dunk98SimMath.Clamp(Dunk98Vec3.Dot(actual, dir), -1f, 1f)) * 180.0 / Q.PI);
             // The far hand goes to the slide along the axis the near hand actually reached.
             if (!float.IsNaN(slide))
             {
@@ -2209,21 +2209,21 @@ namespace InternetCafeIdle
             return p;
         }
 
-        private static FatalFightPose GripOne(FatalFightPose p, FatalFightBody body, FatalFightVec3 near, FatalFightVec3 dir)
+        private static FatalFightPose GripOne(FatalFightPose p, FatalFightBody body, Dunk98Vec3 near, Dunk98Vec3 dir)
         { return GripLine(p, body, near, dir, float.NaN); }
 
         // Grips so that the staff's tip lands at the given point.
-        private static FatalFightPose Tip(FatalFightPose p, FatalFightBody body, FatalFightVec3 tip, FatalFightVec3 dir, float slide)
+        private static FatalFightPose Tip(FatalFightPose p, FatalFightBody body, Dunk98Vec3 tip, Dunk98Vec3 dir, float slide)
         { dir = dir.Normalized(); return GripLine(p, body, tip - dir * StaffFront, dir, slide); }
 
         // Plants one end of the staff on the ground at (x, z) and moves her so it rests there.
-        private static FatalFightPose Plant(FatalFightPose p, FatalFightBody body, float x, float z, bool butt, FatalFightVec3 dir, float slide)
+        private static FatalFightPose Plant(FatalFightPose p, FatalFightBody body, float x, float z, bool butt, Dunk98Vec3 dir, float slide)
         {
             dir = dir.Normalized();
-            var ground = new FatalFightVec3(x, 0f, z);
+            var ground = new Dunk98Vec3(x, 0f, z);
             // With the butt planted, the grip is StaffBack up the line from the ground point. With
             // the tip planted, it is StaffFront back from it.
-            FatalFightVec3 grip = butt ? ground + dir * StaffBack : ground - dir * StaffFront;
+            Dunk98Vec3 grip = butt ? ground + dir * StaffBack : ground - dir * StaffFront;
             // Sliding is off, so the near hand stays at the computed grip and the planted end
             // keeps its place.
             p = GripLine(p, body, grip, dir, slide, false);
@@ -2231,7 +2231,7 @@ namespace InternetCafeIdle
         }
 
         // Grips at a given point and then carries her so the staff's tip is at x on the ground.
-        private static FatalFightPose PlantFrom(FatalFightPose p, FatalFightBody body, FatalFightVec3 grip, float x, FatalFightVec3 dir)
+        private static FatalFightPose PlantFrom(FatalFightPose p, FatalFightBody body, Dunk98Vec3 grip, float x, Dunk98Vec3 dir)
         {
             // Tip-first, one hand. The root is then moved so the tip is at x with the lowest ring
             // on the ground.
@@ -2244,8 +2244,8 @@ namespace InternetCafeIdle
         {
             var s = new FatalFightSkeleton();
             s.Solve(q, body, 0f, 0f, 1);
-            StaffEnds(s, out FatalFightVec3 back, out FatalFightVec3 front);
-            FatalFightVec3 hold = butt ? back : front;
+            StaffEnds(s, out Dunk98Vec3 back, out Dunk98Vec3 front);
+            Dunk98Vec3 hold = butt ? back : front;
             float dx = hold.X - x;
             float dy = StaffLowest(s);
             // Root and feet move by opposite amounts, so the feet keep their places while the
@@ -2266,10 +2266,10 @@ namespace InternetCafeIdle
             // Blending the angles alone would let the hands drift off the staff. So the near grip
             // point and the staff axis are blended in world space and solved again.
             var r = FatalFightPose.Lerp(a, b, t);
-            ReadGrip(a, body, out FatalFightVec3 ng, out FatalFightVec3 da, out float sa, out float ga);
-            ReadGrip(b, body, out FatalFightVec3 nb, out FatalFightVec3 db, out float sb, out float gb);
-            var near = FatalFightVec3.Lerp(ng, nb, t);
-            var dir = FatalFightVec3.Lerp(da, db, t).Normalized();
+            ReadGrip(a, body, out Dunk98Vec3 ng, out Dunk98Vec3 da, out float sa, out float ga);
+            ReadGrip(b, body, out Dunk98Vec3 nb, out Dunk98Vec3 db, out float sb, out float gb);
+            var near = Dunk98Vec3.Lerp(ng, nb, t);
+            var dir = Dunk98Vec3.Lerp(da, db, t).Normalized();
             // The slide is blended only when both poses hold the far hand within 1 cm of the
             // staff's line. Otherwise the far hand keeps its blended angles and only the near hand
             // is solved.
@@ -2282,7 +2282,7 @@ namespace InternetCafeIdle
             // After the body has been changed, this puts the hands back on original's grip in
             // world space. The far hand is solved again only when original had it within 1 cm of
             // the line.
-            ReadGrip(original, body, out FatalFightVec3 g, out FatalFightVec3 d, out float s, out float gap);
+            ReadGrip(original, body, out Dunk98Vec3 g, out Dunk98Vec3 d, out float s, out float gap);
             return GripLine(changed, body, g, d, gap < 0.01f ? s : float.NaN);
         }
 
@@ -2323,8 +2323,8 @@ namespace InternetCafeIdle
             {
                 bool right = side == 0;
                 int thigh = right ? 10 : 13;
-                FatalFightVec3 toe = s.Local[thigh + 2].T - s.Local[thigh].T;
-                FatalFightVec3 outside = s.Local[thigh + 1].T - s.Local[thigh].T;
+                Dunk98Vec3 toe = s.Local[thigh + 2].T - s.Local[thigh].T;
+                Dunk98Vec3 outside = s.Local[thigh + 1].T - s.Local[thigh].T;
                 // In side view, the sign of hip-to-foot × hip-to-knee tells which side of the
                 // leg's line the knee is on. A negative value past the 2 mm margin is a backward
                 // knee, and 180° of KneeOut turns it over. The margin lets a nearly straight leg

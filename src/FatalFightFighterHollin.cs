@@ -173,8 +173,8 @@ namespace InternetCafeIdle
             // The hand is a plain box in slot 3, so it matches the base colour of the wrap texture
             // on the forearm above it.
             FatalFightShapes.Box(builder.Piece(6),
-                new FatalFightVec3(-0.04f, -body.Fist - 0.005f, -0.022f),
-                new FatalFightVec3(0.042f, 0f, 0.026f), 3, -1, 3);
+                new Dunk98Vec3(-0.04f, -body.Fist - 0.005f, -0.022f),
+                new Dunk98Vec3(0.042f, 0f, 0.026f), 3, -1, 3);
 
             // Right leg: thigh, wrapped shin, foot.
             FatalFightShapes.Loft(builder.Piece(10), 6,
@@ -298,14 +298,14 @@ namespace InternetCafeIdle
             // same length.
             for (int band = 0; band + 1 < ys.Length; band++)
             {
-                FatalFightVec3 centre = new FatalFightVec3(0f, (ys[band] + ys[band + 1]) * 0.5f,
+                Dunk98Vec3 centre = new Dunk98Vec3(0f, (ys[band] + ys[band + 1]) * 0.5f,
                     (zs[band] + zs[band + 1]) * 0.5f);
                 for (int side = 0; side < 8; side++)
                 {
-                    FatalFightVec3 lowA = FatalFightShapes.RingPoint(8, side, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 lowB = FatalFightShapes.RingPoint(8, (side + 1) % 8, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 highB = FatalFightShapes.RingPoint(8, (side + 1) % 8, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
-                    FatalFightVec3 highA = FatalFightShapes.RingPoint(8, side, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 lowA = FatalFightShapes.RingPoint(8, side, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 lowB = FatalFightShapes.RingPoint(8, (side + 1) % 8, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 highB = FatalFightShapes.RingPoint(8, (side + 1) % 8, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 highA = FatalFightShapes.RingPoint(8, side, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
                     // Only bands 0 and 1 on sides 0 to 2 are textured. Band 2 above the shoulder
                     // line is cowl (slot 1), and the other lower faces are plain robe (slot 0).
                     if (band >= 2 || side > 2)
@@ -332,16 +332,16 @@ namespace InternetCafeIdle
         {
             // A thin strip 0.036 deep at the top, narrowing to 0.024 at the bottom. It leans
             // outward from x 0.142 to 0.17 over its length.
-            FatalFightVec3 topBack = new FatalFightVec3(0.142f, 0f, z - 0.018f);
-            FatalFightVec3 topFront = new FatalFightVec3(0.142f, 0f, z + 0.018f);
-            FatalFightVec3 bottomFront = new FatalFightVec3(0.17f, -length, z + 0.012f);
-            FatalFightVec3 bottomBack = new FatalFightVec3(0.17f, -length, z - 0.012f);
+            Dunk98Vec3 topBack = new Dunk98Vec3(0.142f, 0f, z - 0.018f);
+            Dunk98Vec3 topFront = new Dunk98Vec3(0.142f, 0f, z + 0.018f);
+            Dunk98Vec3 bottomFront = new Dunk98Vec3(0.17f, -length, z + 0.012f);
+            Dunk98Vec3 bottomBack = new Dunk98Vec3(0.17f, -length, z - 0.012f);
             int style = 7;
             // The two quads are identical except for the centre point. The centres at x = 0 and x
             // = 1 lie on opposite sides of the strip, so each copy is oriented away from a
             // different side.
-            mesh.AddQuad(topBack, topFront, bottomFront, bottomBack, new FatalFightVec3(0f, -0.1f, z), 4, style);
-            mesh.AddQuad(topBack, topFront, bottomFront, bottomBack, new FatalFightVec3(1f, -0.1f, z), 4, style);
+            mesh.AddQuad(topBack, topFront, bottomFront, bottomBack, new Dunk98Vec3(0f, -0.1f, z), 4, style);
+            mesh.AddQuad(topBack, topFront, bottomFront, bottomBack, new Dunk98Vec3(1f, -0.1f, z), 4, style);
         }
 
         // A loft whose bands from firstWrapBand on carry the wrap texture; the
@@ -353,14 +353,14 @@ namespace InternetCafeIdle
             // Same band layout as ChestLoft: every array needs one entry per ring.
             for (int band = 0; band + 1 < ys.Length; band++)
             {
-                FatalFightVec3 centre = new FatalFightVec3(0f, (ys[band] + ys[band + 1]) * 0.5f,
+                Dunk98Vec3 centre = new Dunk98Vec3(0f, (ys[band] + ys[band + 1]) * 0.5f,
                     (zs[band] + zs[band + 1]) * 0.5f);
                 for (int side = 0; side < sides; side++)
                 {
-                    FatalFightVec3 lowA = FatalFightShapes.RingPoint(sides, side, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 lowB = FatalFightShapes.RingPoint(sides, (side + 1) % sides, ys[band], ws[band], ds[band], zs[band], 0f);
-                    FatalFightVec3 highB = FatalFightShapes.RingPoint(sides, (side + 1) % sides, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
-                    FatalFightVec3 highA = FatalFightShapes.RingPoint(sides, side, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 lowA = FatalFightShapes.RingPoint(sides, side, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 lowB = FatalFightShapes.RingPoint(sides, (side + 1) % sides, ys[band], ws[band], ds[band], zs[band], 0f);
+                    Dunk98Vec3 highB = FatalFightShapes.RingPoint(sides, (side + 1) % sides, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
+                    Dunk98Vec3 highA = FatalFightShapes.RingPoint(sides, side, ys[band + 1], ws[band + 1], ds[band + 1], zs[band + 1], 0f);
                     // Bands above firstWrapBand are plain cloth. A firstWrapBand of 0 wraps
                     // everything, and clothSlot is then unused.
                     if (band < firstWrapBand)
@@ -394,18 +394,18 @@ namespace InternetCafeIdle
             float heel = -body.HeelBack;
             float toe = body.ToeFront;
             float half = body.FootHalfWidth;
-            FatalFightVec3 heelL = new FatalFightVec3(-half, soleY, heel);
-            FatalFightVec3 heelR = new FatalFightVec3(half, soleY, heel);
+            Dunk98Vec3 heelL = new Dunk98Vec3(-half, soleY, heel);
+            Dunk98Vec3 heelR = new Dunk98Vec3(half, soleY, heel);
             // The toe end is 0.8 of the heel width, and 0.7 at its top edge. With FootHalfWidth
             // 0.042 that is 0.084 across the heel and 0.067 across the toe.
-            FatalFightVec3 toeL = new FatalFightVec3(-half * 0.8f, soleY, toe);
-            FatalFightVec3 toeR = new FatalFightVec3(half * 0.8f, soleY, toe);
-            FatalFightVec3 ankleL = new FatalFightVec3(-half * 0.9f, 0.03f, heel + 0.015f);
-            FatalFightVec3 ankleR = new FatalFightVec3(half * 0.9f, 0.03f, heel + 0.015f);
-            FatalFightVec3 toeTopL = new FatalFightVec3(-half * 0.7f, soleY + 0.03f, toe);
-            FatalFightVec3 toeTopR = new FatalFightVec3(half * 0.7f, soleY + 0.03f, toe);
+            Dunk98Vec3 toeL = new Dunk98Vec3(-half * 0.8f, soleY, toe);
+            Dunk98Vec3 toeR = new Dunk98Vec3(half * 0.8f, soleY, toe);
+            Dunk98Vec3 ankleL = new Dunk98Vec3(-half * 0.9f, 0.03f, heel + 0.015f);
+            Dunk98Vec3 ankleR = new Dunk98Vec3(half * 0.9f, 0.03f, heel + 0.015f);
+            Dunk98Vec3 toeTopL = new Dunk98Vec3(-half * 0.7f, soleY + 0.03f, toe);
+            Dunk98Vec3 toeTopR = new Dunk98Vec3(half * 0.7f, soleY + 0.03f, toe);
             // A point inside the box, shared by all six faces.
-            FatalFightVec3 centre = new FatalFightVec3(0f, soleY + 0.04f, 0.05f);
+            Dunk98Vec3 centre = new Dunk98Vec3(0f, soleY + 0.04f, 0.05f);
             int style = 7;
             mesh.AddQuad(heelL, heelR, toeR, toeL, centre, 2, style);
             mesh.AddQuad(ankleL, ankleR, toeTopR, toeTopL, centre, 2, style);
@@ -472,7 +472,7 @@ namespace InternetCafeIdle
         private static void LFoot(ref FatalFightPose p, float x, float y, float z, float outward,
             float pitch = 0f, float knee = 0f)
         {
-            p.LFoot = new FatalFightVec3(x, y, z);
+            p.LFoot = new Dunk98Vec3(x, y, z);
             p.LFootOut = outward;
             p.LFootPitch = pitch;
             p.LKneeOut = knee;
@@ -481,7 +481,7 @@ namespace InternetCafeIdle
         private static void RFoot(ref FatalFightPose p, float x, float y, float z, float outward,
             float pitch = 0f, float knee = 0f)
         {
-            p.RFoot = new FatalFightVec3(x, y, z);
+            p.RFoot = new Dunk98Vec3(x, y, z);
             p.RFootOut = outward;
             p.RFootPitch = pitch;
             p.RKneeOut = knee;
@@ -499,17 +499,17 @@ namespace InternetCafeIdle
             float sign = right ? 1f : -1f;
             // BuildFoot lays the foot along z. The 90-degree yaw swings it onto the x axis before
             // the turn-out is added.
-            FatalFightMat3 yaw = FatalFightMat3.RotY(90f + sign * outward);
-            FatalFightMat3 basis = yaw.Mul(FatalFightMat3.RotX(pitch));
+            Dunk98Mat3 yaw = Dunk98Mat3.RotY(90f + sign * outward);
+            Dunk98Mat3 basis = yaw.Mul(Dunk98Mat3.RotX(pitch));
             // A positive pitch tips the foot about its toe, a negative pitch about its heel, and
             // zero uses no pivot.
             float front = pitch > 0f ? body.ToeFront : (pitch < 0f ? -body.HeelBack : 0f);
-            FatalFightVec3 piv = new FatalFightVec3(0f, -body.AnkleHeight, front);
+            Dunk98Vec3 piv = new Dunk98Vec3(0f, -body.AnkleHeight, front);
             // With pitch 0 this stores (ankleX, ankleY - AnkleHeight, z) less the root, putting
             // the sole AnkleHeight under the given ankle. The root is subtracted, so RootX and
             // RootY must already hold their final values before this call.
-            FatalFightVec3 foot = new FatalFightVec3(ankleX, ankleY, z) + basis.Mul(piv)
-                - yaw.Mul(new FatalFightVec3(0f, 0f, front)) - new FatalFightVec3(p.RootX, p.RootY, 0f);
+            Dunk98Vec3 foot = new Dunk98Vec3(ankleX, ankleY, z) + basis.Mul(piv)
+                - yaw.Mul(new Dunk98Vec3(0f, 0f, front)) - new Dunk98Vec3(p.RootX, p.RootY, 0f);
             if (right) { p.RFoot = foot; p.RFootOut = outward; p.RFootPitch = pitch; p.RKneeOut = knee; }
             else { p.LFoot = foot; p.LFootOut = outward; p.LFootPitch = pitch; p.LKneeOut = knee; }
         }
@@ -536,28 +536,28 @@ namespace InternetCafeIdle
             // The front is the pelvis's z axis as solved. Set the spine and feet before calling
             // this, since the solve depends on them; moving a foot afterwards leaves a stale knee
             // angle.
-            FatalFightVec3 front = straight.Local[0].R.Az;
+            Dunk98Vec3 front = straight.Local[0].R.Az;
             p.RKneeOut = KneeAngle(straight, true, front) + extraRight;
             p.LKneeOut = KneeAngle(straight, false, front) + extraLeft;
         }
 
         // The angle about the hip-to-ankle line that turns the knee toward
         // `front`, in degrees.
-        private static float KneeAngle(FatalFightSkeleton s, bool right, FatalFightVec3 front)
+        private static float KneeAngle(FatalFightSkeleton s, bool right, Dunk98Vec3 front)
         {
             // Hip, knee and ankle are consecutive joints: 10, 11, 12 on the right and 13, 14, 15
             // on the left, matching the leg pieces in BuildModel.
             int hipIndex = right ? 10 : 13;
-            FatalFightVec3 hip = s.Local[hipIndex].T;
-            FatalFightVec3 knee = s.Local[hipIndex + 1].T;
+            Dunk98Vec3 hip = s.Local[hipIndex].T;
+            Dunk98Vec3 knee = s.Local[hipIndex + 1].T;
             // The knee turns about the line from hip to ankle, so that line is the axis both
             // directions are measured around.
-            FatalFightVec3 axis = (s.Local[hipIndex + 2].T - hip).Normalized();
-            FatalFightVec3 toKnee = knee - hip;
+            Dunk98Vec3 axis = (s.Local[hipIndex + 2].T - hip).Normalized();
+            Dunk98Vec3 toKnee = knee - hip;
             // Both the knee direction and the front are projected onto the plane at right angles
             // to the axis. Only their directions around the leg are then compared.
-            FatalFightVec3 kneeDir = (toKnee - axis * FatalFightVec3.Dot(toKnee, axis)).Normalized();
-            FatalFightVec3 frontDir = (front - axis * FatalFightVec3.Dot(front, axis)).Normalized();
+            Dunk98Vec3 kneeDir = (toKnee - axis * Dunk98Vec3.Dot(toKnee, axis)).Normalized();
+            Dunk98Vec3 frontDir = (front - axis * Dunk98Vec3.Dot(front, axis)).Normalized();
             // If the knee lies on the hip-to-ankle line (a straight leg), or the front points
             // along it, a projection collapses and there is no direction to turn toward. The angle
             // is then 0.
@@ -568,8 +568,8 @@ namespace InternetCafeIdle
             // atan2 of the component along the axis and the dot product gives the signed angle
             // from the knee to the front, over the full -180 to 180 range.
             float angle = (float)(Math.Atan2(
-                FatalFightVec3.Dot(FatalFightVec3.Cross(kneeDir, frontDir), axis),
-                FatalFightVec3.Dot(kneeDir, frontDir)) * 180.0 / Math.PI);
+                Dunk98Vec3.Dot(Dunk98Vec3.Cross(kneeDir, frontDir), axis),
+                Dunk98Vec3.Dot(kneeDir, frontDir)) * 180.0 / Math.PI);
             // The right side is negated, so a knee-out value turns each knee the same way relative
             // to its own side.
             return -(right ? 1f : -1f) * angle;
@@ -580,7 +580,7 @@ namespace InternetCafeIdle
         {
             // Only x and y are used. Hit and hurt boxes here are flat rectangles in the x-y plane;
             // depth is ignored.
-            FatalFightVec3 fist = Solve(p, body).FistCentre(right);
+            Dunk98Vec3 fist = Solve(p, body).FistCentre(right);
             return FatalFightBox.Around(fist.X, fist.Y, halfWidth, halfHeight);
         }
 
@@ -599,7 +599,7 @@ namespace InternetCafeIdle
 
         private static FatalFightBox KneeBox(FatalFightPose p, FatalFightBody body, bool right, float half = 0.09f)
         {
-            FatalFightVec3 knee = Solve(p, body).Knee(right);
+            Dunk98Vec3 knee = Solve(p, body).Knee(right);
             return FatalFightBox.Around(knee.X, knee.Y, half, half);
         }
 
@@ -1710,8 +1710,8 @@ namespace InternetCafeIdle
             // The feet are given relative to the pelvis, turned by the same pitch, then raised by
             // pelvisY. No RootX is added because foot positions are relative to the root, and
             // RootX is the pelvis's x.
-            p.LFoot = new FatalFightVec3(lx * cos + ly * sin, pelvisY - lx * sin + ly * cos, p.LFoot.Z);
-            p.RFoot = new FatalFightVec3(rx * cos + ry * sin, pelvisY - rx * sin + ry * cos, p.RFoot.Z);
+            p.LFoot = new Dunk98Vec3(lx * cos + ly * sin, pelvisY - lx * sin + ly * cos, p.LFoot.Z);
+            p.RFoot = new Dunk98Vec3(rx * cos + ry * sin, pelvisY - rx * sin + ry * cos, p.RFoot.Z);
             // Turn-out is cleared so the feet stay in the plane of the tumble. Foot pitch follows
             // the body plus each foot's own tilt.
             p.LFootOut = 0f;
@@ -2020,10 +2020,10 @@ namespace InternetCafeIdle
             // tuck blends the hanging foot position toward a drawn-up one, then tight blends that
             // toward the curled one. AirBase's tuck 0.8 with tight 0 puts the lead foot at (0.18,
             // -0.412) from the pelvis.
-            float leadX = FatalFightUtil.Lerp(FatalFightUtil.Lerp(0.1f, 0.2f, tuck), 0.22f, tight);
-            float leadY = FatalFightUtil.Lerp(FatalFightUtil.Lerp(-0.86f, -0.3f, tuck), -0.16f, tight);
-            float rearX = FatalFightUtil.Lerp(FatalFightUtil.Lerp(-0.12f, -0.24f, tuck), 0.15f, tight);
-            float rearY = FatalFightUtil.Lerp(FatalFightUtil.Lerp(-0.82f, -0.42f, tuck), -0.2f, tight);
+            float leadX = Dunk98Util.Lerp(Dunk98Util.Lerp(0.1f, 0.2f, tuck), 0.22f, tight);
+            float leadY = Dunk98Util.Lerp(Dunk98Util.Lerp(-0.86f, -0.3f, tuck), -0.16f, tight);
+            float rearX = Dunk98Util.Lerp(Dunk98Util.Lerp(-0.12f, -0.24f, tuck), 0.15f, tight);
+            float rearY = Dunk98Util.Lerp(Dunk98Util.Lerp(-0.82f, -0.42f, tuck), -0.2f, tight);
             // Any tight above zero swaps in these arm values outright, rather than blending toward
             // them.
             if (tight > 0f)
@@ -2048,7 +2048,7 @@ namespace InternetCafeIdle
             {
                 FatalFightMesh mesh = model.Pieces[piece];
                 if (mesh == null) continue;
-                FatalFightXform xform = skeleton.Local[piece];
+                Dunk98Xform xform = skeleton.Local[piece];
                 for (int v = 0; v < mesh.VertCount; v++)
                 {
                     // Every vertex is placed by its piece's joint transform, so the result follows

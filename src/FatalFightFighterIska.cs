@@ -1,8 +1,8 @@
 using System;
-using FV = InternetCafeIdle.FatalFightVec3;
-using FM = InternetCafeIdle.FatalFightMat3;
+using FV = InternetCafeIdle.Dunk98Vec3;
+using FM = InternetCafeIdle.Dunk98Mat3;
 using Clr = UnityEngine.Color32;
-using static InternetCafeIdle.FatalFightUtil;
+using static InternetCafeIdle.Dunk98Util;
 using static InternetCafeIdle.FatalFightPalette;
 
 namespace InternetCafeIdle
@@ -1753,7 +1753,7 @@ namespace InternetCafeIdle
         private static void Decompose(FM m, out float yaw, out float pitch, out float roll)
         {
             // The clamp keeps rounding from pushing Asin's argument past ±1.
-            double asinPitch = Math.Asin(FatalFightUtil.Clamp(-m.Az.Y, -1f, 1f));
+            double asinPitch = Math.Asin(Dunk98SimMath.Clamp(-m.Az.Y, -1f, 1f));
             // Near ±90 degrees of pitch, yaw and roll cannot be separated. In that case roll is
             // set to 0 and the whole turn goes into yaw.
             if (Math.Cos(asinPitch) > 0.0001)
@@ -1834,7 +1834,7 @@ namespace InternetCafeIdle
                 var ankle = skeleton.Local[kneeBone + 1].T;
                 // Pitch comes from the shin's slope. A shin hanging straight down gives 90, and a
                 // level shin gives 0.
-                float pitch = -(float)(Math.Asin(FatalFightUtil.Clamp((ankle - knee).Normalized().Y, -1f, 1f)) * 180d / Math.PI);
+                float pitch = -(float)(Math.Asin(Dunk98SimMath.Clamp((ankle - knee).Normalized().Y, -1f, 1f)) * 180d / Math.PI);
                 SetFoot(ref p, body, right, ankle, right ? p.RFootOut : p.LFootOut, pitch);
             }
             return p;
@@ -1877,8 +1877,8 @@ namespace InternetCafeIdle
                 float stepElbow = (-ey * dxFwd + ex * dyFwd) / det;
                 // Each step is limited to ±20 degrees. The elbow is held within 0 to 150, while
                 // shoulder-forward is not clamped.
-                fwd += FatalFightUtil.Clamp(stepFwd, -20f, 20f);
-                elbow = FatalFightUtil.Clamp(elbow + FatalFightUtil.Clamp(stepElbow, -20f, 20f), 0f, 150f);
+                fwd += Dunk98SimMath.Clamp(stepFwd, -20f, 20f);
+                elbow = Dunk98SimMath.Clamp(elbow + Dunk98SimMath.Clamp(stepElbow, -20f, 20f), 0f, 150f);
             }
             SetArm(ref p, right, fwd, elbow);
             return p;

@@ -108,8 +108,8 @@ namespace InternetCafeIdle
 
             // Simplified mitt.
             FatalFightShapes.Box(builder.Piece(6),
-                new FatalFightVec3(-0.045f, -body.Fist - 0.01f, -0.040f),
-                new FatalFightVec3(0.045f, 0.005f, 0.055f),
+                new Dunk98Vec3(-0.045f, -body.Fist - 0.01f, -0.040f),
+                new Dunk98Vec3(0.045f, 0.005f, 0.055f),
                 Mitt);
 
             // Thigh.
@@ -168,15 +168,15 @@ namespace InternetCafeIdle
             float toe = body.ToeFront;
             float half = body.FootHalfWidth;
 
-            FatalFightVec3 hl = new FatalFightVec3(-half, rest, heel);
-            FatalFightVec3 hr = new FatalFightVec3(half, rest, heel);
-            FatalFightVec3 tl = new FatalFightVec3(-half * 0.85f, rest, toe);
-            FatalFightVec3 tr = new FatalFightVec3(half * 0.85f, rest, toe);
-            FatalFightVec3 hlU = new FatalFightVec3(-half * 0.9f, 0.035f, heel + 0.010f);
-            FatalFightVec3 hrU = new FatalFightVec3(half * 0.9f, 0.035f, heel + 0.010f);
-            FatalFightVec3 tlU = new FatalFightVec3(-half * 0.75f, rest + 0.035f, toe);
-            FatalFightVec3 trU = new FatalFightVec3(half * 0.75f, rest + 0.035f, toe);
-            FatalFightVec3 ball = new FatalFightVec3(0f, rest + 0.040f, 0.050f);
+            Dunk98Vec3 hl = new Dunk98Vec3(-half, rest, heel);
+            Dunk98Vec3 hr = new Dunk98Vec3(half, rest, heel);
+            Dunk98Vec3 tl = new Dunk98Vec3(-half * 0.85f, rest, toe);
+            Dunk98Vec3 tr = new Dunk98Vec3(half * 0.85f, rest, toe);
+            Dunk98Vec3 hlU = new Dunk98Vec3(-half * 0.9f, 0.035f, heel + 0.010f);
+            Dunk98Vec3 hrU = new Dunk98Vec3(half * 0.9f, 0.035f, heel + 0.010f);
+            Dunk98Vec3 tlU = new Dunk98Vec3(-half * 0.75f, rest + 0.035f, toe);
+            Dunk98Vec3 trU = new Dunk98Vec3(half * 0.75f, rest + 0.035f, toe);
+            Dunk98Vec3 ball = new Dunk98Vec3(0f, rest + 0.040f, 0.050f);
 
             int flags = 7;
             mesh.AddQuad(hl, hr, tr, tl, ball, Foot, flags);     // sole
@@ -214,9 +214,9 @@ namespace InternetCafeIdle
 
             // The left foot is placed ahead (+0.06) and the right foot behind (−0.11), so the left
             // is the lead side.
-            p.LFoot = new FatalFightVec3(0.25f, 0f, 0.06f);
+            p.LFoot = new Dunk98Vec3(0.25f, 0f, 0.06f);
             p.LFootOut = 12f;
-            p.RFoot = new FatalFightVec3(-0.24f, 0f, -0.11f);
+            p.RFoot = new Dunk98Vec3(-0.24f, 0f, -0.11f);
             p.RFootOut = 48f;
             p.RKneeOut = 8f;
             return p;
@@ -312,7 +312,7 @@ namespace InternetCafeIdle
             // angles or the body proportions moves it too. Only the fist's X and Y are used, so
             // its depth is dropped.
             scratch.Solve(impact, body, 0f, 0f, 1);
-            FatalFightVec3 fist = scratch.FistCentre(false);
+            Dunk98Vec3 fist = scratch.FistCentre(false);
 
             // The hit box is attached at the impact key on frame 2, and the Active event also
             // fires on frame 2. If the impact key moves, move the Active event with it. Recover at

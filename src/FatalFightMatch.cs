@@ -422,9 +422,9 @@ namespace InternetCafeIdle
 
             var phase = sim.Phase;
             if (prevPhase == FatalFightRoundPhase.Intro
-                && phase == FatalFightRoundPhase.Playing)
+                && phase == FatalFightRoundPhase.Fight)
                 Add(FatalFightSound.RoundBell, -1, frame);
-            if (prevPhase == FatalFightRoundPhase.Playing
+            if (prevPhase == FatalFightRoundPhase.Fight
                 && phase == FatalFightRoundPhase.RoundEnd
                 && sim.RoundEnd == FatalFightRoundEnd.KnockOut)
                 Add(FatalFightSound.KoGong, -1, frame);
@@ -432,8 +432,8 @@ namespace InternetCafeIdle
             var seconds = Seconds(sim);
             // A tick plays only while both frames are Playing and the shown second changes into
             // 5..1. For example, timer 301 to 300 goes from 6 to 5 and ticks.
-            if (phase == FatalFightRoundPhase.Playing
-                && prevPhase == FatalFightRoundPhase.Playing
+            if (phase == FatalFightRoundPhase.Fight
+                && prevPhase == FatalFightRoundPhase.Fight
                 && seconds != prevSeconds
                 && seconds >= 1 && seconds <= TickSeconds)
                 Add(FatalFightSound.TimerTick, -1, frame);
@@ -662,14 +662,14 @@ namespace InternetCafeIdle
             skeleton.Solve(pose, def.Body, 0f, 0f, +1);
             // A point inside the head (bone 3); the camera is aimed so the head top sits the
             // margin below the picture's top edge.
-            var head = skeleton.Bones[3].Apply(new FatalFightVec3(0f, def.Body.HeadHeight * 0.55f, 0f));
+            var head = skeleton.Bones[3].Apply(new Dunk98Vec3(0f, def.Body.HeadHeight * 0.55f, 0f));
             // Adding 0.55 head heights again reaches the head top. The target is then lowered by
             // half the picture less the margin, in metres. For the small size that is (32 - 7) /
             // 88, about 0.28 m.
             var targetY = head.Y + def.Body.HeadHeight * 0.55f - (h * 0.5f - margin) / ppm;
-            var cameraTarget = new FatalFightVec3(head.X, targetY, head.Z);
+            var cameraTarget = new Dunk98Vec3(head.X, targetY, head.Z);
             var yaw = CameraYawDegrees * Math.PI / 180.0;
-            var camera = new FatalFightVec3(cameraTarget.X + CameraDistance * (float)Math.Sin(yaw),
+            var camera = new Dunk98Vec3(cameraTarget.X + CameraDistance * (float)Math.Sin(yaw),
                 cameraTarget.Y + CameraDistance * CameraRise,
                 cameraTarget.Z - CameraDistance * (float)Math.Cos(yaw));
             // The vertical field of view covers 240 pixels at this scale at the target distance.

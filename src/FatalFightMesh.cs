@@ -9,18 +9,18 @@ namespace InternetCafeIdle
     /// </summary>
     public sealed class FatalFightMesh
     {
-        public FatalFightVec3[] Verts = new FatalFightVec3[32];
+        public Dunk98Vec3[] Verts = new Dunk98Vec3[32];
         public int[]            Indices = new int[96];
         public int[]            Slots = new int[32];
         public int[]            TextureSlots = new int[32];
         public float[]          Uvs = new float[192];     // u,v for the three corners of each triangle
         public int[]            Flags = new int[32];
         /// <summary>Per-triangle normal in model space, computed when the triangle is added.</summary>
-        public FatalFightVec3[] Normals = new FatalFightVec3[32];
+        public Dunk98Vec3[] Normals = new Dunk98Vec3[32];
         public int VertCount;
         public int TriCount;
 
-        public int AddVert(FatalFightVec3 v)
+        public int AddVert(Dunk98Vec3 v)
         {
             // Doubling only works because the array starts at 32 and is never empty.
             if (VertCount == Verts.Length) Array.Resize(ref Verts, Verts.Length * 2);
@@ -65,7 +65,7 @@ namespace InternetCafeIdle
             // The normal is taken from the vertices as they are now, so all three corners must be
             // added first. Scale needs no update: scaling both edges by s scales their cross
             // product by s*s, which leaves the direction unchanged for any non-zero s.
-            Normals[t] = FatalFightVec3.Cross(Verts[b] - Verts[a], Verts[c] - Verts[a]).Normalized();
+            Normals[t] = Dunk98Vec3.Cross(Verts[b] - Verts[a], Verts[c] - Verts[a]).Normalized();
             TriCount++;
             return t;
         }
@@ -77,15 +77,15 @@ namespace InternetCafeIdle
 
         /// <summary>Adds p0,p1,p2 as a triangle, with two corners swapped if needed so its normal
         /// points away from the inside point.</summary>
-        public void AddTriFacing(FatalFightVec3 p0, FatalFightVec3 p1, FatalFightVec3 p2,
-                                 FatalFightVec3 inside, int slot, int flags)
+        public void AddTriFacing(Dunk98Vec3 p0, Dunk98Vec3 p1, Dunk98Vec3 p2,
+                                 Dunk98Vec3 inside, int slot, int flags)
         {
-            FatalFightVec3 n = FatalFightVec3.Cross(p1 - p0, p2 - p0);
-            FatalFightVec3 centre = (p0 + p1 + p2) * (1f / 3f);
+            Dunk98Vec3 n = Dunk98Vec3.Cross(p1 - p0, p2 - p0);
+            Dunk98Vec3 centre = (p0 + p1 + p2) * (1f / 3f);
             int i0 = AddVert(p0), i1 = AddVert(p1), i2 = AddVert(p2);
             // A zero dot, with inside lying in the triangle's plane, keeps the given order. Every
             // face adds its own corners rather than sharing vertices.
-            if (FatalFightVec3.Dot(n, centre - inside) >= 0f)
+            if (Dunk98Vec3.Dot(n, centre - inside) >= 0f)
                 AddTri(i0, i1, i2, slot, flags);
             else
                 AddTri(i0, i2, i1, slot, flags);
@@ -93,8 +93,8 @@ namespace InternetCafeIdle
 
         /// <summary>Adds p0,p1,p2,p3 as a quad split into two triangles, reversed together if needed so the
         /// face's normal points away from the inside point.</summary>
-        public void AddQuad(FatalFightVec3 p0, FatalFightVec3 p1, FatalFightVec3 p2, FatalFightVec3 p3,
-                            FatalFightVec3 inside, int slot, int flags)
+        public void AddQuad(Dunk98Vec3 p0, Dunk98Vec3 p1, Dunk98Vec3 p2, Dunk98Vec3 p3,
+                            Dunk98Vec3 inside, int slot, int flags)
         {
             AddQuadTex(p0, p1, p2, p3, inside, slot, -1, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, flags);
         }
@@ -102,19 +102,19 @@ namespace InternetCafeIdle
         /// <summary>Textured quad: UVs are in corner order p0..p3 and stay with their corners when the
         /// winding is reversed.</summary>
         public void AddQuadTex(
-            FatalFightVec3 p0, FatalFightVec3 p1, FatalFightVec3 p2, FatalFightVec3 p3,
-            FatalFightVec3 inside, int slot, int textureSlot,
+            Dunk98Vec3 p0, Dunk98Vec3 p1, Dunk98Vec3 p2, Dunk98Vec3 p3,
+            Dunk98Vec3 inside, int slot, int textureSlot,
             float u0, float v0, float u1, float v1, float u2, float v2, float u3, float v3,
             int flags)
         {
-            FatalFightVec3 n = FatalFightVec3.Cross(p1 - p0, p2 - p0);
+            Dunk98Vec3 n = Dunk98Vec3.Cross(p1 - p0, p2 - p0);
             // This falls back to the p0-p2-p3 half so the facing test still has a normal. The
             // threshold applies to the unnormalised cross product.
-            if (n.Length() < 1e-9f) n = FatalFightVec3.Cross(p2 - p0, p3 - p0); // p0-p1-p2 came out collinear
-            FatalFightVec3 centre = (p0 + p1 + p2 + p3) * 0.25f;
+            if (n.Length() < 1e-9f) n = Dunk98Vec3.Cross(p2 - p0, p3 - p0); // p0-p1-p2 came out collinear
+            Dunk98Vec3 centre = (p0 + p1 + p2 + p3) * 0.25f;
             // This is decided once for the whole quad, so both halves reverse together. A zero dot
             // keeps the given order.
-            bool flip = FatalFightVec3.Dot(n, centre - inside) < 0f;
+            bool flip = Dunk98Vec3.Dot(n, centre - inside) < 0f;
             int i0 = AddVert(p0), i1 = AddVert(p1), i2 = AddVert(p2), i3 = AddVert(p3);
             if (!flip)
             {
@@ -138,40 +138,40 @@ namespace InternetCafeIdle
         /// normal rotated by the transform; two-sided triangles (flag 32) take full light, and
         /// triangles flagged for culling (flag 4) are skipped when they face away from the camera.
         /// </summary>
-        public static void Draw(FatalFightRaster raster, FatalFightMesh mesh, FatalFightXform objectToWorld,
+        public static void Draw(FatalFightRaster raster, FatalFightMesh mesh, Dunk98Xform objectToWorld,
                                 Color32[] palette, FatalFightTexture[] textures)
         {
             // One static buffer serves every mesh and is overwritten on each call. It at least
             // doubles when it grows, so repeated small overruns don't reallocate every time.
             if (viewScratch.Length < mesh.VertCount)
-                viewScratch = new FatalFightVec3[Math.Max(mesh.VertCount, viewScratch.Length * 2)];
+                viewScratch = new Dunk98Vec3[Math.Max(mesh.VertCount, viewScratch.Length * 2)];
 
             raster.SetObjectTransform(objectToWorld);
 
-            FatalFightVec3[] view = viewScratch;
+            Dunk98Vec3[] view = viewScratch;
             for (int i = 0; i < mesh.VertCount; i++)
                 view[i] = raster.ObjectToView(mesh.Verts[i]);
 
-            FatalFightMat3 objectToWorldR = objectToWorld.R;
-            FatalFightMat3 camAxes = raster.CameraAxes;
+            Dunk98Mat3 objectToWorldR = objectToWorld.R;
+            Dunk98Mat3 camAxes = raster.CameraAxes;
             for (int t = 0; t < mesh.TriCount; t++)
             {
                 int flags = mesh.Flags[t];
                 int ia = mesh.Indices[t * 3], ib = mesh.Indices[t * 3 + 1], ic = mesh.Indices[t * 3 + 2];
 
-                FatalFightVec3 normal = objectToWorldR.Mul(mesh.Normals[t]);
+                Dunk98Vec3 normal = objectToWorldR.Mul(mesh.Normals[t]);
                 if ((flags & 4) != 0)
                 {
                     // The normal is brought into view space to be compared with corner a's view
                     // position. A non-negative dot drops the triangle, so edge-on triangles are
                     // dropped too.
-                    if (FatalFightVec3.Dot(camAxes.MulT(normal), view[ia]) >= 0f) continue;
+                    if (Dunk98Vec3.Dot(camAxes.MulT(normal), view[ia]) >= 0f) continue;
                 }
 
                 // In Shade's 8.8 fixed point, 256 is full brightness. A two-sided face may be seen
                 // from either side, so its normal is not used for light.
                 int shade = (flags & 32) != 0 ? 256
-                                              : FatalFightLight.ShadeFor(normal);
+                                              : Dunk98Light.ShadeFor(normal);
                 int texSlot = mesh.TextureSlots[t];
                 FatalFightTexture tex = texSlot >= 0 && textures != null ? textures[texSlot] : null;
                 int u = t * 6;  // uv pairs are stored per triangle corner
@@ -181,6 +181,6 @@ namespace InternetCafeIdle
             }
         }
 
-        private static FatalFightVec3[] viewScratch = new FatalFightVec3[256];
+        private static Dunk98Vec3[] viewScratch = new Dunk98Vec3[256];
     }
 }

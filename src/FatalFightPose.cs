@@ -17,10 +17,10 @@ namespace InternetCafeIdle
         public float RArmFwd, RArmOut, RArmTwist, RElbow, RWrist;
         public float LArmFwd, LArmOut, LArmTwist, LElbow, LWrist;
 
-        public FatalFightVec3 RFoot;
+        public Dunk98Vec3 RFoot;
         public float RFootOut, RFootPitch, RKneeOut;
 
-        public FatalFightVec3 LFoot;
+        public Dunk98Vec3 LFoot;
         public float LFootOut, LFootPitch, LKneeOut;
 
         /// <summary>Standing neutral pose for this body: hips just below standing hip height and
@@ -34,8 +34,8 @@ namespace InternetCafeIdle
                 PelvisY = body.StandingHipHeight - 0.01f,
                 RArmOut = 8f, LArmOut = 8f,
                 RElbow = 10f, LElbow = 10f,
-                RFoot = new FatalFightVec3(0f, 0f, -body.HipHalfWidth),
-                LFoot = new FatalFightVec3(0f, 0f, body.HipHalfWidth),
+                RFoot = new Dunk98Vec3(0f, 0f, -body.HipHalfWidth),
+                LFoot = new Dunk98Vec3(0f, 0f, body.HipHalfWidth),
             };
         }
 
@@ -74,11 +74,11 @@ namespace InternetCafeIdle
                 LArmTwist = a.LArmTwist + (b.LArmTwist - a.LArmTwist) * t,
                 LElbow = a.LElbow + (b.LElbow - a.LElbow) * t,
                 LWrist = a.LWrist + (b.LWrist - a.LWrist) * t,
-                RFoot = FatalFightVec3.Lerp(a.RFoot, b.RFoot, t),
+                RFoot = Dunk98Vec3.Lerp(a.RFoot, b.RFoot, t),
                 RFootOut = a.RFootOut + (b.RFootOut - a.RFootOut) * t,
                 RFootPitch = a.RFootPitch + (b.RFootPitch - a.RFootPitch) * t,
                 RKneeOut = a.RKneeOut + (b.RKneeOut - a.RKneeOut) * t,
-                LFoot = FatalFightVec3.Lerp(a.LFoot, b.LFoot, t),
+                LFoot = Dunk98Vec3.Lerp(a.LFoot, b.LFoot, t),
                 LFootOut = a.LFootOut + (b.LFootOut - a.LFootOut) * t,
                 LFootPitch = a.LFootPitch + (b.LFootPitch - a.LFootPitch) * t,
                 LKneeOut = a.LKneeOut + (b.LKneeOut - a.LKneeOut) * t,

@@ -41,11 +41,11 @@ namespace InternetCafeIdle
         private readonly float CenterX;
         private const float CenterY = 120f;
 
-        private FatalFightVec3 eye;
-        private FatalFightMat3 camera = FatalFightMat3.Identity;   // rows = right, up, forward
+        private Dunk98Vec3 eye;
+        private Dunk98Mat3 camera = Dunk98Mat3.Identity;   // rows = right, up, forward
         private float focal = 200f;
-        private FatalFightMat3 objectToView = FatalFightMat3.Identity;
-        private FatalFightVec3 objectToViewT;
+        private Dunk98Mat3 objectToView = Dunk98Mat3.Identity;
+        private Dunk98Vec3 objectToViewT;
 
         /// <summary>
         /// Ordered-dither thresholds 0..15, indexed ((y &amp; 3) &lt;&lt; 2) | (x &amp; 3). A level
@@ -66,20 +66,20 @@ namespace InternetCafeIdle
             CenterX = width * 0.5f;
         }
 
-        public FatalFightVec3 Eye { get { return eye; } }
-        public FatalFightMat3 CameraAxes { get { return camera; } }
+        public Dunk98Vec3 Eye { get { return eye; } }
+        public Dunk98Mat3 CameraAxes { get { return camera; } }
         public float Focal { get { return focal; } }
 
-        public void SetCamera(FatalFightVec3 cameraEye, FatalFightVec3 target, float verticalFovDegrees)
+        public void SetCamera(Dunk98Vec3 cameraEye, Dunk98Vec3 target, float verticalFovDegrees)
         {
             eye = cameraEye;
             // forward must be non-zero and not parallel to world up, or the cross product for
             // right is zero and the camera basis collapses.
-            FatalFightVec3 forward = (target - cameraEye).Normalized();
-            FatalFightVec3 right = FatalFightVec3.Cross(FatalFightVec3.Up, forward).Normalized();
+            Dunk98Vec3 forward = (target - cameraEye).Normalized();
+            Dunk98Vec3 right = Dunk98Vec3.Cross(Dunk98Vec3.Up, forward).Normalized();
             // forward and right are unit length and perpendicular, so up needs no normalising.
-            FatalFightVec3 up = FatalFightVec3.Cross(forward, right);
-            camera = new FatalFightMat3(right, up, forward);
+            Dunk98Vec3 up = Dunk98Vec3.Cross(forward, right);
+            camera = new Dunk98Mat3(right, up, forward);
             // Pixels per view unit at depth 1, chosen so the 120 px half-height spans half the
             // FOV. For 60 degrees: 120 / tan(30°) ≈ 207.8.
             focal = CenterY / (float)(Math.Tan(verticalFovDegrees * 0.5 * Math.PI / 180.0));
@@ -98,14 +98,14 @@ namespace InternetCafeIdle
             TrianglesDrawn = 0;
         }
 
-        public FatalFightVec3 WorldToView(FatalFightVec3 p)
+        public Dunk98Vec3 WorldToView(Dunk98Vec3 p)
         {
             return camera.MulT(p - eye);
         }
 
-        public bool Project(FatalFightVec3 world, out float sx, out float sy)
+        public bool Project(Dunk98Vec3 world, out float sx, out float sy)
         {
-            FatalFightVec3 v = WorldToView(world);
+            Dunk98Vec3 v = WorldToView(world);
             // Points behind the near plane have no screen position; callers must check the result,
             // not use the zeroed outputs.
             if (v.Z < Near)
@@ -119,25 +119,25 @@ namespace InternetCafeIdle
             return true;
         }
 
-        public void SetObjectTransform(FatalFightXform objectToWorld)
+        public void SetObjectTransform(Dunk98Xform objectToWorld)
         {
             // Bakes the current camera into the object transform, so ObjectToView costs one
             // multiply and one add. Call it after SetCamera; a later camera change leaves this
             // result stale.
-            objectToView = new FatalFightMat3(
+            objectToView = new Dunk98Mat3(
                 camera.MulT(objectToWorld.R.Ax),
                 camera.MulT(objectToWorld.R.Ay),
                 camera.MulT(objectToWorld.R.Az));
             objectToViewT = camera.MulT(objectToWorld.T - eye);
         }
 
-        public FatalFightVec3 ObjectToView(FatalFightVec3 local)
+        public Dunk98Vec3 ObjectToView(Dunk98Vec3 local)
         {
             return objectToView.Mul(local) + objectToViewT;
         }
 
         // === Clipping + rasterisation =========================================
-        public void TriangleWorld(FatalFightVec3 a, FatalFightVec3 b, FatalFightVec3 c,
+        public void TriangleWorld(Dunk98Vec3 a, Dunk98Vec3 b, Dunk98Vec3 c,
                                   float ua, float va, float ub, float vb, float uc, float vc,
                                   FatalFightTexture texture, Color32 color, int shade, int flags)
         {
@@ -145,7 +145,7 @@ namespace InternetCafeIdle
                          ua, va, ub, vb, uc, vc, texture, color, shade, flags);
         }
 
-        public void TriangleView(FatalFightVec3 a, FatalFightVec3 b, FatalFightVec3 c,
+        public void TriangleView(Dunk98Vec3 a, Dunk98Vec3 b, Dunk98Vec3 c,
                                  float ua, float va, float ub, float vb, float uc, float vc,
                                  FatalFightTexture texture, Color32 color, int shade, int flags)
         {
@@ -184,8 +184,8 @@ namespace InternetCafeIdle
         private readonly float[] clipX = new float[8], clipY = new float[8], clipZ = new float[8];
         private readonly float[] clipU = new float[8], clipV = new float[8];
 
-        private void ClipEdge(FatalFightVec3 p, float pu, float pv, bool pIn,
-                              FatalFightVec3 q, float qu, float qv, bool qIn, ref int count)
+        private void ClipEdge(Dunk98Vec3 p, float pu, float pv, bool pIn,
+                              Dunk98Vec3 q, float qu, float qv, bool qIn, ref int count)
         {
             if (pIn)
             {

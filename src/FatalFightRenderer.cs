@@ -68,7 +68,7 @@ namespace InternetCafeIdle
 
         private readonly FatalFightBox[] boxScratch = new FatalFightBox[6];
         // Scratch ring for the shadow ellipse.
-        private readonly FatalFightVec3[] shadowRing = new FatalFightVec3[8];
+        private readonly Dunk98Vec3[] shadowRing = new Dunk98Vec3[8];
 
         public FatalFightRenderer(int width = FatalFightRaster.DefaultWidth)
         {
@@ -170,7 +170,7 @@ namespace InternetCafeIdle
                 {
                     continue;
                 }
-                FatalFightXform b = skeleton.Bones[i];
+                Dunk98Xform b = skeleton.Bones[i];
                 for (int v = 0; v < m.VertCount; v++)
                 {
                     float x = b.Apply(m.Verts[v]).X;
@@ -184,12 +184,12 @@ namespace InternetCafeIdle
         // fighter rises above standing height.
         private void DrawShadow(FatalFightRaster r, FatalFightSkeleton s, Color32 color)
         {
-            FatalFightXform hips = s.Bones[0];
+            Dunk98Xform hips = s.Bones[0];
             // Measured from the pose's hip height above standing height.
             float height = Math.Max(0f, s.RootY + s.Local[0].T.Y - s.Body.StandingHipHeight);
             // Height 0 gives full size and 1.6 or more gives 0.55; e.g. 0.8 gives 0.775, so a =
             // 0.3255 and b = 0.1705.
-            float scale = 1f - 0.45f * FatalFightUtil.Clamp01(height / 1.6f);
+            float scale = 1f - 0.45f * Dunk98Util.Clamp01(height / 1.6f);
             float a = 0.42f * scale;
             float b = 0.22f * scale;
             float centerX = hips.T.X;
@@ -199,7 +199,7 @@ namespace InternetCafeIdle
                 // so it can pass the strictly-nearer depth test there; z is centred on 0, not on
                 // the hips.
                 double angle = (i + 0.5) * Math.PI / 4.0;
-                shadowRing[i] = new FatalFightVec3(
+                shadowRing[i] = new Dunk98Vec3(
                     centerX + a * (float)Math.Cos(angle),
                     0.004f,
                     b * (float)Math.Sin(angle));
@@ -238,7 +238,7 @@ namespace InternetCafeIdle
                 }
             }
             float sx, sy;
-            if (r.Project(new FatalFightVec3(f.X, f.Y, 0f), out sx, out sy))
+            if (r.Project(new Dunk98Vec3(f.X, f.Y, 0f), out sx, out sy))
             {
                 int cx = (int)Math.Floor(sx), cy = (int)Math.Floor(sy);
                 r.HLine(cx - 3, cy, 7, RootColor);
@@ -251,8 +251,8 @@ namespace InternetCafeIdle
             float ax, ay, bx, by;
             // Corners (X0, Y1) and (X1, Y0) on the z = 0 plane give the screen top-left and
             // bottom-right; if either is behind the near plane nothing is drawn.
-            if (!r.Project(new FatalFightVec3(world.X0, world.Y1, 0f), out ax, out ay)
-                || !r.Project(new FatalFightVec3(world.X1, world.Y0, 0f), out bx, out by))
+            if (!r.Project(new Dunk98Vec3(world.X0, world.Y1, 0f), out ax, out ay)
+                || !r.Project(new Dunk98Vec3(world.X1, world.Y0, 0f), out bx, out by))
             {
                 return;
             }

@@ -226,7 +226,7 @@ namespace InternetCafeIdle
             int testTop = 56;
             // If the point does not project, the logo keeps its top at row 56; otherwise it sits 3
             // rows below the point.
-            if (Raster.Project(new FatalFightVec3(0f, 2.72f, 10.6f), out bx, out by))
+            if (Raster.Project(new Dunk98Vec3(0f, 2.72f, 10.6f), out bx, out by))
             {
                 testTop = (int)System.Math.Floor(by) + 3;
             }
@@ -586,7 +586,7 @@ namespace InternetCafeIdle
                 {
                     FatalFightMesh mesh = view.Model.Pieces[p];
                     if (mesh == null) continue;
-                    FatalFightXform bone = skeleton.Bones[p];
+                    Dunk98Xform bone = skeleton.Bones[p];
                     for (int v = 0; v < mesh.VertCount; v++)
                     {
                         float sx, sy;
@@ -702,8 +702,8 @@ namespace InternetCafeIdle
         public static void JoltOffset(int framesLeft, FatalFightHitStrength strength, out int dx, out int dy)
         {
             dx = dy = 0;
-            // Strengths below Ordinary do not shake.
-            if (framesLeft <= 0 || strength < FatalFightHitStrength.Ordinary) return;
+            // Strengths below Heavy do not shake.
+            if (framesLeft <= 0 || strength < FatalFightHitStrength.Heavy) return;
             int strongest = strength == FatalFightHitStrength.Special ? 12 : 9;
             // The shake is 2 pixels while framesLeft is over half the strongest: ordinary from 5
             // frames left, special from 7. For example, ordinary with 6 left gives dx 2, dy -1;

@@ -21,15 +21,15 @@ namespace InternetCafeIdle
                 float xb = xs != null ? xs[i + 1] : 0f;
                 // Midpoint between the two rings of this segment, passed to AddQuad as the
                 // reference centre.
-                FatalFightVec3 center = new FatalFightVec3(
+                Dunk98Vec3 center = new Dunk98Vec3(
                     (xa + xb) * 0.5f, (ys[i] + ys[i + 1]) * 0.5f, (zs[i] + zs[i + 1]) * 0.5f);
                 for (int n = 0; n < sides; n++)
                 {
-                    FatalFightVec3 a0 = RingPoint(sides, n, ys[i], ws[i], ds[i], zs[i], xa);
+                    Dunk98Vec3 a0 = RingPoint(sides, n, ys[i], ws[i], ds[i], zs[i], xa);
                     // (n + 1) % sides closes the ring by joining the last point back to the first.
-                    FatalFightVec3 b0 = RingPoint(sides, (n + 1) % sides, ys[i], ws[i], ds[i], zs[i], xa);
-                    FatalFightVec3 b1 = RingPoint(sides, (n + 1) % sides, ys[i + 1], ws[i + 1], ds[i + 1], zs[i + 1], xb);
-                    FatalFightVec3 a1 = RingPoint(sides, n, ys[i + 1], ws[i + 1], ds[i + 1], zs[i + 1], xb);
+                    Dunk98Vec3 b0 = RingPoint(sides, (n + 1) % sides, ys[i], ws[i], ds[i], zs[i], xa);
+                    Dunk98Vec3 b1 = RingPoint(sides, (n + 1) % sides, ys[i + 1], ws[i + 1], ds[i + 1], zs[i + 1], xb);
+                    Dunk98Vec3 a1 = RingPoint(sides, n, ys[i + 1], ws[i + 1], ds[i + 1], zs[i + 1], xb);
                     mesh.AddQuad(a0, b0, b1, a1, center, slot(i, n), flags);
                 }
             }
@@ -60,19 +60,19 @@ namespace InternetCafeIdle
         private static void Cap(FatalFightMesh mesh, int sides, float y, float w, float d, float z,
                                 float x, float insideY, int slot)
         {
-            FatalFightVec3 center = new FatalFightVec3(x, insideY, z);
-            FatalFightVec3 v0 = RingPoint(sides, 0, y, w, d, z, x);
+            Dunk98Vec3 center = new Dunk98Vec3(x, insideY, z);
+            Dunk98Vec3 v0 = RingPoint(sides, 0, y, w, d, z, x);
             // Fan from ring point 0: sides - 2 triangles.
             for (int n = 1; n + 1 < sides; n++)
             {
-                FatalFightVec3 v1 = RingPoint(sides, n, y, w, d, z, x);
-                FatalFightVec3 v2 = RingPoint(sides, n + 1, y, w, d, z, x);
+                Dunk98Vec3 v1 = RingPoint(sides, n, y, w, d, z, x);
+                Dunk98Vec3 v2 = RingPoint(sides, n + 1, y, w, d, z, x);
                 mesh.AddTriFacing(v0, v1, v2, center, slot, FatalFightRaster.Opaque);
             }
         }
 
         // Ring vertex of an octagon, hexagon or square cross-section.
-        public static FatalFightVec3 RingPoint(int sides, int index, float y, float w, float d, float z, float x)
+        public static Dunk98Vec3 RingPoint(int sides, int index, float y, float w, float d, float z, float x)
         {
             // Points run from +x through +z to -x and back through -z. w is the half-width, d the
             // half-depth, x and z offset the ring and y is its height.
@@ -80,59 +80,59 @@ namespace InternetCafeIdle
             {
                 switch (index)
                 {
-                    case 0: return new FatalFightVec3(x + w, y, 0.42f * d + z);
-                    case 1: return new FatalFightVec3(x + 0.5f * w, y, d + z);
-                    case 2: return new FatalFightVec3(x - 0.5f * w, y, d + z);
-                    case 3: return new FatalFightVec3(x - w, y, 0.42f * d + z);
-                    case 4: return new FatalFightVec3(x - w, y, -0.42f * d + z);
-                    case 5: return new FatalFightVec3(x - 0.5f * w, y, -d + z);
-                    case 6: return new FatalFightVec3(x + 0.5f * w, y, -d + z);
-                    default: return new FatalFightVec3(x + w, y, -0.42f * d + z);
+                    case 0: return new Dunk98Vec3(x + w, y, 0.42f * d + z);
+                    case 1: return new Dunk98Vec3(x + 0.5f * w, y, d + z);
+                    case 2: return new Dunk98Vec3(x - 0.5f * w, y, d + z);
+                    case 3: return new Dunk98Vec3(x - w, y, 0.42f * d + z);
+                    case 4: return new Dunk98Vec3(x - w, y, -0.42f * d + z);
+                    case 5: return new Dunk98Vec3(x - 0.5f * w, y, -d + z);
+                    case 6: return new Dunk98Vec3(x + 0.5f * w, y, -d + z);
+                    default: return new Dunk98Vec3(x + w, y, -0.42f * d + z);
                 }
             }
             if (sides == 6)
             {
                 switch (index)
                 {
-                    case 0: return new FatalFightVec3(x + w, y, 0.5f * d + z);
-                    case 1: return new FatalFightVec3(x, y, d + z);
-                    case 2: return new FatalFightVec3(x - w, y, 0.5f * d + z);
-                    case 3: return new FatalFightVec3(x - w, y, -0.5f * d + z);
-                    case 4: return new FatalFightVec3(x, y, -d + z);
-                    default: return new FatalFightVec3(x + w, y, -0.5f * d + z);
+                    case 0: return new Dunk98Vec3(x + w, y, 0.5f * d + z);
+                    case 1: return new Dunk98Vec3(x, y, d + z);
+                    case 2: return new Dunk98Vec3(x - w, y, 0.5f * d + z);
+                    case 3: return new Dunk98Vec3(x - w, y, -0.5f * d + z);
+                    case 4: return new Dunk98Vec3(x, y, -d + z);
+                    default: return new Dunk98Vec3(x + w, y, -0.5f * d + z);
                 }
             }
             // Any other sides value gets the square, with every index of 3 and above mapping to
             // the last corner.
             switch (index)
             {
-                case 0: return new FatalFightVec3(x + w, y, d + z);
-                case 1: return new FatalFightVec3(x - w, y, d + z);
-                case 2: return new FatalFightVec3(x - w, y, -d + z);
-                default: return new FatalFightVec3(x + w, y, -d + z);
+                case 0: return new Dunk98Vec3(x + w, y, d + z);
+                case 1: return new Dunk98Vec3(x - w, y, d + z);
+                case 2: return new Dunk98Vec3(x - w, y, -d + z);
+                default: return new Dunk98Vec3(x + w, y, -d + z);
             }
         }
 
         // Axis-aligned box between the min and max corners; a negative top or
         // bottom slot leaves that face out.
-        public static void Box(FatalFightMesh mesh, FatalFightVec3 min, FatalFightVec3 max, int slot)
+        public static void Box(FatalFightMesh mesh, Dunk98Vec3 min, Dunk98Vec3 max, int slot)
         {
             Box(mesh, min, max, slot, slot, slot);
         }
 
-        public static void Box(FatalFightMesh mesh, FatalFightVec3 min, FatalFightVec3 max, int sideSlot, int topSlot, int bottomSlot)
+        public static void Box(FatalFightMesh mesh, Dunk98Vec3 min, Dunk98Vec3 max, int sideSlot, int topSlot, int bottomSlot)
         {
             // center goes with each quad as the reference point for that face.
             const int out0 = FatalFightRaster.Opaque;
-            FatalFightVec3 center = (min + max) * 0.5f;
-            FatalFightVec3 p000 = new FatalFightVec3(min.X, min.Y, min.Z);
-            FatalFightVec3 p100 = new FatalFightVec3(max.X, min.Y, min.Z);
-            FatalFightVec3 p010 = new FatalFightVec3(min.X, max.Y, min.Z);
-            FatalFightVec3 p110 = new FatalFightVec3(max.X, max.Y, min.Z);
-            FatalFightVec3 p001 = new FatalFightVec3(min.X, min.Y, max.Z);
-            FatalFightVec3 p101 = new FatalFightVec3(max.X, min.Y, max.Z);
-            FatalFightVec3 p011 = new FatalFightVec3(min.X, max.Y, max.Z);
-            FatalFightVec3 p111 = new FatalFightVec3(max.X, max.Y, max.Z);
+            Dunk98Vec3 center = (min + max) * 0.5f;
+            Dunk98Vec3 p000 = new Dunk98Vec3(min.X, min.Y, min.Z);
+            Dunk98Vec3 p100 = new Dunk98Vec3(max.X, min.Y, min.Z);
+            Dunk98Vec3 p010 = new Dunk98Vec3(min.X, max.Y, min.Z);
+            Dunk98Vec3 p110 = new Dunk98Vec3(max.X, max.Y, min.Z);
+            Dunk98Vec3 p001 = new Dunk98Vec3(min.X, min.Y, max.Z);
+            Dunk98Vec3 p101 = new Dunk98Vec3(max.X, min.Y, max.Z);
+            Dunk98Vec3 p011 = new Dunk98Vec3(min.X, max.Y, max.Z);
+            Dunk98Vec3 p111 = new Dunk98Vec3(max.X, max.Y, max.Z);
             // The four side faces are always added.
             mesh.AddQuad(p000, p010, p011, p001, center, sideSlot, out0); // -x
             mesh.AddQuad(p100, p110, p111, p101, center, sideSlot, out0); // +x

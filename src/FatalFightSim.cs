@@ -922,8 +922,8 @@ namespace InternetCafeIdle
                 f.Airborne = false;
                 f.Y = 0;
                 f.ThrowPartner = -1;
-                SetState(f, i == winner ? FatalFightFighterState.Victory : FatalFightFighterState.Defeat,
-                    i == winner ? FatalFightMove.Victory : FatalFightMove.Defeat);
+                SetState(f, i == winner ? FatalFightFighterState.Win : FatalFightFighterState.Lose,
+                    i == winner ? FatalFightMove.Win : FatalFightMove.Lose);
             }
         }
 
@@ -975,7 +975,7 @@ namespace InternetCafeIdle
         {
             // Throw counts as an attack move here. Every move between the two bounds does, except
             // Thrown.
-            return move >= FatalFightMove.LightPunch && move <= FatalFightMove.HardKickAntiAir
+            return move >= FatalFightMove.LightPunch && move <= FatalFightMove.Thrown
                 && move != FatalFightMove.Thrown;
         }
 

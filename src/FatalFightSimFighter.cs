@@ -168,7 +168,7 @@ namespace InternetCafeIdle
         /// separately to keep blocking through a string.
         /// </summary>
         public bool IsActionable =>
-            State == FatalFightFighterState.Stand || State == FatalFightFighterState.Walk
+            State == FatalFightFighterState.Idle || State == FatalFightFighterState.Walk
             || State == FatalFightFighterState.Crouch || State == FatalFightFighterState.Block;
 
         /// <summary>

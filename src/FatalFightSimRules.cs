@@ -305,7 +305,7 @@ namespace InternetCafeIdle
                 // standing victim has a reaction of its own.
                 FatalFightMove reaction = v.IsCrouching
                     ? FatalFightMove.HitCrouch
-                    : (d.Level == FatalFightAttackLevel.Low ? FatalFightMove.HitLow : FatalFightMove.HitStand);
+                    : (d.Level == FatalFightAttackLevel.Low ? FatalFightMove.HitLow : FatalFightMove.HitHigh);
                 sim.StartHitStun(v.Index, reaction, Stun(s, d.HitAdvantage));
                 Push(sim, v, a, dir, d.HitPushback, d.PushbackFrames);
             }
@@ -481,7 +481,7 @@ namespace InternetCafeIdle
                     if (p1.Health <= 0 || p2.Health <= 0)
                     {
                         // Both down is a draw; otherwise the fighter still standing wins.
-                        EndRound(sim, FatalFightRoundEnd.Knockout, p1.Health <= 0 && p2.Health <= 0 ? -1 : (p1.Health <= 0 ? 1 : 0));
+                        EndRound(sim, FatalFightRoundEnd.KnockOut, p1.Health <= 0 && p2.Health <= 0 ? -1 : (p1.Health <= 0 ? 1 : 0));
                         break;
                     }
                     // The timer never goes below 0. TimeOver fires on the step it reaches 0, and

@@ -57,7 +57,7 @@ namespace InternetCafeIdle
                     // banner.
                     hud.Banner = sim.PhaseFrames < 60 ? FatalFightBanner.Round : FatalFightBanner.Fight;
                     break;
-                case FatalFightRoundPhase.Finished:
+                case FatalFightRoundPhase.RoundEnd:
                 case FatalFightRoundPhase.MatchOver:
                     hud.Banner = sim.RoundEnd == FatalFightRoundEnd.KnockOut ? FatalFightBanner.Ko
                         : sim.RoundEnd == FatalFightRoundEnd.TimeOver ? FatalFightBanner.TimeOver : FatalFightBanner.None;

@@ -368,10 +368,10 @@ namespace InternetCafeIdle
             {
                 // Each 2-unit segment stacks a low step, the podium, the back wall, and a coping
                 // that overhangs the wall front by 0.1.
-                FatalFightStageKit.BoxTex(mesh, new FatalFightVec3(x, 0.0f, StepFront), new FatalFightVec3(x + 2.0f, 0.12f, PodiumFront), SlotAsh, TexAshlar, TexFlags, index);
-                FatalFightStageKit.BoxTex(mesh, new FatalFightVec3(x, 0.0f, PodiumFront), new FatalFightVec3(x + 2.0f, PodiumTop, WallZ), SlotAsh, TexAshlar, TexFlags, index);
-                FatalFightStageKit.BoxTex(mesh, new FatalFightVec3(x, PodiumTop, WallZ), new FatalFightVec3(x + 2.0f, WallTop, 12.6f), SlotWall, TexWall, TexWall, index);
-                FatalFightStageKit.Box(mesh, new FatalFightVec3(x, WallTop, 11.9f), new FatalFightVec3(x + 2.0f, 3.72f, 12.7f), SlotAsh, SlotMoss, index);
+                FatalFightStageKit.BoxTex(mesh, new Dunk98Vec3(x, 0.0f, StepFront), new Dunk98Vec3(x + 2.0f, 0.12f, PodiumFront), SlotAsh, TexAshlar, TexFlags, index);
+                FatalFightStageKit.BoxTex(mesh, new Dunk98Vec3(x, 0.0f, PodiumFront), new Dunk98Vec3(x + 2.0f, PodiumTop, WallZ), SlotAsh, TexAshlar, TexFlags, index);
+                FatalFightStageKit.BoxTex(mesh, new Dunk98Vec3(x, PodiumTop, WallZ), new Dunk98Vec3(x + 2.0f, WallTop, 12.6f), SlotWall, TexWall, TexWall, index);
+                FatalFightStageKit.Box(mesh, new Dunk98Vec3(x, WallTop, 11.9f), new Dunk98Vec3(x + 2.0f, 3.72f, 12.7f), SlotAsh, SlotMoss, index);
             }
 
             for (int pillar = 0; pillar < 10; pillar++)
@@ -379,15 +379,15 @@ namespace InternetCafeIdle
                 // This places ten pillars 2.4 apart, from -10.8 to 10.8, symmetric about the
                 // centre.
                 float cx = -10.8f + 2.4f * pillar;
-                FatalFightStageKit.BoxTex(mesh, new FatalFightVec3(cx - 0.3f, PodiumTop, 9.2f), new FatalFightVec3(cx + 0.3f, 0.4f, 9.8f), SlotAsh, TexAshlar, TexAshlar, index);
-                FatalFightStageKit.BoxTex(mesh, new FatalFightVec3(cx - 0.2f, 0.4f, 9.3f), new FatalFightVec3(cx + 0.2f, PillarTop, 9.7f), SlotAsh, TexAshlar, TexAshlar, index);
+                FatalFightStageKit.BoxTex(mesh, new Dunk98Vec3(cx - 0.3f, PodiumTop, 9.2f), new Dunk98Vec3(cx + 0.3f, 0.4f, 9.8f), SlotAsh, TexAshlar, TexAshlar, index);
+                FatalFightStageKit.BoxTex(mesh, new Dunk98Vec3(cx - 0.2f, 0.4f, 9.3f), new Dunk98Vec3(cx + 0.2f, PillarTop, 9.7f), SlotAsh, TexAshlar, TexAshlar, index);
                 // The capital tops out at 2.25, where the beam begins, so the beam rests on the
                 // pillars.
-                FatalFightStageKit.Box(mesh, new FatalFightVec3(cx - 0.27f, PillarTop, 9.23f), new FatalFightVec3(cx + 0.27f, 2.25f, 9.77f), SlotAsh, SlotMoss, index);
+                FatalFightStageKit.Box(mesh, new Dunk98Vec3(cx - 0.27f, PillarTop, 9.23f), new Dunk98Vec3(cx + 0.27f, 2.25f, 9.77f), SlotAsh, SlotMoss, index);
             }
 
-            FatalFightStageKit.Box(mesh, new FatalFightVec3(-Half, 2.25f, 9.3f), new FatalFightVec3(Half, BeamTop, 9.7f), SlotBeam, SlotBeamDark, index);
-            FatalFightStageKit.Box(mesh, new FatalFightVec3(-Half, BeamTop, 9.12f), new FatalFightVec3(Half, EaveTop, 9.62f), SlotTile, SlotTile, index);
+            FatalFightStageKit.Box(mesh, new Dunk98Vec3(-Half, 2.25f, 9.3f), new Dunk98Vec3(Half, BeamTop, 9.7f), SlotBeam, SlotBeamDark, index);
+            FatalFightStageKit.Box(mesh, new Dunk98Vec3(-Half, BeamTop, 9.12f), new Dunk98Vec3(Half, EaveTop, 9.62f), SlotTile, SlotTile, index);
             // The roof slopes from the eave at height EaveTop and z 9.15 up to the wall top at
             // WallZ, closing the gap between the colonnade and the wall.
             FatalFightStageKit.RoofSlope(mesh, -Half, Half, EaveTop, 9.15f, WallTop, WallZ, 0.0f, TexTiles, SlotTile, TexTiles, index);
@@ -395,13 +395,13 @@ namespace InternetCafeIdle
             // This is the same index with 32 or'ed in, and it is used only for the openings and
             // the coal surface.
             int litIndex = index | 32;
-            FatalFightVec3 arch = new FatalFightVec3(0.0f, 1.5f, Half);
+            Dunk98Vec3 arch = new Dunk98Vec3(0.0f, 1.5f, Half);
             // This sits just in front of the wall face at WallZ, so the opening quads don't share
             // its plane.
             float archZ = 11.99f;
             mesh.AddQuad(
-                new FatalFightVec3(-0.75f, PodiumTop, archZ), new FatalFightVec3(0.75f, PodiumTop, archZ),
-                new FatalFightVec3(0.75f, 1.95f, archZ), new FatalFightVec3(-0.75f, 1.95f, archZ),
+                new Dunk98Vec3(-0.75f, PodiumTop, archZ), new Dunk98Vec3(0.75f, PodiumTop, archZ),
+                new Dunk98Vec3(0.75f, 1.95f, archZ), new Dunk98Vec3(-0.75f, 1.95f, archZ),
                 arch, SlotOpening, litIndex);
             for (int side = -1; side <= 1; side += 2)
             {
@@ -410,15 +410,15 @@ namespace InternetCafeIdle
                     // Four smaller openings at x = ±3.6 and ±8.4 flank the central one.
                     float column = side * (gap == 0 ? 3.6f : 8.4f);
                     mesh.AddQuad(
-                        new FatalFightVec3(column - 0.35f, 0.95f, archZ),
-                        new FatalFightVec3(column + 0.35f, 0.95f, archZ),
-                        new FatalFightVec3(column + 0.35f, 1.6f, archZ),
-                        new FatalFightVec3(column - 0.35f, 1.6f, archZ),
+                        new Dunk98Vec3(column - 0.35f, 0.95f, archZ),
+                        new Dunk98Vec3(column + 0.35f, 0.95f, archZ),
+                        new Dunk98Vec3(column + 0.35f, 1.6f, archZ),
+                        new Dunk98Vec3(column - 0.35f, 1.6f, archZ),
                         arch, SlotOpening, litIndex);
-                    FatalFightStageKit.Box(mesh, new FatalFightVec3(column - 0.45f, 1.6f, 11.93f), new FatalFightVec3(column + 0.45f, 1.72f, WallZ), SlotAsh, SlotAsh, index);
+                    FatalFightStageKit.Box(mesh, new Dunk98Vec3(column - 0.45f, 1.6f, 11.93f), new Dunk98Vec3(column + 0.45f, 1.72f, WallZ), SlotAsh, SlotAsh, index);
                 }
             }
-            FatalFightStageKit.Box(mesh, new FatalFightVec3(-0.95f, 1.95f, 11.92f), new FatalFightVec3(0.95f, 2.1f, WallZ), SlotAsh, SlotAsh, index);
+            FatalFightStageKit.Box(mesh, new Dunk98Vec3(-0.95f, 1.95f, 11.92f), new Dunk98Vec3(0.95f, 2.1f, WallZ), SlotAsh, SlotAsh, index);
         }
 
         void Brazier(float cx)
@@ -427,7 +427,7 @@ namespace InternetCafeIdle
             float cz = BrazierZ;
 
             FatalFightStageKit.BoxTex(braziers,
-                new FatalFightVec3(cx - 0.3f, 0.0f, cz - 0.3f), new FatalFightVec3(cx + 0.3f, 0.3f, cz + 0.3f),
+                new Dunk98Vec3(cx - 0.3f, 0.0f, cz - 0.3f), new Dunk98Vec3(cx + 0.3f, 0.3f, cz + 0.3f),
                 SlotAsh, TexAshlar, TexAshlar, index);
             // The tiers stack end to end (0.3 to 0.82 to 1.08 to RimTop) on the 0.3-high pedestal.
             // DrawFlame anchors the flame at RimTop, so the two must agree.
@@ -490,9 +490,9 @@ namespace InternetCafeIdle
         {
             // The flames are written straight into the colour buffer after the meshes. Drawing
             // them before the meshes would let the brazier geometry paint over them.
-            FatalFightMesh.Draw(raster, ground, FatalFightXform.Identity, palette, textures);
-            FatalFightMesh.Draw(raster, cloister, FatalFightXform.Identity, palette, textures);
-            FatalFightMesh.Draw(raster, braziers, FatalFightXform.Identity, palette, textures);
+            FatalFightMesh.Draw(raster, ground, Dunk98Xform.Identity, palette, textures);
+            FatalFightMesh.Draw(raster, cloister, Dunk98Xform.Identity, palette, textures);
+            FatalFightMesh.Draw(raster, braziers, Dunk98Xform.Identity, palette, textures);
 
             int frame = FatalFightStageKit.Tick(scene.Time);
             DrawFlame(raster, -BrazierX, FlamePattern[frame % FlamePattern.Length], false);
@@ -505,7 +505,7 @@ namespace InternetCafeIdle
         {
             float u, v;
             // If the rim point doesn't project, no flame is drawn for this brazier.
-            if (!raster.Project(new FatalFightVec3(cx, RimTop, BrazierZ), out u, out v))
+            if (!raster.Project(new Dunk98Vec3(cx, RimTop, BrazierZ), out u, out v))
             {
                 return;
             }

@@ -21,13 +21,13 @@ namespace InternetCafeIdle
             var u1 = (x1 + UvBias) * f;
             var v0 = (z0 + UvBias) * f;
             var v1 = (z1 + UvBias) * f;
-            m.AddQuadTex(new FatalFightVec3(x0, y, z0), new FatalFightVec3(x1, y, z0), new FatalFightVec3(x1, y, z1),
-                new FatalFightVec3(x0, y, z1), new FatalFightVec3((x0 + x1) * 0.5f, y - 1f, (z0 + z1) * 0.5f),
+            m.AddQuadTex(new Dunk98Vec3(x0, y, z0), new Dunk98Vec3(x1, y, z0), new Dunk98Vec3(x1, y, z1),
+                new Dunk98Vec3(x0, y, z1), new Dunk98Vec3((x0 + x1) * 0.5f, y - 1f, (z0 + z1) * 0.5f),
                 slot, tex, u0, v0, u1, v0, u1, v1, u0, v1, flags);
         }
 
         /// <summary>Box with world-tiled textures: sides tile by world coordinates, top by the footprint.</summary>
-        public static void BoxTex(FatalFightMesh m, FatalFightVec3 a, FatalFightVec3 b, int slot,
+        public static void BoxTex(FatalFightMesh m, Dunk98Vec3 a, Dunk98Vec3 b, int slot,
             int sideTex, int topTex, int flags)
         {
             var c = (a + b) * 0.5f;
@@ -35,23 +35,23 @@ namespace InternetCafeIdle
             float uA2 = (a.Z + UvBias) * Texels, uB2 = (b.Z + UvBias) * Texels;
             // V runs opposite to height, so the higher edge of a face gets the smaller v.
             float v1 = (UvBias - a.Y) * Texels, v0 = (UvBias - b.Y) * Texels;
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(a.X, b.Y, a.Z), c, slot, sideTex, uA0, v1, uB0, v1, uB0, v0, uA0, v0, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(a.X, a.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, a.Z), c, slot, sideTex, uA2, v1, uB2, v1, uB2, v0, uA2, v0, flags);
-            m.AddQuadTex(new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, b.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(b.X, b.Y, a.Z), c, slot, sideTex, uA2, v1, uB2, v1, uB2, v0, uA2, v0, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), c, slot, topTex, uA0, uA2, uB0, uA2, uB0, uB2, uA0, uB2, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, b.Z), new FatalFightVec3(a.X, a.Y, b.Z), c, slot, topTex, uA0, uA2, uB0, uA2, uB0, uB2, uA0, uB2, flags);
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c, slot, sideTex, uA0, v1, uB0, v1, uB0, v0, uA0, v0, flags);
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(a.X, a.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c, slot, sideTex, uA2, v1, uB2, v1, uB2, v0, uA2, v0, flags);
+            m.AddQuadTex(new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, b.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(b.X, b.Y, a.Z), c, slot, sideTex, uA2, v1, uB2, v1, uB2, v0, uA2, v0, flags);
+            m.AddQuadTex(new Dunk98Vec3(a.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), c, slot, topTex, uA0, uA2, uB0, uA2, uB0, uB2, uA0, uB2, flags);
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, b.Z), new Dunk98Vec3(a.X, a.Y, b.Z), c, slot, topTex, uA0, uA2, uB0, uA2, uB0, uB2, uA0, uB2, flags);
         }
 
         /// <summary>
         /// Four faces only: the a.Z side, both X sides and the top.
         /// </summary>
-        public static void Box(FatalFightMesh m, FatalFightVec3 a, FatalFightVec3 b, int sideSlot, int topSlot, int flags)
+        public static void Box(FatalFightMesh m, Dunk98Vec3 a, Dunk98Vec3 b, int sideSlot, int topSlot, int flags)
         {
             var c = (a + b) * 0.5f;
-            m.AddQuad(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(a.X, b.Y, a.Z), c, sideSlot, flags);
-            m.AddQuad(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(a.X, a.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, a.Z), c, sideSlot, flags);
-            m.AddQuad(new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, b.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(b.X, b.Y, a.Z), c, sideSlot, flags);
-            m.AddQuad(new FatalFightVec3(a.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), c, topSlot, flags);
+            m.AddQuad(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c, sideSlot, flags);
+            m.AddQuad(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(a.X, a.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c, sideSlot, flags);
+            m.AddQuad(new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, b.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(b.X, b.Y, a.Z), c, sideSlot, flags);
+            m.AddQuad(new Dunk98Vec3(a.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), c, topSlot, flags);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace InternetCafeIdle
             // V advances by distance along the slope, so texels keep their size on steep roofs: a
             // rise of 3 over a run of 4 spans 5 units, or 160 texels.
             var len = (float)Math.Sqrt((y1 - y0) * (y1 - y0) + (z1 - z0) * (z1 - z0));
-            var outward = new FatalFightVec3(0f, y0 - 4f, z1 + 4f);
+            var outward = new Dunk98Vec3(0f, y0 - 4f, z1 + 4f);
             // Nothing is added when rows ≤ 0 or x1 ≤ x0.
             for (var r = 0; r < rows; r++)
             {
@@ -90,10 +90,10 @@ namespace InternetCafeIdle
                     var dA = Math.Max(x, ib);
                     var dB = Math.Max(xb, ib);
                     if (cB - cA < 0.01f && dB - dA < 0.01f) continue;
-                    var c = new FatalFightVec3((cA + dB) * 0.5f, outward.Y, outward.Z);
+                    var c = new Dunk98Vec3((cA + dB) * 0.5f, outward.Y, outward.Z);
                     m.AddQuadTex(
-                        new FatalFightVec3(cA, ya, za), new FatalFightVec3(cB, ya, za),
-                        new FatalFightVec3(dB, yb, zb), new FatalFightVec3(dA, yb, zb), c,
+                        new Dunk98Vec3(cA, ya, za), new Dunk98Vec3(cB, ya, za),
+                        new Dunk98Vec3(dB, yb, zb), new Dunk98Vec3(dA, yb, zb), c,
                         slot, tex, (cA + UvBias) * Texels, v0, (cB + UvBias) * Texels, v0,
                         (dB + UvBias) * Texels, v1, (dA + UvBias) * Texels, v1, flags);
                 }
@@ -110,8 +110,8 @@ namespace InternetCafeIdle
             // Corners are pushed out by 1/cos(22.5°) ≈ 1.0824, so r0 and r1 measure to each flat
             // face, not to the corners. With r1 = 2 the corners sit about 2.165 from the axis.
             var outCos = 1f / (float)Math.Cos(f);
-            var c = new FatalFightVec3(cx, (y0 + y1) * 0.5f, cz);
-            var top = new FatalFightVec3(cx, y1, cz);
+            var c = new Dunk98Vec3(cx, (y0 + y1) * 0.5f, cz);
+            var top = new Dunk98Vec3(cx, y1, cz);
             for (var pass = 0; pass < 2; pass++)
             {
                 // Caps are added only after all eight sides, and only when capSlot is
@@ -121,15 +121,15 @@ namespace InternetCafeIdle
                 {
                     var a0 = f + i * Math.PI / 4;
                     var a1 = a0 + Math.PI / 4;
-                    var u = new FatalFightVec3(cx + r1 * outCos * (float)Math.Cos(a1), y1, cz + r1 * outCos * (float)Math.Sin(a1));
-                    var v = new FatalFightVec3(cx + r1 * outCos * (float)Math.Cos(a0), y1, cz + r1 * outCos * (float)Math.Sin(a0));
+                    var u = new Dunk98Vec3(cx + r1 * outCos * (float)Math.Cos(a1), y1, cz + r1 * outCos * (float)Math.Sin(a1));
+                    var v = new Dunk98Vec3(cx + r1 * outCos * (float)Math.Cos(a0), y1, cz + r1 * outCos * (float)Math.Sin(a0));
                     if (pass == 1)
                     {
-                        m.AddTriFacing(v, u, top, top - new FatalFightVec3(0, 1, 0), capSlot, capFlags);
+                        m.AddTriFacing(v, u, top, top - new Dunk98Vec3(0, 1, 0), capSlot, capFlags);
                         continue;
                     }
-                    var p = new FatalFightVec3(cx + r0 * outCos * (float)Math.Cos(a0), y0, cz + r0 * outCos * (float)Math.Sin(a0));
-                    var n = new FatalFightVec3(cx + r0 * outCos * (float)Math.Cos(a1), y0, cz + r0 * outCos * (float)Math.Sin(a1));
+                    var p = new Dunk98Vec3(cx + r0 * outCos * (float)Math.Cos(a0), y0, cz + r0 * outCos * (float)Math.Sin(a0));
+                    var n = new Dunk98Vec3(cx + r0 * outCos * (float)Math.Cos(a1), y0, cz + r0 * outCos * (float)Math.Sin(a1));
                     m.AddQuad(p, n, u, v, c, slot, flags);
                 }
             }

@@ -395,8 +395,8 @@ namespace InternetCafeIdle
             for (float x = -12f; x < 11.9f; x += 3f)
             {
                 // A low kerb of block stone along the forest's edge.
-                BoxTex(ground, new FatalFightVec3(x, 0f, 7.7f),
-                       new FatalFightVec3(x + 3f, 0.1f, 7.95f), TexBlock, TexBlock, floor);
+                BoxTex(ground, new Dunk98Vec3(x, 0f, 7.7f),
+                       new Dunk98Vec3(x + 3f, 0.1f, 7.95f), TexBlock, TexBlock, floor);
             }
         }
 
@@ -406,17 +406,17 @@ namespace InternetCafeIdle
             FatalFightMesh m = temple;
 
             // The step and the platform.
-            BoxTex(m, new FatalFightVec3(-3.1f, 0f, 7.95f), new FatalFightVec3(3.1f, 0.25f, PlatformFront),
+            BoxTex(m, new Dunk98Vec3(-3.1f, 0f, 7.95f), new Dunk98Vec3(3.1f, 0.25f, PlatformFront),
                    TexBlock, TexFlag, stone);
-            BoxTex(m, new FatalFightVec3(-PlatformHalf, 0f, PlatformFront), new FatalFightVec3(PlatformHalf, PlatformTop, PlatformBack),
+            BoxTex(m, new Dunk98Vec3(-PlatformHalf, 0f, PlatformFront), new Dunk98Vec3(PlatformHalf, PlatformTop, PlatformBack),
                    TexBlock, TexFlag, stone);
 
             for (int side = -1; side <= 1; side += 2)
             {
                 float px = side * PillarX;
                 // The pillar's base block.
-                BoxTex(m, new FatalFightVec3(px - 0.42f, 0.5f, 10.18f),
-                       new FatalFightVec3(px + 0.42f, 0.76f, GateZ + 0.42f), TexGate, TexGate, stone);
+                BoxTex(m, new Dunk98Vec3(px - 0.42f, 0.5f, 10.18f),
+                       new Dunk98Vec3(px + 0.42f, 0.76f, GateZ + 0.42f), TexGate, TexGate, stone);
                 // The shaft starts on the base block's top at 0.76 and passes the lintel; its top
                 // at 3.55 ends inside the eaves band, which runs from 3.36 to 3.58.
                 Pillar(m, px, GateZ, 0.76f, 3.55f, 0.29f, 0.25f, stone);
@@ -426,16 +426,16 @@ namespace InternetCafeIdle
             }
 
             // The lintel.
-            BoxTex(m, new FatalFightVec3(-2.75f, 2.72f, GateZ - 0.16f), new FatalFightVec3(2.75f, 2.98f, GateZ + 0.16f),
+            BoxTex(m, new Dunk98Vec3(-2.75f, 2.72f, GateZ - 0.16f), new Dunk98Vec3(2.75f, 2.98f, GateZ + 0.16f),
                    TexGate, TexGate, stone);
             // The keystone.
-            FatalFightShapes.Box(m, new FatalFightVec3(-0.34f, 2.98f, GateZ - 0.12f), new FatalFightVec3(0.34f, 3.36f, GateZ + 0.1f), 0);
+            FatalFightShapes.Box(m, new Dunk98Vec3(-0.34f, 2.98f, GateZ - 0.12f), new Dunk98Vec3(0.34f, 3.36f, GateZ + 0.1f), 0);
             // Its face.
-            m.AddQuad(new FatalFightVec3(-0.24f, 3.04f, GateZ - 0.125f), new FatalFightVec3(0.24f, 3.04f, GateZ - 0.125f),
-                      new FatalFightVec3(0.24f, 3.3f, GateZ - 0.125f), new FatalFightVec3(-0.24f, 3.3f, GateZ - 0.125f),
-                      new FatalFightVec3(0f, 3.17f, GateZ), TexGate, stone);
+            m.AddQuad(new Dunk98Vec3(-0.24f, 3.04f, GateZ - 0.125f), new Dunk98Vec3(0.24f, 3.04f, GateZ - 0.125f),
+                      new Dunk98Vec3(0.24f, 3.3f, GateZ - 0.125f), new Dunk98Vec3(-0.24f, 3.3f, GateZ - 0.125f),
+                      new Dunk98Vec3(0f, 3.17f, GateZ), TexGate, stone);
             // The eaves band under the roof beam.
-            BoxTex(m, new FatalFightVec3(-2.95f, 3.36f, GateZ - 0.2f), new FatalFightVec3(2.95f, 3.58f, GateZ + 0.2f),
+            BoxTex(m, new Dunk98Vec3(-2.95f, 3.36f, GateZ - 0.2f), new Dunk98Vec3(2.95f, 3.58f, GateZ + 0.2f),
                    TexGate, TexGate, stone);
             RoofBeam(m, GateZ, stone);
         }
@@ -448,7 +448,7 @@ namespace InternetCafeIdle
             // corners at the given radius, so r0 and r1 are the distance from the axis to a flat
             // face.
             float c = 1f / (float)System.Math.Cos(System.Math.PI / 8);
-            var centre = new FatalFightVec3(cx, (y0 + y1) * 0.5f, cz);
+            var centre = new Dunk98Vec3(cx, (y0 + y1) * 0.5f, cz);
             float distance = 0f;
             for (int face = 0; face < 8; face++)
             {
@@ -456,10 +456,10 @@ namespace InternetCafeIdle
                 // -z and the four diagonals, and one face is flat towards -z.
                 double a0 = System.Math.PI / 8 + face * System.Math.PI / 4;
                 double a1 = a0 + System.Math.PI / 4;
-                var b0 = new FatalFightVec3(cx + r0 * c * (float)System.Math.Cos(a0), y0, cz + r0 * c * (float)System.Math.Sin(a0));
-                var b1 = new FatalFightVec3(cx + r0 * c * (float)System.Math.Cos(a1), y0, cz + r0 * c * (float)System.Math.Sin(a1));
-                var t1 = new FatalFightVec3(cx + r1 * c * (float)System.Math.Cos(a1), y1, cz + r1 * c * (float)System.Math.Sin(a1));
-                var t0 = new FatalFightVec3(cx + r1 * c * (float)System.Math.Cos(a0), y1, cz + r1 * c * (float)System.Math.Sin(a0));
+                var b0 = new Dunk98Vec3(cx + r0 * c * (float)System.Math.Cos(a0), y0, cz + r0 * c * (float)System.Math.Sin(a0));
+                var b1 = new Dunk98Vec3(cx + r0 * c * (float)System.Math.Cos(a1), y0, cz + r0 * c * (float)System.Math.Sin(a1));
+                var t1 = new Dunk98Vec3(cx + r1 * c * (float)System.Math.Cos(a1), y1, cz + r1 * c * (float)System.Math.Sin(a1));
+                var t0 = new Dunk98Vec3(cx + r1 * c * (float)System.Math.Cos(a0), y1, cz + r1 * c * (float)System.Math.Sin(a0));
                 // Each face is as many texels wide as its edge is long: for r0 = 0.29 the edge is
                 // about 0.24 units, some 7.7 texels.
                 float span = (b1 - b0).Length() * Texels;
@@ -488,38 +488,38 @@ namespace InternetCafeIdle
             float front = cz - 0.30f, back = cz + 0.30f;
             for (int i = 0; i + 1 < x.Length; i++)
             {
-                var mid = new FatalFightVec3(x[i], (y0[i] + y1[i]) * 0.5f, cz);
-                var midB = new FatalFightVec3(x[i + 1], (y0[i + 1] + y1[i + 1]) * 0.5f, cz);
+                var mid = new Dunk98Vec3(x[i], (y0[i] + y1[i]) * 0.5f, cz);
+                var midB = new Dunk98Vec3(x[i + 1], (y0[i + 1] + y1[i + 1]) * 0.5f, cz);
                 var c = (mid + midB) * 0.5f;
                 float ux0 = (x[i] + UvBias) * Texels, ux1 = (x[i + 1] + UvBias) * Texels;
                 // v follows each corner's own height, so the stone courses stay level across the
                 // slanted outer spans; for the middle span u runs from 1971.2 to 2124.8 and v at
                 // its foot is 1932.8.
-                m.AddQuadTex(new FatalFightVec3(x[i], y0[i], front), new FatalFightVec3(x[i + 1], y0[i + 1], front),
-                             new FatalFightVec3(x[i + 1], y1[i + 1], front), new FatalFightVec3(x[i], y1[i], front), c,
+                m.AddQuadTex(new Dunk98Vec3(x[i], y0[i], front), new Dunk98Vec3(x[i + 1], y0[i + 1], front),
+                             new Dunk98Vec3(x[i + 1], y1[i + 1], front), new Dunk98Vec3(x[i], y1[i], front), c,
                              TexFlag, TexGate,
                              ux0, (UvBias - y0[i]) * Texels, ux1, (UvBias - y0[i + 1]) * Texels,
                              ux1, (UvBias - y1[i + 1]) * Texels, ux0, (UvBias - y1[i]) * Texels, flags);
                 // The underside takes a fixed strip of rows: 2048 is the v of height 0, (64 - 0) *
                 // 32, and 19.2 is the beam's 0.6 depth at 32 texels per unit.
-                m.AddQuadTex(new FatalFightVec3(x[i], y0[i], front), new FatalFightVec3(x[i + 1], y0[i + 1], front),
-                             new FatalFightVec3(x[i + 1], y0[i + 1], back), new FatalFightVec3(x[i], y0[i], back), c + new FatalFightVec3(0f, 0.5f, 0f),
+                m.AddQuadTex(new Dunk98Vec3(x[i], y0[i], front), new Dunk98Vec3(x[i + 1], y0[i + 1], front),
+                             new Dunk98Vec3(x[i + 1], y0[i + 1], back), new Dunk98Vec3(x[i], y0[i], back), c + new Dunk98Vec3(0f, 0.5f, 0f),
                              TexFlag, TexGate, ux0, 2048f, ux1, 2048f, ux1, 2048f + 19.2f, ux0, 2048f + 19.2f, flags);
                 // The top face's reference point lies below it and the underside's above it. Every
                 // reference point passed in this file sits inside the solid, behind the face it
                 // belongs to.
-                m.AddQuad(new FatalFightVec3(x[i], y1[i], front), new FatalFightVec3(x[i + 1], y1[i + 1], front),
-                          new FatalFightVec3(x[i + 1], y1[i + 1], back), new FatalFightVec3(x[i], y1[i], back),
-                          c - new FatalFightVec3(0f, 0.5f, 0f), TexForest, flags);
+                m.AddQuad(new Dunk98Vec3(x[i], y1[i], front), new Dunk98Vec3(x[i + 1], y1[i + 1], front),
+                          new Dunk98Vec3(x[i + 1], y1[i + 1], back), new Dunk98Vec3(x[i], y1[i], back),
+                          c - new Dunk98Vec3(0f, 0.5f, 0f), TexForest, flags);
             }
             // Only the two outermost ends get caps; neighbouring spans share their joint edges.
             for (int end = 0; end < 2; end++)
             {
                 int i = end == 0 ? 0 : x.Length - 1;
                 // The cap's reference point is one unit inward along x from the end.
-                var nrm = new FatalFightVec3(end == 0 ? x[i] + 1f : x[i] - 1f, (y0[i] + y1[i]) * 0.5f, cz);
-                m.AddQuad(new FatalFightVec3(x[i], y0[i], front), new FatalFightVec3(x[i], y1[i], front),
-                          new FatalFightVec3(x[i], y1[i], back), new FatalFightVec3(x[i], y0[i], back), nrm,
+                var nrm = new Dunk98Vec3(end == 0 ? x[i] + 1f : x[i] - 1f, (y0[i] + y1[i]) * 0.5f, cz);
+                m.AddQuad(new Dunk98Vec3(x[i], y0[i], front), new Dunk98Vec3(x[i], y1[i], front),
+                          new Dunk98Vec3(x[i], y1[i], back), new Dunk98Vec3(x[i], y0[i], back), nrm,
                           TexFlag, flags);
             }
         }
@@ -531,38 +531,38 @@ namespace InternetCafeIdle
             // Every part stacks from the platform top, so the lantern stands on the footing; the
             // heights below are offsets from it.
             float bottom = PlatformTop;
-            FatalFightShapes.Box(m, new FatalFightVec3(cx - 0.26f, bottom, cz - 0.26f), new FatalFightVec3(cx + 0.26f, bottom + 0.12f, cz + 0.26f), 0);
+            FatalFightShapes.Box(m, new Dunk98Vec3(cx - 0.26f, bottom, cz - 0.26f), new Dunk98Vec3(cx + 0.26f, bottom + 0.12f, cz + 0.26f), 0);
             // The shaft.
             Pillar(m, cx, cz, bottom + 0.12f, bottom + 0.72f, 0.11f, 0.09f, flags);
             // The table slab.
-            FatalFightShapes.Box(m, new FatalFightVec3(cx - 0.25f, bottom + 0.72f, cz - 0.25f), new FatalFightVec3(cx + 0.25f, bottom + 0.80f, cz + 0.25f), 0);
+            FatalFightShapes.Box(m, new Dunk98Vec3(cx - 0.25f, bottom + 0.72f, cz - 0.25f), new Dunk98Vec3(cx + 0.25f, bottom + 0.80f, cz + 0.25f), 0);
             // The light box.
-            FatalFightShapes.Box(m, new FatalFightVec3(cx - 0.18f, bottom + 0.80f, cz - 0.18f), new FatalFightVec3(cx + 0.18f, bottom + 1.10f, cz + 0.18f), 0);
+            FatalFightShapes.Box(m, new Dunk98Vec3(cx - 0.18f, bottom + 0.80f, cz - 0.18f), new Dunk98Vec3(cx + 0.18f, bottom + 1.10f, cz + 0.18f), 0);
 
             // The lit opening on its front face.
-            m.AddQuad(new FatalFightVec3(cx - 0.08f, bottom + 0.86f, cz - 0.185f), new FatalFightVec3(cx + 0.08f, bottom + 0.86f, cz - 0.185f),
-                      new FatalFightVec3(cx + 0.08f, bottom + 1.04f, cz - 0.185f), new FatalFightVec3(cx - 0.08f, bottom + 1.04f, cz - 0.185f),
-                      new FatalFightVec3(cx, bottom + 0.95f, cz), SlotDark, flags | 32);
+            m.AddQuad(new Dunk98Vec3(cx - 0.08f, bottom + 0.86f, cz - 0.185f), new Dunk98Vec3(cx + 0.08f, bottom + 0.86f, cz - 0.185f),
+                      new Dunk98Vec3(cx + 0.08f, bottom + 1.04f, cz - 0.185f), new Dunk98Vec3(cx - 0.08f, bottom + 1.04f, cz - 0.185f),
+                      new Dunk98Vec3(cx, bottom + 0.95f, cz), SlotDark, flags | 32);
             // The cap: four sloping sides over a square underside.
             float r = 0.34f;
             // The cap starts at the light box's top, bottom + 1.1, and its 0.34 half-width
             // overhangs the box's 0.18.
             float sill = bottom + 1.1f;
-            var top = new FatalFightVec3(cx, sill + 0.30f, cz);
+            var top = new Dunk98Vec3(cx, sill + 0.30f, cz);
             // This point lies just above the sill, inside the pyramid, and is each sloping side's
             // reference point; the small box at the end is the finial itself.
-            var finial = new FatalFightVec3(cx, sill + 0.05f, cz);
-            var c0 = new FatalFightVec3(cx - r, sill, cz - r);
-            var c1 = new FatalFightVec3(cx + r, sill, cz - r);
-            var c2 = new FatalFightVec3(cx + r, sill, cz + r);
-            var c3 = new FatalFightVec3(cx - r, sill, cz + r);
+            var finial = new Dunk98Vec3(cx, sill + 0.05f, cz);
+            var c0 = new Dunk98Vec3(cx - r, sill, cz - r);
+            var c1 = new Dunk98Vec3(cx + r, sill, cz - r);
+            var c2 = new Dunk98Vec3(cx + r, sill, cz + r);
+            var c3 = new Dunk98Vec3(cx - r, sill, cz + r);
             m.AddTriFacing(c0, c1, top, finial, TexForest, flags);
             m.AddTriFacing(c1, c2, top, finial, TexForest, flags);
             m.AddTriFacing(c2, c3, top, finial, TexForest, flags);
             m.AddTriFacing(c3, c0, top, finial, TexForest, flags);
             // The underside's reference point is the apex above it.
             m.AddQuad(c0, c1, c2, c3, top, TexFlag, flags);
-            FatalFightShapes.Box(m, new FatalFightVec3(cx - 0.05f, sill + 0.26f, cz - 0.05f), new FatalFightVec3(cx + 0.05f, sill + 0.38f, cz + 0.05f), 0);
+            FatalFightShapes.Box(m, new Dunk98Vec3(cx - 0.05f, sill + 0.26f, cz - 0.05f), new Dunk98Vec3(cx + 0.05f, sill + 0.38f, cz + 0.05f), 0);
         }
 
         private static void FloorQuad(FatalFightMesh m, float x0, float x1, float z0, float z1, float y, int tex, int flags)
@@ -576,13 +576,13 @@ namespace InternetCafeIdle
                 u0 *= 0.5f; u1 *= 0.5f; v0 *= 0.5f; v1 *= 0.5f;
             }
             // The reference point is one unit below the quad.
-            m.AddQuadTex(new FatalFightVec3(x0, y, z0), new FatalFightVec3(x1, y, z0), new FatalFightVec3(x1, y, z1), new FatalFightVec3(x0, y, z1),
-                         new FatalFightVec3((x0 + x1) * 0.5f, y - 1f, (z0 + z1) * 0.5f), TexFlag, tex, u0, v0, u1, v0, u1, v1, u0, v1, flags);
+            m.AddQuadTex(new Dunk98Vec3(x0, y, z0), new Dunk98Vec3(x1, y, z0), new Dunk98Vec3(x1, y, z1), new Dunk98Vec3(x0, y, z1),
+                         new Dunk98Vec3((x0 + x1) * 0.5f, y - 1f, (z0 + z1) * 0.5f), TexFlag, tex, u0, v0, u1, v0, u1, v1, u0, v1, flags);
         }
 
         // A textured box: front and side faces with sideTex, top and bottom
         // with topTex.
-        private static void BoxTex(FatalFightMesh m, FatalFightVec3 a, FatalFightVec3 b, int sideTex, int topTex, int flags)
+        private static void BoxTex(FatalFightMesh m, Dunk98Vec3 a, Dunk98Vec3 b, int sideTex, int topTex, int flags)
         {
             // Only five faces are built and there is none at b.Z, so a box is open at the back.
             // The side faces take u from z, and the top and bottom share one mapping, with v from
@@ -593,15 +593,15 @@ namespace InternetCafeIdle
             // v = (64 - y) * 32 falls as y rises, so texture rows run downwards in the world; y =
             // 0.5 gives 2032. This holds only below y = 64.
             float y0 = (UvBias - a.Y) * Texels, y1 = (UvBias - b.Y) * Texels;
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(a.X, b.Y, a.Z), c,
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c,
                          TexFlag, sideTex, x0, y0, x1, y0, x1, y1, x0, y1, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(a.X, a.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, a.Z), c,
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(a.X, a.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, a.Z), c,
                          TexFlag, sideTex, z0, y0, z1, y0, z1, y1, z0, y1, flags);
-            m.AddQuadTex(new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, b.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(b.X, b.Y, a.Z), c,
+            m.AddQuadTex(new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, b.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(b.X, b.Y, a.Z), c,
                          TexFlag, sideTex, z0, y0, z1, y0, z1, y1, z0, y1, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, a.Z), new FatalFightVec3(b.X, b.Y, b.Z), new FatalFightVec3(a.X, b.Y, b.Z), c,
+            m.AddQuadTex(new Dunk98Vec3(a.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, a.Z), new Dunk98Vec3(b.X, b.Y, b.Z), new Dunk98Vec3(a.X, b.Y, b.Z), c,
                          TexFlag, topTex, x0, z0, x1, z0, x1, z1, x0, z1, flags);
-            m.AddQuadTex(new FatalFightVec3(a.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, a.Z), new FatalFightVec3(b.X, a.Y, b.Z), new FatalFightVec3(a.X, a.Y, b.Z), c,
+            m.AddQuadTex(new Dunk98Vec3(a.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, a.Z), new Dunk98Vec3(b.X, a.Y, b.Z), new Dunk98Vec3(a.X, a.Y, b.Z), c,
                          TexFlag, topTex, x0, z0, x1, z0, x1, z1, x0, z1, flags);
         }
 
@@ -801,8 +801,8 @@ namespace InternetCafeIdle
 
         public override void DrawFloor(FatalFightRaster raster, FatalFightScene scene)
         {
-            FatalFightMesh.Draw(raster, ground, FatalFightXform.Identity, palette, textures);
-            FatalFightMesh.Draw(raster, temple, FatalFightXform.Identity, palette, textures);
+            FatalFightMesh.Draw(raster, ground, Dunk98Xform.Identity, palette, textures);
+            FatalFightMesh.Draw(raster, temple, Dunk98Xform.Identity, palette, textures);
         }
 
         public int TriangleCount => ground.TriCount + temple.TriCount;
