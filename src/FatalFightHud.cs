@@ -40,8 +40,8 @@ namespace InternetCafeIdle
         {
             int width = raster.Width;
             int barWidth = (width - ClockWidth) / 2 - Margin;
-            DrawBar(raster, Margin, barWidth, hud.Health1, hud.Lag1, true);
-            DrawBar(raster, width - Margin - barWidth, barWidth, hud.Health2, hud.Lag2, false);
+            DrawBar(raster, Margin, barWidth, hud.Health1, hud.Lag1, false);
+            DrawBar(raster, width - Margin - barWidth, barWidth, hud.Health2, hud.Lag2, true);
 
             DrawText(raster, hud.Name1, Margin, BarTop + BarHeight + 3, 1);
             int name2 = Measure(hud.Name2, 1);
@@ -72,7 +72,7 @@ namespace InternetCafeIdle
             }
         }
 
-        // Player one's bar empties toward the clock's far side, so both drain toward the middle.
+        // Each bar keeps its health at the screen's edge and empties toward the clock.
         private static void DrawBar(FatalFightRaster raster, int x, int w, float health, float lag, bool fromRight)
         {
             raster.FillRect(x - 1, BarTop - 1, w + 2, BarHeight + 2, FatalFightPalette.Outline);
@@ -93,12 +93,12 @@ namespace InternetCafeIdle
             }
         }
 
-        private static int Measure(string text, int scale)
+        internal static int Measure(string text, int scale)
         {
             return text == null || text.Length == 0 ? 0 : (text.Length * 4 - 1) * scale;
         }
 
-        private static void DrawText(FatalFightRaster raster, string text, int x, int y, int scale)
+        internal static void DrawText(FatalFightRaster raster, string text, int x, int y, int scale)
         {
             if (text == null) return;
             for (int i = 0; i < text.Length; i++)

@@ -78,7 +78,7 @@ namespace InternetCafeIdle
             {
                 case FatalFightScreen.Boot:
                     Raster.Clear(FatalFightPalette.Outline);
-                    Raster.Blit(mark, width / 2 - 15, 48, keyed: false);
+                    Raster.Blit(mark, width / 2 - 15, 48, flipX: false);
                     break;
 
                 case FatalFightScreen.Title:
@@ -210,7 +210,7 @@ namespace InternetCafeIdle
             Raster.Clear(fixedArt.BorderColor);
             fixedArt.Blit(Raster.Color, Width, 240,
                 (Width - fixedArt.ArtWidth * TitleCoverScale) / 2,
-                TitleCoverTop, TitleCoverScale, keyed: false);
+                TitleCoverTop, TitleCoverScale, withFrame: false);
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace InternetCafeIdle
                 testTop = (int)System.Math.Floor(by) + 3;
             }
 
-            Raster.Blit(logoLarge, w / 2 - logoLarge.Width / 2, testTop, keyed: false);
+            Raster.Blit(logoLarge, w / 2 - logoLarge.Width / 2, testTop, flipX: false);
             FatalFightScreenArt.DrawWordmark(Raster, w / 2, 5, 3);
 
             // Rows 144 to 239 are darkened, with a dark line at row 143 above them.
@@ -242,7 +242,7 @@ namespace InternetCafeIdle
         private void DrawSmallLogo(int y)
         {
             int w = Width;
-            Raster.Blit(logoSmall, w / 2 - logoSmall.Width / 2, y, keyed: false);
+            Raster.Blit(logoSmall, w / 2 - logoSmall.Width / 2, y, flipX: false);
             FatalFightScreenArt.DrawWordmark(Raster, w / 2, y + logoSmall.Height + 4, 2);
         }
 
@@ -269,8 +269,8 @@ namespace InternetCafeIdle
                 Raster.FillRect(panel.X + 2, bar, panel.Width - 4, 15, FatalFightScreenArt.SelectBar);
                 Raster.HLine(panel.X + 2, bar, panel.Width - 4, FatalFightPalette.Leaf);
                 Raster.HLine(panel.X + 2, bar + 14, panel.Width - 4, FatalFightPalette.ForestDeep);
-                Raster.Blit(notch, panel.X + 4, bar + 4, keyed: false);
-                Raster.Blit(notch, panel.Right - 4 - notch.Width, bar + 4, keyed: true);
+                Raster.Blit(notch, panel.X + 4, bar + 4, flipX: false);
+                Raster.Blit(notch, panel.Right - 4 - notch.Width, bar + 4, flipX: true);
             }
         }
 
@@ -340,8 +340,8 @@ namespace InternetCafeIdle
                 rightColumn = bandRight + 8;
                 FatalFightScreenArt.GatePost(Raster, leftColumn - 10, 39, 10, gateBottom - 39);
                 FatalFightScreenArt.GatePost(Raster, rightColumn, 39, 10, gateBottom - 39);
-                Raster.Blit(pennantPlayer, leftColumn - 10 + 1, 43, keyed: false);
-                Raster.Blit(pennantCpu, rightColumn + 1, 43, keyed: false);
+                Raster.Blit(pennantPlayer, leftColumn - 10 + 1, 43, flipX: false);
+                Raster.Blit(pennantCpu, rightColumn + 1, 43, flipX: false);
             }
             // The gate's fill goes down before the niches, so their posts and frames cover it.
             Raster.FillRect(leftColumn, 39, rightColumn - leftColumn, gateBottom - 39, FatalFightPalette.ForestDeep);
@@ -370,12 +370,12 @@ namespace InternetCafeIdle
             for (int i = 0; i < row.Count; i++)
             {
                 FatalFightPortraitSlot s = row[i];
-                Raster.Blit(Portraits.Get(s.Fighter, s.Palette, showcase: false), s.X, s.Y, keyed: false);
+                Raster.Blit(Portraits.Get(s.Fighter, s.Palette, large: false), s.X, s.Y, flipX: false);
                 Raster.Rect(s.X - 1, s.Y - 1, s.Width + 2, s.Height + 2, FatalFightPalette.Outline);
                 if (s.PickedByPlayer)
                 {
                     Raster.Rect(s.X, s.Y, s.Width, s.Height, FatalFightScreenArt.PlayerMark);
-                    Raster.Blit(seal, s.X + 2, s.Y + 2, keyed: false);
+                    Raster.Blit(seal, s.X + 2, s.Y + 2, flipX: false);
                 }
             }
             for (int i = 0; i < locked.Count; i++)
@@ -385,7 +385,7 @@ namespace InternetCafeIdle
                 // Dimmed both before and after the question mark, so the mark itself comes out
                 // dimmed and the fill is darkened twice.
                 FatalFightScreenArt.Dim(Raster, s.X, s.Y, s.Width, s.Height, FatalFightPalette.Outline, 8);
-                Raster.Blit(question, s.X + (s.Width - question.Width) / 2, s.Y + (s.Height - question.Height) / 2, keyed: false);
+                Raster.Blit(question, s.X + (s.Width - question.Width) / 2, s.Y + (s.Height - question.Height) / 2, flipX: false);
                 FatalFightScreenArt.Dim(Raster, s.X, s.Y, s.Width, s.Height, FatalFightPalette.Outline, 8);
                 Raster.Rect(s.X - 1, s.Y - 1, s.Width + 2, s.Height + 2, FatalFightPalette.Outline);
             }
@@ -418,13 +418,13 @@ namespace InternetCafeIdle
             // A negative fighter means the side is not decided yet.
             if (s.Fighter >= 0)
             {
-                Raster.Blit(Portraits.Get(s.Fighter, s.Palette, showcase: true), s.X, s.Y, keyed: !player);
+                Raster.Blit(Portraits.Get(s.Fighter, s.Palette, large: true), s.X, s.Y, flipX: !player);
             }
             else
             {
                 Raster.FillRect(s.X, s.Y, s.Width, s.Height, FatalFightPalette.ForestDeep);
                 FatalFightScreenArt.Dim(Raster, s.X, s.Y, s.Width, s.Height, FatalFightPalette.Outline, 8);
-                Raster.Blit(question, s.X + (s.Width - question.Width) / 2, s.Y + (s.Height - question.Height) / 2, keyed: false);
+                Raster.Blit(question, s.X + (s.Width - question.Width) / 2, s.Y + (s.Height - question.Height) / 2, flipX: false);
             }
 
             // The plate for the side's label starts 4 rows under the portrait and reaches 4 pixels
@@ -480,7 +480,7 @@ namespace InternetCafeIdle
                         s.Width + 8, s.Height + 8,
                         FatalFightScreenArt.BevelLight, FatalFightScreenArt.BevelMid, FatalFightScreenArt.BevelDark);
                 }
-                Raster.Blit(Portraits.Get(s.Fighter, palette, showcase: true), s.X, s.Y, keyed: i == 1);
+                Raster.Blit(Portraits.Get(s.Fighter, palette, large: true), s.X, s.Y, flipX: i == 1);
             }
 
             // At most 260 wide, with 12 pixels of margin on a narrower screen.
@@ -513,7 +513,7 @@ namespace InternetCafeIdle
             // frames the match advanced since the last one drawn.
             if (!ReferenceEquals(sim, followedSim) || sim.Round != followedRound)
             {
-                game.FillScene(scene, poses: true);
+                game.FillScene(scene, snapCamera: true);
                 followedSim = sim;
                 followedFrame = sim.Frame;
                 followedRound = sim.Round;
@@ -523,7 +523,7 @@ namespace InternetCafeIdle
                 // Catch-up is capped at 30 frames. If 5 frames advanced, Follow runs 4 more times
                 // at 1/60 s; if the frame did not move forward, it does not run.
                 int steps = Math.Min(SidePlateHeight, sim.Frame - followedFrame);
-                game.FillScene(scene, poses: false);
+                game.FillScene(scene, snapCamera: false);
                 for (int i = 1; i < steps; i++)
                 {
                     scene.Camera.Follow(FatalFightFighterTuning.Metres(sim.Fighters[0].X),

@@ -312,6 +312,11 @@ namespace InternetCafeIdle
         }
 
         public int Right => X + Width;
+
+        public bool Contains(int x, int y)
+        {
+            return x >= X && x < X + Width && y >= Y && y < Y + Height;
+        }
     }
 
     /// <summary>One fighter portrait on the select screen, in screen pixels.</summary>
