@@ -145,7 +145,7 @@ namespace InternetCafeIdle
             int top = int.MaxValue, bottom = 0, left = int.MaxValue, right = 0;
             for (int i = 0; i < labels.Count; i++)
             {
-                if (labels[i].Style != RpmLabelStyle.Body || labels[i].Anchor != RpmTextAnchor.Left) continue;
+                if (labels[i].Style != RpmLabelStyle.Body || labels[i].Anchor != RpmAnchor.Left) continue;
                 top = Math.Min(top, labels[i].Y);
                 bottom = Math.Max(bottom, labels[i].Y + BodyLineH);
                 left = Math.Min(left, labels[i].X);
@@ -159,7 +159,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < labels.Count; i++)
             {
                 RpmLabel l = labels[i];
-                if (l.Style != RpmLabelStyle.Body || l.Anchor != RpmTextAnchor.Left) continue;
+                if (l.Style != RpmLabelStyle.Body || l.Anchor != RpmAnchor.Left) continue;
                 // A divider BodyLineH / 3 = 4 rows above each line of the leftmost column, except
                 // the top one.
                 if (l.X == left && l.Y > top) r.FillRect(x + 3, l.Y - BodyLineH / 3, w - 22, 1, RpmUiColors.TealDark);
@@ -311,7 +311,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < feedback.SoundCount; i++)
             {
                 RpmSound s = feedback.Sound(i).Sound;
-                if (s == RpmSound.Wall || s == RpmSound.CarHit) return true;
+                if (s == RpmSound.Wall || s == RpmSound.Bump) return true;
             }
             return false;
         }

@@ -1105,7 +1105,7 @@ namespace InternetCafeIdle
                     Feedback.Add(RpmSound.MenuOk, Frame);
             }
             else if (QuitRequested && !prevQuit)
-                Feedback.Add(Pressed(RpmKey.Back) ? RpmSound.QuitBack : RpmSound.Quit, Frame);
+                Feedback.Add(Pressed(RpmKey.Back) ? RpmSound.MenuBack : RpmSound.MenuOk, Frame);
             else if (Cursor != beforeCursor || CarCursor != beforeCar || CpuLevel != beforeLevel)
                 Feedback.Add(RpmSound.MenuMove, Frame);
         }

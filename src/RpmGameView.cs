@@ -947,7 +947,7 @@ namespace InternetCafeIdle
 
             // Texture2D rows start at the bottom, so the top-down raster is flipped while it is
             // copied at a scale of 1.
-            source.CopyScaled(uploadBuffer, 1, vflip: true);
+            source.CopyScaled(uploadBuffer, 1, bottomUp: true);
             frameTexture.SetPixels32(uploadBuffer);
             frameTexture.Apply(updateMipmaps: false);
         }

@@ -23,7 +23,7 @@ namespace InternetCafeIdle
         private readonly RpmRoadArt art;
 
         /// <summary>
-        /// Indexed by (int)EnvObject.Kind, so every kind used here must cast to a value below 8.
+        /// Indexed by scene kind less RpmSceneKind.FirstMesh, so every kind used here must be a mesh kind.
         /// </summary>
         public readonly Dunk98Mesh[][] Meshes = new Dunk98Mesh[8][];
         public readonly Dunk98Mesh[][] Houses = new Dunk98Mesh[3][];
@@ -34,12 +34,12 @@ namespace InternetCafeIdle
             // band. Checker therefore needs at least HazeBands entries.
             this.art = art;
 
-            Meshes[(int)EnvObject.Kind.LighthouseTower] = PerBand(Lighthouse);
-            Meshes[(int)EnvObject.Kind.HouseWide] = PerBand(Grandstand);
-            Meshes[(int)EnvObject.Kind.Bridge] = PerBand(Gantry);
-            Meshes[(int)EnvObject.Kind.Truck] = PerBand(StreetLamp);
-            Meshes[(int)EnvObject.Kind.Hut] = PerBand(Hut);
-            Meshes[(int)EnvObject.Kind.Boulder] = PerBand(Boulder);
+            Meshes[RpmSceneKind.Lighthouse - RpmSceneKind.FirstMesh] = PerBand(Lighthouse);
+            Meshes[RpmSceneKind.Grandstand - RpmSceneKind.FirstMesh] = PerBand(Grandstand);
+            Meshes[RpmSceneKind.Gantry - RpmSceneKind.FirstMesh] = PerBand(Gantry);
+            Meshes[RpmSceneKind.StreetLamp - RpmSceneKind.FirstMesh] = PerBand(StreetLamp);
+            Meshes[RpmSceneKind.Hut - RpmSceneKind.FirstMesh] = PerBand(Hut);
+            Meshes[RpmSceneKind.Boulder - RpmSceneKind.FirstMesh] = PerBand(Boulder);
 
             Houses[0] = PerBand(delegate (int b) { return House(b, RpmPalette.House, RpmPalette.Roof); });
             Houses[1] = PerBand(delegate (int b) { return House(b, RpmPalette.HouseBlue, RpmPalette.RoofDark); });

@@ -305,7 +305,7 @@ namespace InternetCafeIdle
                 {
                     Phase = RpmPhase.Over;
                     PhaseTicks = 0;
-                    OverReason = player.Finished ? RpmRaceOverReason.PlayerFinished : RpmRaceOverReason.Cap;
+                    OverReason = player.Finished ? RpmRaceOverReason.PlayerFinished : RpmRaceOverReason.TimeCap;
                     Emit(RpmEventKind.RaceOver, PlayerIndex, -1, player.Position);
                 }
             }
