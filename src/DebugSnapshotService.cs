@@ -192,7 +192,7 @@ namespace InternetCafeIdle
                 // Only Decoded research counts. Research without choices is one candidate.
                 // Research with choices gives one candidate per choice, named "Research: Choice".
                 if (definition == null || context.Research.GetResearchStatus(definition.ResearchId) != ResearchStatus.Decoded) continue;
-                if (definition.ChoiceMode == ResearchChoiceMode.None)
+                if (definition.ChoiceMode == ResearchChoiceMode.Single)
                 {
                     ConsiderAction(definition.DisplayName, context.Research.GetResearchPurchaseCost(definition.ResearchId), currentMoney, snapshot, ref nearestName, ref nearestCost, ref nearestActiveSeconds, ref nearestPassiveSeconds);
                     continue;

@@ -1028,7 +1028,7 @@ namespace InternetCafeIdle
 			{
 				tooltipBuilder.Append(Loc.Get("research.manual.tooltip.zone.no_stage"));
 			}
-			else if (zone == ManualResearchZone.Empty)
+			else if (zone == ManualResearchZone.None)
 			{
 				tooltipBuilder.Append(Loc.Get("research.manual.tooltip.zone.empty"));
 			}
@@ -1169,9 +1169,9 @@ namespace InternetCafeIdle
 			float clampedPrevious = Mathf.Clamp01(previousCharge01);
 			float clampedNew = Mathf.Clamp01(newCharge01);
 
-			// Ignored is treated the same as Success. Both show a gain, or the maximum text once
+			// Charged is treated the same as Success. Both show a gain, or the maximum text once
 			// charge reaches 1 within FeedbackEpsilon.
-			if (outcome == ManualResearchLoadOutcome.Ignored ||
+			if (outcome == ManualResearchLoadOutcome.Charged ||
 				outcome == ManualResearchLoadOutcome.Success)
 			{
 				return clampedNew >= 1f - FeedbackEpsilon
@@ -1197,7 +1197,7 @@ namespace InternetCafeIdle
 			float newCharge01)
 		{
 			// Miss and Danger always pulse once, whatever the charge change.
-			bool didSuccess = outcome == ManualResearchLoadOutcome.Ignored ||
+			bool didSuccess = outcome == ManualResearchLoadOutcome.Charged ||
 				outcome == ManualResearchLoadOutcome.Success;
 
 			if (!didSuccess)

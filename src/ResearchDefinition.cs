@@ -155,8 +155,8 @@ namespace InternetCafeIdle
         public float RequiredResearchPoints => requiredResearchPoints < 0f ? 0f : requiredResearchPoints;
         public bool Repeatable => repeatable;
         public bool WritesCafeLog => writesCafeLog;
-        public IReadOnlyList<ResearchUnlockCondition> UnlockConditions => unlockConditions ?? Array.Empty<ResearchUnlockCondition>();
-        public IReadOnlyList<ResearchEffectDefinition> SingleChoiceEffects => singleChoiceEffects ?? Array.Empty<ResearchEffectDefinition>();
+        public IReadOnlyList<ResearchUnlockCondition> UnlockConditions => (IReadOnlyList<ResearchUnlockCondition>)unlockConditions ?? Array.Empty<ResearchUnlockCondition>();
+        public IReadOnlyList<ResearchEffectDefinition> SingleChoiceEffects => (IReadOnlyList<ResearchEffectDefinition>)singleChoiceEffects ?? Array.Empty<ResearchEffectDefinition>();
         /// <summary>
         /// Stamps this research's id onto every choice on each read, so choice text resolves under
         /// this research's localization keys.
@@ -166,7 +166,7 @@ namespace InternetCafeIdle
             get
             {
                 PrepareChoicesForLocalization();
-                return choices ?? Array.Empty<ResearchChoiceDefinition>();
+                return (IReadOnlyList<ResearchChoiceDefinition>)choices ?? Array.Empty<ResearchChoiceDefinition>();
             }
         }
 

@@ -400,7 +400,7 @@ namespace InternetCafeIdle
                 return;
             }
 
-            if (decoded && definition.ChoiceMode == ResearchChoiceMode.None)
+            if (decoded && definition.ChoiceMode == ResearchChoiceMode.Single)
             {
                 // The button is enabled only when the service reports the purchase can be
                 // completed; with no service it stays disabled.
@@ -698,7 +698,7 @@ namespace InternetCafeIdle
                     return true;
                 }
 
-                if (boundDefinition.ChoiceMode == ResearchChoiceMode.None)
+                if (boundDefinition.ChoiceMode == ResearchChoiceMode.Single)
                 {
                     bool interactable = research != null && research.CanCompleteResearch(boundDefinition.ResearchId);
                     SetButton(Single_OptA, ref boundSingleAction, FormatResearchCost(research, boundDefinition), interactable, currentSingleChoiceAction);

@@ -639,7 +639,7 @@ namespace InternetCafeIdle
 
             ResearchDefinition blocker;
             return GetResearchStatus(researchId) == ResearchStatus.Decoded
-                && definition.ChoiceMode == ResearchChoiceMode.None
+                && definition.ChoiceMode == ResearchChoiceMode.Single
                 && !TryGetInstallBlocker(researchId, out blocker)
                 && (wallet == null || wallet.CanAfford(GetResearchPurchaseCost(researchId)));
         }
@@ -701,7 +701,7 @@ namespace InternetCafeIdle
             // The status must be Decoded, so both completed non-repeatable research and undecoded
             // research fail. Choice research has to go through TryChooseResearchOption.
             if (GetResearchStatus(researchId) != ResearchStatus.Decoded
-                || definition.ChoiceMode != ResearchChoiceMode.None
+                || definition.ChoiceMode != ResearchChoiceMode.Single
                 || (!ignoreInstallOrder && TryGetInstallBlocker(researchId, out blocker)))
             {
                 return RuntimeActionResult.Failure(
@@ -3999,11 +3999,11 @@ namespace InternetCafeIdle
 
         /// <summary>
         /// Parsing is case-insensitive. Enum.TryParse also accepts numeric text, so the range check
-        /// limits results to Gigantic through Quantum in declaration order.
+        /// limits results to FrameBurst through Controls in declaration order.
         /// </summary>
         private static bool TryParseTraitType(string value, out PcTraitType traitType)
         {
-            return Enum.TryParse(value, true, out traitType) && traitType >= PcTraitType.Gigantic && traitType <= PcTraitType.Quantum;
+            return Enum.TryParse(value, true, out traitType) && traitType >= PcTraitType.FrameBurst && traitType <= PcTraitType.Controls;
         }
 
         private void SyncNetworkFromContractTier(string sourceId)
@@ -4165,7 +4165,7 @@ namespace InternetCafeIdle
                     continue;
                 }
 
-                if (definition.ChoiceMode == ResearchChoiceMode.None)
+                if (definition.ChoiceMode == ResearchChoiceMode.Single)
                 {
                     // LastKnownGoodConfig may have no single-choice effects without triggering a
                     // warning.
