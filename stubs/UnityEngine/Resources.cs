@@ -319,7 +319,10 @@ namespace UnityEngine
                 {
                     return ReadReference(type, json);
                 }
-                object value = Activator.CreateInstance(type, true);
+                // Unity fills a serialized class that has no parameterless constructor too.
+                object value = type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true)
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 if (Serializer.IsStandIn(type))
                 {
                     FillMembers(value, json);
