@@ -177,6 +177,28 @@ namespace InternetCafeIdle
         public float DefragGhostFloorShare { get; private set; }
         public float MidnightStaffResearchSeconds { get; private set; }
 
+        /// <summary>
+        /// Creates the sets and one trait slot per PcTraitType, then starts from the no-research
+        /// defaults that Reset gives.
+        /// </summary>
+        public ResearchModifiers()
+        {
+            unlockedHardwareTiers = new HashSet<int>();
+            unlockedComponentTiers = new HashSet<string>();
+            enabledPcStoreTags = new HashSet<string>();
+            unlockedTaskbarPanelIds = new HashSet<string>();
+            unlockedFullGamePreviewIds = new HashSet<string>();
+            unlockedCanteenItemKeys = new HashSet<string>();
+            unlockedCanteenMachineKeys = new HashSet<string>();
+            unlockedFranchiseRegionKeys = new HashSet<string>();
+            unlockedGameFeatureIds = new HashSet<string>();
+            unlockedPcTraits = new HashSet<PcTraitType>();
+            int traitCount = Enum.GetValues(typeof(PcTraitType)).Length;
+            pcTraitRateMultipliers = new float[traitCount];
+            pcTraitMagnitudes = new float[traitCount];
+            Reset();
+        }
+
         public bool IsHardwareTierUnlocked(int tier)
         {
             // Tiers at or below the baseline count as unlocked even if the set lacks them. This
