@@ -119,13 +119,13 @@ namespace InternetCafeIdle
         public static CafeWorldPcScreenSize GetScreenSizeForClass(PcComponentClass classId)
         {
             // This compares enum ordinals, so it depends on declaration order. DualCpu and every
-            // later class is Large, Big up to DualCpu is Medium, and anything before Big is Small.
+            // later class is Large, Premium up to DualCpu is Medium, and anything before Premium is Small.
             if ((int)classId >= (int)PcComponentClass.DualCpu)
             {
                 return CafeWorldPcScreenSize.Large;
             }
 
-            return (int)classId >= (int)PcComponentClass.Big
+            return (int)classId >= (int)PcComponentClass.Premium
                 ? CafeWorldPcScreenSize.Medium
                 : CafeWorldPcScreenSize.Small;
         }

@@ -702,9 +702,9 @@ namespace InternetCafeIdle
                     && otherRenderer != null;
                 // Served size follows the renderer actually used. Example: a non-Small request on
                 // a prefab with only a normal screen is served Small. A Small request on a prefab
-                // with only a large screen is served Normal.
+                // with only a large screen is served Medium.
                 servedScreenSize = screenRenderer != null && screenRenderer == largeScreenRenderer
-                    ? (requestLarge ? screenSize : CafeWorldPcScreenSize.Normal)
+                    ? (requestLarge ? screenSize : CafeWorldPcScreenSize.Medium)
                     : CafeWorldPcScreenSize.Small;
 
                 // Both screens start hidden; ShowWaitingBlackScreen below turns on only the chosen
