@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using InternetCafeIdle.Numbers;
-using InternetCafeIdle.UI;
 using UnityEngine;
 
 namespace InternetCafeIdle
