@@ -314,7 +314,7 @@ namespace InternetCafeIdle
             // leave that stage never completed.
             if (pendingOpeningStageIndex >= 0)
             {
-                player.FinishOpeningNow(settle: true);
+                player.FinishOpeningNow(oweBeat: true);
                 CompleteOpening(pendingOpeningStageIndex, 0f);
             }
             // the stage just below the target opens now
@@ -378,7 +378,7 @@ namespace InternetCafeIdle
             // seats, slot 20 or higher finishes the opening and slot 19 does not.
             if (pendingOpeningStageIndex < 0 || slotIndex < OpenedHallSeats) return;
             CafeHallOpeningPlayer player = OpeningPlayer;
-            if (player != null) player.FinishOpeningNow(settle: true);
+            if (player != null) player.FinishOpeningNow(oweBeat: true);
             CompleteOpening(pendingOpeningStageIndex, 0f);
         }
 

@@ -357,7 +357,7 @@ namespace InternetCafeIdle
                     || !screenVisualSet.TryPickRandomAnimatedScreen(
                         servedScreenSize,
                         canPlayLicenceKey,
-                        usage != null ? usage.IsInUse : (Func<string, bool>)null,
+                        usage != null ? usage.IsInUse : (Func<CafeWorldPcScreenDefinition, bool>)null,
                         out screenDefinition))
                 {
                     ShowBlueScreen(CafeWorldPcScreenState.SeatedBlue);

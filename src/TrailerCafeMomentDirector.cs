@@ -1891,7 +1891,7 @@ namespace InternetCafeIdle
             // fall back to the customer stand point, the table, or this object.
             if (CafeWorldView.TryGetFurnitureGroundY(
                 marker.UsesBackLayout ? marker.SharedFurnitureObjects : marker.FurnitureObjects,
-                chooseLowestGround: !marker.UsesBackLayout,
+                chairsOnly: !marker.UsesBackLayout,
                 out float furnitureGroundY))
             {
                 // Lower ground lines draw in front. Example: ground y 2.5 at 128 steps per unit
@@ -2265,7 +2265,7 @@ namespace InternetCafeIdle
 
         /// <summary>
         /// The large screen is used only for front desks that have one, for classes ordered at or
-        /// after Gaming, and when the large pool has a black sprite and at least one animated
+        /// after Premium, and when the large pool has a black sprite and at least one animated
         /// screen.
         /// </summary>
         private bool ShouldUseLargeScreen(TrailerSlot marker, CafeWorldPcClassVisual visual)
@@ -2274,8 +2274,8 @@ namespace InternetCafeIdle
                 !marker.UsesBackLayout &&
                 marker.LargeScreenRenderer != null &&
                 visual != null &&
-                visual.ClassId >= PcComponentClass.Gaming &&
-                pcVisualSet.GetBlackScreenSprite(useLargeScreen: true) != null &&
+                visual.ClassId >= PcComponentClass.Premium &&
+                pcVisualSet.GetBlackScreenSprite(useBigScreens: true) != null &&
                 HasValidNormalScreen(useLargeScreen: true);
         }
 
