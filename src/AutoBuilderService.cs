@@ -331,7 +331,7 @@ namespace InternetCafeIdle
             {
                 return false;
             }
-            CurrencyTransaction spend = wallet.TrySpend(NextSpeedCost, "Auto Builder upgrade");
+            RuntimeActionResult spend = wallet.TrySpend(NextSpeedCost, "Auto Builder upgrade");
             if (spend.Failed)
             {
                 return false;
@@ -349,7 +349,7 @@ namespace InternetCafeIdle
             {
                 return false;
             }
-            CurrencyTransaction spend = wallet.TrySpend(NextHandsCost, "Auto Builder upgrade");
+            RuntimeActionResult spend = wallet.TrySpend(NextHandsCost, "Auto Builder upgrade");
             if (spend.Failed)
             {
                 return false;

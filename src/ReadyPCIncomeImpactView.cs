@@ -134,7 +134,7 @@ namespace InternetCafeIdle
                 hasSplitIncomeValues ? currentIncomeValueText : null,
                 currentIncomeTooltip,
                 "pcstore.income_bonus.title.current",
-                current != null && current.BaseIncome > BigDouble.Zero ? current.FormatTooltip() : null);
+                current != null && current.BaseIncome > BigDouble.Zero ? current.FormatTooltip(null) : null);
             totalIncomeTooltip = ApplyIncomeTooltip(
                 hasSplitIncomeValues ? totalIncomeValueText : incomeChangeValueText,
                 totalIncomeTooltip,

@@ -5,7 +5,7 @@ namespace InternetCafeIdle
 {
     /// <summary>
     /// Plays a default or per-button click sound when a child/this Button is clicked.
-    /// The sound is played through the shared DefaultUiButtonSound host.
+    /// The sound is played through the shared UiSfxService.
     /// </summary>
     public sealed class UiButtonSound : MonoBehaviour
     {
@@ -14,7 +14,7 @@ namespace InternetCafeIdle
         private Button button;
 
         [SerializeField]
-        [Tooltip("Optional clip that overrides the default click sound for this button. When empty, DefaultUiButtonSound plays its default clip.")]
+        [Tooltip("Optional clip that overrides the default click sound for this button. When empty, UiSfxService plays its default clip.")]
         private AudioClip overrideClickSound;
 
         [SerializeField]
@@ -46,7 +46,7 @@ namespace InternetCafeIdle
 
         private void HandleClicked()
         {
-            var defaultSound = DefaultUiButtonSound.Instance;
+            var defaultSound = UiSfxService.Instance;
             if (defaultSound == null)
             {
                 // With no host in the scene, the click stays silent.
@@ -55,11 +55,11 @@ namespace InternetCafeIdle
 
             if (overrideClickSound != null)
             {
-                defaultSound.PlayOneShot(overrideClickSound, volumeScale);
+                defaultSound.PlayButtonClick(overrideClickSound, volumeScale);
                 return;
             }
 
-            defaultSound.PlayDefaultClick(volumeScale);
+            defaultSound.PlayButtonClick(null, volumeScale);
         }
 
         private void AddClickListener()
