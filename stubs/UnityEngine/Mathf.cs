@@ -46,6 +46,7 @@ namespace UnityEngine
 
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+        public static float Max(params float[] values) => values.Length == 0 ? 0f : System.Linq.Enumerable.Max(values);
 
         // Unity rounds halves to even, as Math.Round does.
         public static float Round(float f) => (float)Math.Round(f);
