@@ -131,7 +131,7 @@ namespace InternetCafeIdle
                 else
                 {
                     // Locked and translated tiles have no buy button.
-                    buyButton.Render(FranchiseWorldButtonState.Hidden);
+                    buyButton.Render(FranchiseWorldButtonState.Hidden, null);
                 }
             }
 

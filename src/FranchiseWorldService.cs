@@ -352,14 +352,14 @@ namespace InternetCafeIdle
 
             LastAwayResult = new FranchiseWorldAwayResult(
                 seconds: seconds,
-                berthsBefore: berthsBefore,
-                berthsAfter: berthsAfter,
+                before: berthsBefore,
+                after: berthsAfter,
                 earned: awayPurse.TotalEarned,
                 directorSpent: Sim.DirectorPotSpent - directorSpentBefore,
-                returnedToRegister: awayEarned,
-                directorBuys: State.DirectorBuys - directorBuysBefore,
-                trialCds: State.TrialCds,
-                completedAway: !completedBefore && State.Complete);
+                credited: awayEarned,
+                directorFixes: State.DirectorBuys - directorBuysBefore,
+                trialCdsWaiting: State.TrialCds,
+                worldCompleted: !completedBefore && State.Complete);
 
             events?.Publish(new FranchiseWorldAwayCompleted(LastAwayResult));
             PublishChanged();
