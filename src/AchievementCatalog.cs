@@ -857,7 +857,7 @@ namespace InternetCafeIdle
                 c => SessionsServed(c) >= Y2kCustomers,
                 () => Integer(Y2kCustomers),
                 AchievementTrigger.Customers,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 FullHouse,
@@ -888,7 +888,7 @@ namespace InternetCafeIdle
                 null,
                 null,
                 AchievementTrigger.None,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 GraveyardShift,
@@ -901,7 +901,7 @@ namespace InternetCafeIdle
                 c => c.Customers != null && c.Customers.State.BlockedCustomerAttempts >= SorryWereFullBlocked,
                 () => Integer(SorryWereFullBlocked),
                 AchievementTrigger.Customers,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 Millionaire,
@@ -1070,14 +1070,14 @@ namespace InternetCafeIdle
                 c => IsResearchCompleted(c, DogBiscuitTinResearchId),
                 null,
                 AchievementTrigger.Research,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 UpUpDownDown,
                 c => IsResearchCompleted(c, CheatCodeBookletResearchId),
                 null,
                 AchievementTrigger.Research,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 KnockKnock,
@@ -1306,7 +1306,7 @@ namespace InternetCafeIdle
                 c => Math.Max(Counter(c, CallsRungOutCounter), c.FranchiseWorld != null ? c.FranchiseWorld.State.CallsMissed : 0) >= LeaveAMessageCalls,
                 () => Integer(LeaveAMessageCalls),
                 AchievementTrigger.Periodic | AchievementTrigger.Counters,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 CoasterFactory,
@@ -1379,14 +1379,14 @@ namespace InternetCafeIdle
                 null,
                 null,
                 AchievementTrigger.None,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 PastYourBedtime,
                 IsPastBedtime,
                 null,
                 AchievementTrigger.Periodic,
-                hidden: true
+                isSecret: true
             ),
             new AchievementDefinition(
                 InternetCafe98,

@@ -187,6 +187,22 @@ namespace InternetCafeIdle
         }
 
         /// <summary>
+        /// Quotes the starter PC for the first empty slot, the slot PurchaseStarterPc() fills.
+        /// </summary>
+        public RuntimeActionResult GetStarterPcPurchaseQuote()
+        {
+            PcSlotRuntime targetSlot = FindFirstAvailableEmptySlot();
+            if (targetSlot == null)
+            {
+                return RuntimeActionResult.Failure(
+                    RuntimeFailureReason.NoAvailablePcSlot,
+                    Loc.Get("pcstore.message.no_available_empty_slot"));
+            }
+
+            return GetStarterPcPurchaseQuote(targetSlot.SlotIndex);
+        }
+
+        /// <summary>
         /// Check order sets the reason shown: already purchased, slot index, capacity lock,
         /// occupancy, catalog, then money. A null wallet counts as unable to afford.
         /// </summary>
