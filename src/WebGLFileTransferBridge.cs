@@ -104,11 +104,11 @@ namespace InternetCafeIdle
             WebGLFileSelectionResult result;
             try
             {
-                // Status codes outside the enum map to UnknownError.
+                // Status codes outside the enum map to Failed.
                 WebGLFileSelectionStatus nativeStatus =
                     Enum.IsDefined(typeof(WebGLFileSelectionStatus), status)
                         ? (WebGLFileSelectionStatus)status
-                        : WebGLFileSelectionStatus.UnknownError;
+                        : WebGLFileSelectionStatus.Failed;
                 // A success with no data pointer or zero bytes keeps its status but carries no
                 // name or bytes.
                 if (nativeStatus != WebGLFileSelectionStatus.Success ||
