@@ -127,7 +127,7 @@ namespace InternetCafeIdle
         /// comparison). Lines are ordered: base income, defrag, active licences, lost licences, the
         /// "none" line, the licence income change, and the total.
         /// </summary>
-        public string FormatTooltip(PcIncomeBoostBreakdown comparison = null)
+        public string FormatTooltip(PcIncomeBoostBreakdown comparison)
         {
             StringBuilder builder = new StringBuilder();
             builder.Append(Loc.Format("pcstore.income_bonus.base",
