@@ -321,7 +321,7 @@ namespace InternetCafeIdle
             get
             {
                 Liga98Match match = Match;
-                if (match == null || MatchReported || match.Phase != Liga98Phase.Running
+                if (match == null || MatchReported || match.Phase != Liga98Phase.Restart
                     || match.RestartTaking)
                 {
                     return null;

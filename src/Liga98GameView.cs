@@ -704,7 +704,7 @@ namespace InternetCafeIdle
             Liga98Feedback feedback = game.Feedback;
             for (int i = 0; i < feedback.SoundCount; i++)
             {
-                Liga98SoundCue cue = feedback.Sound(i);
+                Liga98SoundEvent cue = feedback.Sound(i);
                 sound?.Play(cue.Sound);
             }
             sound?.SetLoops(feedback);

@@ -30,7 +30,7 @@ namespace InternetCafeIdle
         public static ulong Mix(ulong h, float value)
         {
             // Hashes the exact bits, so values that compare equal can still hash apart.
-            Liga98FloatBits bits = default(Liga98FloatBits);
+            RpmFloatBits bits = default(RpmFloatBits);
             bits.F = value;
             return Mix(h, bits.I);
         }

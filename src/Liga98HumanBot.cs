@@ -29,7 +29,7 @@ namespace InternetCafeIdle
             Liga98Player p = m.Players[me];
             int dir = m.AttackDir(p.Team);
 
-            if (m.Phase == Liga98Phase.KickOff)
+            if (m.Phase == Liga98Phase.Restart)
             {
                 if (m.RestartTaker == me && !m.RestartTaking && m.RestartTicks >= 45)
                 {

@@ -128,7 +128,7 @@ namespace InternetCafeIdle
             int count = state.PlayerCount;
 
             // The thrower carries the ball while a throw-in waits to be taken.
-            bool servingThrowIn = match.Phase == Liga98MatchPhase.Play
+            bool servingThrowIn = match.Phase == Liga98Phase.Restart
                 && match.RestartType == Liga98RestartType.ThrowIn
                 && match.BallState == Liga98BallState.Dead;
             for (int i = 0; i < count; i++)
