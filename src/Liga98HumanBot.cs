@@ -68,7 +68,7 @@ namespace InternetCafeIdle
                     bool good = shootHold >= shootTarget;
                     // Shoot stays held while below the target with nobody within 1.6 and the
                     // keeper more than 4 away; false releases the shot.
-                    input.Shoot = !good && m.NearestOpponentDist(p.Team, p.X, p.Z) > 1.6f
+                    input.Shoot = !good && m.NearestOpponentDist(p.Team, p.X, p.Z, false) > 1.6f
                         && Liga98Match.Dist(p.X, p.Z, k.X, k.Z) > 4f;
                     if (!input.Shoot)
                     {
@@ -81,7 +81,7 @@ namespace InternetCafeIdle
                 }
 
                 bool inRange = dist < 18f;
-                bool pressured = m.NearestOpponentDist(p.Team, p.X, p.Z) < 3f;
+                bool pressured = m.NearestOpponentDist(p.Team, p.X, p.Z, false) < 3f;
                 // The charge starts only if Shoot was up last tick, so it begins with a fresh
                 // press.
                 if ((inRange || (dist < 25f && pressured)) && !lastShoot)
@@ -92,7 +92,7 @@ namespace InternetCafeIdle
                     input.Shoot = true;
                     input.Sprint = true;
                 }
-                else if ((m.NearestOpponentDist(p.Team, p.X, p.Z) < 2.5f || p.HoldTicks > 100) && !lastPass)
+                else if ((m.NearestOpponentDist(p.Team, p.X, p.Z, false) < 2.5f || p.HoldTicks > 100) && !lastPass)
                 {
                     input.MoveX = dir;
                     // Aims forward and slightly back toward the middle: at Z = 10 this gives MoveZ

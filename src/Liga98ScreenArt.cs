@@ -280,14 +280,14 @@ namespace InternetCafeIdle
                 DrawKitPreview(r, port, side, side == 0 ? homeKit : awayKit, tick);
                 if (locked)
                 {
-                    Padlock.Blit(r, port.Right - 8, port.Y + 8);
+                    Padlock.Blit(r, port.Right - 8, port.Y + 8, 0f);
                 }
                 else if (active)
                 {
                     // The pair nudge in and out every eight ticks.
                     int nudge = tick / 8 & 1;
-                    ArrowLeft.Blit(r, port.X + 6 - nudge, port.CenterY);
-                    ArrowRight.Blit(r, port.Right - 6 + nudge, port.CenterY);
+                    ArrowLeft.Blit(r, port.X + 6 - nudge, port.CenterY, 0f);
+                    ArrowRight.Blit(r, port.Right - 6 + nudge, port.CenterY, 0f);
                 }
                 Plate(r, Liga98ScreenLayout.TeamName(w, side), 2);
                 Plate(r, Liga98ScreenLayout.TeamCode(w, side), 0);
@@ -330,12 +330,12 @@ namespace InternetCafeIdle
                 for (int b = 0; b < 3 && !lockedRung; b++)
                 {
                     Liga98ScreenLayout.DifficultyBall(w, i, b, out int bx, out int by);
-                    (b <= i ? BallIcon[0] : BallDim).Blit(r, bx, by);
+                    (b <= i ? BallIcon[0] : BallDim).Blit(r, bx, by, 0f);
                 }
                 if (lockedRung)
                 {
                     Liga98ScreenLayout.DifficultyLock(w, i, out int px, out int py);
-                    Padlock.Blit(r, px, py);
+                    Padlock.Blit(r, px, py, 0f);
                 }
             }
             Cursor(r, Liga98ScreenLayout.DifficultyPlate(w, Clamp(selected, 0, 2)), tick);
@@ -446,8 +446,8 @@ namespace InternetCafeIdle
             // Stars show for ticks 0-7, hide for 8-15, and so on.
             if ((t / 8 & 1) == 0)
             {
-                Star.Blit(r, left.X - 10, ry);
-                Star.Blit(r, right.Right + 9, ry);
+                Star.Blit(r, left.X - 10, ry, 0f);
+                Star.Blit(r, right.Right + 9, ry, 0f);
             }
         }
 
@@ -657,7 +657,7 @@ namespace InternetCafeIdle
         {
             Liga98ScreenLayout.RowCursor(row, out int x, out int y);
             // Negative ticks use frame 0.
-            BallIcon[(tick < 0 ? 0 : tick) / 8 & 1].Blit(r, x, y);
+            BallIcon[(tick < 0 ? 0 : tick) / 8 & 1].Blit(r, x, y, 0f);
         }
 
         static void BlitScaled(Dunk98Raster r, Liga98Sprite s, int x, int y, int scale)

@@ -482,7 +482,7 @@ namespace InternetCafeIdle
             // The end offsets differ per corner, so the four pylons are not mirror images.
             float x = sx * (hl + 16f) + (sz > 0 ? (sx > 0 ? 4f : 0f) : (sx > 0 ? -3f : -2f));
             float z = sz > 0 ? hw + 20f : -hw - 14f;
-            var steel = Liga98Palette.Steel, dark = Liga98Palette.ConcreteDark;
+            Color32 steel = Liga98Palette.Steel, dark = Liga98Palette.ConcreteDark;
             structure.AddBox(V(x - 0.7f, 0f, z - 0.7f), V(x + 0.7f, 30f, z + 0.7f),
                 new[] { dark, dark, dark, dark, steel, steel }, Unlit);
             // Work platforms every few metres up the column.
