@@ -248,6 +248,10 @@ namespace InternetCafeIdle
                 Lift(keeperRiseL, 0.18f),
             });
 
+            // KEEPER KICK-OUT: the punt out of the hands, and the throw the bridge maps onto it, play
+            // the volley's keys.
+            anims[(int)Liga98Pose.KeeperKickOut] = anims[(int)Liga98Pose.Volley];
+
             // Every enum value must have an entry here, or each accessor would hit a null Anim.
             for (int i = 0; i < anims.Length; i++)
                 if (anims[i] == null)
