@@ -3,7 +3,8 @@ using Xunit;
 namespace InternetCafeIdle.Tests
 {
     /// <summary>
-    /// Tests that use the engine stand-in's global state (objects, Time, Application, PlayerPrefs)
+    /// Tests that use global state (the engine stand-in's objects, Time and Application, or the
+    /// software renderers' shared tables)
     /// run one at a time in this collection.
     /// </summary>
     [CollectionDefinition("Engine", DisableParallelization = true)]

@@ -5,6 +5,7 @@ using Xunit;
 namespace InternetCafeIdle.Tests
 {
     /// <summary>The software renderer draws a posed player where the camera sees him.</summary>
+    [Collection("Engine")]
     public class Dunk98RendererTests
     {
         private static int Changed(Color32[] a, Color32[] b, int minX, int maxX)

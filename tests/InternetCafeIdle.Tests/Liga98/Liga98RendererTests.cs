@@ -3,6 +3,7 @@ using Xunit;
 
 namespace InternetCafeIdle.Tests
 {
+    [Collection("Engine")]
     public class Liga98RendererTests
     {
         [Fact]
