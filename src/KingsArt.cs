@@ -117,7 +117,7 @@ namespace InternetCafeIdle
             return start + frame;
         }
 
-        public static KingsSpriteSheet GetUnitSheet(KingsFaction faction, KingsUnitKind kind)
+        public static SpaceRtsSpriteSheet GetUnitSheet(KingsFaction faction, KingsUnitKind kind)
         {
             int k = (int)kind;
             // A null slot, including one cleared through ReplaceUnitSheet, is rendered again here.
@@ -125,30 +125,30 @@ namespace InternetCafeIdle
             return unitSheets[k];
         }
 
-        public static KingsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             // Any facing is wrapped into 0..7. For example, -1 becomes 7.
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static KingsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static KingsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
 
-        public static KingsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
 
         // ---- buildings ----
         private static readonly int[] Footprint = new int[6] { 4, 2, 3, 3, 2, 2 };
-        private static readonly KingsSpriteSheet[] unitSheets = new KingsSpriteSheet[5];
+        private static readonly SpaceRtsSpriteSheet[] unitSheets = new SpaceRtsSpriteSheet[5];
 
         public static int FootprintTiles(KingsBuildingKind kind) { return Footprint[(int)kind]; }
 
@@ -172,7 +172,7 @@ namespace InternetCafeIdle
             return kind == KingsBuildingKind.Supply || kind == KingsBuildingKind.HQ;
         }
 
-        private static readonly KingsSpriteSheet[] buildingSheets = new KingsSpriteSheet[6];
+        private static readonly SpaceRtsSpriteSheet[] buildingSheets = new SpaceRtsSpriteSheet[6];
 
         public static int BuildingStateFrameCount(KingsBuildingKind kind, KingsBuildingState state)
         {
@@ -234,29 +234,29 @@ namespace InternetCafeIdle
             return KingsBuildingState.Attack;
         }
 
-        public static KingsSpriteSheet GetBuildingSheet(KingsFaction faction, KingsBuildingKind kind)
+        public static SpaceRtsSpriteSheet GetBuildingSheet(KingsFaction faction, KingsBuildingKind kind)
         {
             int k = (int)kind;
             if (buildingSheets[k] == null) buildingSheets[k] = RenderBuilding(kind);
             return buildingSheets[k];
         }
 
-        public static KingsSprite GetBuildingFrame(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
+        public static SpaceRtsSprite GetBuildingFrame(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
         {
             // A facing is wrapped by the kind's facing count, so single-facing kinds always use
             // slot 0.
             return GetBuildingSheet(faction, kind).Get(Wrap(facing, BuildingFacings(kind)), BuildingFrameIndex(kind, state, index));
         }
 
-        public static KingsSprite GetBuildingShadow(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
+        public static SpaceRtsSprite GetBuildingShadow(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
         {
             return GetBuildingSheet(faction, kind).GetShadow(Wrap(facing, BuildingFacings(kind)), BuildingFrameIndex(kind, state, index));
         }
 
         // ---- effects ----
-        private static readonly KingsSpriteSheet[] effectSheets = new KingsSpriteSheet[8];
+        private static readonly SpaceRtsSpriteSheet[] effectSheets = new SpaceRtsSpriteSheet[8];
 
-        public static KingsSpriteSheet GetEffectSheet(KingsEffectKind kind)
+        public static SpaceRtsSpriteSheet GetEffectSheet(KingsEffectKind kind)
         {
             int k = (int)kind;
             if (effectSheets[k] == null) effectSheets[k] = KingsEffects.Build(kind);
@@ -264,9 +264,9 @@ namespace InternetCafeIdle
         }
 
         // looping effects wrap their frame index; the others hold their last frame
-        public static KingsSprite GetEffectFrame(KingsEffectKind kind, int facing, int frameIndex)
+        public static SpaceRtsSprite GetEffectFrame(KingsEffectKind kind, int facing, int frameIndex)
         {
-            KingsSpriteSheet s = GetEffectSheet(kind);
+            SpaceRtsSpriteSheet s = GetEffectSheet(kind);
             if (frameIndex < 0) frameIndex = 0;
             // A negative index is clamped first. Non-looping effects stop on their last frame.
             return s.Get(Wrap(facing, s.Facings), KingsEffects.Loops(kind) ? frameIndex % s.Frames : Math.Min(frameIndex, s.Frames - 1));
@@ -282,18 +282,18 @@ namespace InternetCafeIdle
             for (int k = 0; k < 8; k++) GetEffectSheet((KingsEffectKind)k);
         }
 
-        public static void ReplaceUnitSheet(KingsFaction faction, KingsUnitKind kind, KingsSpriteSheet sheet)
+        public static void ReplaceUnitSheet(KingsFaction faction, KingsUnitKind kind, SpaceRtsSpriteSheet sheet)
         {
             // Passing null empties the slot, so the next request renders a fresh sheet.
             unitSheets[(int)kind] = sheet;
         }
 
-        public static void ReplaceBuildingSheet(KingsFaction faction, KingsBuildingKind kind, KingsSpriteSheet sheet)
+        public static void ReplaceBuildingSheet(KingsFaction faction, KingsBuildingKind kind, SpaceRtsSpriteSheet sheet)
         {
             buildingSheets[(int)kind] = sheet;
         }
 
-        public static void ReplaceEffectSheet(KingsEffectKind kind, KingsSpriteSheet sheet)
+        public static void ReplaceEffectSheet(KingsEffectKind kind, SpaceRtsSpriteSheet sheet)
         {
             effectSheets[(int)kind] = sheet;
         }
@@ -323,11 +323,11 @@ namespace InternetCafeIdle
             return KingsAnim.Move;
         }
 
-        private static KingsSpriteSheet RenderUnit(KingsUnitKind kind)
+        private static SpaceRtsSpriteSheet RenderUnit(KingsUnitKind kind)
         {
             // One renderer is created on first use and shared by every unit kind.
             if (unitRenderer == null) unitRenderer = new KingsSuperRender(112, 3);
-            KingsSpriteSheet sheet = unitRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
+            SpaceRtsSpriteSheet sheet = unitRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
             {
                 int cycleFrame;
                 KingsResource cargo, tool;
@@ -341,12 +341,12 @@ namespace InternetCafeIdle
             return sheet;
         }
 
-        private static KingsSpriteSheet RenderBuilding(KingsBuildingKind kind)
+        private static SpaceRtsSpriteSheet RenderBuilding(KingsBuildingKind kind)
         {
             if (buildingRenderer == null) buildingRenderer = new KingsSuperRender(208, 3);
             int facings = BuildingFacings(kind);
             bool variants = FacingsAreVariants(kind);
-            KingsSpriteSheet sheet = buildingRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
+            SpaceRtsSpriteSheet sheet = buildingRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
             {
                 int bi;
                 KingsBuildingState state = BuildingStateOf(frame, out bi);

@@ -275,42 +275,42 @@ namespace InternetCafeIdle
             }
         }
 
-        public void DrawSprite(KingsSprite sprite, int x, int y, byte[] remap = null)
+        public void DrawSprite(SpaceRtsSprite sprite, int x, int y, byte[] remap = null)
         {
             Sprite(sprite, x, y, remap, ModeNormal, 0, 0);
         }
 
-        public void DrawSpriteDarkened(KingsSprite sprite, int x, int y, byte[] remap = null, int times = 1)
+        public void DrawSpriteDarkened(SpaceRtsSprite sprite, int x, int y, byte[] remap = null, int times = 1)
         {
             Sprite(sprite, x, y, remap, ModeDarken, 0, times);
         }
 
-        public void DrawSpriteStipple(KingsSprite sprite, int x, int y, byte[] remap, int phase)
+        public void DrawSpriteStipple(SpaceRtsSprite sprite, int x, int y, byte[] remap, int phase)
         {
             Sprite(sprite, x, y, remap, ModeStipple, 0, phase);
         }
 
-        public void DrawSpriteSolid(KingsSprite sprite, int x, int y, byte index)
+        public void DrawSpriteSolid(SpaceRtsSprite sprite, int x, int y, byte index)
         {
             Sprite(sprite, x, y, null, ModeSolid, index, 0);
         }
 
         // darkens the buffer under the mask's set pixels
-        public void DarkenMask(KingsSprite mask, int x, int y)
+        public void DarkenMask(SpaceRtsSprite mask, int x, int y)
         {
             // Only which mask pixels are nonzero matters. Their colours are not read.
             Sprite(mask, x, y, KingsPalette.Darken, 17, 0, 0);
         }
 
         // 50% stipple of one index under the mask's set pixels
-        public void StippleMask(KingsSprite mask, int x, int y, byte index, int phase)
+        public void StippleMask(SpaceRtsSprite mask, int x, int y, byte index, int phase)
         {
             Sprite(mask, x, y, null, 18, index, phase);
         }
 
         // keyed sprite stamp at its anchor under the clip; arg is the darken count or the
         // stipple phase depending on the mode
-        private void Sprite(KingsSprite s, int x, int y, byte[] remap, int mode, byte index, int arg)
+        private void Sprite(SpaceRtsSprite s, int x, int y, byte[] remap, int mode, byte index, int arg)
         {
             // The sprite is placed so its anchor lands on (x, y).
             int left = x - s.AnchorX, top = y - s.AnchorY;

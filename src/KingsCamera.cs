@@ -24,7 +24,7 @@ namespace InternetCafeIdle
 
         // screenX = x ; screenY = -(y*cos + z*sin) ; depth = -y*sin + z*cos. The world is
         // +Y up and the camera is toward +Z, so larger depth is farther from the viewer.
-        public static void Project(KingsVec3 p, out float sx, out float sy, out float depth)
+        public static void Project(SpaceRtsVec3 p, out float sx, out float sy, out float depth)
         {
             sx = p.X;
             sy = -(p.Y * CosE + p.Z * SinE);
@@ -35,10 +35,10 @@ namespace InternetCafeIdle
         /// The unit vector along which depth grows, so Dot(p, ViewDir) equals Project's depth. A
         /// normal pointing along it faces away.
         /// </summary>
-        public static readonly KingsVec3 ViewDir = new KingsVec3(0f, -SinE, CosE);
+        public static readonly SpaceRtsVec3 ViewDir = new SpaceRtsVec3(0f, -SinE, CosE);
 
         // Up, toward the viewer, and toward screen-left.
-        public static readonly KingsVec3 Light = new KingsVec3(-0.55f, 0.78f, -0.3f).Normalized();
+        public static readonly SpaceRtsVec3 Light = new SpaceRtsVec3(-0.55f, 0.78f, -0.3f).Normalized();
 
         public const float Ambient = 0.22f;
         public const float Diffuse = 0.66f;
@@ -52,9 +52,9 @@ namespace InternetCafeIdle
         public const float ShadowNorth = -0.5f;
 
         // Diffuse intensity for a face of the given normal - which ramp position it gets.
-        public static float Intensity(KingsVec3 normal)
+        public static float Intensity(SpaceRtsVec3 normal)
         {
-            float n = KingsVec3.Dot(normal, Light);
+            float n = SpaceRtsVec3.Dot(normal, Light);
             // For a unit normal this ranges 0.22..0.88. Faces turned from the light get ambient
             // only.
             return Ambient + Diffuse * (n > 0f ? n : 0f);

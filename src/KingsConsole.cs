@@ -713,7 +713,7 @@ namespace InternetCafeIdle
                     continue;
                 }
                 KingsSceneObject o = selection[i];
-                KingsSprite s = PortraitSprite(o);
+                SpaceRtsSprite s = PortraitSprite(o);
                 // Clip height 35 plus the sprite's foot at y + 34 keeps tall portraits out of the
                 // pip strip at y + 38.
                 b.SetClip(x + 1, y + 1, w - 2, 35);   // portrait band, above the pips
@@ -775,7 +775,7 @@ namespace InternetCafeIdle
         private static void StatChip(KingsBlitter b, int x, int y, int icon, int value, int bonus)
         {
             b.Bevel(x, y, 42, 13, Ink, true, Pa(5), Pa(7), Pa(3));
-            KingsSprite s = KingsConsoleIcons.Get(icon);
+            SpaceRtsSprite s = KingsConsoleIcons.Get(icon);
             b.DrawSprite(s, x + 2, y + (13 - s.Height) / 2, null);
             int w = KingsFont.DrawNumber(b, value, x + 4 + s.Width, y + 3, Ink, false);
             if (bonus > 0)
@@ -802,7 +802,7 @@ namespace InternetCafeIdle
                 b.SetClip(wx + 1, QueueY + 1, QueueSlot - 2, QueueSlot - 2);
                 if (KingsSimStats.IsUnit(p))
                 {
-                    KingsSprite s = KingsArt.GetUnitFrame(o.Faction, KingsSimStats.UnitOf(p), KingsAnim.Idle, 3, 0, false);
+                    SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, KingsSimStats.UnitOf(p), KingsAnim.Idle, 3, 0, false);
                     b.DrawSprite(s, wx + QueueSlot / 2 - s.Width / 2 + s.AnchorX, 447 - s.Height + s.AnchorY, remaps[o.Player]);
                 }
                 else
@@ -810,7 +810,7 @@ namespace InternetCafeIdle
                     int icon = KingsConsoleIcons.ForProduct(p);
                     if (icon >= 0)
                     {
-                        KingsSprite s = KingsConsoleIcons.Get(icon);
+                        SpaceRtsSprite s = KingsConsoleIcons.Get(icon);
                         b.DrawSprite(s, wx + (QueueSlot - s.Width) / 2, QueueY + (QueueSlot - s.Height) / 2, remaps[o.Player]);
                     }
                 }
@@ -847,14 +847,14 @@ namespace InternetCafeIdle
                 b.FillRect(x + 1 + i, y + 1, Math.Min(2, inner - i), h - 2, i < filled ? col : Pa(2));
         }
 
-        private static KingsSprite PortraitSprite(KingsSceneObject o)
+        private static SpaceRtsSprite PortraitSprite(KingsSceneObject o)
         {
             return o.Type == KingsObjectType.Building
                 ? KingsArt.GetBuildingFrame(o.Faction, o.Building, KingsBuildingState.Complete, 0, 0)
                 : KingsArt.GetUnitFrame(o.Faction, o.Unit, KingsAnim.Idle, 3, 0, false);
         }
 
-        private static void DrawFit(KingsBlitter b, KingsSprite s, int x, int y, int num, int den, byte[] remap)
+        private static void DrawFit(KingsBlitter b, SpaceRtsSprite s, int x, int y, int num, int den, byte[] remap)
         {
             int w = s.Width * num / den, h = s.Height * num / den;
             for (int yy = 0; yy < h; yy++)
@@ -882,7 +882,7 @@ namespace InternetCafeIdle
             }
         }
 
-        public static void DrawScaled(KingsBlitter b, KingsSprite s, int x, int y, int num, int den,
+        public static void DrawScaled(KingsBlitter b, SpaceRtsSprite s, int x, int y, int num, int den,
             byte[] table, byte edge, bool scan)
         {
             int w = s.Width * num / den, h = s.Height * num / den;
@@ -966,7 +966,7 @@ namespace InternetCafeIdle
             int icon = KingsConsoleIcons.ForSlot(slot);
             if (icon >= 0)
             {
-                KingsSprite s = KingsConsoleIcons.Get(icon);
+                SpaceRtsSprite s = KingsConsoleIcons.Get(icon);
                 int ix = x + (ButtonW - s.Width) / 2 + 2 + lift;
                 int iy = y + (ButtonH - s.Height + 1) / 2 + lift;
                 b.SetClip(x + 2, y + 2, ButtonW - 4, ButtonH - 4);

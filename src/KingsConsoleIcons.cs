@@ -33,19 +33,19 @@ namespace InternetCafeIdle
         /// <summary>
         /// Stays null until the first Get. After that it holds Count sprites indexed by id.
         /// </summary>
-        static KingsSprite[] icons;
+        static SpaceRtsSprite[] icons;
 
         /// <summary>
         /// Every icon is authored once on first ask and kept, so the library is not
         /// redrawn each time the console is.
         /// </summary>
-        public static KingsSprite Get(int id)
+        public static SpaceRtsSprite Get(int id)
         {
             if (icons == null)
             {
                 // One slot per id below Count. The aliases ResCrystal and ResSupply reuse existing
                 // slots, so they need no slot of their own.
-                var all = new KingsSprite[Count];
+                var all = new SpaceRtsSprite[Count];
                 for (int i = 0; i < Count; i++)
                 {
                     // Every picture gets a fresh 40×30 canvas that starts all zero, meaning empty.
@@ -1141,7 +1141,7 @@ namespace InternetCafeIdle
 
             // The shrink-wrap: find the inked bounds, allow a one-pixel margin, and ink
             // the silhouette ring (empty pixels orthogonally next to ink).
-            public KingsSprite ToSprite()
+            public SpaceRtsSprite ToSprite()
             {
                 // The bounds start inverted (min at the far edge, max at -1), so the first inked
                 // pixel sets all four. If maxX is still below zero after the scan, nothing was
@@ -1156,7 +1156,7 @@ namespace InternetCafeIdle
                         }
                 // A canvas with no ink at all still yields a valid 1×1 sprite holding the empty
                 // index 0. Any id that Draw has no case for ends up here.
-                if (maxX < 0) return new KingsSprite(1, 1, 0, 0, new byte[1]);
+                if (maxX < 0) return new SpaceRtsSprite(1, 1, 0, 0, new byte[1]);
 
                 // The extra 2 beyond the inked span gives a one-pixel margin on each side, so the
                 // ring always has room. For example, ink spanning x 3..24 is 22 pixels wide,
@@ -1189,7 +1189,7 @@ namespace InternetCafeIdle
 
                 // The ring is written as index 1, the same value Colour gives 'k'. So an inked 'k'
                 // pixel in a stamp and the outline are the same colour.
-                return new KingsSprite(cw, ch, 0, 0, outlined);
+                return new SpaceRtsSprite(cw, ch, 0, 0, outlined);
             }
         }
     }

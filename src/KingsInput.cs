@@ -54,7 +54,7 @@ namespace InternetCafeIdle
             return 1ul << (26 + d);
         }
 
-        // US key ids in a..z order, resolved through the active device layout (see KingsKeyLayout).
+        // US key ids in a..z order, resolved through the active device layout (see SpaceRtsKeyLayout).
         private static readonly Key[] LetterKeys =
         {
             Key.A, Key.B, Key.C, Key.D, Key.E, Key.F, Key.G, Key.H, Key.I, Key.J,
@@ -66,7 +66,7 @@ namespace InternetCafeIdle
         /// Shared by all instances and filled on the first layout build.
         /// </summary>
         private static int[] usKeyIds;
-        private readonly KingsKeyLayout layout = new KingsKeyLayout();
+        private readonly SpaceRtsKeyLayout layout = new SpaceRtsKeyLayout();
         /// <summary>
         /// Scratch buffers that only grow. After a rebuild, only the first `candidates` entries are
         /// meaningful.
@@ -74,7 +74,7 @@ namespace InternetCafeIdle
         private int[] candidateKeys = new int[0];
         private string[] candidateNames = new string[0];
 
-        public KingsKeyLayout Layout { get { return layout; } }
+        public SpaceRtsKeyLayout Layout { get { return layout; } }
 
         // Last device pointer position in screen space.
         public Vector2 DevicePointer { get; private set; }

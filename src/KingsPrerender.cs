@@ -2,7 +2,7 @@ using System;
 
 namespace InternetCafeIdle
 {
-    // Turns a KingsMesh into sprites of palette indices, one per facing and frame: each
+    // Turns a SpaceRtsMesh into sprites of palette indices, one per facing and frame: each
     // frame is rasterised into an offscreen buffer, given a ground shadow and outlined.
     //
     // Everything here writes palette indices, never colours. The index a pixel gets is its
@@ -34,7 +34,7 @@ namespace InternetCafeIdle
         // A ramp shorter than this is drawn without dithering.
         public int DitherMinRampLength = 16;
 
-        readonly KingsMesh mesh = new KingsMesh();
+        readonly SpaceRtsMesh mesh = new SpaceRtsMesh();
         /// <summary>
         /// Grown to twice the vertex count when a mesh needs more, and never shrunk. All buffers
         /// are per instance, so one instance renders one frame at a time.
@@ -42,7 +42,7 @@ namespace InternetCafeIdle
         float[] sx = new float[256];
         float[] sy = new float[256];
         float[] sz = new float[256];
-        KingsVec3[] world = new KingsVec3[256];
+        SpaceRtsVec3[] world = new SpaceRtsVec3[256];
 
         public KingsPrerender(int scratchSize = 160)
         {
@@ -59,9 +59,9 @@ namespace InternetCafeIdle
 
         // Render a whole sheet. `build` fills the mesh for each facing and frame.
         // Facings step 360/facings, starting at yaw 0.
-        public KingsSpriteSheet RenderSheet(LanroNoelBuild build, int facings, int frames)
+        public SpaceRtsSpriteSheet RenderSheet(LanroNoelBuild build, int facings, int frames)
         {
-            var sheet = new KingsSpriteSheet(facings, frames, Shadows);
+            var sheet = new SpaceRtsSpriteSheet(facings, frames, Shadows);
             for (int d = 0; d < facings; d++)
             {
                 for (int f = 0; f < frames; f++)
@@ -69,7 +69,7 @@ namespace InternetCafeIdle
                     mesh.Clear();
                     build(mesh, d, f);
 
-                    KingsSprite shadowSprite;
+                    SpaceRtsSprite shadowSprite;
                     // Slot d*frames+f. With 8 facings and 4 frames, facing 2 frame 1 is slot 9 at
                     // yaw 90.
                     sheet.Sprites[d * frames + f] = Render(mesh, d * 360f / facings, out shadowSprite);
@@ -81,7 +81,7 @@ namespace InternetCafeIdle
         }
 
         // One frame at one yaw.
-        public KingsSprite Render(KingsMesh source, float yawDegrees, out KingsSprite shadowSprite)
+        public SpaceRtsSprite Render(SpaceRtsMesh source, float yawDegrees, out SpaceRtsSprite shadowSprite)
         {
             Array.Clear(color, 0, color.Length);
             Array.Clear(shadow, 0, shadow.Length);
@@ -91,13 +91,13 @@ namespace InternetCafeIdle
             {
                 int cap = source.VertCount * 2;
                 sx = new float[cap]; sy = new float[cap]; sz = new float[cap];
-                world = new KingsVec3[cap];
+                world = new SpaceRtsVec3[cap];
             }
 
-            KingsXform xf = KingsXform.RotateY(yawDegrees);
+            SpaceRtsXform xf = SpaceRtsXform.RotateY(yawDegrees);
             for (int i = 0; i < source.VertCount; i++)
             {
-                KingsVec3 w = xf.Point(source.Verts[i]);
+                SpaceRtsVec3 w = xf.Point(source.Verts[i]);
                 world[i] = w;
                 KingsCamera.Project(w, out sx[i], out sy[i], out sz[i]);
                 sx[i] += originX;
@@ -117,11 +117,11 @@ namespace InternetCafeIdle
                 int a = source.Indices[t * 3];
                 int b = source.Indices[t * 3 + 1];
                 int c = source.Indices[t * 3 + 2];
-                KingsMaterial m = source.Materials[t];
+                SpaceRtsMaterial m = source.Materials[t];
 
-                KingsVec3 n = KingsVec3.Cross(world[b] - world[a], world[c] - world[a]).Normalized();
+                SpaceRtsVec3 n = SpaceRtsVec3.Cross(world[b] - world[a], world[c] - world[a]).Normalized();
                 // The negated < also counts a non-number dot as facing away.
-                if (!(KingsVec3.Dot(n, KingsCamera.ViewDir) < 0f))   // facing away from the camera
+                if (!(SpaceRtsVec3.Dot(n, KingsCamera.ViewDir) < 0f))   // facing away from the camera
                 {
                     if ((m.Flags & 4) == 0) continue;   // not double-sided
                     // A double-sided back face is lit as if it faced the camera.
@@ -152,8 +152,8 @@ namespace InternetCafeIdle
 
             shadowSprite = null;
             // Both crops use the same origin so the shadow lines up with its sprite.
-            if (Shadows) shadowSprite = KingsSprite.Crop(shadow, size, size, originX, originY);
-            return KingsSprite.Crop(color, size, size, originX, originY);
+            if (Shadows) shadowSprite = SpaceRtsSprite.Crop(shadow, size, size, originX, originY);
+            return SpaceRtsSprite.Crop(color, size, size, originX, originY);
         }
 
         // A face is drawn in two indices of its ramp - the one below and the one above - with
@@ -244,12 +244,12 @@ namespace InternetCafeIdle
             }
         }
 
-        void GroundProject(KingsVec3 w, out float x, out float y)
+        void GroundProject(SpaceRtsVec3 w, out float x, out float y)
         {
             // Points below ground count as ground level, so they cast no offset.
             float h = w.Y > 0f ? w.Y : 0f;
             float depth;
-            KingsCamera.Project(new KingsVec3(w.X + KingsCamera.ShadowEast * h, 0f,
+            KingsCamera.Project(new SpaceRtsVec3(w.X + KingsCamera.ShadowEast * h, 0f,
                                               w.Z + KingsCamera.ShadowNorth * h),
                                 out x, out y, out depth);
             x += originX;

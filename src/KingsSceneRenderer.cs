@@ -73,7 +73,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < n; i++)
             {
                 int id = items[i];
-                KingsSprite shadow;
+                SpaceRtsSprite shadow;
                 int cx;
                 int cy;
                 if (id < 0)
@@ -124,7 +124,7 @@ namespace InternetCafeIdle
                 }
                 KingsSceneObject o = sc.Objects[id];
                 if (o.Flat) continue;
-                KingsSprite s = SpriteOf(o);
+                SpaceRtsSprite s = SpriteOf(o);
                 int x = o.X + offsetX;
                 int y = o.Y + offsetY;
                 if (o.Fade > 0) DrawFaded(b, s, x, y, remaps[o.Player], o.Fade);
@@ -192,14 +192,14 @@ namespace InternetCafeIdle
             keyList[i] = key;
         }
 
-        private static KingsSprite SpriteOf(KingsSceneObject o)
+        private static SpaceRtsSprite SpriteOf(KingsSceneObject o)
         {
             return o.Type == KingsObjectType.Building
                 ? KingsArt.GetBuildingFrame(o.Faction, o.Building, o.BuildingState, o.Facing, o.Frame)
                 : KingsArt.GetUnitFrame(o.Faction, o.Unit, o.Anim, o.Facing, o.Frame, o.Cargo, o.Tool);
         }
 
-        private static KingsSprite ShadowOf(KingsSceneObject o)
+        private static SpaceRtsSprite ShadowOf(KingsSceneObject o)
         {
             return o.Type == KingsObjectType.Building
                 ? KingsArt.GetBuildingShadow(o.Faction, o.Building, o.BuildingState, o.Facing, o.Frame)
@@ -207,7 +207,7 @@ namespace InternetCafeIdle
         }
 
         // Materialize animation: 0 full sprite, 1 stippled, higher only even columns on even rows.
-        private static void DrawFaded(KingsBlitter b, KingsSprite s, int x, int y, byte[] remap, int fade)
+        private static void DrawFaded(KingsBlitter b, SpaceRtsSprite s, int x, int y, byte[] remap, int fade)
         {
             if (fade <= 0) { b.DrawSprite(s, x, y, remap); return; }
             if (fade == 1) { b.DrawSpriteStipple(s, x, y, remap, 0); return; }
@@ -318,7 +318,7 @@ namespace InternetCafeIdle
         {
             // The idle frame 0 is used so the ring does not change size with animation. With a
             // 14-pixel-wide frame, rx is 7 and ry is max(3, 35 / 9) = 3.
-            KingsSprite s = KingsArt.GetUnitFrame(o.Faction, o.Unit, KingsAnim.Idle, 0, 0, false);
+            SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, o.Unit, KingsAnim.Idle, 0, 0, false);
             return Math.Max(6, Math.Min(15, s.Width / 2));
         }
 
@@ -344,7 +344,7 @@ namespace InternetCafeIdle
 
         private static void DrawHealthBar(KingsBlitter b, KingsSceneObject o, int ox, int oy)
         {
-            KingsSprite s = SpriteOf(o);
+            SpaceRtsSprite s = SpriteOf(o);
             const int Width = 27;
             const int Height = 6;
             const int Segments = 8;

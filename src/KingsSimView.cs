@@ -238,7 +238,7 @@ namespace InternetCafeIdle
 
             // The vertical component is offset by the gap between muzzle height and aim height, so
             // the facing follows the shot's actual rise or drop.
-            int facing = KingsSpriteSheet.FacingFor(dx, -(dy - (targetHalf - m)), 16);
+            int facing = SpaceRtsSpriteSheet.FacingFor(dx, -(dy - (targetHalf - m)), 16);
 
             // A HitSpark shot draws no projectile, only the spark at impact.
             int p = ev.Effect == KingsEffectKind.HitSpark ? -1 : Spawn(ev.Effect, t, impactTick, x0, y0, m, facing);

@@ -231,8 +231,8 @@ namespace InternetCafeIdle
         public const int NodeJitter = 5;  // nodes place a few pixels off their cell centre
         public const int FrameCount = 13; // 6 gold frames, 4 pine frames, 3 stump frames
 
-        static KingsSpriteSheet sheet;
-        public static KingsSpriteSheet Sheet
+        static SpaceRtsSpriteSheet sheet;
+        public static SpaceRtsSpriteSheet Sheet
         {
             get
             {
@@ -248,21 +248,21 @@ namespace InternetCafeIdle
         }
 
         /// <summary>Gold frames: size and variant picked by the ground-laid or node code.</summary>
-        public static KingsSprite Get(int size, int variant)
+        public static SpaceRtsSprite Get(int size, int variant)
         {
             return Sheet.Get(0, GoldFrame(size, variant));
         }
 
         /// <summary>Its own soft shadow - stamped under ground-laid crystals.</summary>
-        public static KingsSprite GetShadow(int size, int variant)
+        public static SpaceRtsSprite GetShadow(int size, int variant)
         {
             return Sheet.GetShadow(0, GoldFrame(size, variant));
         }
 
         /// <summary>The frame a world's crystal node stands as - gold by its size and
         /// variant, pine by its shape, a stump once depleted.</summary>
-        public static KingsSprite NodeSprite(KingsMap map, int i) { return Sheet.Get(0, NodeFrame(map, i)); }
-        public static KingsSprite NodeShadow(KingsMap map, int i) { return Sheet.GetShadow(0, NodeFrame(map, i)); }
+        public static SpaceRtsSprite NodeSprite(KingsMap map, int i) { return Sheet.Get(0, NodeFrame(map, i)); }
+        public static SpaceRtsSprite NodeShadow(KingsMap map, int i) { return Sheet.GetShadow(0, NodeFrame(map, i)); }
 
         /// <summary>Which frame a node stands as, on any layer.</summary>
         public static int NodeFrame(KingsMap map, int i)
@@ -297,21 +297,21 @@ namespace InternetCafeIdle
         /// </summary>
         static int GoldFrame(int size, int variant) { return Math.Min(SizeLarge, Math.Max(0, size)) * 2 + (variant & 1); }
 
-        static void Build(KingsMesh m, int facing, int frame)
+        static void Build(SpaceRtsMesh m, int facing, int frame)
         {
             if (frame < PineFirst) BuildGold(m, frame / 2, frame % 2);
             else if (frame < StumpFirst) BuildPine(m, frame - PineFirst);
             else BuildStump(m, frame - StumpFirst);
         }
 
-        static void BuildGold(KingsMesh m, int size, int variant)
+        static void BuildGold(SpaceRtsMesh m, int size, int variant)
         {
             int slabs = size == SizeMedium ? 3 : size == SizeSmall ? 2 : 4;
             float reach = size == SizeMedium ? 1.15f : size == SizeSmall ? 0.9f : 1.4f;
-            var trim = new KingsMaterial(1, 2, 0);
-            var crest = new KingsMaterial(3, 1, 0);
-            var lit = new KingsMaterial(0x04, 0x03, 0);
-            var dark = new KingsMaterial(0x04, 0x05, 0);
+            var trim = new SpaceRtsMaterial(1, 2, 0);
+            var crest = new SpaceRtsMaterial(3, 1, 0);
+            var lit = new SpaceRtsMaterial(0x04, 0x03, 0);
+            var dark = new SpaceRtsMaterial(0x04, 0x05, 0);
             // Overwritten for every slab: six x,y pairs of a hexagon.
             var corners = new float[12];
             for (int s = 0; s < slabs; s++)
@@ -336,7 +336,7 @@ namespace InternetCafeIdle
                     corners[k * 2 + 1] = cy + (float)Math.Sin(a) * r * 0.8f;
                 }
                 LanroNoelKit.Slab(m, corners, 0f, ht, 0.4f, trim, crest);
-                m.AddBox(new KingsVec3(cx, ht * 0.45f, cy - w * 0.62f), new KingsVec3(w * 1.1f, 1.3f, 0.9f), lit);   // impact scar
+                m.AddBox(new SpaceRtsVec3(cx, ht * 0.45f, cy - w * 0.62f), new SpaceRtsVec3(w * 1.1f, 1.3f, 0.9f), lit);   // impact scar
             }
             // With integer division, small and medium get two flecks and large gets three.
             int flecks = 2 + size / 2;
@@ -344,17 +344,17 @@ namespace InternetCafeIdle
             {
                 uint h = KingsTiles.Hash(i, size * 2 + variant, 95);
                 float cx = ((int)(h % 9) - 4) * 1.1f * reach, cy = -4.5f * reach - (h >> 4 & 1);
-                m.AddPrism(new KingsVec3(cx, 0f, cy), 1.5f, 0.5f, 1.8f, 4, 45 + (h >> 8) % 40, dark, dark);
+                m.AddPrism(new SpaceRtsVec3(cx, 0f, cy), 1.5f, 0.5f, 1.8f, 4, 45 + (h >> 8) % 40, dark, dark);
             }
         }
 
         // A pine: a trunk and stacked tiers, each a light cone under a darker one.
 
-        static void BuildPine(KingsMesh m, int shape)
+        static void BuildPine(SpaceRtsMesh m, int shape)
         {
-            var needle = new KingsMaterial(2, -1, 0);
-            var light = new KingsMaterial(5, 1, 0);
-            var dark = new KingsMaterial(3, 0, 0);
+            var needle = new SpaceRtsMaterial(2, -1, 0);
+            var light = new SpaceRtsMaterial(5, 1, 0);
+            var dark = new SpaceRtsMaterial(3, 0, 0);
             int tiers = shape == 1 ? 3 : 4;
             float top = shape == 2 ? 38f : shape == 1 ? 30f : 34f, baseR = shape == 2 ? 7.5f : shape == 1 ? 8.5f : 8f;
             // Shape 3 has the smaller lean, so its dark cone starts lower and covers more of each
@@ -362,7 +362,7 @@ namespace InternetCafeIdle
             float lean = shape == 3 ? 0.2f : 0.4f;
             float trunk = 4f;
             // The trunk is 6 tall, 2 more than where the first tier starts.
-            m.AddPrism(new KingsVec3(0, 0, 0), 1.4f, 1.2f, trunk + 2, 6, 0, needle, needle);
+            m.AddPrism(new SpaceRtsVec3(0, 0, 0), 1.4f, 1.2f, trunk + 2, 6, 0, needle, needle);
             // For shape 0, (34 - 4) / 4.7 is about 6.4, so each tier is about 11.2 tall.
             float span = (top - trunk) / (tiers + 0.7f);
             for (int t = 0; t < tiers; t++)
@@ -372,31 +372,31 @@ namespace InternetCafeIdle
                 float z0 = trunk + t * span, r = baseR * (1 - t * 0.2f), h = span * 1.75f;   // taller than the tier step, so tiers overlap
                 float rot = shape * 17 + t * 30;
                 float sway = ((float)(KingsTiles.Hash(t, shape, 99) % 3) - 1) * 0.5f;   // a slight sway either way
-                m.AddPrism(new KingsVec3(sway, z0, 0), r, 0, h, 6, rot, light, light);
+                m.AddPrism(new SpaceRtsVec3(sway, z0, 0), r, 0, h, 6, rot, light, light);
                 // The dark cone starts lean of the way up and runs 5% taller than the remaining
                 // span, so its tip clears the light cone's.
                 float r2 = r * (1 - lean) * 1.08f, z1 = z0 + h * lean;
-                m.AddPrism(new KingsVec3(sway, z1, 0), r2, 0, h * (1 - lean) * 1.05f, 6, rot, dark, dark);
+                m.AddPrism(new SpaceRtsVec3(sway, z1, 0), r2, 0, h * (1 - lean) * 1.05f, 6, rot, dark, dark);
             }
         }
 
         // A stump: a cut base and a trunk stub, or a broken section beside an irregular chunk.
 
-        static void BuildStump(KingsMesh m, int shape)
+        static void BuildStump(SpaceRtsMesh m, int shape)
         {
-            var rim = new KingsMaterial(2, 0, 0), cut = new KingsMaterial(3, 1, 0);
+            var rim = new SpaceRtsMaterial(2, 0, 0), cut = new SpaceRtsMaterial(3, 1, 0);
             if (shape == 2)   // broken section: an irregular chunk by the bigger stump
             {
-                m.AddPrism(new KingsVec3(0.5f, 0, 0), 5.2f, 3.6f, 1.4f, 7, 25, cut, cut);
-                m.AddPrism(new KingsVec3(-1.2f, 0, 0.6f), 1.9f, 1.7f, 2.4f, 6, 35, rim, cut);
-                m.AddBox(new KingsVec3(2.6f, 1.6f, -1.6f), new KingsVec3(4.6f, 1.4f, 1.4f), rim, cut);
+                m.AddPrism(new SpaceRtsVec3(0.5f, 0, 0), 5.2f, 3.6f, 1.4f, 7, 25, cut, cut);
+                m.AddPrism(new SpaceRtsVec3(-1.2f, 0, 0.6f), 1.9f, 1.7f, 2.4f, 6, 35, rim, cut);
+                m.AddBox(new SpaceRtsVec3(2.6f, 1.6f, -1.6f), new SpaceRtsVec3(4.6f, 1.4f, 1.4f), rim, cut);
                 return;
             }
-            m.AddPrism(new KingsVec3(0, 0, 0), 4.2f, 3.2f, 1.0f, 7, 10, cut, cut);   // cut base
+            m.AddPrism(new SpaceRtsVec3(0, 0, 0), 4.2f, 3.2f, 1.0f, 7, 10, cut, cut);   // cut base
             // Shape 0 has the taller stub; shape 1 adds a box on top of its stub.
             float h = shape == 0 ? 3.6f : 2.8f;
-            m.AddPrism(new KingsVec3(0, 0, 0), 2.2f, 2f, h, 6, shape * 20, rim, cut);
-            if (shape == 1) m.AddBox(new KingsVec3(1.6f, 3.2f, 0.4f), new KingsVec3(0.8f, 2.2f, 0.8f), rim);
+            m.AddPrism(new SpaceRtsVec3(0, 0, 0), 2.2f, 2f, h, 6, shape * 20, rim, cut);
+            if (shape == 1) m.AddBox(new SpaceRtsVec3(1.6f, 3.2f, 0.4f), new SpaceRtsVec3(0.8f, 2.2f, 0.8f), rim);
         }
     }
 }

@@ -18,83 +18,83 @@ namespace InternetCafeIdle
         public const int Thatch = 17, Gold = 4, Parch = 18;
         public const int Night = 0;
 
-        public static KingsVec3 V(float x, float y, float z) { return new KingsVec3(x, y, z); }
+        public static SpaceRtsVec3 V(float x, float y, float z) { return new SpaceRtsVec3(x, y, z); }
 
-        public static KingsMaterial M(int ramp, int offset = 0)
+        public static SpaceRtsMaterial M(int ramp, int offset = 0)
         {
-            return new KingsMaterial(ramp, offset, 0);
+            return new SpaceRtsMaterial(ramp, offset, 0);
         }
-        public static KingsMaterial Lit(int ramp, int offset = 0) { return KingsMaterial.Emissive(ramp, offset); }
-        public static KingsMaterial Flat(int ramp, int offset = 0)
+        public static SpaceRtsMaterial Lit(int ramp, int offset = 0) { return SpaceRtsMaterial.Emissive(ramp, offset); }
+        public static SpaceRtsMaterial Flat(int ramp, int offset = 0)
         {
-            return new KingsMaterial(ramp, offset, 2);
+            return new SpaceRtsMaterial(ramp, offset, 2);
         }
-        public static KingsMaterial Sheet(int ramp, int offset = 0)
+        public static SpaceRtsMaterial Sheet(int ramp, int offset = 0)
         {
-            return new KingsMaterial(ramp, offset, 4);
+            return new SpaceRtsMaterial(ramp, offset, 4);
         }
 
         /// Frame whose +Y runs from a to b, positioned at a, and the length.
-        public static KingsXform Along(KingsVec3 a, KingsVec3 b, out float length)
+        public static SpaceRtsXform Along(SpaceRtsVec3 a, SpaceRtsVec3 b, out float length)
         {
-            KingsVec3 axis = b - a;
+            SpaceRtsVec3 axis = b - a;
             length = axis.Length();
             // A zero-length segment falls back to +Y so the frame stays valid, with length 0.
-            KingsVec3 y = length > 0.00001f ? axis * (1f / length) : KingsVec3.Up;
+            SpaceRtsVec3 y = length > 0.00001f ? axis * (1f / length) : SpaceRtsVec3.Up;
             // The seed must not be parallel to y, or the cross product would be zero. A near-X
             // axis switches to Z.
-            KingsVec3 seed = Mathf.Abs(y.X) < 0.9f ? V(1f, 0f, 0f) : V(0f, 0f, 1f);
+            SpaceRtsVec3 seed = Mathf.Abs(y.X) < 0.9f ? V(1f, 0f, 0f) : V(0f, 0f, 1f);
             // y and z are orthonormal, so x comes out unit length without normalizing.
-            KingsVec3 z = KingsVec3.Cross(seed, y).Normalized(), x = KingsVec3.Cross(y, z);
-            return new KingsXform { Ax = x, Ay = y, Az = z, T = a };
+            SpaceRtsVec3 z = SpaceRtsVec3.Cross(seed, y).Normalized(), x = SpaceRtsVec3.Cross(y, z);
+            return new SpaceRtsXform { Ax = x, Ay = y, Az = z, T = a };
         }
         /// Beam between two points with a constant cross-section.
-        public static void Beam(KingsMesh m, KingsVec3 a, KingsVec3 b, float w, float d, KingsMaterial mat)
+        public static void Beam(SpaceRtsMesh m, SpaceRtsVec3 a, SpaceRtsVec3 b, float w, float d, SpaceRtsMaterial mat)
         {
             float length; m.PushTransform(Along(a, b, out length));
             m.AddBox(V(0f, length * 0.5f, 0f), V(w, length, d), mat); m.PopTransform();
         }
         /// Tapered member between two points.
-        public static void Strut(KingsMesh m, KingsVec3 a, KingsVec3 b,
-            float w0, float d0, float w1, float d1, KingsMaterial mat)
+        public static void Strut(SpaceRtsMesh m, SpaceRtsVec3 a, SpaceRtsVec3 b,
+            float w0, float d0, float w1, float d1, SpaceRtsMaterial mat)
         {
             float length; m.PushTransform(Along(a, b, out length));
             m.AddTaperedBox(0f, 0f, 0f, w0, d0, w1, d1, length, 0f, mat, mat);
             m.PopTransform();
         }
-        public static void Rod(KingsMesh m, KingsVec3 a, KingsVec3 b, float r0, float r1,
-            int sides, KingsMaterial mat, KingsMaterial cap)
+        public static void Rod(SpaceRtsMesh m, SpaceRtsVec3 a, SpaceRtsVec3 b, float r0, float r1,
+            int sides, SpaceRtsMaterial mat, SpaceRtsMaterial cap)
         {
             float length; m.PushTransform(Along(a, b, out length));
             m.AddPrism(V(0f, 0f, 0f), r0, r1, length, sides, 180f / sides, mat, cap);
             m.PopTransform();
         }
-        public static void Rod(KingsMesh m, KingsVec3 a, KingsVec3 b, float r0, float r1,
-            int sides, KingsMaterial mat) { Rod(m, a, b, r0, r1, sides, mat, mat); }
+        public static void Rod(SpaceRtsMesh m, SpaceRtsVec3 a, SpaceRtsVec3 b, float r0, float r1,
+            int sides, SpaceRtsMaterial mat) { Rod(m, a, b, r0, r1, sides, mat, mat); }
         /// Ellipsoid of two domes centred at c; `lower` is the depth of the bottom half.
-        public static void Ellipsoid(KingsMesh m, KingsVec3 c, float rx, float ry, float rz,
-            float lower, int sides, int rings, KingsMaterial top, KingsMaterial bottom)
+        public static void Ellipsoid(SpaceRtsMesh m, SpaceRtsVec3 c, float rx, float ry, float rz,
+            float lower, int sides, int rings, SpaceRtsMaterial top, SpaceRtsMaterial bottom)
         {
-            m.PushTransform(KingsXform.Scale(rx, ry, rz).Then(KingsXform.Translate(c.X, c.Y, c.Z)));
+            m.PushTransform(SpaceRtsXform.Scale(rx, ry, rz).Then(SpaceRtsXform.Translate(c.X, c.Y, c.Z)));
             m.AddDome(V(0f, 0f, 0f), 1f, 1f, sides, rings, top);
             m.PopTransform();
             if (lower > 0f)
             {
-                m.PushTransform(KingsXform.Scale(rx, -lower, rz).Then(KingsXform.Translate(c.X, c.Y, c.Z)));
+                m.PushTransform(SpaceRtsXform.Scale(rx, -lower, rz).Then(SpaceRtsXform.Translate(c.X, c.Y, c.Z)));
                 // Negative Y scale mirrors the dome downward to depth lower, with one ring fewer
                 // but at least one.
                 m.AddDome(V(0f, 0f, 0f), 1f, 1f, sides, Math.Max(1, rings - 1), bottom);
                 m.PopTransform();
             }
         }
-        public static void Ellipsoid(KingsMesh m, KingsVec3 c, float rx, float ry, float rz,
-            int sides, int rings, KingsMaterial mat)
+        public static void Ellipsoid(SpaceRtsMesh m, SpaceRtsVec3 c, float rx, float ry, float rz,
+            int sides, int rings, SpaceRtsMaterial mat)
         { Ellipsoid(m, c, rx, ry, rz, ry, sides, rings, mat, mat); }
 
         /// Slab from a polygon outline between y0 and y1; the top outline is
         /// pulled toward the centroid by `inset`.
-        public static void Slab(KingsMesh m, float[] xz, float y0, float y1, float inset,
-            KingsMaterial sides, KingsMaterial top)
+        public static void Slab(SpaceRtsMesh m, float[] xz, float y0, float y1, float inset,
+            SpaceRtsMaterial sides, SpaceRtsMaterial top)
         {
             int n = xz.Length / 2;
             float ax = 0f, az = 0f;
@@ -110,7 +110,7 @@ namespace InternetCafeIdle
             }
             // Taken through the current transform so the interior reference point is in the same
             // space as the stored vertices.
-            KingsVec3 corner = m.Current.Point(V(ax, (y0 + y1) * 0.5f, az));
+            SpaceRtsVec3 corner = m.Current.Point(V(ax, (y0 + y1) * 0.5f, az));
             for (int i = 0; i < n; i++)
             {
                 // Wraps so the last side joins back to the first point.
@@ -125,21 +125,21 @@ namespace InternetCafeIdle
         }
 
         /// Double-sided quad through a, b, c and d.
-        public static void Fin(KingsMesh m, KingsMaterial mat, KingsVec3 a, KingsVec3 b, KingsVec3 c, KingsVec3 d)
+        public static void Fin(SpaceRtsMesh m, SpaceRtsMaterial mat, SpaceRtsVec3 a, SpaceRtsVec3 b, SpaceRtsVec3 c, SpaceRtsVec3 d)
         {
             // Adds flag 4, as Sheet sets, to whatever flags mat already has.
-            KingsMaterial mm = new KingsMaterial(mat.Ramp, mat.Offset,
+            SpaceRtsMaterial mm = new SpaceRtsMaterial(mat.Ramp, mat.Offset,
                 (byte)(mat.Flags | 4));
             ids[0] = m.AddVert(a); ids[1] = m.AddVert(b); ids[2] = m.AddVert(c); ids[3] = m.AddVert(d);
-            KingsVec3 n = KingsVec3.Cross(
+            SpaceRtsVec3 n = SpaceRtsVec3.Cross(
                 m.Verts[ids[1]] - m.Verts[ids[0]], m.Verts[ids[2]] - m.Verts[ids[0]]);
             // The AddFace reference point lies one unit off the plane, opposite the a-b-c normal.
-            KingsVec3 toward = m.Verts[ids[0]] - n.Normalized();
+            SpaceRtsVec3 toward = m.Verts[ids[0]] - n.Normalized();
             m.AddFace(ids, 4, toward, mm);
         }
         /// Fin from a profile in the (y, z) plane, `thickness` wide along x.
-        public static void FinX(KingsMesh m, float x, float thickness,
-            float[] yz, KingsMaterial sides, KingsMaterial edge)
+        public static void FinX(SpaceRtsMesh m, float x, float thickness,
+            float[] yz, SpaceRtsMaterial sides, SpaceRtsMaterial edge)
         {
             int n = yz.Length / 2;
             int baseAt = m.VertCount;
@@ -150,7 +150,7 @@ namespace InternetCafeIdle
                 m.AddVert(V(x + thickness * 0.5f, yz[i * 2], yz[i * 2 + 1]));
                 ay += yz[i * 2]; az += yz[i * 2 + 1];
             }
-            KingsVec3 corner = m.Current.Point(V(x, ay / n, az / n));
+            SpaceRtsVec3 corner = m.Current.Point(V(x, ay / n, az / n));
             for (int i = 0; i < n; i++) ids[i] = baseAt + i * 2;
             m.AddFace(ids, n, corner, sides);
             for (int i = 0; i < n; i++) ids[i] = baseAt + i * 2 + 1;
@@ -164,10 +164,10 @@ namespace InternetCafeIdle
         }
         /// Two-bone IK: the knee lies `upper` from hip and `lower` from foot,
         /// bent toward `bend`. Reach past the limit is clamped.
-        public static KingsVec3 Knee(KingsVec3 hip, KingsVec3 foot,
-            float upper, float lower, KingsVec3 bend)
+        public static SpaceRtsVec3 Knee(SpaceRtsVec3 hip, SpaceRtsVec3 foot,
+            float upper, float lower, SpaceRtsVec3 bend)
         {
-            KingsVec3 to = foot - hip; float reach = to.Length();
+            SpaceRtsVec3 to = foot - hip; float reach = to.Length();
             // The knee lands upper from the hip only if bend has unit length.
             if (reach < 0.0001f) return hip + bend * upper;
             // The 0.01 slack keeps the leg slightly bent. With upper 5, lower 4 and the foot 12
@@ -176,45 +176,45 @@ namespace InternetCafeIdle
             if (reach > limit) reach = limit;
             // The direction uses the unclamped distance, so a clamped knee points at the foot but
             // falls short of it.
-            KingsVec3 axis = to * (1f / to.Length());
+            SpaceRtsVec3 axis = to * (1f / to.Length());
             float along = (upper * upper - lower * lower + reach * reach) / (2f * reach);
             // Clamped at zero for rounding and for reach under upper minus lower. With 5, 4 and
             // reach 0.5, along is 9.25 and side is 0.
             float side = (float)Math.Sqrt(Math.Max(0.0, (double)(upper * upper - along * along)));
-            KingsVec3 plane = (bend - axis * KingsVec3.Dot(bend, axis)).Normalized();
+            SpaceRtsVec3 plane = (bend - axis * SpaceRtsVec3.Dot(bend, axis)).Normalized();
             return hip + axis * along + plane * side;
         }
 
         /// Rotate about +X through `pivot`, every vertex added since `mark`.
-        public static void PitchFrom(KingsMesh m, int mark, KingsVec3 pivot, float degrees)
+        public static void PitchFrom(SpaceRtsMesh m, int mark, SpaceRtsVec3 pivot, float degrees)
         {
             // Moves the pivot to the origin, rotates, then moves it back.
-            m.TransformFrom(mark, KingsXform.Translate(-pivot.X, -pivot.Y, -pivot.Z)
-                .Then(KingsXform.RotateX(degrees)).Then(KingsXform.Translate(pivot.X, pivot.Y, pivot.Z)));
+            m.TransformFrom(mark, SpaceRtsXform.Translate(-pivot.X, -pivot.Y, -pivot.Z)
+                .Then(SpaceRtsXform.RotateX(degrees)).Then(SpaceRtsXform.Translate(pivot.X, pivot.Y, pivot.Z)));
         }
         /// Rotate about +Z through `pivot`, every vertex added since `mark`.
-        public static void RollFrom(KingsMesh m, int mark, KingsVec3 pivot, float degrees)
+        public static void RollFrom(SpaceRtsMesh m, int mark, SpaceRtsVec3 pivot, float degrees)
         {
-            m.TransformFrom(mark, KingsXform.Translate(-pivot.X, -pivot.Y, -pivot.Z)
-                .Then(KingsXform.RotateZ(degrees)).Then(KingsXform.Translate(pivot.X, pivot.Y, pivot.Z)));
+            m.TransformFrom(mark, SpaceRtsXform.Translate(-pivot.X, -pivot.Y, -pivot.Z)
+                .Then(SpaceRtsXform.RotateZ(degrees)).Then(SpaceRtsXform.Translate(pivot.X, pivot.Y, pivot.Z)));
         }
         /// Move everything added since `mark` by the given offset.
-        public static void MoveFrom(KingsMesh m, int mark, float x, float y, float z)
+        public static void MoveFrom(SpaceRtsMesh m, int mark, float x, float y, float z)
         {
-            m.TransformFrom(mark, KingsXform.Translate(x, y, z));
+            m.TransformFrom(mark, SpaceRtsXform.Translate(x, y, z));
         }
         /// Scale heights of everything added since `mark` by s, never below zero.
-        public static void FlattenFrom(KingsMesh m, int mark, float s)
+        public static void FlattenFrom(SpaceRtsMesh m, int mark, float s)
         {
             for (int i = mark; i < m.VertCount; i++)
             {
-                KingsVec3 v = m.Verts[i];
+                SpaceRtsVec3 v = m.Verts[i];
                 // A negative s puts every vertex at 0.
                 m.Verts[i] = V(v.X, Math.Max(0f, v.Y * s), v.Z);
             }
         }
         /// Shift anything added since `mark` so its lowest point sits at `floor`.
-        public static void RestOnGround(KingsMesh m, int mark, float floor)
+        public static void RestOnGround(SpaceRtsMesh m, int mark, float floor)
         {
             float lo = float.MaxValue;
             for (int i = mark; i < m.VertCount; i++) lo = Math.Min(lo, m.Verts[i].Y);
@@ -224,7 +224,7 @@ namespace InternetCafeIdle
 
         /// Char everything added since `mark`: darken by `steps`, put out lit
         /// faces and turn cycling ramps to soot.
-        public static void Char(KingsMesh m, int mark, int steps)
+        public static void Char(SpaceRtsMesh m, int mark, int steps)
         {
             int from = 0;
             // Finds the first triangle whose first index is at or past mark. This assumes later
@@ -237,7 +237,7 @@ namespace InternetCafeIdle
             }
             for (int t = from; t < m.TriCount; t++)
             {
-                KingsMaterial mat = m.Materials[t];
+                SpaceRtsMaterial mat = m.Materials[t];
                 // Cycling ramps become a fixed dark metal whatever steps is.
                 if (mat.Ramp == FireCycle || mat.Ramp == EnergyCycle) { m.Materials[t] = M(Metal, -14); continue; }
                 bool hot = (mat.Flags & 1) != 0;
@@ -245,7 +245,7 @@ namespace InternetCafeIdle
                 // Bit 1 marks a lit face. Lit faces lose it and take a fixed -6, while the rest
                 // darken by steps.
                 int offset = hot ? -6 : mat.Offset - steps;
-                m.Materials[t] = new KingsMaterial(mat.Ramp, offset, (byte)flags);
+                m.Materials[t] = new SpaceRtsMaterial(mat.Ramp, offset, (byte)flags);
             }
         }
 
@@ -275,13 +275,13 @@ namespace InternetCafeIdle
         }
 
         /// Lift anything added since `mark` that lies below y = 0 onto it.
-        public static void ClampGround(KingsMesh m, int mark)
+        public static void ClampGround(SpaceRtsMesh m, int mark)
         {
             for (int i = mark; i < m.VertCount; i++)
                 if (m.Verts[i].Y < 0f) m.Verts[i] = V(m.Verts[i].X, 0f, m.Verts[i].Z);
         }
 
-        static float MaxY(KingsMesh m, int mark)
+        static float MaxY(SpaceRtsMesh m, int mark)
         {
             // Starts at 0, so an empty range or all-negative heights give 0.
             float top = 0f;
@@ -291,7 +291,7 @@ namespace InternetCafeIdle
 
         /// Unfinished building: cap the height, dull the tones, mark the cut top
         /// and stand a post at each corner.
-        public static void Construction(KingsMesh m, int mark, int stage, bool thalassin, float halfW, float halfD)
+        public static void Construction(SpaceRtsMesh m, int mark, int stage, bool thalassin, float halfW, float halfD)
         {
             float top = MaxY(m, mark);
             // Stage 0 keeps 18%, stage 1 48%, any other stage 78%, never below 2.5. A top of 40 at
@@ -302,14 +302,14 @@ namespace InternetCafeIdle
             for (int t = 0; t < m.TriCount; t++)
             {
                 if (m.Indices[t * 3] < mark) continue;
-                KingsMaterial mat = m.Materials[t];
+                SpaceRtsMaterial mat = m.Materials[t];
                 bool hot = (mat.Flags & 1) != 0;
                 // Cycling and lit faces go dark first. Team holds its colour only from stage 2 on.
                 if (mat.Ramp == FireCycle || mat.Ramp == EnergyCycle || hot) m.Materials[t] = M(Metal, -12);
                 else if (mat.Ramp == Team && stage < 2) m.Materials[t] = M(Metal, -3);
-                else if (stage == 0) m.Materials[t] = new KingsMaterial(mat.Ramp, mat.Offset - 2, mat.Flags);
+                else if (stage == 0) m.Materials[t] = new SpaceRtsMaterial(mat.Ramp, mat.Offset - 2, mat.Flags);
             }
-            KingsMaterial cancel = thalassin ? M(5, -6) : M(6, -7);
+            SpaceRtsMaterial cancel = thalassin ? M(5, -6) : M(6, -7);
             for (int t = 0; t < m.TriCount; t++)
             {
                 int a = m.Indices[t * 3], b = m.Indices[t * 3 + 1], c = m.Indices[t * 3 + 2];
@@ -321,12 +321,12 @@ namespace InternetCafeIdle
             // Posts are added after the clamp and recolour passes, so they are neither capped nor
             // dulled.
             float cx = halfW * 0.86f, cz = halfD * 0.86f;
-            KingsMaterial dark = thalassin ? M(Glass, 1) : M(6, -3);
+            SpaceRtsMaterial dark = thalassin ? M(Glass, 1) : M(6, -3);
             float arm = cap + 3f;
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sy = -1; sy <= 1; sy += 2)
                 {
-                    KingsVec3 p = V(sx * cx, 0f, sy * cz);
+                    SpaceRtsVec3 p = V(sx * cx, 0f, sy * cz);
                     if (thalassin)
                     {
                         m.AddPrism(p, 0.9f, 0.6f, arm, 6, 0f, dark, dark);
@@ -342,7 +342,7 @@ namespace InternetCafeIdle
 
         /// Unfinished building under timber scaffolding: cap the height, show
         /// the cut top as earth and, at stage 0, lay out logs and a crate.
-        public static void Construction(KingsMesh m, int mark, int stage, float halfW, float halfD)
+        public static void Construction(SpaceRtsMesh m, int mark, int stage, float halfW, float halfD)
         {
             float top = MaxY(m, mark);
             float cap = Math.Max(2.5f, top * (stage == 0 ? 0.16f : stage == 1 ? 0.45f : 0.74f));
@@ -351,7 +351,7 @@ namespace InternetCafeIdle
             for (int t = 0; t < m.TriCount; t++)
             {
                 if (m.Indices[t * 3] < mark) continue;
-                KingsMaterial mat = m.Materials[t];
+                SpaceRtsMaterial mat = m.Materials[t];
                 int a = m.Indices[t * 3], b = m.Indices[t * 3 + 1], c = m.Indices[t * 3 + 2];
                 // The cut-top test runs before the ramp tests, so top faces turn to earth even
                 // when lit or cycling. Triangle parity alternates two shades.
@@ -364,14 +364,14 @@ namespace InternetCafeIdle
                 else if (stage < 2 && (mat.Ramp == Team || mat.Ramp == Thatch))
                     m.Materials[t] = M(Timber, mat.Ramp == Team ? 1 : 3);
                 else if (mat.Ramp == Snow) m.Materials[t] = M(Timber, 2);
-                else if (stage == 0) m.Materials[t] = new KingsMaterial(mat.Ramp, mat.Offset - 1, mat.Flags);
+                else if (stage == 0) m.Materials[t] = new SpaceRtsMaterial(mat.Ramp, mat.Offset - 1, mat.Flags);
             }
 
             float cx = halfW * 0.84f, cz = halfD * 0.80f;
             // Scaffold beams and logs come after the clamp and recolour passes, so they keep their
             // own height and materials.
             float arm = cap + 4f;
-            KingsMaterial timber = M(Timber, 1), darkWood = M(Timber, 3);
+            SpaceRtsMaterial timber = M(Timber, 1), darkWood = M(Timber, 3);
             for (int sx = -1; sx <= 1; sx += 2)
             {
                 for (int sz = -1; sz <= 1; sz += 2) Beam(m, V(sx * cx, 0f, sz * cz), V(sx * cx, arm, sz * cz), 1.1f, 1.1f, timber);
@@ -398,7 +398,7 @@ namespace InternetCafeIdle
 
         /// Damage plus smoke puffs rising over each point; a radius of 10 or
         /// more makes them larger and higher.
-        public static void Burning(KingsMesh m, int mark, KingsVec3[] points, float radius, int frame)
+        public static void Burning(SpaceRtsMesh m, int mark, SpaceRtsVec3[] points, float radius, int frame)
         {
             bool shop = radius >= 10f;
             float gain = shop ? 1.5f : 1f;
@@ -406,7 +406,7 @@ namespace InternetCafeIdle
             Damage(m, mark, points, radius, gain);
             for (int i = 0; i < points.Length; i++)
             {
-                KingsVec3 p = points[i];
+                SpaceRtsVec3 p = points[i];
                 for (int j = 0; j < 2; j++)
                 {
                     // &3 keeps phase in 0 to 3 even for a negative frame. The two puffs at a point
@@ -415,7 +415,7 @@ namespace InternetCafeIdle
                     // At phase 3 a small puff has radius 3.05. A large one is 1.5 times that and
                     // 18.6 higher.
                     float r = (1.4f + phase * 0.55f) * gain, rise = phase * 0.9f, ht = shop ? 12f + phase * 2.2f : 0f;
-                    KingsVec3 c = V(p.X + rise + (j == 0 ? -0.8f : 0.8f), p.Y + 5f + phase * 3.2f + ht, p.Z - rise * 0.5f);
+                    SpaceRtsVec3 c = V(p.X + rise + (j == 0 ? -0.8f : 0.8f), p.Y + 5f + phase * 3.2f + ht, p.Z - rise * 0.5f);
                     int hot = shop ? -11 : -7;
                     Ellipsoid(m, c, r, r * 0.85f, r, r * 0.6f, 6, 2, Flat(Metal, hot + phase), Flat(Metal, hot - 2 + phase));
                 }
@@ -435,7 +435,7 @@ namespace InternetCafeIdle
 
         /// The ruin: an octagonal earth pad ringed by low blocks, a central
         /// mound, and a scatter of stones and fallen beams.
-        public static void Rubble(KingsMesh m, float halfW, float halfD, int seed, float stone, float height)
+        public static void Rubble(SpaceRtsMesh m, float halfW, float halfD, int seed, float stone, float height)
         {
             int begin = m.Mark();
             Slab(m, Octagon(halfW * 0.68f, halfD * 0.62f, 0.45f), 0f, 0.5f, 0.10f,
@@ -457,7 +457,7 @@ namespace InternetCafeIdle
                     charred ? M(3, -4) : M(Earth, -5 + i % 3),
                     charred ? M(3, -2) : M(Earth, -4 + i % 2));
             }
-            KingsMaterial wallA = M(Metal, -5), wallB = M(Earth, -4);
+            SpaceRtsMaterial wallA = M(Metal, -5), wallB = M(Earth, -4);
             float cx = halfW * 0.62f, cz = halfD * 0.55f;
             m.AddTaperedBox(0f, 0.5f, 0f, cx * 1.5f, cz * 1.4f, cx * 0.9f, cz * 0.8f, height * 0.55f, -1f, wallA, wallB);
             int courses = 16 + (int)(halfW * 0.7f);
@@ -477,8 +477,8 @@ namespace InternetCafeIdle
                 else
                 {
                     float t = Hash01(seed + 5, i) * 6.283f, tilt = 5f + span * 2f;
-                    KingsVec3 foot = V(ox, lift, oz);
-                    KingsVec3 guess = V(ox + (float)Math.Cos(t) * tilt, Math.Max(0.5f, lift - 1.5f + Hash01(seed + 6, i) * 3f), oz + (float)Math.Sin(t) * tilt);
+                    SpaceRtsVec3 foot = V(ox, lift, oz);
+                    SpaceRtsVec3 guess = V(ox + (float)Math.Cos(t) * tilt, Math.Max(0.5f, lift - 1.5f + Hash01(seed + 6, i) * 3f), oz + (float)Math.Sin(t) * tilt);
                     Beam(m, foot, guess, 1.2f, 1.2f, M(Timber, -5 + i % 2));
                 }
             }
@@ -488,7 +488,7 @@ namespace InternetCafeIdle
 
         /// Demolition frame: sinks and scatters what was added since `mark`,
         /// chars it and lays rubble over the site.
-        public static void Collapse(KingsMesh m, int mark, int frame,
+        public static void Collapse(SpaceRtsMesh m, int mark, int frame,
             float halfW, float halfD, int seed, float stone, float height)
         {
             // Kept at least 1 so weight never divides by zero.
@@ -498,7 +498,7 @@ namespace InternetCafeIdle
             float spread = frame == 1 ? 2.6f : frame == 0 ? 1.4f : 3.6f;
             for (int i = mark; i < m.VertCount; i++)
             {
-                KingsVec3 v = m.Verts[i];
+                SpaceRtsVec3 v = m.Verts[i];
                 // Position is rounded to half units before hashing, so vertices shared at one spot
                 // by several faces get the same offset and the surface does not tear apart.
                 // Integer overflow wraps, which the hash relies on.
@@ -522,9 +522,9 @@ namespace InternetCafeIdle
 
         /// Scorch faces within `radius` of each point, then set flames and
         /// debris at the points.
-        public static void Damage(KingsMesh m, int mark, KingsVec3[] points, float radius, float scale = 1f)
+        public static void Damage(SpaceRtsMesh m, int mark, SpaceRtsVec3[] points, float radius, float scale = 1f)
         {
-            KingsVec3[] projected = new KingsVec3[points.Length];
+            SpaceRtsVec3[] projected = new SpaceRtsVec3[points.Length];
             // Points are given in local space and are taken through the current transform to match
             // the stored vertices.
             for (int i = 0; i < points.Length; i++) projected[i] = m.Current.Point(points[i]);
@@ -532,22 +532,22 @@ namespace InternetCafeIdle
             {
                 int a = m.Indices[t * 3], b = m.Indices[t * 3 + 1], c = m.Indices[t * 3 + 2];
                 if (a < mark) continue;
-                KingsVec3 centroid = (m.Verts[a] + m.Verts[b] + m.Verts[c]) * (1f / 3f);
+                SpaceRtsVec3 centroid = (m.Verts[a] + m.Verts[b] + m.Verts[c]) * (1f / 3f);
                 for (int i = 0; i < projected.Length; i++)
                 {
                     // Only the first point within radius darkens a face, so overlapping radii do
                     // not stack.
                     if ((centroid - projected[i]).Length() >= radius) continue;
-                    KingsMaterial mat = m.Materials[t];
+                    SpaceRtsMaterial mat = m.Materials[t];
                     if ((mat.Flags & 1) != 0) { m.Materials[t] = M(Metal, -10); break; }
                     m.Materials[t] = mat.Ramp == Team ? M(Metal, -6)
-                        : new KingsMaterial(mat.Ramp, mat.Offset - 5, mat.Flags);
+                        : new SpaceRtsMaterial(mat.Ramp, mat.Offset - 5, mat.Flags);
                     break;
                 }
             }
             for (int i = 0; i < points.Length; i++)
             {
-                KingsVec3 p = points[i];
+                SpaceRtsVec3 p = points[i];
                 int hot = -2 - i % 3;
                 m.AddPyramid(V(p.X, p.Y - 0.5f, p.Z), V(3.6f * scale, 6.5f * scale, 3f * scale), Lit(FireCycle, hot));
                 m.AddPyramid(V(p.X + 2.2f * scale, p.Y - 0.5f, p.Z - 1f), V(2.4f * scale, 4.2f * scale, 2.2f * scale), Lit(FireCycle, -4 + i % 2));
@@ -560,13 +560,13 @@ namespace InternetCafeIdle
 
         /// Shift pixels of the first colour cycle by position so the cycle runs
         /// across the sprites as diagonal bands.
-        public static void PostProcess(KingsSpriteSheet sheet)
+        public static void PostProcess(SpaceRtsSpriteSheet sheet)
         {
             byte baseIndex = KingsPalette.CycleStart[0];
             int cycleLength = KingsPalette.CycleLength[0];
             for (int s = 0; s < sheet.Sprites.Length; s++)
             {
-                KingsSprite sprite = sheet.Sprites[s];
+                SpaceRtsSprite sprite = sheet.Sprites[s];
                 for (int y = 0; y < sprite.Height; y++)
                     for (int x = 0; x < sprite.Width; x++)
                     {

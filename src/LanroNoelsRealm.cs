@@ -12,7 +12,7 @@ namespace InternetCafeIdle
         // ----- Units ----------------------------------------------------
 
         public static void Unit(
-            KingsMesh m, KingsUnitKind kind, KingsAnim anim, int frame,
+            SpaceRtsMesh m, KingsUnitKind kind, KingsAnim anim, int frame,
             KingsResource cargo, KingsResource tool)
         {
             switch (kind)
@@ -31,10 +31,10 @@ namespace InternetCafeIdle
         /// cycles a four-step stride, -1 plants both feet. lean moves the
         /// shoulders forward. Returns the neck point the headgear sits on.
         /// </summary>
-        private static KingsVec3 Figure(
-            KingsMesh m, int walk,
-            KingsMaterial tunic, KingsMaterial sleeve,
-            KingsVec3 handR, KingsVec3 handL, float skirt, float lean)
+        private static SpaceRtsVec3 Figure(
+            SpaceRtsMesh m, int walk,
+            SpaceRtsMaterial tunic, SpaceRtsMaterial sleeve,
+            SpaceRtsVec3 handR, SpaceRtsVec3 handL, float skirt, float lean)
         {
             // Hip height 5; the passing frames 0 and 2 drop it by 0.3 so the body bobs, putting
             // the shoulders at 8.6 or 8.3.
@@ -60,10 +60,10 @@ namespace InternetCafeIdle
                 // opposite feet.
                 float sway = side < 0 ? swayFore : swayAft;
                 float lift = side < 0 ? liftFore : liftAft;
-                KingsVec3 hipJ = LanroNoelKit.V(side * 0.85f, hip, 0f);
-                KingsVec3 foot = LanroNoelKit.V(side * 0.9f, 0.5f + lift, sway);
+                SpaceRtsVec3 hipJ = LanroNoelKit.V(side * 0.85f, hip, 0f);
+                SpaceRtsVec3 foot = LanroNoelKit.V(side * 0.9f, 0.5f + lift, sway);
                 // Thigh and shin are 2.6 each and the +z hint bends the knee forward.
-                KingsVec3 knee = LanroNoelKit.Knee(
+                SpaceRtsVec3 knee = LanroNoelKit.Knee(
                     hipJ, foot, 2.6f, 2.6f, LanroNoelKit.V(0f, 0f, 1f));
                 LanroNoelKit.Strut(m, hipJ, knee, 1.35f, 1.35f, 1.15f, 1.15f, Hose);
                 LanroNoelKit.Strut(m, knee, foot, 1.15f, 1.15f, 1f, 1f, Hose);
@@ -81,11 +81,11 @@ namespace InternetCafeIdle
             float shoulders = hip + 3.6f;
             for (int side = -1; side <= 1; side += 2)
             {
-                KingsVec3 shoulder = LanroNoelKit.V(side * 2.1f, shoulders, lean);
-                KingsVec3 hand = side > 0 ? handR : handL;
+                SpaceRtsVec3 shoulder = LanroNoelKit.V(side * 2.1f, shoulders, lean);
+                SpaceRtsVec3 hand = side > 0 ? handR : handL;
                 // The elbow hint points back and outward on each side, so elbows bend behind and
                 // away from the body.
-                KingsVec3 elbow = LanroNoelKit.Knee(
+                SpaceRtsVec3 elbow = LanroNoelKit.Knee(
                     shoulder, hand, 2.4f, 2.4f, LanroNoelKit.V(side * 0.6f, -0.2f, -1f));
                 LanroNoelKit.Beam(m, shoulder, elbow, 1.15f, 1.15f, sleeve);
                 LanroNoelKit.Beam(m, elbow, hand, 1f, 1f, sleeve);
@@ -97,9 +97,9 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A cloth coif with a shaded face, a hanging tail and a collar.</summary>
-        private static void Coif(KingsMesh m, KingsVec3 neck, KingsMaterial cloth)
+        private static void Coif(SpaceRtsMesh m, SpaceRtsVec3 neck, SpaceRtsMaterial cloth)
         {
-            KingsVec3 head = neck + LanroNoelKit.V(0f, 1.5f, 0f);
+            SpaceRtsVec3 head = neck + LanroNoelKit.V(0f, 1.5f, 0f);
             LanroNoelKit.Ellipsoid(m, head, 1.55f, 1.6f, 1.55f, 1f, 8, 2, cloth, cloth.Shifted(-2));
             m.AddBox(head + LanroNoelKit.V(0f, -0.15f, 1.25f),
                 LanroNoelKit.V(1.5f, 1.3f, 0.5f), Shadowed);
@@ -114,9 +114,9 @@ namespace InternetCafeIdle
         /// A kettle-hat: the heavy infantry's headgear, with a brim and a
         /// knop on the crown. The face stays open.
         /// </summary>
-        private static void KettleHat(KingsMesh m, KingsVec3 neck)
+        private static void KettleHat(SpaceRtsMesh m, SpaceRtsVec3 neck)
         {
-            KingsVec3 head = neck + LanroNoelKit.V(0f, 1.4f, 0f);
+            SpaceRtsVec3 head = neck + LanroNoelKit.V(0f, 1.4f, 0f);
             LanroNoelKit.Ellipsoid(m, head, 1.5f, 1.5f, 1.5f, 1.1f, 8, 2,
                 LanroNoelKit.M(1, -3), LanroNoelKit.M(1, -5));
             m.AddBox(head + LanroNoelKit.V(0f, -0.3f, 1.2f),
@@ -128,9 +128,9 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A deep cloth hood for the archer.</summary>
-        private static void DeepHood(KingsMesh m, KingsVec3 neck, KingsMaterial cloth)
+        private static void DeepHood(SpaceRtsMesh m, SpaceRtsVec3 neck, SpaceRtsMaterial cloth)
         {
-            KingsVec3 head = neck + LanroNoelKit.V(0f, 1.5f, 0f);
+            SpaceRtsVec3 head = neck + LanroNoelKit.V(0f, 1.5f, 0f);
             LanroNoelKit.Ellipsoid(m, head, 1.65f, 1.75f, 1.7f, 1f, 8, 2,
                 cloth, cloth.Shifted(-2));
             m.AddBox(head + LanroNoelKit.V(0f, -0.25f, 1.35f),
@@ -144,9 +144,9 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A full great-helm, eye-slits and all - the knight's.</summary>
-        private static void GreatHelm(KingsMesh m, KingsVec3 neck, float r)
+        private static void GreatHelm(SpaceRtsMesh m, SpaceRtsVec3 neck, float r)
         {
-            KingsVec3 c = neck + LanroNoelKit.V(0f, -0.2f, 0f);
+            SpaceRtsVec3 c = neck + LanroNoelKit.V(0f, -0.2f, 0f);
             m.AddPrism(c, r, r * 0.92f, r * 1.75f, 8, 22.5f, LanroNoelKit.M(1, 4), LanroNoelKit.M(1, 7));
             float face = c.Y + r * 1f;
             float fz = c.Z + r * 0.96f;
@@ -162,7 +162,7 @@ namespace InternetCafeIdle
         /// Dir(90) = (0,0,1), Dir(112) points forward and a little down. x tilts it sideways before
         /// normalising.
         /// </summary>
-        private static KingsVec3 Dir(float degrees, float x = 0f)
+        private static SpaceRtsVec3 Dir(float degrees, float x = 0f)
         {
             double rad = degrees * Math.PI / 180.0;
             return LanroNoelKit.V(x,
@@ -174,12 +174,12 @@ namespace InternetCafeIdle
         /// end along <paramref name="dir"/>: kind 0 an adze's blade, 1 a
         /// billhook's crescent, 2 a handsaw's blade.
         /// </summary>
-        private static void Tool(KingsMesh m, int kind, KingsVec3 grip, KingsVec3 dir, float len)
+        private static void Tool(SpaceRtsMesh m, int kind, SpaceRtsVec3 grip, SpaceRtsVec3 dir, float len)
         {
             // The butt sits 1 behind the grip, so span = len + 1: 6 for the adze and billhook, 4.6
             // for the handsaw.
-            KingsVec3 butt = grip - dir * 1f;
-            KingsVec3 tip = grip + dir * len;
+            SpaceRtsVec3 butt = grip - dir * 1f;
+            SpaceRtsVec3 tip = grip + dir * len;
             float span;
             // Along gives a frame with local +y running from butt to tip, y = span at the tip;
             // every part up to PopTransform is placed in it.
@@ -210,9 +210,9 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A few chips flying off the work: wood or stone.</summary>
-        private static void Chips(KingsMesh m, KingsVec3 p, bool wood)
+        private static void Chips(SpaceRtsMesh m, SpaceRtsVec3 p, bool wood)
         {
-            KingsMaterial c = wood ? LanroNoelKit.Flat(18, 0) : LanroNoelKit.M(1, 6);
+            SpaceRtsMaterial c = wood ? LanroNoelKit.Flat(18, 0) : LanroNoelKit.M(1, 6);
             m.AddBox(p + LanroNoelKit.V(-1.2f, 1.6f, 0.4f), LanroNoelKit.V(0.8f, 0.8f, 0.8f), c);
             m.AddBox(p + LanroNoelKit.V(1.3f, 2.4f, -0.2f), LanroNoelKit.V(0.7f, 0.7f, 0.7f), c);
             m.AddBox(p + LanroNoelKit.V(0.2f, 3.2f, 0.8f), LanroNoelKit.V(0.6f, 0.6f, 0.6f), c);
@@ -223,7 +223,7 @@ namespace InternetCafeIdle
         /// over the three frames, the first squashed a little, the last
         /// flattened and charred. pivotZ sets the pivot.
         /// </summary>
-        private static void Fall(KingsMesh m, int mark, int frame, float pivotZ)
+        private static void Fall(SpaceRtsMesh m, int mark, int frame, float pivotZ)
         {
             // Every frame past 1 takes the 88-degree pose.
             float lay = frame == 0 ? 30f : frame == 1 ? 66f : 88f;
@@ -239,16 +239,16 @@ namespace InternetCafeIdle
             if (frame == 2) { LanroNoelKit.FlattenFrom(m, mark, 0.5f); LanroNoelKit.Char(m, mark, 1); }
         }
 
-        private static void Labourer(KingsMesh m, KingsAnim anim, int frame,
+        private static void Labourer(SpaceRtsMesh m, KingsAnim anim, int frame,
             KingsResource cargo, KingsResource tool)
         {
-            m.PushTransform(KingsXform.Scale(1.12f, 1.12f, 1.12f));
+            m.PushTransform(SpaceRtsXform.Scale(1.12f, 1.12f, 1.12f));
             // Marked after the scale push and before the body, so Fall moves body, tool and cargo
             // together.
             int figStart = m.Mark();
-            KingsMaterial slops = LanroNoelKit.M(7, 0);
-            KingsMaterial sleeve = LanroNoelKit.M(16, 1);
-            KingsMaterial snout = LanroNoelKit.M(16, 2);
+            SpaceRtsMaterial slops = LanroNoelKit.M(7, 0);
+            SpaceRtsMaterial sleeve = LanroNoelKit.M(16, 1);
+            SpaceRtsMaterial snout = LanroNoelKit.M(16, 2);
             bool falling = anim == KingsAnim.Death;
             int walk = anim == KingsAnim.Move ? frame : -1;
             // The free hand swings against the stride: -0.9 on step 0, +0.9 on step 2, 0 on the
@@ -260,7 +260,7 @@ namespace InternetCafeIdle
             if (anim == KingsAnim.Move && cargo == KingsResource.Wood)
             {
                 // Three logs carried on the shoulder.
-                KingsVec3 head = Figure(m, walk, slops, sleeve,
+                SpaceRtsVec3 head = Figure(m, walk, slops, sleeve,
                     LanroNoelKit.V(1.9f, 9.2f, 2.4f), LanroNoelKit.V(-2.3f, 4.9f, -sway),
                     1.8f, 0.3f);
                 Coif(m, head, snout);
@@ -279,11 +279,11 @@ namespace InternetCafeIdle
             else if (anim == KingsAnim.Move && cargo == KingsResource.Gold)
             {
                 // A sack held up over the shoulder, gold showing at its neck.
-                KingsVec3 head = Figure(m, walk, slops, sleeve,
+                SpaceRtsVec3 head = Figure(m, walk, slops, sleeve,
                     LanroNoelKit.V(2.3f, 4.9f, sway), LanroNoelKit.V(-1.7f, 11f, -0.2f),
                     1.8f, 0.6f);
                 Coif(m, head, snout);
-                KingsVec3 sack = LanroNoelKit.V(-1.1f, 10f, -1.9f);
+                SpaceRtsVec3 sack = LanroNoelKit.V(-1.1f, 10f, -1.9f);
                 LanroNoelKit.Ellipsoid(m, sack, 2f, 2.1f, 1.9f, 1.8f, 8, 2,
                     LanroNoelKit.M(17, 1), LanroNoelKit.M(17, -1));
                 m.AddPrism(sack + LanroNoelKit.V(0f, 1.9f, 0.1f), 1f, 1.2f, 0.7f, 6, 0f,
@@ -298,7 +298,7 @@ namespace InternetCafeIdle
             else
             {
                 int kind = 0;
-                KingsVec3 grip;
+                SpaceRtsVec3 grip;
                 float heave;
                 int strike = -1;
                 bool heaving = false;
@@ -352,15 +352,15 @@ namespace InternetCafeIdle
                 }
                 // The small x tips the tool outward while carried and slightly inward while
                 // swinging.
-                KingsVec3 dir = Dir(heave, strike < 0 ? 0.1f : -0.05f);
+                SpaceRtsVec3 dir = Dir(heave, strike < 0 ? 0.1f : -0.05f);
                 // While swinging, the right hand sits 1.6 up the haft from the grip; at rest it
                 // holds the grip itself.
-                KingsVec3 hand = strike < 0 ? grip : grip + dir * 1.6f;
+                SpaceRtsVec3 hand = strike < 0 ? grip : grip + dir * 1.6f;
                 // The handsaw's left hand rests on a fixed point by the work; the adze and
                 // billhook are held two-handed at the grip.
-                KingsVec3 rest = strike < 0 ? LanroNoelKit.V(-2.3f, 4.9f, -sway)
+                SpaceRtsVec3 rest = strike < 0 ? LanroNoelKit.V(-2.3f, 4.9f, -sway)
                     : kind == 2 ? LanroNoelKit.V(-1.3f, 6.4f, 2.4f) : grip;
-                KingsVec3 head = Figure(m, walk, slops, sleeve, hand, rest,
+                SpaceRtsVec3 head = Figure(m, walk, slops, sleeve, hand, rest,
                     1.8f, strike >= 0 ? 0.5f : 0f);
                 Coif(m, head, snout);
                 // Drawn after Figure with the same grip and dir, so the haft passes through the
@@ -370,7 +370,7 @@ namespace InternetCafeIdle
                 {
                     // Chips go 5 along dir from the grip whatever the tool; y is held at 0.5 or
                     // more so a low blow does not bury them.
-                    KingsVec3 tip = grip + dir * 5f;
+                    SpaceRtsVec3 tip = grip + dir * 5f;
                     // kind != 1 gives wood chips for the adze and handsaw and stone chips for the
                     // billhook.
                     Chips(m, LanroNoelKit.V(tip.X, Math.Max(0.5f, tip.Y), tip.Z + 0.8f), kind != 1);
@@ -384,12 +384,12 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A long-hafted bill with its hooked blade at the head.</summary>
-        private static void Bill(KingsMesh m, KingsVec3 grip, KingsVec3 dir, float len)
+        private static void Bill(SpaceRtsMesh m, SpaceRtsVec3 grip, SpaceRtsVec3 dir, float len)
         {
             // The butt is 4 behind the grip, so span = len + 4: 19.5 for the held bill, 17 for the
             // dropped one.
-            KingsVec3 butt = grip - dir * 4f;
-            KingsVec3 tip = grip + dir * len;
+            SpaceRtsVec3 butt = grip - dir * 4f;
+            SpaceRtsVec3 tip = grip + dir * len;
             float span;
             m.PushTransform(LanroNoelKit.Along(butt, tip, out span));
             m.AddBox(LanroNoelKit.V(0f, span * 0.5f, 0f),
@@ -405,14 +405,14 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Billman(KingsMesh m, KingsAnim anim, int frame)
+        private static void Billman(SpaceRtsMesh m, KingsAnim anim, int frame)
         {
-            m.PushTransform(KingsXform.Scale(1.16f, 1.16f, 1.16f));
+            m.PushTransform(SpaceRtsXform.Scale(1.16f, 1.16f, 1.16f));
             int figStart = m.Mark();
             int walk = anim == KingsAnim.Move ? frame : -1;
             float sway = walk == 2 ? 0.8f : walk == 0 ? -0.8f : 0f;
 
-            KingsVec3 handR;
+            SpaceRtsVec3 handR;
             float heaveR;
             // Frame 0 cocks the point back (-28 degrees); every other attack frame drives it past
             // level, forward and slightly down (112).
@@ -429,15 +429,15 @@ namespace InternetCafeIdle
                 // Eight degrees from vertical: the bill stands almost upright.
                 heaveR = 8f;
             }
-            KingsVec3 dir = Dir(heaveR, 0f);
-            KingsVec3 holdR = handR; // the haft crosses the body to here
+            SpaceRtsVec3 dir = Dir(heaveR, 0f);
+            SpaceRtsVec3 holdR = handR; // the haft crosses the body to here
             // In an attack the left hand sits 3 back down the haft and 1.6 to the left, so both
             // hands hold the haft.
-            KingsVec3 holdL = anim == KingsAnim.Attack
+            SpaceRtsVec3 holdL = anim == KingsAnim.Attack
                 ? handR - dir * 3f + LanroNoelKit.V(-1.6f, 0f, 0f)
                 : LanroNoelKit.V(-2.3f, 5f, -sway);
 
-            KingsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(7, -1),
+            SpaceRtsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(7, -1),
                 holdR, holdL, 2.6f, anim == KingsAnim.Attack && frame == 1 ? 0.8f : 0f);
             KettleHat(m, head);
             // In the last death frame the bill lies on the ground instead.
@@ -458,20 +458,20 @@ namespace InternetCafeIdle
         }
 
         private static void Longbow(
-            KingsMesh m, KingsVec3 grip, float limb, KingsVec3? nock, bool arrow)
+            SpaceRtsMesh m, SpaceRtsVec3 grip, float limb, SpaceRtsVec3? nock, bool arrow)
         {
             // Each limb bends back: the mid point 0.3 behind the grip, the tip 1.4 behind at the
             // full limb length.
-            KingsVec3 top = grip + LanroNoelKit.V(0f, limb * 0.55f, -0.3f);
-            KingsVec3 topTip = grip + LanroNoelKit.V(0f, limb, -1.4f);
-            KingsVec3 bottom = grip + LanroNoelKit.V(0f, -limb * 0.55f, -0.3f);
-            KingsVec3 bottomTip = grip + LanroNoelKit.V(0f, -limb, -1.4f);
-            KingsMaterial wood = LanroNoelKit.M(2, 6);
+            SpaceRtsVec3 top = grip + LanroNoelKit.V(0f, limb * 0.55f, -0.3f);
+            SpaceRtsVec3 topTip = grip + LanroNoelKit.V(0f, limb, -1.4f);
+            SpaceRtsVec3 bottom = grip + LanroNoelKit.V(0f, -limb * 0.55f, -0.3f);
+            SpaceRtsVec3 bottomTip = grip + LanroNoelKit.V(0f, -limb, -1.4f);
+            SpaceRtsMaterial wood = LanroNoelKit.M(2, 6);
             LanroNoelKit.Rod(m, grip, top, 0.6f, 0.55f, 5, wood);
             LanroNoelKit.Rod(m, top, topTip, 0.55f, 0.35f, 5, wood);
             LanroNoelKit.Rod(m, grip, bottom, 0.6f, 0.55f, 5, wood);
             LanroNoelKit.Rod(m, bottom, bottomTip, 0.55f, 0.35f, 5, wood);
-            KingsMaterial string_ = LanroNoelKit.Flat(18, 1);
+            SpaceRtsMaterial string_ = LanroNoelKit.Flat(18, 1);
             // With a nock the string runs as two segments through it; without one it runs straight
             // from tip to tip.
             if (nock.HasValue)
@@ -493,19 +493,19 @@ namespace InternetCafeIdle
             }
         }
 
-        private static void Yewman(KingsMesh m, KingsAnim anim, int frame)
+        private static void Yewman(SpaceRtsMesh m, KingsAnim anim, int frame)
         {
-            m.PushTransform(KingsXform.Scale(1.12f, 1.12f, 1.12f));
+            m.PushTransform(SpaceRtsXform.Scale(1.12f, 1.12f, 1.12f));
             int figStart = m.Mark();
             int walk = anim == KingsAnim.Move ? frame : -1;
             float sway = walk == 2 ? 0.8f : walk == 0 ? -0.8f : 0f;
 
             // Only an attack draws the bow; every other anim carries it lowered in the left hand.
             bool drawn = anim == KingsAnim.Attack;
-            KingsVec3 handBow = drawn ? LanroNoelKit.V(-0.7f, 9.2f, 3.4f)
+            SpaceRtsVec3 handBow = drawn ? LanroNoelKit.V(-0.7f, 9.2f, 3.4f)
                 : LanroNoelKit.V(-2.6f, 7f, 2f - sway * 0.3f);
-            KingsVec3 handDraw;
-            KingsVec3? nock = null;
+            SpaceRtsVec3 handDraw;
+            SpaceRtsVec3? nock = null;
             bool arrow = false;
             if (drawn)
             {
@@ -527,7 +527,7 @@ namespace InternetCafeIdle
 
             // The right hand draws and the left holds the bow; lean -0.2 sets the body back while
             // drawing.
-            KingsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(16, 0),
+            SpaceRtsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(16, 0),
                 handDraw, handBow, 2.2f, drawn ? -0.2f : 0f);
             DeepHood(m, head, LanroNoelKit.M(16, 0));
             // The quiver rides the back, fletching up.
@@ -547,7 +547,7 @@ namespace InternetCafeIdle
                 {
                     // The dropped bow, lying along the ground.
                     m.PushTransform(
-                        KingsXform.RotateX(90f).Then(KingsXform.Translate(-3.4f, 0.5f, -1f)));
+                        SpaceRtsXform.RotateX(90f).Then(SpaceRtsXform.Translate(-3.4f, 0.5f, -1f)));
                     Longbow(m, LanroNoelKit.V(0f, 0f, 0f), 5.6f, null, false);
                     m.PopTransform();
                 }
@@ -555,42 +555,42 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Lance(KingsMesh m, KingsVec3 grip, KingsVec3 dir, KingsVec3 drape, float flutter)
+        private static void Lance(SpaceRtsMesh m, SpaceRtsVec3 grip, SpaceRtsVec3 dir, SpaceRtsVec3 drape, float flutter)
         {
             // The shaft runs 4 behind the grip to 20 ahead; the steel point adds 2.4 more,
             // tapering to nothing.
-            KingsVec3 butt = grip - dir * 4f;
-            KingsVec3 tip = grip + dir * 20f;
+            SpaceRtsVec3 butt = grip - dir * 4f;
+            SpaceRtsVec3 tip = grip + dir * 20f;
             LanroNoelKit.Rod(m, butt, tip, 0.5f, 0.4f, 6, LanroNoelKit.M(2, 3));
             LanroNoelKit.Rod(m, tip, tip + dir * 2.4f, 0.55f, 0f, 4, LanroNoelKit.M(1, 8));
             // The pennon hangs between 12.5 and 18 along the shaft, its outer edge 5.6 along
             // drape.
-            KingsVec3 tail = grip + dir * 12.5f;
-            KingsVec3 tail2 = grip + dir * 18f;
+            SpaceRtsVec3 tail = grip + dir * 12.5f;
+            SpaceRtsVec3 tail2 = grip + dir * 18f;
             // flutter pushes the outer edge sideways (0.6 + 1.2 × flutter) and drops its far
             // corner 0.8 × flutter; the edge at fork moves half the side shift. With flutter 1:
             // 1.8 aside, 0.8 down.
-            KingsVec3 off = LanroNoelKit.V(0.6f + flutter * 1.2f, 0f, 0f);
-            KingsVec3 eye = tail2 + drape * 5.6f + off + LanroNoelKit.V(0f, -flutter * 0.8f, 0f);
-            KingsVec3 fork = tail + drape * 5.6f + off * 0.5f;
+            SpaceRtsVec3 off = LanroNoelKit.V(0.6f + flutter * 1.2f, 0f, 0f);
+            SpaceRtsVec3 eye = tail2 + drape * 5.6f + off + LanroNoelKit.V(0f, -flutter * 0.8f, 0f);
+            SpaceRtsVec3 fork = tail + drape * 5.6f + off * 0.5f;
             LanroNoelKit.Fin(m, LanroNoelKit.Flat(7, 1), tail, tail2, eye, fork);
         }
 
-        private static void HorseLeg(KingsMesh m, KingsVec3 top, KingsVec3 foot, bool front)
+        private static void HorseLeg(SpaceRtsMesh m, SpaceRtsVec3 top, SpaceRtsVec3 foot, bool front)
         {
             // Thigh and cannon are 4.3 each; forelegs bend forward and hind legs backward.
-            KingsVec3 knee = LanroNoelKit.Knee(top, foot, 4.3f, 4.3f,
+            SpaceRtsVec3 knee = LanroNoelKit.Knee(top, foot, 4.3f, 4.3f,
                 front ? LanroNoelKit.V(0f, 0f, 1f) : LanroNoelKit.V(0f, 0f, -1f));
-            KingsMaterial limb = LanroNoelKit.M(2, -1);
+            SpaceRtsMaterial limb = LanroNoelKit.M(2, -1);
             LanroNoelKit.Strut(m, top, knee, 1.7f, 2f, 1.2f, 1.3f, limb);
             LanroNoelKit.Strut(m, knee, foot, 1f, 1.1f, 0.85f, 0.9f, limb);
             m.AddBox(foot + LanroNoelKit.V(0f, -0.1f, 0.2f), LanroNoelKit.V(1.2f, 0.9f, 1.4f),
                 LanroNoelKit.M(0, 4));
         }
 
-        private static void Banneret(KingsMesh m, KingsAnim anim, int frame)
+        private static void Banneret(SpaceRtsMesh m, KingsAnim anim, int frame)
         {
-            m.PushTransform(KingsXform.Scale(0.95f, 0.95f, 0.95f));
+            m.PushTransform(SpaceRtsXform.Scale(0.95f, 0.95f, 0.95f));
             int horseStart = m.Mark();
             bool falling = anim == KingsAnim.Death;
 
@@ -644,10 +644,10 @@ namespace InternetCafeIdle
                 LanroNoelKit.Flat(18, 0), LanroNoelKit.Flat(18, 0));
 
             // Neck, head, muzzle and ears; the tail behind.
-            KingsVec3 head = LanroNoelKit.V(0f, back + 7.4f - nod, 9.4f + strike * 0.3f);
+            SpaceRtsVec3 head = LanroNoelKit.V(0f, back + 7.4f - nod, 9.4f + strike * 0.3f);
             LanroNoelKit.Strut(m, LanroNoelKit.V(0f, back + 1.2f, 5.6f), head,
                 2.6f, 2.8f, 1.9f, 2.1f, LanroNoelKit.M(7, -1));
-            KingsVec3 muzzle = head + LanroNoelKit.V(0f, -3.8f - nod * 0.6f, 3.6f);
+            SpaceRtsVec3 muzzle = head + LanroNoelKit.V(0f, -3.8f - nod * 0.6f, 3.6f);
             LanroNoelKit.Strut(m, head, muzzle, 2.2f, 2.6f, 1.5f, 1.8f, LanroNoelKit.M(2, -2));
             LanroNoelKit.Strut(m, head + LanroNoelKit.V(0f, 0.5f, 0.2f),
                 muzzle + LanroNoelKit.V(0f, 0.3f, 0.2f), 1.5f, 2.4f, 1.1f, 1.7f, LanroNoelKit.M(1, 6));
@@ -662,9 +662,9 @@ namespace InternetCafeIdle
             float waist = back + 3f;
             for (int side = -1; side <= 1; side += 2)
             {
-                KingsVec3 shoulder = LanroNoelKit.V(side * 1.3f, waist + 0.3f, -0.4f);
-                KingsVec3 foot = LanroNoelKit.V(side * 3.4f, waist - 1.4f, 1.4f);
-                KingsVec3 knee = LanroNoelKit.V(side * 3.3f, waist - 4.6f, 0.6f);
+                SpaceRtsVec3 shoulder = LanroNoelKit.V(side * 1.3f, waist + 0.3f, -0.4f);
+                SpaceRtsVec3 foot = LanroNoelKit.V(side * 3.4f, waist - 1.4f, 1.4f);
+                SpaceRtsVec3 knee = LanroNoelKit.V(side * 3.3f, waist - 4.6f, 0.6f);
                 LanroNoelKit.Strut(m, shoulder, foot, 1.3f, 1.3f, 1.1f, 1.1f, LanroNoelKit.M(1, -2));
                 LanroNoelKit.Strut(m, foot, knee, 1.1f, 1.1f, 1f, 1f, LanroNoelKit.M(1, -2));
                 m.AddBox(knee + LanroNoelKit.V(0f, 0f, 0.3f), LanroNoelKit.V(1.1f, 0.9f, 1.8f),
@@ -673,7 +673,7 @@ namespace InternetCafeIdle
             m.AddTaperedBox(0f, waist, -0.4f + strike * 0.2f, 3.4f, 2.3f, 4.2f, 2.5f, 4.4f,
                 0.4f + strike * 0.3f, LanroNoelKit.M(7, 0), LanroNoelKit.M(7, 1));
             float neck = waist + 4f;
-            KingsVec3 c = LanroNoelKit.V(0f, neck + 0.3f, 0.2f + strike * 0.5f);
+            SpaceRtsVec3 c = LanroNoelKit.V(0f, neck + 0.3f, 0.2f + strike * 0.5f);
             GreatHelm(m, c, 2f);
             // A shield on the left arm.
             LanroNoelKit.FinX(m, -3.1f, 0.6f, new float[]
@@ -689,12 +689,12 @@ namespace InternetCafeIdle
             bool lancing = anim == KingsAnim.Attack;
             // The levelled grip moves forward by the full strike, so the lance thrusts on attack
             // frame 1.
-            KingsVec3 grip = lancing
+            SpaceRtsVec3 grip = lancing
                 ? LanroNoelKit.V(2.2f, neck - 1.2f, 1.6f + strike) : LanroNoelKit.V(2.6f, neck - 0.6f, 1.6f);
             // Dir(84) is nearly level, forward and a touch up; Dir(6) is nearly upright.
-            KingsVec3 dir = lancing ? Dir(84f, -0.05f) : Dir(6f, 0f);
-            KingsVec3 shoulderR = LanroNoelKit.V(2.1f, neck, 0f);
-            KingsVec3 bentAt = LanroNoelKit.Knee(shoulderR, grip, 2.4f, 2.4f,
+            SpaceRtsVec3 dir = lancing ? Dir(84f, -0.05f) : Dir(6f, 0f);
+            SpaceRtsVec3 shoulderR = LanroNoelKit.V(2.1f, neck, 0f);
+            SpaceRtsVec3 bentAt = LanroNoelKit.Knee(shoulderR, grip, 2.4f, 2.4f,
                 LanroNoelKit.V(0.6f, -0.3f, -1f));
             LanroNoelKit.Beam(m, shoulderR, bentAt, 1.15f, 1.15f, LanroNoelKit.M(1, -1));
             LanroNoelKit.Beam(m, bentAt, grip, 1f, 1f, LanroNoelKit.M(1, -1));
@@ -720,8 +720,8 @@ namespace InternetCafeIdle
                 if (frame >= 1)
                 {
                     // The dropped lance lies beside them.
-                    KingsVec3 bplay = LanroNoelKit.V(-6.5f, 0.5f, -10f);
-                    KingsVec3 bdir = LanroNoelKit.V(0.25f, 0f, 1f).Normalized();
+                    SpaceRtsVec3 bplay = LanroNoelKit.V(-6.5f, 0.5f, -10f);
+                    SpaceRtsVec3 bdir = LanroNoelKit.V(0.25f, 0f, 1f).Normalized();
                     LanroNoelKit.Rod(m, bplay, bplay + bdir * 22f, 0.5f, 0.4f, 6, LanroNoelKit.M(2, 3));
                     LanroNoelKit.Fin(m, LanroNoelKit.Flat(7, 1),
                         bplay + bdir * 13f + LanroNoelKit.V(0f, 0.3f, 0f), bplay + bdir * 18.5f + LanroNoelKit.V(0f, 0.3f, 0f),
@@ -731,11 +731,11 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Wheel(KingsMesh m, KingsVec3 c, float r, float turn)
+        private static void Wheel(SpaceRtsMesh m, SpaceRtsVec3 c, float r, float turn)
         {
             // RotateZ -90 lays the prism's upright axis along +x; the -0.6 then centres the
             // 1.2-wide wheel on c.X.
-            m.PushTransform(KingsXform.RotateZ(-90f).Then(KingsXform.Translate(c.X - 0.6f, c.Y, c.Z)));
+            m.PushTransform(SpaceRtsXform.RotateZ(-90f).Then(SpaceRtsXform.Translate(c.X - 0.6f, c.Y, c.Z)));
             m.AddPrism(LanroNoelKit.V(0f, 0f, 0f), r, r, 1.2f, 8, turn,
                 LanroNoelKit.M(2, -2), LanroNoelKit.M(2, 1));
             m.AddPrism(LanroNoelKit.V(0f, 1.2f, 0f), r * 0.35f, r * 0.35f, 0.4f, 6, turn,
@@ -743,23 +743,23 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Wright(KingsMesh m, float x, float z, float yaw, int walk,
-            KingsVec3 handR, KingsVec3 handL, float lean)
+        private static void Wright(SpaceRtsMesh m, float x, float z, float yaw, int walk,
+            SpaceRtsVec3 handR, SpaceRtsVec3 handL, float lean)
         {
-            m.PushTransform(KingsXform.Scale(1.02f, 1.02f, 1.02f)
-                .Then(KingsXform.RotateY(yaw)).Then(KingsXform.Translate(x, 0f, z)));
-            KingsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(16, 0),
+            m.PushTransform(SpaceRtsXform.Scale(1.02f, 1.02f, 1.02f)
+                .Then(SpaceRtsXform.RotateY(yaw)).Then(SpaceRtsXform.Translate(x, 0f, z)));
+            SpaceRtsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(16, 0),
                 handR, handL, 1.8f, lean);
             Coif(m, head, LanroNoelKit.M(16, 1));
             m.PopTransform();
         }
 
-        private static void Petrary(KingsMesh m, KingsAnim anim, int frame)
+        private static void Petrary(SpaceRtsMesh m, KingsAnim anim, int frame)
         {
             int blockStart = m.Mark();
             bool falling = anim == KingsAnim.Death;
-            KingsMaterial wood = LanroNoelKit.M(2, 1);
-            KingsMaterial dark = LanroNoelKit.M(2, -1);
+            SpaceRtsMaterial wood = LanroNoelKit.M(2, 1);
+            SpaceRtsMaterial dark = LanroNoelKit.M(2, -1);
             float deck = 2.7f;
 
             // An eight-sided wheel repeats every 45 degrees, so 22.5 per move frame alternates two
@@ -799,13 +799,13 @@ namespace InternetCafeIdle
             if (anim != KingsAnim.Attack) raise = -22f;
             else raise = frame == 0 ? -28f : frame == 1 ? 72f : 58f;
             double rad = raise * Math.PI / 180.0;
-            KingsVec3 axle = LanroNoelKit.V(0f, 12.4f, -0.5f);
+            SpaceRtsVec3 axle = LanroNoelKit.V(0f, 12.4f, -0.5f);
             // With raise 0 the arm points straight back (-z); positive raise swings the long end
             // upward.
-            KingsVec3 up = LanroNoelKit.V(0f, (float)Math.Sin(rad), -(float)Math.Cos(rad));
+            SpaceRtsVec3 up = LanroNoelKit.V(0f, (float)Math.Sin(rad), -(float)Math.Cos(rad));
             // The long end reaches 10.5 past the axle and the short end 3.2 the other way.
-            KingsVec3 tip = axle + up * 10.5f;
-            KingsVec3 butt = axle - up * 3.2f;
+            SpaceRtsVec3 tip = axle + up * 10.5f;
+            SpaceRtsVec3 butt = axle - up * 3.2f;
             // The arm is drawn in life and on the first death frame only; from frame 1 the broken
             // arm below replaces it.
             if (!falling || frame == 0)
@@ -815,7 +815,7 @@ namespace InternetCafeIdle
                 bool loaded = anim != KingsAnim.Attack || frame < 1;
                 // Once loosed the sling flies up and forward of the tip; loaded, it hangs below
                 // and behind.
-                KingsVec3 sling = anim == KingsAnim.Attack && frame >= 1
+                SpaceRtsVec3 sling = anim == KingsAnim.Attack && frame >= 1
                     ? tip + LanroNoelKit.V(0f, 2.8f, 1.6f) : tip + LanroNoelKit.V(0f, -1.6f, -0.6f);
                 LanroNoelKit.Rod(m, tip, sling, 0.18f, 0.18f, 4, LanroNoelKit.Flat(18, -1));
                 if (loaded)
@@ -823,7 +823,7 @@ namespace InternetCafeIdle
                         6, 2, LanroNoelKit.M(1, 3));
             }
 
-            KingsVec3 rear = LanroNoelKit.V(4.2f, deck + 0.6f, 7.6f);
+            SpaceRtsVec3 rear = LanroNoelKit.V(4.2f, deck + 0.6f, 7.6f);
             LanroNoelKit.Rod(m, rear, rear + LanroNoelKit.V(0f, 12.5f, 0f),
                 0.35f, 0.3f, 5, dark);
             float flutter = anim == KingsAnim.Move ? (frame & 1) * 1f : 0f;
@@ -887,13 +887,13 @@ namespace InternetCafeIdle
 
         // ----- Houses ---------------------------------------------------
 
-        public static void Building(KingsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index)
+        public static void Building(SpaceRtsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index)
         {
             // Variant 0 and no unturn.
             Building(m, kind, state, index, 0, 0f);
         }
 
-        public static void Building(KingsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index,
+        public static void Building(SpaceRtsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index,
             int variant, float unturn)
         {
             // Half-width and half-depth come from the kind's footprint tiles; every builder sizes
@@ -904,7 +904,7 @@ namespace InternetCafeIdle
             int idle = state == KingsBuildingState.Idle ? index : 0;
             // The model is turned half round less unturn; the Mark after it counts only geometry
             // drawn under this turn.
-            m.PushTransform(KingsXform.RotateY(180f - unturn));
+            m.PushTransform(SpaceRtsXform.RotateY(180f - unturn));
             int blockStart = m.Mark();
             // tall picks 0.8 over 0.3 for both Rubble and Collapse, so the rubble and the fall of
             // one kind agree.
@@ -924,7 +924,7 @@ namespace InternetCafeIdle
                 return;
             }
 
-            KingsVec3[] cracks;
+            SpaceRtsVec3[] cracks;
             // 7 is kept for Barracks and Factory; the other kinds set their own.
             float burnY = 7f;
             switch (kind)
@@ -976,7 +976,7 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Yard(KingsMesh m, float hw, float hd)
+        private static void Yard(SpaceRtsMesh m, float hw, float hd)
         {
             // A low slab on the ground in front of the building.
             m.AddBox(LanroNoelKit.V(0f, 0.25f, hd * 0.42f),
@@ -984,8 +984,8 @@ namespace InternetCafeIdle
         }
 
         /// <summary>Coursed stone between two silhouettes: equal-height courses stepping in for the taper.</summary>
-        private static void Courses(KingsMesh m, float cx, float cz, float w0, float d0,
-            float w1, float d1, float y0, float y1, float course, KingsMaterial top)
+        private static void Courses(SpaceRtsMesh m, float cx, float cz, float w0, float d0,
+            float w1, float d1, float y0, float y1, float course, SpaceRtsMaterial top)
         {
             // Course height is rounded to a whole count, at least 1, then shared equally. The
             // keep's 0.6..30 at 5 gives 6 courses of 4.9.
@@ -995,7 +995,7 @@ namespace InternetCafeIdle
             {
                 float f0 = (float)i / courses, f1 = (float)(i + 1) / courses;
                 // Courses alternate shade, and only the last one takes the top material.
-                KingsMaterial wall = LanroNoelKit.M(1, (i & 1) == 0 ? 0 : -2);
+                SpaceRtsMaterial wall = LanroNoelKit.M(1, (i & 1) == 0 ? 0 : -2);
                 m.AddTaperedBox(cx, y0 + h * i, cz,
                     w0 + (w1 - w0) * f0, d0 + (d1 - d0) * f0,
                     w0 + (w1 - w0) * f1, d0 + (d1 - d0) * f1,
@@ -1006,7 +1006,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Merlons spaced evenly around a wall top, one at every corner.
         /// </summary>
-        private static void Merlons(KingsMesh m, float cx, float cz, float w, float d,
+        private static void Merlons(SpaceRtsMesh m, float cx, float cz, float w, float d,
             float y, float size, float h)
         {
             // The centres are inset half a merlon, so the outer faces line up with the wall edge.
@@ -1016,8 +1016,8 @@ namespace InternetCafeIdle
             // gives 7 along x and 9 along z.
             int n = Math.Max(2, (int)((x1 - x0) / (size * 2f)) + 1);
             int m2 = Math.Max(2, (int)((z1 - z0) / (size * 2f)) + 1);
-            KingsMaterial stone = LanroNoelKit.M(1, 1);
-            KingsMaterial row = LanroNoelKit.M(3, 0);
+            SpaceRtsMaterial stone = LanroNoelKit.M(1, 1);
+            SpaceRtsMaterial row = LanroNoelKit.M(3, 0);
             for (int i = 0; i < n; i++)
             {
                 float x = x0 + (x1 - x0) * i / (n - 1);
@@ -1035,13 +1035,13 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A gable over an x-running body: overhanging slopes either way with snow on the upper part, gable ends filling the triangle.</summary>
-        private static void GableRoofX(KingsMesh m, float x0, float x1, float z0, float z1,
-            float y, float h, float o, KingsMaterial gable, float snowFrom = 0.62f, int cover = 17)
+        private static void GableRoofX(SpaceRtsMesh m, float x0, float x1, float z0, float z1,
+            float y, float h, float o, SpaceRtsMaterial gable, float snowFrom = 0.62f, int cover = 17)
         {
             float zm = (z0 + z1) * 0.5f;
             // The centre goes through the current transform, so a caller that pushes a rotation,
             // like Cottage, gets it in the rotated place.
-            KingsVec3 centre = m.Current.Point(LanroNoelKit.V((x0 + x1) * 0.5f, y + h * 0.3f, zm));
+            SpaceRtsVec3 centre = m.Current.Point(LanroNoelKit.V((x0 + x1) * 0.5f, y + h * 0.3f, zm));
             int[] v = new int[4];
             for (int side = -1; side <= 1; side += 2)
             {
@@ -1087,7 +1087,7 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A pole with a colour block at its head and a cloth hanging off it, lifting with the idle frame and streaming to <paramref name="side"/>.</summary>
-        private static void Flag(KingsMesh m, KingsVec3 foot, float height, float w, float h, int idle, float side)
+        private static void Flag(SpaceRtsMesh m, SpaceRtsVec3 foot, float height, float w, float h, int idle, float side)
         {
             LanroNoelKit.Rod(m, foot, foot + LanroNoelKit.V(0f, height, 0f),
                 0.45f, 0.35f, 5, LanroNoelKit.M(2, 0));
@@ -1096,18 +1096,18 @@ namespace InternetCafeIdle
             // 3 lift or drop it.
             float sway = (idle & 1) == 0 ? 0.8f : -0.6f;
             float lift = idle == 2 ? 0.8f : idle == 3 ? -0.5f : 0f;
-            KingsVec3 top = foot + LanroNoelKit.V(0f, height - 0.3f, 0f);
-            KingsVec3 bottom = foot + LanroNoelKit.V(0f, height - 0.3f - h, 0f);
+            SpaceRtsVec3 top = foot + LanroNoelKit.V(0f, height - 0.3f, 0f);
+            SpaceRtsVec3 bottom = foot + LanroNoelKit.V(0f, height - 0.3f - h, 0f);
             LanroNoelKit.Fin(m, LanroNoelKit.Flat(7, 1), top, bottom,
                 bottom + LanroNoelKit.V(side * w, -0.6f + lift, sway),
                 top + LanroNoelKit.V(side * w, lift, sway * 0.6f));
         }
 
-        private static void FramedWalls(KingsMesh m, float cx, float cz, float w, float d, float h)
+        private static void FramedWalls(SpaceRtsMesh m, float cx, float cz, float w, float d, float h)
         {
             m.AddBox(LanroNoelKit.V(cx, h * 0.5f, cz), LanroNoelKit.V(w, h, d),
                 LanroNoelKit.M(16, 4), LanroNoelKit.M(16, 2));
-            KingsMaterial dark = LanroNoelKit.M(2, -2);
+            SpaceRtsMaterial dark = LanroNoelKit.M(2, -2);
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sz = -1; sz <= 1; sz += 2)
                     m.AddBox(LanroNoelKit.V(cx + sx * w * 0.5f, h * 0.5f, cz + sz * d * 0.5f),
@@ -1120,7 +1120,7 @@ namespace InternetCafeIdle
             m.AddBox(LanroNoelKit.V(cx - w * 0.5f, h - 0.4f, cz), LanroNoelKit.V(0.7f, 0.9f, d + 0.6f), dark);
         }
 
-        private static KingsVec3[] Keep(KingsMesh m, int idle, float hw, float hd, bool crowned)
+        private static SpaceRtsVec3[] Keep(SpaceRtsMesh m, int idle, float hw, float hd, bool crowned)
         {
             Yard(m, hw, hd);
             // The keep body stands 34 × 46 and 30 tall, shifted 3 back.
@@ -1132,7 +1132,7 @@ namespace InternetCafeIdle
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sz = -1; sz <= 1; sz += 2)
                 {
-                    KingsVec3 b = LanroNoelKit.V(sx * bodyW * 0.5f, 0.6f, gz + sz * bodyD * 0.5f);
+                    SpaceRtsVec3 b = LanroNoelKit.V(sx * bodyW * 0.5f, 0.6f, gz + sz * bodyD * 0.5f);
                     float r = 6.2f, top = bodyH + 8f;
                     for (int i = 0; i < 6; i++)
                     {
@@ -1148,7 +1148,7 @@ namespace InternetCafeIdle
                         // 292.5 degrees.
                         if ((k & 1) == 1) continue;
                         double a = (k * 45.0 + 22.5) * Math.PI / 180.0;
-                        KingsVec3 mp = LanroNoelKit.V(b.X + (float)Math.Sin(a) * (r - 1f), top + 1.6f, b.Z + (float)Math.Cos(a) * (r - 1f));
+                        SpaceRtsVec3 mp = LanroNoelKit.V(b.X + (float)Math.Sin(a) * (r - 1f), top + 1.6f, b.Z + (float)Math.Cos(a) * (r - 1f));
                         m.AddBox(mp, LanroNoelKit.V(2.6f, 3.2f, 2.6f), LanroNoelKit.M(1, 2), LanroNoelKit.M(3, 0));
                     }
                     m.AddBox(LanroNoelKit.V(b.X, top - 6f, b.Z + r - 0.2f), LanroNoelKit.V(1f, 3.4f, 0.6f), Shadowed);
@@ -1197,7 +1197,7 @@ namespace InternetCafeIdle
         /// wing on the side, 2 with a porch over the door. Smoke rises from
         /// the chimney with the idle frame.
         /// </summary>
-        private static KingsVec3[] Cottage(KingsMesh m, int idle, float hw, float hd, int variant)
+        private static SpaceRtsVec3[] Cottage(SpaceRtsMesh m, int idle, float hw, float hd, int variant)
         {
             Yard(m, hw, hd);
             // The body sits 1 back from centre with 8-high eaves.
@@ -1209,7 +1209,7 @@ namespace InternetCafeIdle
             // it.
             float pitch = d + bodyD * 0.5f;
             FramedWalls(m, 0, d, bodyW, bodyD, eaves);
-            KingsMaterial sleeper = LanroNoelKit.M(2, -2);
+            SpaceRtsMaterial sleeper = LanroNoelKit.M(2, -2);
             if (variant == 1)
             {
                 // A brace, the door and a window on the front, then the roof.
@@ -1220,7 +1220,7 @@ namespace InternetCafeIdle
                     LanroNoelKit.V(3f, 2.4f, 0.6f), Shadowed);
                 // RotateY 90 turns the x-running gable so the ridge runs front to back, which is
                 // why depth is passed as the x range and width as the z range.
-                m.PushTransform(KingsXform.RotateY(90f).Then(KingsXform.Translate(0f, 0f, d)));
+                m.PushTransform(SpaceRtsXform.RotateY(90f).Then(SpaceRtsXform.Translate(0f, 0f, d)));
                 GableRoofX(m, -bodyD * 0.5f, bodyD * 0.5f, -bodyW * 0.5f, bodyW * 0.5f,
                     eaves, ridgeRise, 1.8f, LanroNoelKit.M(16, 3), 0.76f, 7);
                 m.PopTransform();
@@ -1245,7 +1245,7 @@ namespace InternetCafeIdle
                 m.AddBox(LanroNoelKit.V(0f, 3.4f, pitch + 0.4f), LanroNoelKit.V(4f, 6.6f, 0.8f), LanroNoelKit.M(7, 0));
                 m.AddBox(LanroNoelKit.V(-bodyW * 0.5f + 3.6f, 4.6f, pitch + 0.4f),
                     LanroNoelKit.V(2.6f, 2.4f, 0.6f), Shadowed);
-                m.PushTransform(KingsXform.RotateY(90f).Then(KingsXform.Translate(0f, 0f, d)));
+                m.PushTransform(SpaceRtsXform.RotateY(90f).Then(SpaceRtsXform.Translate(0f, 0f, d)));
                 GableRoofX(m, -bodyD * 0.5f, bodyD * 0.5f, -bodyW * 0.5f, bodyW * 0.5f,
                     eaves, ridgeRise, 1.7f, LanroNoelKit.M(16, 3), crested ? 0.8f : 0.76f, 7);
                 m.PopTransform();
@@ -1301,7 +1301,7 @@ namespace InternetCafeIdle
             return new[] { LanroNoelKit.V(-4f, eaves + 4f, d + 2f), LanroNoelKit.V(3f, eaves + 3f, d - 5f) };
         }
 
-        private static KingsVec3[] MusterHall(KingsMesh m, int idle, float hw, float hd)
+        private static SpaceRtsVec3[] MusterHall(SpaceRtsMesh m, int idle, float hw, float hd)
         {
             Yard(m, hw, hd);
             float bodyW = 36f, bodyD = 24f, eaves = 11f;
@@ -1335,7 +1335,7 @@ namespace InternetCafeIdle
             float facade = d + bodyD * 0.5f + 0.4f;
             m.AddBox(LanroNoelKit.V(4f, 4.2f, facade), LanroNoelKit.V(6.4f, 8.4f, 0.8f), LanroNoelKit.M(2, -4));
             // The shield is outlined in the FinX plane and turned 90 degrees to face the front.
-            m.PushTransform(KingsXform.RotateY(90f).Then(KingsXform.Translate(4f, 0f, facade + 0.5f)));
+            m.PushTransform(SpaceRtsXform.RotateY(90f).Then(SpaceRtsXform.Translate(4f, 0f, facade + 0.5f)));
             LanroNoelKit.FinX(m, 0f, 0.8f, new float[]
             {
                 13.2f, -3f,  13.2f, 3f,  10.6f, 2.6f,  7.8f, 0f,  10.6f, -2.6f,
@@ -1362,13 +1362,13 @@ namespace InternetCafeIdle
             };
         }
 
-        private static KingsVec3[] WrightsYard(KingsMesh m, int idle, float hw, float hd)
+        private static SpaceRtsVec3[] WrightsYard(SpaceRtsMesh m, int idle, float hw, float hd)
         {
             Yard(m, hw, hd);
             // The fenced bay is inset 3 from the footprint sides and 8 from its front and back.
             float bayW = hw - 3f, bayD = hd - 8f;
-            KingsMaterial upright = LanroNoelKit.M(2, -1);
-            KingsMaterial rail = LanroNoelKit.M(2, 1);
+            SpaceRtsMaterial upright = LanroNoelKit.M(2, -1);
+            SpaceRtsMaterial rail = LanroNoelKit.M(2, 1);
             // A fenced yard, with a gap left in the front fence for the gate.
             for (int i = 0; i <= 6; i++)
             {
@@ -1409,7 +1409,7 @@ namespace InternetCafeIdle
             m.AddBox(LanroNoelKit.V((eaveX0 + eaveX1) * 0.5f, 9.6f, backZ + 2.2f),
                 LanroNoelKit.V(eaveX1 - eaveX0 + 2f, 1.2f, 0.6f), LanroNoelKit.M(7, 0));
             // A half-built wheel, staves leaning on the wall, and a workbench.
-            KingsVec3 crate = LanroNoelKit.V(-6f, 5.2f, gz + 6f);
+            SpaceRtsVec3 crate = LanroNoelKit.V(-6f, 5.2f, gz + 6f);
             for (int seg = 0; seg < 8; seg++)
             {
                 // Segments 6 and 7 are left out, so the wheel is three-quarters rimmed.
@@ -1441,7 +1441,7 @@ namespace InternetCafeIdle
             };
         }
 
-        private static void LogPile(KingsMesh m, float cx, float y0, float cz, int rows)
+        private static void LogPile(SpaceRtsMesh m, float cx, float y0, float cz, int rows)
         {
             float r = 1.3f; // log radius
             for (int row = 0; row < rows; row++)
@@ -1460,12 +1460,12 @@ namespace InternetCafeIdle
             }
         }
 
-        private static KingsVec3[] Sawpit(KingsMesh m, int idle, float hw, float hd)
+        private static SpaceRtsVec3[] Sawpit(SpaceRtsMesh m, int idle, float hw, float hd)
         {
             Yard(m, hw, hd);
             float halfB = 10f;
             float bench = -9f, pitZ = 7f;
-            KingsMaterial post = LanroNoelKit.M(2, -1);
+            SpaceRtsMaterial post = LanroNoelKit.M(2, -1);
             // The dark pit with a rail on each side.
             m.AddBox(LanroNoelKit.V(-1f, 0.75f, -1f), LanroNoelKit.V(15f, 0.2f, 7f), LanroNoelKit.Lit(0, -9));
             m.AddBox(LanroNoelKit.V(-1f, 0.9f, 2.7f), LanroNoelKit.V(16f, 0.5f, 1f), LanroNoelKit.M(2, 0));
@@ -1498,7 +1498,7 @@ namespace InternetCafeIdle
             m.AddBox(LanroNoelKit.V(1.5f + (idle & 1) * 0.8f, 10.6f - (idle & 1) * 1.2f, -1f),
                 LanroNoelKit.V(0.6f, 0.7f, 3.4f), LanroNoelKit.M(2, 2));
             // Logs stacked beside the pit.
-            m.PushTransform(KingsXform.Translate(-halfB + 1f, 0f, pitZ + 5.5f));
+            m.PushTransform(SpaceRtsXform.Translate(-halfB + 1f, 0f, pitZ + 5.5f));
             LogPile(m, 0f, 0f, 0f, 2);
             m.PopTransform();
             // A heap of sawdust.
@@ -1510,7 +1510,7 @@ namespace InternetCafeIdle
             };
         }
 
-        private static KingsVec3[] BeaconTower(KingsMesh m, int idle, int attack, float hw, float hd)
+        private static SpaceRtsVec3[] BeaconTower(SpaceRtsMesh m, int idle, int attack, float hw, float hd)
         {
             Yard(m, hw, hd);
             float shaftH = 34f;
@@ -1521,7 +1521,7 @@ namespace InternetCafeIdle
             // The cap flares back out to 14 × 17 to carry the merlons.
             m.AddTaperedBox(0, shaftH, gz, 13f, 16f, 14f, 17f, 1.6f, 0f, LanroNoelKit.M(1, 2), LanroNoelKit.M(3, 0));
             Merlons(m, 0, gz, 14f, 17f, shaftH + 1.6f, 2.4f, 3f);
-            KingsVec3 c = LanroNoelKit.V(0, shaftH + 1.6f, gz);
+            SpaceRtsVec3 c = LanroNoelKit.V(0, shaftH + 1.6f, gz);
             m.AddPrism(c, 1f, 0.8f, 2.4f, 6, 0f, LanroNoelKit.M(1, -6), LanroNoelKit.M(1, -6));
             // The fire basket: six iron bars flaring out from its foot.
             for (int k = 0; k < 6; k++)
@@ -1529,8 +1529,8 @@ namespace InternetCafeIdle
                 double a = k * Math.PI / 3.0;
                 // Each bar runs from radius 1.6 at the basket's foot out to 3 at its rim, 4
                 // higher.
-                KingsVec3 gnd = c + LanroNoelKit.V((float)Math.Sin(a) * 1.6f, 2.4f, (float)Math.Cos(a) * 1.6f);
-                KingsVec3 headAt = c + LanroNoelKit.V((float)Math.Sin(a) * 3f, 6.4f, (float)Math.Cos(a) * 3f);
+                SpaceRtsVec3 gnd = c + LanroNoelKit.V((float)Math.Sin(a) * 1.6f, 2.4f, (float)Math.Cos(a) * 1.6f);
+                SpaceRtsVec3 headAt = c + LanroNoelKit.V((float)Math.Sin(a) * 3f, 6.4f, (float)Math.Cos(a) * 3f);
                 LanroNoelKit.Beam(m, gnd, headAt, 0.5f, 0.5f, LanroNoelKit.M(1, -8));
             }
             m.AddPrism(c + LanroNoelKit.V(0f, 2.4f, 0f), 1.8f, 2.8f, 1f, 6, 0f, LanroNoelKit.M(1, -7), LanroNoelKit.M(0, 2));
@@ -1554,10 +1554,10 @@ namespace InternetCafeIdle
             return new[] { LanroNoelKit.V(-4f, shaftH - 6f, gz + 4f), LanroNoelKit.V(4f, 12f, gz + 6f) };
         }
 
-        private static readonly KingsMaterial Hose = LanroNoelKit.M(16, -3);
-        private static readonly KingsMaterial Boot = LanroNoelKit.M(2, -3);
-        private static readonly KingsMaterial Belt = LanroNoelKit.M(2, -4);
-        private static readonly KingsMaterial Glove = LanroNoelKit.M(2, -1);
-        private static readonly KingsMaterial Shadowed = LanroNoelKit.Lit(0, -12);
+        private static readonly SpaceRtsMaterial Hose = LanroNoelKit.M(16, -3);
+        private static readonly SpaceRtsMaterial Boot = LanroNoelKit.M(2, -3);
+        private static readonly SpaceRtsMaterial Belt = LanroNoelKit.M(2, -4);
+        private static readonly SpaceRtsMaterial Glove = LanroNoelKit.M(2, -1);
+        private static readonly SpaceRtsMaterial Shadowed = LanroNoelKit.Lit(0, -12);
     }
 }
