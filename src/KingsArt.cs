@@ -327,7 +327,7 @@ namespace InternetCafeIdle
         {
             // One renderer is created on first use and shared by every unit kind.
             if (unitRenderer == null) unitRenderer = new KingsSuperRender(112, 3);
-            SpaceRtsSpriteSheet sheet = unitRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
+            SpaceRtsSpriteSheet sheet = unitRenderer.RenderSheet(new SpaceRtsModelBuild((mesh, facing, frame) =>
             {
                 int cycleFrame;
                 KingsResource cargo, tool;
@@ -346,7 +346,7 @@ namespace InternetCafeIdle
             if (buildingRenderer == null) buildingRenderer = new KingsSuperRender(208, 3);
             int facings = BuildingFacings(kind);
             bool variants = FacingsAreVariants(kind);
-            SpaceRtsSpriteSheet sheet = buildingRenderer.RenderSheet(new LanroNoelBuild((mesh, facing, frame) =>
+            SpaceRtsSpriteSheet sheet = buildingRenderer.RenderSheet(new SpaceRtsModelBuild((mesh, facing, frame) =>
             {
                 int bi;
                 KingsBuildingState state = BuildingStateOf(frame, out bi);

@@ -1043,20 +1043,20 @@ namespace InternetCafeIdle
             }
 
             int row, direction;
-            KingsMenuStep step = menu.Step(keys, in frame, PointerMoved(in frame), out row, out direction);
+            SpaceRtsMenuStep step = menu.Step(keys, in frame, PointerMoved(in frame), out row, out direction);
             switch (step)
             {
-                case KingsMenuStep.Moved:
+                case SpaceRtsMenuStep.Moved:
                     sounds.MenuMove();
                     pictureDirty = true;
                     return;
-                case KingsMenuStep.Refused:
+                case SpaceRtsMenuStep.Refused:
                     sounds.MenuBack();
                     return;
-                case KingsMenuStep.Changed:
+                case SpaceRtsMenuStep.Changed:
                     ChangeSetupValue(row, direction);
                     return;
-                case KingsMenuStep.Activated:
+                case SpaceRtsMenuStep.Activated:
                     ActivateRow(row);
                     return;
                 default:

@@ -62,11 +62,11 @@ namespace InternetCafeIdle
 
         // Advances the menu by one frame of input. `row` is the row the step acted on (the selection when nothing happened)
         // and `direction` is -1/+1 for a value step, 0 otherwise.
-        public KingsMenuStep Step(KingsKeys keys, in KingsInputFrame frame, bool pointerMoved, out int row, out int direction)
+        public SpaceRtsMenuStep Step(KingsKeys keys, in KingsInputFrame frame, bool pointerMoved, out int row, out int direction)
         {
             row = Selected;
             direction = 0;
-            if (Count == 0) return KingsMenuStep.None;
+            if (Count == 0) return SpaceRtsMenuStep.None;
 
             // Only one action is taken per frame, in this priority: click, Up/Down, Left/Right,
             // Enter, then hover.
@@ -74,16 +74,16 @@ namespace InternetCafeIdle
             if (frame.LeftDown && pointerRow >= 0)
             {
                 row = pointerRow;
-                if (!Enabled[pointerRow]) return KingsMenuStep.Refused; // disabled row: visible but not operable
+                if (!Enabled[pointerRow]) return SpaceRtsMenuStep.Refused; // disabled row: visible but not operable
                 Selected = pointerRow;
                 if (value[pointerRow])
                 {
                     // A click in the left third steps back, and anywhere else steps forward.
                     // Example: x 100 and width 90 give -1 for X below 130.
                     direction = frame.X < x[pointerRow] + w[pointerRow] / 3 ? -1 : 1;
-                    return KingsMenuStep.Changed;
+                    return SpaceRtsMenuStep.Changed;
                 }
-                return KingsMenuStep.Activated;
+                return SpaceRtsMenuStep.Activated;
             }
 
             if (keys.WasPressed(KingsKeys.Up) || keys.WasPressed(KingsKeys.Down))
@@ -102,28 +102,28 @@ namespace InternetCafeIdle
                         bool moved = candidate != Selected;
                         Selected = candidate;
                         row = candidate;
-                        return moved ? KingsMenuStep.Moved : KingsMenuStep.None;
+                        return moved ? SpaceRtsMenuStep.Moved : SpaceRtsMenuStep.None;
                     }
                 }
-                return KingsMenuStep.None;
+                return SpaceRtsMenuStep.None;
             }
 
             // Left wins over Right. A disabled value row ignores both.
             if (value[Selected] && Enabled[Selected] && (keys.WasPressed(KingsKeys.Left) || keys.WasPressed(KingsKeys.Right)))
             {
                 direction = keys.WasPressed(KingsKeys.Left) ? -1 : 1;
-                return KingsMenuStep.Changed;
+                return SpaceRtsMenuStep.Changed;
             }
             if (keys.WasPressed(KingsKeys.Enter))
             {
-                if (!Enabled[Selected]) return KingsMenuStep.Refused;
+                if (!Enabled[Selected]) return SpaceRtsMenuStep.Refused;
                 if (value[Selected])
                 {
                     // Enter on a value row steps forward, the same as Right.
                     direction = 1;
-                    return KingsMenuStep.Changed;
+                    return SpaceRtsMenuStep.Changed;
                 }
-                return KingsMenuStep.Activated;
+                return SpaceRtsMenuStep.Activated;
             }
             // Hover only selects when the pointer actually moved, so a still pointer never undoes
             // a keyboard choice.
@@ -131,9 +131,9 @@ namespace InternetCafeIdle
             {
                 Selected = pointerRow;
                 row = pointerRow;
-                return KingsMenuStep.Moved;
+                return SpaceRtsMenuStep.Moved;
             }
-            return KingsMenuStep.None;
+            return SpaceRtsMenuStep.None;
         }
     }
 }

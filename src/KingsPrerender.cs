@@ -59,7 +59,7 @@ namespace InternetCafeIdle
 
         // Render a whole sheet. `build` fills the mesh for each facing and frame.
         // Facings step 360/facings, starting at yaw 0.
-        public SpaceRtsSpriteSheet RenderSheet(LanroNoelBuild build, int facings, int frames)
+        public SpaceRtsSpriteSheet RenderSheet(SpaceRtsModelBuild build, int facings, int frames)
         {
             var sheet = new SpaceRtsSpriteSheet(facings, frames, Shadows);
             for (int d = 0; d < facings; d++)
