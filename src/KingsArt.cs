@@ -31,7 +31,7 @@ namespace InternetCafeIdle
         private static KingsSuperRender buildingRenderer;
 
         /// <summary>
-        /// Rows follow the KingsUnitKind values and columns follow the KingsAnim values. A sheet
+        /// Rows follow the KingsUnitKind values and columns follow the SpaceRtsAnim values. A sheet
         /// lays each kind's cels out as these columns in order, so reordering either enum moves
         /// every cel index. A zero means the kind lacks that animation and uses Idle instead.
         /// </summary>
@@ -45,25 +45,25 @@ namespace InternetCafeIdle
             { 1, 2, 3, 0, 3 },
         };
         /// <summary>
-        /// Indexed by KingsAnim. Heavy idle is overridden to 12 in AnimTicksPerFrame.
+        /// Indexed by SpaceRtsAnim. Heavy idle is overridden to 12 in AnimTicksPerFrame.
         /// </summary>
         private static readonly int[] AnimTicks = new int[5] { 10, 3, 2, 4, 4 };
 
-        public static bool HasAnim(KingsUnitKind kind, KingsAnim anim)
+        public static bool HasAnim(KingsUnitKind kind, SpaceRtsAnim anim)
         {
             return AnimFrames[(int)kind, (int)anim] > 0;
         }
 
-        public static int AnimFrameCount(KingsUnitKind kind, KingsAnim anim)
+        public static int AnimFrameCount(KingsUnitKind kind, SpaceRtsAnim anim)
         {
             int n = AnimFrames[(int)kind, (int)anim];
             // A missing animation reports Idle's count, matching the fallback in UnitFrameIndex.
-            return n > 0 ? n : AnimFrames[(int)kind, (int)KingsAnim.Idle];
+            return n > 0 ? n : AnimFrames[(int)kind, (int)SpaceRtsAnim.Idle];
         }
 
-        public static int AnimTicksPerFrame(KingsUnitKind kind, KingsAnim anim)
+        public static int AnimTicksPerFrame(KingsUnitKind kind, SpaceRtsAnim anim)
         {
-            return kind == KingsUnitKind.Heavy && anim == KingsAnim.Idle ? 12 : AnimTicks[(int)anim];
+            return kind == KingsUnitKind.Heavy && anim == SpaceRtsAnim.Idle ? 12 : AnimTicks[(int)anim];
         }
 
         // total cels in the sheet/strip, worker's labor cels included
@@ -76,7 +76,7 @@ namespace InternetCafeIdle
             return kind == KingsUnitKind.Worker ? n + WorkerExtraFrames : n;
         }
 
-        public static int UnitFrameIndex(KingsUnitKind kind, KingsAnim anim, int frameIndex, bool carrying = false)
+        public static int UnitFrameIndex(KingsUnitKind kind, SpaceRtsAnim anim, int frameIndex, bool carrying = false)
         {
             // The bool form can only express gold cargo, and it never selects a tool cel.
             return UnitFrameIndex(kind, anim, frameIndex, carrying ? KingsResource.Gold : KingsResource.None, KingsResource.None);
@@ -89,11 +89,11 @@ namespace InternetCafeIdle
         /// </summary>
         private const int WorkerExtraFrames = 14;
 
-        public static int UnitFrameIndex(KingsUnitKind kind, KingsAnim anim, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static int UnitFrameIndex(KingsUnitKind kind, SpaceRtsAnim anim, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             int k = (int)kind;
             // Fallback for kinds lacking the animation.
-            if (AnimFrames[k, (int)anim] == 0) anim = KingsAnim.Idle;
+            if (AnimFrames[k, (int)anim] == 0) anim = SpaceRtsAnim.Idle;
             int n = AnimFrames[k, (int)anim];
             // C# % keeps the sign, so a negative index would produce a negative cel.
             if (frameIndex < 0) frameIndex = 0;
@@ -103,17 +103,17 @@ namespace InternetCafeIdle
                 for (int a = 0; a < 5; a++) chore += AnimFrames[k, a];
                 // Any cargo other than Wood uses the gold block. Idle while carrying shows walk
                 // frame 1. For example, Wood cargo on move frame 5 gives chore + 6 + 0 + 1.
-                if (cargo != KingsResource.None && (anim == KingsAnim.Idle || anim == KingsAnim.Move))
-                    return chore + 6 + (cargo == KingsResource.Wood ? 0 : 4) + (anim == KingsAnim.Idle ? 1 : frameIndex % 4);
+                if (cargo != KingsResource.None && (anim == SpaceRtsAnim.Idle || anim == SpaceRtsAnim.Move))
+                    return chore + 6 + (cargo == KingsResource.Wood ? 0 : 4) + (anim == SpaceRtsAnim.Idle ? 1 : frameIndex % 4);
                 // Only Work with a tool uses tool cels. Any tool other than Wood takes the second
                 // block of three.
-                if (anim == KingsAnim.Work && tool != KingsResource.None)
+                if (anim == SpaceRtsAnim.Work && tool != KingsResource.None)
                     return chore + (tool == KingsResource.Wood ? 0 : 3) + frameIndex % 3;
             }
             int start = 0;
             for (int a = 0; a < (int)anim; a++) start += AnimFrames[k, a];
             // Death holds its last cel instead of looping. Every other animation wraps.
-            int frame = anim == KingsAnim.Death ? Math.Min(frameIndex, n - 1) : frameIndex % n;
+            int frame = anim == SpaceRtsAnim.Death ? Math.Min(frameIndex, n - 1) : frameIndex % n;
             return start + frame;
         }
 
@@ -125,23 +125,23 @@ namespace InternetCafeIdle
             return unitSheets[k];
         }
 
-        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             // Any facing is wrapped into 0..7. For example, -1 becomes 7.
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
 
-        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, KingsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
@@ -300,7 +300,7 @@ namespace InternetCafeIdle
 
         // the inverse of UnitFrameIndex: a sheet cel back to its animation, cycle frame
         // and the worker's carried good or work tool
-        public static KingsAnim UnitAnimOf(KingsUnitKind kind, int sheetFrame, out int frame, out KingsResource cargo, out KingsResource tool)
+        public static SpaceRtsAnim UnitAnimOf(KingsUnitKind kind, int sheetFrame, out int frame, out KingsResource cargo, out KingsResource tool)
         {
             int k = (int)kind;
             cargo = KingsResource.None;
@@ -308,19 +308,19 @@ namespace InternetCafeIdle
             for (int a = 0; a < 5; a++)
             {
                 int n = AnimFrames[k, a];
-                if (sheetFrame < n) { frame = sheetFrame; return (KingsAnim)a; }
+                if (sheetFrame < n) { frame = sheetFrame; return (SpaceRtsAnim)a; }
                 sheetFrame -= n;
             }
             if (sheetFrame < 6)
             {
                 tool = sheetFrame < 3 ? KingsResource.Wood : KingsResource.Gold;
                 frame = sheetFrame % 3;
-                return KingsAnim.Work;
+                return SpaceRtsAnim.Work;
             }
             sheetFrame -= 6;
             cargo = sheetFrame < 4 ? KingsResource.Wood : KingsResource.Gold;
             frame = sheetFrame % 4;
-            return KingsAnim.Move;
+            return SpaceRtsAnim.Move;
         }
 
         private static SpaceRtsSpriteSheet RenderUnit(KingsUnitKind kind)
@@ -333,7 +333,7 @@ namespace InternetCafeIdle
                 KingsResource cargo, tool;
                 // Each cel is drawn from its decoded meaning, so the drawing and UnitFrameIndex
                 // agree on the layout.
-                KingsAnim anim = UnitAnimOf(kind, frame, out cycleFrame, out cargo, out tool);
+                SpaceRtsAnim anim = UnitAnimOf(kind, frame, out cycleFrame, out cargo, out tool);
                 LanroNoelsRealm.Unit(mesh, kind, anim, cycleFrame, cargo, tool);
             }), UnitFacings, UnitFrameCount(kind));
             // Post-processing runs once, after every facing and cel is rendered.

@@ -122,7 +122,7 @@ namespace InternetCafeIdle
 
         // --- Modes ---------------------------------------------------------------
 
-        public KingsCommanderMode Mode { get; private set; }
+        public SpaceRtsCommanderMode Mode { get; private set; }
         private KingsBuildingKind placeKind;
         private int placeTileX;
         private int placeTileY;
@@ -130,7 +130,7 @@ namespace InternetCafeIdle
 
         // --- Messages and markers ------------------------------------------------
 
-        private KingsMarkerKind markerKind;
+        private SpaceRtsMarkerKind markerKind;
         private int markerX;
         private int markerY;
         private float markerTime;
@@ -183,7 +183,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// An expired marker reads as None, though markerKind keeps its last value.
         /// </summary>
-        public KingsMarkerKind MarkerKind { get { return markerTime > 0f ? markerKind : KingsMarkerKind.None; } }
+        public SpaceRtsMarkerKind MarkerKind { get { return markerTime > 0f ? markerKind : SpaceRtsMarkerKind.None; } }
 
         public KingsCommandSlot CardSlot(int slot)
         {
@@ -457,7 +457,7 @@ namespace InternetCafeIdle
                 // on the point. In Place mode a minimap click does nothing.
                 if (IsTargetMode(Mode))
                     ExecuteTarget(wx, wy, 0);
-                else if (Mode != KingsCommanderMode.Place)
+                else if (Mode != SpaceRtsCommanderMode.Place)
                 {
                     press = PressKind.Minimap;
                     View.CentreOn(wx, wy);
@@ -469,7 +469,7 @@ namespace InternetCafeIdle
             int sx, sy;
             ScreenToWorld(pointerX, pointerY, out sx, out sy);
 
-            if (Mode == KingsCommanderMode.Place) { TryPlace(); return; }
+            if (Mode == SpaceRtsCommanderMode.Place) { TryPlace(); return; }
             if (IsTargetMode(Mode))
             {
                 ExecuteTarget(sx, sy, Pick(sx, sy));
@@ -508,7 +508,7 @@ namespace InternetCafeIdle
             // anything.
             if (press == PressKind.World) { press = PressKind.None; dragging = false; }
 
-            if (Mode == KingsCommanderMode.Place || IsTargetMode(Mode)) { CancelMode(); return; }
+            if (Mode == SpaceRtsCommanderMode.Place || IsTargetMode(Mode)) { CancelMode(); return; }
 
             // Pointing at a command button never issues an order.
             if (CardSlotAt(pointerX, pointerY) >= 0) return;
@@ -590,12 +590,12 @@ namespace InternetCafeIdle
         /// <summary>Escape backs out of Place back to the build menu, then out of it.</summary>
         public bool CancelMode()
         {
-            if (Mode == KingsCommanderMode.Normal) return false;
+            if (Mode == SpaceRtsCommanderMode.Normal) return false;
             // From Place the mode returns to the build menu rather than to Normal, so backing out
             // fully takes two presses. Normal returns false because there is nothing to back out
             // of.
-            Mode = Mode == KingsCommanderMode.Place
-                ? KingsCommanderMode.BuildMenu : KingsCommanderMode.Normal;
+            Mode = Mode == SpaceRtsCommanderMode.Place
+                ? SpaceRtsCommanderMode.BuildMenu : SpaceRtsCommanderMode.Normal;
             placeValid = false;
             return true;
         }
@@ -669,7 +669,7 @@ namespace InternetCafeIdle
 
             // The ghost is a temporary scene object sized from the placement mode, never
             // an edit to a saved building.
-            if (Mode == KingsCommanderMode.Place)
+            if (Mode == SpaceRtsCommanderMode.Place)
             {
                 UpdatePlacement();
                 // The ghost is skipped once the scene holds 256 objects.
@@ -693,7 +693,7 @@ namespace InternetCafeIdle
             // it.
             b.SetClip(0, 16, KingsConsole.ViewWidth, 330);
 
-            if (Mode == KingsCommanderMode.Place && InWorld(pointerX, pointerY))
+            if (Mode == SpaceRtsCommanderMode.Place && InWorld(pointerX, pointerY))
                 DrawPlacementGrid(b, tick);
 
             if (markerTime > 0f)
@@ -705,9 +705,9 @@ namespace InternetCafeIdle
                 int r = 7 - phase * 2;
                 int cx, cy;
                 WorldToScreen(markerX, markerY, out cx, out cy);
-                byte c = markerKind == KingsMarkerKind.Attack ? MarkerAttack
-                       : (markerKind == KingsMarkerKind.Gather ? MarkerGather
-                       : (markerKind == KingsMarkerKind.Rally ? MarkerRally : MarkerMove));
+                byte c = markerKind == SpaceRtsMarkerKind.Attack ? MarkerAttack
+                       : (markerKind == SpaceRtsMarkerKind.Gather ? MarkerGather
+                       : (markerKind == SpaceRtsMarkerKind.Rally ? MarkerRally : MarkerMove));
                 // The diamond is about half as tall as it is wide: a radius of 7 gives a
                 // half-height of 4.
                 int d = r / 2 + 1;
@@ -774,9 +774,9 @@ namespace InternetCafeIdle
                 // TargetAttack turns it red there.
                 bool overConsole = !InWorld(pointerX, pointerY) || CardSlotAt(pointerX, pointerY) >= 0;
                 if (overConsole)
-                    return Mode == KingsCommanderMode.TargetAttack ? KingsCursorKind.SwordRed : KingsCursorKind.Sword;
-                if (Mode == KingsCommanderMode.Place) return KingsCursorKind.Placement;
-                if (Mode == KingsCommanderMode.TargetAttack) return KingsCursorKind.SwordRed;
+                    return Mode == SpaceRtsCommanderMode.TargetAttack ? KingsCursorKind.SwordRed : KingsCursorKind.Sword;
+                if (Mode == SpaceRtsCommanderMode.Place) return KingsCursorKind.Placement;
+                if (Mode == SpaceRtsCommanderMode.TargetAttack) return KingsCursorKind.SwordRed;
                 int sx, sy;
                 ScreenToWorld(pointerX, pointerY, out sx, out sy);
                 int world = Pick(sx, sy);
@@ -965,7 +965,7 @@ namespace InternetCafeIdle
         {
             NoteActivity();
             // A pending mode does not survive a change of the selection it was entered with.
-            Mode = KingsCommanderMode.Normal;
+            Mode = SpaceRtsCommanderMode.Normal;
             placeValid = false;
             View.SetSelection(selection, selectionCount);
             sounds.SelectionChanged(selectionCount);
@@ -1069,16 +1069,16 @@ namespace InternetCafeIdle
         /// </summary>
         private void ExecuteTarget(int wx, int wy, int pick)
         {
-            KingsCommanderMode mode = Mode;
+            SpaceRtsCommanderMode mode = Mode;
             // Mode is cleared before issuing, so a refused target click still ends targeting.
-            Mode = KingsCommanderMode.Normal;
+            Mode = SpaceRtsCommanderMode.Normal;
             // This is true for any live entity that is not a resource, whoever owns it. Each case
             // below checks ownership itself where it matters.
             bool enemyUnit = pick != 0 && !KingsSim.IsCrystalId(pick) && Sim.TryGetSlot(pick, out int targetSlot);
 
             switch (mode)
             {
-                case KingsCommanderMode.TargetAttack:
+                case SpaceRtsCommanderMode.TargetAttack:
                     // An attack on a specific entity happens only when another player owns it.
                     // Clicks on ground, resources or own entities fall through to an attack-move
                     // on the point.
@@ -1086,21 +1086,21 @@ namespace InternetCafeIdle
                     {
                         if (IssueOn(KingsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
                             == KingsCommandResult.Accepted)
-                            SetMarker(KingsMarkerKind.Attack, wx, wy);
+                            SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     }
                     else if (IssuePoint(KingsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Attack, wx, wy);
+                        SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     break;
 
-                case KingsCommanderMode.TargetMove:
+                case SpaceRtsCommanderMode.TargetMove:
                     if (IssuePoint(KingsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Move, wx, wy);
+                        SetMarker(SpaceRtsMarkerKind.Move, wx, wy);
                     break;
 
-                case KingsCommanderMode.TargetGather:
-                case KingsCommanderMode.TargetRepair:
+                case SpaceRtsCommanderMode.TargetGather:
+                case SpaceRtsCommanderMode.TargetRepair:
                 {
-                    bool gather = mode == KingsCommanderMode.TargetGather;
+                    bool gather = mode == SpaceRtsCommanderMode.TargetGather;
                     // Gather accepts a resource or any live entity; repair accepts only a live
                     // entity.
                     bool valid = gather ? pick != 0 && (KingsSim.IsCrystalId(pick) || enemyUnit)
@@ -1112,11 +1112,11 @@ namespace InternetCafeIdle
                         Reject(n == 0 ? KingsCommandResult.WrongKind : KingsCommandResult.InvalidTarget);
                     else if (IssueOn(gather ? KingsSimCommandKind.Gather : KingsSimCommandKind.Repair,
                                      bufferB, n, pick, 0, 0) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Gather, wx, wy);
+                        SetMarker(SpaceRtsMarkerKind.Gather, wx, wy);
                     break;
                 }
 
-                case KingsCommanderMode.TargetRally:
+                case SpaceRtsCommanderMode.TargetRally:
                     // The rally carries the picked id as well as the point.
                     IssueRally(wx, wy, pick);
                     break;
@@ -1130,7 +1130,7 @@ namespace InternetCafeIdle
             c.Y = PointFx(wy, View.Map.PixelHeight);
             c.TargetId = pick;
             if (Record(KingsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
-                SetMarker(KingsMarkerKind.Rally, wx, wy);
+                SetMarker(SpaceRtsMarkerKind.Rally, wx, wy);
         }
 
         private void ReturnCargo()
@@ -1211,7 +1211,7 @@ namespace InternetCafeIdle
             {
                 // Without a peasant to walk to the site the mode has nothing to hand
                 // the simulation, so it is left rather than silently swallowing a click.
-                Mode = KingsCommanderMode.Normal;
+                Mode = SpaceRtsCommanderMode.Normal;
                 Reject(KingsCommandResult.WrongKind);
                 return;
             }
@@ -1249,9 +1249,9 @@ namespace InternetCafeIdle
             // On refusal the mode stays Place, so the player can click another spot.
             if (Record(KingsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
             {
-                Mode = KingsCommanderMode.Normal;
+                Mode = SpaceRtsCommanderMode.Normal;
                 placeValid = false;
-                SetMarker(KingsMarkerKind.Gather, KingsFx.ToPx(fx), KingsFx.ToPx(fy));
+                SetMarker(SpaceRtsMarkerKind.Gather, KingsFx.ToPx(fx), KingsFx.ToPx(fy));
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace InternetCafeIdle
             sounds.OrderRejected(result);
         }
 
-        private void SetMarker(KingsMarkerKind kind, int wx, int wy)
+        private void SetMarker(SpaceRtsMarkerKind kind, int wx, int wy)
         {
             markerKind = kind;
             markerX = wx;
@@ -1424,11 +1424,11 @@ namespace InternetCafeIdle
             return !t.Complete || t.Hp < t.MaxHp;
         }
 
-        private static bool IsTargetMode(KingsCommanderMode mode)
+        private static bool IsTargetMode(SpaceRtsCommanderMode mode)
         {
-            return mode == KingsCommanderMode.TargetAttack || mode == KingsCommanderMode.TargetMove
-                || mode == KingsCommanderMode.TargetGather || mode == KingsCommanderMode.TargetRepair
-                || mode == KingsCommanderMode.TargetRally;
+            return mode == SpaceRtsCommanderMode.TargetAttack || mode == SpaceRtsCommanderMode.TargetMove
+                || mode == SpaceRtsCommanderMode.TargetGather || mode == SpaceRtsCommanderMode.TargetRepair
+                || mode == SpaceRtsCommanderMode.TargetRally;
         }
 
         private static int IndexOf(int[] ids, int count, int id)

@@ -802,7 +802,7 @@ namespace InternetCafeIdle
                 b.SetClip(wx + 1, QueueY + 1, QueueSlot - 2, QueueSlot - 2);
                 if (KingsSimStats.IsUnit(p))
                 {
-                    SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, KingsSimStats.UnitOf(p), KingsAnim.Idle, 3, 0, false);
+                    SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, KingsSimStats.UnitOf(p), SpaceRtsAnim.Idle, 3, 0, false);
                     b.DrawSprite(s, wx + QueueSlot / 2 - s.Width / 2 + s.AnchorX, 447 - s.Height + s.AnchorY, remaps[o.Player]);
                 }
                 else
@@ -851,7 +851,7 @@ namespace InternetCafeIdle
         {
             return o.Type == KingsObjectType.Building
                 ? KingsArt.GetBuildingFrame(o.Faction, o.Building, KingsBuildingState.Complete, 0, 0)
-                : KingsArt.GetUnitFrame(o.Faction, o.Unit, KingsAnim.Idle, 3, 0, false);
+                : KingsArt.GetUnitFrame(o.Faction, o.Unit, SpaceRtsAnim.Idle, 3, 0, false);
         }
 
         private static void DrawFit(KingsBlitter b, SpaceRtsSprite s, int x, int y, int num, int den, byte[] remap)

@@ -1866,7 +1866,7 @@ namespace InternetCafeIdle
                 KingsCommandSlot card = commander.CardSlot(slot);
                 KingsBuildingKind needs;
                 KingsSlotBlock block = commander.SlotBlock(slot, out needs);
-                bool building = commander.Mode == KingsCommanderMode.BuildMenu || commander.Mode == KingsCommanderMode.Place;
+                bool building = commander.Mode == SpaceRtsCommanderMode.BuildMenu || commander.Mode == SpaceRtsCommanderMode.Place;
 
                 // Everything the text depends on, packed, so it is rebuilt only on a change.
                 int key = (int)card.Command << 24 | (int)card.Unit << 20 | (int)card.Building << 16

@@ -20,7 +20,7 @@ namespace InternetCafeIdle
         public KingsUnitKind Unit;
         public KingsBuildingKind Building;
         public KingsEffectKind Effect;
-        public KingsAnim Anim;
+        public SpaceRtsAnim Anim;
         public KingsBuildingState BuildingState;
         public int Facing;
         public int Frame;
@@ -48,7 +48,7 @@ namespace InternetCafeIdle
             return this;
         }
 
-        public KingsSceneObject Pose(KingsAnim anim, int frame)
+        public KingsSceneObject Pose(SpaceRtsAnim anim, int frame)
         {
             Anim = anim;
             Frame = frame;
@@ -116,13 +116,13 @@ namespace InternetCafeIdle
             o.Flat = false;
             o.Fade = 0;
             o.Frame = 0;
-            o.Anim = KingsAnim.Idle;
+            o.Anim = SpaceRtsAnim.Idle;
             o.BuildingState = KingsBuildingState.Complete;
             return o;
         }
 
         public KingsSceneObject AddUnit(KingsFaction faction, int player, KingsUnitKind kind,
-            int x, int y, int facing = 4, KingsAnim anim = KingsAnim.Idle, int frame = 0)
+            int x, int y, int facing = 4, SpaceRtsAnim anim = SpaceRtsAnim.Idle, int frame = 0)
         {
             KingsSceneObject o = Next();
             o.Type = KingsObjectType.Unit;

@@ -318,7 +318,7 @@ namespace InternetCafeIdle
         {
             // The idle frame 0 is used so the ring does not change size with animation. With a
             // 14-pixel-wide frame, rx is 7 and ry is max(3, 35 / 9) = 3.
-            SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, o.Unit, KingsAnim.Idle, 0, 0, false);
+            SpaceRtsSprite s = KingsArt.GetUnitFrame(o.Faction, o.Unit, SpaceRtsAnim.Idle, 0, 0, false);
             return Math.Max(6, Math.Min(15, s.Width / 2));
         }
 

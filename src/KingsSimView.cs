@@ -430,8 +430,8 @@ namespace InternetCafeIdle
 
         private static int DeathTicks(KingsUnitKind kind)
         {
-            return KingsArt.AnimFrameCount(kind, KingsAnim.Death)
-                * KingsArt.AnimTicksPerFrame(kind, KingsAnim.Death);
+            return KingsArt.AnimFrameCount(kind, SpaceRtsAnim.Death)
+                * KingsArt.AnimTicksPerFrame(kind, SpaceRtsAnim.Death);
         }
 
         private static int FadeStep(int t, int end)

@@ -12,7 +12,7 @@ namespace InternetCafeIdle
         // ----- Units ----------------------------------------------------
 
         public static void Unit(
-            SpaceRtsMesh m, KingsUnitKind kind, KingsAnim anim, int frame,
+            SpaceRtsMesh m, KingsUnitKind kind, SpaceRtsAnim anim, int frame,
             KingsResource cargo, KingsResource tool)
         {
             switch (kind)
@@ -239,7 +239,7 @@ namespace InternetCafeIdle
             if (frame == 2) { LanroNoelKit.FlattenFrom(m, mark, 0.5f); LanroNoelKit.Char(m, mark, 1); }
         }
 
-        private static void Labourer(SpaceRtsMesh m, KingsAnim anim, int frame,
+        private static void Labourer(SpaceRtsMesh m, SpaceRtsAnim anim, int frame,
             KingsResource cargo, KingsResource tool)
         {
             m.PushTransform(SpaceRtsXform.Scale(1.12f, 1.12f, 1.12f));
@@ -249,15 +249,15 @@ namespace InternetCafeIdle
             SpaceRtsMaterial slops = LanroNoelKit.M(7, 0);
             SpaceRtsMaterial sleeve = LanroNoelKit.M(16, 1);
             SpaceRtsMaterial snout = LanroNoelKit.M(16, 2);
-            bool falling = anim == KingsAnim.Death;
-            int walk = anim == KingsAnim.Move ? frame : -1;
+            bool falling = anim == SpaceRtsAnim.Death;
+            int walk = anim == SpaceRtsAnim.Move ? frame : -1;
             // The free hand swings against the stride: -0.9 on step 0, +0.9 on step 2, 0 on the
             // others and when standing.
             float sway = walk == 2 ? 0.9f : walk == 0 ? -0.9f : 0f;
 
             // Cargo shows only while moving; a working, idle, attacking or dying labourer takes
             // the tool branch even when cargo is set.
-            if (anim == KingsAnim.Move && cargo == KingsResource.Wood)
+            if (anim == SpaceRtsAnim.Move && cargo == KingsResource.Wood)
             {
                 // Three logs carried on the shoulder.
                 SpaceRtsVec3 head = Figure(m, walk, slops, sleeve,
@@ -276,7 +276,7 @@ namespace InternetCafeIdle
                 m.AddBox(LanroNoelKit.V(-1.9f, 5f, 0.9f), LanroNoelKit.V(0.5f, 0.9f, 1.8f),
                     LanroNoelKit.M(1, 4));
             }
-            else if (anim == KingsAnim.Move && cargo == KingsResource.Gold)
+            else if (anim == SpaceRtsAnim.Move && cargo == KingsResource.Gold)
             {
                 // A sack held up over the shoulder, gold showing at its neck.
                 SpaceRtsVec3 head = Figure(m, walk, slops, sleeve,
@@ -302,7 +302,7 @@ namespace InternetCafeIdle
                 float heave;
                 int strike = -1;
                 bool heaving = false;
-                if (anim == KingsAnim.Work)
+                if (anim == SpaceRtsAnim.Work)
                 {
                     // Wood gives the adze (0), Gold the billhook (1), and any other resource the
                     // handsaw (2).
@@ -313,7 +313,7 @@ namespace InternetCafeIdle
                     strike = frame;
                     heaving = frame == 2;
                 }
-                else if (anim == KingsAnim.Attack)
+                else if (anim == SpaceRtsAnim.Attack)
                 {
                     // An attack swings the adze between two poses.
                     strike = frame == 0 ? 0 : 2;
@@ -405,18 +405,18 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Billman(SpaceRtsMesh m, KingsAnim anim, int frame)
+        private static void Billman(SpaceRtsMesh m, SpaceRtsAnim anim, int frame)
         {
             m.PushTransform(SpaceRtsXform.Scale(1.16f, 1.16f, 1.16f));
             int figStart = m.Mark();
-            int walk = anim == KingsAnim.Move ? frame : -1;
+            int walk = anim == SpaceRtsAnim.Move ? frame : -1;
             float sway = walk == 2 ? 0.8f : walk == 0 ? -0.8f : 0f;
 
             SpaceRtsVec3 handR;
             float heaveR;
             // Frame 0 cocks the point back (-28 degrees); every other attack frame drives it past
             // level, forward and slightly down (112).
-            if (anim == KingsAnim.Attack)
+            if (anim == SpaceRtsAnim.Attack)
             {
                 // Both hands on the haft; the point drops and swings.
                 handR = frame == 0 ? LanroNoelKit.V(1.2f, 10.2f, -0.6f) : LanroNoelKit.V(0.9f, 8f, 2.2f);
@@ -433,19 +433,19 @@ namespace InternetCafeIdle
             SpaceRtsVec3 holdR = handR; // the haft crosses the body to here
             // In an attack the left hand sits 3 back down the haft and 1.6 to the left, so both
             // hands hold the haft.
-            SpaceRtsVec3 holdL = anim == KingsAnim.Attack
+            SpaceRtsVec3 holdL = anim == SpaceRtsAnim.Attack
                 ? handR - dir * 3f + LanroNoelKit.V(-1.6f, 0f, 0f)
                 : LanroNoelKit.V(-2.3f, 5f, -sway);
 
             SpaceRtsVec3 head = Figure(m, walk, LanroNoelKit.M(7, 0), LanroNoelKit.M(7, -1),
-                holdR, holdL, 2.6f, anim == KingsAnim.Attack && frame == 1 ? 0.8f : 0f);
+                holdR, holdL, 2.6f, anim == SpaceRtsAnim.Attack && frame == 1 ? 0.8f : 0f);
             KettleHat(m, head);
             // In the last death frame the bill lies on the ground instead.
-            if (anim != KingsAnim.Death || frame < 2)
+            if (anim != SpaceRtsAnim.Death || frame < 2)
             {
                 Bill(m, handR, dir, 15.5f);
             }
-            if (anim == KingsAnim.Death)
+            if (anim == SpaceRtsAnim.Death)
             {
                 Fall(m, figStart, frame, -0.5f);
                 if (frame == 2)
@@ -493,15 +493,15 @@ namespace InternetCafeIdle
             }
         }
 
-        private static void Yewman(SpaceRtsMesh m, KingsAnim anim, int frame)
+        private static void Yewman(SpaceRtsMesh m, SpaceRtsAnim anim, int frame)
         {
             m.PushTransform(SpaceRtsXform.Scale(1.12f, 1.12f, 1.12f));
             int figStart = m.Mark();
-            int walk = anim == KingsAnim.Move ? frame : -1;
+            int walk = anim == SpaceRtsAnim.Move ? frame : -1;
             float sway = walk == 2 ? 0.8f : walk == 0 ? -0.8f : 0f;
 
             // Only an attack draws the bow; every other anim carries it lowered in the left hand.
-            bool drawn = anim == KingsAnim.Attack;
+            bool drawn = anim == SpaceRtsAnim.Attack;
             SpaceRtsVec3 handBow = drawn ? LanroNoelKit.V(-0.7f, 9.2f, 3.4f)
                 : LanroNoelKit.V(-2.6f, 7f, 2f - sway * 0.3f);
             SpaceRtsVec3 handDraw;
@@ -536,11 +536,11 @@ namespace InternetCafeIdle
             m.AddBox(LanroNoelKit.V(1.75f, 10.5f, -2.1f), LanroNoelKit.V(1.3f, 1f, 1.3f),
                 LanroNoelKit.Flat(18, 2));
             // The bow stays in hand through death frames 0 and 1 and tips with the body.
-            if (anim != KingsAnim.Death || frame < 2)
+            if (anim != SpaceRtsAnim.Death || frame < 2)
             {
                 Longbow(m, handBow, 6.4f, nock, arrow);
             }
-            if (anim == KingsAnim.Death)
+            if (anim == SpaceRtsAnim.Death)
             {
                 Fall(m, figStart, frame, -0.5f);
                 if (frame == 2)
@@ -588,17 +588,17 @@ namespace InternetCafeIdle
                 LanroNoelKit.M(0, 4));
         }
 
-        private static void Banneret(SpaceRtsMesh m, KingsAnim anim, int frame)
+        private static void Banneret(SpaceRtsMesh m, SpaceRtsAnim anim, int frame)
         {
             m.PushTransform(SpaceRtsXform.Scale(0.95f, 0.95f, 0.95f));
             int horseStart = m.Mark();
-            bool falling = anim == KingsAnim.Death;
+            bool falling = anim == SpaceRtsAnim.Death;
 
             // The trot as four groundbound legs; the knight doesn't step.
             float[] legBack = new float[4];
             float[] legLift = new float[4];
             float float_ = 0f, strike = 0f, nod = 0f;
-            if (anim == KingsAnim.Move)
+            if (anim == SpaceRtsAnim.Move)
             {
                 // Per leg k: even k is the -x side and k < 2 the front. legBack moves the hoof
                 // along z, legLift raises it, and float_ lifts the whole body.
@@ -614,11 +614,11 @@ namespace InternetCafeIdle
                         legBack[2] = -2f; legLift[2] = 0.6f; legBack[3] = -1f; float_ = 0.8f; break;
                 }
             }
-            else if (anim == KingsAnim.Idle)
+            else if (anim == SpaceRtsAnim.Idle)
             {
                 nod = frame == 1 ? 1f : 0f;
             }
-            else if (anim == KingsAnim.Attack)
+            else if (anim == SpaceRtsAnim.Attack)
             {
                 // The charge lifts a foreleg and pushes the knight forward.
                 strike = frame == 1 ? 2.2f : 0f;
@@ -686,7 +686,7 @@ namespace InternetCafeIdle
 
             // The lance in the right hand: held upright on the march,
             // levelled for the charge. The pennon flutters.
-            bool lancing = anim == KingsAnim.Attack;
+            bool lancing = anim == SpaceRtsAnim.Attack;
             // The levelled grip moves forward by the full strike, so the lance thrusts on attack
             // frame 1.
             SpaceRtsVec3 grip = lancing
@@ -700,7 +700,7 @@ namespace InternetCafeIdle
             LanroNoelKit.Beam(m, bentAt, grip, 1f, 1f, LanroNoelKit.M(1, -1));
             // bob drives the pennon: on the move it alternates 0 and 1, idle steps it by 0.5 a
             // frame, and any other anim holds 0.6.
-            float bob = anim == KingsAnim.Move ? (frame & 1) : anim == KingsAnim.Idle ? frame * 0.5f : 0.6f;
+            float bob = anim == SpaceRtsAnim.Move ? (frame & 1) : anim == SpaceRtsAnim.Idle ? frame * 0.5f : 0.6f;
             // No lance is held while falling; it appears only dropped, from frame 1, so frame 0
             // shows none.
             if (!falling)
@@ -754,17 +754,17 @@ namespace InternetCafeIdle
             m.PopTransform();
         }
 
-        private static void Petrary(SpaceRtsMesh m, KingsAnim anim, int frame)
+        private static void Petrary(SpaceRtsMesh m, SpaceRtsAnim anim, int frame)
         {
             int blockStart = m.Mark();
-            bool falling = anim == KingsAnim.Death;
+            bool falling = anim == SpaceRtsAnim.Death;
             SpaceRtsMaterial wood = LanroNoelKit.M(2, 1);
             SpaceRtsMaterial dark = LanroNoelKit.M(2, -1);
             float deck = 2.7f;
 
             // An eight-sided wheel repeats every 45 degrees, so 22.5 per move frame alternates two
             // looks; the rear wheels start 11 further round so they never match the front.
-            float turn = anim == KingsAnim.Move ? frame * 22.5f : 0f;
+            float turn = anim == SpaceRtsAnim.Move ? frame * 22.5f : 0f;
             for (int side = -1; side <= 1; side += 2)
             {
                 Wheel(m, LanroNoelKit.V(side * 4.9f, deck, 5.2f), 2.7f, turn);
@@ -796,7 +796,7 @@ namespace InternetCafeIdle
             float raise;
             // The arm cocks low behind at -22 whenever it is not attacking; the attack runs -28,
             // 72, 58.
-            if (anim != KingsAnim.Attack) raise = -22f;
+            if (anim != SpaceRtsAnim.Attack) raise = -22f;
             else raise = frame == 0 ? -28f : frame == 1 ? 72f : 58f;
             double rad = raise * Math.PI / 180.0;
             SpaceRtsVec3 axle = LanroNoelKit.V(0f, 12.4f, -0.5f);
@@ -812,10 +812,10 @@ namespace InternetCafeIdle
             {
                 LanroNoelKit.Beam(m, butt, tip, 1.2f, 1.3f, LanroNoelKit.M(2, 2));
                 // The stone sits in the sling until it is loosed.
-                bool loaded = anim != KingsAnim.Attack || frame < 1;
+                bool loaded = anim != SpaceRtsAnim.Attack || frame < 1;
                 // Once loosed the sling flies up and forward of the tip; loaded, it hangs below
                 // and behind.
-                SpaceRtsVec3 sling = anim == KingsAnim.Attack && frame >= 1
+                SpaceRtsVec3 sling = anim == SpaceRtsAnim.Attack && frame >= 1
                     ? tip + LanroNoelKit.V(0f, 2.8f, 1.6f) : tip + LanroNoelKit.V(0f, -1.6f, -0.6f);
                 LanroNoelKit.Rod(m, tip, sling, 0.18f, 0.18f, 4, LanroNoelKit.Flat(18, -1));
                 if (loaded)
@@ -826,7 +826,7 @@ namespace InternetCafeIdle
             SpaceRtsVec3 rear = LanroNoelKit.V(4.2f, deck + 0.6f, 7.6f);
             LanroNoelKit.Rod(m, rear, rear + LanroNoelKit.V(0f, 12.5f, 0f),
                 0.35f, 0.3f, 5, dark);
-            float flutter = anim == KingsAnim.Move ? (frame & 1) * 1f : 0f;
+            float flutter = anim == SpaceRtsAnim.Move ? (frame & 1) * 1f : 0f;
             LanroNoelKit.Fin(m, LanroNoelKit.Flat(7, 1),
                 rear + LanroNoelKit.V(0f, 12.3f, 0f), rear + LanroNoelKit.V(0f, 9f, 0f),
                 rear + LanroNoelKit.V(0.4f + flutter, 10.4f, -5.2f),
@@ -836,7 +836,7 @@ namespace InternetCafeIdle
             if (!falling)
             {
                 float hat;
-                if (anim == KingsAnim.Attack)
+                if (anim == SpaceRtsAnim.Attack)
                 {
                     // The crew's hand height: 6.3 on the loosing frame, 5.3 on frame 0, 4.7 on
                     // frame 2.
@@ -854,13 +854,13 @@ namespace InternetCafeIdle
                     // gait = frame × 2, so each walker alternates steps 0 and 2; the +x walker
                     // adds 2 to step opposite. On frame 1 the -x walker takes step 2 and the other
                     // step 0.
-                    int gait = anim == KingsAnim.Move ? frame * 2 : -1;
+                    int gait = anim == SpaceRtsAnim.Move ? frame * 2 : -1;
                     for (int side = -1; side <= 1; side += 2)
                     {
                         int walk = gait < 0 ? -1 : (gait + (side > 0 ? 2 : 0)) & 3;
                         Wright(m, side * 2.4f, -12.2f, 0f, walk,
                             LanroNoelKit.V(1.3f, 6.6f, 3f), LanroNoelKit.V(-1.3f, 6.6f, 3f),
-                            anim == KingsAnim.Move ? 1f : 0.4f);
+                            anim == SpaceRtsAnim.Move ? 1f : 0.4f);
                     }
                 }
             }
