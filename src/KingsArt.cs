@@ -31,7 +31,7 @@ namespace InternetCafeIdle
         private static KingsSuperRender buildingRenderer;
 
         /// <summary>
-        /// Rows follow the KingsUnitKind values and columns follow the SpaceRtsAnim values. A sheet
+        /// Rows follow the SpaceRtsUnitKind values and columns follow the SpaceRtsAnim values. A sheet
         /// lays each kind's cels out as these columns in order, so reordering either enum moves
         /// every cel index. A zero means the kind lacks that animation and uses Idle instead.
         /// </summary>
@@ -49,34 +49,34 @@ namespace InternetCafeIdle
         /// </summary>
         private static readonly int[] AnimTicks = new int[5] { 10, 3, 2, 4, 4 };
 
-        public static bool HasAnim(KingsUnitKind kind, SpaceRtsAnim anim)
+        public static bool HasAnim(SpaceRtsUnitKind kind, SpaceRtsAnim anim)
         {
             return AnimFrames[(int)kind, (int)anim] > 0;
         }
 
-        public static int AnimFrameCount(KingsUnitKind kind, SpaceRtsAnim anim)
+        public static int AnimFrameCount(SpaceRtsUnitKind kind, SpaceRtsAnim anim)
         {
             int n = AnimFrames[(int)kind, (int)anim];
             // A missing animation reports Idle's count, matching the fallback in UnitFrameIndex.
             return n > 0 ? n : AnimFrames[(int)kind, (int)SpaceRtsAnim.Idle];
         }
 
-        public static int AnimTicksPerFrame(KingsUnitKind kind, SpaceRtsAnim anim)
+        public static int AnimTicksPerFrame(SpaceRtsUnitKind kind, SpaceRtsAnim anim)
         {
-            return kind == KingsUnitKind.Heavy && anim == SpaceRtsAnim.Idle ? 12 : AnimTicks[(int)anim];
+            return kind == SpaceRtsUnitKind.Heavy && anim == SpaceRtsAnim.Idle ? 12 : AnimTicks[(int)anim];
         }
 
         // total cels in the sheet/strip, worker's labor cels included
-        public static int UnitFrameCount(KingsUnitKind kind)
+        public static int UnitFrameCount(SpaceRtsUnitKind kind)
         {
             int n = 0;
             for (int a = 0; a < 5; a++) n += AnimFrames[(int)kind, a];
             // For a row summing to 13, such as { 1, 4, 2, 3, 3 }, a worker's sheet holds 13 + 14 =
             // 27 cels.
-            return kind == KingsUnitKind.Worker ? n + WorkerExtraFrames : n;
+            return kind == SpaceRtsUnitKind.Worker ? n + WorkerExtraFrames : n;
         }
 
-        public static int UnitFrameIndex(KingsUnitKind kind, SpaceRtsAnim anim, int frameIndex, bool carrying = false)
+        public static int UnitFrameIndex(SpaceRtsUnitKind kind, SpaceRtsAnim anim, int frameIndex, bool carrying = false)
         {
             // The bool form can only express gold cargo, and it never selects a tool cel.
             return UnitFrameIndex(kind, anim, frameIndex, carrying ? KingsResource.Gold : KingsResource.None, KingsResource.None);
@@ -89,7 +89,7 @@ namespace InternetCafeIdle
         /// </summary>
         private const int WorkerExtraFrames = 14;
 
-        public static int UnitFrameIndex(KingsUnitKind kind, SpaceRtsAnim anim, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static int UnitFrameIndex(SpaceRtsUnitKind kind, SpaceRtsAnim anim, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             int k = (int)kind;
             // Fallback for kinds lacking the animation.
@@ -97,7 +97,7 @@ namespace InternetCafeIdle
             int n = AnimFrames[k, (int)anim];
             // C# % keeps the sign, so a negative index would produce a negative cel.
             if (frameIndex < 0) frameIndex = 0;
-            if (kind == KingsUnitKind.Worker)
+            if (kind == SpaceRtsUnitKind.Worker)
             {
                 int chore = 0;
                 for (int a = 0; a < 5; a++) chore += AnimFrames[k, a];
@@ -117,7 +117,7 @@ namespace InternetCafeIdle
             return start + frame;
         }
 
-        public static SpaceRtsSpriteSheet GetUnitSheet(KingsFaction faction, KingsUnitKind kind)
+        public static SpaceRtsSpriteSheet GetUnitSheet(KingsFaction faction, SpaceRtsUnitKind kind)
         {
             int k = (int)kind;
             // A null slot, including one cleared through ReplaceUnitSheet, is rendered again here.
@@ -125,23 +125,23 @@ namespace InternetCafeIdle
             return unitSheets[k];
         }
 
-        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, SpaceRtsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             // Any facing is wrapped into 0..7. For example, -1 becomes 7.
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, SpaceRtsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, bool carrying = false)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, carrying));
         }
 
-        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitFrame(KingsFaction faction, SpaceRtsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).Get(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
 
-        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, KingsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
+        public static SpaceRtsSprite GetUnitShadow(KingsFaction faction, SpaceRtsUnitKind kind, SpaceRtsAnim anim, int facing, int frameIndex, KingsResource cargo, KingsResource tool)
         {
             return GetUnitSheet(faction, kind).GetShadow(Wrap(facing, 8), UnitFrameIndex(kind, anim, frameIndex, cargo, tool));
         }
@@ -150,15 +150,15 @@ namespace InternetCafeIdle
         private static readonly int[] Footprint = new int[6] { 4, 2, 3, 3, 2, 2 };
         private static readonly SpaceRtsSpriteSheet[] unitSheets = new SpaceRtsSpriteSheet[5];
 
-        public static int FootprintTiles(KingsBuildingKind kind) { return Footprint[(int)kind]; }
+        public static int FootprintTiles(SpaceRtsBuildingKind kind) { return Footprint[(int)kind]; }
 
-        public static int BuildingFacings(KingsBuildingKind kind)
+        public static int BuildingFacings(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Turret: return TurretFacings;
-                case KingsBuildingKind.Supply: return 3;
-                case KingsBuildingKind.HQ: return 2;
+                case SpaceRtsBuildingKind.Turret: return TurretFacings;
+                case SpaceRtsBuildingKind.Supply: return 3;
+                case SpaceRtsBuildingKind.HQ: return 2;
                 default: return 1;
             }
         }
@@ -167,14 +167,14 @@ namespace InternetCafeIdle
         /// For these kinds the facing slots hold different looks rather than rotations.
         /// RenderBuilding passes the facing as the variant index.
         /// </summary>
-        public static bool FacingsAreVariants(KingsBuildingKind kind)
+        public static bool FacingsAreVariants(SpaceRtsBuildingKind kind)
         {
-            return kind == KingsBuildingKind.Supply || kind == KingsBuildingKind.HQ;
+            return kind == SpaceRtsBuildingKind.Supply || kind == SpaceRtsBuildingKind.HQ;
         }
 
         private static readonly SpaceRtsSpriteSheet[] buildingSheets = new SpaceRtsSpriteSheet[6];
 
-        public static int BuildingStateFrameCount(KingsBuildingKind kind, KingsBuildingState state)
+        public static int BuildingStateFrameCount(SpaceRtsBuildingKind kind, KingsBuildingState state)
         {
             switch (state)
             {
@@ -184,26 +184,26 @@ namespace InternetCafeIdle
                 case KingsBuildingState.Collapse: return CollapseFrames;
                 // A non-turret's attack frames come from Complete in BuildingFrameIndex. Both
                 // counts are 4.
-                case KingsBuildingState.Attack: return kind == KingsBuildingKind.Turret ? TurretAttackFrames : DamagedFrames;
+                case KingsBuildingState.Attack: return kind == SpaceRtsBuildingKind.Turret ? TurretAttackFrames : DamagedFrames;
                 default: return BuildingIdleFrames;
             }
         }
 
         // 15 base cels (idle 4, construction 3, damaged 4, rubble 1, collapse 3) plus the
         // turret's two attack cels
-        public static int BuildingFrameCount(KingsBuildingKind kind)
+        public static int BuildingFrameCount(SpaceRtsBuildingKind kind)
         {
             // The offsets are idle 0–3, construction 4–6, damaged 7–10, rubble 11, collapse 12–14,
             // attack 15–16.
-            return 15 + (kind == KingsBuildingKind.Turret ? TurretAttackFrames : 0);
+            return 15 + (kind == SpaceRtsBuildingKind.Turret ? TurretAttackFrames : 0);
         }
 
         // sheet cel of a state frame; attack plays only on the turret, ordinary frames elsewhere
-        public static int BuildingFrameIndex(KingsBuildingKind kind, KingsBuildingState state, int index)
+        public static int BuildingFrameIndex(SpaceRtsBuildingKind kind, KingsBuildingState state, int index)
         {
             if (index < 0) index = 0;
             // Only the turret owns attack cels. Other kinds would index past their 15-cel sheet.
-            if (state == KingsBuildingState.Attack && kind != KingsBuildingKind.Turret) state = KingsBuildingState.Complete;
+            if (state == KingsBuildingState.Attack && kind != SpaceRtsBuildingKind.Turret) state = KingsBuildingState.Complete;
             switch (state)
             {
                 // Construction and collapse clamp at their final stage. Damaged and idle loop.
@@ -234,21 +234,21 @@ namespace InternetCafeIdle
             return KingsBuildingState.Attack;
         }
 
-        public static SpaceRtsSpriteSheet GetBuildingSheet(KingsFaction faction, KingsBuildingKind kind)
+        public static SpaceRtsSpriteSheet GetBuildingSheet(KingsFaction faction, SpaceRtsBuildingKind kind)
         {
             int k = (int)kind;
             if (buildingSheets[k] == null) buildingSheets[k] = RenderBuilding(kind);
             return buildingSheets[k];
         }
 
-        public static SpaceRtsSprite GetBuildingFrame(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
+        public static SpaceRtsSprite GetBuildingFrame(KingsFaction faction, SpaceRtsBuildingKind kind, KingsBuildingState state, int facing, int index)
         {
             // A facing is wrapped by the kind's facing count, so single-facing kinds always use
             // slot 0.
             return GetBuildingSheet(faction, kind).Get(Wrap(facing, BuildingFacings(kind)), BuildingFrameIndex(kind, state, index));
         }
 
-        public static SpaceRtsSprite GetBuildingShadow(KingsFaction faction, KingsBuildingKind kind, KingsBuildingState state, int facing, int index)
+        public static SpaceRtsSprite GetBuildingShadow(KingsFaction faction, SpaceRtsBuildingKind kind, KingsBuildingState state, int facing, int index)
         {
             return GetBuildingSheet(faction, kind).GetShadow(Wrap(facing, BuildingFacings(kind)), BuildingFrameIndex(kind, state, index));
         }
@@ -277,18 +277,18 @@ namespace InternetCafeIdle
         // warms the sheet caches behind every build above
         public static void WarmAll()
         {
-            for (int k = 0; k < 5; k++) GetUnitSheet(KingsFaction.Vessmark, (KingsUnitKind)k);
-            for (int k = 0; k < 6; k++) GetBuildingSheet(KingsFaction.Vessmark, (KingsBuildingKind)k);
+            for (int k = 0; k < 5; k++) GetUnitSheet(KingsFaction.Vessmark, (SpaceRtsUnitKind)k);
+            for (int k = 0; k < 6; k++) GetBuildingSheet(KingsFaction.Vessmark, (SpaceRtsBuildingKind)k);
             for (int k = 0; k < 8; k++) GetEffectSheet((KingsEffectKind)k);
         }
 
-        public static void ReplaceUnitSheet(KingsFaction faction, KingsUnitKind kind, SpaceRtsSpriteSheet sheet)
+        public static void ReplaceUnitSheet(KingsFaction faction, SpaceRtsUnitKind kind, SpaceRtsSpriteSheet sheet)
         {
             // Passing null empties the slot, so the next request renders a fresh sheet.
             unitSheets[(int)kind] = sheet;
         }
 
-        public static void ReplaceBuildingSheet(KingsFaction faction, KingsBuildingKind kind, SpaceRtsSpriteSheet sheet)
+        public static void ReplaceBuildingSheet(KingsFaction faction, SpaceRtsBuildingKind kind, SpaceRtsSpriteSheet sheet)
         {
             buildingSheets[(int)kind] = sheet;
         }
@@ -300,7 +300,7 @@ namespace InternetCafeIdle
 
         // the inverse of UnitFrameIndex: a sheet cel back to its animation, cycle frame
         // and the worker's carried good or work tool
-        public static SpaceRtsAnim UnitAnimOf(KingsUnitKind kind, int sheetFrame, out int frame, out KingsResource cargo, out KingsResource tool)
+        public static SpaceRtsAnim UnitAnimOf(SpaceRtsUnitKind kind, int sheetFrame, out int frame, out KingsResource cargo, out KingsResource tool)
         {
             int k = (int)kind;
             cargo = KingsResource.None;
@@ -323,7 +323,7 @@ namespace InternetCafeIdle
             return SpaceRtsAnim.Move;
         }
 
-        private static SpaceRtsSpriteSheet RenderUnit(KingsUnitKind kind)
+        private static SpaceRtsSpriteSheet RenderUnit(SpaceRtsUnitKind kind)
         {
             // One renderer is created on first use and shared by every unit kind.
             if (unitRenderer == null) unitRenderer = new KingsSuperRender(112, 3);
@@ -341,7 +341,7 @@ namespace InternetCafeIdle
             return sheet;
         }
 
-        private static SpaceRtsSpriteSheet RenderBuilding(KingsBuildingKind kind)
+        private static SpaceRtsSpriteSheet RenderBuilding(SpaceRtsBuildingKind kind)
         {
             if (buildingRenderer == null) buildingRenderer = new KingsSuperRender(208, 3);
             int facings = BuildingFacings(kind);

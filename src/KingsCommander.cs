@@ -123,7 +123,7 @@ namespace InternetCafeIdle
         // --- Modes ---------------------------------------------------------------
 
         public SpaceRtsCommanderMode Mode { get; private set; }
-        private KingsBuildingKind placeKind;
+        private SpaceRtsBuildingKind placeKind;
         private int placeTileX;
         private int placeTileY;
         private bool placeValid;
@@ -136,7 +136,7 @@ namespace InternetCafeIdle
         private float markerTime;
 
         /// <summary>The most recent command the simulation answered, whether accepted or refused.</summary>
-        public KingsSimCommandKind LastCommandKind { get; private set; }
+        public SpaceRtsSimCommandKind LastCommandKind { get; private set; }
         public KingsCommandResult LastCommandResult { get; private set; }
 
         /// <summary>Counts every command issued, accepted or refused.</summary>
@@ -176,7 +176,7 @@ namespace InternetCafeIdle
         /// messageSerial &gt; 0 keeps the message hidden until the first rejection.
         /// </summary>
         public bool HasMessage { get { return messageTime > 0f && messageSerial > 0; } }
-        public KingsBuildingKind PlaceKind { get { return placeKind; } }
+        public SpaceRtsBuildingKind PlaceKind { get { return placeKind; } }
         public int PlaceTileX { get { return placeTileX; } }
         public int PlaceTileY { get { return placeTileY; } }
         public bool PlacementValid { get { return placeValid; } }
@@ -1035,15 +1035,15 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A building's build hotkey; 0 when it has none.</summary>
-        public static char BuildHotkey(KingsBuildingKind kind)
+        public static char BuildHotkey(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Supply:  return 'O';
-                case KingsBuildingKind.Barracks: return 'M';
-                case KingsBuildingKind.Factory:  return 'Y';
-                case KingsBuildingKind.TechLab:  return 'P';
-                case KingsBuildingKind.Turret:   return 'T';
+                case SpaceRtsBuildingKind.Supply:  return 'O';
+                case SpaceRtsBuildingKind.Barracks: return 'M';
+                case SpaceRtsBuildingKind.Factory:  return 'Y';
+                case SpaceRtsBuildingKind.TechLab:  return 'P';
+                case SpaceRtsBuildingKind.Turret:   return 'T';
                 default: return (char)0;
             }
         }
@@ -1051,10 +1051,10 @@ namespace InternetCafeIdle
         /// <summary>
         /// The buildings the build menu offers.
         /// </summary>
-        public static readonly KingsBuildingKind[] BuildOrder = new KingsBuildingKind[]
+        public static readonly SpaceRtsBuildingKind[] BuildOrder = new SpaceRtsBuildingKind[]
         {
-            KingsBuildingKind.Supply, KingsBuildingKind.Barracks, KingsBuildingKind.Factory,
-            KingsBuildingKind.TechLab, KingsBuildingKind.Turret,
+            SpaceRtsBuildingKind.Supply, SpaceRtsBuildingKind.Barracks, SpaceRtsBuildingKind.Factory,
+            SpaceRtsBuildingKind.TechLab, SpaceRtsBuildingKind.Turret,
         };
 
         private void Set(int slot, KingsCommand command, char hotkey, bool pressed)
@@ -1084,16 +1084,16 @@ namespace InternetCafeIdle
                     // on the point.
                     if (enemyUnit && Sim.Entity(pick & 1023).Owner != Player)
                     {
-                        if (IssueOn(KingsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
+                        if (IssueOn(SpaceRtsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
                             == KingsCommandResult.Accepted)
                             SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     }
-                    else if (IssuePoint(KingsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
+                    else if (IssuePoint(SpaceRtsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
                         SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     break;
 
                 case SpaceRtsCommanderMode.TargetMove:
-                    if (IssuePoint(KingsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
+                    if (IssuePoint(SpaceRtsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
                         SetMarker(SpaceRtsMarkerKind.Move, wx, wy);
                     break;
 
@@ -1110,7 +1110,7 @@ namespace InternetCafeIdle
                     // judged.
                     if (!valid || n == 0)
                         Reject(n == 0 ? KingsCommandResult.WrongKind : KingsCommandResult.InvalidTarget);
-                    else if (IssueOn(gather ? KingsSimCommandKind.Gather : KingsSimCommandKind.Repair,
+                    else if (IssueOn(gather ? SpaceRtsSimCommandKind.Gather : SpaceRtsSimCommandKind.Repair,
                                      bufferB, n, pick, 0, 0) == KingsCommandResult.Accepted)
                         SetMarker(SpaceRtsMarkerKind.Gather, wx, wy);
                     break;
@@ -1125,11 +1125,11 @@ namespace InternetCafeIdle
 
         private void IssueRally(int wx, int wy, int pick)
         {
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Rally, Player, selection, selectionCount);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Rally, Player, selection, selectionCount);
             c.X = PointFx(wx, View.Map.PixelWidth);
             c.Y = PointFx(wy, View.Map.PixelHeight);
             c.TargetId = pick;
-            if (Record(KingsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+            if (Record(SpaceRtsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
                 SetMarker(SpaceRtsMarkerKind.Rally, wx, wy);
         }
 
@@ -1163,7 +1163,7 @@ namespace InternetCafeIdle
                 // another leader nor ordered.
                 if (drop == 0) continue;   // nothing of this cargo has anywhere to go
                 any = true;
-                IssueOn(KingsSimCommandKind.Gather, bufferA, m, drop, 0, 0);
+                IssueOn(SpaceRtsSimCommandKind.Gather, bufferA, m, drop, 0, 0);
             }
             // The rejection comes only when no group had a drop-off. Each group that was issued
             // reports its own result through Record.
@@ -1172,9 +1172,9 @@ namespace InternetCafeIdle
 
         private void TrainProduct(KingsProduct product)
         {
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Train, Player, selection, selectionCount);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Train, Player, selection, selectionCount);
             c.Product = product;
-            Record(KingsSimCommandKind.Train, Sim.Issue(in c));
+            Record(SpaceRtsSimCommandKind.Train, Sim.Issue(in c));
         }
 
         /// <summary>
@@ -1242,12 +1242,12 @@ namespace InternetCafeIdle
             bufferB[0] = bufferB[nearest];
             bufferB[nearest] = swap;
 
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Build, Player, bufferB, n);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Build, Player, bufferB, n);
             c.Building = placeKind;
             c.TileX = placeTileX;
             c.TileY = placeTileY;
             // On refusal the mode stays Place, so the player can click another spot.
-            if (Record(KingsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+            if (Record(SpaceRtsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
             {
                 Mode = SpaceRtsCommanderMode.Normal;
                 placeValid = false;
@@ -1289,7 +1289,7 @@ namespace InternetCafeIdle
         // --- Orders --------------------------------------------------------------
 
         /// <summary>The selection's workers get the worker order; the rest move to the point.</summary>
-        private KingsCommandResult SplitOrder(KingsSimCommandKind workerKind, int target,
+        private KingsCommandResult SplitOrder(SpaceRtsSimCommandKind workerKind, int target,
                                               bool carryingOnly, int wx, int wy)
         {
             int n;
@@ -1319,7 +1319,7 @@ namespace InternetCafeIdle
             else wr = KingsCommandResult.WrongKind;
             if (m > 0)
             {
-                c = Make(KingsSimCommandKind.Move, bufferA, m, 0,
+                c = Make(SpaceRtsSimCommandKind.Move, bufferA, m, 0,
                          PointFx(wx, View.Map.PixelWidth),
                          PointFx(wy, View.Map.PixelHeight));
                 KingsCommandResult mr = Sim.Issue(in c);
@@ -1328,25 +1328,25 @@ namespace InternetCafeIdle
                 // recorded per call, so a refused move goes unrecorded when the worker order was
                 // accepted.
                 if (wr != KingsCommandResult.Accepted && mr == KingsCommandResult.Accepted)
-                    return Record(KingsSimCommandKind.Move, mr);
+                    return Record(SpaceRtsSimCommandKind.Move, mr);
             }
             return Record(workerKind, wr);
         }
 
-        private KingsCommandResult IssuePoint(KingsSimCommandKind kind, int wx, int wy)
+        private KingsCommandResult IssuePoint(SpaceRtsSimCommandKind kind, int wx, int wy)
         {
             return IssueOn(kind, selection, selectionCount, 0,
                            PointFx(wx, View.Map.PixelWidth), PointFx(wy, View.Map.PixelHeight));
         }
 
-        private KingsCommandResult IssueOn(KingsSimCommandKind kind, int[] ids, int count,
+        private KingsCommandResult IssueOn(SpaceRtsSimCommandKind kind, int[] ids, int count,
                                            int target, int x, int y)
         {
             KingsSimCommand c = Make(kind, ids, count, target, x, y);
             return Record(kind, Sim.Issue(in c));
         }
 
-        private KingsSimCommand Make(KingsSimCommandKind kind, int[] ids, int count,
+        private KingsSimCommand Make(SpaceRtsSimCommandKind kind, int[] ids, int count,
                                      int target, int x, int y)
         {
             KingsSimCommand c = KingsSimCommand.Make(kind, Player, ids, count);
@@ -1360,7 +1360,7 @@ namespace InternetCafeIdle
         /// Every Issue, accepted or not, lands here, so a rejected command is never
         /// silent: the harness can read CommandSerial and LastCommandResult.
         /// </summary>
-        private KingsCommandResult Record(KingsSimCommandKind kind, KingsCommandResult result)
+        private KingsCommandResult Record(SpaceRtsSimCommandKind kind, KingsCommandResult result)
         {
             NoteActivity();
             LastCommandKind = kind;
@@ -1403,7 +1403,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < selectionCount; i++)
             {
                 int slot;
-                if (!Sim.TryGetSlot(selection[i], out slot) || Sim.Entity(slot).Unit != KingsUnitKind.Peasant) continue;
+                if (!Sim.TryGetSlot(selection[i], out slot) || Sim.Entity(slot).Unit != SpaceRtsUnitKind.Worker) continue;
                 if (carryingOnly && Sim.Entity(slot).Carry <= 0) continue;
                 into[n++] = selection[i];
             }

@@ -119,15 +119,15 @@ namespace InternetCafeIdle
         /// <summary>
         /// -1 for any kind without a picture.
         /// </summary>
-        public static int ForUnit(KingsUnitKind unit)
+        public static int ForUnit(SpaceRtsUnitKind unit)
         {
             switch (unit)
             {
-                case KingsUnitKind.Worker: return UnitLabourer;
-                case KingsUnitKind.Trooper: return UnitBillman;
-                case KingsUnitKind.Heavy: return UnitBanneret;
-                case KingsUnitKind.Skimmer: return UnitYewman;
-                case KingsUnitKind.SiegeWalker: return UnitPetrary;
+                case SpaceRtsUnitKind.Worker: return UnitLabourer;
+                case SpaceRtsUnitKind.Trooper: return UnitBillman;
+                case SpaceRtsUnitKind.Heavy: return UnitBanneret;
+                case SpaceRtsUnitKind.Skimmer: return UnitYewman;
+                case SpaceRtsUnitKind.SiegeWalker: return UnitPetrary;
                 default: return -1;
             }
         }
@@ -135,16 +135,16 @@ namespace InternetCafeIdle
         /// <summary>
         /// -1 for any kind without a picture.
         /// </summary>
-        public static int ForBuilding(KingsBuildingKind building)
+        public static int ForBuilding(SpaceRtsBuildingKind building)
         {
             switch (building)
             {
-                case KingsBuildingKind.HQ: return BuildingKeep;
-                case KingsBuildingKind.Supply: return BuildingCottage;
-                case KingsBuildingKind.Barracks: return BuildingMusterHall;
-                case KingsBuildingKind.Factory: return BuildingWrightsYard;
-                case KingsBuildingKind.TechLab: return BuildingSawpit;
-                case KingsBuildingKind.Turret: return BuildingBeaconTower;
+                case SpaceRtsBuildingKind.HQ: return BuildingKeep;
+                case SpaceRtsBuildingKind.Supply: return BuildingCottage;
+                case SpaceRtsBuildingKind.Barracks: return BuildingMusterHall;
+                case SpaceRtsBuildingKind.Factory: return BuildingWrightsYard;
+                case SpaceRtsBuildingKind.TechLab: return BuildingSawpit;
+                case SpaceRtsBuildingKind.Turret: return BuildingBeaconTower;
                 default: return -1;
             }
         }

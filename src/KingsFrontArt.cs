@@ -1463,7 +1463,7 @@ namespace InternetCafeIdle
                 }
             }
             // The HQ footprint of Vessmark is used for both start positions.
-            int hq = KingsSimStats.Building(KingsFaction.Vessmark, KingsBuildingKind.HQ).Footprint;
+            int hq = KingsSimStats.Building(KingsFaction.Vessmark, SpaceRtsBuildingKind.HQ).Footprint;
             for (int color = 0; color < 2; color++)
             {
                 byte ink = color == 0 ? Blue(5) : Red(4);

@@ -1432,7 +1432,7 @@ namespace InternetCafeIdle
 
         private void Surrender()
         {
-            KingsSimCommand command = KingsSimCommand.Make(KingsSimCommandKind.Surrender, HumanPlayer, null, 0);
+            KingsSimCommand command = KingsSimCommand.Make(SpaceRtsSimCommandKind.Surrender, HumanPlayer, null, 0);
             // An accepted surrender is ticked at once, so the game can end the match in the same
             // press. If the match still runs, the card closes and play goes on.
             if (sim.Issue(in command) == KingsCommandResult.Ok)
@@ -1864,7 +1864,7 @@ namespace InternetCafeIdle
             if (tooltipShown)
             {
                 KingsCommandSlot card = commander.CardSlot(slot);
-                KingsBuildingKind needs;
+                SpaceRtsBuildingKind needs;
                 KingsSlotBlock block = commander.SlotBlock(slot, out needs);
                 bool building = commander.Mode == SpaceRtsCommanderMode.BuildMenu || commander.Mode == SpaceRtsCommanderMode.Place;
 
@@ -1979,7 +1979,7 @@ namespace InternetCafeIdle
             return "kings.tip.cancel_site";
         }
 
-        private static string ReasonText(KingsSlotBlock block, KingsBuildingKind needs)
+        private static string ReasonText(KingsSlotBlock block, SpaceRtsBuildingKind needs)
         {
             switch (block)
             {
@@ -2027,51 +2027,51 @@ namespace InternetCafeIdle
             }
         }
 
-        private static string TrainPurposeKey(KingsUnitKind kind)
+        private static string TrainPurposeKey(SpaceRtsUnitKind kind)
         {
             switch (kind)
             {
-                case KingsUnitKind.Trooper: return "kings.tip.train_billman";
-                case KingsUnitKind.Heavy: return "kings.tip.train_banneret";
-                case KingsUnitKind.Skimmer: return "kings.tip.train_yewman";
-                case KingsUnitKind.SiegeWalker: return "kings.tip.train_petrary";
+                case SpaceRtsUnitKind.Trooper: return "kings.tip.train_billman";
+                case SpaceRtsUnitKind.Heavy: return "kings.tip.train_banneret";
+                case SpaceRtsUnitKind.Skimmer: return "kings.tip.train_yewman";
+                case SpaceRtsUnitKind.SiegeWalker: return "kings.tip.train_petrary";
                 default: return "kings.tip.train_labourer";
             }
         }
 
-        private static string PlacePurposeKey(KingsBuildingKind kind)
+        private static string PlacePurposeKey(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Barracks: return "kings.tip.place_muster_hall";
-                case KingsBuildingKind.Factory: return "kings.tip.place_wrights_yard";
-                case KingsBuildingKind.TechLab: return "kings.tip.place_sawpit";
-                case KingsBuildingKind.Turret: return "kings.tip.place_beacon_tower";
+                case SpaceRtsBuildingKind.Barracks: return "kings.tip.place_muster_hall";
+                case SpaceRtsBuildingKind.Factory: return "kings.tip.place_wrights_yard";
+                case SpaceRtsBuildingKind.TechLab: return "kings.tip.place_sawpit";
+                case SpaceRtsBuildingKind.Turret: return "kings.tip.place_beacon_tower";
                 default: return "kings.tip.place_cottage";
             }
         }
 
-        private static string UnitInfoKey(KingsUnitKind kind)
+        private static string UnitInfoKey(SpaceRtsUnitKind kind)
         {
             switch (kind)
             {
-                case KingsUnitKind.Trooper: return "kings.info.billman";
-                case KingsUnitKind.Heavy: return "kings.info.banneret";
-                case KingsUnitKind.Skimmer: return "kings.info.yewman";
-                case KingsUnitKind.SiegeWalker: return "kings.info.petrary";
+                case SpaceRtsUnitKind.Trooper: return "kings.info.billman";
+                case SpaceRtsUnitKind.Heavy: return "kings.info.banneret";
+                case SpaceRtsUnitKind.Skimmer: return "kings.info.yewman";
+                case SpaceRtsUnitKind.SiegeWalker: return "kings.info.petrary";
                 default: return "kings.info.labourer";
             }
         }
 
-        private static string BuildingInfoKey(KingsBuildingKind kind)
+        private static string BuildingInfoKey(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Supply: return "kings.info.cottage";
-                case KingsBuildingKind.Barracks: return "kings.info.muster_hall";
-                case KingsBuildingKind.Factory: return "kings.info.wrights_yard";
-                case KingsBuildingKind.TechLab: return "kings.info.sawpit";
-                case KingsBuildingKind.Turret: return "kings.info.beacon_tower";
+                case SpaceRtsBuildingKind.Supply: return "kings.info.cottage";
+                case SpaceRtsBuildingKind.Barracks: return "kings.info.muster_hall";
+                case SpaceRtsBuildingKind.Factory: return "kings.info.wrights_yard";
+                case SpaceRtsBuildingKind.TechLab: return "kings.info.sawpit";
+                case SpaceRtsBuildingKind.Turret: return "kings.info.beacon_tower";
                 default: return "kings.info.keep";
             }
         }
@@ -2141,27 +2141,27 @@ namespace InternetCafeIdle
             if (nameLabel.enabled != (key != null)) nameLabel.enabled = key != null;
         }
 
-        private static string UnitNameKey(KingsUnitKind kind)
+        private static string UnitNameKey(SpaceRtsUnitKind kind)
         {
             switch (kind)
             {
-                case KingsUnitKind.Trooper: return "kings.unit.billman";
-                case KingsUnitKind.Heavy: return "kings.unit.banneret";
-                case KingsUnitKind.Skimmer: return "kings.unit.yewman";
-                case KingsUnitKind.SiegeWalker: return "kings.unit.petrary";
+                case SpaceRtsUnitKind.Trooper: return "kings.unit.billman";
+                case SpaceRtsUnitKind.Heavy: return "kings.unit.banneret";
+                case SpaceRtsUnitKind.Skimmer: return "kings.unit.yewman";
+                case SpaceRtsUnitKind.SiegeWalker: return "kings.unit.petrary";
                 default: return "kings.unit.labourer";
             }
         }
 
-        private static string BuildingNameKey(KingsBuildingKind kind)
+        private static string BuildingNameKey(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Supply: return "kings.building.cottage";
-                case KingsBuildingKind.Barracks: return "kings.building.muster_hall";
-                case KingsBuildingKind.Factory: return "kings.building.wrights_yard";
-                case KingsBuildingKind.TechLab: return "kings.building.sawpit";
-                case KingsBuildingKind.Turret: return "kings.building.beacon_tower";
+                case SpaceRtsBuildingKind.Supply: return "kings.building.cottage";
+                case SpaceRtsBuildingKind.Barracks: return "kings.building.muster_hall";
+                case SpaceRtsBuildingKind.Factory: return "kings.building.wrights_yard";
+                case SpaceRtsBuildingKind.TechLab: return "kings.building.sawpit";
+                case SpaceRtsBuildingKind.Turret: return "kings.building.beacon_tower";
                 default: return "kings.building.keep";
             }
         }

@@ -17,8 +17,8 @@ namespace InternetCafeIdle
         public KingsObjectType Type;
         public KingsFaction Faction;
         public int Player;
-        public KingsUnitKind Unit;
-        public KingsBuildingKind Building;
+        public SpaceRtsUnitKind Unit;
+        public SpaceRtsBuildingKind Building;
         public KingsEffectKind Effect;
         public SpaceRtsAnim Anim;
         public KingsBuildingState BuildingState;
@@ -121,7 +121,7 @@ namespace InternetCafeIdle
             return o;
         }
 
-        public KingsSceneObject AddUnit(KingsFaction faction, int player, KingsUnitKind kind,
+        public KingsSceneObject AddUnit(KingsFaction faction, int player, SpaceRtsUnitKind kind,
             int x, int y, int facing = 4, SpaceRtsAnim anim = SpaceRtsAnim.Idle, int frame = 0)
         {
             KingsSceneObject o = Next();
@@ -137,7 +137,7 @@ namespace InternetCafeIdle
             return o;
         }
 
-        public KingsSceneObject AddBuilding(KingsFaction faction, int player, KingsBuildingKind kind,
+        public KingsSceneObject AddBuilding(KingsFaction faction, int player, SpaceRtsBuildingKind kind,
             int tileX, int tileY, int frame = 0)
         {
             KingsSceneObject o = Next();
@@ -151,7 +151,7 @@ namespace InternetCafeIdle
             o.Y = tileY * 16 + tiles * 16 / 2;
             o.Frame = frame;
             // Turrets start at facing 4, AddUnit's default. Other buildings start at 0.
-            o.Facing = kind == KingsBuildingKind.Turret ? 4 : 0;
+            o.Facing = kind == SpaceRtsBuildingKind.Turret ? 4 : 0;
             return o;
         }
 

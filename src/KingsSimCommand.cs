@@ -7,7 +7,7 @@ namespace InternetCafeIdle
     {
         public const int MaxIds = 32;
 
-        public KingsSimCommandKind Kind;
+        public SpaceRtsSimCommandKind Kind;
         public int Player;
         public int[] Ids;
         /// <summary>
@@ -19,12 +19,12 @@ namespace InternetCafeIdle
         public int Y;
         public int TileX;
         public int TileY;
-        public KingsBuildingKind Building;
+        public SpaceRtsBuildingKind Building;
         public KingsProduct Product;
         public int QueueSlot;
 
         /// <summary>A payload command. The ids array is referenced, not copied.</summary>
-        public static KingsSimCommand Make(KingsSimCommandKind kind, int player, int[] ids, int idCount)
+        public static KingsSimCommand Make(SpaceRtsSimCommandKind kind, int player, int[] ids, int idCount)
         {
             // Ids is shared with the caller, so refilling that array afterwards changes this
             // command's selection too.

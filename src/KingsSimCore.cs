@@ -253,7 +253,7 @@ namespace InternetCafeIdle
         }
 
         /// <summary>Validates a size x size footprint at (tx,ty): walkable land, no node, no ramp, no building, same level. The HQ also needs clearance from resource nodes.</summary>
-        public KingsCommandResult CanPlace(KingsBuildingKind kind, int size, int tx, int ty)
+        public KingsCommandResult CanPlace(SpaceRtsBuildingKind kind, int size, int tx, int ty)
         {
             // Zero size and footprints crossing the right or bottom edge return before any array
             // read. Example: width 64 with size 4 allows tx up to 60.
@@ -270,7 +270,7 @@ namespace InternetCafeIdle
                     {
                         return KingsCommandResult.Blocked;
                     }
-                    if (kind == KingsBuildingKind.HQ && (f & FlagNearNode) != 0) return KingsCommandResult.Blocked;
+                    if (kind == SpaceRtsBuildingKind.HQ && (f & FlagNearNode) != 0) return KingsCommandResult.Blocked;
                 }
             }
             return KingsCommandResult.Ok;
@@ -327,15 +327,15 @@ namespace InternetCafeIdle
 
         private const int None = 0;
         private const int P = 256;
-        private const KingsBuildingKind HQ = KingsBuildingKind.HQ;
-        private const KingsBuildingKind Bar = KingsBuildingKind.Barracks;
-        private const KingsBuildingKind Fac = KingsBuildingKind.Factory;
+        private const SpaceRtsBuildingKind HQ = SpaceRtsBuildingKind.HQ;
+        private const SpaceRtsBuildingKind Bar = SpaceRtsBuildingKind.Barracks;
+        private const SpaceRtsBuildingKind Fac = SpaceRtsBuildingKind.Factory;
         private const int C = ReqCrown;
 
         /// <summary>
         /// Each building kind owns one bit; a completion mask ORs these bits together.
         /// </summary>
-        public static int Req(KingsBuildingKind k) => 1 << (int)k;
+        public static int Req(SpaceRtsBuildingKind k) => 1 << (int)k;
 
         /// <summary>
         /// A requires value of 0 is always satisfied.
@@ -343,7 +343,7 @@ namespace InternetCafeIdle
         public static bool HasAll(int completeMask, int requires) => (completeMask & requires) == requires;
 
         private static KingsUnitStats U(int cost, int wood, int buildTicks, int hp, int armour, int damage, int range,
-            int minRange, int cooldown, int speed, int sight, int supply, int radius, KingsBuildingKind at, int requires,
+            int minRange, int cooldown, int speed, int sight, int supply, int radius, SpaceRtsBuildingKind at, int requires,
             int splashRadius, int splashPercent, int weaponsBonus, bool projectile, int bonusVsHeavy)
         {
             var s = new KingsUnitStats
@@ -382,16 +382,16 @@ namespace InternetCafeIdle
 
         public static bool IsResearch(KingsProduct p) => IsUpgrade(p) || p == KingsProduct.Coronation;
 
-        public static KingsUnitKind UnitOf(KingsProduct p) => (KingsUnitKind)((int)p - 1);
+        public static SpaceRtsUnitKind UnitOf(KingsProduct p) => (SpaceRtsUnitKind)((int)p - 1);
 
-        public static KingsProduct ProductOf(KingsUnitKind k) => (KingsProduct)((int)k + 1);
+        public static KingsProduct ProductOf(SpaceRtsUnitKind k) => (KingsProduct)((int)k + 1);
 
-        public static KingsBuildingKind ProducedAt(KingsFaction f, KingsProduct p)
+        public static SpaceRtsBuildingKind ProducedAt(KingsFaction f, KingsProduct p)
         {
             if (IsUnit(p)) return Unit(f, UnitOf(p)).ProducedAt;
             // Coronation is produced at the HQ; every other non-unit product is produced at the
             // Barracks.
-            return p == KingsProduct.Coronation ? KingsBuildingKind.HQ : KingsBuildingKind.Barracks;
+            return p == KingsProduct.Coronation ? SpaceRtsBuildingKind.HQ : SpaceRtsBuildingKind.Barracks;
         }
 
         public static int Cost(KingsFaction f, KingsProduct p) => IsUnit(p) ? Unit(f, UnitOf(p)).Cost : Upgrade(p).Cost;
@@ -402,33 +402,33 @@ namespace InternetCafeIdle
 
         public static int Requires(KingsFaction f, KingsProduct p) => IsUnit(p) ? Unit(f, UnitOf(p)).Requires : Upgrade(p).Requires;
 
-        public static bool IsVehicle(KingsUnitKind k) => k == KingsUnitKind.SiegeWalker;
+        public static bool IsVehicle(SpaceRtsUnitKind k) => k == SpaceRtsUnitKind.SiegeWalker;
 
         public static int CarryOf(KingsResource r) => r == KingsResource.Wood ? WoodCarryAmount : CarryAmount;
 
         public static int WorkTicksOf(KingsResource r) => r == KingsResource.Wood ? ChopTicks : MineTicks;
 
         /// <summary>
-        /// Rows are indexed by KingsUnitKind. This array must stay declared above HarrowmoorUnits,
+        /// Rows are indexed by SpaceRtsUnitKind. This array must stay declared above HarrowmoorUnits,
         /// because static initialisers run in textual order and HarrowmoorUnits copies rows 0, 1
         /// and 4 from it.
         /// </summary>
         private static readonly KingsUnitStats[] Units =
         {
             //              cost wood ticks   hp arm dmg rng min  cd  spd sight sup  r  at       requires splash% bonus proj  vsheavy
-            U(50, 0, 240, 40, 0, 3, 10, 0, 24, 384, 7, 1, 5, KingsBuildingKind.HQ, None, 0, 0, 1, false, 0),                // Worker
-            U(35, 25, 300, 60, 1, 7, 12, 0, 20, 384, 7, 1, 5, KingsBuildingKind.Barracks, None, 0, 0, 1, false, 6),         // RifleInfantry
-            U(80, 40, 440, 140, 2, 12, 14, 0, 22, 576, 8, 2, 8, KingsBuildingKind.Barracks, C, 0, 0, 2, false, 0),          // RocketInfantry, needs ReqCrown
-            U(25, 40, 320, 40, 0, 5, 96, 0, 26, 384, 9, 1, 5, KingsBuildingKind.Factory, None, 0, 0, 1, true, 0),           // ScoutBuggy
-            U(120, 140, 640, 120, 1, 40, 160, 64, 90, 160, 9, 3, 10, KingsBuildingKind.Factory, C, 20, 20, 3, true, 0),     // SiegeWalker, needs ReqCrown
+            U(50, 0, 240, 40, 0, 3, 10, 0, 24, 384, 7, 1, 5, SpaceRtsBuildingKind.HQ, None, 0, 0, 1, false, 0),                // Worker
+            U(35, 25, 300, 60, 1, 7, 12, 0, 20, 384, 7, 1, 5, SpaceRtsBuildingKind.Barracks, None, 0, 0, 1, false, 6),         // RifleInfantry
+            U(80, 40, 440, 140, 2, 12, 14, 0, 22, 576, 8, 2, 8, SpaceRtsBuildingKind.Barracks, C, 0, 0, 2, false, 0),          // RocketInfantry, needs ReqCrown
+            U(25, 40, 320, 40, 0, 5, 96, 0, 26, 384, 9, 1, 5, SpaceRtsBuildingKind.Factory, None, 0, 0, 1, true, 0),           // ScoutBuggy
+            U(120, 140, 640, 120, 1, 40, 160, 64, 90, 160, 9, 3, 10, SpaceRtsBuildingKind.Factory, C, 20, 20, 3, true, 0),     // SiegeWalker, needs ReqCrown
         };
 
         /// <summary>Harrowmoor variant: tougher but slower rocket infantry and a shorter-ranged scout buggy. Timings/costs unchanged.</summary>
         private static readonly KingsUnitStats[] HarrowmoorUnits =
         {
             Units[0], Units[1],
-            U(80, 40, 440, 155, 2, 12, 14, 0, 22, 512, 8, 2, 8, KingsBuildingKind.Barracks, C, 0, 0, 2, false, 0),
-            U(25, 40, 320, 40, 0, 5, 88, 0, 26, 384, 9, 1, 5, KingsBuildingKind.Factory, None, 0, 0, 1, true, 0),
+            U(80, 40, 440, 155, 2, 12, 14, 0, 22, 512, 8, 2, 8, SpaceRtsBuildingKind.Barracks, C, 0, 0, 2, false, 0),
+            U(25, 40, 320, 40, 0, 5, 88, 0, 26, 384, 9, 1, 5, SpaceRtsBuildingKind.Factory, None, 0, 0, 1, true, 0),
             Units[4],
         };
 
@@ -439,14 +439,14 @@ namespace InternetCafeIdle
         {
             //                  cost wood ticks   hp arm sight sup fp requires
             B(200, 200, 4000, 2000, 2, 10, 10, 4, None, 0, 0, 0),                              // HQ
-            B(0, 50, 400, 350, 1, 5, 5, 2, Req(KingsBuildingKind.HQ), 0, 0, 0),                  // PowerGenerator
-            B(0, 125, 800, 1000, 1, 7, 0, 3, Req(KingsBuildingKind.HQ), 0, 0, 0),                // ManaExtractor
-            B(25, 150, 900, 1000, 1, 7, 0, 3, Req(KingsBuildingKind.Barracks), 0, 0, 0),         // Barracks
-            B(0, 60, 300, 400, 0, 6, 0, 2, Req(KingsBuildingKind.HQ), 0, 0, 0),                  // Factory
+            B(0, 50, 400, 350, 1, 5, 5, 2, Req(SpaceRtsBuildingKind.HQ), 0, 0, 0),                  // PowerGenerator
+            B(0, 125, 800, 1000, 1, 7, 0, 3, Req(SpaceRtsBuildingKind.HQ), 0, 0, 0),                // ManaExtractor
+            B(25, 150, 900, 1000, 1, 7, 0, 3, Req(SpaceRtsBuildingKind.Barracks), 0, 0, 0),         // Barracks
+            B(0, 60, 300, 400, 0, 6, 0, 2, Req(SpaceRtsBuildingKind.HQ), 0, 0, 0),                  // Factory
             B(60, 100, 700, 700, 2, 10, 0, 2, C, 8, 112, 24),                                    // DefensiveTower, needs ReqCrown
         };
 
-        private static readonly KingsUpgradeStats CoronationResearch = Up(250, 150, 1200, Req(KingsBuildingKind.Barracks));
+        private static readonly KingsUpgradeStats CoronationResearch = Up(250, 150, 1200, Req(SpaceRtsBuildingKind.Barracks));
         /// <summary>
         /// Both upgrades need the ReqCrown bit in the requires mask.
         /// </summary>

@@ -269,13 +269,13 @@ namespace InternetCafeIdle
             }
             switch (ev.Unit)
             {
-                case KingsUnitKind.Worker:
+                case SpaceRtsUnitKind.Worker:
                     return 6;
-                case KingsUnitKind.Heavy:
+                case SpaceRtsUnitKind.Heavy:
                     return 10;
-                case KingsUnitKind.Skimmer:
+                case SpaceRtsUnitKind.Skimmer:
                     return 8;
-                case KingsUnitKind.SiegeWalker:
+                case SpaceRtsUnitKind.SiegeWalker:
                     return 20;
                 default:
                     return 9;
@@ -317,7 +317,7 @@ namespace InternetCafeIdle
             // Timed from when the last shot at the unit arrives, not from the event tick.
             corpses[c].End = arrive + CorpseTicks(ev.Unit) * Sub;
 
-            bool siege = ev.Unit == KingsUnitKind.SiegeWalker;
+            bool siege = ev.Unit == SpaceRtsUnitKind.SiegeWalker;
             KingsEffectKind death = siege ? KingsEffectKind.ExplosionLarge : KingsEffectKind.Death;
             Spawn(death, arrive, Life(death), x, y + 1, 2, 0);
             if (siege)
@@ -404,16 +404,16 @@ namespace InternetCafeIdle
 
         /// <summary>Sprite variant of a building: the command centre shows whether its owner is crowned,
         /// other buildings pick a variant from their entity id.</summary>
-        private int Look(int entityId, KingsBuildingKind type, int owner)
+        private int Look(int entityId, SpaceRtsBuildingKind type, int owner)
         {
-            if (type == KingsBuildingKind.CommandCenter)
+            if (type == SpaceRtsBuildingKind.HQ)
             {
                 return Sim.Player(owner).Crowned ? 1 : 0;
             }
             return Variant(entityId, type);
         }
 
-        private static int Variant(int entityId, KingsBuildingKind type)
+        private static int Variant(int entityId, SpaceRtsBuildingKind type)
         {
             int count = KingsArt.FacingsAreVariants(type) ? KingsArt.BuildingFacings(type) : 1;
             // The upper 16 bits of the hash pick the variant. Types whose facings are not variants
@@ -421,14 +421,14 @@ namespace InternetCafeIdle
             return (int)(((uint)(entityId * unchecked((int)0x9E3779B1)) >> 16) % (uint)count);
         }
 
-        private static int CorpseTicks(KingsUnitKind kind)
+        private static int CorpseTicks(SpaceRtsUnitKind kind)
         {
             // The death animation runs, then 60 lying ticks, then 16 more ticks that equal the two
             // 8-tick steps FadeStep counts down.
             return DeathTicks(kind) + CorpseLieTicks + 16;
         }
 
-        private static int DeathTicks(KingsUnitKind kind)
+        private static int DeathTicks(SpaceRtsUnitKind kind)
         {
             return KingsArt.AnimFrameCount(kind, SpaceRtsAnim.Death)
                 * KingsArt.AnimTicksPerFrame(kind, SpaceRtsAnim.Death);
@@ -533,7 +533,7 @@ namespace InternetCafeIdle
         {
             int node;
             // Only a worker gathering from a node that still exists carries a tool.
-            if (e.Unit != KingsUnitKind.Worker || e.Order != KingsOrder.Gather
+            if (e.Unit != SpaceRtsUnitKind.Worker || e.Order != KingsOrder.Gather
                 || e.GatherNode == 0 || !Sim.TryGetNode(e.GatherNode, out node))
             {
                 return KingsResource.None;
@@ -697,7 +697,7 @@ namespace InternetCafeIdle
             public bool Active;
             public KingsFaction Faction;
             public int Player;
-            public KingsUnitKind Unit;
+            public SpaceRtsUnitKind Unit;
             public int X, Y;
             public int Facing;
             public int Start, End;
@@ -719,7 +719,7 @@ namespace InternetCafeIdle
             public bool Active;
             public KingsFaction Faction;
             public int Player;
-            public KingsBuildingKind Building;
+            public SpaceRtsBuildingKind Building;
             public int Variant;
             public int TileX, TileY;
             public int Start, End;

@@ -12,15 +12,15 @@ namespace InternetCafeIdle
         // ----- Units ----------------------------------------------------
 
         public static void Unit(
-            SpaceRtsMesh m, KingsUnitKind kind, SpaceRtsAnim anim, int frame,
+            SpaceRtsMesh m, SpaceRtsUnitKind kind, SpaceRtsAnim anim, int frame,
             KingsResource cargo, KingsResource tool)
         {
             switch (kind)
             {
-                case KingsUnitKind.Worker: Labourer(m, anim, frame, cargo, tool); break;
-                case KingsUnitKind.Trooper: Billman(m, anim, frame); break;
-                case KingsUnitKind.Heavy: Banneret(m, anim, frame); break;
-                case KingsUnitKind.Skimmer: Yewman(m, anim, frame); break;
+                case SpaceRtsUnitKind.Worker: Labourer(m, anim, frame, cargo, tool); break;
+                case SpaceRtsUnitKind.Trooper: Billman(m, anim, frame); break;
+                case SpaceRtsUnitKind.Heavy: Banneret(m, anim, frame); break;
+                case SpaceRtsUnitKind.Skimmer: Yewman(m, anim, frame); break;
                 default: Petrary(m, anim, frame); break;
             }
         }
@@ -887,13 +887,13 @@ namespace InternetCafeIdle
 
         // ----- Houses ---------------------------------------------------
 
-        public static void Building(SpaceRtsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index)
+        public static void Building(SpaceRtsMesh m, SpaceRtsBuildingKind kind, KingsBuildingState state, int index)
         {
             // Variant 0 and no unturn.
             Building(m, kind, state, index, 0, 0f);
         }
 
-        public static void Building(SpaceRtsMesh m, KingsBuildingKind kind, KingsBuildingState state, int index,
+        public static void Building(SpaceRtsMesh m, SpaceRtsBuildingKind kind, KingsBuildingState state, int index,
             int variant, float unturn)
         {
             // Half-width and half-depth come from the kind's footprint tiles; every builder sizes
@@ -908,12 +908,12 @@ namespace InternetCafeIdle
             int blockStart = m.Mark();
             // tall picks 0.8 over 0.3 for both Rubble and Collapse, so the rubble and the fall of
             // one kind agree.
-            bool tall = kind == KingsBuildingKind.HQ || kind == KingsBuildingKind.Turret;
+            bool tall = kind == SpaceRtsBuildingKind.HQ || kind == SpaceRtsBuildingKind.Turret;
             // Each enum step moves seam by 7, so every kind hands Rubble and Collapse a different
             // value.
             int seam = 31 + (int)kind * 7;
             // rubready is 9 for the HQ and 5 for the rest, passed to both Rubble and Collapse.
-            float rubready = kind == KingsBuildingKind.HQ ? 9f : 5f;
+            float rubready = kind == SpaceRtsBuildingKind.HQ ? 9f : 5f;
 
             // Rubble replaces the whole model, but the RotateY pushed above still needs its
             // PopTransform before the early return.
@@ -929,21 +929,21 @@ namespace InternetCafeIdle
             float burnY = 7f;
             switch (kind)
             {
-                case KingsBuildingKind.HQ:
+                case SpaceRtsBuildingKind.HQ:
                     cracks = Keep(m, idle, hw, hd, variant == 1);
                     burnY = 10f;
                     break;
-                case KingsBuildingKind.Supply:
+                case SpaceRtsBuildingKind.Supply:
                     cracks = Cottage(m, idle, hw, hd, variant);
                     burnY = 5f;
                     break;
-                case KingsBuildingKind.Barracks:
+                case SpaceRtsBuildingKind.Barracks:
                     cracks = MusterHall(m, idle, hw, hd);
                     break;
-                case KingsBuildingKind.Factory:
+                case SpaceRtsBuildingKind.Factory:
                     cracks = WrightsYard(m, idle, hw, hd);
                     break;
-                case KingsBuildingKind.TechLab:
+                case SpaceRtsBuildingKind.TechLab:
                     cracks = Sawpit(m, idle, hw, hd);
                     burnY = 5f;
                     break;
