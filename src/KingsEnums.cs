@@ -16,4 +16,41 @@ namespace InternetCafeIdle
         UpgradeArmour,
         Coronation
     }
+
+    /// <summary>Everything the commander can be ordered to do: the GLXY orders and the coronation.</summary>
+    public enum KingsCommand : byte
+    {
+        None,
+        Move,
+        Stop,
+        Attack,
+        Patrol,
+        Hold,
+        Gather,
+        ReturnCargo,
+        Build,
+        BuildAdvanced,
+        Repair,
+        Cancel,
+        Rally,
+        UpgradeWeapons,
+        UpgradeArmour,
+        Train,
+        Place,
+        Coronation
+    }
+
+    /// <summary>What one slot of the command card holds; a default slot holds Command None.</summary>
+    public struct KingsCommandSlot
+    {
+        public KingsCommand Command;
+        /// <summary>For Train, the unit it trains.</summary>
+        public SpaceRtsUnitKind Unit;
+        /// <summary>For the builds, the structure raised.</summary>
+        public SpaceRtsBuildingKind Building;
+        /// <summary>The letter keyed for this slot.</summary>
+        public char Hotkey;
+        public bool Disabled;
+        public bool Pressed;
+    }
 }
