@@ -122,21 +122,21 @@ namespace InternetCafeIdle
 
         // --- Modes ---------------------------------------------------------------
 
-        public KingsCommanderMode Mode { get; private set; }
-        private KingsBuildingKind placeKind;
+        public SpaceRtsCommanderMode Mode { get; private set; }
+        private SpaceRtsBuildingKind placeKind;
         private int placeTileX;
         private int placeTileY;
         private bool placeValid;
 
         // --- Messages and markers ------------------------------------------------
 
-        private KingsMarkerKind markerKind;
+        private SpaceRtsMarkerKind markerKind;
         private int markerX;
         private int markerY;
         private float markerTime;
 
         /// <summary>The most recent command the simulation answered, whether accepted or refused.</summary>
-        public KingsSimCommandKind LastCommandKind { get; private set; }
+        public SpaceRtsSimCommandKind LastCommandKind { get; private set; }
         public KingsCommandResult LastCommandResult { get; private set; }
 
         /// <summary>Counts every command issued, accepted or refused.</summary>
@@ -176,14 +176,14 @@ namespace InternetCafeIdle
         /// messageSerial &gt; 0 keeps the message hidden until the first rejection.
         /// </summary>
         public bool HasMessage { get { return messageTime > 0f && messageSerial > 0; } }
-        public KingsBuildingKind PlaceKind { get { return placeKind; } }
+        public SpaceRtsBuildingKind PlaceKind { get { return placeKind; } }
         public int PlaceTileX { get { return placeTileX; } }
         public int PlaceTileY { get { return placeTileY; } }
         public bool PlacementValid { get { return placeValid; } }
         /// <summary>
         /// An expired marker reads as None, though markerKind keeps its last value.
         /// </summary>
-        public KingsMarkerKind MarkerKind { get { return markerTime > 0f ? markerKind : KingsMarkerKind.None; } }
+        public SpaceRtsMarkerKind MarkerKind { get { return markerTime > 0f ? markerKind : SpaceRtsMarkerKind.None; } }
 
         public KingsCommandSlot CardSlot(int slot)
         {
@@ -457,7 +457,7 @@ namespace InternetCafeIdle
                 // on the point. In Place mode a minimap click does nothing.
                 if (IsTargetMode(Mode))
                     ExecuteTarget(wx, wy, 0);
-                else if (Mode != KingsCommanderMode.Place)
+                else if (Mode != SpaceRtsCommanderMode.Place)
                 {
                     press = PressKind.Minimap;
                     View.CentreOn(wx, wy);
@@ -469,7 +469,7 @@ namespace InternetCafeIdle
             int sx, sy;
             ScreenToWorld(pointerX, pointerY, out sx, out sy);
 
-            if (Mode == KingsCommanderMode.Place) { TryPlace(); return; }
+            if (Mode == SpaceRtsCommanderMode.Place) { TryPlace(); return; }
             if (IsTargetMode(Mode))
             {
                 ExecuteTarget(sx, sy, Pick(sx, sy));
@@ -508,7 +508,7 @@ namespace InternetCafeIdle
             // anything.
             if (press == PressKind.World) { press = PressKind.None; dragging = false; }
 
-            if (Mode == KingsCommanderMode.Place || IsTargetMode(Mode)) { CancelMode(); return; }
+            if (Mode == SpaceRtsCommanderMode.Place || IsTargetMode(Mode)) { CancelMode(); return; }
 
             // Pointing at a command button never issues an order.
             if (CardSlotAt(pointerX, pointerY) >= 0) return;
@@ -590,12 +590,12 @@ namespace InternetCafeIdle
         /// <summary>Escape backs out of Place back to the build menu, then out of it.</summary>
         public bool CancelMode()
         {
-            if (Mode == KingsCommanderMode.Normal) return false;
+            if (Mode == SpaceRtsCommanderMode.Normal) return false;
             // From Place the mode returns to the build menu rather than to Normal, so backing out
             // fully takes two presses. Normal returns false because there is nothing to back out
             // of.
-            Mode = Mode == KingsCommanderMode.Place
-                ? KingsCommanderMode.BuildMenu : KingsCommanderMode.Normal;
+            Mode = Mode == SpaceRtsCommanderMode.Place
+                ? SpaceRtsCommanderMode.BuildMenu : SpaceRtsCommanderMode.Normal;
             placeValid = false;
             return true;
         }
@@ -669,7 +669,7 @@ namespace InternetCafeIdle
 
             // The ghost is a temporary scene object sized from the placement mode, never
             // an edit to a saved building.
-            if (Mode == KingsCommanderMode.Place)
+            if (Mode == SpaceRtsCommanderMode.Place)
             {
                 UpdatePlacement();
                 // The ghost is skipped once the scene holds 256 objects.
@@ -693,7 +693,7 @@ namespace InternetCafeIdle
             // it.
             b.SetClip(0, 16, KingsConsole.ViewWidth, 330);
 
-            if (Mode == KingsCommanderMode.Place && InWorld(pointerX, pointerY))
+            if (Mode == SpaceRtsCommanderMode.Place && InWorld(pointerX, pointerY))
                 DrawPlacementGrid(b, tick);
 
             if (markerTime > 0f)
@@ -705,9 +705,9 @@ namespace InternetCafeIdle
                 int r = 7 - phase * 2;
                 int cx, cy;
                 WorldToScreen(markerX, markerY, out cx, out cy);
-                byte c = markerKind == KingsMarkerKind.Attack ? MarkerAttack
-                       : (markerKind == KingsMarkerKind.Gather ? MarkerGather
-                       : (markerKind == KingsMarkerKind.Rally ? MarkerRally : MarkerMove));
+                byte c = markerKind == SpaceRtsMarkerKind.Attack ? MarkerAttack
+                       : (markerKind == SpaceRtsMarkerKind.Gather ? MarkerGather
+                       : (markerKind == SpaceRtsMarkerKind.Rally ? MarkerRally : MarkerMove));
                 // The diamond is about half as tall as it is wide: a radius of 7 gives a
                 // half-height of 4.
                 int d = r / 2 + 1;
@@ -774,9 +774,9 @@ namespace InternetCafeIdle
                 // TargetAttack turns it red there.
                 bool overConsole = !InWorld(pointerX, pointerY) || CardSlotAt(pointerX, pointerY) >= 0;
                 if (overConsole)
-                    return Mode == KingsCommanderMode.TargetAttack ? KingsCursorKind.SwordRed : KingsCursorKind.Sword;
-                if (Mode == KingsCommanderMode.Place) return KingsCursorKind.Placement;
-                if (Mode == KingsCommanderMode.TargetAttack) return KingsCursorKind.SwordRed;
+                    return Mode == SpaceRtsCommanderMode.TargetAttack ? KingsCursorKind.SwordRed : KingsCursorKind.Sword;
+                if (Mode == SpaceRtsCommanderMode.Place) return KingsCursorKind.Placement;
+                if (Mode == SpaceRtsCommanderMode.TargetAttack) return KingsCursorKind.SwordRed;
                 int sx, sy;
                 ScreenToWorld(pointerX, pointerY, out sx, out sy);
                 int world = Pick(sx, sy);
@@ -965,7 +965,7 @@ namespace InternetCafeIdle
         {
             NoteActivity();
             // A pending mode does not survive a change of the selection it was entered with.
-            Mode = KingsCommanderMode.Normal;
+            Mode = SpaceRtsCommanderMode.Normal;
             placeValid = false;
             View.SetSelection(selection, selectionCount);
             sounds.SelectionChanged(selectionCount);
@@ -1035,15 +1035,15 @@ namespace InternetCafeIdle
         }
 
         /// <summary>A building's build hotkey; 0 when it has none.</summary>
-        public static char BuildHotkey(KingsBuildingKind kind)
+        public static char BuildHotkey(SpaceRtsBuildingKind kind)
         {
             switch (kind)
             {
-                case KingsBuildingKind.Supply:  return 'O';
-                case KingsBuildingKind.Barracks: return 'M';
-                case KingsBuildingKind.Factory:  return 'Y';
-                case KingsBuildingKind.TechLab:  return 'P';
-                case KingsBuildingKind.Turret:   return 'T';
+                case SpaceRtsBuildingKind.Supply:  return 'O';
+                case SpaceRtsBuildingKind.Barracks: return 'M';
+                case SpaceRtsBuildingKind.Factory:  return 'Y';
+                case SpaceRtsBuildingKind.TechLab:  return 'P';
+                case SpaceRtsBuildingKind.Turret:   return 'T';
                 default: return (char)0;
             }
         }
@@ -1051,10 +1051,10 @@ namespace InternetCafeIdle
         /// <summary>
         /// The buildings the build menu offers.
         /// </summary>
-        public static readonly KingsBuildingKind[] BuildOrder = new KingsBuildingKind[]
+        public static readonly SpaceRtsBuildingKind[] BuildOrder = new SpaceRtsBuildingKind[]
         {
-            KingsBuildingKind.Supply, KingsBuildingKind.Barracks, KingsBuildingKind.Factory,
-            KingsBuildingKind.TechLab, KingsBuildingKind.Turret,
+            SpaceRtsBuildingKind.Supply, SpaceRtsBuildingKind.Barracks, SpaceRtsBuildingKind.Factory,
+            SpaceRtsBuildingKind.TechLab, SpaceRtsBuildingKind.Turret,
         };
 
         private void Set(int slot, KingsCommand command, char hotkey, bool pressed)
@@ -1069,38 +1069,38 @@ namespace InternetCafeIdle
         /// </summary>
         private void ExecuteTarget(int wx, int wy, int pick)
         {
-            KingsCommanderMode mode = Mode;
+            SpaceRtsCommanderMode mode = Mode;
             // Mode is cleared before issuing, so a refused target click still ends targeting.
-            Mode = KingsCommanderMode.Normal;
+            Mode = SpaceRtsCommanderMode.Normal;
             // This is true for any live entity that is not a resource, whoever owns it. Each case
             // below checks ownership itself where it matters.
             bool enemyUnit = pick != 0 && !KingsSim.IsCrystalId(pick) && Sim.TryGetSlot(pick, out int targetSlot);
 
             switch (mode)
             {
-                case KingsCommanderMode.TargetAttack:
+                case SpaceRtsCommanderMode.TargetAttack:
                     // An attack on a specific entity happens only when another player owns it.
                     // Clicks on ground, resources or own entities fall through to an attack-move
                     // on the point.
                     if (enemyUnit && Sim.Entity(pick & 1023).Owner != Player)
                     {
-                        if (IssueOn(KingsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
+                        if (IssueOn(SpaceRtsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
                             == KingsCommandResult.Accepted)
-                            SetMarker(KingsMarkerKind.Attack, wx, wy);
+                            SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     }
-                    else if (IssuePoint(KingsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Attack, wx, wy);
+                    else if (IssuePoint(SpaceRtsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
+                        SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     break;
 
-                case KingsCommanderMode.TargetMove:
-                    if (IssuePoint(KingsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Move, wx, wy);
+                case SpaceRtsCommanderMode.TargetMove:
+                    if (IssuePoint(SpaceRtsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
+                        SetMarker(SpaceRtsMarkerKind.Move, wx, wy);
                     break;
 
-                case KingsCommanderMode.TargetGather:
-                case KingsCommanderMode.TargetRepair:
+                case SpaceRtsCommanderMode.TargetGather:
+                case SpaceRtsCommanderMode.TargetRepair:
                 {
-                    bool gather = mode == KingsCommanderMode.TargetGather;
+                    bool gather = mode == SpaceRtsCommanderMode.TargetGather;
                     // Gather accepts a resource or any live entity; repair accepts only a live
                     // entity.
                     bool valid = gather ? pick != 0 && (KingsSim.IsCrystalId(pick) || enemyUnit)
@@ -1110,13 +1110,13 @@ namespace InternetCafeIdle
                     // judged.
                     if (!valid || n == 0)
                         Reject(n == 0 ? KingsCommandResult.WrongKind : KingsCommandResult.InvalidTarget);
-                    else if (IssueOn(gather ? KingsSimCommandKind.Gather : KingsSimCommandKind.Repair,
+                    else if (IssueOn(gather ? SpaceRtsSimCommandKind.Gather : SpaceRtsSimCommandKind.Repair,
                                      bufferB, n, pick, 0, 0) == KingsCommandResult.Accepted)
-                        SetMarker(KingsMarkerKind.Gather, wx, wy);
+                        SetMarker(SpaceRtsMarkerKind.Gather, wx, wy);
                     break;
                 }
 
-                case KingsCommanderMode.TargetRally:
+                case SpaceRtsCommanderMode.TargetRally:
                     // The rally carries the picked id as well as the point.
                     IssueRally(wx, wy, pick);
                     break;
@@ -1125,12 +1125,12 @@ namespace InternetCafeIdle
 
         private void IssueRally(int wx, int wy, int pick)
         {
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Rally, Player, selection, selectionCount);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Rally, Player, selection, selectionCount);
             c.X = PointFx(wx, View.Map.PixelWidth);
             c.Y = PointFx(wy, View.Map.PixelHeight);
             c.TargetId = pick;
-            if (Record(KingsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
-                SetMarker(KingsMarkerKind.Rally, wx, wy);
+            if (Record(SpaceRtsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+                SetMarker(SpaceRtsMarkerKind.Rally, wx, wy);
         }
 
         private void ReturnCargo()
@@ -1163,7 +1163,7 @@ namespace InternetCafeIdle
                 // another leader nor ordered.
                 if (drop == 0) continue;   // nothing of this cargo has anywhere to go
                 any = true;
-                IssueOn(KingsSimCommandKind.Gather, bufferA, m, drop, 0, 0);
+                IssueOn(SpaceRtsSimCommandKind.Gather, bufferA, m, drop, 0, 0);
             }
             // The rejection comes only when no group had a drop-off. Each group that was issued
             // reports its own result through Record.
@@ -1172,9 +1172,9 @@ namespace InternetCafeIdle
 
         private void TrainProduct(KingsProduct product)
         {
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Train, Player, selection, selectionCount);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Train, Player, selection, selectionCount);
             c.Product = product;
-            Record(KingsSimCommandKind.Train, Sim.Issue(in c));
+            Record(SpaceRtsSimCommandKind.Train, Sim.Issue(in c));
         }
 
         /// <summary>
@@ -1211,7 +1211,7 @@ namespace InternetCafeIdle
             {
                 // Without a peasant to walk to the site the mode has nothing to hand
                 // the simulation, so it is left rather than silently swallowing a click.
-                Mode = KingsCommanderMode.Normal;
+                Mode = SpaceRtsCommanderMode.Normal;
                 Reject(KingsCommandResult.WrongKind);
                 return;
             }
@@ -1242,16 +1242,16 @@ namespace InternetCafeIdle
             bufferB[0] = bufferB[nearest];
             bufferB[nearest] = swap;
 
-            KingsSimCommand c = KingsSimCommand.Make(KingsSimCommandKind.Build, Player, bufferB, n);
+            KingsSimCommand c = KingsSimCommand.Make(SpaceRtsSimCommandKind.Build, Player, bufferB, n);
             c.Building = placeKind;
             c.TileX = placeTileX;
             c.TileY = placeTileY;
             // On refusal the mode stays Place, so the player can click another spot.
-            if (Record(KingsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+            if (Record(SpaceRtsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
             {
-                Mode = KingsCommanderMode.Normal;
+                Mode = SpaceRtsCommanderMode.Normal;
                 placeValid = false;
-                SetMarker(KingsMarkerKind.Gather, KingsFx.ToPx(fx), KingsFx.ToPx(fy));
+                SetMarker(SpaceRtsMarkerKind.Gather, KingsFx.ToPx(fx), KingsFx.ToPx(fy));
             }
         }
 
@@ -1289,7 +1289,7 @@ namespace InternetCafeIdle
         // --- Orders --------------------------------------------------------------
 
         /// <summary>The selection's workers get the worker order; the rest move to the point.</summary>
-        private KingsCommandResult SplitOrder(KingsSimCommandKind workerKind, int target,
+        private KingsCommandResult SplitOrder(SpaceRtsSimCommandKind workerKind, int target,
                                               bool carryingOnly, int wx, int wy)
         {
             int n;
@@ -1319,7 +1319,7 @@ namespace InternetCafeIdle
             else wr = KingsCommandResult.WrongKind;
             if (m > 0)
             {
-                c = Make(KingsSimCommandKind.Move, bufferA, m, 0,
+                c = Make(SpaceRtsSimCommandKind.Move, bufferA, m, 0,
                          PointFx(wx, View.Map.PixelWidth),
                          PointFx(wy, View.Map.PixelHeight));
                 KingsCommandResult mr = Sim.Issue(in c);
@@ -1328,25 +1328,25 @@ namespace InternetCafeIdle
                 // recorded per call, so a refused move goes unrecorded when the worker order was
                 // accepted.
                 if (wr != KingsCommandResult.Accepted && mr == KingsCommandResult.Accepted)
-                    return Record(KingsSimCommandKind.Move, mr);
+                    return Record(SpaceRtsSimCommandKind.Move, mr);
             }
             return Record(workerKind, wr);
         }
 
-        private KingsCommandResult IssuePoint(KingsSimCommandKind kind, int wx, int wy)
+        private KingsCommandResult IssuePoint(SpaceRtsSimCommandKind kind, int wx, int wy)
         {
             return IssueOn(kind, selection, selectionCount, 0,
                            PointFx(wx, View.Map.PixelWidth), PointFx(wy, View.Map.PixelHeight));
         }
 
-        private KingsCommandResult IssueOn(KingsSimCommandKind kind, int[] ids, int count,
+        private KingsCommandResult IssueOn(SpaceRtsSimCommandKind kind, int[] ids, int count,
                                            int target, int x, int y)
         {
             KingsSimCommand c = Make(kind, ids, count, target, x, y);
             return Record(kind, Sim.Issue(in c));
         }
 
-        private KingsSimCommand Make(KingsSimCommandKind kind, int[] ids, int count,
+        private KingsSimCommand Make(SpaceRtsSimCommandKind kind, int[] ids, int count,
                                      int target, int x, int y)
         {
             KingsSimCommand c = KingsSimCommand.Make(kind, Player, ids, count);
@@ -1360,7 +1360,7 @@ namespace InternetCafeIdle
         /// Every Issue, accepted or not, lands here, so a rejected command is never
         /// silent: the harness can read CommandSerial and LastCommandResult.
         /// </summary>
-        private KingsCommandResult Record(KingsSimCommandKind kind, KingsCommandResult result)
+        private KingsCommandResult Record(SpaceRtsSimCommandKind kind, KingsCommandResult result)
         {
             NoteActivity();
             LastCommandKind = kind;
@@ -1384,7 +1384,7 @@ namespace InternetCafeIdle
             sounds.OrderRejected(result);
         }
 
-        private void SetMarker(KingsMarkerKind kind, int wx, int wy)
+        private void SetMarker(SpaceRtsMarkerKind kind, int wx, int wy)
         {
             markerKind = kind;
             markerX = wx;
@@ -1403,7 +1403,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < selectionCount; i++)
             {
                 int slot;
-                if (!Sim.TryGetSlot(selection[i], out slot) || Sim.Entity(slot).Unit != KingsUnitKind.Peasant) continue;
+                if (!Sim.TryGetSlot(selection[i], out slot) || Sim.Entity(slot).Unit != SpaceRtsUnitKind.Worker) continue;
                 if (carryingOnly && Sim.Entity(slot).Carry <= 0) continue;
                 into[n++] = selection[i];
             }
@@ -1424,11 +1424,11 @@ namespace InternetCafeIdle
             return !t.Complete || t.Hp < t.MaxHp;
         }
 
-        private static bool IsTargetMode(KingsCommanderMode mode)
+        private static bool IsTargetMode(SpaceRtsCommanderMode mode)
         {
-            return mode == KingsCommanderMode.TargetAttack || mode == KingsCommanderMode.TargetMove
-                || mode == KingsCommanderMode.TargetGather || mode == KingsCommanderMode.TargetRepair
-                || mode == KingsCommanderMode.TargetRally;
+            return mode == SpaceRtsCommanderMode.TargetAttack || mode == SpaceRtsCommanderMode.TargetMove
+                || mode == SpaceRtsCommanderMode.TargetGather || mode == SpaceRtsCommanderMode.TargetRepair
+                || mode == SpaceRtsCommanderMode.TargetRally;
         }
 
         private static int IndexOf(int[] ids, int count, int id)

@@ -17,10 +17,10 @@ namespace InternetCafeIdle
         public KingsObjectType Type;
         public KingsFaction Faction;
         public int Player;
-        public KingsUnitKind Unit;
-        public KingsBuildingKind Building;
+        public SpaceRtsUnitKind Unit;
+        public SpaceRtsBuildingKind Building;
         public KingsEffectKind Effect;
-        public KingsAnim Anim;
+        public SpaceRtsAnim Anim;
         public KingsBuildingState BuildingState;
         public int Facing;
         public int Frame;
@@ -48,7 +48,7 @@ namespace InternetCafeIdle
             return this;
         }
 
-        public KingsSceneObject Pose(KingsAnim anim, int frame)
+        public KingsSceneObject Pose(SpaceRtsAnim anim, int frame)
         {
             Anim = anim;
             Frame = frame;
@@ -116,13 +116,13 @@ namespace InternetCafeIdle
             o.Flat = false;
             o.Fade = 0;
             o.Frame = 0;
-            o.Anim = KingsAnim.Idle;
+            o.Anim = SpaceRtsAnim.Idle;
             o.BuildingState = KingsBuildingState.Complete;
             return o;
         }
 
-        public KingsSceneObject AddUnit(KingsFaction faction, int player, KingsUnitKind kind,
-            int x, int y, int facing = 4, KingsAnim anim = KingsAnim.Idle, int frame = 0)
+        public KingsSceneObject AddUnit(KingsFaction faction, int player, SpaceRtsUnitKind kind,
+            int x, int y, int facing = 4, SpaceRtsAnim anim = SpaceRtsAnim.Idle, int frame = 0)
         {
             KingsSceneObject o = Next();
             o.Type = KingsObjectType.Unit;
@@ -137,7 +137,7 @@ namespace InternetCafeIdle
             return o;
         }
 
-        public KingsSceneObject AddBuilding(KingsFaction faction, int player, KingsBuildingKind kind,
+        public KingsSceneObject AddBuilding(KingsFaction faction, int player, SpaceRtsBuildingKind kind,
             int tileX, int tileY, int frame = 0)
         {
             KingsSceneObject o = Next();
@@ -151,7 +151,7 @@ namespace InternetCafeIdle
             o.Y = tileY * 16 + tiles * 16 / 2;
             o.Frame = frame;
             // Turrets start at facing 4, AddUnit's default. Other buildings start at 0.
-            o.Facing = kind == KingsBuildingKind.Turret ? 4 : 0;
+            o.Facing = kind == SpaceRtsBuildingKind.Turret ? 4 : 0;
             return o;
         }
 
