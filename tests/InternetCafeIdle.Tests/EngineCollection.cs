@@ -4,8 +4,7 @@ namespace InternetCafeIdle.Tests
 {
     /// <summary>
     /// Tests that use global state (the engine stand-in's objects, Time and Application, or the
-    /// software renderers' shared tables)
-    /// run one at a time in this collection.
+    /// software renderers' shared tables) run one at a time in this collection.
     /// </summary>
     [CollectionDefinition("Engine", DisableParallelization = true)]
     public sealed class EngineCollection
