@@ -486,7 +486,7 @@ namespace InternetCafeIdle
             return Clip(m, anim).PoseAtTick(poseTick);
         }
 
-        private static Shooter98Vec3 TowardCamera(Shooter98Renderer r, Shooter98Vec3 p, float push)
+        private static Dunk98Vec3 TowardCamera(Shooter98Renderer r, Dunk98Vec3 p, float push)
         {
             Shooter98Camera camera = r.Camera;
             float dx = camera.X - p.X;
@@ -516,12 +516,12 @@ namespace InternetCafeIdle
                 return;
             }
 
-            Shooter98Vec3 origin = new Shooter98Vec3(0f, 0f, 0f);
+            Dunk98Vec3 origin = new Dunk98Vec3(0f, 0f, 0f);
             // These part transforms for the current pose are read only to anchor smoke and fire.
             Shooter98Xform[] parts = r.ComputeParts(model, pose, in world);
-            Shooter98Vec3 smokeWindow = parts[m.Def.SmokeParts[0]].Point(origin);
-            Shooter98Vec3 smokeTop = parts[m.Def.SmokeParts[1]].Point(origin);
-            Shooter98Vec3 crownAt = parts[m.CrownPart].Point(origin);
+            Dunk98Vec3 smokeWindow = parts[m.Def.SmokeParts[0]].Point(origin);
+            Dunk98Vec3 smokeTop = parts[m.Def.SmokeParts[1]].Point(origin);
+            Dunk98Vec3 crownAt = parts[m.CrownPart].Point(origin);
             // Bit n of FlashMask lights pose tick n. The < 63 guard keeps the shift below the sign
             // bit, and poseTick is never negative because PoseTicks returns 0 for non-positive
             // input.
@@ -535,14 +535,14 @@ namespace InternetCafeIdle
                 int frame = poseTick - (int)BlastRows[row];
                 if (frame >= 0 && frame < BlastFrames)
                 {
-                    Shooter98Vec3 p = TowardCamera(r, world.Point(new Shooter98Vec3(
+                    Dunk98Vec3 p = TowardCamera(r, world.Point(new Dunk98Vec3(
                         BlastRows[row + 1], BlastRows[row + 2], BlastRows[row + 3])), BlastPush);
                     fx.DrawBlast(r, p.X, p.Y, p.Z, BlastRows[row + 4] * BlastScale, (int)BlastRows[row + 5], frame);
                 }
             }
             if (flash)
             {
-                Shooter98Vec3 q = TowardCamera(r, world.Point(new Shooter98Vec3(0f, CoreY, 0f)), BlastPush);
+                Dunk98Vec3 q = TowardCamera(r, world.Point(new Dunk98Vec3(0f, CoreY, 0f)), BlastPush);
                 r.DrawEffectBillboard(fx.FlashBig[0], q.X, q.Y - 1.6f, q.Z, 3.2f, 3.2f, 0, 2, false, false);
             }
 
@@ -564,7 +564,7 @@ namespace InternetCafeIdle
                     // test also drops NaN.
                     if (!(y < 0.1f))
                     {
-                        Shooter98Vec3 p = world.Point(new Shooter98Vec3(
+                        Dunk98Vec3 p = world.Point(new Dunk98Vec3(
                             BlastRows[blastRow + 1] + ShardRows[row + 1] * time, y,
                             BlastRows[blastRow + 3] + ShardRows[row + 3] * time));
                         fx.DrawShard(r, p.X, p.Y, p.Z, 0.3f, (int)ShardRows[row + 4], age + row, shardLight);
@@ -593,7 +593,7 @@ namespace InternetCafeIdle
             }
             if (poseTick >= 19)
             {
-                Shooter98Vec3 ground = world.Point(new Shooter98Vec3(0.2f, 0.15f, 1.15f));
+                Dunk98Vec3 ground = world.Point(new Dunk98Vec3(0.2f, 0.15f, 1.15f));
                 fx.DrawFire(r, ground.X, ground.Y, ground.Z, 1.5f, 1.9f, sceneTick, 5);
                 fx.DrawSmoke(r, smokeTop.X - 0.4f, smokeTop.Y + 2.6f, smokeTop.Z, sceneTick, 1, light, 2.4f);
             }
@@ -800,7 +800,7 @@ namespace InternetCafeIdle
                         int o = foundation.V(sx + dx * 0.5f, DrumTop, sz + dz * 0.5f);
                         int bt = foundation.V(sx + dx * DrumA, DrumTop, sz + dz * DrumA);
                         foundation.Quad(c, i, o, bt, Flat(art.G(side2 < 0 ? 3 : 5)),
-                            new Shooter98Vec3(-nx * side2, 0, -nz * side2));
+                            new Dunk98Vec3(-nx * side2, 0, -nz * side2));
                     }
                 }
 
@@ -870,11 +870,11 @@ namespace InternetCafeIdle
                         float cx = corner < 2 ? 1f : -1f;
                         float cz = corner == 0 || corner == 3 ? 1f : -1f;
                         float ux = cx * 0.70710677f, uz = cz * 0.70710677f;
-                        Shooter98Vec3 across = new Shooter98Vec3(-uz, 0f, ux);
-                        Shooter98Vec3 up = new Shooter98Vec3(0f, 1f, 0f);
+                        Dunk98Vec3 across = new Dunk98Vec3(-uz, 0f, ux);
+                        Dunk98Vec3 up = new Dunk98Vec3(0f, 1f, 0f);
                         if (pass == 0)
                         {
-                            house.Decal(new Shooter98Vec3(cx * lampR, 0.52f, cz * lampR), across, up,
+                            house.Decal(new Dunk98Vec3(cx * lampR, 0.52f, cz * lampR), across, up,
                                 0.34f, 0.17f, CoreMachinePaint.Tex(CoreMachineArt.LampsDead));
                             if (corner == 3)
                             {
@@ -886,7 +886,7 @@ namespace InternetCafeIdle
                         else
                         {
                             CoreMachineMesh lamp = new CoreMachineMesh(art);
-                            lamp.Decal(new Shooter98Vec3(0f, 0f, 0f), across, up,
+                            lamp.Decal(new Dunk98Vec3(0f, 0f, 0f), across, up,
                                 0.34f, 0.17f, CoreMachinePaint.Tex(CoreMachineArt.Lamps));
                             // Offset 0.003 outward along the corner diagonal.
                             lamps[corner] = Part("Lamp" + corner, housing,
@@ -942,9 +942,9 @@ namespace InternetCafeIdle
                             leaf.Box(-0.025f, y0, -LeafHalfW, 0.025f, y1, LeafHalfW,
                                 dx > 0f ? shutter : pre, dx > 0f ? pre : shutter, bottom, cap, bright, bright);
                         }
-                        Shooter98Vec3 across = new Shooter98Vec3(-dz, 0f, dx);
-                        Shooter98Vec3 up = new Shooter98Vec3(0f, 1f, 0f);
-                        Shooter98Vec3 at = new Shooter98Vec3(dx * 0.025f, isUpper ? 0.25f : -0.25f, dz * 0.025f);
+                        Dunk98Vec3 across = new Dunk98Vec3(-dz, 0f, dx);
+                        Dunk98Vec3 up = new Dunk98Vec3(0f, 1f, 0f);
+                        Dunk98Vec3 at = new Dunk98Vec3(dx * 0.025f, isUpper ? 0.25f : -0.25f, dz * 0.025f);
                         leaf.Decal(at, across, up, 1f, 0.5f, isUpper ? badgeTop : badgeBot);
                         // All leaves pivot at core height, 0.875 out. Upper leaves extend up from
                         // the pivot and lower ones down, and Pose slides them apart.

@@ -504,28 +504,28 @@ namespace InternetCafeIdle
             Shooter98Xform[] worldXforms = r.ComputeParts(d.Model, pose, in rootXform);
             // Mapping the part-local origin through a part's transform gives that part's world
             // position.
-            Shooter98Vec3 origin = new Shooter98Vec3(0, 0, 0);
+            Dunk98Vec3 origin = new Dunk98Vec3(0, 0, 0);
 
             r.DrawModel(d.Model, pose, in rootXform, light, 0);
 
             if (flare) {
-                Shooter98Vec3 m = worldXforms[d.MuzzlePart].Point(origin);
+                Dunk98Vec3 m = worldXforms[d.MuzzlePart].Point(origin);
                 fx.DrawWorldFlash(r, m.X, m.Y, m.Z, tick - d.FireTick);
             }
 
             if (which == CoreMachineAnim.Hit) {
-                Shooter98Vec3 c = worldXforms[d.CorePart].Point(origin);
+                Dunk98Vec3 c = worldXforms[d.CorePart].Point(origin);
                 fx.DrawSpark(r, c.X, c.Y, c.Z, tick);
             }
             if (which == CoreMachineAnim.Destroyed && extraTick >= 0) {
-                Shooter98Vec3 c = worldXforms[d.CorePart].Point(origin);
+                Dunk98Vec3 c = worldXforms[d.CorePart].Point(origin);
                 fx.DrawExplosion(r, c.X, c.Y, c.Z, extraTick, light);
                 if (extraTick >= 3) {
                     // At most eight smoke points are used, and all are computed before any is
                     // drawn.
                     for (int p = 0; p < d.SmokeParts.Length && p < smokeScratch.Length; p++) smokeScratch[p] = worldXforms[d.SmokeParts[p]].Point(origin);
                     for (int p = 0; p < d.SmokeParts.Length && p < smokeScratch.Length; p++) {
-                        Shooter98Vec3 v = smokeScratch[p];
+                        Dunk98Vec3 v = smokeScratch[p];
                         fx.DrawFire(r, v.X, v.Y - 0.05f, v.Z, 0.45f, 0.65f, sceneTick, p * 2);
                         fx.DrawSmoke(r, v.X, v.Y + 0.5f, v.Z, sceneTick, p, light);
                     }
@@ -536,7 +536,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Reused every frame so the smoke points need no allocation.
         /// </summary>
-        readonly Shooter98Vec3[] smokeScratch = new Shooter98Vec3[8];
+        readonly Dunk98Vec3[] smokeScratch = new Dunk98Vec3[8];
 
         void DrawChamber(Shooter98Renderer r, Shooter98Sim sim, Shooter98Level lv, Shooter98Actor a, int sceneTick)
         {

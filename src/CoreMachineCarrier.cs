@@ -216,7 +216,7 @@ namespace InternetCafeIdle
                         int b = gm.V(TrackHalfWidth, 0.428f, z + 0.03f);
                         int c = gm.V(TrackHalfWidth, 0.428f, z - 0.03f);
                         int d = gm.V(-TrackHalfWidth, 0.428f, z - 0.03f);
-                        gm.Quad(a, b, c, d, Flat(art.G(3)), new Shooter98Vec3(0f, 1f, 0f));
+                        gm.Quad(a, b, c, d, Flat(art.G(3)), new Dunk98Vec3(0f, 1f, 0f));
                     }
                     grousers[s] = Part("Grousers" + nm, track[s], 0f, 0f, 0f, gm.Mesh);
 
@@ -256,15 +256,15 @@ namespace InternetCafeIdle
                 CoreMachinePaint em = CoreMachinePaint.Tex(CoreMachineArt.Emblem);
                 // The flank decals sit on the hull faces at x ±0.47 and take opposite along-hull
                 // directions, so they mirror each other.
-                hm.Decal(new Shooter98Vec3(0.47f, 0.31f, -0.3f), new Shooter98Vec3(0f, 0f, 1f),
-                    new Shooter98Vec3(0f, 1f, 0f), 0.3f, 0.3f, em);
-                hm.Decal(new Shooter98Vec3(-0.47f, 0.31f, -0.3f), new Shooter98Vec3(0f, 0f, -1f),
-                    new Shooter98Vec3(0f, 1f, 0f), 0.3f, 0.3f, em);
+                hm.Decal(new Dunk98Vec3(0.47f, 0.31f, -0.3f), new Dunk98Vec3(0f, 0f, 1f),
+                    new Dunk98Vec3(0f, 1f, 0f), 0.3f, 0.3f, em);
+                hm.Decal(new Dunk98Vec3(-0.47f, 0.31f, -0.3f), new Dunk98Vec3(0f, 0f, -1f),
+                    new Dunk98Vec3(0f, 1f, 0f), 0.3f, 0.3f, em);
 
                 // This vector points up the front slope, from (z 0.96, y 0.22) to (z 0.45, y 0.5).
                 // The decal centre (y 0.36, z 0.705) is the slope's midpoint.
-                Shooter98Vec3 sideNormal = new Shooter98Vec3(0f, 0.28f, -0.51f).Normalized();
-                hm.Decal(new Shooter98Vec3(0f, 0.36f, 0.705f), new Shooter98Vec3(-1f, 0f, 0f),
+                Dunk98Vec3 sideNormal = new Dunk98Vec3(0f, 0.28f, -0.51f).Normalized();
+                hm.Decal(new Dunk98Vec3(0f, 0.36f, 0.705f), new Dunk98Vec3(-1f, 0f, 0f),
                     sideNormal, 0.3f, 0.3f, em);
 
                 // Two prisms running along the deck

@@ -106,13 +106,13 @@ namespace InternetCafeIdle
             }
 
             private static void Face(int face, float apothem, float y,
-                out Shooter98Vec3 c, out Shooter98Vec3 right, out Shooter98Vec3 normal)
+                out Dunk98Vec3 c, out Dunk98Vec3 right, out Dunk98Vec3 normal)
             {
                 double th = face * 45.0 * Math.PI / 180.0;
                 float sx = (float)Math.Sin(th), sz = (float)Math.Cos(th);
-                normal = new Shooter98Vec3(sx, 0f, sz);
-                c = new Shooter98Vec3(sx * apothem, y, sz * apothem);
-                right = new Shooter98Vec3(-sz, 0f, sx);
+                normal = new Dunk98Vec3(sx, 0f, sz);
+                c = new Dunk98Vec3(sx * apothem, y, sz * apothem);
+                right = new Dunk98Vec3(-sz, 0f, sx);
             }
 
             private void BuildModel()
@@ -204,8 +204,8 @@ namespace InternetCafeIdle
                     fin.Box(-0.015f, -0.12f, -0.15f, 0.015f, 0.13f, 0.07f,
                         side > 0 ? Flat(art.G(3)) : hz, side < 0 ? Flat(art.G(3)) : hz,
                         Flat(art.G(2)), Flat(art.G(6)), Flat(art.G(3)), Flat(art.G(5)));
-                    fin.Decal(new Shooter98Vec3(side * 0.015f, 0.005f, -0.04f),
-                        new Shooter98Vec3(0f, 0f, side), new Shooter98Vec3(0f, 1f, 0f), 0.19f, 0.19f, em);
+                    fin.Decal(new Dunk98Vec3(side * 0.015f, 0.005f, -0.04f),
+                        new Dunk98Vec3(0f, 0f, side), new Dunk98Vec3(0f, 1f, 0f), 0.19f, 0.19f, em);
                     // The fin is 0.03 thick, so at 0.515 its inner face lies at 0.5, flush with
                     // the end of the root box.
                     int p = Part(side < 0 ? "FinL" : "FinR", hull, side * 0.515f, 0f, -0.02f, fin.Mesh);
@@ -215,12 +215,12 @@ namespace InternetCafeIdle
                 // 警告灯（面 3 と面 5）
                 for (int f = 3; f <= 5; f += 2)
                 {
-                    Shooter98Vec3 c, right, normal;
+                    Dunk98Vec3 c, right, normal;
                     // Face 3 sits at 135° (+X, rear) and face 5 at 225° (−X, rear). That is why
                     // face 3 is the right lamp.
                     Face(f, dr, 0f, out c, out right, out normal);
                     var lm = new CoreMachineMesh(art, Scale);
-                    lm.Decal(new Shooter98Vec3(0f, 0f, 0f), right, new Shooter98Vec3(0f, 1f, 0f), 0.12f, 0.06f,
+                    lm.Decal(new Dunk98Vec3(0f, 0f, 0f), right, new Dunk98Vec3(0f, 1f, 0f), 0.12f, 0.06f,
                         CoreMachinePaint.Tex(CoreMachineArt.Lamps));
                     int p = Part(f == 3 ? "LampR" : "LampL", hull, c.X, 0.02f, c.Z, lm.Mesh);
                     if (f == 3) lampR = p; else lampL = p;

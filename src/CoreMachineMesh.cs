@@ -22,7 +22,7 @@ namespace InternetCafeIdle
 
         /// <summary>Every vertex position handed out, so <see cref="Tri"/> can check
         /// a winding rather than trust it.</summary>
-        private readonly List<Shooter98Vec3> pos = new List<Shooter98Vec3>();
+        private readonly List<Dunk98Vec3> pos = new List<Dunk98Vec3>();
 
         public CoreMachineMesh(CoreMachineArt art, float scale = 1f)
         {
@@ -39,7 +39,7 @@ namespace InternetCafeIdle
             // Scaled before it is stored, so pos and the mesh hold the same machine-space point;
             // with a scale of 2, (1, 0.5, 0) becomes (2, 1, 0).
             x *= scale; y *= scale; z *= scale;
-            pos.Add(new Shooter98Vec3(x, y, z));
+            pos.Add(new Dunk98Vec3(x, y, z));
             return Mesh.Vertex(x, y, z);
         }
 
@@ -47,7 +47,7 @@ namespace InternetCafeIdle
         /// A quad facing <paramref name="outward"/>, textured with the paint's whole
         /// atlas rectangle or filled with its colour; invisible paint adds nothing.
         /// </summary>
-        public void Quad(int a, int b, int c, int d, CoreMachinePaint p, Shooter98Vec3 outward)
+        public void Quad(int a, int b, int c, int d, CoreMachinePaint p, Dunk98Vec3 outward)
         {
             if (!p.Visible)
             {
@@ -72,7 +72,7 @@ namespace InternetCafeIdle
         /// swapped together with their texture coordinates.
         /// </summary>
         public void Tri(int a, int b, int c, float ua, float va, float ub, float vb, float uc, float vc,
-            CoreMachinePaint p, Shooter98Vec3 outward)
+            CoreMachinePaint p, Dunk98Vec3 outward)
         {
             if (!p.Visible)
             {
@@ -81,7 +81,7 @@ namespace InternetCafeIdle
             // The cross product of the two edges from a points the way the given order faces; a
             // negative dot with outward means it faces away. A zero-area triangle gives 0 and
             // keeps its order.
-            if (Shooter98Vec3.Dot(Shooter98Vec3.Cross(pos[b] - pos[a], pos[c] - pos[a]), outward) < 0f)
+            if (Dunk98Vec3.Dot(Dunk98Vec3.Cross(pos[b] - pos[a], pos[c] - pos[a]), outward) < 0f)
             {
                 // The texture coordinates travel with their corners, so the swap changes only the
                 // winding, never which texel lands where.
@@ -133,12 +133,12 @@ namespace InternetCafeIdle
                 // skipped.
                 v[i] = V((i & 1) != 0 ? x1 : x0, (i & 2) != 0 ? y1 : y0, (i & 4) != 0 ? z1 : z0);
             }
-            Quad(v[3], v[7], v[5], v[1], px, new Shooter98Vec3(1f, 0f, 0f));
-            Quad(v[6], v[2], v[0], v[4], nx, new Shooter98Vec3(-1f, 0f, 0f));
-            Quad(v[6], v[7], v[3], v[2], py, new Shooter98Vec3(0f, 1f, 0f));
-            Quad(v[0], v[1], v[5], v[4], ny, new Shooter98Vec3(0f, -1f, 0f));
-            Quad(v[7], v[6], v[4], v[5], pz, new Shooter98Vec3(0f, 0f, 1f));
-            Quad(v[2], v[3], v[1], v[0], nz, new Shooter98Vec3(0f, 0f, -1f));
+            Quad(v[3], v[7], v[5], v[1], px, new Dunk98Vec3(1f, 0f, 0f));
+            Quad(v[6], v[2], v[0], v[4], nx, new Dunk98Vec3(-1f, 0f, 0f));
+            Quad(v[6], v[7], v[3], v[2], py, new Dunk98Vec3(0f, 1f, 0f));
+            Quad(v[0], v[1], v[5], v[4], ny, new Dunk98Vec3(0f, -1f, 0f));
+            Quad(v[7], v[6], v[4], v[5], pz, new Dunk98Vec3(0f, 0f, 1f));
+            Quad(v[2], v[3], v[1], v[0], nz, new Dunk98Vec3(0f, 0f, -1f));
         }
 
         /// <summary>
@@ -181,8 +181,8 @@ namespace InternetCafeIdle
                 m0[i] = V(x0, zy[i * 2 + 1], zy[i * 2]);
                 m1[i] = V(x1, zy[i * 2 + 1], zy[i * 2]);
             }
-            Cap(m1, zy, n, capPlus, yMin, yMax, zLo, zHi, false, new Shooter98Vec3(1f, 0f, 0f));
-            Cap(m0, zy, n, capMinus, yMin, yMax, zLo, zHi, true, new Shooter98Vec3(-1f, 0f, 0f));
+            Cap(m1, zy, n, capPlus, yMin, yMax, zLo, zHi, false, new Dunk98Vec3(1f, 0f, 0f));
+            Cap(m0, zy, n, capMinus, yMin, yMax, zLo, zHi, true, new Dunk98Vec3(-1f, 0f, 0f));
             for (int i = 0; i < n; i++)
             {
                 int j = (i + 1) % n;
@@ -190,7 +190,7 @@ namespace InternetCafeIdle
                 float mz = (zy[j * 2] + zy[i * 2]) * 0.5f - cz, my = (zy[j * 2 + 1] + zy[i * 2 + 1]) * 0.5f - cy;
                 // (0, ez, -ey) is perpendicular to the edge direction (0, ey, ez); the next line
                 // flips it when it points toward the average point.
-                Shooter98Vec3 o = new Shooter98Vec3(0f, ez, -ey);
+                Dunk98Vec3 o = new Dunk98Vec3(0f, ez, -ey);
                 if (o.Y * my + o.Z * mz < 0f) o *= -1f;
                 Quad(m0[i], m1[i], m1[j], m0[j], sides[i], o);
             }
@@ -202,7 +202,7 @@ namespace InternetCafeIdle
         /// <paramref name="mirror"/> is set so both caps read the same way round.
         /// </summary>
         private void Cap(int[] v, float[] zy, int n, CoreMachinePaint p, float zMin, float zMax, float yMin,
-            float yMax, bool mirror, Shooter98Vec3 outward)
+            float yMax, bool mirror, Dunk98Vec3 outward)
         {
             if (!p.Visible)
             {
@@ -285,15 +285,15 @@ namespace InternetCafeIdle
                 // so each paint keeps following the caller's edge numbering.
                 CoreMachinePaint p = signedArea >= 0 ? sides[ea] : sides[eb];
                 float ex = xz[eb * 2] - xz[ea * 2], ez = xz[eb * 2 + 1] - xz[ea * 2 + 1];
-                Shooter98Vec3 o = new Shooter98Vec3(ez, 0f, -ex);
+                Dunk98Vec3 o = new Dunk98Vec3(ez, 0f, -ex);
                 // Outward is away from the AXIS (cx,cz), not merely clockwise.
                 float mx = (xz[ea * 2] + xz[eb * 2]) * 0.5f - cx, mz = (xz[ea * 2 + 1] + xz[eb * 2 + 1]) * 0.5f - cz;
                 if (o.X * mx + o.Z * mz < 0f) o *= -1f;
                 // The top edge comes first, matching Quad's corner-to-atlas order.
                 Quad(topIx[i], topIx[j], bot[j], bot[i], p, o);
             }
-            Roof(topIx, n, top, x0, x1, z0, z1, new Shooter98Vec3(0f, 1f, 0f));
-            Roof(bot, n, bottom, x0, x1, z0, z1, new Shooter98Vec3(0f, -1f, 0f));
+            Roof(topIx, n, top, x0, x1, z0, z1, new Dunk98Vec3(0f, 1f, 0f));
+            Roof(bot, n, bottom, x0, x1, z0, z1, new Dunk98Vec3(0f, -1f, 0f));
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace InternetCafeIdle
         /// region of one shared pattern rather than carrying a copy of it.
         /// </summary>
         private void Roof(int[] v, int n, CoreMachinePaint p, float xMin, float xMax, float zMin, float zMax,
-            Shooter98Vec3 outward)
+            Dunk98Vec3 outward)
         {
             if (!p.Visible)
             {
@@ -311,7 +311,7 @@ namespace InternetCafeIdle
             float[] u = new float[n], vv = new float[n];
             for (int i = 0; i < n; i++)
             {
-                Shooter98Vec3 q = pos[v[i]];
+                Dunk98Vec3 q = pos[v[i]];
                 // Clamped, so a vertex outside the box, such as one on a wider bottom ring,
                 // samples the rectangle's edge rather than neighbouring atlas art.
                 u[i] = p.U0 + Shooter98Util.Clamp((q.X - xMin) / (xMax - xMin), 0f, 1f) * (p.U1 - p.U0);
@@ -348,25 +348,25 @@ namespace InternetCafeIdle
                 double th = (i + 1.0) * Math.PI * 2.0 / sides;
                 // With an odd count, the last and first sides both take paint a.
                 Quad(top[i], top[j], bot[j], bot[i], (i & 1) == 0 ? a : b,
-                    new Shooter98Vec3((float)Math.Sin(th), 0f, (float)Math.Cos(th)));
+                    new Dunk98Vec3((float)Math.Sin(th), 0f, (float)Math.Cos(th)));
             }
             // Only the top is closed; the bottom is left open.
             for (int i = 1; i + 1 < sides; i++)
             {
-                Tri(top[0], top[i], top[i + 1], 0f, 0f, 0f, 0f, 0f, 0f, cap, new Shooter98Vec3(0f, 1f, 0f));
+                Tri(top[0], top[i], top[i + 1], 0f, 0f, 0f, 0f, 0f, 0f, cap, new Dunk98Vec3(0f, 1f, 0f));
             }
         }
 
         /// <summary>A rectangle centred on c, spanned by <paramref name="right"/> and
         /// <paramref name="up"/> with width w and height h, facing up x right.</summary>
-        public void Decal(Shooter98Vec3 c, Shooter98Vec3 right, Shooter98Vec3 up, float w, float h,
+        public void Decal(Dunk98Vec3 c, Dunk98Vec3 right, Dunk98Vec3 up, float w, float h,
             CoreMachinePaint p)
         {
             // Facing up x right: with right = +x and up = +y, the decal faces +z.
-            Shooter98Vec3 n = Shooter98Vec3.Cross(up, right).Normalized();
+            Dunk98Vec3 n = Dunk98Vec3.Cross(up, right).Normalized();
             // Off the face so it does not z-fight the panel behind it.
-            Shooter98Vec3 o = c + n * 0.003f;
-            Shooter98Vec3 r = right * (w * 0.5f), u = up * (h * 0.5f);
+            Dunk98Vec3 o = c + n * 0.003f;
+            Dunk98Vec3 r = right * (w * 0.5f), u = up * (h * 0.5f);
             // Corners go top-left, top-right, bottom-right, bottom-left, so the atlas's V0 row
             // lands along the top.
             Quad(V((o - r + u).X, (o - r + u).Y, (o - r + u).Z), V((o + r + u).X, (o + r + u).Y, (o + r + u).Z),
@@ -382,14 +382,14 @@ namespace InternetCafeIdle
             // faces; a positive side faces +x.
             float zA = side > 0 ? z - halfW : z + halfW, zB = side > 0 ? z + halfW : z - halfW;
             Quad(V(x, y + halfH, zA), V(x, y + halfH, zB), V(x, y - halfH, zB), V(x, y - halfH, zA), p,
-                new Shooter98Vec3(side > 0 ? 1f : -1f, 0f, 0f));
+                new Dunk98Vec3(side > 0 ? 1f : -1f, 0f, 0f));
         }
 
         /// <summary>A flat plate facing z (front/back) at (x0..x1, y0..y1, z).</summary>
         public void PlateZ(float x0, float y0, float x1, float y1, float z, CoreMachinePaint p)
         {
             // This always faces +z; there is no side argument as there is in PlateX.
-            Quad(V(x1, y1, z), V(x0, y1, z), V(x0, y0, z), V(x1, y0, z), p, new Shooter98Vec3(0f, 0f, 1f));
+            Quad(V(x1, y1, z), V(x0, y1, z), V(x0, y0, z), V(x1, y0, z), p, new Dunk98Vec3(0f, 0f, 1f));
         }
     }
 }

@@ -23,7 +23,7 @@ namespace InternetCafeIdle
             // parent needs a lower index. A part whose parent is below 0 is a root.
             for (int i = 0; i < model.PartCount; i++)
             {
-                Shooter98Vec3 p = model.Pivot(i);
+                Dunk98Vec3 p = model.Pivot(i);
                 // The translation is the pivot plus the pose offset, so a zero offset leaves the
                 // part at its pivot.
                 Shooter98Xform local = Shooter98Xform.FromEulerDegrees(pose.Pitch[i], pose.Yaw[i], pose.Roll[i],
@@ -102,8 +102,8 @@ namespace InternetCafeIdle
         public static int Rest(Shooter98Model model, Shooter98Pose pose, int rootPart, float stepDegrees = 0.5f,
             int maxSteps = 400)
         {
-            List<Shooter98Vec3> all = new List<Shooter98Vec3>();
-            List<Shooter98Vec3> contacts = new List<Shooter98Vec3>();
+            List<Dunk98Vec3> all = new List<Dunk98Vec3>();
+            List<Dunk98Vec3> contacts = new List<Dunk98Vec3>();
             for (int step = 0; step < maxSteps; step++)
             {
                 // Settling first puts the lowest vertex at y = 0, so contacts is never empty while
@@ -112,13 +112,13 @@ namespace InternetCafeIdle
                 Shooter98Xform[] walk = Parts(model, pose);
                 all.Clear();
                 contacts.Clear();
-                Shooter98Vec3 centre = default(Shooter98Vec3);
+                Dunk98Vec3 centre = default(Dunk98Vec3);
                 for (int i = 0; i < model.PartCount; i++)
                 {
                     Shooter98Mesh m = model.Mesh(i);
                     for (int v = 0; m != null && v < m.VertexCount; v++)
                     {
-                        Shooter98Vec3 w = walk[i].Point(new Shooter98Vec3(m.VX[v], m.VY[v], m.VZ[v]));
+                        Dunk98Vec3 w = walk[i].Point(new Dunk98Vec3(m.VX[v], m.VY[v], m.VZ[v]));
                         all.Add(w);
                         // An unweighted mean of all vertices, so densely tessellated parts pull
                         // the centre harder.
@@ -130,8 +130,8 @@ namespace InternetCafeIdle
                     }
                 }
                 centre *= 1f / all.Count;
-                List<Shooter98Vec3> hull = PlanHull(contacts);
-                Shooter98Vec3 pivot, axis;
+                List<Dunk98Vec3> hull = PlanHull(contacts);
+                Dunk98Vec3 pivot, axis;
                 if (hull.Count >= 3)
                 {
                     int nearest = -1;
@@ -156,15 +156,15 @@ namespace InternetCafeIdle
                     // Tipping about that edge moves the centre back over the footprint; the axis
                     // runs along the edge in plan.
                     pivot = hull[nearest];
-                    Shooter98Vec3 next = hull[(nearest + 1) % hull.Count];
-                    axis = new Shooter98Vec3(next.X - pivot.X, 0f, next.Z - pivot.Z).Normalized();
+                    Dunk98Vec3 next = hull[(nearest + 1) % hull.Count];
+                    axis = new Dunk98Vec3(next.X - pivot.X, 0f, next.Z - pivot.Z).Normalized();
                 }
                 else if (hull.Count == 2 && Within(hull[0], hull[1], centre))
                 {
                     // With two contacts and the centre between them in plan, the rig rocks about
                     // the line through them.
                     pivot = hull[0];
-                    axis = new Shooter98Vec3(hull[1].X - pivot.X, 0f, hull[1].Z - pivot.Z).Normalized();
+                    axis = new Dunk98Vec3(hull[1].X - pivot.X, 0f, hull[1].Z - pivot.Z).Normalized();
                 }
                 else
                 {
@@ -173,7 +173,7 @@ namespace InternetCafeIdle
                     // beyond an end.
                     pivot = contacts[0];
                     float best = float.MaxValue;
-                    foreach (Shooter98Vec3 q in hull)
+                    foreach (Dunk98Vec3 q in hull)
                     {
                         float d = (q.X - centre.X) * (q.X - centre.X) + (q.Z - centre.Z) * (q.Z - centre.Z);
                         if (d < best)
@@ -184,7 +184,7 @@ namespace InternetCafeIdle
                     }
                     // Horizontal and perpendicular to the line from pivot to centre, so the tip
                     // swings the centre toward or away from the pivot.
-                    axis = new Shooter98Vec3(-(centre.Z - pivot.Z), 0f, centre.X - pivot.X).Normalized();
+                    axis = new Dunk98Vec3(-(centre.Z - pivot.Z), 0f, centre.X - pivot.X).Normalized();
                 }
                 // Tip whichever way lowers the centre.
                 Shooter98Xform tip = AxisRotation(axis, stepDegrees * 0.017453292f, pivot);
@@ -194,7 +194,7 @@ namespace InternetCafeIdle
                 {
                     tip = AxisRotation(axis, -stepDegrees * 0.017453292f, pivot);
                 }
-                Shooter98Vec3 p = model.Pivot(rootPart);
+                Dunk98Vec3 p = model.Pivot(rootPart);
                 // Rebuilt the way Parts builds a local transform. Composing the tip on the left
                 // applies it in world space, which matches the drawn placement only for a root
                 // with no parent.
@@ -216,7 +216,7 @@ namespace InternetCafeIdle
 
         /// <summary>A rotation by <paramref name="radians"/> about the unit axis
         /// through <paramref name="point"/>.</summary>
-        private static Shooter98Xform AxisRotation(Shooter98Vec3 axis, float radians, Shooter98Vec3 point)
+        private static Shooter98Xform AxisRotation(Dunk98Vec3 axis, float radians, Dunk98Vec3 point)
         {
             float c = (float)Math.Cos(radians);
             float s = (float)Math.Sin(radians);
@@ -235,7 +235,7 @@ namespace InternetCafeIdle
             r.M22 = c + axis.Z * axis.Z * t;
             // r has zero translation here, so moved is the point turned about the origin; the
             // translation point - moved then holds the point fixed.
-            Shooter98Vec3 moved = r.Point(point);
+            Dunk98Vec3 moved = r.Point(point);
             r.Tx = point.X - moved.X;
             r.Ty = point.Y - moved.Y;
             r.Tz = point.Z - moved.Z;
@@ -244,18 +244,18 @@ namespace InternetCafeIdle
 
         /// <summary>The convex hull of the points seen from above (x,z), counter-
         /// clockwise, with near-duplicate corners dropped.</summary>
-        public static List<Shooter98Vec3> PlanHull(List<Shooter98Vec3> points)
+        public static List<Dunk98Vec3> PlanHull(List<Dunk98Vec3> points)
         {
-            List<Shooter98Vec3> sorted = new List<Shooter98Vec3>(points);
+            List<Dunk98Vec3> sorted = new List<Dunk98Vec3>(points);
             // Sorted by x, then z, as the monotone chain needs.
             sorted.Sort((p, q) => p.X != q.X ? p.X.CompareTo(q.X) : p.Z.CompareTo(q.Z));
-            List<Shooter98Vec3> hull = new List<Shooter98Vec3>();
+            List<Dunk98Vec3> hull = new List<Dunk98Vec3>();
             for (int pass = 0; pass < 2; pass++)
             {
                 int start = hull.Count;
                 for (int i = 0; i < sorted.Count; i++)
                 {
-                    Shooter98Vec3 p = pass == 0 ? sorted[i] : sorted[sorted.Count - 1 - i];
+                    Dunk98Vec3 p = pass == 0 ? sorted[i] : sorted[sorted.Count - 1 - i];
                     // Dropping every non-left turn, with a small tolerance, removes collinear
                     // points as well as right turns, so no corner lies on a straight edge.
                     while (hull.Count >= start + 2 && PlanCross(hull[hull.Count - 2], hull[hull.Count - 1], p) <= 1e-07f)
@@ -288,7 +288,7 @@ namespace InternetCafeIdle
             return hull;
         }
 
-        private static float PlanCross(Shooter98Vec3 o, Shooter98Vec3 a, Shooter98Vec3 b)
+        private static float PlanCross(Dunk98Vec3 o, Dunk98Vec3 a, Dunk98Vec3 b)
         {
             // Positive when b lies to the left of o->a in plan, the same sign EdgeDistance uses.
             return (a.X - o.X) * (b.Z - o.Z) - (a.Z - o.Z) * (b.X - o.X);
@@ -296,7 +296,7 @@ namespace InternetCafeIdle
 
         /// <summary>Signed plan distance of <paramref name="c"/> from the line a->b,
         /// positive on its left.</summary>
-        public static float EdgeDistance(Shooter98Vec3 a, Shooter98Vec3 b, Shooter98Vec3 c)
+        public static float EdgeDistance(Dunk98Vec3 a, Dunk98Vec3 b, Dunk98Vec3 c)
         {
             float dx = b.X - a.X;
             float dz = b.Z - a.Z;
@@ -308,7 +308,7 @@ namespace InternetCafeIdle
 
         /// <summary>Whether <paramref name="c"/> projects strictly between a and b
         /// in plan.</summary>
-        private static bool Within(Shooter98Vec3 a, Shooter98Vec3 b, Shooter98Vec3 c)
+        private static bool Within(Dunk98Vec3 a, Dunk98Vec3 b, Dunk98Vec3 c)
         {
             float dx = b.X - a.X;
             float dz = b.Z - a.Z;

@@ -122,11 +122,11 @@ namespace InternetCafeIdle
                         Flat(art.S(2)), Flat(art.S(3)),
                     });
                 CoreMachinePaint emblem = CoreMachinePaint.Tex(CoreMachineArt.Emblem, 0);
-                hullMesh.Decal(new Shooter98Vec3(0.24f, 0.02f, 0.19f), new Shooter98Vec3(0, 0, 1), new Shooter98Vec3(0, 1, 0), 0.18f, 0.18f, emblem);
-                hullMesh.Decal(new Shooter98Vec3(-0.24f, 0.02f, 0.19f), new Shooter98Vec3(0, 0, -1), new Shooter98Vec3(0, 1, 0), 0.18f, 0.18f, emblem);
+                hullMesh.Decal(new Dunk98Vec3(0.24f, 0.02f, 0.19f), new Dunk98Vec3(0, 0, 1), new Dunk98Vec3(0, 1, 0), 0.18f, 0.18f, emblem);
+                hullMesh.Decal(new Dunk98Vec3(-0.24f, 0.02f, 0.19f), new Dunk98Vec3(0, 0, -1), new Dunk98Vec3(0, 1, 0), 0.18f, 0.18f, emblem);
                 CoreMachinePaint warn = Flat(art.A(1));
-                hullMesh.Decal(new Shooter98Vec3(0.24f, 0.02f, -0.23f), new Shooter98Vec3(0, 0, 1), new Shooter98Vec3(0, 1, 0), 0.2f, 0.16f, warn);
-                hullMesh.Decal(new Shooter98Vec3(-0.24f, 0.02f, -0.23f), new Shooter98Vec3(0, 0, -1), new Shooter98Vec3(0, 1, 0), 0.2f, 0.16f, warn);
+                hullMesh.Decal(new Dunk98Vec3(0.24f, 0.02f, -0.23f), new Dunk98Vec3(0, 0, 1), new Dunk98Vec3(0, 1, 0), 0.2f, 0.16f, warn);
+                hullMesh.Decal(new Dunk98Vec3(-0.24f, 0.02f, -0.23f), new Dunk98Vec3(0, 0, -1), new Dunk98Vec3(0, 1, 0), 0.2f, 0.16f, warn);
                 hullMesh.Box(-0.17f, -0.09f, -0.47f, 0.17f, 0.1f, -0.34f,
                     Flat(art.R(2)), Flat(art.R(2)), Flat(art.R(1)), Flat(art.R(4)),
                     none, CoreMachinePaint.Tex(CoreMachineArt.Hazard, 0));
@@ -297,9 +297,9 @@ namespace InternetCafeIdle
                 // The hip point must match the thigh part offset (sx * HipX, 0, HipZ) on the hull.
                 float hipX = side == 0 ? -HipX : HipX;
                 Shooter98Xform body = hx;
-                Shooter98Vec3 hip = body.Point(new Shooter98Vec3(hipX, 0f, HipZ));
+                Dunk98Vec3 hip = body.Point(new Dunk98Vec3(hipX, 0f, HipZ));
                 body = hx;
-                Shooter98Vec3 axis = body.Direction(new Shooter98Vec3(1f, 0f, 0f));
+                Dunk98Vec3 axis = body.Direction(new Dunk98Vec3(1f, 0f, 0f));
                 float footY = AnkleHeight + leg.Lift;
                 float footZ = leg.Z;
                 // Puts the ankle target in the plane through the hip that is perpendicular to the

@@ -188,9 +188,9 @@ namespace InternetCafeIdle
             int[][] tex = { px, nx, py, ny, pz, nz };
             int[,] quad = { { 3, 7, 5, 1 }, { 6, 2, 0, 4 }, { 6, 7, 3, 2 },
                             { 0, 1, 5, 4 }, { 7, 6, 4, 5 }, { 2, 3, 1, 0 } };
-            Shooter98Vec3[] n = { new Shooter98Vec3(1, 0, 0), new Shooter98Vec3(-1, 0, 0),
-                new Shooter98Vec3(0, 1, 0), new Shooter98Vec3(0, -1, 0),
-                new Shooter98Vec3(0, 0, 1), new Shooter98Vec3(0, 0, -1) };
+            Dunk98Vec3[] n = { new Dunk98Vec3(1, 0, 0), new Dunk98Vec3(-1, 0, 0),
+                new Dunk98Vec3(0, 1, 0), new Dunk98Vec3(0, -1, 0),
+                new Dunk98Vec3(0, 0, 1), new Dunk98Vec3(0, 0, -1) };
             for (int f = 0; f < 6; f++)
             {
                 int[] t = tex[f];

@@ -105,17 +105,17 @@ namespace InternetCafeIdle
             // Both sides give u 0 to the +z end and u 64 to the -z end, so the side texture runs
             // the same way along the car on either side.
             m.QuadTex(o[3], o[7], o[5], o[1], sideTex, 64f, 0f, 0f, 0f, 0f,
-                16f, 64f, 16f, new Shooter98Vec3(1, 0, 0), 0, 0);   // +x side
+                16f, 64f, 16f, new Dunk98Vec3(1, 0, 0), 0, 0);   // +x side
             m.QuadTex(o[6], o[2], o[0], o[4], sideTex, 0f, 0f, 64f, 0f, 64f,
-                16f, 0f, 16f, new Shooter98Vec3(-1, 0, 0), 0, 0);   // -x side
+                16f, 0f, 16f, new Dunk98Vec3(-1, 0, 0), 0, 0);   // -x side
             // v 0 to 32 spans all 32 rows of the top texture, running from the +z end to the -z
             // end.
             m.QuadTex(o[6], o[7], o[3], o[2], topTex, 0f, 0f, 16f, 0f, 16f,
-                32f, 0f, 32f, new Shooter98Vec3(0, 1, 0), 0, 0);
+                32f, 0f, 32f, new Dunk98Vec3(0, 1, 0), 0, 0);
             m.Quad(o[7], o[6], o[4], o[5], pal.R(4),
-                new Shooter98Vec3(0, 0, 1), 0);
+                new Dunk98Vec3(0, 0, 1), 0);
             m.Quad(o[2], o[3], o[1], o[0], pal.R(5),
-                new Shooter98Vec3(0, 0, -1), 0);
+                new Dunk98Vec3(0, 0, -1), 0);
 
             // cabin: window glass on the four slopes up to the roof
             int f = m.Vertex(-0.8f, CarFireY, -1.05f);
@@ -127,15 +127,15 @@ namespace InternetCafeIdle
             int l = m.Vertex(0.66f, 1.28f, 0.4f);
             int q = m.Vertex(-0.66f, 1.28f, 0.4f);
             m.QuadTex(k, l, h, g, winTex, 0f, 0f, 32f, 0f, 32f,
-                8f, 0f, 8f, new Shooter98Vec3(1f, 0.3f, 0f), 0, 0);
+                8f, 0f, 8f, new Dunk98Vec3(1f, 0.3f, 0f), 0, 0);
             m.QuadTex(q, j, f, i, winTex, 0f, 0f, 32f, 0f, 32f,
-                8f, 0f, 8f, new Shooter98Vec3(-1f, 0.3f, 0f), 0, 0);
+                8f, 0f, 8f, new Dunk98Vec3(-1f, 0.3f, 0f), 0, 0);
             m.QuadTex(l, q, i, h, winTex, 0f, 0f, 32f, 0f, 32f,
-                8f, 0f, 8f, new Shooter98Vec3(0f, 0.6f, 1f), 0, 0);
+                8f, 0f, 8f, new Dunk98Vec3(0f, 0.6f, 1f), 0, 0);
             m.QuadTex(j, k, g, f, winTex, 0f, 0f, 32f, 0f, 32f,
-                8f, 0f, 8f, new Shooter98Vec3(0f, 0.6f, -1f), 0, 0);
+                8f, 0f, 8f, new Dunk98Vec3(0f, 0.6f, -1f), 0, 0);
             // flat roof
-            m.Quad(q, l, k, j, pal.S(2), new Shooter98Vec3(0, 1, 0), 0);
+            m.Quad(q, l, k, j, pal.S(2), new Dunk98Vec3(0, 1, 0), 0);
 
             // sloped tail deck
             int cb = m.Vertex(-0.78f, 0.81f, 2f);
@@ -143,7 +143,7 @@ namespace InternetCafeIdle
             int ce = m.Vertex(0.7f, 1.1f, 1.05f);
             int cf = m.Vertex(-0.82f, 1.02f, 1.08f);
             m.QuadTex(cf, ce, cc, cb, topTex, 0f, 8f, 16f, 8f, 16f,
-                0f, 0f, 0f, new Shooter98Vec3(0, 1, 0.3f), 1, 0);
+                0f, 0f, 0f, new Dunk98Vec3(0, 1, 0.3f), 1, 0);
 
             // wheels: a box on each side at the front and rear axle
             foreach (float zc in new float[] { -1.45f, 1.35f })
@@ -189,14 +189,14 @@ namespace InternetCafeIdle
                 float ub = ua + 8f;
                 m.QuadTex(top[i], top[ni], bot[ni], bot[i], stripeTex, ua, 0f,
                     ub, 0f, ub, 32f, ua, 32f,
-                    new Shooter98Vec3((float)Math.Sin(am), 0, (float)Math.Cos(am)),
+                    new Dunk98Vec3((float)Math.Sin(am), 0, (float)Math.Cos(am)),
                     0, 0);
             }
             // The top cap is a fan of n - 2 = 6 triangles from top[0]. The barrel has no bottom
             // cap.
             for (int i = 1; i + 1 < n; i++)
                 m.TriFacing(top[0], top[i], top[i + 1], pal.S(4),
-                    new Shooter98Vec3(0, 1, 0), 0);
+                    new Dunk98Vec3(0, 1, 0), 0);
             return m.Finish();
         }
 
@@ -214,10 +214,10 @@ namespace InternetCafeIdle
             for (int face = 0; face < 4; face++)
                 for (int i = 0; i + 1 < levels.Length; i++)
                 {
-                    Shooter98Vec3 lo0 = Corner(face, 0, levels[i], 0.95f, 0.3f, 8f);
-                    Shooter98Vec3 lo1 = Corner(face, 1, levels[i], 0.95f, 0.3f, 8f);
-                    Shooter98Vec3 hi0 = Corner(face, 0, levels[i + 1], 0.95f, 0.3f, 8f);
-                    Shooter98Vec3 hi1 = Corner(face, 1, levels[i + 1], 0.95f, 0.3f, 8f);
+                    Dunk98Vec3 lo0 = Corner(face, 0, levels[i], 0.95f, 0.3f, 8f);
+                    Dunk98Vec3 lo1 = Corner(face, 1, levels[i], 0.95f, 0.3f, 8f);
+                    Dunk98Vec3 hi0 = Corner(face, 0, levels[i + 1], 0.95f, 0.3f, 8f);
+                    Dunk98Vec3 hi1 = Corner(face, 1, levels[i + 1], 0.95f, 0.3f, 8f);
                     // Each section of each face gets two crossing diagonals, a rung along its
                     // upper level and its corner leg. The first diagonal alternates between steel
                     // and accent from one section to the next.
@@ -239,8 +239,8 @@ namespace InternetCafeIdle
             float[] hangX = { -2.3f, 2.3f, -1.5f, 1.5f };
             float[] hangY = { 8.6f, 8.6f, 9.5f, 9.5f };
             for (int i = 0; i < hangX.Length; i++)
-                Strip(m, new Shooter98Vec3(hangX[i], hangY[i], 0f),
-                    new Shooter98Vec3(hangX[i], hangY[i] - 0.7f, 0f), 0.1f, pal.C(3));
+                Strip(m, new Dunk98Vec3(hangX[i], hangY[i], 0f),
+                    new Dunk98Vec3(hangX[i], hangY[i] - 0.7f, 0f), 0.1f, pal.C(3));
             return m.Finish();
         }
 
@@ -250,27 +250,27 @@ namespace InternetCafeIdle
         /// Side 0 of face f is the same point as side 1 of face f + 1, with face 3 wrapping to face
         /// 0, so the four faces go once round the square and each corner leg is drawn once.
         /// </summary>
-        static Shooter98Vec3 Corner(int f, int side, float y,
+        static Dunk98Vec3 Corner(int f, int side, float y,
                                     float baseHalf, float topHalf, float fireY)
         {
             float h = baseHalf + (topHalf - baseHalf) * (y / fireY);
             float s = side == 0 ? -1f : 1f;
             switch (f)
             {
-                case 0: return new Shooter98Vec3(-s * h, y, h);
-                case 1: return new Shooter98Vec3(h, y, s * h);
-                case 2: return new Shooter98Vec3(s * h, y, -h);
-                default: return new Shooter98Vec3(-h, y, -s * h);
+                case 0: return new Dunk98Vec3(-s * h, y, h);
+                case 1: return new Dunk98Vec3(h, y, s * h);
+                case 2: return new Dunk98Vec3(s * h, y, -h);
+                default: return new Dunk98Vec3(-h, y, -s * h);
             }
         }
 
         /// A flat strip from p0 to p1 with the given width, spread
         /// sideways to the direction of travel.
-        static void Strip(Shooter98Mesh m, Shooter98Vec3 p0, Shooter98Vec3 p1,
+        static void Strip(Shooter98Mesh m, Dunk98Vec3 p0, Dunk98Vec3 p1,
                           float width, byte color)
         {
-            Shooter98Vec3 d = (p1 - p0).Normalized();
-            Shooter98Vec3 w = Shooter98Vec3.Cross(d, new Shooter98Vec3(0, 1, 0));
+            Dunk98Vec3 d = (p1 - p0).Normalized();
+            Dunk98Vec3 w = Dunk98Vec3.Cross(d, new Dunk98Vec3(0, 1, 0));
             // The length of d × up is the sine of the strip's angle to vertical, so below 0.2 the
             // strip is within about 11.5 degrees of vertical and the cross product is too short to
             // give a steady width. The width is then spread round the y axis at p0 instead. The
@@ -278,10 +278,10 @@ namespace InternetCafeIdle
             // traffic-light brace all take this path.
             if (w.Length() < 0.2f)
             {
-                w = Shooter98Vec3.Cross(new Shooter98Vec3(p0.X, 0, p0.Z),
-                                        new Shooter98Vec3(0, 1, 0));
+                w = Dunk98Vec3.Cross(new Dunk98Vec3(p0.X, 0, p0.Z),
+                                        new Dunk98Vec3(0, 1, 0));
                 // A p0 on the y axis has no radial direction, so x is used.
-                if (w.Length() < 0.0001f) w = new Shooter98Vec3(1, 0, 0);
+                if (w.Length() < 0.0001f) w = new Dunk98Vec3(1, 0, 0);
             }
             w = w.Normalized() * (width * 0.5f);
             int a = m.Vertex(p0.X - w.X, p0.Y - w.Y, p0.Z - w.Z);
@@ -289,7 +289,7 @@ namespace InternetCafeIdle
             int c = m.Vertex(p1.X + w.X, p1.Y + w.Y, p1.Z + w.Z);
             int e = m.Vertex(p1.X - w.X, p1.Y - w.Y, p1.Z - w.Z);
             // The normal is perpendicular to both the strip's length and its width.
-            Shooter98Vec3 n = Shooter98Vec3.Cross(d, w);
+            Dunk98Vec3 n = Dunk98Vec3.Cross(d, w);
             m.Quad(a, b, c, e, color, n, 1);
         }
 
@@ -322,7 +322,7 @@ namespace InternetCafeIdle
             int fbL = m.Vertex(-2.4f, 3.4f, 0.124f);
             int fbR = m.Vertex(-2.08f, 3.4f, 0.124f);
             m.QuadTex(ftL, ftR, fbR, fbL, signalTex, 0f, 0f, 16f, 0f, 16f,
-                32f, 0f, 32f, new Shooter98Vec3(0, 0, 1), 0, 0);
+                32f, 0f, 32f, new Dunk98Vec3(0, 0, 1), 0, 0);
             int btL = m.Vertex(-2.4f, 4.38f, -0.124f);
             int btR = m.Vertex(-2.08f, 4.38f, -0.124f);
             int bbR = m.Vertex(-2.08f, 3.4f, -0.124f);
@@ -330,11 +330,11 @@ namespace InternetCafeIdle
             // The corners run from +x to -x, so seen from -z, u 0 is again on the viewer's left
             // and the signal is not mirrored.
             m.QuadTex(btR, btL, bbL, bbR, signalTex, 0f, 0f, 16f, 0f, 16f,
-                32f, 0f, 32f, new Shooter98Vec3(0, 0, -1), 0, 0);
+                32f, 0f, 32f, new Dunk98Vec3(0, 0, -1), 0, 0);
 
             // brace
-            Strip(m, new Shooter98Vec3(-1.2f, 4.4f, 0f),
-                new Shooter98Vec3(-1.05f, 3.3f, 0.05f), 0.03f, pal.S(5));
+            Strip(m, new Dunk98Vec3(-1.2f, 4.4f, 0f),
+                new Dunk98Vec3(-1.05f, 3.3f, 0.05f), 0.03f, pal.S(5));
             return m.Finish();
         }
 
@@ -383,7 +383,7 @@ namespace InternetCafeIdle
                 // The normal points from (y 0.3, z 0) in the cross-section toward the segment's
                 // midpoint. The top segment gets (0, 0.5, 0) and the -z foot gets (0, -0.26,
                 // -0.3).
-                Shooter98Vec3 nr = new Shooter98Vec3(0, yc - 0.3f, zc);
+                Dunk98Vec3 nr = new Dunk98Vec3(0, yc - 0.3f, zc);
                 m.QuadTex(left[i + 1], right[i + 1], right[i], left[i], barTex,
                     0f, v[i + 1], 64f, v[i + 1], 64f, v[i], 0f, v[i],
                     nr, 0, 0);
@@ -392,9 +392,9 @@ namespace InternetCafeIdle
             for (int i = 1; i + 1 < n; i++)
             {
                 m.TriFacing(right[0], right[i], right[i + 1], pal.C(4),
-                    new Shooter98Vec3(1, 0, 0), 0);
+                    new Dunk98Vec3(1, 0, 0), 0);
                 m.TriFacing(left[0], left[i], left[i + 1], pal.C(5),
-                    new Shooter98Vec3(-1, 0, 0), 0);
+                    new Dunk98Vec3(-1, 0, 0), 0);
             }
             return m.Finish();
         }
@@ -426,17 +426,17 @@ namespace InternetCafeIdle
             // This is perpendicular to the front slope. The slope runs from (y 1.1, z 0.3) to (y
             // 1.62, z -0.12), a direction of (0, 0.52, -0.42), and its dot product with (0, 0.42,
             // 0.52) is zero, so the normal faces up and forward.
-            Shooter98Vec3 open = new Shooter98Vec3(0, 0.42f, 0.52f);
+            Dunk98Vec3 open = new Dunk98Vec3(0, 0.42f, 0.52f);
             m.Quad(f2, f3, f1, f0, pal.G(4), open, 0); // front slope
             // A flat top strip from z -0.3 to -0.12 sits behind the slope. The LED box below rests
             // on it at y 1.62.
-            m.Quad(f4, f5, f3, f2, pal.G(3), new Shooter98Vec3(0, 1, 0), 0);
-            m.Quad(f5, f4, f6, f7, pal.G(5), new Shooter98Vec3(0, 0, -1), 0);
-            m.Quad(f3, f5, f7, f1, pal.G(4), new Shooter98Vec3(1, 0, 0), 0);
-            m.Quad(f4, f2, f0, f6, pal.G(5), new Shooter98Vec3(-1, 0, 0), 0);
+            m.Quad(f4, f5, f3, f2, pal.G(3), new Dunk98Vec3(0, 1, 0), 0);
+            m.Quad(f5, f4, f6, f7, pal.G(5), new Dunk98Vec3(0, 0, -1), 0);
+            m.Quad(f3, f5, f7, f1, pal.G(4), new Dunk98Vec3(1, 0, 0), 0);
+            m.Quad(f4, f2, f0, f6, pal.G(5), new Dunk98Vec3(-1, 0, 0), 0);
 
             // screen, offset slightly off the slope along its normal
-            Shooter98Vec3 na = open.Normalized();
+            Dunk98Vec3 na = open.Normalized();
             const float os = 0.006f;
             // This is the screen half-width, about 0.08 inside each side of the cabinet's 0.5.
             float sx = 0.42000002f;

@@ -8,9 +8,9 @@ namespace InternetCafeIdle {
         public Shooter98Model Model;
         public CoreWeaponFrame Idle;
         public CoreWeaponFrame[] Fire;
-        public Shooter98Vec3 Rest;
+        public Dunk98Vec3 Rest;
         public float RestYawDeg;
-        public Shooter98Vec3 Muzzle;
+        public Dunk98Vec3 Muzzle;
         public bool BigFlash;
 
         // Out-of-range ticks hold the idle frame.

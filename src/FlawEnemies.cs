@@ -53,14 +53,14 @@ namespace InternetCafeIdle
                 // Colours alternate by parity, so with an odd side count the last and first faces
                 // both take sideA.
                 m.Quad(rim[i], rim[j], bot[j], bot[i], (i & 1) == 0 ? sideA : sideB,
-                    new Shooter98Vec3((float)Math.Sin(a), drop, (float)Math.Cos(a)));
+                    new Dunk98Vec3((float)Math.Sin(a), drop, (float)Math.Cos(a)));
             }
             // A fan from vertex 0 gives sides-2 cap triangles, and fewer than three sides draw no
             // cap.
             for (var j = 1; j + 1 < sides; j++)
             {
-                if (top) m.TriFacing(rim[0], rim[j], rim[j + 1], topCap, new Shooter98Vec3(0, 1, 0));
-                if (bottom) m.TriFacing(bot[0], bot[j], bot[j + 1], bottomCap, new Shooter98Vec3(0, -1, 0));
+                if (top) m.TriFacing(rim[0], rim[j], rim[j + 1], topCap, new Dunk98Vec3(0, 1, 0));
+                if (bottom) m.TriFacing(bot[0], bot[j], bot[j + 1], bottomCap, new Dunk98Vec3(0, -1, 0));
             }
         }
 
@@ -78,7 +78,7 @@ namespace InternetCafeIdle
             var v2 = m.Vertex(right, y0, z);
             var v3 = m.Vertex(left, y0, z);
             // UVs are in texels (0..Width and 0..Height), not 0..1, and the top edge y1 takes v 0.
-            m.QuadTex(v0, v1, v2, v3, tex, 0f, 0f, w, 0f, w, h, 0f, h, new Shooter98Vec3(0f, 0f, front ? 1f : -1f), flags);
+            m.QuadTex(v0, v1, v2, v3, tex, 0f, 0f, w, 0f, w, h, 0f, h, new Dunk98Vec3(0f, 0f, front ? 1f : -1f), flags);
         }
 
         /// <summary>Flat round emblem disc on a front or back panel; each triangle is wound to face the panel's normal.</summary>
@@ -100,18 +100,18 @@ namespace InternetCafeIdle
                 du[i] = (front ? 0.5f - sx * 0.5f : 0.5f + sx * 0.5f) * w;
                 dv[i] = (0.5f - cz * 0.5f) * h;
             }
-            var normal = new Shooter98Vec3(0f, 0f, front ? 1f : -1f);
+            var normal = new Dunk98Vec3(0f, 0f, front ? 1f : -1f);
             for (var i = 0; i < sides; i++)
             {
                 var j = (i + 1) % sides;
-                var mid = new Shooter98Vec3(cx, cy, z);
+                var mid = new Dunk98Vec3(cx, cy, z);
                 var ai = 2.0 * Math.PI * i / sides;
                 var aj = 2.0 * Math.PI * j / sides;
-                var pi = new Shooter98Vec3(cx + (float)Math.Sin(ai) * r, cy + (float)Math.Cos(ai) * r, z);
-                var pj = new Shooter98Vec3(cx + (float)Math.Sin(aj) * r, cy + (float)Math.Cos(aj) * r, z);
+                var pi = new Dunk98Vec3(cx + (float)Math.Sin(ai) * r, cy + (float)Math.Cos(ai) * r, z);
+                var pj = new Dunk98Vec3(cx + (float)Math.Sin(aj) * r, cy + (float)Math.Cos(aj) * r, z);
                 // Rim points always go around the same way, so front and back discs need opposite
                 // winding; this test picks the order whose cross product agrees with the normal.
-                if (Shooter98Vec3.Dot(Shooter98Vec3.Cross(pi - mid, pj - mid), normal) >= 0f)
+                if (Dunk98Vec3.Dot(Dunk98Vec3.Cross(pi - mid, pj - mid), normal) >= 0f)
                     m.TriTex(centre, rim[i], rim[j], tex, w * 0.5f, h * 0.5f, du[i], dv[i], du[j], dv[j], flags);
                 else
                     m.TriTex(centre, rim[j], rim[i], tex, w * 0.5f, h * 0.5f, du[j], dv[j], du[i], dv[i], flags);
@@ -124,15 +124,15 @@ namespace InternetCafeIdle
         public static void Spike(Shooter98Mesh m, float bx, float by, float bz, float hu, float hv,
             float tx, float ty, float tz, byte a, byte b, int flags = 0)
         {
-            var baseP = new Shooter98Vec3(bx, by, bz);
-            var axis = new Shooter98Vec3(tx - bx, ty - by, tz - bz).Normalized();
+            var baseP = new Dunk98Vec3(bx, by, bz);
+            var axis = new Dunk98Vec3(tx - bx, ty - by, tz - bz).Normalized();
             // Any base vectors perpendicular to axis: fall back to the X axis when the axis runs along Z.
-            var e1 = Shooter98Vec3.Cross(axis, new Shooter98Vec3(0f, 0f, 1f));
+            var e1 = Dunk98Vec3.Cross(axis, new Dunk98Vec3(0f, 0f, 1f));
             // The threshold is on the squared length, so it trips when the axis lies within about
             // 0.6° of Z.
-            if (Shooter98Vec3.Dot(e1, e1) < 1e-4f) e1 = Shooter98Vec3.Cross(axis, new Shooter98Vec3(1f, 0f, 0f));
+            if (Dunk98Vec3.Dot(e1, e1) < 1e-4f) e1 = Dunk98Vec3.Cross(axis, new Dunk98Vec3(1f, 0f, 0f));
             e1 = e1.Normalized();
-            var e2 = Shooter98Vec3.Cross(axis, e1).Normalized();
+            var e2 = Dunk98Vec3.Cross(axis, e1).Normalized();
             // Corners go around the 2*hu by 2*hv rectangle in order, so neighbouring indices share
             // an edge.
             var corners = new[] { baseP + e1 * hu + e2 * hv, baseP - e1 * hu + e2 * hv,
@@ -140,15 +140,15 @@ namespace InternetCafeIdle
             var idx = new int[4];
             for (var i = 0; i < 4; i++) idx[i] = m.Vertex(corners[i].X, corners[i].Y, corners[i].Z);
             var apex = m.Vertex(tx, ty, tz);
-            var tip = new Shooter98Vec3(tx, ty, tz);
+            var tip = new Dunk98Vec3(tx, ty, tz);
             for (var i = 0; i < 4; i++)
             {
                 var j = (i + 1) % 4;
                 var mid = (corners[i] + corners[j]) * 0.5f;
-                var normal = Shooter98Vec3.Cross(corners[j] - corners[i], tip - corners[i]);
+                var normal = Dunk98Vec3.Cross(corners[j] - corners[i], tip - corners[i]);
                 // Flips the normal to point away from the base centre, whatever winding the corner
                 // order gives.
-                if (Shooter98Vec3.Dot(normal, mid - baseP) < 0f) normal = normal * -1f;
+                if (Dunk98Vec3.Dot(normal, mid - baseP) < 0f) normal = normal * -1f;
                 normal = normal.Normalized();
                 // A face whose unit normal has |Z| above 0.6 counts as facing along Z.
                 m.TriFacing(idx[i], idx[j], apex, Math.Abs(normal.Z) > 0.6f ? a : b, normal, flags);
@@ -170,9 +170,9 @@ namespace InternetCafeIdle
                 // +Z) is (+,+), face 1 is (-,+), face 2 is (-,-) and face 3 is (+,-).
                 var sx = i == 0 || i == 3 ? 1f : -1f;
                 var sz = i < 2 ? 1f : -1f;
-                m.TriFacing(ring[i], ring[j], up, (i & 1) == 0 ? a : b, new Shooter98Vec3(sx, 1f, sz), flags);
+                m.TriFacing(ring[i], ring[j], up, (i & 1) == 0 ? a : b, new Dunk98Vec3(sx, 1f, sz), flags);
                 // The lower half swaps colours, so each face differs from the one above it.
-                m.TriFacing(ring[i], ring[j], dn, (i & 1) == 0 ? b : a, new Shooter98Vec3(sx, -1f, sz), flags);
+                m.TriFacing(ring[i], ring[j], dn, (i & 1) == 0 ? b : a, new Dunk98Vec3(sx, -1f, sz), flags);
             }
         }
     }

@@ -323,10 +323,10 @@ namespace InternetCafeIdle
                 int pobU = ring.Vertex(s0 * 1.95f, c0 * 1.95f, -0.35f), pobV = ring.Vertex(s1 * 1.95f, c1 * 1.95f, -0.35f);
                 int pibU = ring.Vertex(s0 * 1.35f, c0 * 1.35f, -0.35f), pibV = ring.Vertex(s1 * 1.35f, c1 * 1.35f, -0.35f);
                 double mid = s * Math.PI / 6;
-                Shooter98Vec3 outside = new Shooter98Vec3((float)Math.Sin(mid), (float)Math.Cos(mid), 0f);
+                Dunk98Vec3 outside = new Dunk98Vec3((float)Math.Sin(mid), (float)Math.Cos(mid), 0f);
                 bool step = (s & 1) == 0;
-                ring.Quad(pofU, pofV, pifV, pifU, step ? pal.St(1) : pal.St(2), new Shooter98Vec3(0f, 0f, 1f));
-                ring.Quad(pobU, pobV, pibV, pibU, step ? pal.St(3) : pal.St(4), new Shooter98Vec3(0f, 0f, -1f));
+                ring.Quad(pofU, pofV, pifV, pifU, step ? pal.St(1) : pal.St(2), new Dunk98Vec3(0f, 0f, 1f));
+                ring.Quad(pobU, pobV, pibV, pibU, step ? pal.St(3) : pal.St(4), new Dunk98Vec3(0f, 0f, -1f));
                 ring.Quad(pofU, pofV, pobV, pobU, step ? pal.Wd(3) : pal.Wd(4), outside);
                 ring.Quad(pifU, pifV, pibV, pibU, step ? pal.St(4) : pal.St(5), outside * -1f);
             }
@@ -358,7 +358,7 @@ namespace InternetCafeIdle
                 int cobV = cores.Vertex((float)Math.Sin(a1) * 1.68f, (float)Math.Cos(a1) * 1.68f, 0.365f);
                 int cibU = cores.Vertex((float)Math.Sin(a0) * 1.5f, (float)Math.Cos(a0) * 1.5f, 0.365f);
                 int cibV = cores.Vertex((float)Math.Sin(a1) * 1.5f, (float)Math.Cos(a1) * 1.5f, 0.365f);
-                cores.Quad(cobU, cobV, cibV, cibU, pal.SigilRed, new Shooter98Vec3(0f, 0f, 1f), 4);
+                cores.Quad(cobU, cobV, cibV, cibU, pal.SigilRed, new Dunk98Vec3(0f, 0f, 1f), 4);
             }
             cores.Finish();
 
@@ -376,7 +376,7 @@ namespace InternetCafeIdle
                 int pobV = eye.Vertex((float)Math.Sin(a1) * 1.32f, (float)Math.Cos(a1) * 1.32f, -0.12f);
                 double mid = (s + 0.5) * Math.PI / 8;
                 eye.Quad(pofU, pofV, pobV, pobU, (s & 1) == 0 ? pal.St(4) : pal.St(5),
-                    new Shooter98Vec3((float)Math.Sin(mid), (float)Math.Cos(mid), 0f));
+                    new Dunk98Vec3((float)Math.Sin(mid), (float)Math.Cos(mid), 0f));
             }
             eye.Finish();
 

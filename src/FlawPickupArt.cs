@@ -125,20 +125,20 @@ namespace InternetCafeIdle
                 // v subtracts cos, so the +Z side of the disc samples toward v0.
                 tv[s] = v - ce * dv;
             }
-            var up = new Shooter98Vec3(0f, 1f, 0f);
+            var up = new Dunk98Vec3(0f, 1f, 0f);
             for (int s = 0; s < sides; s++)
             {
                 // The wrap closes the fan from the last rim vertex back to the first.
                 int t = (s + 1) % sides;
                 // Pick the winding that faces +Y so back-face culling keeps the cap.
-                var ca = new Shooter98Vec3(cx, y, cz);
+                var ca = new Dunk98Vec3(cx, y, cz);
                 double a0 = (s + 0.5) * 2d * Math.PI / sides;
                 double a1 = (t + 0.5) * 2d * Math.PI / sides;
-                var ta = new Shooter98Vec3(cx + (float)Math.Sin(a0) * r, y, cz + (float)Math.Cos(a0) * r);
-                var tb = new Shooter98Vec3(cx + (float)Math.Sin(a1) * r, y, cz + (float)Math.Cos(a1) * r);
+                var ta = new Dunk98Vec3(cx + (float)Math.Sin(a0) * r, y, cz + (float)Math.Cos(a0) * r);
+                var tb = new Dunk98Vec3(cx + (float)Math.Sin(a1) * r, y, cz + (float)Math.Cos(a1) * r);
                 // ta and tb are rebuilt from the same angles as vi[s] and vi[t], so the winding
                 // test judges the triangle that is actually emitted.
-                if (Shooter98Vec3.Dot(Shooter98Vec3.Cross(ta - ca, tb - ca), up) >= 0)
+                if (Dunk98Vec3.Dot(Dunk98Vec3.Cross(ta - ca, tb - ca), up) >= 0)
                     m.TriTex(c, vi[s], vi[t], tex, u, v, tu[s], tv[s], tu[t], tv[t], flags);
                 else
                     m.TriTex(c, vi[t], vi[s], tex, u, v, tu[t], tv[t], tu[s], tv[s], flags);
@@ -257,7 +257,7 @@ namespace InternetCafeIdle
             // Corners run top-right, top-left, bottom-left, bottom-right, the same as AddRackEnd's
             // front case. a takes (u0, v0).
             int a = m.Vertex(x1, y1, z), b = m.Vertex(x0, y1, z), c = m.Vertex(x0, y0, z), d = m.Vertex(x1, y0, z);
-            m.QuadTex(a, b, c, d, t, u0, v0, u1, v0, u1, v1, u0, v1, new Shooter98Vec3(0, 0, 1), 0, 0);
+            m.QuadTex(a, b, c, d, t, u0, v0, u1, v0, u1, v1, u0, v1, new Dunk98Vec3(0, 0, 1), 0, 0);
         }
 
         // A key standing on a base, its round bow faced with the sigil tile on both sides.
@@ -294,7 +294,7 @@ namespace InternetCafeIdle
                 // vertices.
                 double am = (o + 0.5) * 2 * Math.PI / 12;
                 m.Quad(front[o], front[n], back[n], back[o],
-                    (o & 1) == 0 ? p.Ir(2) : p.Ir(4), new Shooter98Vec3((float)Math.Sin(am), (float)Math.Cos(am), 0f), 0);
+                    (o & 1) == 0 ? p.Ir(2) : p.Ir(4), new Dunk98Vec3((float)Math.Sin(am), (float)Math.Cos(am), 0f), 0);
             }
             return m.Finish();
         }
@@ -340,7 +340,7 @@ namespace InternetCafeIdle
             int a = m.Vertex(front ? hx : -hx, y1, z), b = m.Vertex(front ? -hx : hx, y1, z),
                 c = m.Vertex(front ? -hx : hx, y0, z), d = m.Vertex(front ? hx : -hx, y0, z);
             m.QuadTex(a, b, c, d, t, 0f, 18, 16, 18, 16, 30, 0f, 30,
-                new Shooter98Vec3(0f, 0f, front ? 1f : -1f), 0, 0);
+                new Dunk98Vec3(0f, 0f, front ? 1f : -1f), 0, 0);
         }
 
         /// <summary>

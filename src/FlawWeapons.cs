@@ -111,9 +111,9 @@ namespace InternetCafeIdle
             return new FlawWeaponModel
             {
                 Name = "handbow", Slot = 1, Model = m,
-                Rest = new Shooter98Vec3(0.036f, -0.118f, ProdZ),
+                Rest = new Dunk98Vec3(0.036f, -0.118f, ProdZ),
                 RestYawDeg = -5f, RestPitchDeg = 0f,
-                Muzzle = new Shooter98Vec3(0, 0.025f, 0.46f), FlashKind = 0,
+                Muzzle = new Dunk98Vec3(0, 0.025f, 0.46f), FlashKind = 0,
                 Idle = new FlawWeaponFrame { Pose = idle, Flash = -1 },
                 Fire = new[]
                 {
@@ -298,9 +298,9 @@ namespace InternetCafeIdle
             return new FlawWeaponModel
             {
                 Name = "twinbore", Slot = 2, Model = m,
-                Rest = new Shooter98Vec3(0.082f, -0.128f, ProdZ - 0.05f),
+                Rest = new Dunk98Vec3(0.082f, -0.128f, ProdZ - 0.05f),
                 RestYawDeg = -3f, RestPitchDeg = 0f,
-                Muzzle = new Shooter98Vec3(0, TubeY, 0.50f), FlashKind = 1,
+                Muzzle = new Dunk98Vec3(0, TubeY, 0.50f), FlashKind = 1,
                 LowerUp = LowerUpLong,
                 Idle = new FlawWeaponFrame { Pose = closed, Flash = -1 },
                 Fire = new[]
@@ -479,9 +479,9 @@ namespace InternetCafeIdle
             return new FlawWeaponModel
             {
                 Name = "mortar", Slot = 3, Model = m,
-                Rest = new Shooter98Vec3(0.088f, -0.135f, ProdZ - 0.01f),
+                Rest = new Dunk98Vec3(0.088f, -0.135f, ProdZ - 0.01f),
                 RestYawDeg = -9f, RestPitchDeg = -24f,
-                Muzzle = new Shooter98Vec3(0, TubeR1, 0.30f), FlashKind = 2,
+                Muzzle = new Dunk98Vec3(0, TubeR1, 0.30f), FlashKind = 2,
                 LowerUp = LowerUpLong,
                 Idle = new FlawWeaponFrame { Pose = cold, Flash = -1 },
                 IdleAlt = new FlawWeaponFrame { Pose = warm, Flash = -1 },

@@ -67,7 +67,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Scales a point on all three axes, so Vs(0.95, 0.3, 0) lands at (2.28, 0.72, 0).
         /// </summary>
-        private static Shooter98Vec3 Vs(float x, float y, float z)
+        private static Dunk98Vec3 Vs(float x, float y, float z)
         {
             return HellEnemyMesh.V(x * Scale, y * Scale, z * Scale);
         }

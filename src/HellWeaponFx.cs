@@ -328,7 +328,7 @@ namespace InternetCafeIdle
 			if (e.Kind == Shooter98EventKind.Explode)
 			{
 				// fireball explosions (weapons 3–5) burst, except when they hit the player
-				bool playerHit = sim != null && e.Other >= 0 && e.Other < sim.Actors.Length && sim.Actors[e.Other] != null && sim.Actors[e.Other].Has(Shooter98ActorFlags.Player);
+				bool playerHit = sim != null && e.Other >= 0 && e.Other < sim.Actors.Length && sim.Actors[e.Other] != null && sim.Actors[e.Other].Has(Shooter98Actor.FlagPlayer);
 				// Arg is the weapon ID, using the same 3 to 5 range as DrawProjectiles.
 				kind = e.Arg >= 3 && e.Arg <= 5 && !playerHit ? BurstSplat : -1;
 			}

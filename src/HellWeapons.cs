@@ -108,9 +108,9 @@ namespace InternetCafeIdle
             return new HellWeaponModel
             {
                 Name = "pistol", Slot = 1, Model = m,
-                Rest = new Shooter98Vec3(0.090f, -0.094f, 0.300f),
+                Rest = new Dunk98Vec3(0.090f, -0.094f, 0.300f),
                 RestYawDeg = -7f, RestPitchDeg = 0f,
-                Muzzle = new Shooter98Vec3(0f, 0.025f, 0.350f),
+                Muzzle = new Dunk98Vec3(0f, 0.025f, 0.350f),
                 FlashKind = 1,
                 Idle = new HellWeaponFrame { Pose = idle, Flash = -1 },
                 Fire = new[]
@@ -229,9 +229,9 @@ namespace InternetCafeIdle
             return new HellWeaponModel
             {
                 Name = "pumpgun", Slot = 2, Model = m,
-                Rest = new Shooter98Vec3(0.098f, -0.100f, 0.290f),
+                Rest = new Dunk98Vec3(0.098f, -0.100f, 0.290f),
                 RestYawDeg = -7f, RestPitchDeg = 0f,
-                Muzzle = new Shooter98Vec3(0f, 0.012f, 0.525f),
+                Muzzle = new Dunk98Vec3(0f, 0.012f, 0.525f),
                 FlashKind = 2,
                 LowerUp = LowerUpLong,
                 Idle = new HellWeaponFrame { Pose = idle, Flash = -1 },
@@ -360,9 +360,9 @@ namespace InternetCafeIdle
             return new HellWeaponModel
             {
                 Name = "riveter", Slot = 3, Model = m,
-                Rest = new Shooter98Vec3(0.098f, -0.098f, 0.290f),
+                Rest = new Dunk98Vec3(0.098f, -0.098f, 0.290f),
                 RestYawDeg = -7f, RestPitchDeg = 0f,
-                Muzzle = new Shooter98Vec3(0f, 0.018f, 0.420f),
+                Muzzle = new Dunk98Vec3(0f, 0.018f, 0.420f),
                 FlashKind = 3,
                 Idle = new HellWeaponFrame { Pose = idle, Flash = -1 },
                 Fire = new[]

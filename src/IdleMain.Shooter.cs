@@ -43,11 +43,11 @@ namespace InternetCafeIdle
             view.Name = "pistol";
             view.Slot = 1;
             view.Model = model;
-            view.Rest = new Shooter98Vec3(0.1f, -0.088f, 0.235f);
+            view.Rest = new Dunk98Vec3(0.1f, -0.088f, 0.235f);
             view.RestYawDeg = -24f;
             // Muzzle Z 0.135 lies just past the slide front at 0.13 and the muzzle plate at
             // 0.1315.
-            view.Muzzle = new Shooter98Vec3(0f, 0.018f, 0.135f);
+            view.Muzzle = new Dunk98Vec3(0f, 0.018f, 0.135f);
             view.BigFlash = false;
             view.Idle = new CoreWeaponFrame { Pose = rest, Flash = -1 };
             // Each frame lasts one tic. Flash holds a flash frame index, or -1 for none. The last
@@ -78,10 +78,10 @@ namespace InternetCafeIdle
             view.Name = "shotgun";
             view.Slot = 2;
             view.Model = model;
-            view.Rest = new Shooter98Vec3(0.085f, -0.115f, 0.14f);
+            view.Rest = new Dunk98Vec3(0.085f, -0.115f, 0.14f);
             view.RestYawDeg = -3f;
             // The muzzle matches the barrel prism, with centre y 0.022 and far end z 0.64.
-            view.Muzzle = new Shooter98Vec3(0f, 0.022f, 0.64f);
+            view.Muzzle = new Dunk98Vec3(0f, 0.022f, 0.64f);
             view.BigFlash = true;
             view.Idle = new CoreWeaponFrame { Pose = rest, Flash = -1 };
             // This cycle runs 10 tics. It has three flash frames for the big flash, then the
@@ -117,9 +117,9 @@ namespace InternetCafeIdle
             view.Name = "rifle";
             view.Slot = 3;
             view.Model = model;
-            view.Rest = new Shooter98Vec3(0.098f, -0.094f, 0.18f);
+            view.Rest = new Dunk98Vec3(0.098f, -0.094f, 0.18f);
             view.RestYawDeg = -12f;
-            view.Muzzle = new Shooter98Vec3(0f, 0.014f, 0.505f);
+            view.Muzzle = new Dunk98Vec3(0f, 0.014f, 0.505f);
             view.BigFlash = false;
             // Rifle and launcher use the long lowering table. Its first two tics drop 0.015 and
             // 0.04 instead of 0.03 and 0.08. Both tables then end at -0.14 and -0.2.
@@ -152,11 +152,11 @@ namespace InternetCafeIdle
             view.Name = "launcher";
             view.Slot = 4;
             view.Model = model;
-            view.Rest = new Shooter98Vec3(0.125f, -0.104f, 0.215f);
+            view.Rest = new Dunk98Vec3(0.125f, -0.104f, 0.215f);
             view.RestYawDeg = -12f;
             // The muzzle shares TubeY with the tube prisms. Z 0.46 is the far end of the muzzle
             // ring.
-            view.Muzzle = new Shooter98Vec3(0f, TubeY, 0.46f);
+            view.Muzzle = new Dunk98Vec3(0f, TubeY, 0.46f);
             view.BigFlash = true;
             view.LowerUp = LowerUpLong;
             view.Idle = new CoreWeaponFrame { Pose = rest, Flash = -1 };
@@ -390,7 +390,7 @@ namespace InternetCafeIdle
             int topRight = mesh.Vertex(-0.046f, 0.026f, 0.0295f);
             int bottomRight = mesh.Vertex(-0.046f, -0.0040000007f, 0.0295f);
             int bottomLeft = mesh.Vertex(-0.074f, -0.0040000007f, 0.0295f);
-            mesh.QuadTex(topLeft, topRight, bottomRight, bottomLeft, tex, 32f, 56f, 48f, 56f, 48f, 64f, 32f, 64f, new Shooter98Vec3(0f, 0f, -1f), 0, 0);
+            mesh.QuadTex(topLeft, topRight, bottomRight, bottomLeft, tex, 32f, 56f, 48f, 56f, 48f, 64f, 32f, 64f, new Dunk98Vec3(0f, 0f, -1f), 0, 0);
             // grip
             SlantBox(mesh, -0.015f, 0.015f, -0.062f, -0.15f, 0f, 0.036f, -0.028f, 0.008f, p.S(1), p.S(1), p.S(0), p.S(3), p.S(2));
             // trigger guard and trigger
@@ -428,7 +428,7 @@ namespace InternetCafeIdle
             int topBack = m.Vertex(x, yTop, z1);
             int bottomBack = m.Vertex(x, yBottom, zb1);
             int bottomFront = m.Vertex(x, yBottom, zb0);
-            m.QuadTex(topFront, topBack, bottomBack, bottomFront, t, u0, v0, u1, v0, u1, v1, u0, v1, new Shooter98Vec3(outwardX, 0f, 0f), 0, 0);
+            m.QuadTex(topFront, topBack, bottomBack, bottomFront, t, u0, v0, u1, v0, u1, v1, u0, v1, new Dunk98Vec3(outwardX, 0f, 0f), 0, 0);
         }
 
         // A textured panel facing up.
@@ -440,7 +440,7 @@ namespace InternetCafeIdle
             int leftFar = m.Vertex(x0, y, z1);
             int rightFar = m.Vertex(x1, y, z1);
             int rightNear = m.Vertex(x1, y, z0);
-            m.QuadTex(leftNear, leftFar, rightFar, rightNear, t, u0, v0, u1, v0, u1, v1, u0, v1, new Shooter98Vec3(0f, 1f, 0f), 0, 0);
+            m.QuadTex(leftNear, leftFar, rightFar, rightNear, t, u0, v0, u1, v0, u1, v1, u0, v1, new Dunk98Vec3(0f, 1f, 0f), 0, 0);
         }
 
         // A box whose bottom face is shifted along Z (grips, stocks, magazines).
@@ -456,15 +456,15 @@ namespace InternetCafeIdle
             int b01 = m.Vertex(x0, yBottom, zb1);
             // The +X, -X, top and bottom faces keep axis normals, because x0/x1 match at top and
             // bottom. Only the two end faces follow the slant.
-            m.Quad(t10, t11, b11, b10, px, new Shooter98Vec3(1f, 0f, 0f), 0);
-            m.Quad(t01, t00, b00, b01, nx, new Shooter98Vec3(-1f, 0f, 0f), 0);
-            m.Quad(t00, t10, t11, t01, top, new Shooter98Vec3(0f, 1f, 0f), 0);
-            m.Quad(b01, b11, b10, b00, bottom, new Shooter98Vec3(0f, -1f, 0f), 0);
+            m.Quad(t10, t11, b11, b10, px, new Dunk98Vec3(1f, 0f, 0f), 0);
+            m.Quad(t01, t00, b00, b01, nx, new Dunk98Vec3(-1f, 0f, 0f), 0);
+            m.Quad(t00, t10, t11, t01, top, new Dunk98Vec3(0f, 1f, 0f), 0);
+            m.Quad(b01, b11, b10, b00, bottom, new Dunk98Vec3(0f, -1f, 0f), 0);
             // End-face normals are perpendicular to the slanted end edge and are not normalised
             // here. For the pistol grip, the z1 end gives (0, 0.02-0.052, 0.104) = (0, -0.032,
             // 0.104), facing +Z and tilted down. The z0 end gives (0, 0.034, -0.104).
-            m.Quad(t11, t01, b01, b11, ends, new Shooter98Vec3(0f, zb1 - z1, -(yBottom - yTop)), 0);
-            m.Quad(t00, t10, b10, b00, ends, new Shooter98Vec3(0f, -(zb0 - z0), yBottom - yTop), 0);
+            m.Quad(t11, t01, b01, b11, ends, new Dunk98Vec3(0f, zb1 - z1, -(yBottom - yTop)), 0);
+            m.Quad(t00, t10, b10, b00, ends, new Dunk98Vec3(0f, -(zb0 - z0), yBottom - yTop), 0);
         }
 
         // A prism along Z with alternating side shades, a front cap and an optional back cap.
@@ -491,7 +491,7 @@ namespace InternetCafeIdle
                 // With an odd side count the first and last faces get the same shade; the callers
                 // here pass 6 and 8.
                 double faceAngle = (i + 1d) * 2d * Math.PI / sides;
-                Shooter98Vec3 normal = new Shooter98Vec3((float)Math.Sin(faceAngle), (float)Math.Cos(faceAngle), 0f);
+                Dunk98Vec3 normal = new Dunk98Vec3((float)Math.Sin(faceAngle), (float)Math.Cos(faceAngle), 0f);
                 m.Quad(far[i], far[next], near[next], near[i], (i & 1) == 0 ? sideA : sideB, normal, 0);
             }
             // Each cap is a fan of sides-2 triangles from vertex 0. The front cap at z1 faces +Z,
@@ -499,10 +499,10 @@ namespace InternetCafeIdle
             // cap; any other value is cast to byte.
             for (int k = 1; k + 1 < sides; k++)
             {
-                m.TriFacing(far[0], far[k], far[k + 1], capColor, new Shooter98Vec3(0f, 0f, 1f), 0);
+                m.TriFacing(far[0], far[k], far[k + 1], capColor, new Dunk98Vec3(0f, 0f, 1f), 0);
                 if (backCap >= 0)
                 {
-                    m.TriFacing(near[0], near[k + 1], near[k], (byte)backCap, new Shooter98Vec3(0f, 0f, -1f), 0);
+                    m.TriFacing(near[0], near[k + 1], near[k], (byte)backCap, new Dunk98Vec3(0f, 0f, -1f), 0);
                 }
             }
         }

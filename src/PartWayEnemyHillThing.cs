@@ -112,7 +112,7 @@ namespace InternetCafeIdle
                         // pointing out and 0.65 down.
                         float sr = Math.Max(0.5f * (rings[i * 3] + rings[(i + 1) * 3]), 0.01f);
                         float sm = 0.5f * (rings[i * 3 + 1] + rings[(i + 1) * 3 + 1]);
-                        var sn = new Shooter98Vec3((float)(Math.Sin(sa) * sr * sx), sm - cy,
+                        var sn = new Dunk98Vec3((float)(Math.Sin(sa) * sr * sx), sm - cy,
                                                    (float)(Math.Cos(sa) * sr * sz));
                         // Colour is chosen per band i (0 to n − 2) and per segment.
                         byte col = colour(i, seg);
@@ -127,8 +127,8 @@ namespace InternetCafeIdle
 
             // A loft between two axis-aligned rectangles, `a` and `b`, each given
             // by its half-width and half-depth.
-            static void Beam(Shooter98Mesh m, Shooter98Vec3 a, float ax, float az,
-                             Shooter98Vec3 b, float bx, float bz,
+            static void Beam(Shooter98Mesh m, Dunk98Vec3 a, float ax, float az,
+                             Dunk98Vec3 b, float bx, float bz,
                              byte side, byte front, byte back, byte top, byte bottom)
             {
                 int a0 = m.Vertex(a.X - ax, a.Y, a.Z - az), a1 = m.Vertex(a.X + ax, a.Y, a.Z - az);
@@ -140,16 +140,16 @@ namespace InternetCafeIdle
                 float rise = a.Y - b.Y;
                 // These directions hold only while a is above b (rise > 0). With b higher, every
                 // side face would be marked as facing inward.
-                var right = new Shooter98Vec3(rise, b.X + bx - (a.X + ax), 0f);
-                var left = new Shooter98Vec3(-rise, a.X - ax - (b.X - bx), 0f);
-                var nose = new Shooter98Vec3(0f, b.Z + bz - (a.Z + az), rise);
-                var tail = new Shooter98Vec3(0f, a.Z - az - (b.Z - bz), -rise);
+                var right = new Dunk98Vec3(rise, b.X + bx - (a.X + ax), 0f);
+                var left = new Dunk98Vec3(-rise, a.X - ax - (b.X - bx), 0f);
+                var nose = new Dunk98Vec3(0f, b.Z + bz - (a.Z + az), rise);
+                var tail = new Dunk98Vec3(0f, a.Z - az - (b.Z - bz), -rise);
                 m.Quad(a1, a2, b2, b1, side, right);
                 m.Quad(a3, a0, b0, b3, side, left);
                 m.Quad(a2, a3, b3, b2, front, nose);
                 m.Quad(a0, a1, b1, b0, back, tail);
-                m.Quad(a0, a1, a2, a3, top, new Shooter98Vec3(0f, 1f, 0f));
-                m.Quad(b0, b1, b2, b3, bottom, new Shooter98Vec3(0f, -1f, 0f));
+                m.Quad(a0, a1, a2, a3, top, new Dunk98Vec3(0f, 1f, 0f));
+                m.Quad(b0, b1, b2, b3, bottom, new Dunk98Vec3(0f, -1f, 0f));
             }
 
             private void BuildModel()
@@ -233,12 +233,12 @@ namespace InternetCafeIdle
                     }
                 }, 1f, 0.88f, 1f);
                 // The two eyes.
-                var hollow = new Shooter98Vec3(0f, 0f, 0f);
+                var hollow = new Dunk98Vec3(0f, 0f, 0f);
                 // 0.2688 and 0.252 are 0.96 and 0.90 of the skull's 0.28 radius.
                 PartWayEnemyRig.Spot(skull, hollow, 0.2688f, -24f, 16f, 0.035f, 0.045f, p.Br(7));
                 PartWayEnemyRig.Spot(skull, hollow, 0.2688f, 24f, 16f, 0.035f, 0.045f, p.Br(7));
                 // A single mark on the centre line of the face.
-                var frame = new Shooter98Vec3(0f, 0f, 0f);
+                var frame = new Dunk98Vec3(0f, 0f, 0f);
                 PartWayEnemyRig.Spot(skull, frame, 0.252f, 0f, -24f, 0.04f, 0.04f, p.O(7));
                 head = model.AddPart("Head", body, 0f, 0.44f, 0.30f, skull.Finish());
                 // The muzzle has no mesh. As a child of the head, it follows every head pitch, yaw
@@ -250,9 +250,9 @@ namespace InternetCafeIdle
                 {
                     float x = side == 0 ? -1f : 1f;
                     var arm = new Shooter98Mesh();
-                    var sh = new Shooter98Vec3(0f, 0.04f, 0f);
-                    var el = new Shooter98Vec3(x * 0.16f, -0.36f, 0.14f);
-                    var h = new Shooter98Vec3(x * 0.04f, -0.74f, 0.46f);
+                    var sh = new Dunk98Vec3(0f, 0.04f, 0f);
+                    var el = new Dunk98Vec3(x * 0.16f, -0.36f, 0.14f);
+                    var h = new Dunk98Vec3(x * 0.04f, -0.74f, 0.46f);
                     Beam(arm, sh, 0.10f, 0.11f, el, 0.08f, 0.08f, p.O(4), p.O(3), p.O(5), p.O(3), p.O(5));
                     Beam(arm, el, 0.09f, 0.09f, h, 0.11f, 0.10f, x > 0 ? p.O(4) : p.O(5), p.O(3), p.O(5), p.O(4), p.O(5));
                     // The fist, its underside on the ground when the arm hangs level.

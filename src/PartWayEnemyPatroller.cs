@@ -203,10 +203,10 @@ namespace InternetCafeIdle
                 Shooter98Mesh lb = new Shooter98Mesh();
                 int a0 = lb.Vertex(-0.065f, 0.055f, 0f), b0 = lb.Vertex(0.065f, 0.055f, 0f);
                 int c1 = lb.Vertex(0.065f, -0.065f, 0f), d0 = lb.Vertex(-0.065f, -0.065f, 0f);
-                lb.Quad(a0, b0, c1, d0, p.Lamp, new Shooter98Vec3(0f, 0f, 1f));
+                lb.Quad(a0, b0, c1, d0, p.Lamp, new Dunk98Vec3(0f, 0f, 1f));
                 int i0 = lb.Vertex(-0.030f, 0.020f, 0.004f), j0 = lb.Vertex(0.030f, 0.020f, 0.004f);
                 int k0 = lb.Vertex(0.030f, -0.030f, 0.004f), l0 = lb.Vertex(-0.030f, -0.030f, 0.004f);
-                lb.Quad(i0, j0, k0, l0, p.O(5), new Shooter98Vec3(0f, 0f, 1f));
+                lb.Quad(i0, j0, k0, l0, p.O(5), new Dunk98Vec3(0f, 0f, 1f));
                 // Pivot at z 0.144 puts the lens 0.004 proud of the head's front face at 0.14. The
                 // inner quad sits another 0.004 out, so the layers do not fight for depth.
                 lens = model.AddPart("Lens", cam, 0f, 0f, 0.144f, lb.Finish());
@@ -214,10 +214,10 @@ namespace InternetCafeIdle
                 Shooter98Mesh fl = new Shooter98Mesh();
                 int m0 = fl.Vertex(-0.16f, -0.02f, 0f), n0 = fl.Vertex(0.16f, -0.02f, 0f);
                 int o0 = fl.Vertex(0.16f, 0.02f, 0f), p0 = fl.Vertex(-0.16f, 0.02f, 0f);
-                fl.Quad(m0, n0, o0, p0, p.Lamp, new Shooter98Vec3(0f, 0f, 1f), 1);
+                fl.Quad(m0, n0, o0, p0, p.Lamp, new Dunk98Vec3(0f, 0f, 1f), 1);
                 int q1 = fl.Vertex(-0.02f, -0.16f, 0.002f), r1 = fl.Vertex(0.02f, -0.16f, 0.002f);
                 int s1 = fl.Vertex(0.02f, 0.16f, 0.002f), t1 = fl.Vertex(-0.02f, 0.16f, 0.002f);
-                fl.Quad(q1, r1, s1, t1, p.Lamp, new Shooter98Vec3(0f, 0f, 1f), 1);
+                fl.Quad(q1, r1, s1, t1, p.Lamp, new Dunk98Vec3(0f, 0f, 1f), 1);
                 // At z 0.2, the same depth as the Muzzle marker.
                 flash = model.AddPart("Flash", cam, 0f, -0.005f, 0.2f, fl.Finish());
                 // ---- Muzzle (mesh-less marker for the point shots leave from). ----

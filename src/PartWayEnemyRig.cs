@@ -44,7 +44,7 @@ namespace InternetCafeIdle
                     float meanY = cy + 0.5f * (profile[k * 2 + 1] + profile[(k + 1) * 2 + 1]);
                     // Clamping the radius keeps a horizontal component, so faces next to an apex
                     // still get a usable outward normal.
-                    Shooter98Vec3 normal = new Shooter98Vec3(
+                    Dunk98Vec3 normal = new Dunk98Vec3(
                         (float)Math.Sin(a) * Math.Max(meanR, 0.01f) * sx, meanY - centerY, (float)Math.Cos(a) * Math.Max(meanR, 0.01f) * sz);
                     byte colourCode = colour(k, i);
                     // Two apexes in a row enclose no area, so that band gets no faces.
@@ -91,20 +91,20 @@ namespace InternetCafeIdle
         }
 
         // Flat quad facing the given yaw/pitch, placed just outside radius r from c.
-        public static void Spot(Shooter98Mesh m, Shooter98Vec3 c, float r, float yawDeg, float pitchDeg,
+        public static void Spot(Shooter98Mesh m, Dunk98Vec3 c, float r, float yawDeg, float pitchDeg,
             float halfW, float halfH, byte colour, int flags = 0)
         {
             double yaw = yawDeg * Math.PI / 180d, pitch = pitchDeg * Math.PI / 180d;
-            Shooter98Vec3 dir = new Shooter98Vec3(
+            Dunk98Vec3 dir = new Dunk98Vec3(
                 (float)(Math.Sin(yaw) * Math.Cos(pitch)), (float)Math.Sin(pitch), (float)(Math.Cos(yaw) * Math.Cos(pitch)));
-            Shooter98Vec3 sideAxis = new Shooter98Vec3((float)Math.Cos(yaw), 0f, (float)(-Math.Sin(yaw)));
-            Shooter98Vec3 up = Shooter98Vec3.Cross(dir, sideAxis).Normalized();
+            Dunk98Vec3 sideAxis = new Dunk98Vec3((float)Math.Cos(yaw), 0f, (float)(-Math.Sin(yaw)));
+            Dunk98Vec3 up = Dunk98Vec3.Cross(dir, sideAxis).Normalized();
             if (up.Y < 0f)
             {
                 up *= -1f;
             }
             // The 0.006 margin keeps the quad from sharing depth with the surface at radius r.
-            Shooter98Vec3 p = c + dir * (r + 0.006f);
+            Dunk98Vec3 p = c + dir * (r + 0.006f);
             int a = m.Vertex(p.X - sideAxis.X * halfW + up.X * halfH, p.Y - sideAxis.Y * halfW + up.Y * halfH, p.Z - sideAxis.Z * halfW + up.Z * halfH);
             int b = m.Vertex(p.X + sideAxis.X * halfW + up.X * halfH, p.Y + sideAxis.Y * halfW + up.Y * halfH, p.Z + sideAxis.Z * halfW + up.Z * halfH);
             int d = m.Vertex(p.X + sideAxis.X * halfW - up.X * halfH, p.Y + sideAxis.Y * halfW - up.Y * halfH, p.Z + sideAxis.Z * halfW - up.Z * halfH);
@@ -134,14 +134,14 @@ namespace InternetCafeIdle
                 // The angle (i + 1) lies midway between vertices i and i + 1, so this is the
                 // normal at the face centre.
                 double a = (i + 1d) * 2d * Math.PI / sides;
-                Shooter98Vec3 rimNormal = new Shooter98Vec3(0f, (float)Math.Cos(a), (float)Math.Sin(a));
+                Dunk98Vec3 rimNormal = new Dunk98Vec3(0f, (float)Math.Cos(a), (float)Math.Sin(a));
                 m.Quad(near[i], near[i1], far[i1], far[i], i % 2 == 0 ? rimEven : rimOdd, rimNormal);
             }
             // Each cap is a fan from vertex 0, giving sides - 2 triangles.
             for (int i = 1; i + 1 < sides; i++)
             {
-                m.TriFacing(near[0], near[i], near[i + 1], hub, new Shooter98Vec3(-1f, 0f, 0f));
-                m.TriFacing(far[0], far[i], far[i + 1], hub, new Shooter98Vec3(1f, 0f, 0f));
+                m.TriFacing(near[0], near[i], near[i + 1], hub, new Dunk98Vec3(-1f, 0f, 0f));
+                m.TriFacing(far[0], far[i], far[i + 1], hub, new Dunk98Vec3(1f, 0f, 0f));
             }
         }
 
@@ -160,7 +160,7 @@ namespace InternetCafeIdle
             // children. AddPart order keeps this.
             for (int p = 0; p < model.PartCount; p++)
             {
-                Shooter98Vec3 pv = model.Pivot(p);
+                Dunk98Vec3 pv = model.Pivot(p);
                 Shooter98Xform local = Shooter98Xform.FromEulerDegrees(
                     pose.Pitch[p], pose.Yaw[p], pose.Roll[p],
                     pv.X + pose.OffsetX[p], pv.Y + pose.OffsetY[p], pv.Z + pose.OffsetZ[p]);

@@ -154,7 +154,7 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                         // rings of a band have radius 0.
                         float cr = System.Math.Max(.5f * (rings[i * 3] + rings[(i + 1) * 3]), .01f);
                         float cy2 = .5f * (rings[i * 3 + 1] + rings[(i + 1) * 3 + 1]);
-                        var take = new Shooter98Vec3((float)System.Math.Sin(a) * cr * sx, cy2 - yc,
+                        var take = new Dunk98Vec3((float)System.Math.Sin(a) * cr * sx, cy2 - yc,
                                                      (float)System.Math.Cos(a) * cr * sz);
                         byte c = colour(i, k);
                         // A pole is one shared vertex: the panel into it is a triangle.
@@ -169,7 +169,7 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
             /// A tapered box-shaped limb segment from a to b. The faces looking away from
             /// the body take the outer colour, the ones looking towards it the inner one.
             /// </summary>
-            private static void Limb(Shooter98Mesh m, Shooter98Vec3 a, Shooter98Vec3 b,
+            private static void Limb(Shooter98Mesh m, Dunk98Vec3 a, Dunk98Vec3 b,
                                      float hw, float hd, float taper, float side,
                                      byte outer, byte inner, byte top, byte bottom, byte ends)
             {
@@ -177,9 +177,9 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                 // For a near-vertical segment, world up would be almost parallel to fd and the
                 // cross product would degenerate, so +Z is used as the reference. a and b must
                 // differ, or fd has no direction.
-                Shooter98Vec3 up = System.Math.Abs(fd.Y) > .9f ? new Shooter98Vec3(0, 0, 1) : new Shooter98Vec3(0, 1, 0);
-                var sd = Shooter98Vec3.Cross(up, fd).Normalized();
-                var td = Shooter98Vec3.Cross(fd, sd).Normalized();
+                Dunk98Vec3 up = System.Math.Abs(fd.Y) > .9f ? new Dunk98Vec3(0, 0, 1) : new Dunk98Vec3(0, 1, 0);
+                var sd = Dunk98Vec3.Cross(up, fd).Normalized();
+                var td = Dunk98Vec3.Cross(fd, sd).Normalized();
 
                 var A = new int[4]; var B = new int[4];
                 // The four corners go (-,-), (+,-), (+,+), (-,+) around the cross-section. The
@@ -281,7 +281,7 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                                (i, k) => (((k * 7 + i * 3) % 9) == 0 && i > 1 ? pal.O(5) :
                                           i == 0 ? pal.O(5) : i == 1 ? pal.O(4) : i == 2 ? pal.O(3) : pal.O(2)),
                                1.06f, .86f);
-                var eyeC = new Shooter98Vec3(0, 0f, 0f);
+                var eyeC = new Dunk98Vec3(0, 0f, 0f);
                 PartWayEnemyRig.Spot(headMesh, eyeC, .378f, -24f, -2f, .05f, .035f, pal.Br(7));
                 PartWayEnemyRig.Spot(headMesh, eyeC, .378f, 24f, -2f, .05f, .035f, pal.Br(7));
                 // skull cap
@@ -291,14 +291,14 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                 head = model.AddPart("Head", body, 0f, 2.22f, .5f, headMesh.Finish());
 
                 // Arms: two mirrored limbs, each an upper arm and a forearm with plates and a hand.
-                var shoulder = new Shooter98Vec3(.98f, 2.42f, -.67f);
+                var shoulder = new Dunk98Vec3(.98f, 2.42f, -.67f);
                 for (int s = 0; s < 2; s++)
                 {
                     float dir = s == 0 ? -1f : 1f;
                     var armMesh = new Shooter98Mesh();
-                    var root = new Shooter98Vec3(0, 0, 0);
-                    var elbow = new Shooter98Vec3(dir * .26f, -.78f, .06f);
-                    var tipP = new Shooter98Vec3(dir * -.42f, -.60f, .66f);
+                    var root = new Dunk98Vec3(0, 0, 0);
+                    var elbow = new Dunk98Vec3(dir * .26f, -.78f, .06f);
+                    var tipP = new Dunk98Vec3(dir * -.42f, -.60f, .66f);
                     Limb(armMesh, root, elbow, .17f, .17f, .85f, dir,
                          pal.O(4), pal.O(5), pal.O(3), pal.O(5), pal.O(4));
                     Limb(armMesh, elbow, tipP, .17f, .18f, .90f, dir,
@@ -307,7 +307,7 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                     PartWayEnemyRig.Box(armMesh, dir * .04f - .16f, -.36f, -.20f, dir * .04f + .16f, .12f, .16f,
                         pal.Br(2), pal.Br(3), pal.Br(1), pal.Br(5), pal.Br(2), pal.Br(4));
                     // Forearm cuff and elbow block.
-                    var bk = new Shooter98Vec3((elbow.X + tipP.X) * .5f, (elbow.Y + tipP.Y) * .5f + .13f, (elbow.Z + tipP.Z) * .5f);
+                    var bk = new Dunk98Vec3((elbow.X + tipP.X) * .5f, (elbow.Y + tipP.Y) * .5f + .13f, (elbow.Z + tipP.Z) * .5f);
                     PartWayEnemyRig.Box(armMesh, bk.X - .12f, bk.Y - .04f, bk.Z - .18f, bk.X + .12f, bk.Y + .07f, bk.Z + .14f,
                         pal.Br(2), pal.Br(3), pal.Br(1), pal.Br(5), pal.Br(2), pal.Br(4));
                     PartWayEnemyRig.Box(armMesh, elbow.X - .16f, elbow.Y - .14f, elbow.Z - .16f,
@@ -343,7 +343,7 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                 orb = model.AddPart("Orb", body, 0f, 1.43f, .95f, orbMesh.Finish());
                 var glint = new Shooter98Mesh();
                 // Radius 0.47 is just outside OrbR (0.46), so the glint sits on the orb's surface.
-                PartWayEnemyRig.Spot(glint, new Shooter98Vec3(0, 0, 0), .47f, 0f, 18f, .08f, .08f, pal.CyanCore, 4);
+                PartWayEnemyRig.Spot(glint, new Dunk98Vec3(0, 0, 0), .47f, 0f, 18f, .08f, .08f, pal.CyanCore, 4);
                 // Glint, husk and muzzle are children of the orb, so the orb offsets in a pose
                 // move them too.
                 core = model.AddPart("Glint", orb, 0f, 0f, 0f, glint.Finish());

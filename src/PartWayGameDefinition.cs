@@ -252,7 +252,7 @@ namespace InternetCafeIdle
         bool IsPlayer(int actor)
         {
             // Negative or out-of-range indices mean no player instead of throwing.
-            return actor >= 0 && actor < sim.Actors.Length && sim.Actors[actor].Has(Shooter98ActorFlags.PlayerObj);
+            return actor >= 0 && actor < sim.Actors.Length && sim.Actors[actor].Has(Shooter98Actor.FlagPlayer);
         }
 
         bool HitsSecurityShutter(float x, float z)

@@ -142,7 +142,7 @@ public sealed class PartWayWeaponFx
 		{
 			return;
 		}
-		Shooter98Vec3 mp = objectToView.Point(w.Muzzle);
+		Dunk98Vec3 mp = objectToView.Point(w.Muzzle);
 		// Skips a muzzle behind or almost on the camera plane, where dividing by Z would blow up.
 		if (mp.Z < 0.05f)
 		{

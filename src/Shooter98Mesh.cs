@@ -27,7 +27,7 @@ namespace InternetCafeIdle
         internal float[] WX, WY, WZ;         // scratch, one entry per vertex
 
         // Bounding sphere centred on the box centre.
-        public Shooter98Vec3 Center { get; private set; }
+        public Dunk98Vec3 Center { get; private set; }
         public float Radius { get; private set; }
 
         public int VertexCount { get; private set; }
@@ -77,20 +77,20 @@ namespace InternetCafeIdle
         }
 
         // Quad split into two triangles fanning from a, wound so the face points along `outward`.
-        public void Quad(int a, int b, int c, int d, byte color, Shooter98Vec3 outward, int triFlags = 0)
+        public void Quad(int a, int b, int c, int d, byte color, Dunk98Vec3 outward, int triFlags = 0)
         {
             QuadTex(a, b, c, d, -1, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, outward, triFlags, color);
         }
 
         public void QuadTex(int a, int b, int c, int d, int textureSlot,
             float ua, float va, float ub, float vb, float uc, float vc, float ud, float vd,
-            Shooter98Vec3 outward, int triFlags = 0, byte color = 0)
+            Dunk98Vec3 outward, int triFlags = 0, byte color = 0)
         {
             // The (a,b,c) normal decides the winding. If it points against `outward`, both
             // triangles are emitted reversed. A zero dot product, as for collinear corners, counts
             // as not flipped.
-            Shooter98Vec3 pa = P(a), pb = P(b), pc = P(c);
-            bool flip = Shooter98Vec3.Dot(Shooter98Vec3.Cross(pb - pa, pc - pa), outward) < 0f;
+            Dunk98Vec3 pa = P(a), pb = P(b), pc = P(c);
+            bool flip = Dunk98Vec3.Dot(Dunk98Vec3.Cross(pb - pa, pc - pa), outward) < 0f;
             if (!flip)
             {
                 // Fan from a: (a,b,c) then (a,c,d). Each corner keeps its own (u,v) pair in either
@@ -139,10 +139,10 @@ namespace InternetCafeIdle
             };
             // One outward direction per row of `face`, in the same order. QuadTex sets the winding
             // from these, so each row's corners only need to go round the face in order.
-            var outwards = new Shooter98Vec3[] {
-                new Shooter98Vec3(1, 0, 0), new Shooter98Vec3(-1, 0, 0),
-                new Shooter98Vec3(0, 1, 0), new Shooter98Vec3(0, -1, 0),
-                new Shooter98Vec3(0, 0, 1), new Shooter98Vec3(0, 0, -1),
+            var outwards = new Dunk98Vec3[] {
+                new Dunk98Vec3(1, 0, 0), new Dunk98Vec3(-1, 0, 0),
+                new Dunk98Vec3(0, 1, 0), new Dunk98Vec3(0, -1, 0),
+                new Dunk98Vec3(0, 0, 1), new Dunk98Vec3(0, 0, -1),
             };
             for (int f = 0; f < 6; f++)
             {
@@ -181,7 +181,7 @@ namespace InternetCafeIdle
                 // Segment i runs from vertex angle i+0.5 to i+1.5, so its outward direction is the
                 // midpoint i+1. For sides = 4 that is 90, 180, 270 and 360 degrees.
                 double ang = (i + 1.0) * 2.0 * Math.PI / sides;
-                var outward = new Shooter98Vec3((float)Math.Sin(ang), 0f, (float)Math.Cos(ang));
+                var outward = new Dunk98Vec3((float)Math.Sin(ang), 0f, (float)Math.Cos(ang));
                 // Colours alternate by segment index; with an odd side count the last and first
                 // segments both get sideA.
                 Quad(top[i], top[n], bot[n], bot[i], (i & 1) == 0 ? sideA : sideB, outward, 0);
@@ -191,27 +191,27 @@ namespace InternetCafeIdle
             // by default.
             for (int i = 1; i + 1 < sides; i++)
             {
-                AddFacing(top[0], top[i], top[i + 1], capColor, new Shooter98Vec3(0f, 1f, 0f), 0);
+                AddFacing(top[0], top[i], top[i + 1], capColor, new Dunk98Vec3(0f, 1f, 0f), 0);
                 if (!skipBottom)
-                    AddFacing(bot[0], bot[i], bot[i + 1], capColor, new Shooter98Vec3(0f, -1f, 0f), 0);
+                    AddFacing(bot[0], bot[i], bot[i + 1], capColor, new Dunk98Vec3(0f, -1f, 0f), 0);
             }
         }
 
         // Wind the triangle so its face points along `outward`, like Quad's internal fix-up.
-        public void TriFacing(int a, int b, int c, byte color, Shooter98Vec3 outward, int triFlags = 0)
+        public void TriFacing(int a, int b, int c, byte color, Dunk98Vec3 outward, int triFlags = 0)
         {
             AddFacing(a, b, c, color, outward, triFlags);
         }
 
-        private void AddFacing(int a, int b, int c, byte color, Shooter98Vec3 outward, int triFlags = 0)
+        private void AddFacing(int a, int b, int c, byte color, Dunk98Vec3 outward, int triFlags = 0)
         {
-            Shooter98Vec3 pa = P(a);
-            bool flip = Shooter98Vec3.Dot(Shooter98Vec3.Cross(P(b) - pa, P(c) - pa), outward) < 0f;
+            Dunk98Vec3 pa = P(a);
+            bool flip = Dunk98Vec3.Dot(Dunk98Vec3.Cross(P(b) - pa, P(c) - pa), outward) < 0f;
             if (flip) Tri(a, c, b, color, triFlags);
             else Tri(a, b, c, color, triFlags);
         }
 
-        private Shooter98Vec3 P(int i) { return new Shooter98Vec3(vx[i], vy[i], vz[i]); }
+        private Dunk98Vec3 P(int i) { return new Dunk98Vec3(vx[i], vy[i], vz[i]); }
 
         private void AddTri(int a, int b, int c, byte color, int tex,
             float ua, float va, float ub, float vb, float uc, float vc, int triFlags)
@@ -255,10 +255,10 @@ namespace InternetCafeIdle
                 // EnsureMips runs once for every triangle that uses a texture, so a texture shared
                 // by many triangles is asked repeatedly.
                 TriTexture[t]?.EnsureMips();
-                Shooter98Vec3 pa = P(Index[t * 3]);
+                Dunk98Vec3 pa = P(Index[t * 3]);
                 // Normals follow the stored corner order, which QuadTex and AddFacing have already
                 // turned to face `outward`.
-                Shooter98Vec3 n = Shooter98Vec3.Cross(P(Index[t * 3 + 1]) - pa, P(Index[t * 3 + 2]) - pa).Normalized();
+                Dunk98Vec3 n = Dunk98Vec3.Cross(P(Index[t * 3 + 1]) - pa, P(Index[t * 3 + 2]) - pa).Normalized();
                 NX[t] = n.X; NY[t] = n.Y; NZ[t] = n.Z;
             }
 
@@ -276,8 +276,8 @@ namespace InternetCafeIdle
                 // Box centre and half diagonal. Example: bounds 0..2, 0..4, 0..4 give centre
                 // (1,2,2) and radius sqrt(1+4+4) = 3. Every vertex is inside, though the sphere is
                 // not always the tightest one.
-                Center = new Shooter98Vec3((minX + maxX) * 0.5f, (minY + maxY) * 0.5f, (minZ + maxZ) * 0.5f);
-                Radius = (new Shooter98Vec3(maxX, maxY, maxZ) - Center).Length();
+                Center = new Dunk98Vec3((minX + maxX) * 0.5f, (minY + maxY) * 0.5f, (minZ + maxZ) * 0.5f);
+                Radius = (new Dunk98Vec3(maxX, maxY, maxZ) - Center).Length();
             }
             WX = new float[VertexCount]; WY = new float[VertexCount]; WZ = new float[VertexCount];
             Finished = true;

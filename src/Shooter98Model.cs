@@ -14,7 +14,7 @@ namespace InternetCafeIdle
 
         private readonly List<string> names = new List<string>();
         private readonly List<int> parents = new List<int>();
-        private readonly List<Shooter98Vec3> pivots = new List<Shooter98Vec3>();
+        private readonly List<Dunk98Vec3> pivots = new List<Dunk98Vec3>();
         private readonly List<Shooter98Mesh> meshes = new List<Shooter98Mesh>();
 
         public int PartCount { get { return parents.Count; } }
@@ -38,14 +38,14 @@ namespace InternetCafeIdle
                 throw new ArgumentException("Shooter98Model.AddPart: parent " + parent + " must be added before '" + name + "'");
             names.Add(name);
             parents.Add(parent);
-            pivots.Add(new Shooter98Vec3(pivotX, pivotY, pivotZ));
+            pivots.Add(new Dunk98Vec3(pivotX, pivotY, pivotZ));
             // Finishing here means the mesh takes no more triangles once it is added.
             meshes.Add(mesh != null ? mesh.Finish() : null);
             return parents.Count - 1;
         }
 
         public int Parent(int part) { return parents[part]; }
-        public Shooter98Vec3 Pivot(int part) { return pivots[part]; }
+        public Dunk98Vec3 Pivot(int part) { return pivots[part]; }
         public Shooter98Mesh Mesh(int part) { return meshes[part]; }
 
         // Index of a part by name, or -1.

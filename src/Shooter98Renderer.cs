@@ -35,7 +35,7 @@ public sealed class Shooter98Renderer
     public bool UseMips = true;
     public int SkyTexelsPer360 = 1024;
     public int SkyLevel = -1;
-    public Shooter98Vec3 MeshLightDirection = new Shooter98Vec3(0.45f, -0.75f, 0.5f).Normalized();
+    public Dunk98Vec3 MeshLightDirection = new Dunk98Vec3(0.45f, -0.75f, 0.5f).Normalized();
     public int MeshShadeSteps = 3;
     public float ViewModelDepthBias = 1000f;
     public bool EffectCapEnabled = true;
@@ -137,7 +137,7 @@ public sealed class Shooter98Renderer
         raster.Clear(Background);
     }
 
-    public Shooter98Vec3 WorldToView(Shooter98Vec3 p)
+    public Dunk98Vec3 WorldToView(Dunk98Vec3 p)
     {
         return view.Point(p);
     }
@@ -148,7 +148,7 @@ public sealed class Shooter98Renderer
     /// </summary>
     public bool Project(float x, float y, float z, out float sx, out float sy, out float depth)
     {
-        Shooter98Vec3 viewPoint = view.Point(new Shooter98Vec3(x, y, z));
+        Dunk98Vec3 viewPoint = view.Point(new Dunk98Vec3(x, y, z));
         depth = viewPoint.Z;
         // 0.05 is the near plane used by every cull and projection test here.
         if (viewPoint.Z < 0.05f)
@@ -382,7 +382,7 @@ public sealed class Shooter98Renderer
         // have a lower index. More than 64 parts overflows partWorld.
         for (int part = 0; part < model.PartCount; part++)
         {
-            Shooter98Vec3 pivot = model.Pivot(part);
+            Dunk98Vec3 pivot = model.Pivot(part);
             Shooter98Xform local = part < posedParts
                 ? Shooter98Xform.FromEulerDegrees(pose.Pitch[part], pose.Yaw[part], pose.Roll[part], pivot.X + pose.OffsetX[part], pivot.Y + pose.OffsetY[part], pivot.Z + pose.OffsetZ[part])
                 : Shooter98Xform.Translation(pivot.X, pivot.Y, pivot.Z);
@@ -445,7 +445,7 @@ public sealed class Shooter98Renderer
         }
 
         // Bounding sphere cull against near plane and side planes.
-        Shooter98Vec3 center = toView.Point(mesh.Center);
+        Dunk98Vec3 center = toView.Point(mesh.Center);
         float radius = mesh.Radius;
         // Sphere cull with mesh.Radius as given. The radius is not scaled by toView.
         if (center.Z < 0.05f - radius
@@ -473,7 +473,7 @@ public sealed class Shooter98Renderer
         }
 
         Shooter98Raster raster = Raster;
-        Shooter98Vec3 lightDir = MeshLightDirection;
+        Dunk98Vec3 lightDir = MeshLightDirection;
         int baseLight16 = Shooter98Util.Clamp(light, 0, palette.MaxLevel) << 4;
         int[] indices = mesh.Index;
         float[] uvs = mesh.TriUv;
@@ -552,7 +552,7 @@ public sealed class Shooter98Renderer
 
     public void DrawBillboard(Shooter98Texture sprite, float x, float y, float z, float width, float height, int light, int flags = 0, bool flipX = false)
     {
-        Shooter98Vec3 viewPoint = view.Point(new Shooter98Vec3(x, y, z));
+        Dunk98Vec3 viewPoint = view.Point(new Dunk98Vec3(x, y, z));
         if (viewPoint.Z < 0.05f)
         {
             return;
@@ -588,7 +588,7 @@ public sealed class Shooter98Renderer
         {
             return;
         }
-        Shooter98Vec3 viewPoint = view.Point(new Shooter98Vec3(x, y, z));
+        Dunk98Vec3 viewPoint = view.Point(new Dunk98Vec3(x, y, z));
         if (viewPoint.Z < 0.05f)
         {
             return;

@@ -196,7 +196,7 @@ namespace InternetCafeIdle
                 for (int i = 0; i < Actors.Length; i++)
                 {
                     Shooter98Actor a = Actors[i];
-                    if (a.Alive && !a.Has(Shooter98ActorFlags.PlayerControlled))
+                    if (a.Alive && !a.Has(Shooter98Actor.FlagPlayer))
                         Think(this, a);
                 }
             // Corpses are still Active and go through StepActor, which only lets them fall.
@@ -233,7 +233,7 @@ namespace InternetCafeIdle
                 // Hold-to-turn ramp: a held turn builds up to the full rate over
                 // TurnRampTicks. Only for player-controlled actors.
                 float rampMul = 1f;
-                if (Config.TurnRampTicks > 0 && a.Has(Shooter98ActorFlags.PlayerControlled))
+                if (Config.TurnRampTicks > 0 && a.Has(Shooter98Actor.FlagPlayer))
                 {
                     // Turning the same way as last tick extends the count. Reversing direction
                     // restarts it at ±1.
@@ -260,7 +260,7 @@ namespace InternetCafeIdle
             // Example: full forward plus full strafe gives len2 = 2, so each axis is scaled to
             // about 0.707.
             if (len2 > 1f) { float inv = 1f / (float)Math.Sqrt(len2); fwd *= inv; str *= inv; }
-            bool run = (i.Buttons & Shooter98InputButtons.Run) != 0;
+            bool run = (i.Buttons & Shooter98SimInput.Run) != 0;
             float spd = run ? a.RunSpeed : a.Speed;
             // World-space axes from the yaw: forward is (sin, cos) (yaw 0 looks
             // down +z), and the right vector is 90 degrees clockwise from it.
@@ -272,7 +272,7 @@ namespace InternetCafeIdle
             // at a bounded rate, with separate ramps for moving and stopping.
             // Only for player-controlled actors, and only while a ramp is on.
             bool smooth = (Config.MoveAccelTicks > 0 || Config.MoveStopTicks > 0)
-                          && a.Has(Shooter98ActorFlags.PlayerControlled);
+                          && a.Has(Shooter98Actor.FlagPlayer);
             if (smooth)
             {
                 // With no movement input the stop ramp applies, otherwise the acceleration ramp.
@@ -317,8 +317,8 @@ namespace InternetCafeIdle
             VerticalStep(a);
             // Only buttons that were up last tick and down now count as pressed.
             byte pressed = (byte)(i.Buttons & ~a.PrevButtons);
-            if ((pressed & Shooter98InputButtons.Use) != 0
-                && a.Has(Shooter98ActorFlags.CanUse)) Use(a);
+            if ((pressed & Shooter98SimInput.Use) != 0
+                && a.Has(Shooter98Actor.FlagCanUse)) Use(a);
             // StepWeapon runs every tick, whether or not a button was just pressed; held Fire is
             // handled there.
             StepWeapon(a, pressed);
@@ -334,7 +334,7 @@ namespace InternetCafeIdle
         {
             // Dead or non-damageable targets, the NoDamageActor, and amounts of zero or less are
             // ignored without any event.
-            if (!target.Alive || !target.Has(Shooter98ActorFlags.Damageable)
+            if (!target.Alive || !target.Has(Shooter98Actor.FlagShootable)
                 || amount <= 0 || target.Index == NoDamageActor) return;
             if (target.Armour > 0)
             {
@@ -359,7 +359,7 @@ namespace InternetCafeIdle
         {
             // Motion state is cleared so the corpse does not drift on leftover knockback or
             // velocity.
-            a.Health = 0; a.Flags |= Shooter98ActorFlags.Dead;
+            a.Health = 0; a.Flags |= Shooter98Actor.FlagDead;
             a.KnockX = a.KnockZ = 0f; a.VelX = a.VelZ = 0f; a.TurnHeld = 0;
             // The AI hears about the death before the corpse is shifted and before the Death event
             // is pushed.
@@ -375,7 +375,7 @@ namespace InternetCafeIdle
                 a.X, a.Y, a.Z);
             if (a.DeathCounter >= 0) AddCounter(a.DeathCounter);
             // The player's death fails the mission.
-            if (a.Has(Shooter98ActorFlags.PlayerControlled)
+            if (a.Has(Shooter98Actor.FlagPlayer)
                 && Mission == Shooter98MissionState.InProgress)
             {
                 Mission = Shooter98MissionState.Failed;
@@ -403,7 +403,7 @@ namespace InternetCafeIdle
                 for (int a = 0; a < Actors.Length; a++)
                 {
                     Shooter98Actor c = Actors[a];
-                    if (!c.Alive || !c.Has(Shooter98ActorFlags.Picker)) continue;
+                    if (!c.Alive || !c.Has(Shooter98Actor.FlagCanPickup)) continue;
                     float dx = c.X - p.X, dz = c.Z - p.Z;
                     float rr = c.Radius + p.Radius;
                     if (dx * dx + dz * dz >= rr * rr) continue;

@@ -73,7 +73,7 @@ namespace InternetCafeIdle
         private bool EscapeAllowed(Shooter98Actor a, float y, float x, float z)
         {
             // Only bodies that block other actors use the escape rule.
-            if ((a.Flags & Shooter98ActorFlags.BlocksActors) == 0) return false;
+            if ((a.Flags & Shooter98Actor.FlagBlocking) == 0) return false;
             // An actor that starts with no overlap gets false, so the escape rule only ever frees
             // bodies that are already stuck together.
             bool overlapping = false;
@@ -113,7 +113,7 @@ namespace InternetCafeIdle
             if (ceil - feet < a.Height - Eps) return true;
             // Falls are permissive when moving: a step down is allowed and settles
             // in VerticalStep.
-            return (a.Flags & Shooter98ActorFlags.CannotFallInto) != 0
+            return (a.Flags & Shooter98Actor.FlagNoDropOff) != 0
                 && floor < y - step - Eps;
         }
 
@@ -168,7 +168,7 @@ namespace InternetCafeIdle
                                    ref float x, ref float z)
         {
             // Bodies that do not block others pass through everyone.
-            if ((a.Flags & Shooter98ActorFlags.BlocksActors) == 0) return true;
+            if ((a.Flags & Shooter98Actor.FlagBlocking) == 0) return true;
             for (int pass = 0; pass < 4; pass++)
             {
                 float best = 0f, bestX = 0f, bestZ = 0f;
@@ -209,9 +209,9 @@ namespace InternetCafeIdle
         /// tests let a body stand exactly on top of another.
         /// </summary>
         private static bool BodyBlocks(Shooter98Actor b,float y,float height)
-            => b.Active && (b.Flags&(Shooter98ActorFlags.BlocksActors
-                                     |Shooter98ActorFlags.Dead))
-                              ==Shooter98ActorFlags.BlocksActors
+            => b.Active && (b.Flags&(Shooter98Actor.FlagBlocking
+                                     |Shooter98Actor.FlagDead))
+                              ==Shooter98Actor.FlagBlocking
                && y<b.Y+b.Height && b.Y<y+height;
 
         /// <summary>The move-time cell-access test: every cell the slightly
@@ -292,7 +292,7 @@ namespace InternetCafeIdle
             // Other bodies are only considered as footing when the actor is above its floor, and
             // only for living blocking bodies.
             if (a.Y > floor + Eps && a.Alive
-                && (a.Flags & Shooter98ActorFlags.BlocksActors) != 0)
+                && (a.Flags & Shooter98Actor.FlagBlocking) != 0)
                 floor = Math.Max(floor, BodyFloor(a, ceil));
             // A grounded body snaps down drops of up to one step instead of falling.
             if (a.OnGround && a.Y > floor && a.Y - floor <= Config.StepHeight + Eps)
@@ -315,9 +315,9 @@ namespace InternetCafeIdle
             for (int i=0;i<Actors.Length;i++)
             {
                 Shooter98Actor o=Actors[i];
-                if (o==a || !o.Active || (o.Flags&(Shooter98ActorFlags.BlocksActors
-                                                   |Shooter98ActorFlags.Dead))
-                                          !=Shooter98ActorFlags.BlocksActors) continue;
+                if (o==a || !o.Active || (o.Flags&(Shooter98Actor.FlagBlocking
+                                                   |Shooter98Actor.FlagDead))
+                                          !=Shooter98Actor.FlagBlocking) continue;
                 float top=o.Y+o.Height;
                 // The tallest candidate wins, unless standing on it would push the head into the
                 // ceiling.

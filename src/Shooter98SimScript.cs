@@ -227,14 +227,14 @@ namespace InternetCafeIdle
         {
             // Recursion stops at four bodies high. Corpses and non-blocking bodies do not carry
             // others.
-            if (depth>=4 || (a.Flags&(Shooter98ActorFlags.BlocksActors|Shooter98ActorFlags.Dead))!=Shooter98ActorFlags.BlocksActors)
+            if (depth>=4 || (a.Flags&(Shooter98Actor.FlagBlocking|Shooter98Actor.FlagDead))!=Shooter98Actor.FlagBlocking)
                 return -1;
             float top=a.Y+a.Height;
             float limit=Math.Max(top+Tol,newTop+Config.StepHeight+Eps);
             for (int i=0;i<Actors.Length;i++)
             {
                 Shooter98Actor o=Actors[i];
-                if (o==a || !o.Active || (o.Flags&(Shooter98ActorFlags.BlocksActors|Shooter98ActorFlags.Dead))!=Shooter98ActorFlags.BlocksActors
+                if (o==a || !o.Active || (o.Flags&(Shooter98Actor.FlagBlocking|Shooter98Actor.FlagDead))!=Shooter98Actor.FlagBlocking
                     || o.Y>limit || top>o.Y+Config.StepHeight+Eps) continue;
                 float dx=o.X-a.X,dz=o.Z-a.Z;float rr=a.Radius+o.Radius;
                 if (dx*dx+dz*dz>=rr*rr) continue;
@@ -375,7 +375,7 @@ namespace InternetCafeIdle
                     Shooter98Actor a=Actors[ai];
                     // Players always count. Agents count only on triggers that are not
                     // PlayersOnly, and the dead never count.
-                    bool eligible=a.Alive && (a.Has(Shooter98ActorFlags.PlayerControlled) || (!t.PlayersOnly && a.Has(Shooter98ActorFlags.Agent)));
+                    bool eligible=a.Alive && (a.Has(Shooter98Actor.FlagPlayer) || (!t.PlayersOnly && a.Has(Shooter98Actor.FlagTriggers)));
                     // Only the cell under the centre is tested.
                     int cx=(int)Math.Floor(a.X/cell);
                     int cz=(int)Math.Floor(a.Z/cell);

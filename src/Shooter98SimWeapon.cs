@@ -22,8 +22,8 @@ namespace InternetCafeIdle
                 && want < 32 && (a.WeaponsOwned & (1 << want)) != 0)
                 SelectWeapon(a, want);
             byte buttons=a.Input.Buttons;
-            bool primary=(buttons&Shooter98InputButtons.Fire)!=0;
-            bool secondary=(buttons&Shooter98InputButtons.AltFire)!=0;
+            bool primary=(buttons&Shooter98SimInput.Fire)!=0;
+            bool secondary=(buttons&Shooter98SimInput.Alt)!=0;
             // Held fire keeps firing whenever the cooldown allows. When both buttons are held,
             // primary wins.
             if (!primary && !secondary || a.Cooldown>0
@@ -40,7 +40,7 @@ namespace InternetCafeIdle
             if (def.AmmoType>=0 && a.Ammo[def.AmmoType] < def.AmmoPerShot)
             {
                 // Press-edge only: a held trigger with a dry magazine must not spam.
-                if ((pressed & (Shooter98InputButtons.Fire|Shooter98InputButtons.AltFire))!=0)
+                if ((pressed & (Shooter98SimInput.Fire|Shooter98SimInput.Alt))!=0)
                     Events.Push(Shooter98EventKind.NoAmmo, a.Index,-1, wpn,
                         a.X, a.Y + a.EyeHeight, a.Z);
                 return;
@@ -96,7 +96,7 @@ namespace InternetCafeIdle
             {
                 Shooter98Actor t = Actors[i];
                 // Teammates and the shooter are never aim targets.
-                if (t == a || !t.Alive || !t.Has(Shooter98ActorFlags.Damageable)
+                if (t == a || !t.Alive || !t.Has(Shooter98Actor.FlagShootable)
                     || t.Team == a.Team) continue;
                 if (!RayCircle(ox, oz, sy, cy, t.X, t.Z, t.Radius,
                                out float tIn, out float tOut)) continue;
@@ -176,7 +176,7 @@ namespace InternetCafeIdle
             for (int i=0;i<Actors.Length;i++)
             {
                 Shooter98Actor t=Actors[i];
-                if (i==ignore || !t.Alive || !t.Has(Shooter98ActorFlags.Damageable)) continue;
+                if (i==ignore || !t.Alive || !t.Has(Shooter98Actor.FlagShootable)) continue;
                 if (!RayCircle(ox,oz,dx,dz,t.X,t.Z,t.Radius+grow,out float tIn,out float tOut)) continue;
                 // When two actors enter at the same distance, the lower index is kept.
                 if (tIn > tHit) continue;
@@ -567,7 +567,7 @@ namespace InternetCafeIdle
             for (int i=0;i<Actors.Length;i++)
             {
                 Shooter98Actor t=Actors[i];
-                if (i==exclude || !t.Alive || !t.Has(Shooter98ActorFlags.Damageable)) continue;
+                if (i==exclude || !t.Alive || !t.Has(Shooter98Actor.FlagShootable)) continue;
                 // The owner takes splash only from SelfSplash weapons.
                 if (i==owner && !def.SelfSplash) continue;
                 float dx=t.X-x,dz=t.Z-z;

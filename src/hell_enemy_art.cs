@@ -142,11 +142,11 @@ namespace InternetCafeIdle
     public sealed class HellEnemyMesh
     {
         public readonly Shooter98Mesh M = new Shooter98Mesh();
-        private readonly System.Collections.Generic.List<Shooter98Vec3> pts = new System.Collections.Generic.List<Shooter98Vec3>();
+        private readonly System.Collections.Generic.List<Dunk98Vec3> pts = new System.Collections.Generic.List<Dunk98Vec3>();
 
-        public static Shooter98Vec3 V(float x, float y, float z)
+        public static Dunk98Vec3 V(float x, float y, float z)
         {
-            return new Shooter98Vec3(x, y, z);
+            return new Dunk98Vec3(x, y, z);
         }
 
         public int Vertex(float x, float y, float z)
@@ -155,7 +155,7 @@ namespace InternetCafeIdle
             return M.Vertex(x, y, z);
         }
 
-        public int Vertex(Shooter98Vec3 p)
+        public int Vertex(Dunk98Vec3 p)
         {
             return this.Vertex(p.X, p.Y, p.Z);
         }
@@ -187,7 +187,7 @@ namespace InternetCafeIdle
         {
             // Faces are turned away from this point, which sits at mid-height and half the depth
             // behind the base plane.
-            Shooter98Vec3 inside = V(0, (y0 + y1) * 0.5f, zb - depth * 0.5f);
+            Dunk98Vec3 inside = V(0, (y0 + y1) * 0.5f, zb - depth * 0.5f);
             // The front ridge runs down the centre at zr and the outer edges sit at zb. The back
             // edges narrow to 0.8 and 0.6 of hw.
             int pc = this.Vertex(0f, y1, zr);
@@ -229,8 +229,8 @@ namespace InternetCafeIdle
             float zc = zr - zb;
             // Each half's normal tilts sideways by the ridge depth. With zc = 0.72 and hw = 1.488,
             // the left normal leans about 26 degrees toward -x.
-            Shooter98Vec3 nl = V(-zc, 0f, hw).Normalized();
-            Shooter98Vec3 nr = V(zc, 0f, hw).Normalized();
+            Dunk98Vec3 nl = V(-zc, 0f, hw).Normalized();
+            Dunk98Vec3 nr = V(zc, 0f, hw).Normalized();
             M.QuadTex(pa, pc, pd, pb, texture, 0f, 0f, 8f, 0f, 8f, 16f, 1.5f, 16f, nl, 0, 0);
             M.QuadTex(pc, pe, pf, pd, texture, 8f, 0f, 16f, 0f, 14.5f, 16f, 8f, 16f, nr, 0, 0);
         }
@@ -256,7 +256,7 @@ namespace InternetCafeIdle
             int texture = M.AddTexture(tex);
             // Top and bottom are oriented away from the box centre, while the sides take explicit
             // normals.
-            Shooter98Vec3 inside = V((x0 + x1) * 0.5f, (y0 + y1) * 0.5f, (z0 + z1) * 0.5f);
+            Dunk98Vec3 inside = V((x0 + x1) * 0.5f, (y0 + y1) * 0.5f, (z0 + z1) * 0.5f);
             float w = tex.Width;
             float h = tex.Height;
             int pa = this.Vertex(x0, y0, z0);
@@ -278,30 +278,30 @@ namespace InternetCafeIdle
         }
 
         // A four-sided cone from b to tip.
-        public void Spike(Shooter98Vec3 b, Shooter98Vec3 tip, float r, byte lit, byte deep)
+        public void Spike(Dunk98Vec3 b, Dunk98Vec3 tip, float r, byte lit, byte deep)
         {
             Frustum(b, tip, r, 0f, lit, deep, lit);
         }
 
         // A four-sided tapered cylinder (r1 = 0 gives a cone), its faces oriented away
         // from its centre.
-        public void Frustum(Shooter98Vec3 p0, Shooter98Vec3 p1, float r0, float r1,
+        public void Frustum(Dunk98Vec3 p0, Dunk98Vec3 p1, float r0, float r1,
             byte lit, byte deep, byte cap)
         {
-            Shooter98Vec3 a = (p1 - p0).Normalized();
+            Dunk98Vec3 a = (p1 - p0).Normalized();
             // Picks the reference axis for the cross product. An axis with |Y| >= 0.9 switches to
             // X so the cross product does not collapse toward zero.
-            Shooter98Vec3 r = Math.Abs(a.Y) < 0.9f ? V(0, 1, 0) : V(1, 0, 0);
-            Shooter98Vec3 u = Shooter98Vec3.Cross(a, r).Normalized();
-            Shooter98Vec3 v = Shooter98Vec3.Cross(a, u).Normalized();
-            Shooter98Vec3 inside = (p0 + p1) * 0.5f;
+            Dunk98Vec3 r = Math.Abs(a.Y) < 0.9f ? V(0, 1, 0) : V(1, 0, 0);
+            Dunk98Vec3 u = Dunk98Vec3.Cross(a, r).Normalized();
+            Dunk98Vec3 v = Dunk98Vec3.Cross(a, u).Normalized();
+            Dunk98Vec3 inside = (p0 + p1) * 0.5f;
             int[] lo = new int[4];
             int[] hi = new int[4];
             for (int i = 0; i < 4; i++)
             {
                 // Corners go (u+v), (-u+v), (-u-v), (u-v) around the axis, so neighbouring indices
                 // share an edge. Each corner sits r * 1.414 from the axis.
-                Shooter98Vec3 rad = u * (i == 0 || i == 3 ? 1f : -1f) + v * (i < 2 ? 1f : -1f);
+                Dunk98Vec3 rad = u * (i == 0 || i == 3 ? 1f : -1f) + v * (i < 2 ? 1f : -1f);
                 lo[i] = this.Vertex(p0 + rad * r0);
                 // With r1 <= 0 no top ring is made and the shape closes to an apex at p1.
                 hi[i] = r1 > 0f ? this.Vertex(p1 + rad * r1) : -1;
@@ -330,7 +330,7 @@ namespace InternetCafeIdle
         }
 
         // Horn: a tapered root section up to the bend, then a cone out to the tip.
-        public void Horn(Shooter98Vec3 root, Shooter98Vec3 bend, Shooter98Vec3 tip,
+        public void Horn(Dunk98Vec3 root, Dunk98Vec3 bend, Dunk98Vec3 tip,
             float r0, float r1, byte lit, byte deep)
         {
             // The root section uses deep for its caps.
@@ -355,16 +355,16 @@ namespace InternetCafeIdle
             }
         }
 
-        public void QuadOut(int a, int b, int c, int d, byte colour, Shooter98Vec3 inside)
+        public void QuadOut(int a, int b, int c, int d, byte colour, Dunk98Vec3 inside)
         {
             // Centroid minus inside is the facing hint, so the face points away from inside.
-            Shooter98Vec3 o = (this.pts[a] + this.pts[b] + this.pts[c] + this.pts[d]) * 0.25f;
+            Dunk98Vec3 o = (this.pts[a] + this.pts[b] + this.pts[c] + this.pts[d]) * 0.25f;
             M.Quad(a, b, c, d, colour, o - inside, 0);
         }
 
-        public void TriOut(int a, int b, int c, byte colour, Shooter98Vec3 inside)
+        public void TriOut(int a, int b, int c, byte colour, Dunk98Vec3 inside)
         {
-            Shooter98Vec3 o = (this.pts[a] + this.pts[b] + this.pts[c]) * (1f / 3f);
+            Dunk98Vec3 o = (this.pts[a] + this.pts[b] + this.pts[c]) * (1f / 3f);
             M.TriFacing(a, b, c, colour, o - inside, 0);
         }
     }
@@ -388,7 +388,7 @@ namespace InternetCafeIdle
                 }
                 for (int i = 0; i < mesh.VertexCount; i++)
                 {
-                    Shooter98Vec3 v = parts[p].Point(new Shooter98Vec3(mesh.VX[i], mesh.VY[i],
+                    Dunk98Vec3 v = parts[p].Point(new Dunk98Vec3(mesh.VX[i], mesh.VY[i],
                         mesh.VZ[i]));
                     lowest = Math.Min(lowest, v.Y);
                 }
@@ -413,7 +413,7 @@ namespace InternetCafeIdle
                 }
                 for (int i = 0; i < mesh.VertexCount; i++)
                 {
-                    Shooter98Vec3 v = parts[p].Point(new Shooter98Vec3(mesh.VX[i], mesh.VY[i],
+                    Dunk98Vec3 v = parts[p].Point(new Dunk98Vec3(mesh.VX[i], mesh.VY[i],
                         mesh.VZ[i]));
                     highest = Math.Max(highest, v.Y);
                 }
@@ -438,7 +438,7 @@ namespace InternetCafeIdle
             Shooter98Xform[] forms = new Shooter98Xform[model.PartCount];
             for (int p = 0; p < model.PartCount; p++)
             {
-                Shooter98Vec3 piv = model.Pivot(p);
+                Dunk98Vec3 piv = model.Pivot(p);
                 Shooter98Xform local = Shooter98Xform.FromEulerDegrees(pose.Pitch[p],
                     pose.Yaw[p], pose.Roll[p],
                     piv.X + pose.OffsetX[p], piv.Y + pose.OffsetY[p], piv.Z + pose.OffsetZ[p]);

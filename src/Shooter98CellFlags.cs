@@ -1,0 +1,14 @@
+namespace InternetCafeIdle
+{
+    /// <summary>
+    /// Per-cell flags of a Shooter98 level grid, distinct powers of two combined in the level's Flags.
+    /// </summary>
+    public static class Shooter98CellFlags
+    {
+        /// <summary>A wall cell: blocks movement and shots.</summary>
+        public const int Solid = 1;
+
+        /// <summary>Open to the sky: no ceiling.</summary>
+        public const int Sky = 2;
+    }
+}
