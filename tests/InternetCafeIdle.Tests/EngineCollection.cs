@@ -1,5 +1,9 @@
 using Xunit;
 
+// The game is single-threaded: its renderers and services keep static tables, so test classes run
+// one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace InternetCafeIdle.Tests
 {
     /// <summary>
