@@ -454,7 +454,7 @@ namespace InternetCafeIdle
                 // A ghost is added only while the scene holds fewer than 256 objects.
                 if (InWorld(pointerX, pointerY) && scene.ObjectCount < 256)
                 {
-                    SpaceRtsObject ghost = scene.AddBuilding(Sim.Player(Player).Faction, Player, placeKind, placeTileX, placeTileY, 0);
+                    SpaceRtsSceneObject ghost = scene.AddBuilding(Sim.Player(Player).Faction, Player, placeKind, placeTileX, placeTileY, 0);
                     ghost.Ghost = true;
                 }
             }
@@ -555,7 +555,7 @@ namespace InternetCafeIdle
             // Buildings count as visible when targetable. Units need their tile to be Visible
             // right now.
             if (e.Class == SpaceRtsEntityClass.Building) return Sim.CanTarget(Player, e.Id);
-            return Sim.Vision(Player).Get(SpaceRtsFx.ToTile(e.X), SpaceRtsFx.ToTile(e.Y)) == SpaceRtsFogState.Visible;
+            return Sim.Vision(Player).Get(SpaceRtsFx.ToTile(e.X), SpaceRtsFx.ToTile(e.Y)) == SpaceRtsFog.Visible;
         }
 
         private int AliveGroup(int group, int[] into, out SelectionKind kind)
@@ -755,7 +755,7 @@ namespace InternetCafeIdle
             placeTileX = FloorDiv(wx - fp * Tile / 2 + Tile / 2, Tile);
             placeTileY = FloorDiv(wy - fp * Tile / 2 + Tile / 2, Tile);
             placeValid = InWorld(pointerX, pointerY)
-                && Sim.Grid.CanPlace(placeKind, fp, placeTileX, placeTileY) == SpaceRtsBuildError.None
+                && Sim.Grid.CanPlace(placeKind, fp, placeTileX, placeTileY) == SpaceRtsCommandResult.Ok
                 && FootprintExplored(placeTileX, placeTileY, fp);
         }
 
@@ -765,7 +765,7 @@ namespace InternetCafeIdle
             for (int dy = 0; dy < fp; dy++)
             {
                 // Only Unexplored tiles block placement. Explored but fogged tiles are allowed.
-                for (int dx = 0; dx < fp; dx++) if (f.Get(tx + dx, ty + dy) == SpaceRtsFogState.Unexplored) return false;
+                for (int dx = 0; dx < fp; dx++) if (f.Get(tx + dx, ty + dy) == SpaceRtsFog.Unexplored) return false;
             }
             return true;
         }
