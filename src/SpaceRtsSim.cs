@@ -652,6 +652,9 @@ namespace InternetCafeIdle
         public int EventCount { get { return eventCount; } }
         public int EventsDropped { get { return eventsDropped; } }
         public SpaceRtsFog Vision(int player) { return vision[player]; }
+        public ref readonly SpaceRtsEntity Entity(int slot) { return ref entities[slot]; }
+        public ref readonly SpaceRtsPlayerState Player(int player) { return ref players[player]; }
+        public ref readonly SpaceRtsCrystalNode Node(int index) { return ref nodes[index]; }
         public SpaceRtsProduct QueueAt(int slot, int index)
         { return (SpaceRtsProduct)queue[slot * QueueSize + index]; }
         /// <summary>
