@@ -6,7 +6,7 @@ namespace InternetCafeIdle
     public sealed class FlawEnemyModel
     {
         /// <summary>
-        /// Clips is indexed by (int)FlawEnemyAnim, so that enum's values must lie in
+        /// Clips is indexed by (int)PartWayEnemyAnim, so that enum's values must lie in
         /// 0..AnimCount-1.
         /// </summary>
         public const int AnimCount = 5;
@@ -20,7 +20,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Returns null for a clip never assigned.
         /// </summary>
-        public Shooter98Clip Clip(FlawEnemyAnim anim) { return Clips[(int)anim]; }
+        public Shooter98Clip Clip(PartWayEnemyAnim anim) { return Clips[(int)anim]; }
     }
 
     /// <summary>Prism and panel builders shared by the enemy models.</summary>

@@ -41,7 +41,7 @@ namespace InternetCafeIdle
         // Picks the clip for an actor. Priorities for walkers:
         // dead > attacking > pain > walking > idle.
         // poseTick is the local tick the clip is posed at.
-        public static FlawEnemyAnim Anim(Shooter98Sim sim, Shooter98Actor a,
+        public static PartWayEnemyAnim Anim(Shooter98Sim sim, Shooter98Actor a,
             out int poseTick)
         {
             // Checked first, so a dead actor plays Death whatever its AI state. The clip is timed
@@ -49,7 +49,7 @@ namespace InternetCafeIdle
             if (!a.Alive)
             {
                 poseTick = PoseTicks(sim.Tick - a.LastDamageTick);
-                return FlawEnemyAnim.Death;
+                return PartWayEnemyAnim.Death;
             }
             if (a.Kind == 3)
             {
@@ -62,7 +62,7 @@ namespace InternetCafeIdle
                     || gatePhase == 8)
                 {
                     poseTick = PoseTicks(a.AiA);
-                    return FlawEnemyAnim.Attack;
+                    return PartWayEnemyAnim.Attack;
                 }
                 int gateAge = sim.Tick - a.LastDamageTick;
                 // A LastDamageTick below 0 never flinches. The flinch covers 12 sim ticks, which
@@ -70,12 +70,12 @@ namespace InternetCafeIdle
                 if (a.LastDamageTick >= 0 && gateAge < 12)
                 {
                     poseTick = PoseTicks(gateAge);
-                    return FlawEnemyAnim.Pain;
+                    return PartWayEnemyAnim.Pain;
                 }
                 poseTick = PoseTicks(sim.Tick);
                 // AiState 0 gives Idle. Any other state uses the Walk clip as the gate's awake
                 // loop.
-                return gatePhase == 0 ? FlawEnemyAnim.Idle : FlawEnemyAnim.Walk;
+                return gatePhase == 0 ? PartWayEnemyAnim.Idle : PartWayEnemyAnim.Walk;
             }
             switch (a.AiState)
             {
@@ -83,10 +83,10 @@ namespace InternetCafeIdle
                     // The walker attack is timed from AiB, so it follows that counter rather than
                     // the global tick.
                     poseTick = PoseTicks(a.AiB);
-                    return FlawEnemyAnim.Attack;
+                    return PartWayEnemyAnim.Attack;
                 case 4:
                     poseTick = PoseTicks(sim.Tick - a.LastDamageTick);
-                    return FlawEnemyAnim.Pain;
+                    return PartWayEnemyAnim.Pain;
                 case 2:
                     // State 2 with no movement input falls through to the idle pose instead of
                     // walking on the spot.
@@ -95,12 +95,12 @@ namespace InternetCafeIdle
                         // The per-index offsets (7 for walk, 5 for idle) keep actors of one kind
                         // from animating in lockstep.
                         poseTick = PoseTicks(sim.Tick + a.Index * 7);
-                        return FlawEnemyAnim.Walk;
+                        return PartWayEnemyAnim.Walk;
                     }
                     break;
             }
             poseTick = PoseTicks(sim.Tick + a.Index * 5);
-            return FlawEnemyAnim.Idle;
+            return PartWayEnemyAnim.Idle;
         }
 
         private readonly Shooter98Pose gateScratch;
@@ -117,12 +117,12 @@ namespace InternetCafeIdle
             model = a.Kind >= 0 && a.Kind < ByKind.Length ? ByKind[a.Kind] : null;
             if (model == null) return null;
             int tick;
-            FlawEnemyAnim anim = Anim(sim, a, out tick);
+            PartWayEnemyAnim anim = Anim(sim, a, out tick);
             Shooter98Pose pose = model.Clip(anim).PoseAtTick(tick);
             // Clip poses are shared by every actor of a model. So only a living, awake gate is
             // copied into the scratch pose before its eye turn is added; every other pose is
             // returned as the clip gives it.
-            if (!ReferenceEquals(model, Gate) || anim == FlawEnemyAnim.Death
+            if (!ReferenceEquals(model, Gate) || anim == PartWayEnemyAnim.Death
                 || a.AiState == 0)
                 return pose;
             // There is one scratch instance, so a returned gate pose holds only until the next
@@ -131,7 +131,7 @@ namespace InternetCafeIdle
             // While awake, the eye turns 15 degrees per pose tick. Outside stage 8, attacking adds
             // 45 per pose tick of AiA. At sim tick 70 (30 pose ticks) and AiA 7 (3 pose ticks)
             // this is 450 + 135 = 585, which is 225 after the modulo.
-            float eyeDeg = anim == FlawEnemyAnim.Attack && a.AiState != 8
+            float eyeDeg = anim == PartWayEnemyAnim.Attack && a.AiState != 8
                 ? EyeTurnAwake * PoseTicks(sim.Tick) + EyeTurnAttack * PoseTicks(a.AiA)
                 : EyeTurnAwake * PoseTicks(sim.Tick);
             // The modulo keeps the angle under 360 degrees however large sim.Tick grows.
@@ -348,24 +348,24 @@ namespace InternetCafeIdle
                 Id = "warden", Model = model, Height = 2.54f, ReleaseTick = 6
             };
             // The idle loop lasts 12 + 10 = 22 pose ticks.
-            gate.Clips[(int)FlawEnemyAnim.Idle] = new Shooter98Clip("Idle", true)
+            gate.Clips[(int)PartWayEnemyAnim.Idle] = new Shooter98Clip("Idle", true)
                 .Key(idle0, 12).Key(idle1, 10);
-            gate.Clips[(int)FlawEnemyAnim.Walk] = new Shooter98Clip("Walk", true)
+            gate.Clips[(int)PartWayEnemyAnim.Walk] = new Shooter98Clip("Walk", true)
                 .Key(w0, 3).Key(w1, 3).Key(w2, 3).Key(w3, 3);
             // Attack: the cores show while the arms swing, then the pose settles.
-            gate.Clips[(int)FlawEnemyAnim.Attack] = new Shooter98Clip("Attack", false)
+            gate.Clips[(int)PartWayEnemyAnim.Attack] = new Shooter98Clip("Attack", false)
                 .Key(P(-9, 24, -40).Hide(CoreL, false).Hide(CoreR, false).Offset(Pelvis, 0f, -0.020f, 0f), 3)
                 .Key(P(-13, 34, -72).Hide(CoreL, false).Hide(CoreR, false).Offset(Pelvis, 0f, -0.060f, -0.030f).Set(LegL, -10, 0, 0).Set(LegR, 12, 0, 0), 3)
                 .Key(P(12, -78, -14).Offset(Pelvis, 0f, -0.040f, 0.060f).Set(LegL, -14, 0, 0).Set(LegR, 14, 0, 0), 2)
                 .Key(P(9, -68, -16).Offset(Pelvis, 0f, -0.030f, 0.040f).Set(LegL, -12, 0, 0).Set(LegR, 12, 0, 0), 3)
                 .Key(P(3, -22, -20), 4);
             // Pain runs 2 + 2 + 1 = 5 pose ticks and ends on idle0, the first idle key.
-            gate.Clips[(int)FlawEnemyAnim.Pain] = new Shooter98Clip("Pain", false)
+            gate.Clips[(int)PartWayEnemyAnim.Pain] = new Shooter98Clip("Pain", false)
                 .Key(P(-10, 10, -10).Set(Torso, -10, 0, 6).Set(Head, -12, 0, 0), 2)
                 .Key(P(-4, 0, -12).Set(Torso, -4, 0, 2), 2)
                 .Key(idle0, 1);
             // Death runs 2 + 3 + 3 + 1 = 9 pose ticks, about 21 sim ticks, and does not loop.
-            gate.Clips[(int)FlawEnemyAnim.Death] = new Shooter98Clip("Death", false)
+            gate.Clips[(int)PartWayEnemyAnim.Death] = new Shooter98Clip("Death", false)
                 .Key(death0, 2).Key(death1, 3).Key(death2, 3).Key(death3, 1);
             return gate;
         }

@@ -10,9 +10,9 @@ namespace InternetCafeIdle
         public const float RackTop = 0.09f;
         /// <summary>Per-slot rack mesh for the weapon pickup.</summary>
         public readonly Shooter98Mesh[] WeaponRack = new Shooter98Mesh[3];
-        private readonly FlawWeaponModel[] weapons;
+        private readonly PartWayWeaponModel[] weapons;
 
-        public FlawPickupArt(FlawPalette p, Shooter98Texture atlas, FlawWeaponModel[] weaponModels)
+        public FlawPickupArt(FlawPalette p, Shooter98Texture atlas, PartWayWeaponModel[] weaponModels)
         {
             // The array is kept by reference and may be null; Draw checks before using it.
             weapons = weaponModels;
@@ -177,9 +177,9 @@ namespace InternetCafeIdle
         {
             // The base starts at 0.134, the top of the lid and bands. The ring's radius, 0.0215,
             // exceeds the body's 0.0205, so it shows as a band.
-            FlawGunKit.PrismY(m, cx, cz, 0.134f, 0.15f, 0.0225f, 6, p.Ir(2), p.Ir(4), p.Ir(1));
-            FlawGunKit.PrismY(m, cx, cz, 0.15f, 0.215f, 0.0205f, 6, p.Bl(1), p.Bl(3), p.Bl(0));
-            FlawGunKit.PrismY(m, cx, cz, 0.178f, 0.188f, 0.0215f, 6, p.Bn(2), p.Bn(4), p.Bn(1));
+            PartWayGunKit.PrismY(m, cx, cz, 0.134f, 0.15f, 0.0225f, 6, p.Ir(2), p.Ir(4), p.Ir(1));
+            PartWayGunKit.PrismY(m, cx, cz, 0.15f, 0.215f, 0.0205f, 6, p.Bl(1), p.Bl(3), p.Bl(0));
+            PartWayGunKit.PrismY(m, cx, cz, 0.178f, 0.188f, 0.0215f, 6, p.Bn(2), p.Bn(4), p.Bn(1));
         }
 
         // A bowl on three feet with two handles and a textured top.
@@ -214,16 +214,16 @@ namespace InternetCafeIdle
             var m = new Shooter98Mesh();
             // Every dimension, height included, is multiplied by s. The big flask's top is 0.312 ×
             // 1.4 ≈ 0.437.
-            FlawGunKit.PrismY(m, 0f, 0f, 0f, 0.03f * s, 0.092f * s, 8, p.Bn(3), p.Bn(5), p.Bn(2));
+            PartWayGunKit.PrismY(m, 0f, 0f, 0f, 0.03f * s, 0.092f * s, 8, p.Bn(3), p.Bn(5), p.Bn(2));
             FlawMeshKit.Frustum(m, 0f, 0f, 0.03f * s, 0.13f * s, 0.092f * s, 0.1f * s, 8,
                 p.Bn(1), p.Bn(3), p.Bn(2), p.Bn(5), false, false);
             FlawMeshKit.Frustum(m, 0f, 0f, 0.058f * s, 0.1f * s, 0.103f * s, 0.103f * s, 8,
                 p.Bl(1), p.Bl(2), p.Bl(1), p.Bl(3), false, false);
             FlawMeshKit.Frustum(m, 0f, 0f, 0.13f * s, 0.2f * s, 0.1f * s, 0.032f * s, 8,
                 p.Bn(2), p.Bn(4), p.Bn(0), p.Bn(5), true, false);
-            FlawGunKit.PrismY(m, 0f, 0f, 0.2f * s, 0.265f * s, 0.032f * s, 8, p.Bn(1), p.Bn(3), p.Bn(0));
-            FlawGunKit.PrismY(m, 0f, 0f, 0.265f * s, 0.3f * s, 0.038f * s, 8, p.Wd(2), p.Wd(4), p.Wd(1));
-            FlawGunKit.PrismY(m, 0f, 0f, 0.3f * s, 0.312f * s, 0.03f * s, 8, p.Bl(1), p.Bl(2), p.Bl(0));
+            PartWayGunKit.PrismY(m, 0f, 0f, 0.2f * s, 0.265f * s, 0.032f * s, 8, p.Bn(1), p.Bn(3), p.Bn(0));
+            PartWayGunKit.PrismY(m, 0f, 0f, 0.265f * s, 0.3f * s, 0.038f * s, 8, p.Wd(2), p.Wd(4), p.Wd(1));
+            PartWayGunKit.PrismY(m, 0f, 0f, 0.3f * s, 0.312f * s, 0.03f * s, 8, p.Bl(1), p.Bl(2), p.Bl(0));
             return m.Finish();
         }
 

@@ -39,7 +39,7 @@ namespace InternetCafeIdle
         /// Returns the models in slot order 1, 2 and 3. All three share one atlas, which is built
         /// once here.
         /// </summary>
-        public static FlawWeaponModel[] All(FlawPalette p)
+        public static PartWayWeaponModel[] All(FlawPalette p)
         {
             Shooter98Texture atlas = FlawWeaponAtlas.Build(p);
             return new[]
@@ -62,7 +62,7 @@ namespace InternetCafeIdle
         /// The hand crossbow has a rail root with limbs, string, bolt and cocking lever parented to
         /// it. Its poses drive limb yaw, string travel, lever pitch and bolt visibility.
         /// </summary>
-        public static FlawWeaponModel Bow(FlawPalette p, Shooter98Texture atlas)
+        public static PartWayWeaponModel Bow(FlawPalette p, Shooter98Texture atlas)
         {
             var m = new Shooter98Model();
             int rail = m.AddPart("Rail", -1, 0, 0, 0, BowRail(p, atlas));
@@ -108,27 +108,27 @@ namespace InternetCafeIdle
             var pull = Pose(-20f, sz, -40f, true);
             var pull2 = Pose(-20f, sz, -10f, true);
             // Every bow frame uses Flash -1, so the crossbow never shows a muzzle flash.
-            return new FlawWeaponModel
+            return new PartWayWeaponModel
             {
                 Name = "handbow", Slot = 1, Model = m,
                 Rest = new Dunk98Vec3(0.036f, -0.118f, ProdZ),
                 RestYawDeg = -5f, RestPitchDeg = 0f,
                 Muzzle = new Dunk98Vec3(0, 0.025f, 0.46f), FlashKind = 0,
-                Idle = new FlawWeaponFrame { Pose = idle, Flash = -1 },
+                Idle = new PartWayWeaponFrame { Pose = idle, Flash = -1 },
                 Fire = new[]
                 {
-                    new FlawWeaponFrame { Pose = held, Back = 0.022f, Up = 0.006f,
+                    new PartWayWeaponFrame { Pose = held, Back = 0.022f, Up = 0.006f,
                         Pitch = -3f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ev, Back = 0.012f, Up = 0.003f,
+                    new PartWayWeaponFrame { Pose = ev, Back = 0.012f, Up = 0.003f,
                         Pitch = -1.5f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = held, Back = 0.004f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = back, Up = -0.006f, Pitch = 2f,
+                    new PartWayWeaponFrame { Pose = held, Back = 0.004f, Flash = -1 },
+                    new PartWayWeaponFrame { Pose = back, Up = -0.006f, Pitch = 2f,
                         Roll = 3f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = reload, Up = -0.010f, Pitch = 3f,
+                    new PartWayWeaponFrame { Pose = reload, Up = -0.010f, Pitch = 3f,
                         Roll = 5f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = pull, Up = -0.004f, Pitch = 1f,
+                    new PartWayWeaponFrame { Pose = pull, Up = -0.004f, Pitch = 1f,
                         Roll = 2f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = pull2, Up = 0.003f, Flash = -1 }
+                    new PartWayWeaponFrame { Pose = pull2, Up = 0.003f, Flash = -1 }
                 }
             };
         }
@@ -142,9 +142,9 @@ namespace InternetCafeIdle
             int B = 32, C = 8;
             // Side panels sit 0.0005 outside the box faces at ±0.024 so they do not share a plane
             // with them. The two calls differ only in X and the sign argument.
-            FlawGunKit.PanelX(b, tex, -0.0245f, 0.018f, -0.032f,
+            PartWayGunKit.PanelX(b, tex, -0.0245f, 0.018f, -0.032f,
                 -0.080f, 0.290f, -0.080f, 0.290f, B, 0, B + 32, C, -1f, 0);
-            FlawGunKit.PanelX(b, tex, 0.0245f, 0.018f, -0.032f,
+            PartWayGunKit.PanelX(b, tex, 0.0245f, 0.018f, -0.032f,
                 -0.080f, 0.290f, -0.080f, 0.290f, B, 0, B + 32, C, 1f, 0);
             // The top of this strip, at Y 0.0195, is the height the bolt's underside (ly) rests
             // on.
@@ -159,15 +159,15 @@ namespace InternetCafeIdle
                   p.Ir(3), p.Ir(3), p.Ir(1), p.Ir(5), p.Ir(3), p.Ir(4));
             b.Box(-0.047f, -0.092f, -0.160f, 0.047f, -0.032f, 0.130f,
                   p.Ir(3), p.Ir(3), p.Ir(1), p.Ir(6), p.Ir(3), p.Ir(4));
-            FlawGunKit.PanelX(b, tex, 0.0475f, -0.036f, -0.090f,
+            PartWayGunKit.PanelX(b, tex, 0.0475f, -0.036f, -0.090f,
                 -0.150f, 0.120f, -0.150f, 0.120f, 0f, 16f, 16f, 32f, 1f, 0);
-            FlawGunKit.PanelX(b, tex, -0.0475f, -0.036f, -0.090f,
+            PartWayGunKit.PanelX(b, tex, -0.0475f, -0.036f, -0.090f,
                 -0.150f, 0.120f, -0.150f, 0.120f, 0f, 0f, 32f, 16f, -1f, 0);
             // The top panels sit at Y -0.0315, 0.0005 above the lower box's top face at -0.032.
             // They leave a gap between X ±0.0245 where the rail box stands.
-            FlawGunKit.PanelTop(b, tex, -0.0315f, -0.0470f, -0.0245f,
+            PartWayGunKit.PanelTop(b, tex, -0.0315f, -0.0470f, -0.0245f,
                 -0.160f, 0.130f, 0f, 0f, 32f, 16f, 0);
-            FlawGunKit.PanelTop(b, tex, -0.0315f, 0.0245f, 0.0470f,
+            PartWayGunKit.PanelTop(b, tex, -0.0315f, 0.0245f, 0.0470f,
                 -0.160f, 0.130f, 0f, 0f, 32f, 16f, 0);
             b.Box(-0.042f, -0.088f, 0.130f, 0.042f, -0.040f, 0.190f,
                   p.Ir(4), p.Ir(4), p.Ir(2), p.Ir(6), p.Ir(3), p.Ir(5));
@@ -246,7 +246,7 @@ namespace InternetCafeIdle
             return m.Finish();
         }
 
-        public static FlawWeaponModel Twinbore(FlawPalette p, Shooter98Texture atlas)
+        public static PartWayWeaponModel Twinbore(FlawPalette p, Shooter98Texture atlas)
         {
             var m = new Shooter98Model();
             int stock = m.AddPart("Stock", -1, 0, 0, 0, TwinStock(p, atlas));
@@ -295,43 +295,43 @@ namespace InternetCafeIdle
             // Flash values 0, 1 and 2 on the first three frames step through the muzzle-flash
             // stages, and -1 means no flash. Muzzle Z 0.50 is 0.01 past the barrel ends, given the
             // barrel part's 0.09 plus 0.40 of barrel.
-            return new FlawWeaponModel
+            return new PartWayWeaponModel
             {
                 Name = "twinbore", Slot = 2, Model = m,
                 Rest = new Dunk98Vec3(0.082f, -0.128f, ProdZ - 0.05f),
                 RestYawDeg = -3f, RestPitchDeg = 0f,
                 Muzzle = new Dunk98Vec3(0, TubeY, 0.50f), FlashKind = 1,
                 LowerUp = LowerUpLong,
-                Idle = new FlawWeaponFrame { Pose = closed, Flash = -1 },
+                Idle = new PartWayWeaponFrame { Pose = closed, Flash = -1 },
                 Fire = new[]
                 {
-                    new FlawWeaponFrame { Pose = idle, Back = 0.085f, Up = 0.030f,
+                    new PartWayWeaponFrame { Pose = idle, Back = 0.085f, Up = 0.030f,
                         Pitch = -12f, Flash = 0 },
-                    new FlawWeaponFrame { Pose = idle, Back = 0.072f, Up = 0.034f,
+                    new PartWayWeaponFrame { Pose = idle, Back = 0.072f, Up = 0.034f,
                         Pitch = -11f, Flash = 1 },
-                    new FlawWeaponFrame { Pose = idle, Back = 0.046f, Up = 0.022f,
+                    new PartWayWeaponFrame { Pose = idle, Back = 0.046f, Up = 0.022f,
                         Pitch = -7f, Flash = 2 },
-                    new FlawWeaponFrame { Pose = idle, Back = 0.024f, Up = 0.009f,
+                    new PartWayWeaponFrame { Pose = idle, Back = 0.024f, Up = 0.009f,
                         Pitch = -3f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = idle, Back = 0.008f, Pitch = 0f,
+                    new PartWayWeaponFrame { Pose = idle, Back = 0.008f, Pitch = 0f,
                         Flash = -1 },
-                    new FlawWeaponFrame { Pose = idle, Up = -0.014f, Pitch = 1f,
+                    new PartWayWeaponFrame { Pose = idle, Up = -0.014f, Pitch = 1f,
                         Roll = 4f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ram, Up = -0.010f, Pitch = -6f,
+                    new PartWayWeaponFrame { Pose = ram, Up = -0.010f, Pitch = -6f,
                         Roll = 6f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = load1, Up = -0.014f, Pitch = -19f,
+                    new PartWayWeaponFrame { Pose = load1, Up = -0.014f, Pitch = -19f,
                         Roll = 8f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = load2, Up = -0.014f, Pitch = -19f,
+                    new PartWayWeaponFrame { Pose = load2, Up = -0.014f, Pitch = -19f,
                         Roll = 8f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = close, Up = -0.014f, Pitch = -19f,
+                    new PartWayWeaponFrame { Pose = close, Up = -0.014f, Pitch = -19f,
                         Roll = 8f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = relock, Up = -0.014f, Pitch = -19f,
+                    new PartWayWeaponFrame { Pose = relock, Up = -0.014f, Pitch = -19f,
                         Roll = 8f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = settle, Up = -0.012f, Pitch = -7f,
+                    new PartWayWeaponFrame { Pose = settle, Up = -0.012f, Pitch = -7f,
                         Roll = 5f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = settle2, Back = 0.010f,
+                    new PartWayWeaponFrame { Pose = settle2, Back = 0.010f,
                         Up = -0.012f, Pitch = 1f, Roll = 1f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = settle2, Back = 0.002f,
+                    new PartWayWeaponFrame { Pose = settle2, Back = 0.002f,
                         Up = -0.004f, Flash = -1 }
                 }
             };
@@ -347,22 +347,22 @@ namespace InternetCafeIdle
                   p.Ir(3), p.Ir(3), p.Ir(1), p.Ir(5), p.Ir(3), p.Ir(4));
             // Each panel pair sits 0.0005 outside the box face it covers, for example 0.0345
             // against 0.034.
-            FlawGunKit.PanelX(m, tex, 0.0345f, 0.026f, -0.026f, -0.012f,
+            PartWayGunKit.PanelX(m, tex, 0.0345f, 0.026f, -0.026f, -0.012f,
                 0.086f, -0.012f, 0.086f, 0f, 16f, 16f, 32f, 1f, 0);
-            FlawGunKit.PanelX(m, tex, -0.0345f, 0.026f, -0.026f, -0.012f,
+            PartWayGunKit.PanelX(m, tex, -0.0345f, 0.026f, -0.026f, -0.012f,
                 0.086f, -0.012f, 0.086f, 0f, 16f, 16f, 32f, -1f, 0);
-            FlawGunKit.SlantBox(m, -0.025f, 0.025f, 0.026f, -0.078f, -0.104f,
+            PartWayGunKit.SlantBox(m, -0.025f, 0.025f, 0.026f, -0.078f, -0.104f,
                 -0.020f, -0.330f, -0.250f,
                 p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(4));
-            FlawGunKit.PanelX(m, tex, 0.0255f, 0.026f, -0.078f, -0.100f,
+            PartWayGunKit.PanelX(m, tex, 0.0255f, 0.026f, -0.078f, -0.100f,
                 -0.022f, -0.326f, -0.254f, W, A, W + 32, A + 8, 1f, 0);
-            FlawGunKit.PanelX(m, tex, -0.0255f, 0.026f, -0.078f, -0.100f,
+            PartWayGunKit.PanelX(m, tex, -0.0255f, 0.026f, -0.078f, -0.100f,
                 -0.022f, -0.326f, -0.254f, W, A, W + 32, A + 8, -1f, 0);
             m.Box(-0.031f, -0.048f, 0.092f, 0.031f, -0.008f, 0.260f,
                   p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(3), p.Wd(4));
-            FlawGunKit.PanelX(m, tex, 0.0315f, -0.008f, -0.048f,
+            PartWayGunKit.PanelX(m, tex, 0.0315f, -0.008f, -0.048f,
                 0.096f, 0.256f, 0.096f, 0.256f, W, A, W + 32, A + 8, 1f, 0);
-            FlawGunKit.PanelX(m, tex, -0.0315f, -0.008f, -0.048f,
+            PartWayGunKit.PanelX(m, tex, -0.0315f, -0.008f, -0.048f,
                 0.096f, 0.256f, 0.096f, 0.256f, W, A, W + 32, A + 8, -1f, 0);
             m.Box(-0.034f, -0.051f, 0.236f, 0.034f, -0.005f, 0.262f,
                   p.Ir(3), p.Ir(3), p.Ir(1), p.Ir(5), p.Ir(3), p.Ir(4));
@@ -382,9 +382,9 @@ namespace InternetCafeIdle
             for (int i = 0; i < 2; i++)
             {
                 float x = i == 0 ? -0.0235f : 0.0235f;
-                FlawGunKit.PrismZ(m, x, 0.006f, 0f, 0.340f, 0.0225f, 6,
+                PartWayGunKit.PrismZ(m, x, 0.006f, 0f, 0.340f, 0.0225f, 6,
                                   p.Ir(3), p.Ir(6), -1, -1);
-                FlawGunKit.FrustumZ(m, x, 0.006f, 0.340f, 0.400f, 0.0225f, 0.0405f, 6,
+                PartWayGunKit.FrustumZ(m, x, 0.006f, 0.340f, 0.400f, 0.0225f, 0.0405f, 6,
                                     p.Ir(2), p.Ir(5), p.Ir(7), -1);
             }
             m.Box(-0.037f, -0.020f, -0.004f, 0.037f, 0.026f, 0.034f,
@@ -397,9 +397,9 @@ namespace InternetCafeIdle
                 float z = k == 0 ? 0.120f : 0.250f;
                 m.Box(-0.05f, -0.0195f, z, TubeR0, 0.0315f, z + 0.022f,
                       p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(3), p.Wd(4));
-                FlawGunKit.PanelX(m, tex, 0.0505f, 0.027f, -0.015f, z + 0.001f,
+                PartWayGunKit.PanelX(m, tex, 0.0505f, 0.027f, -0.015f, z + 0.001f,
                     z + 0.021f, z + 0.001f, z + 0.021f, 32f, 16, 64, 24, 1f, 0);
-                FlawGunKit.PanelX(m, tex, -0.0505f, 0.027f, -0.015f, z + 0.001f,
+                PartWayGunKit.PanelX(m, tex, -0.0505f, 0.027f, -0.015f, z + 0.001f,
                     z + 0.021f, z + 0.001f, z + 0.021f, 32f, 16, 64, 24, -1f, 0);
             }
             // The front sight post, at Z 0.320, carries a gold bead on its rear face.
@@ -423,18 +423,18 @@ namespace InternetCafeIdle
             var m = new Shooter98Mesh();
             // The shell is built as a rim (radius 0.0135), a body (0.0125) up to 0.075, and a band
             // from 0.040 to 0.050.
-            FlawGunKit.PrismY(m, 0f, 0f, 0f, 0.012f, 0.0135f, 6,
+            PartWayGunKit.PrismY(m, 0f, 0f, 0f, 0.012f, 0.0135f, 6,
                                p.Ir(2), p.Ir(4), p.Ir(1));
-            FlawGunKit.PrismY(m, 0f, 0f, 0.012f, 0.075f, 0.0125f, 6,
+            PartWayGunKit.PrismY(m, 0f, 0f, 0.012f, 0.075f, 0.0125f, 6,
                                p.Bl(1), p.Bl(3), p.Bl(0));
             // The band's radius of 0.0132 stands just proud of the body so the two surfaces do not
             // coincide.
-            FlawGunKit.PrismY(m, 0f, 0f, 0.040f, 0.050f, 0.0132f, 6,
+            PartWayGunKit.PrismY(m, 0f, 0f, 0.040f, 0.050f, 0.0132f, 6,
                                p.Bn(2), p.Bn(4), p.Bn(1));
             return m.Finish();
         }
 
-        public static FlawWeaponModel Mortar(FlawPalette p, Shooter98Texture atlas)
+        public static PartWayWeaponModel Mortar(FlawPalette p, Shooter98Texture atlas)
         {
             var m = new Shooter98Model();
             // The three glow overlays hang off the tube so they recoil with it. The drawer glow
@@ -476,44 +476,44 @@ namespace InternetCafeIdle
             var ready3 = Pose(0, 0f, 0.022f, true);
             // IdleAlt differs from Idle only in glow stage, 1 against 0. The ready pose is listed
             // twice to hold it for two frames.
-            return new FlawWeaponModel
+            return new PartWayWeaponModel
             {
                 Name = "mortar", Slot = 3, Model = m,
                 Rest = new Dunk98Vec3(0.088f, -0.135f, ProdZ - 0.01f),
                 RestYawDeg = -9f, RestPitchDeg = -24f,
                 Muzzle = new Dunk98Vec3(0, TubeR1, 0.30f), FlashKind = 2,
                 LowerUp = LowerUpLong,
-                Idle = new FlawWeaponFrame { Pose = cold, Flash = -1 },
-                IdleAlt = new FlawWeaponFrame { Pose = warm, Flash = -1 },
+                Idle = new PartWayWeaponFrame { Pose = cold, Flash = -1 },
+                IdleAlt = new PartWayWeaponFrame { Pose = warm, Flash = -1 },
                 Fire = new[]
                 {
-                    new FlawWeaponFrame { Pose = burn, Back = 0.075f, Up = 0.030f,
+                    new PartWayWeaponFrame { Pose = burn, Back = 0.075f, Up = 0.030f,
                         Pitch = -11f, Flash = 0 },
-                    new FlawWeaponFrame { Pose = burn2, Back = 0.064f, Up = 0.034f,
+                    new PartWayWeaponFrame { Pose = burn2, Back = 0.064f, Up = 0.034f,
                         Pitch = -10f, Flash = 1 },
-                    new FlawWeaponFrame { Pose = cool, Back = 0.042f, Up = 0.022f,
+                    new PartWayWeaponFrame { Pose = cool, Back = 0.042f, Up = 0.022f,
                         Pitch = -6f, Flash = 2 },
-                    new FlawWeaponFrame { Pose = cool2, Back = 0.022f, Up = 0.009f,
+                    new PartWayWeaponFrame { Pose = cool2, Back = 0.022f, Up = 0.009f,
                         Pitch = -3f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = cold, Back = 0.008f, Pitch = -1f,
+                    new PartWayWeaponFrame { Pose = cold, Back = 0.008f, Pitch = -1f,
                         Flash = -1 },
-                    new FlawWeaponFrame { Pose = warm, Up = -0.012f, Pitch = 1f,
+                    new PartWayWeaponFrame { Pose = warm, Up = -0.012f, Pitch = 1f,
                         Roll = -5f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = behind, Up = -0.018f, Pitch = 2f,
+                    new PartWayWeaponFrame { Pose = behind, Up = -0.018f, Pitch = 2f,
                         Roll = -9f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ready, Up = -0.022f, Pitch = 3f,
+                    new PartWayWeaponFrame { Pose = ready, Up = -0.022f, Pitch = 3f,
                         Roll = -12f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ready, Up = -0.022f, Pitch = 3f,
+                    new PartWayWeaponFrame { Pose = ready, Up = -0.022f, Pitch = 3f,
                         Roll = -12f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ready2, Up = -0.022f, Pitch = 3f,
+                    new PartWayWeaponFrame { Pose = ready2, Up = -0.022f, Pitch = 3f,
                         Roll = -12f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = ready3, Up = -0.016f, Pitch = 2f,
+                    new PartWayWeaponFrame { Pose = ready3, Up = -0.016f, Pitch = 2f,
                         Roll = -8f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = next, Back = 0.006f, Up = -0.012f,
+                    new PartWayWeaponFrame { Pose = next, Back = 0.006f, Up = -0.012f,
                         Pitch = 1f, Roll = -3f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = cold, Back = 0.010f,
+                    new PartWayWeaponFrame { Pose = cold, Back = 0.010f,
                         Up = -0.010f, Pitch = 1f, Roll = -2f, Flash = -1 },
-                    new FlawWeaponFrame { Pose = warm, Back = 0.002f,
+                    new PartWayWeaponFrame { Pose = warm, Back = 0.002f,
                         Up = -0.003f, Flash = -1 }
                 }
             };
@@ -528,15 +528,15 @@ namespace InternetCafeIdle
             int W = 32, A = 0;
             m.Box(-0.040f, -0.066f, 0.000f, 0.040f, -0.014f, 0.250f,
                   p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(3), p.Wd(4));
-            FlawGunKit.PanelX(m, tex, 0.0405f, -0.014f, -0.066f,
+            PartWayGunKit.PanelX(m, tex, 0.0405f, -0.014f, -0.066f,
                 0.004f, 0.246f, 0.004f, 0.246f, W, A, W + 32, A + 8, 1f, 0);
-            FlawGunKit.PanelX(m, tex, -0.0405f, -0.014f, -0.066f,
+            PartWayGunKit.PanelX(m, tex, -0.0405f, -0.014f, -0.066f,
                 0.004f, 0.246f, 0.004f, 0.246f, W, A, W + 32, A + 8, -1f, 0);
             m.Box(-0.044f, -0.058f, -0.034f, 0.044f, 0.058f, 0.002f,
                   p.Ir(3), p.Ir(3), p.Ir(1), p.Ir(5), p.Ir(3), p.Ir(4));
             // The back panel sits at Z -0.0345, just behind the box's rear face at -0.034.
-            FlawGunKit.PanelBack(m, tex, -0.0345f, -0.040f, 0.040f, -0.054f, 0.054f, 0f, 16, 16, 32);
-            FlawGunKit.SlantBox(m, -0.020f, 0.020f, -0.066f, -0.170f, 0.030f, 0.100f,
+            PartWayGunKit.PanelBack(m, tex, -0.0345f, -0.040f, 0.040f, -0.054f, 0.054f, 0f, 16, 16, 32);
+            PartWayGunKit.SlantBox(m, -0.020f, 0.020f, -0.066f, -0.170f, 0.030f, 0.100f,
                 -0.040f, 0.030f,
                 p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(4));
             // The loop variable named y holds a Z position. The two bands sit at 0.060 and 0.185.
@@ -545,9 +545,9 @@ namespace InternetCafeIdle
                 float y = i == 0 ? 0.060f : 0.185f;
                 m.Box(-0.058f, -0.046f, y, 0.058f, 0.071f, y + 0.026f,
                       p.Wd(3), p.Wd(3), p.Wd(1), p.Wd(6), p.Wd(3), p.Wd(4));
-                FlawGunKit.PanelX(m, tex, 0.0585f, 0.066f, -0.040f, y + 0.001f,
+                PartWayGunKit.PanelX(m, tex, 0.0585f, 0.066f, -0.040f, y + 0.001f,
                     y + 0.025f, y + 0.001f, y + 0.025f, 32, 16, 64, 24, 1f, 0);
-                FlawGunKit.PanelX(m, tex, -0.0585f, 0.066f, -0.040f, y + 0.001f,
+                PartWayGunKit.PanelX(m, tex, -0.0585f, 0.066f, -0.040f, y + 0.001f,
                     y + 0.025f, y + 0.001f, y + 0.025f, 32, 16, 64, 24, -1f, 0);
             }
             return m.Finish();
@@ -558,11 +558,11 @@ namespace InternetCafeIdle
             var m = new Shooter98Mesh();
             // This is an eight-sided tube that widens from radius 0.050 to 0.060 along TubeLen. It
             // is centred on Y TubeY.
-            FlawGunKit.FrustumZ(m, 0, TubeY, 0, TubeLen, TubeR0, TubeR1, 8,
+            PartWayGunKit.FrustumZ(m, 0, TubeY, 0, TubeLen, TubeR0, TubeR1, 8,
                                  p.Ir(3), p.Ir(5), p.Ir(7), -1);
             // The muzzle ring spans TubeLen - 0.030 to TubeLen + 0.012. Its radius of 0.067 stands
             // proud of the tube's 0.060.
-            FlawGunKit.PrismZ(m, 0, TubeY, TubeLen - 0.030f,
+            PartWayGunKit.PrismZ(m, 0, TubeY, TubeLen - 0.030f,
                 TubeLen + 0.012f, 0.067f, 8,
                 p.Ir(2), p.Ir(4), p.Ir(7), -1);
             m.Box(-0.0035f, 0.080f, 0.288f, 0.0035f, 0.106f, 0.296f, p.Ir(4));
@@ -594,7 +594,7 @@ namespace InternetCafeIdle
             int tex = m.AddTexture(atlas);
             // The overlay spans X ±0.044, filling the space between the tube rails from Z 0.100 to
             // TubeLen.
-            FlawGunKit.PanelTop(m, tex, 0.0745f, -0.044f, 0.044f, 0.100f, TubeLen,
+            PartWayGunKit.PanelTop(m, tex, 0.0745f, -0.044f, 0.044f, 0.100f, TubeLen,
                                u, v, u + 16, v + 16, 4);
             return m.Finish();
         }
@@ -609,7 +609,7 @@ namespace InternetCafeIdle
                   p.Ir(3), p.Ir(5), p.Ir(1), p.Ir(6), p.Ir(3), p.Ir(4));
             m.Box(-0.094f, -0.052f, TubeR1, -0.085f, -0.018f, 0.200f,
                   p.Ir(4), p.Ir(3), p.Ir(1), p.Ir(6), p.Ir(3), p.Ir(5));
-            FlawGunKit.PanelX(m, tex, -0.0945f, -0.022f, -0.048f, 0.100f, 0.160f,
+            PartWayGunKit.PanelX(m, tex, -0.0945f, -0.022f, -0.048f, 0.100f, 0.160f,
                 0.100f, 0.160f, 0f, 16f, 16f, 32f, -1f, 0);
             m.Box(-0.100f, -0.040f, 0.122f, -0.094f, -0.030f, 0.138f, p.Ir(2));
             return m.Finish();
@@ -621,7 +621,7 @@ namespace InternetCafeIdle
             int tex = m.AddTexture(atlas);
             // This overlay covers the drawer tray's top and uses the atlas rectangle from (16,32)
             // to (32,48).
-            FlawGunKit.PanelTop(m, tex, -0.0275f, -0.080f, -0.010f, 0.076f, 0.184f,
+            PartWayGunKit.PanelTop(m, tex, -0.0275f, -0.080f, -0.010f, 0.076f, 0.184f,
                                16, 32, 32, 48, 4);
             return m.Finish();
         }

@@ -237,9 +237,9 @@ namespace InternetCafeIdle
                 s.Pitch[i] = -7f;
                 idleClip.Key(Pose(s), 3);
             }
-            built.Clips[(int)HellEnemyAnim.Idle] = idleClip;
+            built.Clips[(int)PartWayEnemyAnim.Idle] = idleClip;
             // Walk reuses the idle clip.
-            built.Clips[(int)HellEnemyAnim.Walk] = idleClip;
+            built.Clips[(int)PartWayEnemyAnim.Walk] = idleClip;
 
             // Attack: masks lift back while the ember glow shows, then rock
             // between two poses before settling.
@@ -260,7 +260,7 @@ namespace InternetCafeIdle
             Shooter98Pose rigor = Pose(call);
             Shooter98Pose curl = Pose(shout);
             // The keys sum to 25 clip ticks.
-            built.Clips[(int)HellEnemyAnim.Attack] = new Shooter98Clip("Attack", false)
+            built.Clips[(int)PartWayEnemyAnim.Attack] = new Shooter98Clip("Attack", false)
                 .Key(Pose(liftA), 4).Key(Pose(liftB), 4)
                 .Key(rigor, 2).Key(curl, 3).Key(rigor, 2).Key(curl, 3).Key(rigor, 2)
                 .Key(Pose(idle.Copy().All(3f, 0.03f)), 2)
@@ -276,7 +276,7 @@ namespace InternetCafeIdle
             }
             // Shows the dark faces for the first pain key.
             hitA.Eyes = false;
-            built.Clips[(int)HellEnemyAnim.Pain] = new Shooter98Clip("Pain", false)
+            built.Clips[(int)PartWayEnemyAnim.Pain] = new Shooter98Clip("Pain", false)
                 .Key(Pose(hitA), 1).Key(Pose(hitB), 1).Key(idlePose, 2);
 
             // Death starts from the pain jerk and keeps its rolls.
@@ -304,7 +304,7 @@ namespace InternetCafeIdle
                 deathD.Dy[i] = deathDy[i];
                 deathD.Dz[i] = deathDz[i];
             }
-            built.Clips[(int)HellEnemyAnim.Death] = new Shooter98Clip("Death", false)
+            built.Clips[(int)PartWayEnemyAnim.Death] = new Shooter98Clip("Death", false)
                 .Key(Pose(deathA), 2).Key(Pose(deathB), 2).Key(Pose(deathC), 2).Key(Pose(deathD), 1);
 
             // Measured in the rest pose, where hidden dark faces and glows do not count.

@@ -516,9 +516,9 @@ namespace InternetCafeIdle
             };
 
             // --- Labels and game text -----------------------------------------
-            def.Objectives = new HellObjectiveDef[]
+            def.Objectives = new PartWayObjectiveDef[]
             {
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     // The Arg meaning depends on Kind. For SwitchUsed it is the index into
                     // Switches (0 pump, 1 valve). For MoverOpen it is the index into Movers (1 is
@@ -526,27 +526,27 @@ namespace InternetCafeIdle
                     Text = "pump", Col = 26, Row = 12,
                     Kind = Shooter98GameObjectiveKind.SwitchUsed, Arg = 0
                 },
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     Text = "card", Col = 25, Row = 21,
                     Kind = Shooter98GameObjectiveKind.KeyHeld, Arg = KeyRed
                 },
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     Text = "gate", Col = 34, Row = 18,
                     Kind = Shooter98GameObjectiveKind.MoverOpen, Arg = 1
                 },
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     Text = "valve", Col = 109, Row = 7,
                     Kind = Shooter98GameObjectiveKind.SwitchUsed, Arg = 1
                 },
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     Text = "maw", Col = 78, Row = 19,
                     Kind = Shooter98GameObjectiveKind.GoalFlag, Arg = FlagFinalDead
                 },
-                new HellObjectiveDef
+                new PartWayObjectiveDef
                 {
                     Text = "exit", Col = 70, Row = 28,
                     Kind = Shooter98GameObjectiveKind.Exited

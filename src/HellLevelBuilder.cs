@@ -375,7 +375,7 @@ namespace InternetCafeIdle
 
         public float FadeStart = 3f;
 
-        public HellObjectiveDef[] Objectives = new HellObjectiveDef[0];
+        public PartWayObjectiveDef[] Objectives = new PartWayObjectiveDef[0];
 
         public Shooter98GameThing[] Things = new Shooter98GameThing[0];
 
@@ -388,7 +388,7 @@ namespace InternetCafeIdle
             Shooter98GameObjective[] goals = new Shooter98GameObjective[Objectives.Length];
             for (int i = 0; i < goals.Length; i++)
             {
-                HellObjectiveDef d = Objectives[i];
+                PartWayObjectiveDef d = Objectives[i];
                 goals[i] = new Shooter98GameObjective
                 {
                     TextKey = "hell.level." + levelId + ".goal." + d.Text,

@@ -220,9 +220,9 @@ namespace InternetCafeIdle
 
         public readonly Shooter98Mesh[] WeaponRack = new Shooter98Mesh[3];
 
-        private readonly HellWeaponModel[] weapons;
+        private readonly PartWayWeaponModel[] weapons;
 
-        public HellPickupArt(HellPalette p, Shooter98Texture atlas, HellWeaponModel[] weaponModels)
+        public HellPickupArt(HellPalette p, Shooter98Texture atlas, PartWayWeaponModel[] weaponModels)
         {
             weapons = weaponModels;
             Shells = BuildShells(p, atlas);
@@ -328,8 +328,8 @@ namespace InternetCafeIdle
         /// <summary>The same textured panel on the front and on the back.</summary>
         private static void FrontBack(Shooter98Mesh m, int t, float x0, float x1, float y0, float y1, float zf, float zb, int u0, int v0, int u1, int v1)
         {
-            HellGunKit.PanelFront(m, t, zf, x0, x1, y0, y1, u0, v0, u1, v1);
-            HellGunKit.PanelBack(m, t, zb, x0, x1, y0, y1, u0, v0, u1, v1);
+            PartWayGunKit.PanelFront(m, t, zf, x0, x1, y0, y1, u0, v0, u1, v1);
+            PartWayGunKit.PanelBack(m, t, zb, x0, x1, y0, y1, u0, v0, u1, v1);
         }
 
         /// <summary>A box of shells: a green case between two grey end caps, six shells standing on top.</summary>
@@ -337,18 +337,18 @@ namespace InternetCafeIdle
         {
             Shooter98Mesh m = new Shooter98Mesh();
             int t = m.AddTexture(atlas);
-            HellGunKit.Block(m, -0.15f, 0f, -0.10f, 0.15f, 0.13f, 0.10f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(3));
+            PartWayGunKit.Block(m, -0.15f, 0f, -0.10f, 0.15f, 0.13f, 0.10f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(3));
             // The lid is a thin slab from 0.13 to 0.134, inset from the case on both axes.
-            HellGunKit.Block(m, -0.105f, 0.13f, -0.075f, 0.105f, 0.134f, 0.075f, p.G(7), p.G(7), p.G(7), p.G(7), p.G(7), p.G(7));
-            HellGunKit.PanelX(m, t, 0.1505f, 0.115f, 0.075f, -0.09f, 0.09f, -0.09f, 0.09f, 0, 48, 32, 56, 1f);
-            HellGunKit.PanelX(m, t, -0.1505f, 0.115f, 0.075f, -0.09f, 0.09f, -0.09f, 0.09f, 0, 48, 32, 56, -1f);
+            PartWayGunKit.Block(m, -0.105f, 0.13f, -0.075f, 0.105f, 0.134f, 0.075f, p.G(7), p.G(7), p.G(7), p.G(7), p.G(7), p.G(7));
+            PartWayGunKit.PanelX(m, t, 0.1505f, 0.115f, 0.075f, -0.09f, 0.09f, -0.09f, 0.09f, 0, 48, 32, 56, 1f);
+            PartWayGunKit.PanelX(m, t, -0.1505f, 0.115f, 0.075f, -0.09f, 0.09f, -0.09f, 0.09f, 0, 48, 32, 56, -1f);
             FrontBack(m, t, -0.14f, 0.14f, 0.012f, 0.058f, 0.1005f, -0.1005f, 0, 24, 32, 32);
             for (int side = 0; side < 2; side++)
             {
                 // The end caps span x -0.125 to -0.085 and 0.085 to 0.125. They reach 0.003 past
                 // the case front and back (0.103 against 0.10) and 0.004 below it.
                 float cx = side == 0 ? -0.125f : 0.085f;
-                HellGunKit.Block(m, cx, -0.004f, -0.103f, cx + 0.04f, 0.134f, 0.103f, p.C(3), p.C(3), p.C(1), p.C(5), p.C(3), p.C(4));
+                PartWayGunKit.Block(m, cx, -0.004f, -0.103f, cx + 0.04f, 0.134f, 0.103f, p.C(3), p.C(3), p.C(1), p.C(5), p.C(3), p.C(4));
             }
 
             for (int side = 0; side < 2; side++)
@@ -362,9 +362,9 @@ namespace InternetCafeIdle
                     // Each shell is three prisms: a rust base, a red body and a bone band. The
                     // band has radius 0.0215 around a body of 0.0205, so it stands proud of the
                     // body.
-                    HellGunKit.PrismY(m, sx, sz, 0.134f, 0.148f, 0.0225f, 6, p.U(1), p.U(3), p.U(0));
-                    HellGunKit.PrismY(m, sx, sz, 0.148f, 0.212f, 0.0205f, 6, p.R(1), p.R(3), p.R(0));
-                    HellGunKit.PrismY(m, sx, sz, 0.176f, 0.186f, 0.0215f, 6, p.B(2), p.B(4), p.B(1));
+                    PartWayGunKit.PrismY(m, sx, sz, 0.134f, 0.148f, 0.0225f, 6, p.U(1), p.U(3), p.U(0));
+                    PartWayGunKit.PrismY(m, sx, sz, 0.148f, 0.212f, 0.0205f, 6, p.R(1), p.R(3), p.R(0));
+                    PartWayGunKit.PrismY(m, sx, sz, 0.176f, 0.186f, 0.0215f, 6, p.B(2), p.B(4), p.B(1));
                 }
             }
 
@@ -376,15 +376,15 @@ namespace InternetCafeIdle
         {
             Shooter98Mesh m = new Shooter98Mesh();
             int t = m.AddTexture(atlas);
-            HellGunKit.Block(m, -0.14f, 0f, -0.09f, 0.14f, RackTop, 0.09f, p.C(3), p.C(3), p.C(2), p.C(7), p.C(3), p.C(3));
+            PartWayGunKit.Block(m, -0.14f, 0f, -0.09f, 0.14f, RackTop, 0.09f, p.C(3), p.C(3), p.C(2), p.C(7), p.C(3), p.C(3));
             // The lid panel sits at 0.1005, just above the box top at RackTop.
-            HellGunKit.PanelTop(m, t, 0.1005f, -0.125f, 0.125f, -0.075f, 0.075f, 32, 48, 48, 64);
+            PartWayGunKit.PanelTop(m, t, 0.1005f, -0.125f, 0.125f, -0.075f, 0.075f, 32, 48, 48, 64);
             FrontBack(m, t, -0.13f, 0.13f, 0.020f, 0.06f, 0.0905f, -0.0905f, 0, 24, 32, 32);
-            HellGunKit.PanelX(m, t, 0.1405f, 0.092f, 0.012f, -0.08f, 0.08f, -0.08f, 0.08f, 48, 0, 64, 16, 1f);
-            HellGunKit.PanelX(m, t, -0.1405f, 0.092f, 0.012f, -0.08f, 0.08f, -0.08f, 0.08f, 48, 0, 64, 16, -1f);
-            HellGunKit.Block(m, -0.06f, RackTop, -0.012f, 0.06f, 0.118f, 0.012f, p.C(5), p.C(5), p.C(2), p.C(7), p.C(4), p.C(4));
-            HellGunKit.Block(m, -0.066f, 0.092f, -0.016f, -0.054f, 0.118f, 0.016f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
-            HellGunKit.Block(m, 0.054f, 0.092f, -0.016f, 0.066f, 0.118f, 0.016f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
+            PartWayGunKit.PanelX(m, t, 0.1405f, 0.092f, 0.012f, -0.08f, 0.08f, -0.08f, 0.08f, 48, 0, 64, 16, 1f);
+            PartWayGunKit.PanelX(m, t, -0.1405f, 0.092f, 0.012f, -0.08f, 0.08f, -0.08f, 0.08f, 48, 0, 64, 16, -1f);
+            PartWayGunKit.Block(m, -0.06f, RackTop, -0.012f, 0.06f, 0.118f, 0.012f, p.C(5), p.C(5), p.C(2), p.C(7), p.C(4), p.C(4));
+            PartWayGunKit.Block(m, -0.066f, 0.092f, -0.016f, -0.054f, 0.118f, 0.016f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
+            PartWayGunKit.Block(m, 0.054f, 0.092f, -0.016f, 0.066f, 0.118f, 0.016f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
             return m.Finish();
         }
 
@@ -398,13 +398,13 @@ namespace InternetCafeIdle
             float hw = 0.115f * s;
             float h = 0.085f * s;
             float hd = 0.050f * s;
-            HellGunKit.Block(m, -hw, 0f, -hd, hw, 2f * h, hd, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(3));
+            PartWayGunKit.Block(m, -hw, 0f, -hd, hw, 2f * h, hd, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(3));
             // The panel sits 0.0005 outside the box face and that gap is not scaled, so the decal
             // and the face never share a plane at either size.
             FrontBack(m, a, -0.075f * s, 0.075f * s, 0.02f * s, 0.15f * s, hd + 0.0005f, -hd - 0.0005f, 24, 32, 40, 48);
-            HellGunKit.Block(m, -hw - 0.004f * s, 0.060f * s, -hd - 0.004f * s, -hw + 0.016f * s, 0.110f * s, hd + 0.004f * s, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(3));
-            HellGunKit.Block(m, hw - 0.016f * s, 0.060f * s, -hd - 0.004f * s, hw + 0.004f * s, 0.110f * s, hd + 0.004f * s, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(3));
-            HellGunKit.Block(m, -0.045f * s, 2f * h, -0.012f * s, 0.045f * s, 2f * h + 0.026f * s, 0.012f * s, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
+            PartWayGunKit.Block(m, -hw - 0.004f * s, 0.060f * s, -hd - 0.004f * s, -hw + 0.016f * s, 0.110f * s, hd + 0.004f * s, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(3));
+            PartWayGunKit.Block(m, hw - 0.016f * s, 0.060f * s, -hd - 0.004f * s, hw + 0.004f * s, 0.110f * s, hd + 0.004f * s, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(3));
+            PartWayGunKit.Block(m, -0.045f * s, 2f * h, -0.012f * s, 0.045f * s, 2f * h + 0.026f * s, 0.012f * s, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(4));
             return m.Finish();
         }
 
@@ -413,17 +413,17 @@ namespace InternetCafeIdle
         {
             Shooter98Mesh m = new Shooter98Mesh();
             int t = m.AddTexture(atlas);
-            HellGunKit.Block(m, -0.12f, 0f, -0.09f, 0.12f, 0.05f, 0.09f, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
-            HellGunKit.Block(m, -0.17f, 0.05f, -0.035f, 0.17f, 0.31f, 0.035f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(4));
-            HellGunKit.Block(m, -0.205f, 0.31f, -0.040f, 0.205f, 0.50f, 0.040f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(4));
+            PartWayGunKit.Block(m, -0.12f, 0f, -0.09f, 0.12f, 0.05f, 0.09f, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
+            PartWayGunKit.Block(m, -0.17f, 0.05f, -0.035f, 0.17f, 0.31f, 0.035f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(4));
+            PartWayGunKit.Block(m, -0.205f, 0.31f, -0.040f, 0.205f, 0.50f, 0.040f, p.G(3), p.G(3), p.G(1), p.G(6), p.G(3), p.G(4));
             // This plate stands 0.0005 proud of the vest front at 0.04, and the front panels sit
             // just beyond it at 0.0411.
-            HellGunKit.Block(m, -0.050f, 0.455f, 0.0405f, 0.050f, 0.5005f, 0.041f, p.G(7), p.G(7), p.G(7), p.G(7), p.G(7), p.G(7));
-            HellGunKit.Block(m, -0.022f, 0.05f, 0.035f, 0.022f, 0.31f, 0.06f, p.G(2), p.G(2), p.G(0), p.G(5), p.G(1), p.G(3));
-            HellGunKit.PanelFront(m, t, 0.0411f, 0.03f, 0.2f, 0.318f, 0.494f, 16, 0, 32, 16);
-            HellGunKit.PanelFront(m, t, 0.0411f, -0.2f, -0.03f, 0.318f, 0.494f, 0, 0, 16, 16);
-            HellGunKit.PanelFront(m, t, 0.0611f, -0.075f, 0.075f, 0.14f, 0.29f, 40, 32, 56, 48);
-            HellGunKit.PanelBack(m, t, -0.0405f, -0.2f, 0.2f, 0.06f, 0.494f, 48, 0, 64, 16);
+            PartWayGunKit.Block(m, -0.050f, 0.455f, 0.0405f, 0.050f, 0.5005f, 0.041f, p.G(7), p.G(7), p.G(7), p.G(7), p.G(7), p.G(7));
+            PartWayGunKit.Block(m, -0.022f, 0.05f, 0.035f, 0.022f, 0.31f, 0.06f, p.G(2), p.G(2), p.G(0), p.G(5), p.G(1), p.G(3));
+            PartWayGunKit.PanelFront(m, t, 0.0411f, 0.03f, 0.2f, 0.318f, 0.494f, 16, 0, 32, 16);
+            PartWayGunKit.PanelFront(m, t, 0.0411f, -0.2f, -0.03f, 0.318f, 0.494f, 0, 0, 16, 16);
+            PartWayGunKit.PanelFront(m, t, 0.0611f, -0.075f, 0.075f, 0.14f, 0.29f, 40, 32, 56, 48);
+            PartWayGunKit.PanelBack(m, t, -0.0405f, -0.2f, 0.2f, 0.06f, 0.494f, 48, 0, 64, 16);
             return m.Finish();
         }
 
@@ -432,13 +432,13 @@ namespace InternetCafeIdle
         {
             Shooter98Mesh m = new Shooter98Mesh();
             int t = m.AddTexture(atlas);
-            HellGunKit.Block(m, -0.09f, 0f, -0.07f, 0.09f, 0.05f, 0.07f, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
-            HellGunKit.Block(m, -0.065f, 0.05f, -0.045f, 0.065f, 0.062f, 0.045f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(5));
-            HellGunKit.Block(m, -0.014f, 0.062f, -0.014f, 0.014f, 0.23f, 0.014f, p.C(4), p.C(5), p.C(2), p.C(6), p.C(4), p.C(5));
-            HellGunKit.Block(m, -0.15f, 0.23f, -0.008f, 0.15f, 0.43f, 0.008f, p.R(3), p.R(3), p.R(0), p.R(5), p.R(2), p.R(2));
+            PartWayGunKit.Block(m, -0.09f, 0f, -0.07f, 0.09f, 0.05f, 0.07f, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
+            PartWayGunKit.Block(m, -0.065f, 0.05f, -0.045f, 0.065f, 0.062f, 0.045f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(5));
+            PartWayGunKit.Block(m, -0.014f, 0.062f, -0.014f, 0.014f, 0.23f, 0.014f, p.C(4), p.C(5), p.C(2), p.C(6), p.C(4), p.C(5));
+            PartWayGunKit.Block(m, -0.15f, 0.23f, -0.008f, 0.15f, 0.43f, 0.008f, p.R(3), p.R(3), p.R(0), p.R(5), p.R(2), p.R(2));
             FrontBack(m, t, -0.145f, 0.145f, 0.236f, 0.424f, 0.0085f, -0.0085f, 0, 32, 24, 48);
             // The warning light uses the fullbright WarningRed on every face.
-            HellGunKit.Block(m, -0.03f, 0.43f, -0.01f, 0.03f, 0.446f, 0.01f, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed);
+            PartWayGunKit.Block(m, -0.03f, 0.43f, -0.01f, 0.03f, 0.446f, 0.01f, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed, p.WarningRed);
             return m.Finish();
         }
 
@@ -447,19 +447,19 @@ namespace InternetCafeIdle
         {
             Shooter98Mesh m = new Shooter98Mesh();
             int t = m.AddTexture(atlas);
-            HellGunKit.Block(m, -0.140f, 0.05f, z0, 0.140f, RackTop, z1, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
+            PartWayGunKit.Block(m, -0.140f, 0.05f, z0, 0.140f, RackTop, z1, p.C(3), p.C(3), p.C(1), p.C(6), p.C(3), p.C(4));
             // The top panel sits at 0.1005, just above the plank at RackTop, and stops 0.04 short
             // of each end.
-            HellGunKit.PanelTop(m, t, 0.1005f, -0.13f, 0.13f, z0 + 0.04f, z1 - 0.04f, 48, 0, 64, 16);
+            PartWayGunKit.PanelTop(m, t, 0.1005f, -0.13f, 0.13f, z0 + 0.04f, z1 - 0.04f, 48, 0, 64, 16);
             for (int e = 0; e < 2; e++)
             {
                 // Each end block is 0.1 deep and ends 0.03 inside its end of the plank. For slot
                 // 0, with the plank from -0.4 to 0.42, the blocks span -0.37 to -0.27 and 0.29 to
                 // 0.39.
                 float ez = e == 0 ? z0 + 0.030f : z1 - 0.130f;
-                HellGunKit.Block(m, -0.150f, 0f, ez, 0.150f, 0.088f, ez + 0.1f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(5));
-                HellGunKit.PanelX(m, t, 0.1505f, 0.082f, 0.008f, ez + 0.005f, ez + 0.095f, 0, 24, 32, 32, 1f);
-                HellGunKit.PanelX(m, t, -0.1505f, 0.082f, 0.008f, ez + 0.005f, ez + 0.095f, 0, 24, 32, 32, -1f);
+                PartWayGunKit.Block(m, -0.150f, 0f, ez, 0.150f, 0.088f, ez + 0.1f, p.C(4), p.C(4), p.C(2), p.C(6), p.C(4), p.C(5));
+                PartWayGunKit.PanelX(m, t, 0.1505f, 0.082f, 0.008f, ez + 0.005f, ez + 0.095f, 0, 24, 32, 32, 1f);
+                PartWayGunKit.PanelX(m, t, -0.1505f, 0.082f, 0.008f, ez + 0.005f, ez + 0.095f, 0, 24, 32, 32, -1f);
             }
 
             return m.Finish();

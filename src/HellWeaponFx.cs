@@ -259,7 +259,7 @@ namespace InternetCafeIdle
 
 		/// <summary>Firing muzzle flash at the view-model Muzzle local point. frame 0..2 draws, anything else draws nothing.
 		/// Called from the drawing thread. No allocation.</summary>
-		public void DrawViewFlash(Shooter98Raster raster, HellWeaponModel w, in Shooter98Xform objectToView, int frame)
+		public void DrawViewFlash(Shooter98Raster raster, PartWayWeaponModel w, in Shooter98Xform objectToView, int frame)
 		{
 			// FlashKind 0 means no flash; values 1 to 3 select a Flash row.
 			if (frame < 0 || frame >= 3 || w.FlashKind < 1)

@@ -6,7 +6,7 @@ namespace InternetCafeIdle
 	/// GameView just calls DrawPickups/DrawEffects/DrawViewWeapon.</summary>
 	public sealed class HellWeaponView
 	{
-		public readonly HellWeaponModel[] Models; // [Pistol, PumpGun, Riveter] — HellWeaponTable constant order
+		public readonly PartWayWeaponModel[] Models; // [Pistol, PumpGun, Riveter] — HellWeaponTable constant order
 		public readonly HellWeaponFx Fx;
 		public readonly HellPickupArt Pickups;
 		readonly HellPalette pal;
@@ -51,10 +51,10 @@ namespace InternetCafeIdle
 		public void DrawViewWeapon(Shooter98Renderer r, int slot, int prevSlot, int fireTick, int switchTick,
 			int bobTick, int poseTick, int sectorLight)
 		{
-			HellWeaponFrame frame;
+			PartWayWeaponFrame frame;
 			// Each half of the switch lasts 4 ticks, so the animation covers switchTick 0 to 7.
 			int holster = 4;
-			HellWeaponModel model;
+			PartWayWeaponModel model;
 			if (switchTick >= 0 && switchTick < holster * 2)
 			{
 				// Switch animation: lower the previous weapon first, then raise the new weapon.
@@ -76,7 +76,7 @@ namespace InternetCafeIdle
 				// fireTick past the Fire frames falls back to the idle pose.
 				frame = slot >= 0 && slot < Models.Length
 					? (fireTick >= 0 && fireTick < Models[slot].Fire.Length ? Models[slot].Fire[fireTick] : Models[slot].IdleFrame(poseTick))
-					: default(HellWeaponFrame);
+					: default(PartWayWeaponFrame);
 			}
 			// Checked after frame selection because slot may have been replaced by prevSlot.
 			if (slot < 0 || slot >= Models.Length)
@@ -85,7 +85,7 @@ namespace InternetCafeIdle
 			}
 			model = Models[slot];
 			var view = model.ViewXform(frame, bobTick);
-			int light = HellWeaponModel.ViewLight(sectorLight, frame, pal.Palette.MaxLevel);
+			int light = PartWayWeaponModel.ViewLight(sectorLight, frame, pal.Palette.MaxLevel);
 			r.DrawViewModel(model.Model, frame.Pose, view, light);
 			// DrawViewFlash ignores frame.Flash values outside 0 to 2.
 			Fx.DrawViewFlash(r.Raster, model, view, frame.Flash);

@@ -3,7 +3,7 @@ using System;
 namespace InternetCafeIdle
 {
     /// <summary>
-    /// Clips are indexed by (int)HellEnemyAnim, so ClipCount has to exceed the largest value used.
+    /// Clips are indexed by (int)PartWayEnemyAnim, so ClipCount has to exceed the largest value used.
     /// A slot that a creator never set reads back as null.
     /// </summary>
     public sealed class HellEnemyModel
@@ -15,7 +15,7 @@ namespace InternetCafeIdle
         public readonly Shooter98Clip[] Clips = new Shooter98Clip[ClipCount];
         public float Height;
 
-        public Shooter98Clip Clip(HellEnemyAnim anim)
+        public Shooter98Clip Clip(PartWayEnemyAnim anim)
         {
             return Clips[(int)anim];
         }
@@ -497,13 +497,13 @@ namespace InternetCafeIdle
         /// Picks the clip and tick for an actor, checking in priority order: death, then kind 3's
         /// own rules, then the AI profile states.
         /// </summary>
-        public static HellEnemyAnim Anim(Shooter98Sim sim, Shooter98Actor actor, out int poseTick)
+        public static PartWayEnemyAnim Anim(Shooter98Sim sim, Shooter98Actor actor, out int poseTick)
         {
             if (!actor.Alive)
             {
                 // Death plays from the last damage tick.
                 poseTick = PoseTicks(sim.Tick - actor.LastDamageTick);
-                return HellEnemyAnim.Death;
+                return PartWayEnemyAnim.Death;
             }
             // Kind 3 is posed from AiState and damage time alone, without a profile.
             if (actor.Kind == 3)
@@ -511,7 +511,7 @@ namespace InternetCafeIdle
                 if (actor.AiState == 2)
                 {
                     poseTick = PoseTicks(actor.AiTicks);
-                    return HellEnemyAnim.Attack;
+                    return PartWayEnemyAnim.Attack;
                 }
                 int painAge = sim.Tick - actor.LastDamageTick;
                 // A negative LastDamageTick never shows pain. Pain lasts 9 tics, so its tick
@@ -519,10 +519,10 @@ namespace InternetCafeIdle
                 if (actor.LastDamageTick >= 0 && painAge < 9)
                 {
                     poseTick = PoseTicks(painAge);
-                    return HellEnemyAnim.Pain;
+                    return PartWayEnemyAnim.Pain;
                 }
                 poseTick = PoseTicks(sim.Tick);
-                return HellEnemyAnim.Idle;
+                return PartWayEnemyAnim.Idle;
             }
             Shooter98Ai ai = sim.Ai;
             // There is no profile when the sim has no AI or the kind is out of range, and then
@@ -533,23 +533,23 @@ namespace InternetCafeIdle
             if (profile != null && actor.AiState == 3)
             {
                 poseTick = PoseTicks(HellBrains.AttackElapsed(actor, profile) - 1);
-                return HellEnemyAnim.Attack;
+                return PartWayEnemyAnim.Attack;
             }
             if (profile != null && actor.AiState == 4)
             {
                 poseTick = PoseTicks(profile.PainTicks - actor.AiTicks);
-                return HellEnemyAnim.Pain;
+                return PartWayEnemyAnim.Pain;
             }
             // Walk needs AiState 2 and non-zero movement input; without input the actor idles.
             if (actor.AiState == 2 && (actor.Input.Forward != 0 || actor.Input.Strafe != 0))
             {
                 poseTick = PoseTicks(sim.Tick + actor.Index * 5);
-                return HellEnemyAnim.Walk;
+                return PartWayEnemyAnim.Walk;
             }
             // The index offset staggers actors' phases, so index 3 idles 21 tics, or 9 clip ticks,
             // ahead.
             poseTick = PoseTicks(sim.Tick + actor.Index * 7);
-            return HellEnemyAnim.Idle;
+            return PartWayEnemyAnim.Idle;
         }
 
         public static Shooter98Pose Pose(HellEnemyModel m, Shooter98Sim sim, Shooter98Actor actor)
