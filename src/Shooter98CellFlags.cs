@@ -5,10 +5,10 @@ namespace InternetCafeIdle
     /// </summary>
     public static class Shooter98CellFlags
     {
-        /// <summary>A wall cell: blocks movement and shots.</summary>
-        public const int Solid = 1;
-
         /// <summary>Open to the sky: no ceiling.</summary>
-        public const int Sky = 2;
+        public const int Sky = 1;
+
+        /// <summary>A wall cell: blocks movement and shots.</summary>
+        public const int Solid = 2;
     }
 }
