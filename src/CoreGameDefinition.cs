@@ -414,9 +414,9 @@ namespace InternetCafeIdle
             int tick = f.PoseTick;
 
             // Props first
-            CoreMissionPropPlacement[] ps = mission.Props;
+            CorePropPlacement[] ps = mission.Props;
             for (int i = 0; i < ps.Length; i++) {
-                CoreMissionPropPlacement p = ps[i];
+                CorePropPlacement p = ps[i];
                 Shooter98Xform x = Shooter98Xform.FromPositionYaw(p.X, p.Y, p.Z, p.Yaw);
                 r.DrawMesh(props.Get(p.Kind), in x, lv.LightAt(p.X, p.Z, 0), 0);
                 if (p.Burning) {

@@ -281,7 +281,7 @@ namespace InternetCafeIdle
 
         public readonly CoreMissionTextures Textures;
         public readonly Shooter98Texture Sky;
-        public readonly CoreMissionPropPlacement[] Props;
+        public readonly CorePropPlacement[] Props;
         public readonly int Width, Depth;
         public readonly float CellSize;
         public readonly float StartX, StartZ, StartYaw;
@@ -306,12 +306,12 @@ namespace InternetCafeIdle
             StartYaw = table.StartYawDeg * Mathf.Deg2Rad;
             // This level is used only to read floor heights for props. CreateSim builds its own.
             var level = BuildLevel();
-            Props = new CoreMissionPropPlacement[table.Props.Length];
+            Props = new CorePropPlacement[table.Props.Length];
             for (var i = 0; i < Props.Length; i++)
             {
                 var p = table.Props[i];
                 float px = X(p.Col), pz = Z(p.Row);
-                Props[i] = new CoreMissionPropPlacement
+                Props[i] = new CorePropPlacement
                 {
                     Kind = p.Kind, X = px, Z = pz,
                     // ground plus the prop's own height delta

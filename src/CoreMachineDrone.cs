@@ -282,7 +282,7 @@ namespace InternetCafeIdle
                     // The gun only turns half as far as the hull.
                     s.GunYaw = yaw[t] * 0.5f;
                     s.Fan = t * FanStep;
-                    idle.Key(Pose(s));
+                    idle.Key(Pose(s), 1);
                 }
                 def.Clips[(int)CoreMachineAnim.Idle] = idle;
 
@@ -298,7 +298,7 @@ namespace InternetCafeIdle
                     s.GunPitch = -8f;
                     s.FinL = s.FinR = -6f;
                     s.Fan = t * FanStep;
-                    move.Key(Pose(s));
+                    move.Key(Pose(s), 1);
                 }
                 def.Clips[(int)CoreMachineAnim.Move] = move;
 
@@ -315,7 +315,7 @@ namespace InternetCafeIdle
                     var notice = new Shooter98Clip("Notice", false);
                     var seq = new[] { t0, t1, aim, aim, aim, aim, aim };
                     // Fan angle restarts from 0 in each clip, counted from the key index.
-                    for (int i = 0; i < seq.Length; i++) { var k = seq[i].Copy(); k.Fan = i * FanStep; notice.Key(Pose(k)); }
+                    for (int i = 0; i < seq.Length; i++) { var k = seq[i].Copy(); k.Fan = i * FanStep; notice.Key(Pose(k), 1); }
                     def.Clips[(int)CoreMachineAnim.Notice] = notice;
                 }
 
@@ -325,7 +325,7 @@ namespace InternetCafeIdle
                     var rec = aim.Copy(); rec.Dz = -0.02f; rec.Pitch = -2f; rec.GunPitch = -9f; rec.GunRecoil = 0.015f;
                     var fire = new Shooter98Clip("Fire", false);
                     var seq = new[] { kick, rec, aim, aim, aim };
-                    for (int i = 0; i < seq.Length; i++) { var k = seq[i].Copy(); k.Fan = i * FanStep; fire.Key(Pose(k)); }
+                    for (int i = 0; i < seq.Length; i++) { var k = seq[i].Copy(); k.Fan = i * FanStep; fire.Key(Pose(k), 1); }
                     def.Clips[(int)CoreMachineAnim.Fire] = fire;
                 }
 
@@ -338,7 +338,7 @@ namespace InternetCafeIdle
                 var hit = new Shooter98Clip("Hit", false);
                 // Hit ends on two plain hover keys, so the body is back in its idle stance.
                 var hitSeq = new[] { hitA, hitB, hitC, hitC, hover, hover };
-                for (int t = 0; t < hitSeq.Length; t++) { var k = hitSeq[t].Copy(); k.Fan = t * FanStep; hit.Key(Pose(k)); }
+                for (int t = 0; t < hitSeq.Length; t++) { var k = hitSeq[t].Copy(); k.Fan = t * FanStep; hit.Key(Pose(k), 1); }
                 def.Clips[(int)CoreMachineAnim.Hit] = hit;
 
                 def.Clips[(int)CoreMachineAnim.Destroyed] = BuildDestroyed(hover);
@@ -378,9 +378,9 @@ namespace InternetCafeIdle
                 sleep.Roll[finR] = -12f;
                 var poses = new[] { Pose(s1), Pose(s2), Pose(s3), Pose(s4), Pose(s5), Pose(s6) };
                 var clip = new Shooter98Clip("Destroyed", false);
-                foreach (var p in poses) clip.Key(p);
+                foreach (var p in poses) clip.Key(p, 1);
                 // Key returns the clip, so these keys chain in this order after the falling poses.
-                clip.Key(bounce).Key(restPose).Key(sleep).Key(restPose);
+                clip.Key(bounce, 1).Key(restPose, 1).Key(sleep, 1).Key(restPose, 1);
                 return clip;
             }
         }
