@@ -975,15 +975,15 @@ namespace InternetCafeIdle
         {
             int a, b;
             return Sim.TryGetSlot(idA, out a) && Sim.TryGetSlot(idB, out b)
-                && Sim.Entity(a).Class == KingsEntityClass.Building
-                && Sim.Entity(b).Class == KingsEntityClass.Building
+                && Sim.Entity(a).Class == SpaceRtsEntityClass.Building
+                && Sim.Entity(b).Class == SpaceRtsEntityClass.Building
                 && Sim.Entity(a).Building == Sim.Entity(b).Building;
         }
 
         /// <summary>A building is targetable once identified; a unit only while lit.</summary>
         private bool IsVisibleForeign(in KingsEntity e)
         {
-            if (e.Class == KingsEntityClass.Building) return Sim.CanTarget(Player, e.Id);
+            if (e.Class == SpaceRtsEntityClass.Building) return Sim.CanTarget(Player, e.Id);
             // A unit is judged by the fog value of its tile, and only the value 2 counts.
             return Sim.Vision(Player).Get(KingsFx.ToTile(e.X), KingsFx.ToTile(e.Y)) == 2;
         }
@@ -1003,7 +1003,7 @@ namespace InternetCafeIdle
                 into[n++] = ids[i];
                 // The kind comes from the first surviving entry; later entries do not change it.
                 if (kind == SelectionKind.None)
-                    kind = Sim.Entity(slot).Class == KingsEntityClass.Unit
+                    kind = Sim.Entity(slot).Class == SpaceRtsEntityClass.Unit
                         ? SelectionKind.Units : SelectionKind.Buildings;
             }
             return n;
@@ -1085,15 +1085,15 @@ namespace InternetCafeIdle
                     if (enemyUnit && Sim.Entity(pick & 1023).Owner != Player)
                     {
                         if (IssueOn(SpaceRtsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0)
-                            == KingsCommandResult.Accepted)
+                            == KingsCommandResult.Ok)
                             SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     }
-                    else if (IssuePoint(SpaceRtsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Accepted)
+                    else if (IssuePoint(SpaceRtsSimCommandKind.AttackMove, wx, wy) == KingsCommandResult.Ok)
                         SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
                     break;
 
                 case SpaceRtsCommanderMode.TargetMove:
-                    if (IssuePoint(SpaceRtsSimCommandKind.Move, wx, wy) == KingsCommandResult.Accepted)
+                    if (IssuePoint(SpaceRtsSimCommandKind.Move, wx, wy) == KingsCommandResult.Ok)
                         SetMarker(SpaceRtsMarkerKind.Move, wx, wy);
                     break;
 
@@ -1111,7 +1111,7 @@ namespace InternetCafeIdle
                     if (!valid || n == 0)
                         Reject(n == 0 ? KingsCommandResult.WrongKind : KingsCommandResult.InvalidTarget);
                     else if (IssueOn(gather ? SpaceRtsSimCommandKind.Gather : SpaceRtsSimCommandKind.Repair,
-                                     bufferB, n, pick, 0, 0) == KingsCommandResult.Accepted)
+                                     bufferB, n, pick, 0, 0) == KingsCommandResult.Ok)
                         SetMarker(SpaceRtsMarkerKind.Gather, wx, wy);
                     break;
                 }
@@ -1129,7 +1129,7 @@ namespace InternetCafeIdle
             c.X = PointFx(wx, View.Map.PixelWidth);
             c.Y = PointFx(wy, View.Map.PixelHeight);
             c.TargetId = pick;
-            if (Record(SpaceRtsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+            if (Record(SpaceRtsSimCommandKind.Rally, Sim.Issue(in c)) == KingsCommandResult.Ok)
                 SetMarker(SpaceRtsMarkerKind.Rally, wx, wy);
         }
 
@@ -1187,7 +1187,7 @@ namespace InternetCafeIdle
             for (int i = 0; i < selectionCount; i++)
             {
                 int slot;
-                if (Sim.TryGetSlot(selection[i], out slot) && Sim.Entity(slot).Class == KingsEntityClass.Building
+                if (Sim.TryGetSlot(selection[i], out slot) && Sim.Entity(slot).Class == SpaceRtsEntityClass.Building
                     && (!Sim.Entity(slot).Complete || Sim.Entity(slot).QueueCount > 0))
                     return slot;
             }
@@ -1247,7 +1247,7 @@ namespace InternetCafeIdle
             c.TileX = placeTileX;
             c.TileY = placeTileY;
             // On refusal the mode stays Place, so the player can click another spot.
-            if (Record(SpaceRtsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Accepted)
+            if (Record(SpaceRtsSimCommandKind.Build, Sim.Issue(in c)) == KingsCommandResult.Ok)
             {
                 Mode = SpaceRtsCommanderMode.Normal;
                 placeValid = false;
@@ -1272,7 +1272,7 @@ namespace InternetCafeIdle
             // The pointer must be on the world view, the grid must accept the footprint, and every
             // footprint tile must be explored.
             placeValid = InWorld(pointerX, pointerY)
-                && Sim.Grid.CanPlace(placeKind, fp, placeTileX, placeTileY) == KingsSimGrid.PlaceOk
+                && Sim.Grid.CanPlace(placeKind, fp, placeTileX, placeTileY) == KingsCommandResult.Ok
                 && FootprintExplored(placeTileX, placeTileY, fp);
         }
 
@@ -1327,7 +1327,7 @@ namespace InternetCafeIdle
                 // recorded, so a mixed selection is not reported as failed. Only one result is
                 // recorded per call, so a refused move goes unrecorded when the worker order was
                 // accepted.
-                if (wr != KingsCommandResult.Accepted && mr == KingsCommandResult.Accepted)
+                if (wr != KingsCommandResult.Ok && mr == KingsCommandResult.Ok)
                     return Record(SpaceRtsSimCommandKind.Move, mr);
             }
             return Record(workerKind, wr);
@@ -1368,7 +1368,7 @@ namespace InternetCafeIdle
             CommandSerial++;
             // A refusal also goes through Reject, so it shows a message and plays the rejected
             // sound.
-            if (result == KingsCommandResult.Accepted) sounds.OrderAcknowledged(kind);
+            if (result == KingsCommandResult.Ok) sounds.OrderAcknowledged(kind);
             else Reject(result);
             return result;
         }
@@ -1420,7 +1420,7 @@ namespace InternetCafeIdle
         private static bool NeedsRepair(in KingsEntity t)
         {
             // A unit counts only when it is a vehicle.
-            if (t.Class != KingsEntityClass.Building) return KingsSimStats.IsVehicle(t.Unit) && t.Hp < t.MaxHp;
+            if (t.Class != SpaceRtsEntityClass.Building) return KingsSimStats.IsVehicle(t.Unit) && t.Hp < t.MaxHp;
             return !t.Complete || t.Hp < t.MaxHp;
         }
 

@@ -36,7 +36,7 @@ namespace InternetCafeIdle
         /// </summary>
         public KingsPlayerResult[] Players = new KingsPlayerResult[2];
         public bool Shareware;
-        public KingsAiDifficulty Difficulty;
+        public SpaceRtsAiDifficulty Difficulty;
         public string MapId;
     }
 
@@ -49,7 +49,7 @@ namespace InternetCafeIdle
         /// The defaults apply to a custom skirmish. Shareware() overrides every field.
         /// </summary>
         public KingsFaction AiFaction = KingsFaction.Harrowmoor;
-        public KingsAiDifficulty Difficulty = KingsAiDifficulty.Normal;
+        public SpaceRtsAiDifficulty Difficulty = SpaceRtsAiDifficulty.Normal;
 
         // Fixed setup of the shareware build: first map, Vessmark against an easy Harrowmoor.
         public static KingsSkirmishSettings Shareware()
@@ -59,7 +59,7 @@ namespace InternetCafeIdle
                 MapIndex = 0,
                 HumanFaction = KingsFaction.Vessmark,
                 AiFaction = KingsFaction.Harrowmoor,
-                Difficulty = KingsAiDifficulty.Easy
+                Difficulty = SpaceRtsAiDifficulty.Easy
             };
         }
     }

@@ -53,4 +53,71 @@ namespace InternetCafeIdle
         public bool Disabled;
         public bool Pressed;
     }
+
+    /// <summary>
+    /// The two kingdoms. Vessmark is zero, so a zero-initialised faction field reads Vessmark.
+    /// </summary>
+    public enum KingsFaction
+    {
+        Vessmark,
+        Harrowmoor
+    }
+
+    /// <summary>What a node yields and a worker carries: gold from a mine, wood from a tree.</summary>
+    public enum KingsResource : byte
+    {
+        None,
+        Gold,
+        Wood
+    }
+
+    /// <summary>The picture states of a building; Rubble and Collapse follow its fall.</summary>
+    public enum KingsBuildingState
+    {
+        Complete,
+        Construction,
+        Damaged,
+        Attack,
+        Rubble,
+        Collapse
+    }
+
+    /// <summary>Why one slot of the command card failed its test; None is not blocked.</summary>
+    public enum KingsSlotBlock : byte
+    {
+        None,
+        NeedsBuilding,
+        NeedsCoronation,
+        Gold,
+        Wood,
+        Done,
+        UnderWay,
+        NoCargo,
+        NothingQueued
+    }
+
+    /// <summary>The typed disposition of one attempted order; Ok is zero, so a default result reads as success.</summary>
+    public enum KingsCommandResult : byte
+    {
+        Ok,
+        MatchOver,
+        InvalidPlayer,
+        NoSelection,
+        TooManyIds,
+        WrongKind,
+        InvalidTarget,
+        OutOfMap,
+        Blocked,
+        NotEnoughCrystals,
+        NotEnoughWood,
+        SupplyCapped,
+        MissingRequirement,
+        QueueFull,
+        AlreadyResearched,
+        InvalidSlot,
+        NotComplete,
+        NothingToDo,
+        CommandQueueFull
+    }
+
 }

@@ -1280,7 +1280,7 @@ namespace InternetCafeIdle
             settings.MapIndex      = Mathf.Clamp(SetupMapIndex, 0, 0);
             settings.HumanFaction  = HumanKingdom;
             settings.AiFaction     = CpuKingdom;
-            settings.Difficulty    = (KingsAiDifficulty)Mathf.Clamp(
+            settings.Difficulty    = (SpaceRtsAiDifficulty)Mathf.Clamp(
                 setupDifficulty, 0, 2);
 
             // The key that started the match is forgotten, so it does not act on the match's first
@@ -1812,7 +1812,7 @@ namespace InternetCafeIdle
             bool live = screen == Screen.Match && overlay == Overlay.None && commander != null
                 && sim != null && finaleTime < 0f && !sim.MatchOver;
             // Hints are only given on the easiest setting.
-            if (live && settings.Difficulty == KingsAiDifficulty.Easy) hints.Update(sim, HumanPlayer, seconds);
+            if (live && settings.Difficulty == SpaceRtsAiDifficulty.Easy) hints.Update(sim, HumanPlayer, seconds);
 
             UpdateGoal(live);
             UpdateHint(live);
@@ -2184,7 +2184,7 @@ namespace InternetCafeIdle
             if (screen == Screen.Match && overlay == Overlay.None && sim != null && commander != null
                 && commander.SelectionCount == 1 && commander.SelectionIsOwn
                 && sim.TryGetSlot(commander.SelectionId(0), out slot)
-                && sim.Entity(slot).Class == KingsEntityClass.Building && sim.Entity(slot).QueueCount > 0)
+                && sim.Entity(slot).Class == SpaceRtsEntityClass.Building && sim.Entity(slot).QueueCount > 0)
             {
                 KingsProduct head = sim.QueueAt(slot, 0);
                 if (KingsSimStats.IsResearch(head)) research = head;
@@ -2766,7 +2766,7 @@ namespace InternetCafeIdle
 
         internal string DebugSetup
             => KingsFaction.Vessmark + "/" + KingsMaps.IdOf(SetupMapIndex) + "/"
-               + (KingsAiDifficulty)setupDifficulty + "/" + !SetupAllowed;
+               + (SpaceRtsAiDifficulty)setupDifficulty + "/" + !SetupAllowed;
 
         internal KingsSkirmishSettings DebugSettings => settings;
 

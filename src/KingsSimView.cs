@@ -181,10 +181,10 @@ namespace InternetCafeIdle
         {
             switch (ev.Kind)
             {
-                case KingsSimEventKind.ShotFired:
+                case SpaceRtsSimEventKind.ShotFired:
                     OnShot(in ev, t);
                     break;
-                case KingsSimEventKind.Impact:
+                case SpaceRtsSimEventKind.Impact:
                     // HitSpark impacts are skipped here because OnShot already schedules a spark
                     // at the target for the moment its projectile lands.
                     if (ev.Effect != KingsEffectKind.HitSpark)
@@ -193,10 +193,10 @@ namespace InternetCafeIdle
                         AddHeat(ev.X, ev.Y, 2);
                     }
                     break;
-                case KingsSimEventKind.UnitDied:
+                case SpaceRtsSimEventKind.UnitDied:
                     OnUnitDied(in ev, t);
                     break;
-                case KingsSimEventKind.BuildingDestroyed:
+                case SpaceRtsSimEventKind.BuildingDestroyed:
                     OnBuildingDestroyed(in ev, t);
                     break;
             }
@@ -223,7 +223,7 @@ namespace InternetCafeIdle
 
             int targetSlot;
             bool building = Sim.TryGetSlot(ev.OtherId, out targetSlot)
-                && Sim.Entity(targetSlot).Class == KingsEntityClass.Building;
+                && Sim.Entity(targetSlot).Class == SpaceRtsEntityClass.Building;
             // Aim height above the target's position: 10 px for buildings, 7 for units.
             int targetHalf = building ? 10 : 7;
 
@@ -533,7 +533,7 @@ namespace InternetCafeIdle
         {
             int node;
             // Only a worker gathering from a node that still exists carries a tool.
-            if (e.Unit != SpaceRtsUnitKind.Worker || e.Order != KingsOrder.Gather
+            if (e.Unit != SpaceRtsUnitKind.Worker || e.Order != SpaceRtsOrder.Gather
                 || e.GatherNode == 0 || !Sim.TryGetNode(e.GatherNode, out node))
             {
                 return KingsResource.None;
@@ -548,7 +548,7 @@ namespace InternetCafeIdle
             int tx, ty;
             // Priority goes to the resource node while gathering or returning cargo, then the
             // order target, then the build site. Otherwise the given facing stands.
-            if (e.GatherNode != 0 && (e.Order == KingsOrder.Gather || e.Order == KingsOrder.ReturnCargo)
+            if (e.GatherNode != 0 && (e.Order == SpaceRtsOrder.Gather || e.Order == SpaceRtsOrder.ReturnCargo)
                 && Sim.TryGetNode(e.GatherNode, out int node))
             {
                 tx = Sim.Node(node).X;
@@ -559,7 +559,7 @@ namespace InternetCafeIdle
                 tx = Sim.Entity(slot).X;
                 ty = Sim.Entity(slot).Y;
             }
-            else if (e.Order == KingsOrder.Build)
+            else if (e.Order == SpaceRtsOrder.Build)
             {
                 tx = e.OrderX;
                 ty = e.OrderY;

@@ -901,7 +901,7 @@ namespace InternetCafeIdle
             LanroNoelKit.FootprintHalf(KingsArt.FootprintTiles(kind), out float hw, out float hd);
             // Only the Idle state animates by index; every other state spends index on its own
             // effect, so its flags, smoke and saw stay on idle frame 0.
-            int idle = state == KingsBuildingState.Idle ? index : 0;
+            int idle = state == KingsBuildingState.Complete ? index : 0;
             // The model is turned half round less unturn; the Mark after it counts only geometry
             // drawn under this turn.
             m.PushTransform(SpaceRtsXform.RotateY(180f - unturn));
