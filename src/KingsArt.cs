@@ -27,8 +27,8 @@ namespace InternetCafeIdle
         private const int BuildingKindCount = 6;
         private const int EffectKindCount = 8;
 
-        private static KingsSuperRender unitRenderer;
-        private static KingsSuperRender buildingRenderer;
+        private static SpaceRtsSuperRender unitRenderer;
+        private static SpaceRtsSuperRender buildingRenderer;
 
         /// <summary>
         /// Rows follow the SpaceRtsUnitKind values and columns follow the SpaceRtsAnim values. A sheet
@@ -326,7 +326,7 @@ namespace InternetCafeIdle
         private static SpaceRtsSpriteSheet RenderUnit(SpaceRtsUnitKind kind)
         {
             // One renderer is created on first use and shared by every unit kind.
-            if (unitRenderer == null) unitRenderer = new KingsSuperRender(112, 3);
+            if (unitRenderer == null) unitRenderer = new SpaceRtsSuperRender(112, 3);
             SpaceRtsSpriteSheet sheet = unitRenderer.RenderSheet(new SpaceRtsModelBuild((mesh, facing, frame) =>
             {
                 int cycleFrame;
@@ -343,7 +343,7 @@ namespace InternetCafeIdle
 
         private static SpaceRtsSpriteSheet RenderBuilding(SpaceRtsBuildingKind kind)
         {
-            if (buildingRenderer == null) buildingRenderer = new KingsSuperRender(208, 3);
+            if (buildingRenderer == null) buildingRenderer = new SpaceRtsSuperRender(208, 3);
             int facings = BuildingFacings(kind);
             bool variants = FacingsAreVariants(kind);
             SpaceRtsSpriteSheet sheet = buildingRenderer.RenderSheet(new SpaceRtsModelBuild((mesh, facing, frame) =>

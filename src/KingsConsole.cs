@@ -908,7 +908,7 @@ namespace InternetCafeIdle
                             || px[srcY * s.Width + srcX - 1] == 0 || px[srcY * s.Width + srcX + 1] == 0
                             || px[(srcY - 1) * s.Width + srcX] == 0 || px[(srcY + 1) * s.Width + srcX] == 0;
                         o = rim ? edge : table[v];
-                        if (scan && num > 1 && (yy & 1) == 1) o = KingsTiles.StepDown(o, 2);
+                        if (scan && num > 1 && (yy & 1) == 1) o = SpaceRtsTiles.StepDown(o, 2);
                     }
                     else
                     {

@@ -65,7 +65,7 @@ namespace InternetCafeIdle
     }
 
     // Adapts the game's TMP theme fonts and pooled audio sources to the core's SFX ports.
-    internal sealed class KingsSoundVoices : IKingsVoiceOutput
+    internal sealed class KingsSoundVoices : ISpaceRtsVoiceOutput
     {
         private readonly KingsTheme theme;
         /// <summary>

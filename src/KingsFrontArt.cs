@@ -1481,13 +1481,13 @@ namespace InternetCafeIdle
 
         static byte TerrainInk(byte terrain, int tx, int ty)
         {
-            switch ((KingsTerrain)terrain)
+            switch ((SpaceRtsTerrain)terrain)
             {
-                case KingsTerrain.Void: return Night(14);
-                case KingsTerrain.Dust: return Snow(12);
-                case KingsTerrain.Crystal: return 217;
-                case KingsTerrain.Rock: return Stone(18);
-                case KingsTerrain.Metal: return Ice(12);
+                case SpaceRtsTerrain.Void: return Night(14);
+                case SpaceRtsTerrain.Dust: return Snow(12);
+                case SpaceRtsTerrain.Crystal: return 217;
+                case SpaceRtsTerrain.Rock: return Stone(18);
+                case SpaceRtsTerrain.Metal: return Ice(12);
             }
             // Unlisted terrain falls back to a checker of two snow tones.
             return ((tx + ty) & 1) != 0 ? Snow(10) : Snow(9);

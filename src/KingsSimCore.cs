@@ -55,7 +55,7 @@ namespace InternetCafeIdle
 
         public readonly int Width;
         public readonly int Height;
-        public readonly byte[] Terrain; // KingsTerrain per tile
+        public readonly byte[] Terrain; // SpaceRtsTerrain per tile
         public readonly byte[] Flags;
         /// <summary>
         /// Values are stored +1 so that 0 can mean empty. BuildingAt and NodeAt subtract 1, giving
@@ -120,7 +120,7 @@ namespace InternetCafeIdle
                 // There is one bit per corner at or above k: a=1, b=2, c=4, d=8. Corners (3,1,3,1)
                 // at k=3 give 0b0101.
                 int code = (a >= k ? 0b0001 : 0) | (b >= k ? 0b0010 : 0) | (c >= k ? 0b0100 : 0) | (d >= k ? 0b1000 : 0);
-                if (KingsTiles.InMask(code, half, half, hole,
+                if (SpaceRtsTiles.InMask(code, half, half, hole,
                         tx * tileSize + half, ty * tileSize + half, k)) return k;
             }
             return min;
@@ -180,7 +180,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Off-map tiles read as Void.
         /// </summary>
-        public KingsTerrain TerrainAt(int tx, int ty) => InBounds(tx, ty) ? (KingsTerrain)Terrain[ty * Width + tx] : KingsTerrain.Void;
+        public SpaceRtsTerrain TerrainAt(int tx, int ty) => InBounds(tx, ty) ? (SpaceRtsTerrain)Terrain[ty * Width + tx] : SpaceRtsTerrain.Void;
 
         public bool IsWalkableTerrain(int tx, int ty) => InBounds(tx, ty) && (Flags[ty * Width + tx] & FlagWalkable) != 0;
 

@@ -80,7 +80,7 @@ namespace InternetCafeIdle
                                 // 8. With nw 3, ne 3, sw 1 and se 2, level 3 gives mask 3.
                                 int mask = (nw >= level ? 1 : 0) | (ne >= level ? 2 : 0)
                                     | (sw >= level ? 4 : 0) | (se >= level ? 8 : 0);
-                                if (KingsTiles.InMask(mask, dx, dy, onWater, gx, gy, level))
+                                if (SpaceRtsTiles.InMask(mask, dx, dy, onWater, gx, gy, level))
                                 {
                                     chosen = level;
                                     break;
@@ -107,7 +107,7 @@ namespace InternetCafeIdle
                 int above = LayerAt(x, y - step);
                 if (above == layerHere) continue;
                 if (above <= layerHere) break;
-                int height = KingsTiles.FaceHeight(above, layerHere, x);
+                int height = SpaceRtsTiles.FaceHeight(above, layerHere, x);
                 if (height <= 0) break;
                 // For example, with a height of 5, rows 1-5 below the edge are face, rows 6-8 take
                 // full shadow and row 9 is dithered.
@@ -144,10 +144,10 @@ namespace InternetCafeIdle
             if (x < PixelW - 1 && right < layerHere) return KingsTiles.Rim(layerHere, right, 2, mask);
             if (y < PixelH - 1 && below < layerHere) return KingsTiles.Rim(layerHere, below, 3, mask);
             // Step-down looks only above and left, and only when both layers are natural.
-            if (KingsTiles.IsNatural(layerHere))
+            if (SpaceRtsTiles.IsNatural(layerHere))
             {
-                if (y > 0 && above2 > layerHere && KingsTiles.IsNatural(above2)) return KingsTiles.StepDown(mask, 2);
-                if (x > 0 && left > layerHere && KingsTiles.IsNatural(left)) return KingsTiles.StepDown(mask, 1);
+                if (y > 0 && above2 > layerHere && SpaceRtsTiles.IsNatural(above2)) return SpaceRtsTiles.StepDown(mask, 2);
+                if (x > 0 && left > layerHere && SpaceRtsTiles.IsNatural(left)) return SpaceRtsTiles.StepDown(mask, 1);
             }
             return mask;
         }
@@ -270,7 +270,7 @@ namespace InternetCafeIdle
             // Every kind but 2 is gold. Kind 2 hashes its exact position, so a given spot always
             // gets the same pine or stump.
             if (map.CrystalKind[i] != 2) return GoldFrame(map.CrystalSize[i], map.CrystalVariant[i]);
-            uint h = KingsTiles.Hash(map.CrystalX[i], map.CrystalY[i], 97);
+            uint h = SpaceRtsTiles.Hash(map.CrystalX[i], map.CrystalY[i], 97);
             // The stump reads bits from 5 up, so its shape is independent of the pine's pick.
             if (map.CrystalDepleted[i]) return StumpFirst + (int)((h >> 5) % StumpShapes);
             int pick = (int)(h % (PineShapes * 6));
@@ -286,7 +286,7 @@ namespace InternetCafeIdle
             // Hashes the 16-pixel cell rather than the exact position, so nodes sharing a cell
             // share an offset. Each axis uses h % 11 - 5, giving -5 to 5, and dy reads bits from
             // 12 up.
-            uint h = KingsTiles.Hash(map.CrystalX[i] / 16, map.CrystalY[i] / 16, 101);
+            uint h = SpaceRtsTiles.Hash(map.CrystalX[i] / 16, map.CrystalY[i] / 16, 101);
             dx = (int)(h % (NodeJitter * 2 + 1)) - NodeJitter;
             dy = (int)((h >> 12) % (NodeJitter * 2 + 1)) - NodeJitter;
         }
@@ -316,7 +316,7 @@ namespace InternetCafeIdle
             var corners = new float[12];
             for (int s = 0; s < slabs; s++)
             {
-                uint h = KingsTiles.Hash(s, size * 2 + variant, 93);
+                uint h = SpaceRtsTiles.Hash(s, size * 2 + variant, 93);
                 float ang = (float)((s * 131 + variant * 57) * Math.PI / 180);
                 // Slab 0 is the centred main crystal. The others ring it at 131-degree steps plus
                 // 57 degrees per variant, at 3.2-4.6 times reach.
@@ -342,7 +342,7 @@ namespace InternetCafeIdle
             int flecks = 2 + size / 2;
             for (int i = 0; i < flecks; i++)
             {
-                uint h = KingsTiles.Hash(i, size * 2 + variant, 95);
+                uint h = SpaceRtsTiles.Hash(i, size * 2 + variant, 95);
                 float cx = ((int)(h % 9) - 4) * 1.1f * reach, cy = -4.5f * reach - (h >> 4 & 1);
                 m.AddPrism(new SpaceRtsVec3(cx, 0f, cy), 1.5f, 0.5f, 1.8f, 4, 45 + (h >> 8) % 40, dark, dark);
             }
@@ -371,7 +371,7 @@ namespace InternetCafeIdle
                 // and a sixth would reach zero.
                 float z0 = trunk + t * span, r = baseR * (1 - t * 0.2f), h = span * 1.75f;   // taller than the tier step, so tiers overlap
                 float rot = shape * 17 + t * 30;
-                float sway = ((float)(KingsTiles.Hash(t, shape, 99) % 3) - 1) * 0.5f;   // a slight sway either way
+                float sway = ((float)(SpaceRtsTiles.Hash(t, shape, 99) % 3) - 1) * 0.5f;   // a slight sway either way
                 m.AddPrism(new SpaceRtsVec3(sway, z0, 0), r, 0, h, 6, rot, light, light);
                 // The dark cone starts lean of the way up and runs 5% taller than the remaining
                 // span, so its tip clears the light cone's.
