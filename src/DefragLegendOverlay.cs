@@ -130,7 +130,7 @@ namespace InternetCafeIdle
                 var rowGo = new GameObject("Row_" + i, typeof(RectTransform));
                 var row = rowGo.GetComponent<RectTransform>();
                 row.SetParent(face, false);
-                DefragUiFactory.Stretch(row);
+                DefragUiFactory.Stretch(row, 0f, 0f);
                 var swatch = DefragUiFactory.CreateImage(row, "Swatch", Color.white);
                 if (Rows[i].State == DefragCellState.Free && sunkenFreeSlots)
                 {
@@ -151,7 +151,7 @@ namespace InternetCafeIdle
                     swatchOutlineFx.effectDistance = new Vector2(1f, -1f);
                 }
 
-                labels[i] = DefragUiFactory.CreateLabel(row, style, "Label");
+                labels[i] = DefragUiFactory.CreateLabel(row, style, "Label", 1f);
             }
 
             footer = DefragUiFactory.CreateLabel(face, style, "BoxSize", 0.9f);

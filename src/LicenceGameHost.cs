@@ -469,7 +469,7 @@ namespace InternetCafeIdle
                             ? prizes.GetCooldownRemainingSeconds("FatalFightLadder")
                             : 0d;
                         return remaining > 0d &&
-                            Loc.GetContent("fatalfight.prize.ladder_cooldown") != null
+                            Loc.GetContent("fatalfight.prize.ladder_cooldown", null) != null
                                 ? Loc.Format(
                                     "fatalfight.prize.ladder_cooldown",
                                     FormatCountdown(remaining))
