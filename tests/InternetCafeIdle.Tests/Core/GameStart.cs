@@ -1,0 +1,88 @@
+using System.IO;
+using UnityEngine;
+
+namespace InternetCafeIdle.Tests
+{
+    /// <summary>
+    /// Starts the game the way host/ does: a fresh data folder, the [RuntimeInitializeOnLoadMethod]
+    /// methods, GameSettingsService and InternetCafeGameRoot from the scene's config, one frame.
+    /// </summary>
+    internal static class GameStart
+    {
+        public static string NewDataFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "icafe-game-" + Path.GetRandomFileName());
+        }
+
+        public static InternetCafeGameRoot Boot(string dataFolder)
+        {
+            StandInPlayer.Reset(dataFolder);
+            StandInPlayer.RunRuntimeInitializeOnLoadMethods(typeof(InternetCafeGameRoot).Assembly);
+            new GameObject("GameSettingsService").AddComponent<GameSettingsService>();
+            InternetCafeGameRoot root = Object.Instantiate(Resources.Load<InternetCafeGameRoot>("Scene/InternetCafeGameRoot"));
+            StandInPlayer.RunAfterSceneLoadMethods(typeof(InternetCafeGameRoot).Assembly);
+            StandInPlayer.Frame(0.05f);
+            return root;
+        }
+
+        /// <summary>A new game under the given cafe name.</summary>
+        public static InternetCafeGameContext NewGame(string cafeName = "Test Cafe")
+        {
+            InternetCafeGameRoot root = Boot(NewDataFolder());
+            RuntimeActionResult started = root.StartNewGameWithCafeName(cafeName);
+            Xunit.Assert.True(started.Succeeded, started.Message);
+            return root.Context;
+        }
+
+        /// <summary>
+        /// Plays the intro as a player does: buys the starter PC, clicks it for the tutorial part,
+        /// installs it, clicks up the opening money and opens the doors.
+        /// </summary>
+        public static InternetCafeGameContext OpenCafe(string cafeName = "Test Cafe")
+        {
+            InternetCafeGameContext context = NewGame(cafeName);
+            Xunit.Assert.True(context.TryPurchaseStarterPc().Succeeded);
+            int slot = context.Intro.State.StarterPcSlotIndex;
+            string partId = null;
+            ClickUntil(context, slot, () => context.Intro.TryGetFirstTutorialProcessorTarget(out _, out partId));
+            context.ComponentCatalog.TryGetById(partId, out PcComponentDefinitionAsset asset);
+            PcComponentDefinition part = asset.ToRuntimeDefinition();
+            ClickUntil(context, slot, () => context.GetComponentInstallQuote(slot, part).CanInstall);
+            Xunit.Assert.True(context.TryInstallComponent(slot, part).Succeeded);
+            ClickUntil(context, slot, context.CanOpenCafeFromIntro);
+            Xunit.Assert.True(context.TryOpenCafeFromIntro().Succeeded);
+            return context;
+        }
+
+        public static void ClickUntil(InternetCafeGameContext context, int slot, System.Func<bool> done)
+        {
+            for (int i = 0; i < 100000 && !done(); i++)
+            {
+                context.ManualClick.ClickPc(slot);
+            }
+
+            Xunit.Assert.True(done(), "clicking did not get there");
+        }
+
+        /// <summary>The player's quit, as host/ does it: frames run while the final save is written.</summary>
+        public static bool Quit()
+        {
+            if (StandInPlayer.Quit())
+            {
+                return true;
+            }
+
+            for (int i = 0; i < 2000; i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                StandInPlayer.Frame(0.05f);
+                if (StandInPlayer.QuitRequested && StandInPlayer.Quit())
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+}
