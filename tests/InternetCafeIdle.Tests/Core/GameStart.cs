@@ -64,6 +64,38 @@ namespace InternetCafeIdle.Tests
             Xunit.Assert.True(done(), "clicking did not get there");
         }
 
+        /// <summary>
+        /// Researches everything that decodes, installing each (first option of a choice) with money
+        /// earned for it, until the given research is installed.
+        /// </summary>
+        public static void ResearchThrough(InternetCafeGameContext context, string researchId)
+        {
+            ResearchService research = context.Research;
+            for (int tick = 0; tick < 200000 && !research.IsResearchCompleted(researchId); tick++)
+            {
+                research.TryLoadManualResearch(true, false);
+                research.TickResearch(0.5f);
+                foreach (ResearchDefinition definition in research.GetResearchDefinitions())
+                {
+                    string id = definition.ResearchId;
+                    if (research.IsResearchDecoded(id) && !research.IsResearchCompleted(id))
+                    {
+                        context.Wallet.Earn(new Numbers.BigDouble(1e15), "test");
+                        if (definition.ChoiceMode == ResearchChoiceMode.ChoiceAorB)
+                        {
+                            research.TryChooseResearchOption(id, definition.Choices[0].ChoiceId);
+                        }
+                        else
+                        {
+                            research.TryPurchaseResearch(id);
+                        }
+                    }
+                }
+            }
+
+            Xunit.Assert.True(research.IsResearchCompleted(researchId), researchId + " was not installed");
+        }
+
         /// <summary>The player's quit, as host/ does it: frames run while the final save is written.</summary>
         public static bool Quit()
         {
