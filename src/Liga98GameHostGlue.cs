@@ -93,12 +93,12 @@ namespace InternetCafeIdle
             if (remaining > 0d) return Loc.Format("liga98.prize.cooldown", FormatCountdown(remaining));
             // No result exists yet, so the preview uses the planned regulation length.
             int seconds = Liga98PrizeRule.PlannedRegulationSeconds(shareware);
-            BigDouble win = prizes.PreviewPrize(isWin: true, seconds);
+            BigDouble win = prizes.PreviewPrize(won: true, seconds);
             // No line is shown when a win would pay nothing.
             return win > BigDouble.Zero
                 ? Loc.Format("liga98.prize.prematch",
                              BigDoubleFormatter.FormatMoney(win),
-                             BigDoubleFormatter.FormatMoney(prizes.PreviewPrize(isWin: false, seconds)))
+                             BigDoubleFormatter.FormatMoney(prizes.PreviewPrize(won: false, seconds)))
                 : null;
         }
 
