@@ -1,0 +1,56 @@
+using InternetCafeIdle;
+using Xunit;
+
+namespace InternetCafeIdle.Tests
+{
+    /// <summary>
+    /// The CORE definition as the Shooter98 shell uses it: its level end rule and the line it
+    /// prints at the sealed blast door.
+    /// </summary>
+    public class CoreGameDefinitionTests
+    {
+        private static Shooter98Sim Start(CoreGameDefinition def, out Shooter98Actor player)
+        {
+            def.Load(320);
+            var level = def.Levels[0];
+            var d = def.Difficulties[1];
+            var sim = new Shooter98Sim(level.BuildGrid(), def.SimConfig(), 7);
+            def.SetupSim(sim, d);
+            player = def.SpawnPlayer(sim, level, d);
+            return sim;
+        }
+
+        [Theory]
+        [InlineData(false, true, false)]
+        [InlineData(true, false, false)]
+        [InlineData(true, true, true)]
+        public void LevelEndsWhenThePlayerFallsAfterTheChamber(bool chamberDead, bool playerDead, bool complete)
+        {
+            var def = new CoreGameDefinition();
+            var sim = Start(def, out var player);
+            var core = sim.Actors[CoreLevelMission.SpawnChamber(sim, def.Mission.X(19f), def.Mission.Z(5.5f), 0f)];
+            if (chamberDead)
+            {
+                core.Armour = 0;
+                sim.Damage(core, core.Health, player.Index);
+            }
+            if (playerDead) sim.Damage(player, player.Health, core.Index);
+            Assert.Equal(complete, def.IsLevelComplete(sim));
+        }
+
+        [Theory]
+        [InlineData(19f, 13.55f, CoreGameDefinition.MsgBlastSealed)]
+        [InlineData(19f, 30f, null)]
+        public void RefusedUseAtTheBlastDoorSaysItIsSealed(float col, float row, string key)
+        {
+            var def = new CoreGameDefinition();
+            Start(def, out var player);
+            var e = new Shooter98SimEvent
+            {
+                Kind = Shooter98EventKind.UseFail, Actor = player.Index,
+                X = def.Mission.X(col), Z = def.Mission.Z(row),
+            };
+            Assert.Equal(key, def.MessageKey(in e));
+        }
+    }
+}
