@@ -247,9 +247,9 @@ namespace InternetCafeIdle
         {
             StepHeight = 0.6f,
             WeaponSwitchTicks = 19,
-            MoveAccelTicks = 3f,
-            MoveStopTicks = 14f,
-            TurnRampTicks = 3f,
+            MoveAccelTicks = 3,
+            MoveStopTicks = 14,
+            TurnRampTicks = 3,
         };
 
         public override void SetupSim(Shooter98Sim sim, Shooter98GameDifficulty d)
@@ -264,7 +264,7 @@ namespace InternetCafeIdle
         public override Shooter98Actor SpawnPlayer(Shooter98Sim sim, Shooter98GameLevel level, Shooter98GameDifficulty d)
         {
             var p = sim.SpawnActor(level.StartX, level.StartZ, level.StartYawDeg * Shooter98Util.DegToRad,
-                radius: 0.4f, height: 1.8f, health: 55);
+                radius: 0.4f, height: 1.8f, flags: 55);
             p.Team = 1;
             p.EyeHeight = 1.5f;
             p.Speed = 7.0f;

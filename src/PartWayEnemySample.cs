@@ -399,9 +399,9 @@ public static PartWayEnemyModel Create(PartWayPalette pal)
                 // Idle loops over 16 ticks, four keys of 4 ticks each.
                 d.Clips[(int)PartWayEnemyAnim.Idle] = new Shooter98Clip("Idle", true)
                     .Key(Pose(rest), 4).Key(Pose(breatheIn), 4).Key(Pose(peer), 4).Key(Pose(peerBack), 4);
-                // Guard is the same clip object as Idle, not a copy, so anything done to one clip
+                // Walk is the same clip object as Idle, not a copy, so anything done to one clip
                 // affects both.
-                d.Clips[(int)PartWayEnemyAnim.Guard] = d.Clips[(int)PartWayEnemyAnim.Idle];
+                d.Clips[(int)PartWayEnemyAnim.Walk] = d.Clips[(int)PartWayEnemyAnim.Idle];
 
                 // Attack. 24 ticks total: gather, charge, flare, three holds with a snap
                 // between each, look back, return to rest.

@@ -12,6 +12,10 @@ namespace InternetCafeIdle
         public float Yaw;
         public float Focal = 160f;
 
+        /// <summary>The unit view direction on the ground plane: (sin Yaw, cos Yaw).</summary>
+        public float ForwardX => (float)System.Math.Sin(Yaw);
+        public float ForwardZ => (float)System.Math.Cos(Yaw);
+
         public void Set(float x, float y, float z, float yaw)
         {
             X = x;
