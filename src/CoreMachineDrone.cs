@@ -1,5 +1,4 @@
 using System;
-using Shooter98;
 
 namespace InternetCafeIdle
 {

@@ -1,5 +1,3 @@
-using InternetCafeIdle.Games.Shooter98;
-
 namespace InternetCafeIdle
 {
     public struct CoreMissionSpawn

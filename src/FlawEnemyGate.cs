@@ -17,7 +17,7 @@ namespace InternetCafeIdle
 
         // state machine phases and their lengths in ticks
         public const int PhaseDormant = 0, PhaseWait = 1, PhaseWindup = 6, PhaseVolley = 7, PhaseRecover = 8;
-        public const int WakeTicks = Shooter98Data.TicksPerSecond;
+        public const int WakeTicks = Shooter98SimConfig.TickRate;
         public const int VolleyTicks = 19;
         public const int RecoverTicks = 14;
 
@@ -51,15 +51,15 @@ namespace InternetCafeIdle
                 throw new InvalidOperationException("FlawEnemyGate.Spawn: call FlawBrains.Setup(sim, skill) first.");
             Shooter98Actor a = sim.SpawnActor(x, z, yaw, BodyRadius, BodyHeight, 6);
             if (a == null) return -1;
-            a.Kind = (int)Shooter98EnemyKind.Tentacles;
-            a.Team = Shooter98Data.TeamEnemy;
+            a.Kind = FlawBrains.KindGate;
+            a.Team = FlawBrains.TeamEnemies;
             a.Health = a.MaxHealth = Health(FlawBrains.Skill(sim));
             a.EyeHeight = RingY;
             a.Speed = 0f;
             a.RunSpeed = 0f;
-            a.WeaponsOwned = 1 << Shooter98Data.WeaponBolt;
-            a.Weapon = Shooter98Data.WeaponBolt;
-            a.DeathCounter = Shooter98Data.DeathsWarden;
+            a.WeaponsOwned = 1 << FlawBrains.GateBolts;
+            a.Weapon = FlawBrains.GateBolts;
+            a.DeathCounter = FlawBrains.GoalCounter;
             a.AiState = FlawEnemyGate.PhaseDormant;
             // -1 makes the first Think search for a target.
             a.AiTarget = -1;
@@ -67,8 +67,8 @@ namespace InternetCafeIdle
             a.AiX = a.X;
             a.AiZ = a.Z;
             // Assigned, not added, so spawning more gates leaves the goal at 1.
-            sim.CounterGoal[Shooter98Data.DeathsWarden] = 1;
-            sim.CounterFlag[Shooter98Data.DeathsWarden] = Shooter98Data.CounterExitAfter;
+            sim.CounterGoal[FlawBrains.GoalCounter] = 1;
+            sim.CounterFlag[FlawBrains.GoalCounter] = FlawBrains.GoalFlag;
             return a.Index;
         }
 
@@ -109,7 +109,7 @@ namespace InternetCafeIdle
 
             // At or below half health: 300 of 600 counts as desperate.
             bool desperate = a.Health * 2 <= a.MaxHealth;
-            Shooter98WeaponDef bolt = sim.Weapons[Shooter98Data.WeaponBolt];
+            Shooter98WeaponDef bolt = sim.Weapons[FlawBrains.GateBolts];
             // Must run before the state switch. It reads AiState and AiTicks as the previous tick
             // left them, which is when the bolts it re-aims were fired.
             AimNewBolts(sim, a, bolt, desperate);
@@ -183,7 +183,7 @@ namespace InternetCafeIdle
                     a.AiA++;
                     // The attack button is held for all 19 volley ticks; the bolt weapon's
                     // cooldown decides how many bolts that makes.
-                    a.Input.Buttons = Shooter98Data.ButtonAttack;
+                    a.Input.Buttons = Shooter98SimInput.Fire;
                     if (--a.AiTicks <= 0)
                     {
                         a.AiState = FlawEnemyGate.PhaseRecover;
@@ -261,7 +261,7 @@ namespace InternetCafeIdle
             Shooter98Projectile[] proj = sim.Projectiles;
             for (int i = 0; i < proj.Length; i++)
             {
-                if (!proj[i].Active || proj[i].Owner != a.Index || proj[i].Weapon != Shooter98Data.WeaponBolt
+                if (!proj[i].Active || proj[i].Owner != a.Index || proj[i].Weapon != FlawBrains.GateBolts
                     || proj[i].Life != bolt.ProjectileLifeTicks - 1) continue;
                 if (aim)
                 {
@@ -428,13 +428,13 @@ namespace InternetCafeIdle
                 Height = 5.55f,
                 ReleaseTick = 9,
             };
-            fem.Clips[Shooter98Data.AnimIdle] = new Shooter98Clip("Idle", true).Key(still, 12).Key(hum, 10);
-            fem.Clips[Shooter98Data.AnimRun] = new Shooter98Clip("Awake", true).Key(still, Shooter98Data.TicksPerSecond / 4).Key(hum, Shooter98Data.TicksPerSecond / 4);
+            fem.Clips[(int)FlawEnemyAnim.Idle] = new Shooter98Clip("Idle", true).Key(still, 12).Key(hum, 10);
+            fem.Clips[(int)FlawEnemyAnim.Walk] = new Shooter98Clip("Awake", true).Key(still, Shooter98SimConfig.TickRate / 4).Key(hum, Shooter98SimConfig.TickRate / 4);
             // 23 ticks in all.
-            fem.Clips[Shooter98Data.AnimAttack] = new Shooter98Clip("Volley", false)
+            fem.Clips[(int)FlawEnemyAnim.Attack] = new Shooter98Clip("Volley", false)
                 .Key(windup, 3).Key(volley, 6).Key(recoil, 3).Key(recoil2, 5).Key(recoil3, 4).Key(still, 2);
-            fem.Clips[Shooter98Data.AnimPain] = new Shooter98Clip("Pain", false).Key(hurtPitch, 2).Key(hurt, 2).Key(still, 1);
-            fem.Clips[Shooter98Data.AnimDie] = new Shooter98Clip("Death", false).Key(die, 3).Key(die2, 3).Key(die3, 3).Key(die4, 1);
+            fem.Clips[(int)FlawEnemyAnim.Pain] = new Shooter98Clip("Pain", false).Key(hurtPitch, 2).Key(hurt, 2).Key(still, 1);
+            fem.Clips[(int)FlawEnemyAnim.Death] = new Shooter98Clip("Death", false).Key(die, 3).Key(die2, 3).Key(die3, 3).Key(die4, 1);
             return fem;
         }
     }
@@ -536,12 +536,12 @@ namespace InternetCafeIdle
                 Height = 1.95f,
                 ReleaseTick = 6,
             };
-            fem.Clips[Shooter98Data.AnimIdle] = new Shooter98Clip("Idle", true).Key(idle, 10).Key(breathe, 8);
+            fem.Clips[(int)FlawEnemyAnim.Idle] = new Shooter98Clip("Idle", true).Key(idle, 10).Key(breathe, 8);
             // 8-tick loop.
-            fem.Clips[Shooter98Data.AnimRun] = new Shooter98Clip("Walk", true).Key(walk1, 2).Key(step, 2).Key(walk2, 2).Key(walk3, 2);
-            fem.Clips[Shooter98Data.AnimAttack] = new Shooter98Clip("Attack", false).Key(aim, 2).Key(power, 4).Key(forward, 2).Key(release, 3).Key(ready, 2);
-            fem.Clips[Shooter98Data.AnimPain] = new Shooter98Clip("Pain", false).Key(pain1, 2).Key(pain2, 2).Key(idle, 1);
-            fem.Clips[Shooter98Data.AnimDie] = new Shooter98Clip("Death", false).Key(down1, 2).Key(down2, 3).Key(down3, 3).Key(down4, 1);
+            fem.Clips[(int)FlawEnemyAnim.Walk] = new Shooter98Clip("Walk", true).Key(walk1, 2).Key(step, 2).Key(walk2, 2).Key(walk3, 2);
+            fem.Clips[(int)FlawEnemyAnim.Attack] = new Shooter98Clip("Attack", false).Key(aim, 2).Key(power, 4).Key(forward, 2).Key(release, 3).Key(ready, 2);
+            fem.Clips[(int)FlawEnemyAnim.Pain] = new Shooter98Clip("Pain", false).Key(pain1, 2).Key(pain2, 2).Key(idle, 1);
+            fem.Clips[(int)FlawEnemyAnim.Death] = new Shooter98Clip("Death", false).Key(down1, 2).Key(down2, 3).Key(down3, 3).Key(down4, 1);
             return fem;
         }
 

@@ -73,11 +73,14 @@ namespace InternetCafeIdle
         public Action<Shooter98GameWorld> Populate;
     }
 
+    // Shooter98.2.cs declares this enum too; that copy is built, this one is left out.
+#if SHOOTER98_GAME_ENUM_COPIES
     /// <summary>One ordered bullet in a level's task chain.</summary>
     public enum Shooter98GameObjectiveKind
     {
         KeyHeld, SwitchUsed, MoverOpen, GoalFlag, TargetDead, Area, Exited,
     }
+#endif
 
     /// <summary>
     /// A task-list entry. <c>TextKey</c> is the string key of its text. Which field a kind
@@ -92,6 +95,9 @@ namespace InternetCafeIdle
         public int Arg;                 // KeyHeld mask, switch/mover index, flag bit, target kind
     }
 
+    // Shooter98.2.cs declares this enum too; that copy (Switch, Mover), the one the levels
+    // use, is built and this one is left out.
+#if SHOOTER98_GAME_ENUM_COPIES
     /// <summary>
     /// One activatable object the player faces or stands on — the level's Thing list. A lamp
     /// or a terminal is an entry in <see cref="Shooter98GameLevel.Things"/>, not code here.
@@ -102,6 +108,7 @@ namespace InternetCafeIdle
         Exit,           // stand on it to leave; locked while keys are missing
         KeyRequired,    // a door or switch needing an uncollected key
     }
+#endif
 
     public sealed class Shooter98GameThing
     {

@@ -2,12 +2,16 @@ using System;
 
 namespace InternetCafeIdle
 {
+    // Shooter98.2.cs declares these enums too; that copy (Centre, the name the callers use) is
+    // built, this one is left out.
+#if SHOOTER98_GAME_ENUM_COPIES
     public enum Shooter98GameTextAlign { Left, Center, Right }
     public enum Shooter98GameTextSize { Small, Normal, Large }
     /// <summary>
     /// Key is localised; Int and Time read Value; Literal prints Text verbatim.
     /// </summary>
     public enum Shooter98GameTextArgKind { None, Key, Int, Time, Literal }
+#endif
 
     /// <summary>
     /// Text arguments for <see cref="Shooter98GameTextLayer"/>. A key argument is still

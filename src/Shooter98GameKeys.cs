@@ -288,9 +288,9 @@ namespace InternetCafeIdle
                     case Shooter98GameKey.Yes: return LetterDown(keyboard, 'Y');
                     case Shooter98GameKey.No: return LetterDown(keyboard, 'N');
                     default:
-                        // ChooseAction1 onward map to digit keys 1 to 9, so ChooseAction1 + 2
+                        // Slot1 onward map to digit keys 1 to 9, so Slot1 + 2
                         // reads Digit3; anything past nine reads false.
-                        int digit = (int)key - (int)Shooter98GameKey.ChooseAction1;
+                        int digit = (int)key - (int)Shooter98GameKey.Slot1;
                         if (digit >= 0 && digit < DigitKeys.Length) return keyboard[DigitKeys[digit]].isPressed;
                         break;
                 }
@@ -318,7 +318,7 @@ namespace InternetCafeIdle
                 case Shooter98GameKey.Yes: return Input.GetKey(KeyCode.Y);
                 case Shooter98GameKey.No: return Input.GetKey(KeyCode.N);
                 default:
-                    int n = (int)key - (int)Shooter98GameKey.ChooseAction1;
+                    int n = (int)key - (int)Shooter98GameKey.Slot1;
                     // Alpha1 to Alpha9 are consecutive KeyCodes, so n = 2 gives Alpha3.
                     if (n >= 0 && n < 9) return Input.GetKey(KeyCode.Alpha1 + n);
                     break;

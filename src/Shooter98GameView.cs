@@ -574,7 +574,7 @@ namespace InternetCafeIdle
 
         private void UploadFrame()
         {
-            game.Renderer.Raster.ResolveRgba32(upload, game.Def.Palette, opaque: true);
+            game.Renderer.Raster.ResolveRgba32(upload, game.Def.Palette, bottomUp: true);
             frameTexture.LoadRawTextureData(upload);
             frameTexture.Apply(updateMipmaps: false, makeNoLongerReadable: false);
         }

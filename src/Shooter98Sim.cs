@@ -246,10 +246,10 @@ namespace InternetCafeIdle
                     rampMul = (float)Math.Abs(a.TurnHeld) / (Config.TurnRampTicks + 1);
                 }
                 // Turn is in thousandths, so 1000 is the full TurnRate per second, divided across
-                // TickHz ticks.
+                // TickRate ticks.
                 a.Yaw = Shooter98Util.WrapAngle(a.Yaw
                       + Shooter98Util.Clamp(i.Turn, -1000, 1000) * Skin
-                        * a.TurnRate * rampMul * (1f / Shooter98SimConfig.TickHz));
+                        * a.TurnRate * rampMul * (1f / Shooter98SimConfig.TickRate));
             }
             if (i.Turn == 0 || i.AbsoluteYaw) a.TurnHeld = 0;
             // Input axes are thousandths clamped to ±1000, which maps them onto [-1, 1].
@@ -300,14 +300,14 @@ namespace InternetCafeIdle
             // Example: cap 10 with a combined speed of 20 halves both components.
             if (tot2 > cap * cap) { float k = cap / (float)Math.Sqrt(tot2); kx *= k; kz *= k; }
             float beforeX = a.X, beforeZ = a.Z;
-            MoveBody(a, kx * (1f / Shooter98SimConfig.TickHz), kz * (1f / Shooter98SimConfig.TickHz));
+            MoveBody(a, kx * (1f / Shooter98SimConfig.TickRate), kz * (1f / Shooter98SimConfig.TickRate));
             // Hitting a wall zeroes the accumulator along the blocked axis, or the
             // actor would stand ramping into it.
             if (smooth)
             {
                 // An axis that moved less than half of what was asked counts as blocked.
-                if (Math.Abs(a.X - beforeX) < Math.Abs(kx * (1f / Shooter98SimConfig.TickHz)) * 0.5f) a.VelX = 0f;
-                if (Math.Abs(a.Z - beforeZ) < Math.Abs(kz * (1f / Shooter98SimConfig.TickHz)) * 0.5f) a.VelZ = 0f;
+                if (Math.Abs(a.X - beforeX) < Math.Abs(kx * (1f / Shooter98SimConfig.TickRate)) * 0.5f) a.VelX = 0f;
+                if (Math.Abs(a.Z - beforeZ) < Math.Abs(kz * (1f / Shooter98SimConfig.TickRate)) * 0.5f) a.VelZ = 0f;
             }
             // Knockback decays.
             a.KnockX *= Config.KnockDecay; a.KnockZ *= Config.KnockDecay;
@@ -376,7 +376,7 @@ namespace InternetCafeIdle
             if (a.DeathCounter >= 0) AddCounter(a.DeathCounter);
             // The player's death fails the mission.
             if (a.Has(Shooter98Actor.FlagPlayer)
-                && Mission == Shooter98MissionState.InProgress)
+                && Mission == Shooter98MissionState.Running)
             {
                 Mission = Shooter98MissionState.Failed;
                 MissionEndTick = Tick;
@@ -542,7 +542,7 @@ namespace InternetCafeIdle
                 case Shooter98ActionKind.AddCounter: AddCounter(action.Arg); break;
                 case Shooter98ActionKind.Exit:
                     // Once the mission has failed or exited, Exit does nothing.
-                    if (Mission == Shooter98MissionState.InProgress)
+                    if (Mission == Shooter98MissionState.Running)
                     {
                         // Missing holds the required bits not yet set; it travels in the
                         // ExitLocked event.

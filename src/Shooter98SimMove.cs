@@ -300,9 +300,9 @@ namespace InternetCafeIdle
             if (a.Y <= floor) { Land(a, floor); return; }
             a.OnGround = false;
             // Falling speed is capped at MaxFallSpeed.
-            a.VelY     = Math.Max(a.VelY - Config.Gravity * (1f / Shooter98SimConfig.TickHz),
+            a.VelY     = Math.Max(a.VelY - Config.Gravity * (1f / Shooter98SimConfig.TickRate),
                                   -Config.MaxFallSpeed);
-            a.Y       += a.VelY * (1f / Shooter98SimConfig.TickHz);
+            a.Y       += a.VelY * (1f / Shooter98SimConfig.TickRate);
             // A body that passes through the floor during this tick's integration lands on it.
             if (a.Y <= floor) Land(a, floor);
         }

@@ -124,8 +124,8 @@ namespace InternetCafeIdle
                 return;
             }
             float target=m.Dir>0 ? m.Away : m.Home;
-            // Speed is in units per second, spread over TickHz ticks.
-            float step=m.Speed*(1f/Shooter98SimConfig.TickHz);
+            // Speed is in units per second, spread over TickRate ticks.
+            float step=m.Speed*(1f/Shooter98SimConfig.TickRate);
             float next=target>m.Pos ? Math.Min(target,m.Pos+step)
                                     : Math.Max(target,m.Pos-step);
             // The check may lower next to stop short of a corpse.
@@ -156,7 +156,7 @@ namespace InternetCafeIdle
             { bool awayEnd = m.Dir>0; m.Dir=0;
               // Only the Away end of an auto-returning mover starts a wait.
               m.Wait=awayEnd && m.AutoReturn ? m.WaitTicks : 0;
-              Events.Push(Shooter98EventKind.MoverArrive,-1,
+              Events.Push(Shooter98EventKind.MoverStop,-1,
                           m.Index,awayEnd?1:0,CellCentreX(m),MoverY(m),CellCentreZ(m)); }
         }
 

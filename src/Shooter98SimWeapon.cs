@@ -461,7 +461,7 @@ namespace InternetCafeIdle
 
         private void StepProjectiles()
         {
-            const float dt=1f/Shooter98SimConfig.TickHz;
+            const float dt=1f/Shooter98SimConfig.TickRate;
             for (int i=0;i<Projectiles.Length;i++)
             {
                 if (!Projectiles[i].Active) continue;
