@@ -97,7 +97,6 @@ namespace InternetCafeIdle
                 def.NodeArt(n, out _, out _, out int artSize, out int artVariant);
                 node.ArtSize = (byte)artSize;
                 node.ArtVariant = (byte)artVariant;
-                Grid.MarkNode(node.TileX, node.TileY, n);
             }
 
             for (int p = 0; p < Players; p++)
