@@ -44,10 +44,10 @@ namespace InternetCafeIdle
             for (int slot = 0; slot < sim.EntityHighWater; slot++)
             {
                 ref readonly KingsEntity e = ref sim.Entity(slot);
-                if (e.Class == KingsEntityClass.None) continue;
+                if (e.Class == SpaceRtsEntityClass.None) continue;
                 if (e.Owner != player)
                     foe |= fog.Get(KingsFx.ToTile(e.X), KingsFx.ToTile(e.Y)) == KingsFog.Visible;
-                else if (e.Class == KingsEntityClass.Unit && e.Unit == SpaceRtsUnitKind.Worker && e.State == SpaceRtsEntityState.Idle)
+                else if (e.Class == SpaceRtsEntityClass.Unit && e.Unit == SpaceRtsUnitKind.Worker && e.State == SpaceRtsEntityState.Idle)
                     idleWorker = true;
             }
             if (foe) return KingsHint.FoesInSight;

@@ -19,7 +19,7 @@ namespace InternetCafeIdle
             int high = Math.Min(EntitySlots, Sim.EntityHighWater);
             for (int s = 0; s < EntitySlots; s++)
             {
-                if (s >= high || Sim.Entity(s).Class == KingsEntityClass.None)
+                if (s >= high || Sim.Entity(s).Class == SpaceRtsEntityClass.None)
                 {
                     slotId[s] = 0;
                     continue;
@@ -79,12 +79,12 @@ namespace InternetCafeIdle
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Building) AddBuilding(s, slot, in e);
+                if (e.Class == SpaceRtsEntityClass.Building) AddBuilding(s, slot, in e);
             }
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Unit && slotId[slot] == e.Id) AddUnit(s, slot, in e, sub);
+                if (e.Class == SpaceRtsEntityClass.Unit && slotId[slot] == e.Id) AddUnit(s, slot, in e, sub);
             }
             AddCorpses(s);
             AddEffects(s);
@@ -98,7 +98,7 @@ namespace InternetCafeIdle
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Building && e.Owner == player && e.Building == SpaceRtsBuildingKind.HQ)
+                if (e.Class == SpaceRtsEntityClass.Building && e.Owner == player && e.Building == SpaceRtsBuildingKind.HQ)
                 {
                     x = Px(e.X);
                     y = Px(e.Y);
@@ -256,8 +256,8 @@ namespace InternetCafeIdle
             int slot;
             if (selectionCount != 1 || !Sim.TryGetSlot(selection[0], out slot)) return;
             ref readonly KingsEntity b = ref Sim.Entity(slot);
-            if (b.Class != KingsEntityClass.Building || b.Owner != ViewerPlayer) return;
-            c.QueueCount = Math.Min(b.QueueCount, KingsConsoleState.QueueSize);
+            if (b.Class != SpaceRtsEntityClass.Building || b.Owner != ViewerPlayer) return;
+            c.QueueCount = Math.Min((int)b.QueueCount, KingsConsoleState.QueueSize);
             for (int i = 0; i < c.QueueCount; i++)
             {
                 c.QueueProducts[i] = Sim.QueueAt(slot, i);

@@ -113,37 +113,37 @@ namespace InternetCafeIdle
                 bool mine = ev.Player == player;
                 switch (ev.Kind)
                 {
-                    case KingsSimEventKind.ShotFired:
+                    case SpaceRtsSimEventKind.ShotFired:
                         if (Heard(in ev)) Play(WeaponOf(ev.Effect), true);
                         break;
-                    case KingsSimEventKind.Impact:
+                    case SpaceRtsSimEventKind.Impact:
                         if (ev.Effect != KingsEffectKind.HitSpark && Heard(in ev)) Play(Sfx.Impact, true);
                         break;
-                    case KingsSimEventKind.UnitDied:
+                    case SpaceRtsSimEventKind.UnitDied:
                         if (Heard(in ev)) Play(Sfx.Death, true);
                         break;
-                    case KingsSimEventKind.BuildingDestroyed:
+                    case SpaceRtsSimEventKind.BuildingDestroyed:
                         if (Heard(in ev)) Play(Sfx.Collapse, true);
                         break;
-                    case KingsSimEventKind.BuildingPlaced:
+                    case SpaceRtsSimEventKind.BuildingPlaced:
                         if (mine) Play(Sfx.BuildPlaced, true);
                         break;
-                    case KingsSimEventKind.BuildingCompleted:
+                    case SpaceRtsSimEventKind.BuildingCompleted:
                         if (mine) Play(Sfx.BuildDone, true);
                         break;
-                    case KingsSimEventKind.UnitTrained:
+                    case SpaceRtsSimEventKind.UnitTrained:
                         if (mine) Play(Sfx.UnitReady, true);
                         break;
-                    case KingsSimEventKind.UnderAttack:
+                    case SpaceRtsSimEventKind.UnderAttack:
                         if (mine) Play(Sfx.UnderAttack, true);
                         break;
-                    case KingsSimEventKind.UpgradeCompleted:
+                    case SpaceRtsSimEventKind.UpgradeCompleted:
                         if (mine) Play(Sfx.Upgrade, true);
                         break;
-                    case KingsSimEventKind.CrystalsDepleted:
+                    case SpaceRtsSimEventKind.CrystalsDepleted:
                         if (mine) Play(Sfx.Depleted, true);
                         break;
-                    case KingsSimEventKind.MatchOver:
+                    case SpaceRtsSimEventKind.MatchOver:
                         Play(sim.Winner < 0 ? Sfx.Draw : sim.Winner == player ? Sfx.Victory : Sfx.Defeat, false);
                         break;
                 }
