@@ -230,7 +230,7 @@ namespace InternetCafeIdle
                         if (nodes[n].Amount <= 0) return KingsCommandResult.InvalidTarget;
                     }
                     else if (!TryGetSlot(c.TargetId, out int d) || entities[d].Owner != player
-                             || !IsDropOff(d))
+                             || !IsDropOff(d, KingsResource.None))
                     {
                         return KingsCommandResult.InvalidTarget;
                     }
@@ -675,7 +675,7 @@ namespace InternetCafeIdle
         private void TickReturn(int s, KingsUnitStats us)
         {
             ref KingsEntity e = ref entities[s];
-            int hall = TryGetSlot(e.OrderTarget, out int t) && IsDropOff(t) && entities[t].Owner == e.Owner ? t : NearestDropOff(s);
+            int hall = TryGetSlot(e.OrderTarget, out int t) && IsDropOff(t, e.CarryKind) && entities[t].Owner == e.Owner ? t : NearestDropOff(s);
             if (hall < 0 || e.Carry <= 0)
             {
                 if (e.Carry <= 0 && e.GatherNode != 0) SetOrder(s, SpaceRtsOrder.Gather, e.GatherNode, e.X, e.Y);
@@ -1146,8 +1146,14 @@ namespace InternetCafeIdle
 
         // -------------------------------------------------------------- helpers
 
-        private bool IsDropOff(int slot) =>
-            entities[slot].Class == SpaceRtsEntityClass.Building && entities[slot].Building == SpaceRtsBuildingKind.HQ && entities[slot].Complete;
+        /// <summary>The keep takes both cargoes; the sawpit takes wood.</summary>
+        public static bool TakesCargo(SpaceRtsBuildingKind building, KingsResource cargo) =>
+            building == SpaceRtsBuildingKind.HQ || (building == SpaceRtsBuildingKind.TechLab && cargo == KingsResource.Wood);
+
+        /// <summary>A complete building that takes the cargo; None asks for any drop-off.</summary>
+        private bool IsDropOff(int slot, KingsResource cargo) =>
+            entities[slot].Class == SpaceRtsEntityClass.Building && entities[slot].Complete
+            && TakesCargo(entities[slot].Building, cargo == KingsResource.None ? KingsResource.Wood : cargo);
 
         private int NearestDropOff(int s)
         {
@@ -1155,7 +1161,7 @@ namespace InternetCafeIdle
             long bestD = long.MaxValue;
             for (int o = 0; o < highWater; o++)
             {
-                if (entities[o].Owner != entities[s].Owner || !IsDropOff(o)) continue;
+                if (entities[o].Owner != entities[s].Owner || !IsDropOff(o, entities[s].CarryKind)) continue;
                 long d = KingsFx.DistSq(entities[s].X, entities[s].Y, entities[o].X, entities[o].Y);
                 if (d < bestD) { bestD = d; best = o; }
             }
