@@ -15,6 +15,10 @@ namespace InternetCafeIdle
         /// <summary>A negative clock hides the readout.</summary>
         public int ClockSeconds = -1;
 
+        /// <summary>The viewer's upgrades, shown as the bonus on their own soldiers' stats.</summary>
+        public int WeaponsLevel;
+        public int ArmourLevel;
+
         public readonly KingsCommandSlot[] Card = new KingsCommandSlot[9];
         public readonly SpaceRtsUnitKind[] Queue = new SpaceRtsUnitKind[QueueSize];
         /// <summary>What each queue slot makes; None falls back to the unit in Queue.</summary>

@@ -251,6 +251,8 @@ namespace InternetCafeIdle
             c.SupplyUsed = me.SupplyUsed;
             c.SupplyMax = me.SupplyCap;
             c.ClockSeconds = Sim.ElapsedSeconds;
+            c.WeaponsLevel = me.WeaponsLevel;
+            c.ArmourLevel = me.ArmourLevel;
             c.QueueCount = 0;
             c.QueueProgress = 0;
             int slot;

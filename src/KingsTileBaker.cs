@@ -384,7 +384,7 @@ namespace InternetCafeIdle
 
         static void BuildStump(SpaceRtsMesh m, int shape)
         {
-            var rim = new SpaceRtsMaterial(2, 0, 0), cut = new SpaceRtsMaterial(3, 1, 0);
+            SpaceRtsMaterial rim = new SpaceRtsMaterial(2, 0, 0), cut = new SpaceRtsMaterial(3, 1, 0);
             if (shape == 2)   // broken section: an irregular chunk by the bigger stump
             {
                 m.AddPrism(new SpaceRtsVec3(0.5f, 0, 0), 5.2f, 3.6f, 1.4f, 7, 25, cut, cut);
