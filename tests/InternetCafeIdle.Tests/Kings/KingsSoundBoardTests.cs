@@ -68,5 +68,23 @@ namespace InternetCafeIdle.Tests
 
             Assert.Equal(new[] { "pause 0", "pause 1", "unpause 0", "unpause 1" }, voices.Log);
         }
+
+        [Theory]
+        [InlineData(0, false, "0:kings_sfx_defeat")]
+        [InlineData(1, false, "0:kings_sfx_victory")]
+        [InlineData(0, true, null)]
+        public void TheMatchEndsOnTheHearersStingerUnlessTheWorldIsHeld(int hearer, bool worldPaused, string clip)
+        {
+            var sim = new KingsSim(KingsMaps.ByIndex(0), 3, KingsFaction.Vessmark, KingsFaction.Harrowmoor);
+            KingsSoundBoard board = Board();
+            board.SetWorldPaused(worldPaused);
+            sim.Issue(KingsSimCommand.Make(SpaceRtsSimCommandKind.Surrender, 0, new int[0], 0));
+            sim.Tick();
+
+            board.AfterTick(sim, hearer);
+
+            Assert.True(sim.MatchOver);
+            Assert.Equal(clip == null ? new string[0] : new[] { clip }, voices.Log);
+        }
     }
 }
