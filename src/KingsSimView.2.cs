@@ -16,6 +16,9 @@ namespace InternetCafeIdle
         public void Sync()
         {
             int t = Math.Max(0, Sim.CurrentTick - 1) * Sub;
+            // Events first, so a unit that fell this tick still has its slot's facing.
+            for (int i = 0; i < Sim.EventCount; i++) OnEvent(in Sim.Event(i), t);
+
             int high = Math.Min(EntitySlots, Sim.EntityHighWater);
             for (int s = 0; s < EntitySlots; s++)
             {
@@ -51,8 +54,6 @@ namespace InternetCafeIdle
                 }
                 lastFacing[s] = e.Facing;
             }
-
-            for (int i = 0; i < Sim.EventCount; i++) OnEvent(in Sim.Event(i), t);
 
             int nodes = Math.Min(Map.CrystalCount, Sim.NodeCount);
             for (int i = 0; i < nodes; i++) Map.CrystalDepleted[i] = Sim.Node(i).Amount <= 0;
