@@ -20,8 +20,10 @@ namespace InternetCafeIdle
             -1, -1, -1, -1, KingsPalette.RampIce, KingsPalette.RampIce, -1,
         };
 
+        /// <summary>Ice takes the grain of the snow rather than GLXY's deck plates.</summary>
         public static byte Texture(int t, int x, int y)
         {
+            if (t == 4) return Retint(SpaceRtsTiles.DustTexture(x, y), KingsPalette.RampIce);
             return Retint(SpaceRtsTiles.Texture(t, x, y));
         }
 
@@ -72,8 +74,14 @@ namespace InternetCafeIdle
         private static byte Retint(byte c)
         {
             int from = KingsPalette.RampOf[c];
-            if (from < 0 || GroundRamp[from] < 0) return c;
-            int to = GroundRamp[from];
+            return from < 0 || GroundRamp[from] < 0 ? c : Retint(c, GroundRamp[from]);
+        }
+
+        /// <summary>A colour at the same place along another ramp.</summary>
+        private static byte Retint(byte c, int to)
+        {
+            int from = KingsPalette.RampOf[c];
+            if (from < 0) return c;
             int step = (c - KingsPalette.RampStart[from]) * KingsPalette.RampLength[to] / KingsPalette.RampLength[from];
             return KingsPalette.RampIndex(to, step);
         }
