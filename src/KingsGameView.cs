@@ -835,7 +835,7 @@ namespace InternetCafeIdle
             screenTime += seconds;
 
             // Escape first, over anything.
-            if (keys.WasPressed(KingsKeys.Back))
+            if (keys.WasPressed(KingsKeys.Escape))
             {
                 HandleBack();
             }
@@ -1006,7 +1006,7 @@ namespace InternetCafeIdle
             {
                 // The boot card answers a mouse as well as a key, or runs out.
                 case Screen.Boot:
-                    if (keys.WasPressed(KingsKeys.Confirm) || frame.LeftDown)
+                    if (keys.WasPressed(KingsKeys.Enter) || frame.LeftDown)
                     {
                         sounds.MenuConfirm();
                         Show(Screen.Title);
@@ -1018,7 +1018,7 @@ namespace InternetCafeIdle
                 case Screen.Title:
                     // The title wants a click inside the picture. The boot card takes a click
                     // anywhere.
-                    if (keys.WasPressed(KingsKeys.Confirm) || (frame.LeftDown && frame.Inside))
+                    if (keys.WasPressed(KingsKeys.Enter) || (frame.LeftDown && frame.Inside))
                     {
                         sounds.MenuConfirm();
                         Show(Screen.MainMenu);
@@ -1595,7 +1595,7 @@ namespace InternetCafeIdle
             }
 
             bool wasOpen = cheatBar.IsOpen;
-            LicenceCheat hit = RouteCheatBar(cheatBar, cheats, keys.WasPressed(KingsKeys.Confirm),
+            LicenceCheat hit = RouteCheatBar(cheatBar, cheats, keys.WasPressed(KingsKeys.Enter),
                 LicenceCheatTyping.TypedThisFrame(), ref frame);
             // The frame that opens the bar only clicks. Nothing is submitted on the same Enter.
             if (!wasOpen && cheatBar.IsOpen)
@@ -2697,9 +2697,9 @@ namespace InternetCafeIdle
 
             // The title screen has a palette of its own.
             if (screen == Screen.Title)
-                blitter.ToColor32(uploadBuffer, KingsFrontArt.TitlePalette(), retainTube: true);
+                blitter.ToColor32(uploadBuffer, KingsFrontArt.TitlePalette(), flipVertical: true);
             else
-                blitter.ToColor32(uploadBuffer, 0, retainTube: true);
+                blitter.ToColor32(uploadBuffer, 0, flipVertical: true);
             frameTexture.SetPixels32(uploadBuffer);
             frameTexture.Apply(updateMipmaps: false);
         }
