@@ -16,10 +16,13 @@ namespace InternetCafeIdle
         public void Sync()
         {
             int t = Math.Max(0, Sim.CurrentTick - 1) * Sub;
+            // Events first, so a unit that fell this tick still has its slot's facing.
+            for (int i = 0; i < Sim.EventCount; i++) OnEvent(in Sim.Event(i), t);
+
             int high = Math.Min(EntitySlots, Sim.EntityHighWater);
             for (int s = 0; s < EntitySlots; s++)
             {
-                if (s >= high || Sim.Entity(s).Class == KingsEntityClass.None)
+                if (s >= high || Sim.Entity(s).Class == SpaceRtsEntityClass.None)
                 {
                     slotId[s] = 0;
                     continue;
@@ -52,8 +55,6 @@ namespace InternetCafeIdle
                 lastFacing[s] = e.Facing;
             }
 
-            for (int i = 0; i < Sim.EventCount; i++) OnEvent(in Sim.Event(i), t);
-
             int nodes = Math.Min(Map.CrystalCount, Sim.NodeCount);
             for (int i = 0; i < nodes; i++) Map.CrystalDepleted[i] = Sim.Node(i).Amount <= 0;
             synced = true;
@@ -79,12 +80,12 @@ namespace InternetCafeIdle
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Building) AddBuilding(s, slot, in e);
+                if (e.Class == SpaceRtsEntityClass.Building) AddBuilding(s, slot, in e);
             }
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Unit && slotId[slot] == e.Id) AddUnit(s, slot, in e, sub);
+                if (e.Class == SpaceRtsEntityClass.Unit && slotId[slot] == e.Id) AddUnit(s, slot, in e, sub);
             }
             AddCorpses(s);
             AddEffects(s);
@@ -98,7 +99,7 @@ namespace InternetCafeIdle
             for (int slot = 0; slot < high; slot++)
             {
                 ref readonly KingsEntity e = ref Sim.Entity(slot);
-                if (e.Class == KingsEntityClass.Building && e.Owner == player && e.Building == SpaceRtsBuildingKind.HQ)
+                if (e.Class == SpaceRtsEntityClass.Building && e.Owner == player && e.Building == SpaceRtsBuildingKind.HQ)
                 {
                     x = Px(e.X);
                     y = Px(e.Y);
@@ -251,13 +252,15 @@ namespace InternetCafeIdle
             c.SupplyUsed = me.SupplyUsed;
             c.SupplyMax = me.SupplyCap;
             c.ClockSeconds = Sim.ElapsedSeconds;
+            c.WeaponsLevel = me.WeaponsLevel;
+            c.ArmourLevel = me.ArmourLevel;
             c.QueueCount = 0;
             c.QueueProgress = 0;
             int slot;
             if (selectionCount != 1 || !Sim.TryGetSlot(selection[0], out slot)) return;
             ref readonly KingsEntity b = ref Sim.Entity(slot);
-            if (b.Class != KingsEntityClass.Building || b.Owner != ViewerPlayer) return;
-            c.QueueCount = Math.Min(b.QueueCount, KingsConsoleState.QueueSize);
+            if (b.Class != SpaceRtsEntityClass.Building || b.Owner != ViewerPlayer) return;
+            c.QueueCount = Math.Min((int)b.QueueCount, KingsConsoleState.QueueSize);
             for (int i = 0; i < c.QueueCount; i++)
             {
                 c.QueueProducts[i] = Sim.QueueAt(slot, i);
