@@ -221,7 +221,7 @@ namespace InternetCafeIdle
                 // Rendered once on first access, then cached.
                 if (sheet != null) return sheet;
                 var pre = new SpaceRtsPrerender(96);
-                sheet = pre.RenderSheet(Build, directions: 1, frames: Sizes * Variants);
+                sheet = pre.RenderSheet(Build, facings: 1, frames: Sizes * Variants);
                 return sheet;
             }
         }
@@ -243,7 +243,7 @@ namespace InternetCafeIdle
             int spires = size switch { 0 => 2 + variant, 1 => 4 + variant, _ => 6 + variant };
             float scale = size switch { 0 => 0.7f, 1 => 1.0f, _ => 1.25f };
 
-            var cave = new SpaceRtsMaterial(Mtl.Cave, -3, 0);
+            var cave = new SpaceRtsMaterial(SpaceRtsPalette.RampRock, -3, 0);
             m.AddPrism(new SpaceRtsVec3(0, 0, 0), 5 * scale + 1f, 3.5f * scale, 1.6f, 6, 15 + variant * 20, cave, cave);
 
             for (int i = 0; i < spires; i++)
@@ -264,8 +264,8 @@ namespace InternetCafeIdle
                 // For non-negative h, moss is -1, 0 or 1, and the cap's tint sits two steps above
                 // the body's.
                 int moss = (int)((h >> 12) % 3) - 1;
-                var body = new SpaceRtsMaterial(Mtl.Crystal, moss, 0);
-                var cap = new SpaceRtsMaterial(Mtl.Crystal, moss + 2, 0);
+                var body = new SpaceRtsMaterial(SpaceRtsPalette.RampCrystal, moss, 0);
+                var cap = new SpaceRtsMaterial(SpaceRtsPalette.RampCrystal, moss + 2, 0);
 
                 // Both rotations precede the translate, so each spire leans about its own base
                 // before it is moved into place.

@@ -849,8 +849,8 @@ namespace InternetCafeIdle
         /// <summary>The unit a production building trains next.</summary>
         SpaceRtsUnitKind PickUnit(SpaceRtsBuildingKind at, bool lab)
         {
-            SpaceRtsUnitKind basic = at == SpaceRtsBuildingKind.Barracks ? SpaceRtsUnitKind.Marine : SpaceRtsUnitKind.Ranger;
-            SpaceRtsUnitKind second = at == SpaceRtsBuildingKind.Barracks ? SpaceRtsUnitKind.Marauder : SpaceRtsUnitKind.Sniper;
+            SpaceRtsUnitKind basic = at == SpaceRtsBuildingKind.Barracks ? SpaceRtsUnitKind.Trooper : SpaceRtsUnitKind.Skimmer;
+            SpaceRtsUnitKind second = at == SpaceRtsBuildingKind.Barracks ? SpaceRtsUnitKind.Heavy : SpaceRtsUnitKind.SiegeWalker;
             if (!lab)
                 return basic;
             // Weights: barracks weigh the first pair, factories the second.
@@ -863,26 +863,26 @@ namespace InternetCafeIdle
                 // Several rules can stack, and a weight can go below zero.
                 if (observed >= 4)
                 {
-                    if (seenKind[(int)SpaceRtsUnitKind.Marine] * 2 > observed)
+                    if (seenKind[(int)SpaceRtsUnitKind.Trooper] * 2 > observed)
                     {
                         want1 += 10;
                         want3 += 6;
                         want0 -= 16;
                     }
-                    if (seenKind[(int)SpaceRtsUnitKind.Marauder] * 3 > observed)
+                    if (seenKind[(int)SpaceRtsUnitKind.Heavy] * 3 > observed)
                     {
                         want3 += 16;
                         want1 += 6;
                         want0 -= 12;
                         want2 -= 8;
                     }
-                    if (seenKind[(int)SpaceRtsUnitKind.Sniper] * 4 > observed)
+                    if (seenKind[(int)SpaceRtsUnitKind.SiegeWalker] * 4 > observed)
                     {
                         want2 += 14;
                         want0 -= 4;
                         want1 -= 6;
                     }
-                    if (seenKind[(int)SpaceRtsUnitKind.Ranger] * 3 > observed)
+                    if (seenKind[(int)SpaceRtsUnitKind.Skimmer] * 3 > observed)
                     {
                         want0 += 8;
                         want1 += 4;
@@ -973,6 +973,440 @@ namespace InternetCafeIdle
                     }
                 }
                 groupTile[g] = best >= 0 ? poiTile[best] : rallyTile;
+            }
+        }
+
+        // ---- The think -------------------------------------------------------
+        /// <summary>
+        /// Called once per sim tick, before the tick runs. Every think interval (offset by the
+        /// seed) the rival takes stock and spends up to its actions per think: workers to the
+        /// crystals, the opening buildings, supply, production, upgrades, a new base, its
+        /// army and the micro.
+        /// </summary>
+        public void Update()
+        {
+            if (Surrendered || sim.MatchOver || (sim.CurrentTick + thinkOffset) % thinkInterval != 0)
+                return;
+            Thinks++;
+            budget = actionsPerThink;
+            Census();
+            UpdateMemory();
+            Economy();
+            Opening();
+            Supply();
+            Produce();
+            if (upgrades)
+                Research();
+            NewBaseFirst();
+            Army();
+            Micro();
+        }
+
+        /// <summary>Sorts what this rival owns and what it sees of the enemy into
+        /// the think's lists and counts.</summary>
+        void Census()
+        {
+            workerCount = armyCount = buildingCount = enemyUnitCount = enemyBuildingCount = 0;
+            armySupply = armyValue = queuedWorkers = reserved = nodesNearBases = nearAmount = 0;
+            for (int k = 0; k < 6; k++)
+                have[k] = done[k] = pending[k] = 0;
+            for (int k = 0; k < 5; k++)
+                unitCount[k] = unitSupply[k] = 0;
+            SpaceRtsFog fog = sim.Vision(Player);
+            for (int s = 0; s < sim.EntityHighWater; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(s);
+                if (e.Id == 0)
+                    continue;
+                if (e.Owner != Player)
+                {
+                    if (e.Class == SpaceRtsEntityClass.Building ? FootprintVisible(fog, in e) : fog.Get(SpaceRtsFx.ToTile(e.X), SpaceRtsFx.ToTile(e.Y)) == 2)
+                    {
+                        if (e.Class == SpaceRtsEntityClass.Building)
+                            enemyBuildings[enemyBuildingCount++] = s;
+                        else
+                            enemyUnits[enemyUnitCount++] = s;
+                        if (e.Class == SpaceRtsEntityClass.Unit && Armed(in e))
+                            lastEnemyArmyTick = sim.CurrentTick;
+                    }
+                    continue;
+                }
+                if (e.Class == SpaceRtsEntityClass.Building)
+                {
+                    buildings[buildingCount++] = s;
+                    have[(int)e.Building]++;
+                    if (e.Complete)
+                        done[(int)e.Building]++;
+                    for (int q = 0; q < e.QueueCount; q++)
+                        queuedWorkers += sim.QueueAt(s, q) == SpaceRtsProduct.Worker ? 1 : 0;
+                    continue;
+                }
+                SpaceRtsUnitStats st = SpaceRtsSimStats.Unit(faction, e.Unit);
+                unitCount[(int)e.Unit]++;
+                unitSupply[(int)e.Unit] += st.Supply;
+                if (e.Unit == SpaceRtsUnitKind.Worker)
+                {
+                    workers[workerCount++] = s;
+                    // A build order not yet laid down counts as that building pending.
+                    if (e.Order == SpaceRtsOrder.Build && e.OrderTarget == 0)
+                        pending[(int)e.OrderBuilding]++;
+                }
+                else
+                {
+                    army[armyCount++] = s;
+                    armySupply += st.Supply;
+                    armyValue += st.Cost;
+                }
+            }
+            mainHq = AnyHq();
+            for (int n = 0; n < sim.NodeCount; n++)
+            {
+                ref readonly SpaceRtsCrystalNode node = ref sim.Node(n);
+                nodeNearBase[n] = false;
+                if (node.Amount <= 0)
+                    continue;
+                for (int i = 0; i < buildingCount; i++)
+                {
+                    ref readonly SpaceRtsEntity b = ref sim.Entity(buildings[i]);
+                    if (b.Building != SpaceRtsBuildingKind.HQ || SpaceRtsFx.DistSq(b.X, b.Y, node.X, node.Y) > TilesSq(10))
+                        continue;
+                    nodeNearBase[n] = true;
+                    nodesNearBases++;
+                    nearAmount += node.Amount;
+                    break;
+                }
+            }
+        }
+
+        /// <summary>Idle workers go to the nearest crystals by a base; HQs train
+        /// workers up to the level's cap.</summary>
+        void Economy()
+        {
+            for (int i = 0; i < workerCount && budget > 0; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(workers[i]);
+                if (e.Order != SpaceRtsOrder.None || e.Id == scoutId)
+                    continue;
+                int best = -1;
+                long bestD = long.MaxValue;
+                for (int n = 0; n < sim.NodeCount; n++)
+                {
+                    long d = SpaceRtsFx.DistSq(e.X, e.Y, sim.Node(n).X, sim.Node(n).Y);
+                    if (nodeNearBase[n] && d < bestD)
+                    {
+                        bestD = d;
+                        best = n;
+                    }
+                }
+                if (best < 0)
+                    break;
+                ids[0] = e.Id;
+                SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.Gather, 1);
+                c.TargetId = sim.Node(best).Id;
+                Issue(ref c);
+            }
+            if (workerCount + queuedWorkers >= workerCap)
+                return;
+            for (int i = 0; i < buildingCount; i++)
+            {
+                ref readonly SpaceRtsEntity b = ref sim.Entity(buildings[i]);
+                if (b.Building == SpaceRtsBuildingKind.HQ && b.Complete && b.QueueCount < queueDepth)
+                    Train(buildings[i], SpaceRtsProduct.Worker);
+            }
+        }
+
+        /// <summary>The next opening step whose worker floor and time have come:
+        /// one building per think, a new base through TryExpand.</summary>
+        void Opening()
+        {
+            if (sim.CurrentTick - lastBuildTick < buildGapTicks)
+                return;
+            for (int i = 0; i < steps.Length; i++)
+            {
+                Step step = steps[i];
+                if (have[(int)step.Building] + pending[(int)step.Building] >= step.Count)
+                    continue;
+                if (workerCount < step.MinWorkers || sim.CurrentTick < step.MinTick)
+                    return;
+                if (step.Building == SpaceRtsBuildingKind.HQ)
+                    TryExpand();
+                else
+                    Place(step.Building);
+                return;
+            }
+        }
+
+        /// <summary>A supply building when free supply runs low and none is on the way.</summary>
+        void Supply()
+        {
+            ref readonly SpaceRtsPlayerState me = ref sim.Player(Player);
+            if (me.SupplyCap < SpaceRtsSimStats.MaxSupply && me.SupplyCap - me.SupplyUsed <= supplyMargin
+                && pending[(int)Sup] == 0 && have[(int)Sup] == done[(int)Sup])
+                Place(Sup);
+        }
+
+        /// <summary>Barracks and factories train the unit PickUnit asks for, while
+        /// the army is under its cap.</summary>
+        void Produce()
+        {
+            if (armyCount >= ArmyCap())
+                return;
+            for (int i = 0; i < buildingCount; i++)
+            {
+                ref readonly SpaceRtsEntity b = ref sim.Entity(buildings[i]);
+                if ((b.Building == Bar || b.Building == Fac) && b.Complete && b.QueueCount < queueDepth)
+                    Train(buildings[i], SpaceRtsSimStats.ProductOf(PickUnit(b.Building, done[(int)Lab] > 0)));
+            }
+        }
+
+        /// <summary>An idle tech lab researches weapons, then armour.</summary>
+        void Research()
+        {
+            ref readonly SpaceRtsPlayerState me = ref sim.Player(Player);
+            for (int i = 0; i < buildingCount; i++)
+            {
+                ref readonly SpaceRtsEntity b = ref sim.Entity(buildings[i]);
+                if (b.Building != Lab || !b.Complete || b.QueueCount > 0)
+                    continue;
+                if (me.WeaponsLevel == 0 && !me.ResearchingWeapons)
+                    Train(buildings[i], SpaceRtsProduct.UpgradeWeapons);
+                else if (me.ArmourLevel == 0 && !me.ResearchingArmour)
+                    Train(buildings[i], SpaceRtsProduct.UpgradeArmour);
+            }
+        }
+
+        /// <summary>
+        /// Defends first: enemies by its buildings draw the whole army. Otherwise it gathers at
+        /// the rally point until a wave is big enough (the first not before its tick), then
+        /// sends the wave at the nearest enemy building it knows, or the enemy spawn; a wave
+        /// with no members left ends the assault.
+        /// </summary>
+        void Army()
+        {
+            Defending = false;
+            for (int i = 0; i < enemyUnitCount && !Defending; i++)
+            {
+                ref readonly SpaceRtsEntity foe = ref sim.Entity(enemyUnits[i]);
+                if (!Armed(in foe))
+                    continue;
+                for (int j = 0; j < buildingCount; j++)
+                    if (SpaceRtsFx.DistSq(foe.X, foe.Y, sim.Entity(buildings[j]).X, sim.Entity(buildings[j]).Y) <= TilesSq(DefendTiles))
+                    {
+                        Defending = true;
+                        SendArmy(foe.X, foe.Y, false);
+                        break;
+                    }
+            }
+            if (Defending)
+                return;
+            int members = 0;
+            for (int i = 0; i < armyCount; i++)
+                members += IsMember(army[i]) ? 1 : 0;
+            if (Phase == PhaseAssault && members == 0)
+            {
+                Phase = PhaseBuildUp;
+                phaseTick = sim.CurrentTick;
+            }
+            if (Phase != PhaseAssault)
+            {
+                int wave = Math.Min(waveMaxSupply, firstWaveSupply + waveGrowth * WavesSent);
+                if (sim.CurrentTick < firstWaveTick || armySupply < wave)
+                {
+                    SendArmy(Fx(rallyTile % w), Fx(rallyTile / w), false);
+                    return;
+                }
+                Phase = PhaseAssault;
+                phaseTick = sim.CurrentTick;
+                WavesSent++;
+                waveStartValue = armyValue;
+                for (int i = 0; i < armyCount; i++)
+                    waveMember[army[i]] = sim.Entity(army[i]).Id;
+            }
+            int tx = Fx(enemyTx), ty = Fx(enemyTy);
+            long best = long.MaxValue;
+            for (int i = 0; i < enemyBuildingCount; i++)
+            {
+                ref readonly SpaceRtsEntity b = ref sim.Entity(enemyBuildings[i]);
+                if (b.Building == SpaceRtsBuildingKind.HQ && !HqTargetable())
+                    continue;
+                long d = SpaceRtsFx.DistSq(b.X, b.Y, Fx(homeTx), Fx(homeTy));
+                if (d < best)
+                {
+                    best = d;
+                    tx = b.X;
+                    ty = b.Y;
+                }
+            }
+            SendArmy(tx, ty, true);
+        }
+
+        /// <summary>Attack-moves the idle part of the army (only wave members when
+        /// asked) to a point; one command of up to 32 units.</summary>
+        void SendArmy(int x, int y, bool waveOnly)
+        {
+            int n = 0;
+            for (int i = 0; i < armyCount && n < ids.Length; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(army[i]);
+                if (e.Order != SpaceRtsOrder.None || (waveOnly && !IsMember(army[i])))
+                    continue;
+                if (SpaceRtsFx.DistSq(e.X, e.Y, x, y) <= TilesSq(3))
+                    continue;
+                ids[n++] = e.Id;
+            }
+            if (n == 0)
+                return;
+            SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.AttackMove, n);
+            c.X = x;
+            c.Y = y;
+            Issue(ref c);
+        }
+
+        bool Train(int slot, SpaceRtsProduct product)
+        {
+            ids[0] = sim.Entity(slot).Id;
+            SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.Train, 1);
+            c.Product = product;
+            return Issue(ref c);
+        }
+
+        /// <summary>A building near home on the home level, laid by the nearest
+        /// free worker.</summary>
+        void Place(SpaceRtsBuildingKind kind)
+        {
+            if (Free < SpaceRtsSimStats.Building(faction, kind).Cost)
+                return;
+            if (!FindSite(kind, homeTx, homeTy, homeTx, homeTy, true, 14, out int tx, out int ty))
+                return;
+            int walker = NearestWorker(Fx(tx), Fx(ty), true);
+            if (walker < 0)
+                return;
+            ids[0] = sim.Entity(walker).Id;
+            SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.Build, 1);
+            c.Building = kind;
+            c.TileX = tx;
+            c.TileY = ty;
+            if (Issue(ref c))
+            {
+                lastBuildTick = sim.CurrentTick;
+                pending[(int)kind]++;
+            }
+        }
+
+        /// <summary>A known enemy building within the given tiles of a tile.</summary>
+        bool EnemyBuildingNear(int tx, int ty, int tiles)
+        {
+            for (int i = 0; i < enemyBuildingCount; i++)
+                if (SpaceRtsFx.DistSq(sim.Entity(enemyBuildings[i]).X, sim.Entity(enemyBuildings[i]).Y, Fx(tx), Fx(ty)) <= TilesSq(tiles))
+                    return true;
+            return false;
+        }
+
+        /// <summary>A seen armed enemy unit within the given tiles of a tile.</summary>
+        bool EnemyArmyNear(int tx, int ty, int tiles)
+        {
+            for (int i = 0; i < enemyUnitCount; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(enemyUnits[i]);
+                if (Armed(in e) && SpaceRtsFx.DistSq(e.X, e.Y, Fx(tx), Fx(ty)) <= TilesSq(tiles))
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>How many nodes with crystals lie within 10 tiles of a tile.</summary>
+        int SiteHasCrystals(int tx, int ty)
+        {
+            int n = 0;
+            for (int i = 0; i < sim.NodeCount; i++)
+                if (sim.Node(i).Amount > 0 && SpaceRtsFx.DistSq(sim.Node(i).X, sim.Node(i).Y, Fx(tx), Fx(ty)) <= TilesSq(10))
+                    n++;
+            return n;
+        }
+
+        /// <summary>The worker nearest a point; with free, only workers gathering or
+        /// idle (not building, repairing or scouting). -1 when none.</summary>
+        int NearestWorker(int x, int y, bool free)
+        {
+            int best = -1;
+            long bestD = long.MaxValue;
+            for (int i = 0; i < workerCount; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(workers[i]);
+                if (free && (e.Order == SpaceRtsOrder.Build || e.Order == SpaceRtsOrder.Repair || e.Id == scoutId))
+                    continue;
+                long d = SpaceRtsFx.DistSq(e.X, e.Y, x, y);
+                if (d < bestD)
+                {
+                    bestD = d;
+                    best = workers[i];
+                }
+            }
+            return best;
+        }
+
+        /// <summary>A site the building fits, reachable from home, that keeps a tile
+        /// clear of the crystal nodes.</summary>
+        bool SiteOk(SpaceRtsBuildingKind kind, int fp, int tx, int ty)
+        {
+            if (grid.CanPlace(kind, fp, tx, ty) != SpaceRtsCommandResult.Ok)
+                return false;
+            for (int y = ty - 1; y <= ty + fp; y++)
+                for (int x = tx - 1; x <= tx + fp; x++)
+                    if (grid.NodeAt(x, y) >= 0)
+                        return false;
+            return HasReachableNeighbour(tx - 1, ty - 1) || HasReachableNeighbour(tx + fp, ty + fp);
+        }
+
+        /// <summary>The army's fighters in range of the weakest visible enemy unit
+        /// all shoot it.</summary>
+        void FocusFire()
+        {
+            int weakest = -1;
+            for (int i = 0; i < enemyUnitCount; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(enemyUnits[i]);
+                if (weakest < 0 || e.Hp < sim.Entity(weakest).Hp)
+                    weakest = enemyUnits[i];
+            }
+            if (weakest < 0)
+                return;
+            ref readonly SpaceRtsEntity target = ref sim.Entity(weakest);
+            int n = 0;
+            for (int i = 0; i < armyCount && n < ids.Length; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(army[i]);
+                int reach = SpaceRtsFx.FromPx(SpaceRtsSimStats.Unit(faction, e.Unit).Range + 16);
+                if (e.Target != target.Id && SpaceRtsFx.DistSq(e.X, e.Y, target.X, target.Y) <= (long)reach * reach)
+                    ids[n++] = e.Id;
+            }
+            if (n < 2)
+                return;
+            SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.Attack, n);
+            c.TargetId = target.Id;
+            Issue(ref c);
+        }
+
+        /// <summary>Idle siege walkers shell the nearest enemy building in range.</summary>
+        void SiegeTargets()
+        {
+            for (int i = 0; i < armyCount; i++)
+            {
+                ref readonly SpaceRtsEntity e = ref sim.Entity(army[i]);
+                if (e.Unit != SpaceRtsUnitKind.SiegeWalker || e.Target != 0)
+                    continue;
+                long reach = SpaceRtsFx.FromPx(SpaceRtsSimStats.Unit(faction, e.Unit).Range);
+                for (int j = 0; j < enemyBuildingCount; j++)
+                {
+                    ref readonly SpaceRtsEntity b = ref sim.Entity(enemyBuildings[j]);
+                    if (SpaceRtsFx.DistSq(e.X, e.Y, b.X, b.Y) > reach * reach)
+                        continue;
+                    ids[0] = e.Id;
+                    SpaceRtsSimCommand c = Cmd(SpaceRtsSimCommandKind.Attack, 1);
+                    c.TargetId = b.Id;
+                    Issue(ref c);
+                    break;
+                }
             }
         }
 

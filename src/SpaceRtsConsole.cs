@@ -498,6 +498,32 @@ namespace InternetCafeIdle
             }
         }
 
+        /// <summary>
+        /// One selected object: its portrait, tinted by health, with its health ticks; beside
+        /// it the info slip or, for a building at work, its queue; and a unit's weapon and
+        /// armour with the upgrades on top.
+        /// </summary>
+        private void DrawSingle(SpaceRtsBlitter b, SpaceRtsScene scene, SpaceRtsSceneObject o)
+        {
+            int x = SelX + 5, y = NameSlotY;
+            b.Bevel(x, y, 74, 94, 1, true, 1, C(12), C(1));
+            int table = HealthTable(o);
+            var sprite = PortraitSprite(o);
+            b.SetClip(x + 1, y + 1, 72, 82);
+            int div = sprite.Width * 2 <= 70 && sprite.Height * 2 <= 80 ? 2 : 1;
+            DrawScaled(b, sprite, x + 37 - sprite.Width * div / 2, y + 42 - sprite.Height * div / 2,
+                       div, 1, wire[table], wireEdge[table], true);
+            b.ResetClip();
+            HealthTicks(b, x + 3, y + 85, 68, 6, o);
+            var st = scene.Console;
+            if (ShowsInfoSlip(o, st)) InfoSlip(b);
+            else DrawQueue(b, scene, o, InfoSlotX, InfoSlotY - 6);
+            if (o.Type != SpaceRtsObjectType.Unit) return;
+            var stats = SpaceRtsSimStats.Unit(o.Faction, o.Unit);
+            StatChip(b, InfoSlotX, InfoSlotY + InfoSlotH + 6, SpaceRtsConsoleIcons.StatWeapon, stats.Damage, stats.WeaponsBonus * st.WeaponsLevel);
+            StatChip(b, InfoSlotX + 48, InfoSlotY + InfoSlotH + 6, SpaceRtsConsoleIcons.StatArmour, stats.Armour, st.ArmourLevel);
+        }
+
         public static bool ShowsInfoSlip(SpaceRtsSceneObject o, SpaceRtsConsoleState st)
         {
             // Units always get the slip. Buildings get it only outside construction and with an

@@ -2,6 +2,9 @@ using UnityEngine;
 
 namespace InternetCafeIdle
 {
+    // SpaceRtsEnums.cs declares SpaceRtsMenuStep as well, with the same members: that copy is
+    // built, this one is left out.
+#if SPACERTS_MENU_STEP_COPY
     internal enum SpaceRtsMenuStep
     {
         None,
@@ -10,6 +13,7 @@ namespace InternetCafeIdle
         Changed,
         Refused
     }
+#endif
 
     // Shared focus for every launch and settings screen, so keyboard and pointer drive them identically.
     internal sealed class SpaceRtsMenu

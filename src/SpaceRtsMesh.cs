@@ -100,7 +100,12 @@ namespace InternetCafeIdle
         /// </summary>
         public void AddBox(SpaceRtsVec3 center, SpaceRtsVec3 size, SpaceRtsMaterial material)
         {
-            AddTaperedBox(center.X, center.Y - size.Y * 0.5f, center.Z, size.X, size.Z, size.X, size.Z, size.Y, 0f, material, material);
+            AddBox(center, size, material, material);
+        }
+
+        public void AddBox(SpaceRtsVec3 center, SpaceRtsVec3 size, SpaceRtsMaterial sides, SpaceRtsMaterial top)
+        {
+            AddTaperedBox(center.X, center.Y - size.Y * 0.5f, center.Z, size.X, size.Z, size.X, size.Z, size.Y, 0f, sides, top);
         }
 
         /// <summary>

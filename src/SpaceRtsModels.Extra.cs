@@ -389,7 +389,7 @@ namespace InternetCafeIdle
             // Idle frames only animate in the Idle state. Every other state pins lamps, crane and
             // scanner to idle frame 0, while index still drives the construction stage and the
             // turret's attack frame.
-            int idle = state == SpaceRtsBuildingState.Idle ? index : 0;
+            int idle = state == SpaceRtsBuildingState.Complete ? index : 0;
             // Every sculpt is authored facing -Z, so turn the root by 180 deg less the head yaw.
             m.PushTransform(SpaceRtsXform.RotateY(180f - headYaw));
             int ms = m.Mark();

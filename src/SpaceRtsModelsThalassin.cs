@@ -543,7 +543,7 @@ namespace InternetCafeIdle
             SpaceRtsModelKit.FootprintHalf(SpaceRtsArt.FootprintTiles(kind), out hw, out hd);
             // Details animate only in the Idle state. Construction, damage and attack all draw the
             // details of idle frame 0.
-            int idle = state == SpaceRtsBuildingState.Idle ? index : 0;
+            int idle = state == SpaceRtsBuildingState.Complete ? index : 0;
             m.PushTransform(SpaceRtsXform.RotateY(180f - headYaw));
             // The mark is taken after the rotation is pushed and before any geometry. Everything
             // below, pad included, is what ClampGround, Construction and Damage act on.

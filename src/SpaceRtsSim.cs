@@ -347,7 +347,7 @@ namespace InternetCafeIdle
                             {
                                 Kind = SpaceRtsSimEventKind.CommandFailed, Player = player,
                                 EntityId = b.Id,
-                                Value = within ? (byte)SpaceRtsCommandResult.BlockedTerrain
+                                Value = within ? (byte)SpaceRtsCommandResult.Blocked
                                                : (byte)SpaceRtsCommandResult.SupplyCapped,
                                 Value2 = (byte)SpaceRtsSimCommandKind.Train,
                             });
@@ -655,6 +655,8 @@ namespace InternetCafeIdle
         public ref readonly SpaceRtsEntity Entity(int slot) { return ref entities[slot]; }
         public ref readonly SpaceRtsPlayerState Player(int player) { return ref players[player]; }
         public ref readonly SpaceRtsCrystalNode Node(int index) { return ref nodes[index]; }
+        /// <summary>Event <paramref name="index"/> of the tick just run, below <see cref="EventCount"/>.</summary>
+        public ref readonly SpaceRtsSimEvent Event(int index) { return ref events[index]; }
         public SpaceRtsProduct QueueAt(int slot, int index)
         { return (SpaceRtsProduct)queue[slot * QueueSize + index]; }
         /// <summary>
@@ -899,6 +901,62 @@ namespace InternetCafeIdle
                 return s;
             }
             return -1;      // full
+        }
+
+        /// <summary>
+        /// A new unit of the player's faction at a fixed-point position, idle where it stands;
+        /// -1 when every slot is taken.
+        /// </summary>
+        int SpawnUnit(int player, SpaceRtsUnitKind kind, int x, int y)
+        {
+            int s = AllocSlot();
+            if (s < 0) return -1;
+            ref SpaceRtsEntity e = ref entities[s];
+            e.Class = SpaceRtsEntityClass.Unit;
+            e.Owner = (byte)player;
+            e.Faction = players[player].Faction;
+            e.Unit = kind;
+            e.X = x; e.Y = y; e.OrderX = x; e.OrderY = y;
+            e.TileX = (short)SpaceRtsFx.ToTile(x); e.TileY = (short)SpaceRtsFx.ToTile(y);
+            e.Hp = e.MaxHp = SpaceRtsSimStats.Unit(e.Faction, kind).Hp;
+            e.Facing = (byte)(FacingSide(x, y) * 2);
+            e.State = SpaceRtsEntityState.Idle;
+            players[player].AliveUnits++;
+            RecountSupply(player);
+            Emit(new SpaceRtsSimEvent
+            {
+                Kind = SpaceRtsSimEventKind.UnitSpawned, Player = player,
+                EntityId = e.Id, Unit = kind, X = x, Y = y,
+            });
+            return s;
+        }
+
+        /// <summary>
+        /// A building with its top-left tile at (tx, ty), its footprint taken on the grid. A
+        /// complete one stands at full Hp; a scaffold starts at a tenth and waits for its
+        /// builder. -1 when the footprint cannot be placed or every slot is taken.
+        /// </summary>
+        int SpawnBuilding(int player, SpaceRtsBuildingKind kind, int tx, int ty, bool complete)
+        {
+            SpaceRtsBuildingStats st = SpaceRtsSimStats.Building(players[player].Faction, kind);
+            if (Grid.CanPlace(kind, st.Footprint, tx, ty) != SpaceRtsCommandResult.Ok) return -1;
+            int s = AllocSlot();
+            if (s < 0) return -1;
+            ref SpaceRtsEntity e = ref entities[s];
+            e.Class = SpaceRtsEntityClass.Building;
+            e.Owner = (byte)player;
+            e.Faction = players[player].Faction;
+            e.Building = kind;
+            e.TileX = (short)tx; e.TileY = (short)ty;
+            e.X = tx * 4096 + st.Footprint * 4096 / 2;
+            e.Y = ty * 4096 + st.Footprint * 4096 / 2;
+            e.MaxHp = st.Hp;
+            Grid.Occupy(s, tx, ty, st.Footprint);
+            PushUnitsOff(tx, ty, st.Footprint);
+            players[player].AliveBuildings++;
+            if (complete) { e.Hp = e.MaxHp; MarkBuildingComplete(s); }
+            else { e.Hp = (e.MaxHp + 9) / 10; e.State = SpaceRtsEntityState.Constructing; }
+            return s;
         }
 
         public void MarkBuildingComplete(int slot)
@@ -1324,6 +1382,130 @@ namespace InternetCafeIdle
                 { best = j; bestP = p; bestD = d; bestId = o.Id; }
             }
             return best;
+        }
+
+        /// <summary>
+        /// One unit's fighting this tick. Walking orders (move, gather, cargo, build, repair)
+        /// never stop to fight, and workers fight only when told to. An idle unit guards the
+        /// spot it stopped on, answering enemies in sight within its leash and walking back
+        /// after; an attack-move takes what it meets on the way; an attack order chases its
+        /// one target. Out of range it closes in, inside its minimum range it backs off.
+        /// </summary>
+        void TickUnitCombat(int s, bool wasHit)
+        {
+            ref SpaceRtsEntity e = ref entities[s];
+            if (e.Order != SpaceRtsOrder.None && e.Order != SpaceRtsOrder.AttackMove && e.Order != SpaceRtsOrder.Attack) return;
+            if (e.Unit == SpaceRtsUnitKind.Worker && e.Order != SpaceRtsOrder.Attack) return;
+            SpaceRtsUnitStats st = UnitStats(s);
+            if (guardId[s] != e.Id || guardSerial[s] != e.OrderSerial)
+            {
+                // A new order (or a new unit in the slot) sets the guard post where it stands.
+                guardId[s] = e.Id; guardSerial[s] = e.OrderSerial;
+                guardX[s] = e.X; guardY[s] = e.Y; returning[s] = 0;
+            }
+            int range = SpaceRtsFx.FromPx(st.Range), minRange = SpaceRtsFx.FromPx(st.MinRange);
+            int sight = st.Sight * 4096, leashFx = (st.Sight + LeashExtraTiles) * 4096;
+            bool guarding = e.Order == SpaceRtsOrder.None;
+            int ts = -1;
+            if (e.Target != 0)
+            {
+                if (!TryGetSlot(e.Target, out ts) || entities[ts].Owner == e.Owner || !IsTargetVisible(e.Owner, ts)
+                    || (guarding && !ChaseHeld(s) && SpaceRtsFx.Dist(guardX[s], guardY[s], entities[ts].X, entities[ts].Y) > leashFx))
+                { GiveUp(s, e.Target); ts = -1; }
+            }
+            if (ts < 0 && e.Order != SpaceRtsOrder.Attack)
+            {
+                // A unit that was hit looks as far as it can see; otherwise a guard takes only
+                // what comes within its leash.
+                ts = Acquire(s, sight, sight, 0, guarding && !wasHit, leashFx);
+                if (ts >= 0)
+                {
+                    e.Target = entities[ts].Id; returning[s] = 0;
+                    if (wasHit) HoldChase(s);
+                }
+            }
+            if (ts < 0)
+            {
+                if (e.Order == SpaceRtsOrder.Attack) { GoIdle(s); return; }
+                if (returning[s] != 0)
+                {
+                    MoveTo(s, guardX[s], guardY[s], SpaceRtsFx.FromPx(BackoffArrivePx));
+                    SpaceRtsMoveStatus back = MoveStatus(s);
+                    if (back == SpaceRtsMoveStatus.Arrived || back == SpaceRtsMoveStatus.Unreachable) { returning[s] = 0; StopMoving(s); }
+                }
+                if (e.State == SpaceRtsEntityState.Attacking) e.State = SpaceRtsEntityState.Idle;
+                return;
+            }
+            ref SpaceRtsEntity t = ref entities[ts];
+            int d = EdgeDist(e.X, e.Y, ts);
+            if (d > range)
+            {
+                e.State = SpaceRtsEntityState.Moving;
+                Approach(s, t.Id, range);
+                if (MoveStatus(s) == SpaceRtsMoveStatus.Unreachable) GiveUp(s, t.Id);
+                return;
+            }
+            if (d < minRange)
+            {
+                BackOffPoint(s, ts, minRange + SpaceRtsFx.FromPx(BackoffNearPx), out int ax, out int ay);
+                MoveTo(s, ax, ay, SpaceRtsFx.FromPx(BackoffArrivePx));
+                return;
+            }
+            StopMoving(s);
+            e.Facing = (byte)SpaceRtsFx.Facing8(t.X - e.X, t.Y - e.Y, e.Facing);
+            e.State = SpaceRtsEntityState.Attacking;
+            if (e.Cooldown > 0) return;
+            e.Cooldown = (short)st.Cooldown;
+            e.AttackTicks = AttackAnimTicks;
+            int damage = st.Damage + st.WeaponsBonus * players[e.Owner].WeaponsLevel;
+            SpaceRtsEffectKind shot = st.Projectile ? SpaceRtsEffectKind.ShotSiege
+                : e.Unit == SpaceRtsUnitKind.Heavy ? SpaceRtsEffectKind.ShotHeavy : SpaceRtsEffectKind.ShotLight;
+            Fire(s, ts, damage, shot, st.Projectile, SpaceRtsFx.FromPx(st.SplashRadius), st.SplashPercent);
+        }
+
+        /// <summary>A complete turret shoots the best target in range; it never moves.</summary>
+        void TickTurret(int s, bool wasHit)
+        {
+            ref SpaceRtsEntity e = ref entities[s];
+            SpaceRtsBuildingStats st = SpaceRtsSimStats.Building(e.Faction, e.Building);
+            int range = SpaceRtsFx.FromPx(st.Range);
+            int ts = -1;
+            if (e.Target != 0 && (!TryGetSlot(e.Target, out ts) || entities[ts].Owner == e.Owner
+                || !VisibleNow(e.Owner, ts) || EdgeDist(e.X, e.Y, ts) > range)) ts = -1;
+            if (ts < 0) ts = Acquire(s, range, range, 0, false, 0);
+            if (ts < 0) { e.Target = 0; e.State = SpaceRtsEntityState.Idle; return; }
+            e.Target = entities[ts].Id;
+            e.Facing = (byte)SpaceRtsFx.Facing8(entities[ts].X - e.X, entities[ts].Y - e.Y, e.Facing);
+            e.State = SpaceRtsEntityState.Attacking;
+            if (e.Cooldown > 0) return;
+            e.Cooldown = (short)st.Cooldown;
+            e.AttackTicks = AttackAnimTicks;
+            Fire(s, ts, st.Damage, SpaceRtsEffectKind.ShotTurret, false, 0, 0);
+        }
+
+        /// <summary>
+        /// One shot from slot s at slot ts: a shell flies and lands later (with its splash), any
+        /// other weapon hits at once. Either way the shot is reported with its aim point in
+        /// Value2/Value3.
+        /// </summary>
+        void Fire(int s, int ts, int damage, SpaceRtsEffectKind shot, bool shell, int splashFx, int splashPercent)
+        {
+            ref SpaceRtsEntity e = ref entities[s];
+            ref SpaceRtsEntity t = ref entities[ts];
+            Emit(new SpaceRtsSimEvent
+            {
+                Kind = SpaceRtsSimEventKind.ShotFired, Player = e.Owner,
+                EntityId = e.Id, OtherId = t.Id, Unit = e.Unit, Building = e.Building, Effect = shot,
+                X = e.X, Y = e.Y, Value = damage, Value2 = t.X, Value3 = t.Y,
+            });
+            if (!shell) { DealDamage(ts, DamageTo(damage, ts), e.Id, e.Owner); return; }
+            SpawnProjectile(new SpaceRtsProjectile
+            {
+                Owner = e.Owner, Effect = shot, SourceId = e.Id, TargetId = t.Id,
+                X = e.X, Y = e.Y, TargetX = t.X, TargetY = t.Y,
+                Speed = SpaceRtsFx.FromPx(ShellSpeedPx), Damage = damage,
+                SplashRadius = splashFx, SplashPercent = splashPercent, TicksLeft = ShellMaxTicks,
+            });
         }
 
         // -------------------------------------------------------------- projectiles + damage
@@ -1791,6 +1973,7 @@ namespace InternetCafeIdle
             return false;
         }
         int ReachFx(int slot) => SpaceRtsFx.FromPx(UnitStats(slot).Radius + 8);
+        SpaceRtsUnitStats UnitStats(int slot) => SpaceRtsSimStats.Unit(entities[slot].Faction, entities[slot].Unit);
 
         /// <summary>Walk toward the target until within <paramref name="rangeFx"/> of it.</summary>
         void Approach(int s, int targetId, int rangeFx)
@@ -2059,16 +2242,7 @@ namespace InternetCafeIdle
                 else GoIdle(s);
                 return;
             }
-            int reach = ReachFx(s);
-            if (EdgeDist(w.X, w.Y, ti) > reach)
-            {
-                w.ActionTicks = 0;
-                Approach(s, b.Id, reach);
-                if (MoveStatus(s) == SpaceRtsMoveStatus.Unreachable) GoIdle(s);
-                return;
-            }
-            StopMoving(s);
-            w.Facing = (byte)SpaceRtsFx.Facing8(b.X - w.X, b.Y - w.Y, w.Facing);
+            if (!OnSite(s, ti)) return;
             // A second worker waits while the first is still working the scaffold; a builder that
             // left is replaced.
             if (b.Builder != 0 && b.Builder != w.Id && BuilderWorking(b.Builder, b.Id))
@@ -2077,6 +2251,98 @@ namespace InternetCafeIdle
             w.ActionTicks++;
             w.State = SpaceRtsEntityState.Working;
             return;  // build/repair progress accrues in TickConstruction / TickRepair
+        }
+
+        /// <summary>
+        /// Walks a worker to within reach of the building in slot ti; once there it stops and
+        /// faces it and this returns true. Out of reach its work count resets; an unreachable
+        /// site sends it idle.
+        /// </summary>
+        bool OnSite(int s, int ti)
+        {
+            ref SpaceRtsEntity w = ref entities[s];
+            ref SpaceRtsEntity b = ref entities[ti];
+            int reach = ReachFx(s);
+            if (EdgeDist(w.X, w.Y, ti) > reach)
+            {
+                w.ActionTicks = 0;
+                Approach(s, b.Id, reach);
+                if (MoveStatus(s) == SpaceRtsMoveStatus.Unreachable) GoIdle(s);
+                return false;
+            }
+            StopMoving(s);
+            w.Facing = (byte)SpaceRtsFx.Facing8(b.X - w.X, b.Y - w.Y, w.Facing);
+            return true;
+        }
+
+        /// <summary>
+        /// A worker's build order: walk to the site, pay and lay the scaffold there (a few
+        /// retries while units stand on it), then work it like any scaffold. The order's target
+        /// is the scaffold once laid.
+        /// </summary>
+        void TickBuild(int s)
+        {
+            ref SpaceRtsEntity w = ref entities[s];
+            if (w.OrderTarget != 0) { TickConstruct(s); return; }
+            SpaceRtsBuildingStats st = SpaceRtsSimStats.Building(w.Faction, w.OrderBuilding);
+            BuildSiteTile(in w, out int tx, out int ty);
+            if (RectDist(w.X, w.Y, tx * 4096, ty * 4096, st.Footprint * 4096) > SpaceRtsFx.FromPx(BuildArrivePx))
+            {
+                MoveTo(s, w.OrderX, w.OrderY, SpaceRtsFx.FromPx(BuildArrivePx) / 2);
+                if (MoveStatus(s) == SpaceRtsMoveStatus.Unreachable) FailOrder(s, SpaceRtsCommandResult.Blocked, SpaceRtsSimCommandKind.Build);
+                return;
+            }
+            StopMoving(s);
+            ref SpaceRtsPlayerState pl = ref players[w.Owner];
+            if (pl.Crystals < st.Cost) { FailOrder(s, SpaceRtsCommandResult.NotEnoughCrystals, SpaceRtsSimCommandKind.Build); return; }
+            ClearBuildSite(s, tx, ty, st.Footprint);
+            // ActionTicks counts the waits while a hostile unit or the terrain blocks the site.
+            if (EnemyUnitOn(w.Owner, tx, ty, st.Footprint) || Grid.CanPlace(w.OrderBuilding, st.Footprint, tx, ty) != SpaceRtsCommandResult.Ok)
+            {
+                w.ActionTicks++;
+                if (w.ActionTicks >= BuildRetries * BuildRetryWaitTicks) FailOrder(s, SpaceRtsCommandResult.Blocked, SpaceRtsSimCommandKind.Build);
+                return;
+            }
+            int b = SpawnBuilding(w.Owner, w.OrderBuilding, tx, ty, false);
+            if (b < 0) { FailOrder(s, SpaceRtsCommandResult.Blocked, SpaceRtsSimCommandKind.Build); return; }
+            pl.Crystals -= st.Cost;
+            pl.CrystalsSpent += st.Cost;
+            w.OrderTarget = entities[b].Id;
+            w.ActionTicks = 0;
+            Emit(new SpaceRtsSimEvent
+            {
+                Kind = SpaceRtsSimEventKind.BuildingPlaced, Player = w.Owner,
+                EntityId = entities[b].Id, OtherId = w.Id, Building = w.OrderBuilding,
+                X = entities[b].X, Y = entities[b].Y,
+            });
+        }
+
+        /// <summary>
+        /// A worker's repair order: an unfinished building is built on; a damaged complete one
+        /// gets its Hp back over its build time, paying 25% of its cost spread over the work.
+        /// </summary>
+        void TickRepair(int s)
+        {
+            ref SpaceRtsEntity w = ref entities[s];
+            if (!TryGetSlot(w.OrderTarget, out int ti) || entities[ti].Owner != w.Owner
+                || entities[ti].Class != SpaceRtsEntityClass.Building) { GoIdle(s); return; }
+            ref SpaceRtsEntity b = ref entities[ti];
+            if (!b.Complete) { TickConstruct(s); return; }
+            if (b.Hp >= b.MaxHp) { GoIdle(s); return; }
+            if (!OnSite(s, ti)) return;
+            w.State = SpaceRtsEntityState.Working;
+            SpaceRtsBuildingStats st = SpaceRtsSimStats.Building(b.Faction, b.Building);
+            // The Hp and crystals owed at this many ticks of work; only the step is added and paid.
+            long hpBefore = (long)b.MaxHp * w.ActionTicks / st.BuildTicks;
+            long paidBefore = (long)st.Cost * SpaceRtsSimStats.RepairCostPercent / 100 * w.ActionTicks / st.BuildTicks;
+            long paidAt = (long)st.Cost * SpaceRtsSimStats.RepairCostPercent / 100 * (w.ActionTicks + 1) / st.BuildTicks;
+            int price = (int)(paidAt - paidBefore);
+            if (players[w.Owner].Crystals < price) { FailOrder(s, SpaceRtsCommandResult.NotEnoughCrystals, SpaceRtsSimCommandKind.Repair); return; }
+            players[w.Owner].Crystals -= price;
+            players[w.Owner].CrystalsSpent += price;
+            w.ActionTicks++;
+            b.Hp += (int)((long)b.MaxHp * w.ActionTicks / st.BuildTicks - hpBefore);
+            if (b.Hp >= b.MaxHp) { b.Hp = b.MaxHp; GoIdle(s); }
         }
 
         /// <summary>Distance from a point to an entity's surface: the unit's circle or the
@@ -3975,6 +4241,85 @@ namespace InternetCafeIdle
         }
 
         // -------------------------------------------------------------- command validation
+
+        /// <summary>
+        /// Whether a command may be applied now, and why not. <paramref name="target"/> is the
+        /// slot the command acts through: the building for Train and Cancel, the worker for
+        /// Build, otherwise 0.
+        /// </summary>
+        SpaceRtsCommandResult Validate(in SpaceRtsSimCommand c, out int target)
+        {
+            target = 0;
+            if (matchOver) return SpaceRtsCommandResult.MatchOver;
+            if (c.Player < 0 || c.Player >= Players) return SpaceRtsCommandResult.InvalidPlayer;
+            if (c.Kind == SpaceRtsSimCommandKind.Surrender) return SpaceRtsCommandResult.Ok;
+            if (c.Ids == null || c.IdCount <= 0) return SpaceRtsCommandResult.NoSelection;
+            if (c.IdCount > SpaceRtsSimCommand.MaxIds || c.IdCount > c.Ids.Length) return SpaceRtsCommandResult.TooManyIds;
+            ref SpaceRtsPlayerState pl = ref players[c.Player];
+            switch (c.Kind)
+            {
+                case SpaceRtsSimCommandKind.Train:
+                case SpaceRtsSimCommandKind.Cancel:
+                {
+                    if (!TryGetSlot(c.Ids[0], out target) || entities[target].Owner != c.Player) return SpaceRtsCommandResult.InvalidTarget;
+                    ref SpaceRtsEntity b = ref entities[target];
+                    if (b.Class != SpaceRtsEntityClass.Building) return SpaceRtsCommandResult.WrongKind;
+                    if (c.Kind == SpaceRtsSimCommandKind.Cancel)
+                        return c.QueueSlot >= b.QueueCount ? SpaceRtsCommandResult.InvalidSlot : SpaceRtsCommandResult.Ok;
+                    if (!SpaceRtsSimStats.IsUnit(c.Product) && !SpaceRtsSimStats.IsUpgrade(c.Product)) return SpaceRtsCommandResult.WrongKind;
+                    if (SpaceRtsSimStats.ProducedAt(pl.Faction, c.Product) != b.Building) return SpaceRtsCommandResult.WrongKind;
+                    if (!b.Complete) return SpaceRtsCommandResult.NotComplete;
+                    if (!SpaceRtsSimStats.HasAll(CompleteMask(c.Player), SpaceRtsSimStats.Requires(pl.Faction, c.Product))) return SpaceRtsCommandResult.MissingRequirement;
+                    if (c.Product == SpaceRtsProduct.UpgradeWeapons && (pl.WeaponsLevel > 0 || pl.ResearchingWeapons)
+                        || c.Product == SpaceRtsProduct.UpgradeArmour && (pl.ArmourLevel > 0 || pl.ResearchingArmour)) return SpaceRtsCommandResult.AlreadyResearched;
+                    if (b.QueueCount >= QueueSize) return SpaceRtsCommandResult.QueueFull;
+                    if (pl.Crystals < SpaceRtsSimStats.Cost(pl.Faction, c.Product)) return SpaceRtsCommandResult.NotEnoughCrystals;
+                    if (SpaceRtsSimStats.IsUnit(c.Product)
+                        && pl.SupplyUsed + SpaceRtsSimStats.Unit(pl.Faction, SpaceRtsSimStats.UnitOf(c.Product)).Supply > pl.SupplyCap) return SpaceRtsCommandResult.SupplyCapped;
+                    return SpaceRtsCommandResult.Ok;
+                }
+                case SpaceRtsSimCommandKind.Build:
+                {
+                    if (!TryGetSlot(c.Ids[0], out target) || entities[target].Owner != c.Player) return SpaceRtsCommandResult.InvalidTarget;
+                    if (!Eligible(in c, target)) return SpaceRtsCommandResult.WrongKind;
+                    if (c.Building < SpaceRtsBuildingKind.HQ || c.Building > SpaceRtsBuildingKind.Turret) return SpaceRtsCommandResult.WrongKind;
+                    SpaceRtsBuildingStats st = SpaceRtsSimStats.Building(pl.Faction, c.Building);
+                    if (!SpaceRtsSimStats.HasAll(CompleteMask(c.Player), st.Requires)) return SpaceRtsCommandResult.MissingRequirement;
+                    if (pl.Crystals < st.Cost) return SpaceRtsCommandResult.NotEnoughCrystals;
+                    return Grid.CanPlace(c.Building, st.Footprint, c.TileX, c.TileY);
+                }
+                case SpaceRtsSimCommandKind.Attack:
+                    if (!CanTarget(c.Player, c.TargetId)) return SpaceRtsCommandResult.InvalidTarget;
+                    break;
+                case SpaceRtsSimCommandKind.Gather:
+                    if (TryGetNode(c.TargetId, out int ni))
+                    {
+                        if (nodes[ni].Amount <= 0) return SpaceRtsCommandResult.InvalidTarget;
+                    }
+                    else if (!TryGetSlot(c.TargetId, out int hq) || entities[hq].Owner != c.Player
+                             || entities[hq].Building != SpaceRtsBuildingKind.HQ || entities[hq].Class != SpaceRtsEntityClass.Building
+                             || !entities[hq].Complete) return SpaceRtsCommandResult.InvalidTarget;
+                    break;
+                case SpaceRtsSimCommandKind.Repair:
+                    if (!TryGetSlot(c.TargetId, out int site) || entities[site].Owner != c.Player
+                        || entities[site].Class != SpaceRtsEntityClass.Building) return SpaceRtsCommandResult.InvalidTarget;
+                    if (entities[site].Complete && entities[site].Hp >= entities[site].MaxHp) return SpaceRtsCommandResult.NothingToDo;
+                    break;
+                case SpaceRtsSimCommandKind.Move:
+                case SpaceRtsSimCommandKind.AttackMove:
+                case SpaceRtsSimCommandKind.Rally:
+                    if (!InMap(c.X, c.Y)) return SpaceRtsCommandResult.OutOfMap;
+                    break;
+                case SpaceRtsSimCommandKind.Stop:
+                    break;
+                default:
+                    return SpaceRtsCommandResult.NotImplemented;
+            }
+            // A command for a list needs at least one of its own ids able to obey.
+            for (int i = 0; i < c.IdCount; i++)
+                if (TryGetSlot(c.Ids[i], out int s) && entities[s].Owner == c.Player && Eligible(in c, s)) return SpaceRtsCommandResult.Ok;
+            return SpaceRtsCommandResult.WrongKind;
+        }
 
         public bool CanTarget(int player, int targetId)
         {

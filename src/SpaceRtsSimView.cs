@@ -493,6 +493,211 @@ namespace InternetCafeIdle
                    y < camY - 48 || y >= camY + 350 + CullMargin * 2;
         }
 
+        // -- following the sim ---------------------------------------------
+
+        /// <summary>
+        /// Catches up with the tick just run: its events become effects, corpses and heat, and
+        /// every live entity's position moves one step along for interpolation.
+        /// </summary>
+        public void Sync()
+        {
+            int t = Sim.CurrentTick * Sub;
+            for (int i = 0; i < Sim.EventCount; i++)
+            {
+                OnEvent(in Sim.Event(i), t);
+            }
+
+            for (int s = 0; s < slotId.Length; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0)
+                {
+                    slotId[s] = 0;
+                    continue;
+                }
+
+                int x = Px(e.X), y = Px(e.Y);
+                // A new occupant, or a jump too long to walk, starts without a trail.
+                bool fresh = slotId[s] != e.Id || Math.Abs(e.X - (curX[s] << 8)) > TeleportFx
+                             || Math.Abs(e.Y - (curY[s] << 8)) > TeleportFx;
+                prevX[s] = fresh ? x : curX[s];
+                prevY[s] = fresh ? y : curY[s];
+                curX[s] = x;
+                curY[s] = y;
+                moved[s] = prevX[s] != x || prevY[s] != y ? 1 : 0;
+                if (moved[s] != 0)
+                {
+                    walked[s] += Math.Abs(x - prevX[s]) + Math.Abs(y - prevY[s]);
+                    lastMoveTick[s] = t;
+                }
+                else if (fresh)
+                {
+                    walked[s] = 0;
+                }
+
+                lastFacing[s] = e.Facing;
+                slotId[s] = e.Id;
+            }
+
+            synced = true;
+        }
+
+        /// <summary>
+        /// Rebuilds the scene between the last two ticks: sub runs 0..256 across the tick, and
+        /// positions are drawn that far along from the previous tick's.
+        /// </summary>
+        private void Update(int sub)
+        {
+            SpaceRtsScene sc = Scene;
+            renderTime = Math.Max(0, Sim.CurrentTick - 1) * Sub + sub;
+            sc.Tick = Sim.CurrentTick;
+            sc.ViewerPlayer = ViewerPlayer;
+            sc.Fog = Spectator ? fullFog : Sim.Vision(ViewerPlayer);
+            sc.ObjectCount = 0;
+            if (!synced)
+            {
+                return;
+            }
+
+            int camX = sc.CameraX, camY = sc.CameraY;
+            for (int s = 0; s < slotId.Length && sc.ObjectCount < SpaceRtsScene.MaxObjects; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || slotId[s] != e.Id)
+                {
+                    continue;
+                }
+
+                int x = prevX[s] + (curX[s] - prevX[s]) * sub / Sub;
+                int y = prevY[s] + (curY[s] - prevY[s]) * sub / Sub;
+                if (Culled(x, y, camX, camY))
+                {
+                    continue;
+                }
+
+                SpaceRtsSceneObject o;
+                if (e.Class == SpaceRtsEntityClass.Building)
+                {
+                    SpaceRtsBuildingState state = !e.Complete ? SpaceRtsBuildingState.Construction
+                        : e.AttackTicks > 0 ? SpaceRtsBuildingState.Attack
+                        : e.Hp * 2 < e.MaxHp ? SpaceRtsBuildingState.Damaged : SpaceRtsBuildingState.Complete;
+                    int frames = SpaceRtsArt.BuildingStateFrameCount(e.Building, state);
+                    int buildTicks = SpaceRtsSimStats.Building(e.Faction, e.Building).BuildTicks;
+                    // A scaffold shows how far it has come; other states loop every 8 ticks a frame.
+                    int frame = state == SpaceRtsBuildingState.Construction
+                        ? Math.Min(frames - 1, e.BuildProgress * frames / Math.Max(1, buildTicks))
+                        : renderTime / (8 * Sub) % Math.Max(1, frames);
+                    o = sc.AddBuilding(e.Faction, e.Owner, e.Building, e.TileX, e.TileY).State(state, frame);
+                    if (e.Building == SpaceRtsBuildingKind.Turret)
+                    {
+                        o.Facing = e.Facing;
+                    }
+                }
+                else
+                {
+                    SpaceRtsAnim anim = e.AttackTicks > 0 ? SpaceRtsAnim.Attack
+                        : e.State == SpaceRtsEntityState.Working ? SpaceRtsAnim.Work
+                        : renderTime - lastMoveTick[s] <= Sub ? SpaceRtsAnim.Move : SpaceRtsAnim.Idle;
+                    int count = SpaceRtsArt.AnimFrameCount(e.Unit, anim);
+                    int per = SpaceRtsArt.AnimTicksPerFrame(e.Unit, anim);
+                    int frame = anim == SpaceRtsAnim.Move
+                        ? walked[s] / 4 % count
+                        : renderTime / (Math.Max(1, per) * Sub) % count;
+                    o = sc.AddUnit(e.Faction, e.Owner, e.Unit, x, y, e.Facing, anim, frame);
+                    o.Carrying = e.Carry > 0;
+                    o.Flash = renderTime >= flashFrom[s] && renderTime < flashTo[s];
+                }
+
+                o.Hp(e.Hp, e.MaxHp);
+                o.Selected = IsSelected(e.Id);
+            }
+
+            for (int i = 0; i < MaxCorpses && sc.ObjectCount < SpaceRtsScene.MaxObjects; i++)
+            {
+                ref Corpse c = ref corpses[i];
+                if (!c.Active)
+                {
+                    continue;
+                }
+
+                if (renderTime >= c.End)
+                {
+                    c.Active = false;
+                    continue;
+                }
+
+                if (renderTime < c.Start || Culled(c.X, c.Y, camX, camY))
+                {
+                    continue;
+                }
+
+                int count = SpaceRtsArt.AnimFrameCount(c.Unit, SpaceRtsAnim.Death);
+                int per = Math.Max(1, SpaceRtsArt.AnimTicksPerFrame(c.Unit, SpaceRtsAnim.Death));
+                // The death plays once and holds its last frame.
+                int frame = Math.Min(count - 1, (renderTime - c.Start) / (per * Sub));
+                sc.AddUnit(c.Faction, c.Player, c.Unit, c.X, c.Y, c.Facing, SpaceRtsAnim.Death, frame);
+            }
+
+            for (int i = 0; i < MaxEffects && sc.ObjectCount < SpaceRtsScene.MaxObjects; i++)
+            {
+                ref Fx f = ref fx[i];
+                if (!f.Active)
+                {
+                    continue;
+                }
+
+                if (renderTime >= f.End)
+                {
+                    f.Active = false;
+                    continue;
+                }
+
+                if (renderTime < f.Start)
+                {
+                    continue;
+                }
+
+                int span = Math.Max(1, f.End - f.Start);
+                int along = renderTime - f.Start;
+                int x = f.X0 + (int)((long)(f.X1 - f.X0) * along / span);
+                int y = f.Y0 + (int)((long)(f.Y1 - f.Y0) * along / span);
+                if (Culled(x, y, camX, camY))
+                {
+                    continue;
+                }
+
+                int h = f.H0 + (int)((long)(f.H1 - f.H0) * along / span);
+                int frame = Math.Min(SpaceRtsEffects.FrameCount(f.Kind) - 1,
+                    along / (Math.Max(1, SpaceRtsArt.EffectTicksPerFrame(f.Kind)) * Sub));
+                sc.AddEffect(f.Kind, x, y, frame, f.Facing, h);
+            }
+        }
+
+        /// <summary>Where a player's base stands, in world px: its first HQ, else any of its buildings, else any of its units.</summary>
+        public bool BaseOf(int player, out int worldPxX, out int worldPxY)
+        {
+            int best = -1, bestRank = 3;
+            for (int s = 0; s < Sim.EntityHighWater; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || e.Owner != player)
+                {
+                    continue;
+                }
+
+                int rank = e.Class == SpaceRtsEntityClass.Unit ? 2 : e.Building == SpaceRtsBuildingKind.HQ ? 0 : 1;
+                if (rank < bestRank)
+                {
+                    best = s;
+                    bestRank = rank;
+                }
+            }
+
+            worldPxX = best >= 0 ? Px(Sim.Entity(best).X) : Map.PixelWidth / 2;
+            worldPxY = best >= 0 ? Px(Sim.Entity(best).Y) : Map.PixelHeight / 2;
+            return best >= 0;
+        }
+
         // -- camera -------------------------------------------------------
 
         /// <summary>Recentres the view in one snap.</summary>
