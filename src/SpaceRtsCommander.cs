@@ -493,6 +493,343 @@ namespace InternetCafeIdle
             b.ResetClip();
         }
 
+        // ----- the command card ------------------------------------------
+
+        /// <summary>
+        /// Rebuilds the card from the selection and the mode: the build menu lists the
+        /// structures, placement and target modes only offer Cancel, own units show their
+        /// orders (workers their work too), own buildings what they train or research, with
+        /// Cancel and Rally where they apply. A slot that cannot be used now is disabled; the
+        /// shareware card has no advanced units.
+        /// </summary>
+        private void RefreshCard()
+        {
+            for (int i = 0; i < card.Length; i++) card[i] = new SpaceRtsCommandSlot();
+            if (Mode == SpaceRtsCommanderMode.BuildMenu || Mode == SpaceRtsCommanderMode.Place)
+            {
+                for (int k = 0; k <= (int)SpaceRtsBuildingKind.Turret; k++)
+                {
+                    var kind = (SpaceRtsBuildingKind)k;
+                    card[k] = new SpaceRtsCommandSlot { Command = SpaceRtsCommand.Place, Building = kind, Hotkey = BuildHotkey(kind),
+                        Pressed = Mode == SpaceRtsCommanderMode.Place && placeKind == kind };
+                }
+                Set(CancelSlot, SpaceRtsCommand.Cancel, CancelHotkey, false);
+            }
+            else if (IsTargetMode(Mode))
+            {
+                Set(CancelSlot, SpaceRtsCommand.Cancel, CancelHotkey, false);
+            }
+            else if (selectionKind == SelectionKind.Units)
+            {
+                Set(0, SpaceRtsCommand.Move, 'M', false);
+                Set(1, SpaceRtsCommand.Stop, StopHotkey, false);
+                Set(2, SpaceRtsCommand.Attack, AttackHotkey, false);
+                if (CountWorkers(bufferB, false) > 0)
+                {
+                    Set(3, SpaceRtsCommand.Gather, 'G', false);
+                    Set(4, SpaceRtsCommand.Build, 'B', false);
+                    Set(5, SpaceRtsCommand.Repair, 'R', false);
+                    Set(8, SpaceRtsCommand.ReturnCargo, DeliverHotkey, false);
+                }
+            }
+            else if (selectionKind == SelectionKind.Buildings && Sim.TryGetSlot(selection[0], out int b))
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(b);
+                switch (e.Building)
+                {
+                    case SpaceRtsBuildingKind.HQ:
+                        SetTrain(0, SpaceRtsUnitKind.Worker, WorkerHotkey);
+                        break;
+                    case SpaceRtsBuildingKind.Barracks:
+                        SetTrain(0, SpaceRtsUnitKind.Trooper, 'T');
+                        if (!Shareware) SetTrain(1, SpaceRtsUnitKind.Heavy, 'H');
+                        break;
+                    case SpaceRtsBuildingKind.Factory:
+                        SetTrain(0, SpaceRtsUnitKind.Skimmer, 'K');
+                        if (!Shareware) SetTrain(1, SpaceRtsUnitKind.SiegeWalker, SiegeWalkerHotkey);
+                        break;
+                    case SpaceRtsBuildingKind.TechLab:
+                        Set(0, SpaceRtsCommand.UpgradeWeapons, WeaponsHotkey, false);
+                        Set(1, SpaceRtsCommand.UpgradeArmour, ArmourHotkey, false);
+                        break;
+                }
+                if (e.Building == SpaceRtsBuildingKind.HQ || e.Building == SpaceRtsBuildingKind.Barracks || e.Building == SpaceRtsBuildingKind.Factory)
+                    Set(RallySlot, SpaceRtsCommand.Rally, 'Y', false);
+                Set(CancelSlot, SpaceRtsCommand.Cancel, CancelHotkey, false);
+            }
+            for (int i = 0; i < card.Length; i++)
+                if (card[i].Command != SpaceRtsCommand.None) card[i].Disabled = SlotBlock(i, out _) != SpaceRtsSlotBlock.None;
+        }
+
+        private void SetTrain(int slot, SpaceRtsUnitKind unit, char hotkey)
+        {
+            card[slot] = new SpaceRtsCommandSlot { Command = SpaceRtsCommand.Train, Unit = unit, Hotkey = hotkey };
+        }
+
+        /// <summary>Why a card slot cannot be used right now, and the building it waits for.</summary>
+        public SpaceRtsSlotBlock SlotBlock(int slot, out SpaceRtsBuildingKind needs)
+        {
+            needs = SpaceRtsBuildingKind.HQ;
+            if (slot < 0 || slot >= card.Length) return SpaceRtsSlotBlock.None;
+            SpaceRtsCommandSlot s = card[slot];
+            ref readonly SpaceRtsPlayerState me = ref Sim.Player(Player);
+            int requires, cost;
+            switch (s.Command)
+            {
+                case SpaceRtsCommand.Place:
+                    requires = SpaceRtsSimStats.Building(me.Faction, s.Building).Requires;
+                    cost = SpaceRtsSimStats.Building(me.Faction, s.Building).Cost;
+                    break;
+                case SpaceRtsCommand.Train:
+                case SpaceRtsCommand.UpgradeWeapons:
+                case SpaceRtsCommand.UpgradeArmour:
+                {
+                    SpaceRtsProduct p = s.Command == SpaceRtsCommand.Train ? SpaceRtsSimStats.ProductOf(s.Unit) : ResearchProduct(s.Command);
+                    if (p == SpaceRtsProduct.UpgradeWeapons && (me.WeaponsLevel > 0 || me.ResearchingWeapons)
+                        || p == SpaceRtsProduct.UpgradeArmour && (me.ArmourLevel > 0 || me.ResearchingArmour))
+                        return me.WeaponsLevel > 0 && p == SpaceRtsProduct.UpgradeWeapons || me.ArmourLevel > 0 && p == SpaceRtsProduct.UpgradeArmour
+                            ? SpaceRtsSlotBlock.Done : SpaceRtsSlotBlock.UnderWay;
+                    requires = SpaceRtsSimStats.Requires(me.Faction, p);
+                    cost = SpaceRtsSimStats.Cost(me.Faction, p);
+                    break;
+                }
+                case SpaceRtsCommand.ReturnCargo:
+                    return CountWorkers(bufferB, true) == 0 ? SpaceRtsSlotBlock.NoCargo : SpaceRtsSlotBlock.None;
+                case SpaceRtsCommand.Cancel:
+                    return Mode == SpaceRtsCommanderMode.Normal && QueuedBuilding() < 0 ? SpaceRtsSlotBlock.NothingQueued : SpaceRtsSlotBlock.None;
+                default:
+                    return SpaceRtsSlotBlock.None;
+            }
+            int missing = requires & ~Sim.CompleteMask(Player);
+            if (missing != 0)
+            {
+                for (int k = 0; k < 6; k++)
+                    if ((missing & (1 << k)) != 0) { needs = (SpaceRtsBuildingKind)k; break; }
+                return SpaceRtsSlotBlock.NeedsBuilding;
+            }
+            return me.Crystals < cost ? SpaceRtsSlotBlock.Crystals : SpaceRtsSlotBlock.None;
+        }
+
+        /// <summary>Uses a card slot, by click or hotkey: a blocked one is refused with its reason.</summary>
+        private void PressSlot(int slot)
+        {
+            slotPressedThisFrame = true;
+            SpaceRtsCommandSlot s = card[slot];
+            sounds.UiClick();
+            SpaceRtsSlotBlock block = SlotBlock(slot, out _);
+            if (block != SpaceRtsSlotBlock.None && s.Command != SpaceRtsCommand.Cancel)
+            {
+                Reject(block == SpaceRtsSlotBlock.Crystals ? SpaceRtsCommandResult.NotEnoughCrystals
+                    : block == SpaceRtsSlotBlock.NeedsBuilding ? SpaceRtsCommandResult.MissingRequirement
+                    : block == SpaceRtsSlotBlock.Done ? SpaceRtsCommandResult.AlreadyResearched : SpaceRtsCommandResult.NothingToDo);
+                return;
+            }
+            switch (s.Command)
+            {
+                case SpaceRtsCommand.Move: Mode = SpaceRtsCommanderMode.TargetMove; break;
+                case SpaceRtsCommand.Attack: Mode = SpaceRtsCommanderMode.TargetAttack; break;
+                case SpaceRtsCommand.Gather: Mode = SpaceRtsCommanderMode.TargetGather; break;
+                case SpaceRtsCommand.Repair: Mode = SpaceRtsCommanderMode.TargetRepair; break;
+                case SpaceRtsCommand.Rally: Mode = SpaceRtsCommanderMode.TargetRally; break;
+                case SpaceRtsCommand.Build: Mode = SpaceRtsCommanderMode.BuildMenu; break;
+                case SpaceRtsCommand.Stop: IssueOn(SpaceRtsSimCommandKind.Stop, selection, selectionCount, 0, 0, 0); break;
+                case SpaceRtsCommand.ReturnCargo: ReturnCargo(); break;
+                case SpaceRtsCommand.Train: TrainProduct(SpaceRtsSimStats.ProductOf(s.Unit)); break;
+                case SpaceRtsCommand.UpgradeWeapons:
+                case SpaceRtsCommand.UpgradeArmour: TrainProduct(ResearchProduct(s.Command)); break;
+                case SpaceRtsCommand.Place:
+                    placeKind = s.Building;
+                    Mode = SpaceRtsCommanderMode.Place;
+                    UpdatePlacement();
+                    break;
+                case SpaceRtsCommand.Cancel:
+                    if (CancelMode()) break;
+                    // The newest queue entry goes first; an unfinished building is pulled down.
+                    int b = QueuedBuilding();
+                    if (b < 0) { Reject(SpaceRtsCommandResult.NothingToDo); break; }
+                    SpaceRtsSimCommand c = Make(SpaceRtsSimCommandKind.Cancel, selection, 1, 0, 0, 0);
+                    c.Ids = bufferA;
+                    bufferA[0] = Sim.Entity(b).Id;
+                    c.QueueSlot = Sim.Entity(b).Complete ? Sim.Entity(b).QueueCount - 1 : -1;
+                    Record(SpaceRtsSimCommandKind.Cancel, Sim.Issue(in c));
+                    break;
+            }
+        }
+
+        // ----- selection and orders by pointer ---------------------------
+
+        /// <summary>
+        /// The id under a world pixel: a visible unit within its radius, else a building on its
+        /// footprint (own, or foreign once seen), else a crystal node within 10 px; 0 for none.
+        /// </summary>
+        private int Pick(int wx, int wy)
+        {
+            int fx = SpaceRtsFx.FromPx(wx), fy = SpaceRtsFx.FromPx(wy);
+            int building = 0;
+            for (int s = 0; s < Sim.EntityHighWater; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || (e.Owner != Player && !IsVisibleForeign(in e))) continue;
+                if (e.Class == SpaceRtsEntityClass.Unit)
+                {
+                    int r = SpaceRtsFx.FromPx(SpaceRtsSimStats.Unit(e.Faction, e.Unit).Radius + 3);
+                    if (SpaceRtsFx.DistSq(e.X, e.Y, fx, fy) <= (long)r * r) return e.Id;
+                    continue;
+                }
+                int fp = SpaceRtsSimStats.Building(e.Faction, e.Building).Footprint;
+                int tx = FloorDiv(wx, Tile), ty = FloorDiv(wy, Tile);
+                if (tx >= e.TileX && ty >= e.TileY && tx < e.TileX + fp && ty < e.TileY + fp) building = e.Id;
+            }
+            if (building != 0) return building;
+            for (int n = 0; n < Sim.NodeCount; n++)
+            {
+                ref readonly SpaceRtsCrystalNode node = ref Sim.Node(n);
+                if (node.Amount > 0 && Sim.Vision(Player).Get(node.TileX, node.TileY) != SpaceRtsFog.Unexplored
+                    && SpaceRtsFx.DistSq(node.X, node.Y, fx, fy) <= (long)SpaceRtsFx.FromPx(10) * SpaceRtsFx.FromPx(10)) return node.Id;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// A click: an own unit or building is selected (shift toggles a unit in and out of a
+        /// unit selection), a double click takes every own unit of that kind on screen, a seen
+        /// foreign object is shown alone; empty ground clears unless shift is held.
+        /// </summary>
+        private void ClickSelect(bool additive)
+        {
+            int wx, wy;
+            ScreenToWorld(pointerX, pointerY, out wx, out wy);
+            int id = Pick(wx, wy);
+            bool doubleClick = id != 0 && id == lastClickId && clock - lastClickTime <= DoubleClickSeconds;
+            lastClickId = id;
+            lastClickTime = clock;
+            if (id == 0 || SpaceRtsSim.IsCrystalId(id)) { if (!additive) ClearSelection(); return; }
+            ref readonly SpaceRtsEntity e = ref Sim.Entity(id & SpaceRtsSim.SlotMask);
+            if (e.Owner != Player) { bufferA[0] = id; SetSelection(bufferA, 1, SelectionKind.Foreign); return; }
+            if (e.Class != SpaceRtsEntityClass.Unit) { bufferA[0] = id; SetSelection(bufferA, 1, SelectionKind.Buildings); return; }
+            if (doubleClick)
+            {
+                int n = 0;
+                for (int s = 0; s < Sim.EntityHighWater && n < MaxSelection; s++)
+                {
+                    ref readonly SpaceRtsEntity o = ref Sim.Entity(s);
+                    WorldToScreen(SpaceRtsFx.ToPx(o.X), SpaceRtsFx.ToPx(o.Y), out int sx, out int sy);
+                    if (o.Id != 0 && o.Owner == Player && o.Class == SpaceRtsEntityClass.Unit && o.Unit == e.Unit && InWorld(sx, sy))
+                        bufferA[n++] = o.Id;
+                }
+                SetSelection(bufferA, n, SelectionKind.Units);
+                return;
+            }
+            if (additive && selectionKind == SelectionKind.Units)
+            {
+                if (!RemoveFromSelection(id)) AddToSelection(id);
+                SelectionChanged();
+                return;
+            }
+            bufferA[0] = id;
+            SetSelection(bufferA, 1, SelectionKind.Units);
+        }
+
+        /// <summary>A drag box takes the own units inside it (added to a unit selection with
+        /// shift); a box with none of them leaves the selection as it was.</summary>
+        private void BoxSelect(bool additive)
+        {
+            int x0, y0, x1, y1;
+            ScreenToWorld(Math.Min(pressX, pointerX), Math.Min(pressY, pointerY), out x0, out y0);
+            ScreenToWorld(Math.Max(pressX, pointerX), Math.Max(pressY, pointerY), out x1, out y1);
+            int n = 0;
+            for (int s = 0; s < Sim.EntityHighWater && n < MaxSelection; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || e.Owner != Player || e.Class != SpaceRtsEntityClass.Unit) continue;
+                int px = SpaceRtsFx.ToPx(e.X), py = SpaceRtsFx.ToPx(e.Y);
+                if (px >= x0 && px <= x1 && py >= y0 && py <= y1) bufferA[n++] = e.Id;
+            }
+            if (n == 0) return;
+            if (additive && selectionKind == SelectionKind.Units)
+            {
+                for (int i = 0; i < n; i++) AddToSelection(bufferA[i]);
+                SelectionChanged();
+                return;
+            }
+            SetSelection(bufferA, n, SelectionKind.Units);
+        }
+
+        /// <summary>
+        /// A right click does what the target suggests: own units attack a seen enemy, workers
+        /// mine a crystal node, repair an own damaged building or deliver to an own HQ (the rest
+        /// move there); otherwise they move to the point. Own production buildings set their
+        /// rally point.
+        /// </summary>
+        private void SmartOrder(int wx, int wy, int pick)
+        {
+            if (selectionKind == SelectionKind.Buildings) { IssueRally(wx, wy, pick); return; }
+            if (selectionKind != SelectionKind.Units) return;
+            int slot;
+            if (pick != 0 && SpaceRtsSim.IsCrystalId(pick))
+            {
+                if (SplitOrder(SpaceRtsSimCommandKind.Gather, pick, false, wx, wy) == SpaceRtsCommandResult.Ok) SetMarker(SpaceRtsMarkerKind.Gather, wx, wy);
+                return;
+            }
+            if (pick != 0 && Sim.TryGetSlot(pick, out slot))
+            {
+                ref readonly SpaceRtsEntity t = ref Sim.Entity(slot);
+                if (t.Owner != Player)
+                {
+                    if (IssueOn(SpaceRtsSimCommandKind.Attack, selection, selectionCount, pick, 0, 0) == SpaceRtsCommandResult.Ok)
+                        SetMarker(SpaceRtsMarkerKind.Attack, wx, wy);
+                    return;
+                }
+                if (t.Class == SpaceRtsEntityClass.Building && NeedsRepair(in t) && CountWorkers(bufferB, false) > 0)
+                {
+                    SplitOrder(SpaceRtsSimCommandKind.Repair, pick, false, wx, wy);
+                    return;
+                }
+                if (t.Class == SpaceRtsEntityClass.Building && t.Building == SpaceRtsBuildingKind.HQ && t.Complete && CountWorkers(bufferB, true) > 0)
+                {
+                    SplitOrder(SpaceRtsSimCommandKind.Gather, pick, true, wx, wy);
+                    return;
+                }
+            }
+            if (IssuePoint(SpaceRtsSimCommandKind.Move, wx, wy) == SpaceRtsCommandResult.Ok) SetMarker(SpaceRtsMarkerKind.Move, wx, wy);
+        }
+
+        /// <summary>The id of the own complete HQ nearest a unit, or 0.</summary>
+        private int NearestOwnHq(int unitId)
+        {
+            if (!Sim.TryGetSlot(unitId, out int u)) return 0;
+            int best = 0;
+            long bestD = long.MaxValue;
+            for (int s = 0; s < Sim.EntityHighWater; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || e.Owner != Player || e.Class != SpaceRtsEntityClass.Building || e.Building != SpaceRtsBuildingKind.HQ || !e.Complete) continue;
+                long d = SpaceRtsFx.DistSq(e.X, e.Y, Sim.Entity(u).X, Sim.Entity(u).Y);
+                if (d < bestD) { bestD = d; best = e.Id; }
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// After each sim tick: the dead leave the selection, placement is checked again, and
+        /// the tick counts as active play while the last input is recent.
+        /// </summary>
+        public void AfterTick()
+        {
+            int before = selectionCount, n = 0;
+            for (int i = 0; i < selectionCount; i++)
+                if (Sim.TryGetSlot(selection[i], out _)) selection[n++] = selection[i];
+            if (n != before)
+            {
+                selectionCount = n;
+                if (n == 0) selectionKind = SelectionKind.None;
+                View.SetSelection(selection, selectionCount);
+            }
+            if (Mode == SpaceRtsCommanderMode.Place) UpdatePlacement();
+            if (ticksSinceActivity < ActiveWindowTicks) ActiveTicks++;
+            if (ticksSinceActivity < int.MaxValue) ticksSinceActivity++;
+        }
+
         private void SetSelection(int[] ids, int count, SelectionKind kind)
         {
             // Input beyond MaxSelection is truncated. An empty result resets the kind.

@@ -74,7 +74,7 @@ namespace InternetCafeIdle
             if (cheats is null || sim is null || sim.MatchOver) { CloseCheatBar(); return; }
 
             bool wasOpen = cheatBar.IsOpen;
-            LicenceCheat did = RouteCheatBar(cheatBar, cheats, keys.WasPressed(SpaceRtsKeys.Ret),
+            LicenceCheat did = RouteCheatBar(cheatBar, cheats, keys.WasPressed(SpaceRtsKeys.Enter),
                 LicenceCheatTyping.TypedThisFrame(), ref frame);
 
             // The frame that opens the bar does nothing else.
@@ -1304,7 +1304,7 @@ namespace InternetCafeIdle
 
             screenTime += dt;
 
-            if (keys.WasPressed(SpaceRtsKeys.Esc)) HandleBack();
+            if (keys.WasPressed(SpaceRtsKeys.Escape)) HandleBack();
             else UpdateScreen(dt, in frame);
             // Back or Quit may have closed the view this frame. The object is on its way out, so
             // nothing more runs.
@@ -1417,7 +1417,7 @@ namespace InternetCafeIdle
                 // The shareware computer opponent builds to the shareware plan, like the human's palette.
                 SharewarePlan = options.Shareware,
             };
-            simView = new SpaceRtsSimView(sim, sceneRenderer: null) { ViewerPlayer = HumanPlayer };
+            simView = new SpaceRtsSimView(sim, map: null) { ViewerPlayer = HumanPlayer };
             sceneRenderer ??= new SpaceRtsSceneRenderer();
             blitter ??= new SpaceRtsBlitter();
             commander = new SpaceRtsCommander(sim, simView, HumanPlayer, sounds) { Shareware = options.Shareware };
@@ -1571,9 +1571,9 @@ namespace InternetCafeIdle
         /// <summary>Surrender is a sim command: once accepted, one tick runs its death bookkeeping.</summary>
         private void Surrender()
         {
-            var order = SpaceRtsSimCommand.Make(SpaceRtsSimCommandKind.Surrender, HumanPlayer);
+            var order = SpaceRtsSimCommand.Make(SpaceRtsSimCommandKind.Surrender, HumanPlayer, null, 0);
             // A refused surrender runs no tick. The match then either ended anyway or resumes.
-            if (sim.Issue(in order) == SpaceRtsCommandResult.Success)
+            if (sim.Issue(in order) == SpaceRtsCommandResult.Ok)
             {
                 surrendered = true;
                 // One tick runs the surrender's bookkeeping, so MatchOver reflects it right away.
@@ -1621,6 +1621,38 @@ namespace InternetCafeIdle
             catch (Exception ex) { Debug.LogException(ex, this); }
 
             Show(Screen.Result, rebuildNow);
+        }
+
+        /// <summary>
+        /// The finished match as the host and the result screen read it: the paid time is the
+        /// commander's active play, the clock the sim's, and each side's tallies.
+        /// </summary>
+        private SpaceRtsMatchResult BuildResult()
+        {
+            var result = new SpaceRtsMatchResult
+            {
+                HumanPlayer = HumanPlayer,
+                Winner = sim.Winner,
+                Draw = sim.Winner < 0,
+                HumanWon = sim.Winner == HumanPlayer,
+                Surrendered = surrendered,
+                ElapsedSeconds = commander.ActiveSeconds,
+                ClockSeconds = sim.ElapsedSeconds,
+                Shareware = options.Shareware,
+                Difficulty = settings.Difficulty,
+                MapId = SpaceRtsMaps.IdOf(settings.MapIndex),
+            };
+            for (int p = 0; p < result.Players.Length; p++)
+            {
+                ref readonly SpaceRtsPlayerState s = ref sim.Player(p);
+                result.Players[p] = new SpaceRtsPlayerResult
+                {
+                    Faction = s.Faction, UnitsBuilt = s.UnitsBuilt, UnitsLost = s.UnitsLost, UnitsKilled = s.UnitsKilled,
+                    BuildingsBuilt = s.BuildingsBuilt, BuildingsLost = s.BuildingsLost, BuildingsKilled = s.BuildingsKilled,
+                    CrystalsMined = s.CrystalsMined, CrystalsSpent = s.CrystalsSpent, Surrendered = s.Surrendered, Defeated = s.Defeated,
+                };
+            }
+            return result;
         }
 
         private void LeaveResult()
@@ -1876,7 +1908,7 @@ namespace InternetCafeIdle
             {
                 case Screen.Boot:
                     // Boot takes any click, even outside the frame. Title wants a click inside it.
-                    if (keys.WasPressed(SpaceRtsKeys.Ret) || frame.LeftDown)
+                    if (keys.WasPressed(SpaceRtsKeys.Enter) || frame.LeftDown)
                     {
                         sounds.MenuConfirm();
                         Show(Screen.Title);
@@ -1886,7 +1918,7 @@ namespace InternetCafeIdle
                     if (screenTime >= BootSeconds) Show(Screen.Title);
                     return;
                 case Screen.Title:
-                    if (keys.WasPressed(SpaceRtsKeys.Ret) || frame.LeftDown && frame.Inside)
+                    if (keys.WasPressed(SpaceRtsKeys.Enter) || frame.LeftDown && frame.Inside)
                     {
                         sounds.MenuConfirm();
                         Show(Screen.MainMenu);
@@ -2562,7 +2594,7 @@ namespace InternetCafeIdle
                 DrawOverlayPicture();
             }
 
-            blitter.ToColor32(uploadBuffer, simView.Scene.Tick);
+            blitter.ToColor32(uploadBuffer, simView.Scene.Tick, true);
             frameTexture.SetPixels32(uploadBuffer);
             frameTexture.Apply(updateMipmaps: false);
         }

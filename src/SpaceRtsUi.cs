@@ -86,7 +86,7 @@ namespace InternetCafeIdle
             return body.rectTransform;
         }
 
-        public static TextMeshProUGUI Label(string name, Transform parent, TMP_FontAsset font, float size, Color32 color, TextAlignmentOptions alignment, float x, float y, float width, float height, string value)
+        public static TextMeshProUGUI Label(string name, Transform parent, TMP_FontAsset font, float size, Color32 color, TextAlignmentOptions alignment, float x, float y, float width, float height, string value = "")
         {
             RectTransform rect = Place(CreateRect(name, parent), x, y, width, height);
             TextMeshProUGUI text = rect.gameObject.AddComponent<TextMeshProUGUI>();
