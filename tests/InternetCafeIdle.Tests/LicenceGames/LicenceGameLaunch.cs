@@ -1,6 +1,4 @@
-using System.IO;
 using InternetCafeIdle;
-using InternetCafeIdle.Numbers;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -21,19 +19,11 @@ namespace InternetCafeIdle.Tests
 
         public static LicenceGameLaunch StartCafe()
         {
-            StandInPlayer.Reset(Path.Combine(Path.GetTempPath(), "licence-game-" + Path.GetRandomFileName()));
-            StandInPlayer.RunRuntimeInitializeOnLoadMethods(typeof(InternetCafeGameRoot).Assembly);
-            new GameObject("GameSettingsService").AddComponent<GameSettingsService>();
-            InternetCafeGameRoot root = Object.Instantiate(Resources.Load<InternetCafeGameRoot>("Scene/InternetCafeGameRoot"));
-            StandInPlayer.RunAfterSceneLoadMethods(typeof(InternetCafeGameRoot).Assembly);
-            StandInPlayer.Frame(FrameSeconds);
-            root.StartNewGameWithCafeName("Test Cafe");
-            // A working starter PC gives the prizes their basis (five times its best click).
-            root.Context.Wallet.Earn(new BigDouble(1e6), "test");
-            root.Context.TryPurchaseStarterPc();
+            // An open café with its starter PC gives the prizes their basis (five times its best click).
+            InternetCafeGameContext context = GameStart.OpenCafe();
             var area = new GameObject("GameArea", typeof(RectTransform)).GetComponent<RectTransform>();
             area.sizeDelta = new Vector2(640f, 480f);
-            return new LicenceGameLaunch { Context = root.Context, Area = area };
+            return new LicenceGameLaunch { Context = context, Area = area };
         }
 
         /// <summary>Starts a café, buys the title up to the edition (1 is the shareware, 2 the full
