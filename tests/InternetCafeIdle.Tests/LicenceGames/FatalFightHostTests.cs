@@ -37,9 +37,12 @@ namespace InternetCafeIdle.Tests
             Assert.Equal("Difficulty", view.DebugScreenName);
             LicenceGameLaunch.Tap(Key.Enter);
             Assert.Equal("VersusCard", view.DebugScreenName);
+            bool firstMatch = !Game.HowToPlaySeen;
             LicenceGameLaunch.Tap(Key.Enter);
-            if (view.DebugScreenName == "HowToPlay")
+            if (firstMatch)
             {
+                // The first match of a session detours through the how-to-play card.
+                Assert.Equal("HowToPlay", view.DebugScreenName);
                 LicenceGameLaunch.Frames(30);
                 LicenceGameLaunch.Tap(Key.Enter);
             }
