@@ -22,8 +22,7 @@ namespace InternetCafeIdle.Tests
 
             Assert.False(root.IsWaitingForCafeName);
             Assert.Equal("Byte Barn", root.Context.State.CafeName);
-            StandInPlayer.Frames(20, 0.05f);
-            Assert.True(root.HasExistingSave());
+            Assert.True(GameStart.WaitForSave(root));
         }
 
         [Theory]
@@ -101,8 +100,9 @@ namespace InternetCafeIdle.Tests
         [Fact]
         public void ResetProgressDeletesTheSaveAndWaitsForANewName()
         {
-            InternetCafeGameContext context = GameStart.NewGame();
+            GameStart.NewGame();
             InternetCafeGameRoot root = InternetCafeGameRoot.Instance;
+            Assert.True(GameStart.WaitForSave(root));
 
             Assert.True(root.ResetProgress().Succeeded);
 
@@ -115,6 +115,7 @@ namespace InternetCafeIdle.Tests
         {
             GameStart.NewGame("Exported Cafe");
             InternetCafeGameRoot root = InternetCafeGameRoot.Instance;
+            Assert.True(GameStart.WaitForSave(root));
             string file = Path.Combine(Application.persistentDataPath, "export.es3");
             Assert.True(root.ExportSave(file).Succeeded);
             root.ResetProgress();

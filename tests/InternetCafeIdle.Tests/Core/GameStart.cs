@@ -96,6 +96,18 @@ namespace InternetCafeIdle.Tests
             Xunit.Assert.True(research.IsResearchCompleted(researchId), researchId + " was not installed");
         }
 
+        /// <summary>Runs frames until the background save is on disk.</summary>
+        public static bool WaitForSave(InternetCafeGameRoot root)
+        {
+            for (int i = 0; i < 2000 && !root.HasExistingSave(); i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                StandInPlayer.Frame(0.05f);
+            }
+
+            return root.HasExistingSave();
+        }
+
         /// <summary>The player's quit, as host/ does it: frames run while the final save is written.</summary>
         public static bool Quit()
         {
