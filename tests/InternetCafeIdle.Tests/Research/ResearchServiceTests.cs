@@ -63,6 +63,26 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void ResearchIsPinnedNextOnlyOnceThePacketSnifferIsResearched()
+        {
+            InternetCafeGameContext context = OpenCafe();
+            Assert.True(context.Research.TryPinNextResearch("DoubleClickDriver").Failed);
+            GameStart.ResearchThrough(context, "PacketSniffer");
+            string pinned = null;
+            foreach (ResearchDefinition definition in context.Research.GetResearchDefinitions())
+            {
+                if (pinned == null && context.Research.IsResearchQueuedForDecode(definition.ResearchId) && !context.Research.IsResearchDecoded(definition.ResearchId))
+                {
+                    pinned = definition.ResearchId;
+                }
+            }
+
+            Assert.True(context.Research.TryPinNextResearch(pinned).Succeeded);
+            Assert.Equal(pinned, context.Research.GetPinnedNextResearchId());
+            Assert.True(context.Research.IsResearchPinnedNext(pinned));
+        }
+
+        [Fact]
         public void UnaffordablePurchaseIsRefused()
         {
             InternetCafeGameContext context = OpenCafe();
