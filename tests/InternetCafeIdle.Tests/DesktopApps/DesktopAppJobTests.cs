@@ -1,10 +1,11 @@
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace InternetCafeIdle.Tests
 {
     /// <summary>
-    /// The desktop apps' rewards in the running game.
+    /// The desktop apps in the running game: rewards, and the code-built windows' research gates.
     /// </summary>
     [Collection("Engine")]
     public class DesktopAppJobTests
@@ -28,6 +29,40 @@ namespace InternetCafeIdle.Tests
             Assert.True(context.Achievements.IsUnlocked("bomb_squad"));
             StandInPlayer.Frames((int)(second.RemainingCooldownSeconds * 2) + 2, 0.5f);
             Assert.True(bombduster.ReportWin(BombdusterDifficulty.Easy, 50).RewardGranted);
+        }
+
+        [Fact]
+        public void SolitaireOffersVegasScoringOnlyOnceResearched()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            var layer = new GameObject("Desktop", typeof(RectTransform));
+            SolitaireWindowView window = SolitaireWindowView.Create(layer.transform, 0);
+            window.Open();
+            StandInPlayer.Frame(0.05f);
+            Button scoring = FindButton(window, "ScoringButton");
+            Assert.False(scoring.gameObject.activeSelf);
+
+            GameStart.ResearchThrough(context, "SolitaireVegas");
+            window.Close();
+            window.Open();
+            StandInPlayer.Frame(0.05f);
+            Assert.True(scoring.gameObject.activeSelf);
+            scoring.onClick.Invoke();
+
+            Assert.Equal(SolitaireScoring.Vegas, context.Solitaire.Scoring);
+        }
+
+        private static Button FindButton(Component root, string name)
+        {
+            foreach (Button button in root.GetComponentsInChildren<Button>(true))
+            {
+                if (button.name == name)
+                {
+                    return button;
+                }
+            }
+
+            return null;
         }
     }
 }
