@@ -247,6 +247,20 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(5, sim.Player(Human).AliveUnits);
         }
 
+        [Theory]
+        [InlineData(false, SpaceRtsFog.Unexplored)]
+        [InlineData(true, SpaceRtsFog.Visible)]
+        public void TheRevealCheatLightsTheRivalBase(bool reveal, byte expected)
+        {
+            SpaceRtsSim sim = NewMatch();
+            sim.CheatRevealPlayer = reveal ? Human : -1;
+
+            sim.Tick();
+
+            Assert.Equal(expected, sim.Vision(Human).Get(sim.Def.StartTileX[Rival], sim.Def.StartTileY[Rival]));
+            Assert.Equal(reveal, sim.CanTarget(Human, sim.Entity(Slots(sim, Rival, SpaceRtsEntityClass.Building)[0]).Id));
+        }
+
         [Fact]
         public void TheRivalAiGathersTrainsWorkersAndBuilds()
         {
