@@ -50,8 +50,8 @@ namespace InternetCafeIdle
             }
             if (shareware)
             {
-                // The shareware rival's first wave is small and late.
-                firstWaveTick = Math.Max(firstWaveTick, 7200);
+                // The shareware rival's first wave is small and comes at the GLXY shareware plan's time.
+                firstWaveTick = 6000;
                 waveSupply = 4;
             }
             nextWaveTick = firstWaveTick + rng.Next(200);

@@ -161,7 +161,7 @@ namespace InternetCafeIdle
                             break;
                         case SpaceRtsBuildingKind.Factory:
                             Train(0, SpaceRtsUnitKind.Skimmer, 'Y');
-                            if (!Shareware) Train(1, SpaceRtsUnitKind.SiegeWalker, 'E');
+                            Train(1, SpaceRtsUnitKind.SiegeWalker, 'E');
                             break;
                     }
                     if (e.Building == SpaceRtsBuildingKind.HQ || e.Building == SpaceRtsBuildingKind.Barracks || e.Building == SpaceRtsBuildingKind.Factory)
