@@ -196,5 +196,39 @@ namespace InternetCafeIdle.Tests
             Assert.All(sim.Vision(Human).State, v => Assert.Equal(KingsFog.Visible, v));
             Assert.NotEqual(KingsFog.Visible, sim.Vision(Cpu).State[0]);
         }
+
+        [Fact]
+        public void AFelledTreeLeavesTheGridAndItsPeasantTakesTheNextOne()
+        {
+            KingsSim sim = NewSim();
+            int worker = Find(sim, Human, SpaceRtsEntityClass.Unit);
+            int tree = sim.NearestNode(sim.Entity(worker).X, sim.Entity(worker).Y, KingsResource.Wood);
+            KingsResourceNode first = sim.Node(tree);
+            Order(sim, SpaceRtsSimCommandKind.Gather, worker, first.Id);
+
+            Run(sim, 12000);
+
+            Assert.Equal(0, sim.Node(tree).Amount);
+            Assert.Equal(-1, sim.Grid.NodeAt(first.TileX, first.TileY));
+            Assert.True(sim.Player(Human).WoodMined >= KingsSimStats.TreeAmount);
+            Assert.NotEqual(first.Id, sim.Entity(worker).GatherNode);
+        }
+
+        [Fact]
+        public void ACancelledPeasantRefundsThreeQuartersOfItsPrice()
+        {
+            KingsSim sim = NewSim();
+            int hall = Find(sim, Human, SpaceRtsEntityClass.Building);
+            Order(sim, SpaceRtsSimCommandKind.Train, hall, 0, KingsProduct.Worker);
+            sim.Tick();
+
+            KingsSimCommand cancel = KingsSimCommand.Make(SpaceRtsSimCommandKind.Cancel, Human, new[] { sim.Entity(hall).Id }, 1);
+            Assert.Equal(KingsCommandResult.Ok, sim.Issue(in cancel));
+            sim.Tick();
+
+            Assert.Equal(0, sim.Entity(hall).QueueCount);
+            Assert.Equal(KingsSimStats.StartCrystals - 50 + 50 * KingsSimStats.RefundPercent / 100, sim.Player(Human).Crystals);
+            Assert.Equal(KingsSimStats.StartWorkers, sim.Player(Human).SupplyUsed);
+        }
     }
 }
