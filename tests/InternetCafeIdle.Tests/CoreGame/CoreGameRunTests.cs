@@ -18,8 +18,13 @@ namespace InternetCafeIdle.Tests
             var confirm = Shooter98GameInput.None;
             confirm.Confirm = true;
             for (int i = 0; i < 2000 && game.Screen != Shooter98GameScreen.Play; i++)
+            {
                 game.Tick(i % 2 == 0 ? confirm : Shooter98GameInput.None);
+                game.Render();
+            }
             Assert.Equal(Shooter98GameScreen.Play, game.Screen);
+            // the street, the machines and the status bar, not a blank frame
+            Assert.True(new System.Collections.Generic.HashSet<byte>(game.Renderer.Raster.Color).Count > 16);
 
             var sim = game.World.Sim;
             Shooter98Actor core = null;
@@ -28,7 +33,10 @@ namespace InternetCafeIdle.Tests
             core.Armour = 0;
             sim.Damage(core, core.Health, game.World.Player.Index);
             for (int i = 0; i < 400 && game.Screen == Shooter98GameScreen.Play; i++)
+            {
                 game.Tick(Shooter98GameInput.None);
+                game.Render();
+            }
 
             Assert.Equal(Shooter98GameScreen.LevelEnd, game.Screen);
             Assert.True(reported.Completed);
