@@ -175,7 +175,7 @@ namespace InternetCafeIdle
             if (sim.Weapons == null || sim.Weapons.Length < WeaponCount || sim.Weapons[s.Weapon] == null || sim.Ai == null)
                 throw new InvalidOperationException("HellBrains.Spawn: call HellBrains.Setup(sim, skill, weapons) first.");
             Shooter98Actor a = sim.SpawnActor(x, z, yaw, s.Radius, s.Height,
-                Shooter98Actor.FlagBlocking | Shooter98Actor.FlagShootable | (s.FinalTarget ? 0 : Shooter98Actor.FlagNoDropOff | Shooter98Actor.FlagTriggers));
+                Shooter98Actor.FlagBlocking | Shooter98Actor.FlagShootable | (s.FinalTarget ? 0 : Shooter98Actor.FlagNoDropOff));
             if (a == null) return -1;
             a.Kind = s.Kind;
             a.Team = TeamEnemies;

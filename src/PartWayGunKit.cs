@@ -140,9 +140,13 @@ namespace InternetCafeIdle
                 float s1 = (float)Math.Sin(a1), c1 = (float)Math.Cos(a1);
                 int p0 = m.Vertex(x, cy + c0 * r, cz + s0 * r);
                 int p1 = m.Vertex(x, cy + c1 * r, cz + s1 * r);
-                // Texture v runs down, against y.
-                m.QuadTex(centre, p0, p1, centre, t, uc, vc, uc + s0 * hu, vc - c0 * hv, uc + s1 * hu, vc - c1 * hv, uc, vc,
-                    new Dunk98Vec3(outwardX, 0f, 0f), flags);
+                // Texture v runs down, against y. The triangle is wound to face outwardX.
+                float ua = uc + s0 * hu, va = vc - c0 * hv, ub = uc + s1 * hu, vb = vc - c1 * hv;
+                bool facesPlusX = c0 * s1 - s0 * c1 > 0f;
+                if (facesPlusX == outwardX > 0f)
+                    m.TriTex(centre, p0, p1, t, uc, vc, ua, va, ub, vb, flags);
+                else
+                    m.TriTex(centre, p1, p0, t, uc, vc, ub, vb, ua, va, flags);
             }
         }
 
