@@ -157,5 +157,24 @@ namespace InternetCafeIdle.Tests
             Assert.True(changed > 200);
             Assert.True(changedLowered < changed);
         }
+    
+        // FLAW's HUD reads ammo type 0 as spent two rounds a shot (the twinbore's both barrels).
+        [Theory]
+        [InlineData(FlawWeaponTable.Twinbore, FlawWeaponTable.AmmoShells, 2)]
+        [InlineData(FlawWeaponTable.Mortar, FlawWeaponTable.AmmoEmbers, 1)]
+        public void FlawWeaponsSpendTheRoundsTheHudCounts(int weapon, int ammoType, int spent)
+        {
+            var def = new FlawGameDefinition();
+            Shooter98GameWorld w = Start(def, 1);
+            Shooter98Actor p = w.Player;
+            p.WeaponsOwned |= 1 << weapon;
+            p.Ammo[ammoType] = 10;
+            w.Sim.SelectWeapon(p, weapon);
+            for (int i = 0; i < Shooter98SimConfig.TickRate; i++) w.Sim.Step();
+            p.Input = Shooter98SimInput.None;
+            p.Input.Buttons = Shooter98SimInput.Fire;
+            w.Sim.Step();
+            Assert.Equal(10 - spent, p.Ammo[ammoType]);
+        }
     }
 }
