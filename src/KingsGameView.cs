@@ -835,7 +835,7 @@ namespace InternetCafeIdle
             screenTime += seconds;
 
             // Escape first, over anything.
-            if (keys.WasPressed(KingsKeys.Back))
+            if (keys.WasPressed(KingsKeys.Escape))
             {
                 HandleBack();
             }
@@ -1006,7 +1006,7 @@ namespace InternetCafeIdle
             {
                 // The boot card answers a mouse as well as a key, or runs out.
                 case Screen.Boot:
-                    if (keys.WasPressed(KingsKeys.Confirm) || frame.LeftDown)
+                    if (keys.WasPressed(KingsKeys.Enter) || frame.LeftDown)
                     {
                         sounds.MenuConfirm();
                         Show(Screen.Title);
@@ -1018,7 +1018,7 @@ namespace InternetCafeIdle
                 case Screen.Title:
                     // The title wants a click inside the picture. The boot card takes a click
                     // anywhere.
-                    if (keys.WasPressed(KingsKeys.Confirm) || (frame.LeftDown && frame.Inside))
+                    if (keys.WasPressed(KingsKeys.Enter) || (frame.LeftDown && frame.Inside))
                     {
                         sounds.MenuConfirm();
                         Show(Screen.MainMenu);
@@ -1280,7 +1280,7 @@ namespace InternetCafeIdle
             settings.MapIndex      = Mathf.Clamp(SetupMapIndex, 0, 0);
             settings.HumanFaction  = HumanKingdom;
             settings.AiFaction     = CpuKingdom;
-            settings.Difficulty    = (KingsAiDifficulty)Mathf.Clamp(
+            settings.Difficulty    = (SpaceRtsAiDifficulty)Mathf.Clamp(
                 setupDifficulty, 0, 2);
 
             // The key that started the match is forgotten, so it does not act on the match's first
@@ -1595,7 +1595,7 @@ namespace InternetCafeIdle
             }
 
             bool wasOpen = cheatBar.IsOpen;
-            LicenceCheat hit = RouteCheatBar(cheatBar, cheats, keys.WasPressed(KingsKeys.Confirm),
+            LicenceCheat hit = RouteCheatBar(cheatBar, cheats, keys.WasPressed(KingsKeys.Enter),
                 LicenceCheatTyping.TypedThisFrame(), ref frame);
             // The frame that opens the bar only clicks. Nothing is submitted on the same Enter.
             if (!wasOpen && cheatBar.IsOpen)
@@ -1812,7 +1812,7 @@ namespace InternetCafeIdle
             bool live = screen == Screen.Match && overlay == Overlay.None && commander != null
                 && sim != null && finaleTime < 0f && !sim.MatchOver;
             // Hints are only given on the easiest setting.
-            if (live && settings.Difficulty == KingsAiDifficulty.Easy) hints.Update(sim, HumanPlayer, seconds);
+            if (live && settings.Difficulty == SpaceRtsAiDifficulty.Easy) hints.Update(sim, HumanPlayer, seconds);
 
             UpdateGoal(live);
             UpdateHint(live);
@@ -2184,7 +2184,7 @@ namespace InternetCafeIdle
             if (screen == Screen.Match && overlay == Overlay.None && sim != null && commander != null
                 && commander.SelectionCount == 1 && commander.SelectionIsOwn
                 && sim.TryGetSlot(commander.SelectionId(0), out slot)
-                && sim.Entity(slot).Class == KingsEntityClass.Building && sim.Entity(slot).QueueCount > 0)
+                && sim.Entity(slot).Class == SpaceRtsEntityClass.Building && sim.Entity(slot).QueueCount > 0)
             {
                 KingsProduct head = sim.QueueAt(slot, 0);
                 if (KingsSimStats.IsResearch(head)) research = head;
@@ -2697,9 +2697,9 @@ namespace InternetCafeIdle
 
             // The title screen has a palette of its own.
             if (screen == Screen.Title)
-                blitter.ToColor32(uploadBuffer, KingsFrontArt.TitlePalette(), retainTube: true);
+                blitter.ToColor32(uploadBuffer, KingsFrontArt.TitlePalette(), flipVertical: true);
             else
-                blitter.ToColor32(uploadBuffer, 0, retainTube: true);
+                blitter.ToColor32(uploadBuffer, 0, flipVertical: true);
             frameTexture.SetPixels32(uploadBuffer);
             frameTexture.Apply(updateMipmaps: false);
         }
@@ -2766,7 +2766,7 @@ namespace InternetCafeIdle
 
         internal string DebugSetup
             => KingsFaction.Vessmark + "/" + KingsMaps.IdOf(SetupMapIndex) + "/"
-               + (KingsAiDifficulty)setupDifficulty + "/" + !SetupAllowed;
+               + (SpaceRtsAiDifficulty)setupDifficulty + "/" + !SetupAllowed;
 
         internal KingsSkirmishSettings DebugSettings => settings;
 
