@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using InternetCafeIdle;
 using Xunit;
 
@@ -118,6 +119,27 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(climbs ? rise : 0f, player.Y, 3);
             // Nobody walks into the solid end wall.
             Assert.True(player.Z < 8f - 0.39f);
+        }
+
+        [Fact]
+        public void EveryGamesLevelParsesBuildsAndKeepsItsAuthoredSkyAndWallRules()
+        {
+            var report = new List<string>();
+            var streets = new CoreLevelStreets(CorePalette.Create());
+            Assert.Equal(0, streets.SkyRuleViolations(report));
+            streets.Reachability(out _, out int unreachable, report);
+            Assert.Equal(0, unreachable);
+
+            Shooter98Level flaw = FlawLevel1.Def.BuildLevel(new FlawTextures(FlawPalette.Create()).All);
+            Assert.Equal(0, FlawLevel1.Def.RingGaps(flaw, report) + FlawLevel1.Def.ContentRuleViolations(flaw, report));
+
+            var partWay = new PartWayLevel(PartWayPalette.Create(), PartWayLevels.RidgeAnnex);
+            Assert.Equal(0, partWay.SolidRingViolations() + partWay.SkyRuleViolations(report));
+
+            Shooter98Level hell = HellLevelBuilder.BuildLevel(HellLevelBore.Create(), new HellTextures(new HellPalette()));
+            Assert.NotNull(new CoreLevelMission(CorePalette.Create()).BuildLevel().CellQuadCount);
+            Assert.NotNull(hell.CellQuadCount);
+            Assert.Empty(report);
         }
 
         [Theory]
