@@ -16,7 +16,7 @@ namespace InternetCafeIdle.Tests
         // A corridor three cells deep between solid walls, with a door cell 'd' in its middle.
         private static readonly string[] Corridor = { "###", "#.#", "#d#", "#.#", "###" };
 
-        private static Shooter98Level Build(bool sky)
+        internal static Shooter98Level Build(bool sky)
         {
             var textures = new[]
             {
