@@ -52,6 +52,30 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(SolitaireScoring.Vegas, context.Solitaire.Scoring);
         }
 
+        [Fact]
+        public void ASyveTraBubbleFilledToTenPaysItsShareIntoTheWallet()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            StandInPlayer.Frames(200, 0.5f);
+            SyveTraService syveTra = context.SyveTra;
+            syveTra.StartNewRun();
+            double expected = syveTra.PreviewMaxedPayout(SyveTraBubbleType.Vellanex).ToDouble();
+            double before = context.Wallet.CurrentMoney.ToDouble();
+            for (int i = 0; i < 100000 && !syveTra.Run.IsBubbleMaxed(SyveTraBubbleType.Vellanex); i++)
+            {
+                if (!syveTra.TryBuyBubble(SyveTraBubbleType.Vellanex))
+                {
+                    syveTra.RegisterPop(SyveTraBubbleType.Vellanex);
+                }
+            }
+
+
+            Assert.True(expected > 0d);
+            Assert.True(syveTra.LastPayout.RewardGranted);
+            Assert.Equal(expected, syveTra.PaidThisRun.ToDouble(), 3);
+            Assert.Equal(before + expected, context.Wallet.CurrentMoney.ToDouble(), 3);
+        }
+
         private static Button FindButton(Component root, string name)
         {
             foreach (Button button in root.GetComponentsInChildren<Button>(true))
