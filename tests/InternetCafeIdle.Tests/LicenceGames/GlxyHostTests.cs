@@ -92,7 +92,7 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
-        public void SkirmishPlayedToItsResultPaysThePrize()
+        public void SkirmishPlayedToItsResultPaysThePrizeAndQuitClosesTheGame()
         {
             OpenGlxy(2);
             LicenceGameLaunch.Tap(Key.Enter);
@@ -108,21 +108,31 @@ namespace InternetCafeIdle.Tests
             Assert.False(view.DebugLastResult.Surrendered);
             Assert.True(launch.Context.Wallet.CurrentMoney > before);
             Assert.True(launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds("Glxy") > 0d);
+            LicenceGameLaunch.Frames(15);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("MainMenu", view.DebugScreenName);
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.False(launch.Host.IsOpen);
         }
 
-        [Fact]
-        public void SurrenderBeforeThreeMinutesEndsTheMatchUnpaid()
+        /// <summary>A surrender pays the loss prize only after three minutes of active play.</summary>
+        [Theory]
+        [InlineData(2, false)]
+        [InlineData(185, true)]
+        public void SurrenderEndsTheMatchAndPaysOnlyAfterThreeMinutes(int activeSeconds, bool paid)
         {
             OpenGlxy(2);
             StartSkirmish();
+            view.DebugStepMultiplier = 20;
             BigDouble before = launch.Context.Wallet.CurrentMoney;
-            PlayWhile(() => true, 60);
+            PlayWhile(() => view.DebugCommander.ActiveSeconds < activeSeconds, 20000);
             Surrender();
             Assert.Equal("Result", view.DebugScreenName);
             Assert.True(view.DebugLastResult.Surrendered);
             Assert.Equal(1, view.DebugLastResult.Winner);
-            Assert.Equal(before, launch.Context.Wallet.CurrentMoney);
-            Assert.Equal(0d, launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds("Glxy"));
+            Assert.Equal(paid, launch.Context.Wallet.CurrentMoney > before);
+            Assert.Equal(paid, launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds("Glxy") > 0d);
         }
 
         [Fact]
