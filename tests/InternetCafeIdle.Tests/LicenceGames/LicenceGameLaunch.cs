@@ -54,6 +54,7 @@ namespace InternetCafeIdle.Tests
                     case FatalFightGameView fight: return fight.DebugScreenName;
                     case Liga98GameView liga: return liga.DebugScreenName;
                     case RpmGameView rpm: return rpm.DebugScreenName;
+                    case KingsGameView kings: return kings.DebugScreenName;
                     default: return null;
                 }
             }
