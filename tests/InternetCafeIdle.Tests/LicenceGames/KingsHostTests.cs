@@ -29,19 +29,14 @@ namespace InternetCafeIdle.Tests
             Assert.Equal("Match", view.DebugScreenName);
         }
 
-        /// <summary>Runs the match fast for at least the given active seconds, the camera
-        /// scrolled now and then so the player counts as at play.</summary>
-        private void PlayActively(int activeSeconds)
+        /// <summary>Opens Setup, steps its difficulty one harder than it opens on (Hard in the
+        /// full game) and moves down off that row, onto Start where that setting may start.</summary>
+        private void ChooseHarderSetting()
         {
-            view.DebugStepMultiplier = 20;
-            Key[] scroll = { Key.RightArrow, Key.DownArrow, Key.LeftArrow, Key.UpArrow };
-            for (int i = 0; i < 4000 && view.DebugCommander.ActiveSeconds < activeSeconds; i++)
-            {
-                LicenceGameLaunch.Tap(scroll[(i / 10) % 4]);
-            }
-
-            view.DebugStepMultiplier = 1;
-            Assert.True(view.DebugCommander.ActiveSeconds >= activeSeconds);
+            LicenceGameLaunch.Tap(Key.Enter);
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            LicenceGameLaunch.Tap(Key.RightArrow);
+            LicenceGameLaunch.Tap(Key.DownArrow);
         }
 
         /// <summary>Pause card, surrender row (row 2 with the cheats row not listed), Yes.</summary>
@@ -58,17 +53,138 @@ namespace InternetCafeIdle.Tests
             Assert.Equal("Result", view.DebugScreenName);
         }
 
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void HostOpensTheTitleOnlyOnceAnEditionIsOwned(int edition)
+        {
+            launch = LicenceGameLaunch.StartCafe();
+            Assert.False(launch.Open("KINGS"));
+            for (int i = 0; i < edition; i++)
+            {
+                launch.BuyEdition("KINGS");
+            }
+
+            Assert.True(launch.Open("KINGS"));
+            LicenceGameLaunch.Frames(2);
+            Assert.Equal("Boot", launch.ScreenName);
+            LicenceGameLaunch.Frames(100);
+            Assert.Equal("Title", launch.ScreenName);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("MainMenu", launch.ScreenName);
+        }
+
         [Fact]
-        public void SurrenderAfterThreeMinutesEndsInDefeatAndPaysThePrize()
+        public void SurrenderBeforeThreeMinutesPaysNothing()
         {
             OpenKings(2);
             StartSkirmish();
             BigDouble before = launch.Context.Wallet.CurrentMoney;
-            PlayActively(KingsPrizeRule.MinSurrenderSeconds);
             Surrender();
-            Assert.False(view.DebugLastResult.HumanWon);
+            Assert.True(view.DebugLastResult.Surrendered);
+            Assert.Equal(before, launch.Context.Wallet.CurrentMoney);
+            Assert.Equal(0d, launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds("Kings"));
+        }
+
+        [Fact]
+        public void HardAiRazesAPlayerWhoOnlyScrollsAndTheDefeatPaysThePrize()
+        {
+            OpenKings(2);
+            ChooseHarderSetting();
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(SpaceRtsAiDifficulty.Hard, view.DebugSettings.Difficulty);
+            BigDouble before = launch.Context.Wallet.CurrentMoney;
+            view.DebugStepMultiplier = 100;
+            // Scrolling the camera keeps the player counted as at play, so the match has paid time.
+            Key[] scroll = { Key.RightArrow, Key.DownArrow, Key.LeftArrow, Key.UpArrow };
+            for (int i = 0; i < 3000 && view.DebugScreenName == "Match"; i++)
+            {
+                LicenceGameLaunch.Tap(scroll[(i / 10) % 4]);
+            }
+
+            Assert.Equal("Result", view.DebugScreenName);
+            Assert.Equal(1, view.DebugLastResult.Winner);
+            Assert.False(view.DebugLastResult.Surrendered);
             Assert.True(launch.Context.Wallet.CurrentMoney > before);
             Assert.True(launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds("Kings") > 0d);
+            LicenceGameLaunch.Frames(20);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("MainMenu", view.DebugScreenName);
+        }
+
+        [Fact]
+        public void PauseCardHoldsTheMatchUntilResumed()
+        {
+            OpenKings(2);
+            StartSkirmish();
+            LicenceGameLaunch.Frames(10);
+            LicenceGameLaunch.Tap(Key.Escape);
+            Assert.Equal("Pause", view.DebugScreenName);
+            int tick = view.DebugTick;
+            LicenceGameLaunch.Frames(30);
+            Assert.Equal(tick, view.DebugTick);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("Match", view.DebugScreenName);
+            LicenceGameLaunch.Frames(10);
+            Assert.True(view.DebugTick > tick);
+        }
+
+        [Fact]
+        public void PauseCardShowsTheControlsAndReturns()
+        {
+            OpenKings(2);
+            StartSkirmish();
+            LicenceGameLaunch.Tap(Key.Escape);
+            LicenceGameLaunch.Tap(Key.DownArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("PauseControls", view.DebugScreenName);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("Pause", view.DebugScreenName);
+        }
+
+        [Fact]
+        public void MainMenuQuitClosesTheGame()
+        {
+            OpenKings(2);
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.False(launch.Host.IsOpen);
+        }
+
+        [Fact]
+        public void SharewareStartsOnlyTheEasySetting()
+        {
+            OpenKings(1);
+            ChooseHarderSetting();
+            Assert.Equal(2, view.DebugMenuRow);
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            LicenceGameLaunch.Tap(Key.LeftArrow);
+            LicenceGameLaunch.Tap(Key.DownArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal("Match", view.DebugScreenName);
+            Assert.Equal(SpaceRtsAiDifficulty.Easy, view.DebugSettings.Difficulty);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CheatCodesWorkOnlyOnceTheBookletIsUnlocked(bool unlocked)
+        {
+            OpenKings(2);
+            view.CheatsUnlockedOverride = () => unlocked;
+            StartSkirmish();
+            foreach (string code in new[] { "clearsky", "masonry" })
+            {
+                LicenceGameLaunch.Tap(Key.Enter);
+                Keyboard.current.TypeText(code);
+                LicenceGameLaunch.Frames(2);
+                LicenceGameLaunch.Tap(Key.Enter);
+            }
+
+            Assert.Equal(unlocked, view.Cheats.AOn);
+            Assert.Equal(unlocked, view.Cheats.BOn);
+            Assert.Equal(unlocked ? 0 : -1, view.DebugSim.CheatRevealPlayer);
+            Assert.Equal(unlocked ? 0 : -1, view.DebugSim.CheatInstantPlayer);
         }
     }
 }
