@@ -55,6 +55,7 @@ namespace InternetCafeIdle.Tests
                     case Liga98GameView liga: return liga.DebugScreenName;
                     case RpmGameView rpm: return rpm.DebugScreenName;
                     case SpaceRtsGameView glxy: return glxy.DebugScreenName;
+                    case KingsGameView kings: return kings.DebugScreenName;
                     default: return null;
                 }
             }
