@@ -14,13 +14,6 @@ namespace InternetCafeIdle.Numbers
     {
         const string CurrencySymbol = "$";
         const int MoneyDecimals = 2;
-        const string FallbackCultureName = "en-US";
-
-        /// <summary>
-        /// The device's regional settings at startup; an invariant or neutral culture gives en-US,
-        /// as in RegionalFormat.SystemCulture.
-        /// </summary>
-        static readonly CultureInfo systemCulture = ResolveCulture(CultureInfo.CurrentCulture);
 
         /// <summary>Index i stands for 1,000^i: K is 1e3, M 1e6, B 1e9, T 1e12 ... Dc 1e33.</summary>
         static readonly string[] Suffixes =
@@ -94,16 +87,7 @@ namespace InternetCafeIdle.Numbers
             }
 
             double amount = value.ToDouble();
-            CultureInfo culture = ResolveCulture(null);
-            // Some cultures define an empty group separator; only then is the caller's fallback
-            // used, on a clone, because shared culture instances are read-only.
-            if (string.IsNullOrEmpty(culture.NumberFormat.NumberGroupSeparator) && !string.IsNullOrEmpty(fallbackGroupSeparator))
-            {
-                culture = (CultureInfo)culture.Clone();
-                culture.NumberFormat.NumberGroupSeparator = fallbackGroupSeparator;
-            }
-
-            string digits = Math.Abs(amount).ToString("N" + Math.Max(0, decimals), culture);
+            string digits = RegionalFormat.FormatFixed(Math.Abs(amount), decimals, true, null, fallbackGroupSeparator);
             return (amount < 0d ? "-" : string.Empty) + CurrencySymbol + digits;
         }
 
@@ -214,22 +198,7 @@ namespace InternetCafeIdle.Numbers
             string format = padDecimals ? "F" + decimals
                 : decimals > 0 ? "0." + new string('#', decimals)
                 : "0";
-            return value.ToString(format, ResolveCulture(culture));
-        }
-
-        static CultureInfo ResolveCulture(CultureInfo culture)
-        {
-            if (culture == null)
-            {
-                return systemCulture;
-            }
-
-            if (Equals(culture, CultureInfo.InvariantCulture) || culture.IsNeutralCulture)
-            {
-                return CultureInfo.GetCultureInfo(FallbackCultureName);
-            }
-
-            return culture;
+            return RegionalFormat.FormatNumber(value, format, culture);
         }
     }
 }
