@@ -82,47 +82,20 @@ namespace InternetCafeIdle
 
         public bool TryGetArrivalInSlot(int slotIndex, out CustomerArrivalRuntime arrival)
         {
-            for (int i = 0; i < arrivingCustomers.Count; i++)
-            {
-                if (arrivingCustomers[i].SlotIndex == slotIndex)
-                {
-                    arrival = arrivingCustomers[i];
-                    return true;
-                }
-            }
-
-            arrival = null;
-            return false;
+            arrival = arrivingCustomers.Find(customer => customer.SlotIndex == slotIndex);
+            return arrival != null;
         }
 
         public bool TryGetSessionInSlot(int slotIndex, out CustomerSessionRuntime session)
         {
-            for (int i = 0; i < activeSessions.Count; i++)
-            {
-                if (activeSessions[i].SlotIndex == slotIndex)
-                {
-                    session = activeSessions[i];
-                    return true;
-                }
-            }
-
-            session = null;
-            return false;
+            session = activeSessions.Find(customer => customer.SlotIndex == slotIndex);
+            return session != null;
         }
 
         public bool TryGetDepartureInSlot(int slotIndex, out CustomerDepartureRuntime departure)
         {
-            for (int i = 0; i < departingCustomers.Count; i++)
-            {
-                if (departingCustomers[i].SlotIndex == slotIndex)
-                {
-                    departure = departingCustomers[i];
-                    return true;
-                }
-            }
-
-            departure = null;
-            return false;
+            departure = departingCustomers.Find(customer => customer.SlotIndex == slotIndex);
+            return departure != null;
         }
     }
 }
