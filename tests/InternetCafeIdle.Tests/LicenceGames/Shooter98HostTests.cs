@@ -1,0 +1,214 @@
+using InternetCafeIdle;
+using InternetCafeIdle.Numbers;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace InternetCafeIdle.Tests
+{
+    /// <summary>CORE, FLAW, HELL and PARTWAY as the licences panel opens them through
+    /// LicenceGameHost and Shooter98GameHostGlue.</summary>
+    [Collection("Engine")]
+    public class Shooter98HostTests
+    {
+        private LicenceGameLaunch launch;
+        private Shooter98GameView view;
+
+        private Shooter98Game Game => view.Game;
+
+        /// <summary>Edition 1 is the shareware, 2 the full game; leaves the title showing.</summary>
+        private void OpenShooter(string titleKey, int edition)
+        {
+            launch = LicenceGameLaunch.StartCafe();
+            for (int i = 0; i < edition; i++)
+            {
+                launch.BuyEdition(titleKey);
+            }
+
+            Assert.True(launch.Open(titleKey));
+            view = launch.Game<Shooter98GameView>();
+            Assert.NotNull(view);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Title, Game.Screen);
+        }
+
+        /// <summary>Confirms through the menu, the first-time controls card and the briefing.</summary>
+        private void StartPlay()
+        {
+            for (int i = 0; i < 40 && Game.Screen != Shooter98GameScreen.Play; i++)
+            {
+                LicenceGameLaunch.Tap(Key.Enter);
+                LicenceGameLaunch.Frames(20);
+            }
+
+            Assert.Equal(Shooter98GameScreen.Play, Game.Screen);
+        }
+
+        /// <summary>Walks for a while, then brings the level down the way its mission asks: the
+        /// final target killed by the player, then the player on the exit (CORE ends when its
+        /// chamber falls).</summary>
+        private void PlayToLevelEnd()
+        {
+            Keyboard.current.SetKey(Key.W, true);
+            LicenceGameLaunch.Frames(60);
+            Keyboard.current.SetKey(Key.W, false);
+            Shooter98Sim sim = Game.World.Sim;
+            Shooter98Actor player = Game.World.Player;
+            foreach (Shooter98GameEnemyKind kind in Game.Def.Enemies)
+            {
+                foreach (Shooter98Actor a in sim.Actors)
+                {
+                    if (kind.FinalTarget && a.Active && a.Alive && a.Kind == kind.Kind)
+                    {
+                        a.Armour = 0;
+                        sim.Damage(a, a.Health, player.Index);
+                    }
+                }
+            }
+
+            LicenceGameLaunch.Frames(10);
+            foreach (Shooter98Trigger t in sim.Triggers)
+            {
+                if (Game.Screen == Shooter98GameScreen.Play
+                    && (t.A.Kind == Shooter98ActionKind.Exit || t.B.Kind == Shooter98ActionKind.Exit))
+                {
+                    player.X = (t.X0 + 0.5f) * sim.Level.CellSize;
+                    player.Z = (t.Z0 + 0.5f) * sim.Level.CellSize;
+                }
+            }
+
+            for (int i = 0; i < 400 && Game.Screen == Shooter98GameScreen.Play; i++)
+            {
+                LicenceGameLaunch.Frames(1);
+            }
+
+            Assert.Equal(Shooter98GameScreen.LevelEnd, Game.Screen);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void SharewareOpensForItsTitleKeyAndPlaysItsLevel(string titleKey)
+        {
+            OpenShooter(titleKey, 1);
+            Assert.True(Game.Options.Shareware);
+            StartPlay();
+            Shooter98Actor player = Game.World.Player;
+            float x = player.X, z = player.Z;
+            Keyboard.current.SetKey(Key.W, true);
+            LicenceGameLaunch.Frames(20);
+            Keyboard.current.SetKey(Key.W, false);
+            Assert.True(System.Math.Abs(player.X - x) + System.Math.Abs(player.Z - z) > 0.5f);
+            Assert.True(Game.Renderer.CellsDrawn > 0);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void LevelPlayedToItsEndPaysThePrize(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            BigDouble before = launch.Context.Wallet.CurrentMoney;
+            PlayToLevelEnd();
+            Assert.True(Game.LastRun.Completed);
+            Assert.True(launch.Context.Wallet.CurrentMoney > before);
+            Assert.True(launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds(Game.Def.PrizeKey) > 0d);
+        }
+
+        [Fact]
+        public void SharewareEndsOnItsPitchAndClosesTheGame()
+        {
+            OpenShooter("HELL", 1);
+            StartPlay();
+            PlayToLevelEnd();
+            LicenceGameLaunch.Frames(60);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Shareware, Game.Screen);
+            LicenceGameLaunch.Frames(2);
+            bool pitch = false;
+            for (int i = 0; i < Game.Text.Count; i++)
+            {
+                pitch |= Game.Text.Items[i].Key != null && Game.Text.Items[i].Key.EndsWith(".shareware.pitch");
+            }
+
+            Assert.True(pitch);
+            LicenceGameLaunch.Frames(60);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.False(launch.Host.IsOpen);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void PauseHoldsPlayUntilResumed(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            LicenceGameLaunch.Frames(10);
+            // Escape reaches the game as the café routes it: through the host.
+            Assert.True(launch.Host.TryHandleEscape());
+            Assert.Equal(Shooter98GameScreen.Pause, Game.Screen);
+            int tick = Game.World.Sim.Tick;
+            LicenceGameLaunch.Frames(30);
+            Assert.Equal(tick, Game.World.Sim.Tick);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Play, Game.Screen);
+            LicenceGameLaunch.Frames(10);
+            Assert.NotEqual(tick, Game.World.Sim.Tick);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void QuitFromTheMainMenuClosesTheHostedGame(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Menu, Game.Screen);
+            bool closed = false;
+            launch.Host.Closed += () => closed = true;
+            // The first Escape moves the cursor to Quit, the second asks, Enter answers yes.
+            Assert.True(launch.Host.TryHandleEscape());
+            Assert.True(launch.Host.TryHandleEscape());
+            Assert.True(launch.Host.IsOpen);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.True(closed);
+            Assert.False(launch.Host.IsOpen);
+        }
+
+        [Theory]
+        [InlineData("CORE", false)]
+        [InlineData("CORE", true)]
+        [InlineData("FLAW", false)]
+        [InlineData("FLAW", true)]
+        [InlineData("HELL", false)]
+        [InlineData("HELL", true)]
+        [InlineData("PARTWAY", false)]
+        [InlineData("PARTWAY", true)]
+        public void CheatCodesWorkOnlyOnceTheBookletIsUnlocked(string titleKey, bool unlocked)
+        {
+            OpenShooter(titleKey, 2);
+            if (unlocked)
+            {
+                GameStart.ResearchThrough(launch.Context, "CheatBooklet");
+            }
+
+            StartPlay();
+            Keyboard.current.TypeText(Game.Cheats.Codes.Code(LicenceCheat.A));
+            LicenceGameLaunch.Frames(2);
+            Keyboard.current.TypeText(Game.Cheats.Codes.Code(LicenceCheat.B));
+            LicenceGameLaunch.Frames(2);
+            Assert.Equal(unlocked, Game.Cheats.AOn);
+            Assert.Equal(unlocked, Game.Cheats.BOn);
+            Assert.Equal(unlocked, Game.World.Sim.NoDamageActor == Game.World.Player.Index);
+        }
+    }
+}
