@@ -108,6 +108,78 @@ namespace InternetCafeIdle.Tests
         [InlineData("FLAW")]
         [InlineData("HELL")]
         [InlineData("PARTWAY")]
+        public void DifficultyPickedOnTheMenuIsTheOneTheLevelPlays(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            LicenceGameLaunch.Tap(Key.Enter);
+            int next = (Game.Difficulty + 1) % Game.Def.Difficulties.Length;
+            LicenceGameLaunch.Tap(Key.DownArrow);
+            LicenceGameLaunch.Tap(Key.RightArrow);
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            StartPlay();
+            Assert.Same(Game.Def.Difficulties[next], Game.World.Difficulty);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void ControlsPageReturnsToTheMainMenu(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            LicenceGameLaunch.Tap(Key.Enter);
+            LicenceGameLaunch.Tap(Key.DownArrow);
+            LicenceGameLaunch.Tap(Key.DownArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Controls, Game.Screen);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Menu, Game.Screen);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void FireUsesTheWeaponInHand(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            Shooter98Actor player = Game.World.Player;
+            Assert.Equal(0, player.Cooldown);
+            Keyboard.current.SetKey(Key.LeftCtrl, true);
+            LicenceGameLaunch.Frames(3);
+            Keyboard.current.SetKey(Key.LeftCtrl, false);
+            // The weapon's refire wait runs only once it has been used.
+            Assert.True(player.Cooldown > 0);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void DeathOffersARetryThatRestartsTheLevel(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            Shooter98Actor player = Game.World.Player;
+            Game.World.Sim.Damage(player, player.Health + player.Armour * 4, -1);
+            LicenceGameLaunch.Frames(60);
+            Assert.Equal(Shooter98GameScreen.Death, Game.Screen);
+            LicenceGameLaunch.Frames(20);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Play, Game.Screen);
+            Assert.Equal(1, Game.Attempt);
+            Assert.True(Game.World.Player.Alive);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
         public void LevelPlayedToItsEndPaysThePrize(string titleKey)
         {
             OpenShooter(titleKey, 2);
