@@ -160,6 +160,84 @@ namespace InternetCafeIdle.Tests
         [InlineData("FLAW")]
         [InlineData("HELL")]
         [InlineData("PARTWAY")]
+        public void WalkingOntoAKeyPicksItUp(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            Shooter98Actor player = Game.World.Player;
+            float x = player.X, z = player.Z;
+            Keyboard.current.SetKey(Key.W, true);
+            LicenceGameLaunch.Frames(6);
+            float dx = player.X - x, dz = player.Z - z;
+            float length = (float)System.Math.Sqrt(dx * dx + dz * dz);
+            Assert.Equal(0, player.Keys & 1);
+            int slot = Game.World.Sim.AddPickup(Shooter98PickupKind.Key, 1, 1,
+                player.X + dx / length * 0.6f, player.Z + dz / length * 0.6f);
+            LicenceGameLaunch.Frames(10);
+            Keyboard.current.SetKey(Key.W, false);
+            Assert.False(Game.World.Sim.Pickups[slot].Active);
+            Assert.Equal(1, player.Keys & 1);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void UseOpensADoorOfTheLevel(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            Shooter98Sim sim = Game.World.Sim;
+            Shooter98Level level = sim.Level;
+            Shooter98Actor player = Game.World.Player;
+            Shooter98Mover door = null;
+            int[] stepX = { 1, -1, 0, 0 }, stepZ = { 0, 0, 1, -1 };
+            foreach (Shooter98Mover m in sim.Movers)
+            {
+                if (door != null || m == null || !m.UseActivated || m.Cells.Length == 0)
+                {
+                    continue;
+                }
+
+                int cx = m.Cells[0] % level.Width, cz = m.Cells[0] / level.Width;
+                for (int d = 0; d < 4 && door == null; d++)
+                {
+                    // Stand on open floor beside the door, facing it (yaw 0 looks along +z).
+                    int fx = cx - stepX[d], fz = cz - stepZ[d];
+                    if (!level.InBounds(fx, fz) || level.IsSolid(fx, fz) || System.Array.IndexOf(m.Cells, fz * level.Width + fx) >= 0)
+                    {
+                        continue;
+                    }
+
+                    door = m;
+                    player.X = (fx + 0.5f) * level.CellSize;
+                    player.Z = (fz + 0.5f) * level.CellSize;
+                    player.Y = level.FloorAt(player.X, player.Z);
+                    player.Yaw = (float)System.Math.Atan2(stepX[d], stepZ[d]);
+                }
+            }
+
+            Assert.NotNull(door);
+            if (door.KeyMask != 0)
+            {
+                // FLAW's one usable door wants its key: picked up where the player stands.
+                sim.AddPickup(Shooter98PickupKind.Key, 1, door.KeyMask, player.X, player.Z);
+                LicenceGameLaunch.Frames(3);
+                Assert.Equal(door.KeyMask, player.Keys & door.KeyMask);
+            }
+
+            Assert.True(door.AtHome);
+            LicenceGameLaunch.Tap(Key.E);
+            LicenceGameLaunch.Frames(10);
+            Assert.False(door.AtHome);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
         public void DeathOffersARetryThatRestartsTheLevel(string titleKey)
         {
             OpenShooter(titleKey, 2);
