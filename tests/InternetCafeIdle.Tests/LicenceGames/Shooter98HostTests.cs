@@ -358,7 +358,25 @@ namespace InternetCafeIdle.Tests
             LicenceGameLaunch.Frames(2);
             Assert.Equal(unlocked, Game.Cheats.AOn);
             Assert.Equal(unlocked, Game.Cheats.BOn);
-            Assert.Equal(unlocked, Game.World.Sim.NoDamageActor == Game.World.Player.Index);
+            Shooter98Actor player = Game.World.Player;
+            Assert.Equal(unlocked, Game.World.Sim.NoDamageActor == player.Index);
+            int health = player.Health;
+            Game.World.Sim.Damage(player, 10, -1);
+            Assert.Equal(unlocked, player.Health == health);
+            // The full arsenal: every weapon of the loadout in hand, every ammo type at its cap.
+            bool all = true;
+            foreach (Shooter98GameWeaponSlot weapon in Game.Def.Loadout)
+            {
+                all &= (player.WeaponsOwned & (1 << weapon.Weapon)) != 0;
+            }
+
+            int[] caps = Game.World.Sim.AmmoCap;
+            for (int i = 0; i < caps.Length; i++)
+            {
+                all &= caps[i] <= 0 || player.Ammo[i] == caps[i];
+            }
+
+            Assert.Equal(unlocked, all);
         }
     }
 }
