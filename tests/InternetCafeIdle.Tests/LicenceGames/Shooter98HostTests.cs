@@ -84,6 +84,32 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(Shooter98GameScreen.LevelEnd, Game.Screen);
         }
 
+        /// <summary>Puts the player on open floor beside a cell, facing it (yaw 0 looks along +z);
+        /// false when no side of it is open.</summary>
+        private bool StandFacing(int cell, int[] own)
+        {
+            Shooter98Level level = Game.World.Sim.Level;
+            Shooter98Actor player = Game.World.Player;
+            int cx = cell % level.Width, cz = cell / level.Width;
+            int[] stepX = { 1, -1, 0, 0 }, stepZ = { 0, 0, 1, -1 };
+            for (int d = 0; d < 4; d++)
+            {
+                int fx = cx - stepX[d], fz = cz - stepZ[d];
+                if (!level.InBounds(fx, fz) || level.IsSolid(fx, fz) || System.Array.IndexOf(own, fz * level.Width + fx) >= 0)
+                {
+                    continue;
+                }
+
+                player.X = (fx + 0.5f) * level.CellSize;
+                player.Z = (fz + 0.5f) * level.CellSize;
+                player.Y = level.FloorAt(player.X, player.Z);
+                player.Yaw = (float)System.Math.Atan2(stepX[d], stepZ[d]);
+                return true;
+            }
+
+            return false;
+        }
+
         [Theory]
         [InlineData("CORE")]
         [InlineData("FLAW")]
@@ -189,39 +215,20 @@ namespace InternetCafeIdle.Tests
             OpenShooter(titleKey, 2);
             StartPlay();
             Shooter98Sim sim = Game.World.Sim;
-            Shooter98Level level = sim.Level;
             Shooter98Actor player = Game.World.Player;
             Shooter98Mover door = null;
-            int[] stepX = { 1, -1, 0, 0 }, stepZ = { 0, 0, 1, -1 };
             foreach (Shooter98Mover m in sim.Movers)
             {
-                if (door != null || m == null || !m.UseActivated || m.Cells.Length == 0)
+                if (door == null && m != null && m.UseActivated && m.Cells.Length > 0 && StandFacing(m.Cells[0], m.Cells))
                 {
-                    continue;
-                }
-
-                int cx = m.Cells[0] % level.Width, cz = m.Cells[0] / level.Width;
-                for (int d = 0; d < 4 && door == null; d++)
-                {
-                    // Stand on open floor beside the door, facing it (yaw 0 looks along +z).
-                    int fx = cx - stepX[d], fz = cz - stepZ[d];
-                    if (!level.InBounds(fx, fz) || level.IsSolid(fx, fz) || System.Array.IndexOf(m.Cells, fz * level.Width + fx) >= 0)
-                    {
-                        continue;
-                    }
-
                     door = m;
-                    player.X = (fx + 0.5f) * level.CellSize;
-                    player.Z = (fz + 0.5f) * level.CellSize;
-                    player.Y = level.FloorAt(player.X, player.Z);
-                    player.Yaw = (float)System.Math.Atan2(stepX[d], stepZ[d]);
                 }
             }
 
             Assert.NotNull(door);
             if (door.KeyMask != 0)
             {
-                // FLAW's one usable door wants its key: picked up where the player stands.
+                // A locked door (FLAW's only usable one) wants its key: picked up where the player stands.
                 sim.AddPickup(Shooter98PickupKind.Key, 1, door.KeyMask, player.X, player.Z);
                 LicenceGameLaunch.Frames(3);
                 Assert.Equal(door.KeyMask, player.Keys & door.KeyMask);
@@ -231,6 +238,31 @@ namespace InternetCafeIdle.Tests
             LicenceGameLaunch.Tap(Key.E);
             LicenceGameLaunch.Frames(10);
             Assert.False(door.AtHome);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void UseThrowsASwitchOfTheLevel(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            Shooter98Switch lever = null;
+            foreach (Shooter98Switch sw in Game.World.Sim.Switches)
+            {
+                if (lever == null && sw != null && sw.KeyMask == 0 && StandFacing(sw.Cell, new[] { sw.Cell }))
+                {
+                    lever = sw;
+                }
+            }
+
+            Assert.NotNull(lever);
+            Assert.False(lever.Used);
+            LicenceGameLaunch.Tap(Key.E);
+            LicenceGameLaunch.Frames(2);
+            Assert.True(lever.Used);
         }
 
         [Theory]
@@ -311,6 +343,26 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(Shooter98GameScreen.Play, Game.Screen);
             LicenceGameLaunch.Frames(10);
             Assert.NotEqual(tick, Game.World.Sim.Tick);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
+        public void QuitFromPauseEndsTheRunEarlyWithoutAPrize(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            BigDouble before = launch.Context.Wallet.CurrentMoney;
+            LicenceGameLaunch.Frames(60);
+            Assert.True(launch.Host.TryHandleEscape());
+            LicenceGameLaunch.Tap(Key.UpArrow);
+            LicenceGameLaunch.Tap(Key.Enter);
+            Assert.Equal(Shooter98GameScreen.Menu, Game.Screen);
+            Assert.False(Game.LastRun.Completed);
+            Assert.Equal(before, launch.Context.Wallet.CurrentMoney);
+            Assert.Equal(0d, launch.Context.LicenceGamePrizes.GetCooldownRemainingSeconds(Game.Def.PrizeKey));
         }
 
         [Theory]
