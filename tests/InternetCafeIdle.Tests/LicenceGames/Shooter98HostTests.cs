@@ -350,6 +350,27 @@ namespace InternetCafeIdle.Tests
         [InlineData("FLAW")]
         [InlineData("HELL")]
         [InlineData("PARTWAY")]
+        public void HidingTheLicencesPanelHoldsPlayUntilShownAgain(string titleKey)
+        {
+            OpenShooter(titleKey, 2);
+            StartPlay();
+            launch.Host.Pause();
+            Assert.False(launch.Host.WantsKeyboard);
+            int tick = Game.World.Sim.Tick;
+            LicenceGameLaunch.Frames(30);
+            Assert.Equal(tick, Game.World.Sim.Tick);
+            launch.Host.Resume();
+            LicenceGameLaunch.Tap(Key.Enter);
+            LicenceGameLaunch.Frames(30);
+            Assert.Equal(Shooter98GameScreen.Play, Game.Screen);
+            Assert.NotEqual(tick, Game.World.Sim.Tick);
+        }
+
+        [Theory]
+        [InlineData("CORE")]
+        [InlineData("FLAW")]
+        [InlineData("HELL")]
+        [InlineData("PARTWAY")]
         public void QuitFromPauseEndsTheRunEarlyWithoutAPrize(string titleKey)
         {
             OpenShooter(titleKey, 2);
