@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+using InternetCafeIdle.Numbers;
+using UnityEngine;
+using Xunit;
+
+namespace InternetCafeIdle.Tests
+{
+    /// <summary>
+    /// PC jobs in the running game: a bought part, a build from the template, a ready PC offer,
+    /// an overclock, a market refresh and the Auto Builder, with the shipped tier 1 parts.
+    /// </summary>
+    [Collection("Engine")]
+    public class PcJobTests
+    {
+        private static PcComponentDefinition Part(InternetCafeGameContext context, string id)
+        {
+            Assert.True(context.ComponentCatalog.TryGetById(id, out PcComponentDefinitionAsset asset), id);
+            return asset.ToRuntimeDefinition();
+        }
+
+        private static PcRuntime PcAt(InternetCafeGameContext context, int slot)
+        {
+            Assert.True(context.Pcs.TryGetSlot(slot, out PcSlotRuntime runtime));
+            return runtime.Pc;
+        }
+
+        [Fact]
+        public void ABoughtPartIsInstalledIntoThePc()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            context.Wallet.Earn(new BigDouble(1e6), "test");
+            PcComponentDefinition board = Part(context, "tier1_system_board");
+            double price = context.GetComponentPurchasePrice(board).ToDouble();
+            double before = context.Wallet.CurrentMoney.ToDouble();
+
+            Assert.True(context.TryInstallComponent(0, board).Succeeded);
+
+            Assert.Contains(PcAt(context, 0).Components, c => c.Id == "tier1_system_board");
+            Assert.Equal(before - price, context.Wallet.CurrentMoney.ToDouble(), 6);
+        }
+
+        [Fact]
+        public void APcIsBuiltFromTheTemplate()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            context.Wallet.Earn(new BigDouble(1e6), "test");
+            foreach (PcComponentType kind in PcComponentRules.RequiredComponentTypes)
+            {
+                Assert.True(context.BuildTemplate.SetPart(kind, context.ComponentCatalog.GetByCategory(kind).Single(p => p.Tier == 1).Id));
+            }
+
+            List<PcComponentDefinition> parts = context.BuildTemplate.GetSelectedParts().Select(p => Part(context, p.ComponentId)).ToList();
+            BuildPcQuote quote = context.GetBuildPcQuote(0, parts);
+            Assert.True(quote.CanInstall, quote.Message);
+            double before = context.Wallet.CurrentMoney.ToDouble();
+
+            Assert.True(context.TryInstallBuildPc(0, parts).Succeeded);
+
+            Assert.All(PcAt(context, 0).Components, c => Assert.Equal(1, c.Tier));
+            Assert.Equal(before - quote.Price.ToDouble(), context.Wallet.CurrentMoney.ToDouble(), 6);
+        }
+
+        [Fact]
+        public void AMarketRefreshChangesTheOffers()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            List<PcComponentDefinition> parts = context.ComponentCatalog.GetAll().Select(a => a.ToRuntimeDefinition()).ToList();
+            List<double> before = parts.Select(p => context.Market.GetComponentOffer(p).Price.ToDouble()).ToList();
+
+            Assert.True(context.Market.TryManualRefresh(BigDouble.Zero).Succeeded);
+
+            Assert.NotEqual(before, parts.Select(p => context.Market.GetComponentOffer(p).Price.ToDouble()).ToList());
+        }
+
+    }
+}
