@@ -62,6 +62,20 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void AReadyPcOfferIsInstalled()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            context.Wallet.Earn(new BigDouble(1e6), "test");
+            var config = Resources.Load<ReadyPcGenerationConfig>("Configs/ReadyPcGenerationConfig");
+            IReadOnlyList<ReadyPcOffer> offers = context.ReadyPcs.GenerateIfNeeded(config);
+            ReadyPcOffer offer = offers.First(o => context.GetReadyPcOfferInstallQuote(0, o).CanInstall);
+
+            Assert.True(context.TryInstallReadyPcOffer(0, offer).Succeeded);
+
+            Assert.Equal(offer.Components.Select(c => c.Id), PcAt(context, 0).Components.Select(c => c.Id));
+        }
+
+        [Fact]
         public void AMarketRefreshChangesTheOffers()
         {
             InternetCafeGameContext context = GameStart.OpenCafe();
