@@ -76,6 +76,20 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void AnOverclockedPcEarnsMore()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            GameStart.ResearchThrough(context, "Overclock");
+            PcRuntime pc = PcAt(context, 0);
+            BigDouble before = pc.PcMinuteRevenue;
+
+            Assert.True(context.Pcs.TryOverclockPc(0, pc.PcMinuteRevenue / new BigDouble(60d)).Succeeded);
+
+            Assert.True(pc.IsOverclocked);
+            Assert.True(pc.PcMinuteRevenue > before);
+        }
+
+        [Fact]
         public void AMarketRefreshChangesTheOffers()
         {
             InternetCafeGameContext context = GameStart.OpenCafe();
@@ -87,5 +101,23 @@ namespace InternetCafeIdle.Tests
             Assert.NotEqual(before, parts.Select(p => context.Market.GetComponentOffer(p).Price.ToDouble()).ToList());
         }
 
+        [Fact]
+        public void TheAutoBuilderBuysPartsWithItsShareOfIncome()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            GameStart.ResearchThrough(context, "DebugExeScript");
+            int slot = context.Intro.State.StarterPcSlotIndex;
+            int budgetTakes = 0;
+            context.Events.Subscribe<MoneySpent>(spent => budgetTakes += spent.Reason == "Auto Builder budget" ? 1 : 0);
+            for (int i = 0; i < 20000 && !PcAt(context, slot).Components.Any(c => c.Tier == 1); i++)
+            {
+                context.ManualClick.ClickPc(slot);
+                StandInPlayer.Frame(0.5f);
+            }
+
+            Assert.Contains(PcAt(context, slot).Components, c => c.Tier == 1);
+            Assert.NotEmpty(context.AutoBuilder.RecentWork);
+            Assert.True(budgetTakes > 0, "the builder took no share of income");
+        }
     }
 }
