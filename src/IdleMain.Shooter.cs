@@ -444,7 +444,7 @@ namespace InternetCafeIdle
         }
 
         // A box whose bottom face is shifted along Z (grips, stocks, magazines).
-        private static void SlantBox(Shooter98Mesh m, float x0, float x1, float yTop, float yBottom, float z0, float z1, float zb0, float zb1, byte px, byte nx, byte top, byte bottom, byte ends)
+        internal static void SlantBox(Shooter98Mesh m, float x0, float x1, float yTop, float yBottom, float z0, float z1, float zb0, float zb1, byte px, byte nx, byte top, byte bottom, byte ends)
         {
             int t00 = m.Vertex(x0, yTop, z0);
             int t10 = m.Vertex(x1, yTop, z0);

@@ -77,21 +77,7 @@ namespace InternetCafeIdle
         public static void SlantBox(Shooter98Mesh m, float x0, float x1, float yTop, float yBottom, float z0, float z1,
             float zb0, float zb1, byte px, byte nx, byte top, byte bottom, byte ends)
         {
-            int t00 = m.Vertex(x0, yTop, z0);
-            int t10 = m.Vertex(x1, yTop, z0);
-            int t11 = m.Vertex(x1, yTop, z1);
-            int t01 = m.Vertex(x0, yTop, z1);
-            int b00 = m.Vertex(x0, yBottom, zb0);
-            int b10 = m.Vertex(x1, yBottom, zb0);
-            int b11 = m.Vertex(x1, yBottom, zb1);
-            int b01 = m.Vertex(x0, yBottom, zb1);
-            m.Quad(t10, t11, b11, b10, px, new Dunk98Vec3(1f, 0f, 0f));
-            m.Quad(t01, t00, b00, b01, nx, new Dunk98Vec3(-1f, 0f, 0f));
-            m.Quad(t00, t10, t11, t01, top, new Dunk98Vec3(0f, 1f, 0f));
-            m.Quad(b01, b11, b10, b00, bottom, new Dunk98Vec3(0f, -1f, 0f));
-            // Only the end faces follow the slant.
-            m.Quad(t11, t01, b01, b11, ends, new Dunk98Vec3(0f, zb1 - z1, yTop - yBottom));
-            m.Quad(t00, t10, b10, b00, ends, new Dunk98Vec3(0f, z0 - zb0, yBottom - yTop));
+            CoreWeapons.SlantBox(m, x0, x1, yTop, yBottom, z0, z1, zb0, zb1, px, nx, top, bottom, ends);
         }
 
         /// <summary>A vertical prism (a pillar) with its top cap.</summary>
