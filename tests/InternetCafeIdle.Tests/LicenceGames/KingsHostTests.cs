@@ -175,10 +175,7 @@ namespace InternetCafeIdle.Tests
             StartSkirmish();
             foreach (string code in new[] { "clearsky", "masonry" })
             {
-                LicenceGameLaunch.Tap(Key.Enter);
-                Keyboard.current.TypeText(code);
-                LicenceGameLaunch.Frames(2);
-                LicenceGameLaunch.Tap(Key.Enter);
+                LicenceGameLaunch.EnterCheat(code);
             }
 
             Assert.Equal(unlocked, view.Cheats.AOn);

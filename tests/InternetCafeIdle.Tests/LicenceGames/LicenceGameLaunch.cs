@@ -94,5 +94,14 @@ namespace InternetCafeIdle.Tests
             Keyboard.current.SetKey(key, false);
             StandInPlayer.Frame(FrameSeconds);
         }
+
+        /// <summary>Opens the game's cheat bar with Enter, types the code and enters it.</summary>
+        public static void EnterCheat(string code)
+        {
+            Tap(Key.Enter);
+            Keyboard.current.TypeText(code);
+            Frames(2);
+            Tap(Key.Enter);
+        }
     }
 }
