@@ -4,14 +4,16 @@ using System.IO;
 using System.Threading;
 using InternetCafeIdle.Numbers;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace InternetCafeIdle.Host
 {
     /// <summary>
     /// Does what the Unity player does for this game: sets the data folder, runs the
-    /// [RuntimeInitializeOnLoadMethod] methods, creates the scene's objects (GameSettingsService and
-    /// InternetCafeGameRoot with the configs the scene wires into it), runs frames, and quits the
-    /// way the player quits. With --cafe-name it types that name into the new-game name box.
+    /// [RuntimeInitializeOnLoadMethod] methods, creates the scene's objects (GameSettingsService,
+    /// InternetCafeGameRoot with the configs the scene wires into it, and the audio, UI sound and
+    /// cursor services), raises sceneLoaded, runs frames, and quits the way the player quits.
+    /// With --cafe-name it types that name into the new-game name box.
     /// </summary>
     public static class Program
     {
@@ -59,6 +61,10 @@ namespace InternetCafeIdle.Host
             }
 
             InternetCafeGameRoot root = UnityEngine.Object.Instantiate(rootPrefab);
+            UnityEngine.Object.Instantiate(Resources.Load<GameStartupLoopAudioPlayer>("Scene/GameStartupLoopAudioPlayer"));
+            UnityEngine.Object.Instantiate(Resources.Load<UiSfxService>("Scene/UiSfxService"));
+            UnityEngine.Object.Instantiate(Resources.Load<InternetCafeCursorController>("Scene/InternetCafeCursorController"));
+            SceneManager.NotifySceneLoaded();
             StandInPlayer.RunAfterSceneLoadMethods(typeof(InternetCafeGameRoot).Assembly);
             Console.WriteLine("data folder: " + dataFolder);
             Console.WriteLine(root.HadExistingSaveAtStartup ? "save loaded" : "no save found: new game");

@@ -25,11 +25,15 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Plays nothing; holds its settings and whether it would be playing.</summary>
+    /// <summary>
+    /// Plays nothing; holds its settings, whether it would be playing and where in its clip.
+    /// </summary>
     public sealed class AudioSource : Behaviour
     {
         private bool playing;
         private bool paused;
+        private float position;
+        private float positionTime;
 
         public AudioClip clip { get; set; }
 
@@ -49,13 +53,32 @@ namespace UnityEngine
 
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        /// <summary>Playback position in seconds; it does not advance, as nothing is heard.</summary>
-        public float time { get; set; }
+        /// <summary>
+        /// Playback position in seconds: it advances with the frames' unscaled time while the
+        /// source plays, up to the clip's length, where the source stops or, looping, wraps.
+        /// </summary>
+        public float time
+        {
+            get
+            {
+                Advance();
+                return position;
+            }
+            set
+            {
+                Advance();
+                position = value;
+            }
+        }
 
-        /// <summary>True from Play to Stop, false while paused.</summary>
+        /// <summary>True from Play to Stop or the clip's end, false while paused.</summary>
         public bool isPlaying
         {
-            get { return playing && !paused; }
+            get
+            {
+                Advance();
+                return playing && !paused;
+            }
         }
 
         public void Play()
@@ -65,6 +88,7 @@ namespace UnityEngine
                 return;
             }
 
+            Advance();
             playing = true;
             paused = false;
         }
@@ -73,21 +97,48 @@ namespace UnityEngine
         {
             playing = false;
             paused = false;
-            time = 0f;
+            position = 0f;
         }
 
         public void Pause()
         {
+            Advance();
             paused = true;
         }
 
         public void UnPause()
         {
+            Advance();
             paused = false;
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
+        }
+
+        // Moves the position on by the unscaled time since the last look.
+        private void Advance()
+        {
+            float now = Time.unscaledTime;
+            if (playing && !paused && clip != null)
+            {
+                position += now - positionTime;
+                float length = clip.length;
+                if (position >= length)
+                {
+                    if (loop && length > 0f)
+                    {
+                        position %= length;
+                    }
+                    else
+                    {
+                        playing = false;
+                        position = 0f;
+                    }
+                }
+            }
+
+            positionTime = now;
         }
     }
 

@@ -21,12 +21,13 @@
 //                    clear 1x1 texture or sprite, a silent clip, an empty font or material).
 //                    A ScriptableObject loads from that path (if absent: a fresh instance named
 //                    so); a component type loads the prefab at that path (if absent: null).
-//       {"name":"x","width":w,"height":h}   for art: a placeholder of that size (default 1x1).
+//       {"name":"x","width":w,"height":h}   for art: a placeholder of that size (default 1x1);
+//                    a clip takes "length" in seconds instead (default one sample).
 //       {...}        for a ScriptableObject: a new instance filled from this object.
 //       null         no object.
-//   - T may be a ScriptableObject, art (the file then holds {"name","width","height"}), or a
-//     component: the file then describes that component of a prefab GameObject, which is never
-//     active itself; Instantiate gives active clones.
+//   - T may be a ScriptableObject, art (the file then holds {"name","width","height"}, or
+//     {"name","length"} for a clip), or a component: the file then describes that component of
+//     a prefab GameObject, which is never active itself; Instantiate gives active clones.
 //   - TextAsset: <path>.bytes (raw bytes), else <path>.txt or <path>.json (the file's bytes).
 using System;
 using System.Collections;
@@ -139,8 +140,9 @@ namespace UnityEngine
         // ---- Placeholders: blank stand-ins for art that the game's files name ----
 
         // A blank placeholder for art, audio or a font: a clear texture of the size, a sprite over
-        // it, a silent clip, a named font or material; other asset types are bare named instances.
-        private static Object CreatePlaceholder(Type type, string name, int width, int height)
+        // it, a silent clip of the length, a named font or material; other asset types are bare
+        // named instances.
+        private static Object CreatePlaceholder(Type type, string name, int width, int height, float length)
         {
             Object placeholder;
             if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Sprite))
@@ -155,7 +157,7 @@ namespace UnityEngine
             }
             else if (type == typeof(AudioClip))
             {
-                placeholder = AudioClip.Create(name, 1, 1, 44100, false);
+                placeholder = AudioClip.Create(name, Math.Max(1, (int)(length * 44100)), 1, 44100, false);
             }
             else if (type == typeof(Font))
             {
@@ -193,7 +195,7 @@ namespace UnityEngine
                     : defaultName;
                 if (IsArt(type))
                 {
-                    return CreatePlaceholder(type, name, SizeOf(json, "width"), SizeOf(json, "height"));
+                    return CreatePlaceholder(type, name, SizeOf(json, "width"), SizeOf(json, "height"), LengthOf(json));
                 }
                 if (typeof(ScriptableObject).IsAssignableFrom(type))
                 {
@@ -223,6 +225,13 @@ namespace UnityEngine
                 return json.ValueKind == JsonValueKind.Object && json.TryGetProperty(key, out JsonElement value) && value.ValueKind == JsonValueKind.Number
                     ? value.GetInt32()
                     : 1;
+            }
+
+            private static float LengthOf(JsonElement json)
+            {
+                return json.ValueKind == JsonValueKind.Object && json.TryGetProperty("length", out JsonElement value) && value.ValueKind == JsonValueKind.Number
+                    ? value.GetSingle()
+                    : 0f;
             }
 
             private void Fill(object target, JsonElement json)
@@ -370,7 +379,7 @@ namespace UnityEngine
                     }
                     if (IsArt(type))
                     {
-                        return CreatePlaceholder(type, LastPart(assetPath), 1, 1);
+                        return CreatePlaceholder(type, LastPart(assetPath), 1, 1, 0f);
                     }
                     if (typeof(ScriptableObject).IsAssignableFrom(type))
                     {

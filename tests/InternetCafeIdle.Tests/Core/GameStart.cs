@@ -5,7 +5,8 @@ namespace InternetCafeIdle.Tests
 {
     /// <summary>
     /// Starts the game the way host/ does: a fresh data folder, the [RuntimeInitializeOnLoadMethod]
-    /// methods, GameSettingsService and InternetCafeGameRoot from the scene's config, one frame.
+    /// methods, GameSettingsService, InternetCafeGameRoot from the scene's config and the audio, UI
+    /// sound and cursor services, sceneLoaded, one frame.
     /// </summary>
     internal static class GameStart
     {
@@ -20,6 +21,10 @@ namespace InternetCafeIdle.Tests
             StandInPlayer.RunRuntimeInitializeOnLoadMethods(typeof(InternetCafeGameRoot).Assembly);
             new GameObject("GameSettingsService").AddComponent<GameSettingsService>();
             InternetCafeGameRoot root = Object.Instantiate(Resources.Load<InternetCafeGameRoot>("Scene/InternetCafeGameRoot"));
+            Object.Instantiate(Resources.Load<GameStartupLoopAudioPlayer>("Scene/GameStartupLoopAudioPlayer"));
+            Object.Instantiate(Resources.Load<UiSfxService>("Scene/UiSfxService"));
+            Object.Instantiate(Resources.Load<InternetCafeCursorController>("Scene/InternetCafeCursorController"));
+            UnityEngine.SceneManagement.SceneManager.NotifySceneLoaded();
             StandInPlayer.RunAfterSceneLoadMethods(typeof(InternetCafeGameRoot).Assembly);
             StandInPlayer.Frame(0.05f);
             return root;

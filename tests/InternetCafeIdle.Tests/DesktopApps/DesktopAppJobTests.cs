@@ -76,6 +76,65 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(before + expected, context.Wallet.CurrentMoney.ToDouble(), 3);
         }
 
+        [Fact]
+        public void TheCdPlayerPlaysTheChosenTrackAndStops()
+        {
+            CdPlayerWindowView window = OpenCdPlayer();
+            FindButton(window, "StopButton").onClick.Invoke();
+            FindButton(window, "Track02").onClick.Invoke();
+            FindButton(window, "PlayButton").onClick.Invoke();
+
+            Assert.True(GameStartupLoopAudioPlayer.Instance.IsMusicPlaying);
+            Assert.Equal("[02] 00:00", Readout(window));
+            StandInPlayer.Frames(10, 0.5f);
+            Assert.Equal("[02] 00:05", Readout(window));
+            FindButton(window, "StopButton").onClick.Invoke();
+            StandInPlayer.Frames(4, 0.5f);
+            Assert.False(GameStartupLoopAudioPlayer.Instance.IsMusicPlaying);
+            Assert.Equal("[02] 00:00", Readout(window));
+        }
+
+        [Fact]
+        public void TheCdPlayerStepsThroughItsTracksAndWraps()
+        {
+            CdPlayerWindowView window = OpenCdPlayer();
+            FindButton(window, "NextButton").onClick.Invoke();
+            Assert.StartsWith("[02]", Readout(window));
+            FindButton(window, "NextButton").onClick.Invoke();
+            Assert.StartsWith("[01]", Readout(window));
+            FindButton(window, "PreviousButton").onClick.Invoke();
+            Assert.StartsWith("[02]", Readout(window));
+            FindButton(window, "Track01").onClick.Invoke();
+
+            Assert.StartsWith("[01]", Readout(window));
+            Assert.Equal(0, GameStartupLoopAudioPlayer.Instance.CdTrackIndex);
+        }
+
+        /// <summary>The CD player window as the start menu opens it, once researched.</summary>
+        private static CdPlayerWindowView OpenCdPlayer()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            GameStart.ResearchThrough(context, "CdPlayer");
+            var layer = new GameObject("Desktop", typeof(RectTransform));
+            CdPlayerWindowView window = CdPlayerWindowView.Create(layer.transform, 0, null);
+            window.Open();
+            StandInPlayer.Frame(0.05f);
+            return window;
+        }
+
+        private static string Readout(CdPlayerWindowView window)
+        {
+            foreach (TMPro.TextMeshProUGUI label in window.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
+            {
+                if (label.name == "Readout")
+                {
+                    return label.text;
+                }
+            }
+
+            return null;
+        }
+
         private static Button FindButton(Component root, string name)
         {
             foreach (Button button in root.GetComponentsInChildren<Button>(true))
