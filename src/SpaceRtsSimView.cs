@@ -671,6 +671,45 @@ namespace InternetCafeIdle
                     along / (Math.Max(1, SpaceRtsArt.EffectTicksPerFrame(f.Kind)) * Sub));
                 sc.AddEffect(f.Kind, x, y, frame, f.Facing, h);
             }
+
+            FillConsole(sc.Console);
+        }
+
+        /// <summary>The viewer's crystals, supply, clock and upgrades, and the queue of a lone selected building of theirs.</summary>
+        private void FillConsole(SpaceRtsConsoleState c)
+        {
+            ref readonly SpaceRtsPlayerState me = ref Sim.Player(ViewerPlayer);
+            c.Crystals = me.Crystals;
+            c.SupplyUsed = me.SupplyUsed;
+            c.SupplyMax = me.SupplyCap;
+            c.ClockSeconds = Sim.ElapsedSeconds;
+            c.WeaponsLevel = me.WeaponsLevel;
+            c.ArmourLevel = me.ArmourLevel;
+            c.QueueCount = 0;
+            c.QueueProgress = 0;
+            int slot;
+            if (selectionCount != 1 || !Sim.TryGetSlot(selection[0], out slot))
+            {
+                return;
+            }
+
+            ref readonly SpaceRtsEntity b = ref Sim.Entity(slot);
+            if (b.Class != SpaceRtsEntityClass.Building || b.Owner != ViewerPlayer)
+            {
+                return;
+            }
+
+            c.QueueCount = Math.Min((int)b.QueueCount, SpaceRtsConsoleState.QueueSize);
+            for (int i = 0; i < c.QueueCount; i++)
+            {
+                SpaceRtsProduct product = Sim.QueueAt(slot, i);
+                c.Queue[i] = SpaceRtsSimStats.IsUnit(product) ? SpaceRtsSimStats.UnitOf(product) : SpaceRtsUnitKind.Worker;
+            }
+
+            if (c.QueueCount > 0)
+            {
+                c.QueueProgress = b.ProduceProgress * 100 / Math.Max(1, SpaceRtsSimStats.Ticks(b.Faction, Sim.QueueAt(slot, 0)));
+            }
         }
 
         /// <summary>Where a player's base stands, in world px: its first HQ, else any of its buildings, else any of its units.</summary>

@@ -136,6 +136,44 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void TheConsoleShowsTheCrystalsSupplyAndClockAsThePlayerTrainsAndMines()
+        {
+            OpenGlxy(2);
+            StartSkirmish();
+            LicenceGameLaunch.Frames(3);
+            SpaceRtsConsoleState console = view.DebugCommander.View.Scene.Console;
+            int start = Sim.Player(0).Crystals;
+            Assert.Equal(100, start);
+            Assert.Equal(start, console.Crystals);
+            Assert.Equal(4, console.SupplyUsed);
+            for (int s = 0; s < Sim.EntityHighWater; s++)
+            {
+                ref readonly SpaceRtsEntity e = ref Sim.Entity(s);
+                if (e.Id == 0 || e.Owner != 0)
+                {
+                    continue;
+                }
+
+                var order = SpaceRtsSimCommand.Make(e.Class == SpaceRtsEntityClass.Unit ? SpaceRtsSimCommandKind.Gather : SpaceRtsSimCommandKind.Train, 0, new[] { e.Id }, 1);
+                order.TargetId = Sim.Node(0).Id;
+                order.Product = SpaceRtsProduct.Worker;
+                Assert.Equal(SpaceRtsCommandResult.Ok, Sim.Issue(in order));
+            }
+
+            LicenceGameLaunch.Frames(3);
+            Assert.Equal(start - 50, console.Crystals);
+            Assert.Equal(5, console.SupplyUsed);
+            view.DebugStepMultiplier = 20;
+            PlayWhile(() => Sim.Player(0).CrystalsMined == 0, 2000);
+            LicenceGameLaunch.Frames(3);
+
+            Assert.Equal(Sim.Player(0).Crystals, console.Crystals);
+            Assert.True(console.Crystals > start - 50);
+            Assert.Equal(Sim.ElapsedSeconds, console.ClockSeconds);
+            Assert.True(console.ClockSeconds > 0);
+        }
+
+        [Fact]
         public void PauseHoldsTheMatchAndShowsTheControlsUntilResumed()
         {
             OpenGlxy(2);
