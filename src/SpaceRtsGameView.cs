@@ -2581,7 +2581,7 @@ namespace InternetCafeIdle
                 ? 256
                 : Mathf.Clamp((int)(accumulator / TickSeconds * 256f), 0, 256);
 
-            simView.Update(skew);
+            simView.Update(skew / 256f);
             commander.ApplyToScene();
             sceneRenderer.Render(simView.Scene, blitter);
             commander.DrawOverlay(blitter, simView.Scene.Tick);
