@@ -35,12 +35,14 @@ namespace InternetCafeIdle.Tests
         }
 
         /// <summary>
-        /// Plays the intro as a player does: buys the starter PC, clicks it for the tutorial part,
-        /// installs it, clicks up the opening money and opens the doors.
+        /// Plays the intro as a player does: buys the starter PC with the starting money, clicks it
+        /// for the tutorial part, installs it, clicks up the opening money and opens the doors.
         /// </summary>
         public static InternetCafeGameContext OpenCafe(string cafeName = "Test Cafe")
         {
             InternetCafeGameContext context = NewGame(cafeName);
+            Xunit.Assert.Equal(context.BalanceConfig.StartingMoney.ToDouble(), context.Wallet.CurrentMoney.ToDouble());
+            Xunit.Assert.Equal(context.BalanceConfig.StarterPcPrice.ToDouble(), context.Pcs.GetStarterPcPrice().ToDouble());
             Xunit.Assert.True(context.TryPurchaseStarterPc().Succeeded);
             int slot = context.Intro.State.StarterPcSlotIndex;
             string partId = null;

@@ -7,8 +7,8 @@ using Xunit;
 namespace InternetCafeIdle.Tests
 {
     /// <summary>
-    /// PC jobs in the running game: a bought part, a build from the template, a ready PC offer,
-    /// an overclock, a market refresh and the Auto Builder, with the shipped tier 1 parts.
+    /// PC jobs in the running game: a bought part, a build from the template, ready PC offers, a
+    /// part of a tier research unlocks, an overclock, a market refresh and the Auto Builder.
     /// </summary>
     [Collection("Engine")]
     public class PcJobTests
@@ -76,6 +76,32 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void NoReadyPcOfferIsFree()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            var config = Resources.Load<ReadyPcGenerationConfig>("Configs/ReadyPcGenerationConfig");
+
+            IReadOnlyList<ReadyPcOffer> offers = context.ReadyPcs.GenerateIfNeeded(config);
+
+            Assert.NotEmpty(offers);
+            Assert.All(offers, o => Assert.True(o.Price > BigDouble.Zero, o.OfferId));
+        }
+
+        [Fact]
+        public void AHardwareTierUnlockedByResearchReachesTheStore()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            PcComponentDefinition processor = Part(context, "tier2_processor");
+            Assert.Equal(PcComponentInstallFailureReason.ComponentLockedByResearch, context.GetComponentInstallQuote(0, processor).FailureReason);
+
+            GameStart.ResearchThrough(context, "SuperSocketDirectory");
+            context.Wallet.Earn(new BigDouble(1e6), "test");
+
+            Assert.True(context.TryInstallComponent(0, processor).Succeeded);
+            Assert.Contains(PcAt(context, 0).Components, c => c.Id == "tier2_processor");
+        }
+
+        [Fact]
         public void AnOverclockedPcEarnsMore()
         {
             InternetCafeGameContext context = GameStart.OpenCafe();
@@ -109,13 +135,13 @@ namespace InternetCafeIdle.Tests
             int slot = context.Intro.State.StarterPcSlotIndex;
             int budgetTakes = 0;
             context.Events.Subscribe<MoneySpent>(spent => budgetTakes += spent.Reason == "Auto Builder budget" ? 1 : 0);
-            for (int i = 0; i < 20000 && !PcAt(context, slot).Components.Any(c => c.Tier == 1); i++)
+            for (int i = 0; i < 20000 && !PcAt(context, slot).Components.Any(c => c.Tier >= 1); i++)
             {
                 context.ManualClick.ClickPc(slot);
                 StandInPlayer.Frame(0.5f);
             }
 
-            Assert.Contains(PcAt(context, slot).Components, c => c.Tier == 1);
+            Assert.Contains(PcAt(context, slot).Components, c => c.Tier >= 1);
             Assert.NotEmpty(context.AutoBuilder.RecentWork);
             Assert.True(budgetTakes > 0, "the builder took no share of income");
         }
