@@ -18,5 +18,16 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(FranchiseWorldCatalog.QuotaSum, globe.TotalSeats);
             Assert.Equal(FranchiseWorldCatalog.Markets.Count, globe.Markets.Length);
         }
+
+        [Theory]
+        [InlineData("uk")]
+        [InlineData("de")]
+        public void AFlagshipCityIsLandOnTheGlobe(string marketKey)
+        {
+            StandInPlayer.Reset(Path.Combine(Path.GetTempPath(), "franchise-globe-" + Path.GetRandomFileName()));
+            FranchiseWorldMarketDefinition market = FranchiseWorldCatalog.Markets[FranchiseWorldCatalog.GetMarketIndex(marketKey)];
+
+            Assert.True(FranchiseGlobeGeometry.Shared.IsLand(market.FlagshipLatitude, market.FlagshipLongitude), market.FlagshipCityId);
+        }
     }
 }
