@@ -222,16 +222,19 @@ namespace UnityEngine
 
             private static int SizeOf(JsonElement json, string key)
             {
-                return json.ValueKind == JsonValueKind.Object && json.TryGetProperty(key, out JsonElement value) && value.ValueKind == JsonValueKind.Number
-                    ? value.GetInt32()
-                    : 1;
+                return (int)NumberOf(json, key, 1);
             }
 
             private static float LengthOf(JsonElement json)
             {
-                return json.ValueKind == JsonValueKind.Object && json.TryGetProperty("length", out JsonElement value) && value.ValueKind == JsonValueKind.Number
-                    ? value.GetSingle()
-                    : 0f;
+                return (float)NumberOf(json, "length", 0);
+            }
+
+            private static double NumberOf(JsonElement json, string key, double fallback)
+            {
+                return json.ValueKind == JsonValueKind.Object && json.TryGetProperty(key, out JsonElement value) && value.ValueKind == JsonValueKind.Number
+                    ? value.GetDouble()
+                    : fallback;
             }
 
             private void Fill(object target, JsonElement json)

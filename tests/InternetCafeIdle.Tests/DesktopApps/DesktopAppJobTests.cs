@@ -124,24 +124,21 @@ namespace InternetCafeIdle.Tests
 
         private static string Readout(CdPlayerWindowView window)
         {
-            foreach (TMPro.TextMeshProUGUI label in window.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
-            {
-                if (label.name == "Readout")
-                {
-                    return label.text;
-                }
-            }
-
-            return null;
+            return Find<TMPro.TextMeshProUGUI>(window, "Readout").text;
         }
 
         private static Button FindButton(Component root, string name)
         {
-            foreach (Button button in root.GetComponentsInChildren<Button>(true))
+            return Find<Button>(root, name);
+        }
+
+        private static T Find<T>(Component root, string name) where T : Component
+        {
+            foreach (T component in root.GetComponentsInChildren<T>(true))
             {
-                if (button.name == name)
+                if (component.name == name)
                 {
-                    return button;
+                    return component;
                 }
             }
 
