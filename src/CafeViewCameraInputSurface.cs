@@ -273,7 +273,11 @@ namespace InternetCafeIdle
 
             // The delta is a fraction of the image size, so pan speed does not depend on
             // resolution: a 40 px move across a 400 px wide image gives 0.1.
-            normalizedDelta = new Vector2(screenDelta.x / pixelRect.width, screenDelta.y / pixelRect.height);
+            RawImage scaleImage = renderTextureView != null ? renderTextureView.TargetImage : null;
+            float scaleFactor = scaleImage != null && scaleImage.canvas != null ? scaleImage.canvas.scaleFactor : 1f;
+            normalizedDelta = new Vector2(
+                screenDelta.x / (pixelRect.width * scaleFactor),
+                screenDelta.y / (pixelRect.height * scaleFactor));
             return true;
         }
 
