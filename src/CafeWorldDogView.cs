@@ -334,15 +334,18 @@ namespace InternetCafeIdle
 
             IReadOnlyList<CafeWorldDogRoutePoint> source = normalized ?? routePoints;
             Vector3[] positions;
-            if (!TryBuildRouteCache(source, pendingSleepPointIndices, out positions))
+            List<int> builtSleepIndices = new List<int>();
+            if (!TryBuildRouteCache(source, builtSleepIndices, out positions))
             {
-                pendingSleepPointIndices.Clear();
+                builtSleepIndices.Clear();
                 WarnInvalidSetupOnce("CafeWorldDogView received a route with missing points or fewer than two sleep points. The dog keeps its current route.");
                 return;
             }
 
             routeOverride = normalized;
             pendingRouteWorldPositions = positions;
+            pendingSleepPointIndices.Clear();
+            pendingSleepPointIndices.AddRange(builtSleepIndices);
             hasPendingRoute = true;
             rejoiningRoute = false;
 
