@@ -152,9 +152,9 @@ namespace InternetCafeIdle {
         /// fire and HUD colours, come back unchanged.
         /// </summary>
         public byte Darker(byte index, int steps) {
-            int[] starts = { Brick, Concrete, Asphalt, Paint, Smoke, Gunmetal, Rust, Soot, Red, Amber };
+            int[] starts = { Brick, Concrete, Asphalt, Paint, Smoke, Gunmetal, Rust, Soot, Red, Amber, Plum };
             // Spans must match the lengths of the ramps added in the constructor, entry for entry.
-            int[] spans = { 8, 8, 6, 4, 4, 8, 8, 6, 6, 6 };
+            int[] spans = { 8, 8, 6, 4, 4, 8, 8, 6, 6, 6, 8 };
             for (int g = 0; g < starts.Length; g++) {
                 if (index < starts[g] || index >= starts[g] + spans[g]) continue;
                 return (byte)Math.Min(starts[g] + spans[g] - 1, index + steps);
