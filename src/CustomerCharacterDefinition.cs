@@ -176,10 +176,10 @@ namespace InternetCafeIdle
                 }
             }
 
-            // The multiply is done in long so ids near int.MaxValue cannot overflow. The second
-            // modulo keeps negative ids in range. Example with 2 looks: id 1 gives 3 % 2 = 1, and
-            // id -1 gives (-3 % 2 + 2) % 2 = 1.
-            int lookIndex = (int)((customerId * 3L % lookCount + lookCount) % lookCount);
+            // The sum is done in long so ids near int.MaxValue cannot overflow. The second
+            // modulo keeps negative ids in range. Example with 2 looks: id 1 gives 1 % 2 = 1, and
+            // id -1 gives (-1 % 2 + 2) % 2 = 1.
+            int lookIndex = (int)(((long)customerId % lookCount + lookCount) % lookCount);
             // Index 0 is this definition. When alternateLooks is null the count stays 1, so the
             // index is always 0 and the loop below never reads the null array.
             if (lookIndex == 0)
