@@ -256,11 +256,12 @@ namespace InternetCafeIdle
                     new Dunk98Vec3(0, ys[last] - 1f, zs[last]), topCap);
             }
 
-            // The inside point one unit above the first ring makes this cap face down.
+            // The inside point one unit above the lowest ring makes this cap face down.
             if (bottomCapOn)
             {
-                AddCap(mesh, octagon, ys[0], ws[0], ds[0], zs[0],
-                    new Dunk98Vec3(0, ys[0] + 1f, zs[0]), bottomCap);
+                int low = ys[last] < ys[0] ? last : 0;
+                AddCap(mesh, octagon, ys[low], ws[low], ds[low], zs[low],
+                    new Dunk98Vec3(0, ys[low] + 1f, zs[low]), bottomCap);
             }
         }
 
