@@ -591,7 +591,7 @@ namespace InternetCafeIdle
                     if (px >= 0 && py >= 0 && px < Width && py < Height && (!checker || ((px + py) & 1) == 0))
                     {
                         int pixel = py * Width + px;
-                        if (!depthTest || z <= Depth[pixel])
+                        if (!depthTest || z > Depth[pixel])
                         {
                             Color[py * Width + px] = color;
                             if (depthWrite)

@@ -49,5 +49,15 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(0, Changed(empty, normal, x + 60, Dunk98Raster.DefaultWidth) + Changed(empty, normal, 0, x - 60));
             Assert.True(Changed(empty, renderer.Raster.Color, 0, Dunk98Raster.DefaultWidth) > Changed(empty, normal, 0, Dunk98Raster.DefaultWidth));
         }
+
+        [Fact]
+        public void DepthTestedLineDrawsOnAClearedFrame()
+        {
+            var raster = new Dunk98Raster();
+            raster.Clear(new Color32(0, 0, 0, 255));
+            raster.Line2D(10f, 100f, 0.5f, 1f, 100f, 100f, 0.5f, 1f, new Color32(255, 255, 255, 255), Dunk98Raster.FlagDepthTest);
+
+            Assert.Equal(255, raster.Color[100 * raster.Width + 50].r);
+        }
     }
 }
