@@ -73,6 +73,7 @@ namespace InternetCafeIdle
 
             crowd = CreateSource(holder, true);
             crowd.clip = theme.CrowdLoopClip;
+            crowd.volume = 0f;
         }
 
         private AudioSource CreateSource(GameObject holder, bool loop)
