@@ -349,7 +349,7 @@ namespace InternetCafeIdle
         /// Normal, Hard, EasyTop and NormalTop. Placed above them, Blend would read null fields.
         /// </summary>
         private static readonly FatalFightCpuSettings[][] Ladders = {
-            new[] { Easy, Blend(Easy, EasyTop, 400), Blend(Easy, EasyTop, 400) },
+            new[] { Easy, Blend(Easy, EasyTop, 400), EasyTop },
             new[] { Normal, Blend(Normal, NormalTop, 500), NormalTop },
             new[] { Hard, Hard, Hard },
         };
