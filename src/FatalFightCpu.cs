@@ -256,7 +256,7 @@ namespace InternetCafeIdle
             }
             ring[now & Mask] = s;
             ownRing[now & Mask] = sim.Fighters[Index].X;
-            lastCaptured = Math.Max(lastCaptured, now);
+            lastCaptured = now;
         }
 
         /// <summary>
