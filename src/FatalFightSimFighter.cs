@@ -160,7 +160,7 @@ namespace InternetCafeIdle
         // imperative part is ExtraInvulFrames, which an attack's own InvulFrames writes.
         public bool IsInvulnerable =>
             ExtraInvulFrames > 0 || State == FatalFightFighterState.Thrown
-            || State == FatalFightFighterState.GetUp
+            || (State == FatalFightFighterState.GetUp && (Timing.InvulEnd < 0 || ClipFrame < Timing.InvulEnd))
             || (State == FatalFightFighterState.Knockdown && Timing.InInvulWindow(ClipFrame));
 
         /// <summary>
