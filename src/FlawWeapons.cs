@@ -286,7 +286,7 @@ namespace InternetCafeIdle
             var ram = Pose(5f, 14f, 0.010f, -0.006f, true);
             var load1 = Pose(11f, 14f, 0.034f, -0.016f, true);
             var load2 = Pose(11f, 14f, 0.062f, -0.028f, true);
-            var close = Pose(11f, 14f, 0f, 0f, false);
+            var close = Pose(11f, 14f, 0f, 0f, true);
             // The shells seat slightly below zero (-0.004, then -0.012) as the barrels close from
             // 11 to 4.
             var relock = Pose(11f, 14f, -0.004f, 0f, true);
