@@ -50,6 +50,8 @@ namespace InternetCafeIdle
         public bool TryBuild(StatisticsHudView view, Sprite headerIcon)
         {
             if (IsBuilt) return true;
+            // Drop entries of a destroyed earlier build, so the new clones become parts[0..2].
+            Release();
 
             var valueRow = view != null ? view.MachinesRowsTemplate : null;
             var layout = valueRow != null ? valueRow.parent : null;
