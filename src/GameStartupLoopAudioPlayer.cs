@@ -234,6 +234,8 @@ namespace InternetCafeIdle
             // in musicFadeRoutine, so the self start waits for it and StopStartupLoops can cancel
             // it.
             StopFadeRoutine(ref musicFadeRoutine);
+            // Cleared so this stop is not reported as a natural finish.
+            musicWasPlaying = false;
             StopLoop(musicLoopSource);
             musicFadeRoutine = StartCoroutine(PlayMusicLoopAfterDelayRoutine(delaySeconds, fadeDurationSeconds));
         }

@@ -110,6 +110,26 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(0, GameStartupLoopAudioPlayer.Instance.CdTrackIndex);
         }
 
+        [Fact]
+        public void ADelayedMusicStartKeepsTheTrackAndWaits()
+        {
+            CdPlayerWindowView window = OpenCdPlayer();
+            FindButton(window, "Track02").onClick.Invoke();
+            FindButton(window, "RepeatButton").onClick.Invoke();
+            FindButton(window, "PlayButton").onClick.Invoke();
+            StandInPlayer.Frames(2, 0.5f);
+            Assert.False(GameStartupLoopAudioPlayer.Instance.CdRepeat);
+
+            GameStartupLoopAudioPlayer.Instance.PlayMusicLoopAfterDelay(3f, 0.5f);
+            StandInPlayer.Frames(2, 0.5f);
+
+            Assert.Equal(1, GameStartupLoopAudioPlayer.Instance.CdTrackIndex);
+            Assert.False(GameStartupLoopAudioPlayer.Instance.IsMusicPlaying);
+            StandInPlayer.Frames(6, 0.5f);
+            Assert.True(GameStartupLoopAudioPlayer.Instance.IsMusicPlaying);
+            Assert.Equal(1, GameStartupLoopAudioPlayer.Instance.CdTrackIndex);
+        }
+
         /// <summary>The CD player window as the start menu opens it, once researched.</summary>
         private static CdPlayerWindowView OpenCdPlayer()
         {
