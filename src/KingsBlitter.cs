@@ -19,8 +19,8 @@ namespace InternetCafeIdle
         public const int ModeSolid = 3;
 
         /// <summary>
-        /// Width is shared by all blitters. Pixels and the initial clip are sized from the Width
-        /// current at construction, so a later SetWidth does not resize an existing buffer.
+        /// Width is shared by all blitters. The initial clip is sized from the Width current at
+        /// construction; Pixels holds MaxWidth × Height bytes, so a later SetWidth still fits.
         /// </summary>
         public static int Width { get; private set; } = MinWidth;
 
@@ -75,7 +75,7 @@ namespace InternetCafeIdle
         /// <summary>
         /// Row-major layout with a stride of Width.
         /// </summary>
-        public readonly byte[] Pixels = new byte[Width * Height];
+        public readonly byte[] Pixels = new byte[MaxWidth * Height];
         public int ClipX1 = Width;
         public int ClipY1 = Height;
         /// <summary>
