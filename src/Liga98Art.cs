@@ -144,10 +144,10 @@ namespace InternetCafeIdle
                     Color32 color = src.Get(x * 2, y * 2);
                     for (int k = 0; k < look; k++)
                     {
-                        // Candidates run bottom-left, bottom-right, then top-left. The first
+                        // Candidates run bottom-left, bottom-right, then top-right. The first
                         // spectator pixel found replaces the top-left default, and look caps how
                         // many are tried.
-                        Color32 candidate = src.Get(x * 2 + (k & 1), y * 2 + 1 - (k >> 1));
+                        Color32 candidate = src.Get(x * 2 + ((k & 1) | (k >> 1)), y * 2 + 1 - (k >> 1));
                         if (!IsStand(candidate))
                         {
                             color = candidate;
