@@ -193,15 +193,18 @@ namespace InternetCafeIdle
                     mesh.AddQuad(p00, p01, p11, p10, bandCenter, color(band, side), region);
                 }
             }
+            // Limbs list their rings top to bottom, so each cap goes on the highest or lowest ring.
+            int last = ys.Length - 1;
+            int low = ys[last] < ys[0] ? last : 0;
+            int high = last - low;
             if (topCap.a != 0)
             {
-                int last = ys.Length - 1;
                 // Inside point is one unit below, so the top cap faces up.
-                AddCap(mesh, octagon, ys[last], ws[last], ds[last], zs[last], new Dunk98Vec3(0f, ys[last] - 1f, zs[last]), topCap);
+                AddCap(mesh, octagon, ys[high], ws[high], ds[high], zs[high], new Dunk98Vec3(0f, ys[high] - 1f, zs[high]), topCap);
             }
             if (bottomCapOn && bottomCap.a != 0)
             {
-                AddCap(mesh, octagon, ys[0], ws[0], ds[0], zs[0], new Dunk98Vec3(0f, ys[0] + 1f, zs[0]), bottomCap);
+                AddCap(mesh, octagon, ys[low], ws[low], ds[low], zs[low], new Dunk98Vec3(0f, ys[low] + 1f, zs[low]), bottomCap);
             }
         }
 
