@@ -327,12 +327,12 @@ namespace InternetCafeIdle
 
         public static IReadOnlyDictionary<PcComponentType, bool> AnalyzeBuildCategories(InternetCafeGameContext context, int targetSlotIndex, PcComponentCatalog componentCatalog, ResearchService research)
         {
-            return AnalyzeCategories(context, targetSlotIndex, componentCatalog, research, false, null);
+            return AnalyzeCategories(context, targetSlotIndex, componentCatalog, research, true, null);
         }
 
         public static IReadOnlyDictionary<PcComponentType, bool> AnalyzeBuildCategories(InternetCafeGameContext context, int targetSlotIndex, PcComponentCatalog componentCatalog, ResearchService research, PriceAffordabilityTracker categoryPrices)
         {
-            return AnalyzeCategories(context, targetSlotIndex, componentCatalog, research, false, categoryPrices);
+            return AnalyzeCategories(context, targetSlotIndex, componentCatalog, research, true, categoryPrices);
         }
 
         private static IReadOnlyDictionary<PcComponentType, bool> AnalyzeCategories(InternetCafeGameContext context, int targetSlotIndex, PcComponentCatalog componentCatalog, ResearchService research, bool useBuildPartCost, PriceAffordabilityTracker categoryPrices)
@@ -379,7 +379,7 @@ namespace InternetCafeIdle
 
         public static IReadOnlyDictionary<PcComponentDefinitionAsset, bool> AnalyzeBuildComponents(InternetCafeGameContext context, int targetSlotIndex, IReadOnlyList<PcComponentDefinitionAsset> components, ResearchService research)
         {
-            return AnalyzeComponents(context, targetSlotIndex, components, research, false);
+            return AnalyzeComponents(context, targetSlotIndex, components, research, true);
         }
 
         private static IReadOnlyDictionary<PcComponentDefinitionAsset, bool> AnalyzeComponents(InternetCafeGameContext context, int targetSlotIndex, IReadOnlyList<PcComponentDefinitionAsset> components, ResearchService research, bool useBuildPartCost)

@@ -102,6 +102,26 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void TheBuildPanelJudgesAnUpgradeByItsBuildPartCost()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            // Cable Ties cuts the build cost, not the store price.
+            GameStart.ResearchThrough(context, "CableTies");
+            Assert.True(context.ComponentCatalog.TryGetById("tier2_processor", out PcComponentDefinitionAsset processor));
+            BigDouble build = context.GetBuildPartCost(processor.ToRuntimeDefinition());
+            BigDouble purchase = context.GetComponentPurchasePrice(processor.ToRuntimeDefinition());
+            Assert.True(build < purchase);
+            // Money halfway between the two prices affords the build part, not the store part.
+            Assert.True(context.Wallet.TrySpend(context.Wallet.CurrentMoney - (build + purchase) / new BigDouble(2d), "test").Succeeded);
+
+            var components = new List<PcComponentDefinitionAsset> { processor };
+            IReadOnlyDictionary<PcComponentDefinitionAsset, bool> result =
+                PCStoreUpgradeAvailabilityAnalyzer.AnalyzeBuildComponents(context, 0, components, null);
+
+            Assert.True(result[processor]);
+        }
+
+        [Fact]
         public void AnOverclockedPcEarnsMore()
         {
             InternetCafeGameContext context = GameStart.OpenCafe();
