@@ -281,10 +281,10 @@ namespace InternetCafeIdle
                 Shooter98Clip walk = new Shooter98Clip("Walk", true);
                 for (int k = 0; k < 4; k++)
                 {
-                    // Four 2-tick keys give an 8-tick loop. The wheel reaches 0, 30, 60 and 90°,
+                    // Four 2-tick keys give an 8-tick loop. The wheel reaches 0, 22.5, 45 and 67.5°,
                     // and its two-colour rim repeats every 90° (two 45° sides).
                     PartWayEnemyPatroller.Spec w = (k & 1) == 0 ? rest.Copy() : restBeam.Copy();
-                    w.Wheel = k * 30f;
+                    w.Wheel = k * 22.5f;
                     w.Dy = (k & 1) == 0 ? 0f : 0.012f;
                     w.Pitch = -1.5f;
                     w.MastPitch = (k & 1) == 0 ? -3f : 1f;
