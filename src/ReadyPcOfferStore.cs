@@ -253,7 +253,9 @@ namespace InternetCafeIdle
 
         public bool MarkSold(string offerId)
         {
-            return FindById(offerId) != null;
+            ReadyPcOffer offer = FindById(offerId);
+            offer?.SetSold(true);
+            return offer != null;
         }
 
         private ReadyPcOffer FindById(string offerId)
