@@ -383,7 +383,7 @@ namespace InternetCafeIdle
                 return string.Empty;
             }
 
-            if (!string.IsNullOrWhiteSpace(componentDefinition.RequiredResearchId))
+            if (!string.IsNullOrWhiteSpace(componentDefinition.RequiredResearchId) && !IsResearchCompleted(componentDefinition.RequiredResearchId))
             {
                 return Loc.Format("research.requirement.research", FormatResearchName(componentDefinition.RequiredResearchId));
             }
