@@ -21,11 +21,11 @@ namespace InternetCafeIdle
         // Draw modes. SetClip bounds every call, so a unit near the
         // viewport edge can never smear outside the frame.
 
-        public readonly byte[] Pixels = new byte[Width * Height];
+        public readonly byte[] Pixels = new byte[MaxWidth * Height];
         /// <summary>
-        /// Shared by every blitter. Pixels and the initial clip take their size from it when an
-        /// instance is created, e.g. 640 * 480 = 307200 bytes. Rows are indexed with the current
-        /// value.
+        /// Shared by every blitter. The initial clip takes its size from it when an instance is
+        /// created; Pixels holds MaxWidth * Height bytes so any supported width fits. Rows are
+        /// indexed with the current value.
         /// </summary>
         public static int Width { get; private set; }
             = MinWidth;
