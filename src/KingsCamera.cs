@@ -44,12 +44,12 @@ namespace InternetCafeIdle
         public const float Diffuse = 0.66f;
 
         // The shadow is the solid flattened onto the ground, offset by its height along
-        // screen-right and toward the viewer.
+        // screen-right and away from the viewer, opposite the light.
         public const float ShadowEast = 0.9f;
         /// <summary>
-        /// Example: a point 10 units up casts 9 units toward +X and 5 toward -Z, the viewer's side.
+        /// Example: a point 10 units up casts 9 units toward +X and 5 toward +Z, away from the viewer.
         /// </summary>
-        public const float ShadowNorth = -0.5f;
+        public const float ShadowNorth = 0.5f;
 
         // Diffuse intensity for a face of the given normal - which ramp position it gets.
         public static float Intensity(SpaceRtsVec3 normal)

@@ -25,9 +25,9 @@ namespace InternetCafeIdle
         // Shadow: a point's height moves its ground shadow this far east and north per unit.
         public const float ShadowEast = 0.9f;
         /// <summary>
-        /// A point at height 10 casts its shadow at x + 9 and z - 5.
+        /// A point at height 10 casts its shadow at x + 9 and z + 5.
         /// </summary>
-        public const float ShadowNorth = -0.5f;
+        public const float ShadowNorth = 0.5f;
 
         // Intensity: ambient plus diffuse times the lit side of normal . light.
         public const float Ambient = 0.22f;
