@@ -1038,8 +1038,14 @@ namespace InternetCafeIdle
                 players[owner].AliveBuildings--;
                 // Only complete buildings were counted, so only they are removed from the count.
                 if (e.Complete) completeCount[owner * 6 + (int)e.Building]--;
-                // Queued items are dropped without refund.
-                for (int k = 0; k < QueueSize; k++) queue[slot * QueueSize + k] = 0;
+                // Queued items are dropped without refund; queued upgrades stop counting as in research.
+                for (int k = 0; k < QueueSize; k++)
+                {
+                    var queued = (SpaceRtsProduct)queue[slot * QueueSize + k];
+                    if (k < e.QueueCount && queued == SpaceRtsProduct.UpgradeWeapons) players[owner].ResearchingWeapons = false;
+                    else if (k < e.QueueCount && queued == SpaceRtsProduct.UpgradeArmour) players[owner].ResearchingArmour = false;
+                    queue[slot * QueueSize + k] = 0;
+                }
             }
             else
             {

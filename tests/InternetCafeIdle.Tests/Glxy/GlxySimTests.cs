@@ -247,6 +247,41 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(5, sim.Player(Human).AliveUnits);
         }
 
+        private static int BuildAndFinish(SpaceRtsSim sim, int worker, SpaceRtsBuildingKind kind, int tx, int ty)
+        {
+            Assert.Equal(SpaceRtsCommandResult.Ok, Order(sim, SpaceRtsSimCommandKind.Build, Human, worker,
+                new SpaceRtsSimCommand { Building = kind, TileX = tx, TileY = ty }));
+            for (int i = 0; i < 600 && sim.CompleteCount(Human, kind) == 0; i++) sim.Tick();
+            Assert.Equal(1, sim.CompleteCount(Human, kind));
+            foreach (int s in Slots(sim, Human, SpaceRtsEntityClass.Building))
+                if (sim.Entity(s).Building == kind) return s;
+            return -1;
+        }
+
+        [Fact]
+        public void AnUpgradeQueuedInADemolishedLabCanBeResearchedAgain()
+        {
+            SpaceRtsSim sim = NewMatch();
+            sim.AddStartCrystals(Human, 1000);
+            sim.CheatInstantPlayer = Human;
+            List<int> workers = Slots(sim, Human, SpaceRtsEntityClass.Unit);
+            BuildAndFinish(sim, workers[0], SpaceRtsBuildingKind.Barracks, 10, 11);
+            BuildAndFinish(sim, workers[1], SpaceRtsBuildingKind.Factory, 2, 11);
+            int lab = BuildAndFinish(sim, workers[2], SpaceRtsBuildingKind.TechLab, 6, 11);
+            var weapons = new SpaceRtsSimCommand { Product = SpaceRtsProduct.UpgradeWeapons };
+            sim.CheatInstantPlayer = -1;
+            Assert.Equal(SpaceRtsCommandResult.Ok, Order(sim, SpaceRtsSimCommandKind.Train, Human, lab, weapons));
+            sim.Tick();
+
+            Assert.Equal(SpaceRtsCommandResult.Ok, Order(sim, SpaceRtsSimCommandKind.Cancel, Human, lab,
+                new SpaceRtsSimCommand { QueueSlot = -1 }));
+            sim.Tick();
+            sim.CheatInstantPlayer = Human;
+            lab = BuildAndFinish(sim, workers[2], SpaceRtsBuildingKind.TechLab, 6, 11);
+
+            Assert.Equal(SpaceRtsCommandResult.Ok, Order(sim, SpaceRtsSimCommandKind.Train, Human, lab, weapons));
+        }
+
         [Theory]
         [InlineData(false, SpaceRtsFog.Unexplored)]
         [InlineData(true, SpaceRtsFog.Visible)]
