@@ -125,6 +125,8 @@ namespace InternetCafeIdle
         {
             // Only the visuals are reset; the attention flag and start time stay. OnEnable
             // therefore resumes the blink, with its phase still counted from the original start.
+            // The one-shot reveal flash ends here, and the stable selected visual is restored.
+            StopRevealBlinkEffect();
             ResetPersistentAttentionVisuals();
         }
 
