@@ -197,7 +197,7 @@ namespace InternetCafeIdle
             {
                 Liga98Role.Keeper, Liga98Role.Defender, Liga98Role.Defender,
                 Liga98Role.Defender, Liga98Role.Defender, Liga98Role.Midfielder, Liga98Role.Midfielder,
-                Liga98Role.Midfielder, Liga98Role.Midfielder, Liga98Role.Forward, Liga98Role.Midfielder
+                Liga98Role.Midfielder, Liga98Role.Forward, Liga98Role.Forward, Liga98Role.Forward
             },
             Numbers = new[] { 1, 2, 5, 6, 3, 4, 8, 10, 7, 9, 11 },
             BaseA = new[]   { -0.94f, -0.58f, -0.64f, -0.64f, -0.58f, -0.30f, -0.20f, -0.30f,  0.08f, 0.12f, 0.08f },
