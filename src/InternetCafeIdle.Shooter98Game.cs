@@ -73,7 +73,7 @@ namespace InternetCafeIdle
         public Action<Shooter98GameWorld> Populate;
     }
 
-    // Shooter98.2.cs declares this enum too; that copy is built, this one is left out.
+    // Shooter98Types.cs declares this enum too; that copy is built, this one is left out.
 #if SHOOTER98_GAME_ENUM_COPIES
     /// <summary>One ordered bullet in a level's task chain.</summary>
     public enum Shooter98GameObjectiveKind
@@ -95,7 +95,7 @@ namespace InternetCafeIdle
         public int Arg;                 // KeyHeld mask, switch/mover index, flag bit, target kind
     }
 
-    // Shooter98.2.cs declares this enum too; that copy (Switch, Mover), the one the levels
+    // Shooter98Types.cs declares this enum too; that copy (Switch, Mover), the one the levels
     // use, is built and this one is left out.
 #if SHOOTER98_GAME_ENUM_COPIES
     /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace InternetCafeIdle
 {
-    // Shooter98.2.cs declares these enums too; that copy (Centre, the name the callers use) is
+    // Shooter98Types.cs declares these enums too; that copy (Centre, the name the callers use) is
     // built, this one is left out.
 #if SHOOTER98_GAME_ENUM_COPIES
     public enum Shooter98GameTextAlign { Left, Center, Right }
