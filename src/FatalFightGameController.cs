@@ -348,7 +348,7 @@ namespace InternetCafeIdle {
         private void BuildControls() {
             if (Page == 0) {
                 Centre("fatalfight.controls.title", 24, FatalFightLabelStyle.Heading);
-                string[,] keys2 = {
+                string[,] keyRows = {
                     { "fatalfight.controls.key.arrows", "fatalfight.controls.action.move" },
                     { "fatalfight.controls.key.back", "fatalfight.controls.action.block" },
                     { "fatalfight.controls.key.a", "fatalfight.controls.action.light_punch" },
@@ -357,9 +357,9 @@ namespace InternetCafeIdle {
                     { "fatalfight.controls.key.x", "fatalfight.controls.action.heavy_kick" },
                     { "fatalfight.controls.key.esc", "fatalfight.controls.action.pause" }
                 };
-                for (int i = 0; i < keys2.GetLength(0); i++) {
-                    Add(keys2[i, 0], FatalFightAnchor.Left, 24, 56 + i * 20, FatalFightLabelStyle.Body);
-                    Add(keys2[i, 1], FatalFightAnchor.Left, 112, 56 + i * 20, FatalFightLabelStyle.Body);
+                for (int i = 0; i < keyRows.GetLength(0); i++) {
+                    Add(keyRows[i, 0], FatalFightAnchor.Left, 24, 56 + i * 20, FatalFightLabelStyle.Body);
+                    Add(keyRows[i, 1], FatalFightAnchor.Left, 112, 56 + i * 20, FatalFightLabelStyle.Body);
                 }
             } else {
                 // Page 0 is the key list. Pages 1 to n show the moves of available[Page - 1].

@@ -683,10 +683,10 @@ namespace InternetCafeIdle
                     dayArea[p] = (byte)(night ? 0 : ddy == 0 ? 1 : ddy);
                     double h24p = (h24 && night) ? 0.9 * h24b : 0.0;
 
-                    int mrow2 = cacheMaskRow[p] + (int)((lon + 180) * 2) % 720;
-                    // Mask bits are stored least significant first: bit mrow2 sits in byte mrow2
-                    // >> 3 at bit mrow2 & 7. Longitude 180 gives column 720, which wraps to 0.
-                    if ((landMask[mrow2 >> 3] >> (mrow2 & 7) & 1) != 0)
+                    int maskBit = cacheMaskRow[p] + (int)((lon + 180) * 2) % 720;
+                    // Mask bits are stored least significant first: bit maskBit sits in byte maskBit
+                    // >> 3 at bit maskBit & 7. Longitude 180 gives column 720, which wraps to 0.
+                    if ((landMask[maskBit >> 3] >> (maskBit & 7) & 1) != 0)
                     {
                         int terr = grid[cacheGridRow[p] + (int)(lon + 180) % 360];
                         territory[p] = (short)terr;

@@ -346,7 +346,7 @@ namespace InternetCafeIdle
             // Steps to the next nick while the drawn one matches the last pick or either end of
             // this market's window. The loop is bounded by the group size, so a small group whose
             // every nick is a neighbour keeps whichever nick it stops on.
-            for (int tries2 = 0; tries2 < names.Length; tries2++)
+            for (int nickTries = 0; nickTries < names.Length; nickTries++)
             {
                 if (!IsNickNeighbour(i, nickGroup, nick))
                     break;

@@ -78,11 +78,11 @@ namespace InternetCafeIdle
             Image body = Fill(name, parent, face, x, y, width, height);
             // Bevels are 2-unit strips that are children of the face, in its local coordinates.
             // Dark is added after light, so the corners where they overlap show dark.
-            Transform parent2 = body.transform;
-            Fill("Light", parent2, light, 0f, 0f, width, 2f);
-            Fill("Light", parent2, light, 0f, 0f, 2f, height);
-            Fill("Dark", parent2, dark, 0f, height - 2f, width, 2f);
-            Fill("Dark", parent2, dark, width - 2f, 0f, 2f, height);
+            Transform faceTransform = body.transform;
+            Fill("Light", faceTransform, light, 0f, 0f, width, 2f);
+            Fill("Light", faceTransform, light, 0f, 0f, 2f, height);
+            Fill("Dark", faceTransform, dark, 0f, height - 2f, width, 2f);
+            Fill("Dark", faceTransform, dark, width - 2f, 0f, 2f, height);
             return body.rectTransform;
         }
 
