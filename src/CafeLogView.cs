@@ -565,7 +565,7 @@ namespace InternetCafeIdle
         private static string NameColor(string name)
         {
             uint value = 2166136261u; string source = name ?? string.Empty;
-            for (int i = 0; i < source.Length; i++) { value ^= (char)source[i]; value *= 16777619u; }
+            for (int i = 0; i < source.Length; i++) { value ^= source[i]; value *= 16777619u; }
             return NameColors[value % (uint)NameColors.Length];
         }
         /// <summary>

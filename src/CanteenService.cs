@@ -677,7 +677,7 @@ namespace InternetCafeIdle
             CanteenMachineDefinition machine;
             if (CanteenBalance.TryGetMachine(machineKey, out machine))
             {
-                for (int index = 0; index < ((IReadOnlyCollection<CanteenProductDefinition>)machine.Products).Count; index++)
+                for (int index = 0; index < machine.Products.Count; index++)
                 {
                     total += GetItemsSold(machine.Products[index].Key);
                 }
@@ -719,7 +719,7 @@ namespace InternetCafeIdle
             }
 
             long best = 0L;
-            for (int index = 0; index < ((IReadOnlyCollection<CanteenProductDefinition>)machine.Products).Count; index++)
+            for (int index = 0; index < machine.Products.Count; index++)
             {
                 long sold = GetItemsSold(machine.Products[index].Key);
                 // Strictly greater, so on a tie the product earlier in the machine's list wins,
@@ -975,7 +975,7 @@ namespace InternetCafeIdle
                     });
                 }
 
-                for (int product = 0; product < ((IReadOnlyCollection<CanteenProductDefinition>)machine.Products).Count; product++)
+                for (int product = 0; product < machine.Products.Count; product++)
                 {
                     string key = machine.Products[product].Key;
                     if (ownedProducts.Contains(key))
@@ -1627,7 +1627,7 @@ namespace InternetCafeIdle
             results.Clear();
             int slotCount = SlotCount;
             IReadOnlyList<CanteenMachineDefinition> machines = CanteenBalance.Machines;
-            for (int machine = 0; machine < ((IReadOnlyCollection<CanteenMachineDefinition>)machines).Count; machine++)
+            for (int machine = 0; machine < machines.Count; machine++)
             {
                 // Only owned machines and active slots are searched. GetSlotProductDefinition also
                 // drops unowned products.
@@ -2102,9 +2102,9 @@ namespace InternetCafeIdle
             // are active.
             const int slotCount = MaxSlots;
             IReadOnlyList<CanteenMachineDefinition> machines = CanteenBalance.Machines;
-            for (int machine = 0; machine < ((IReadOnlyCollection<CanteenMachineDefinition>)machines).Count; machine++)
+            for (int machine = 0; machine < machines.Count; machine++)
             {
-                for (int index = 0, slot = 0; index < ((IReadOnlyCollection<CanteenProductDefinition>)machines[machine].Products).Count && slot < slotCount; index++)
+                for (int index = 0, slot = 0; index < machines[machine].Products.Count && slot < slotCount; index++)
                 {
                     if (!ownedProducts.Contains(machines[machine].Products[index].Key))
                     {

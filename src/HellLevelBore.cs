@@ -62,7 +62,7 @@ namespace InternetCafeIdle
             L.Map('P', Solid(9));
             L.Map('D', Solid(14));
             // 'C' is a solid wall with texture index 11.
-            L.Map('C', Solid((int)TagLift1));
+            L.Map('C', Solid(TagLift1));
             L.Map('W', Solid(19));
             L.Map('F', Solid(20));
             L.Map('M', Solid(21));

@@ -700,7 +700,7 @@ namespace InternetCafeIdle
                 // This is screen pixels per unit of the host rectangle: its own world scale over
                 // the root canvas's, times the canvas's scale factor. With a scale factor of 2 and
                 // nothing scaled in between, an 800×600 host covers 1600×1200 pixels.
-                scaleFactor = ((Transform)rootRect).lossyScale.x /
+                scaleFactor = rootRect.lossyScale.x /
                           host.transform.lossyScale.x * host.scaleFactor;
             }
 

@@ -401,7 +401,7 @@ namespace InternetCafeIdle
             composer = new Liga98FrameComposer(frameWidth);
             // DebugSeed wins when set. Otherwise the tick count with its low bit set gives a seed
             // that is never zero.
-            uint seed = DebugSeed != 0u ? (uint)DebugSeed : unchecked((uint)Environment.TickCount | 1u);
+            uint seed = DebugSeed != 0u ? DebugSeed : unchecked((uint)Environment.TickCount | 1u);
             game = new Liga98GameController(keys, frameWidth, seed, options.Shareware);
             game.QuitToDesktop += HandleQuitToDesktop;
             game.MatchFinished += HandleMatchFinished;

@@ -638,7 +638,7 @@ namespace InternetCafeIdle
                 // (0x33, 0x66, 0x99, 255).
                 label.color = new Color32((byte)(hex >> 16), (byte)(hex >> 8), (byte)hex, 255);
                 RectTransform rt = label.rectTransform;
-                float pivotX = (byte)t.Align == (byte)Shooter98GameTextAlign.Left ? 0f : t.Align == Shooter98GameTextAlign.Centre ? 0.5f : 1f;
+                float pivotX = t.Align == Shooter98GameTextAlign.Left ? 0f : t.Align == Shooter98GameTextAlign.Centre ? 0.5f : 1f;
                 rt.pivot = new Vector2(pivotX, 1f);
                 // Labels are anchored top-left, so page y is negated.
                 rt.anchoredPosition = new Vector2(t.X * UnitsPerPixel, -t.Y * UnitsPerPixel);
@@ -648,7 +648,7 @@ namespace InternetCafeIdle
                 float boxHeight = large || t.Width <= 0 ? 1.2f * size
                     : (t.Lines > 0 ? t.Lines : 4) * size;
                 rt.sizeDelta = new Vector2(boxWidth, boxHeight);
-                label.alignment = (byte)t.Align == (byte)Shooter98GameTextAlign.Left ? TextAlignmentOptions.TopLeft
+                label.alignment = t.Align == Shooter98GameTextAlign.Left ? TextAlignmentOptions.TopLeft
                     : t.Align == Shooter98GameTextAlign.Centre ? TextAlignmentOptions.Top : TextAlignmentOptions.TopRight;
                 string text = Resolve(in t);
                 // Text is assigned only when changed, which avoids a TextMeshPro mesh rebuild.
