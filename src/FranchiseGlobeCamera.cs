@@ -180,8 +180,7 @@ namespace InternetCafeIdle
             double ct = Math.Cos(Tilt), st = Math.Sin(Tilt);
             // For a unit vector this ranges −1..1. WellInView (0.8) is the threshold callers
             // compare against.
-            double y2 = v.Y * st + x2 * ct;
-            return y2;
+            return v.Y * st + x2 * ct;
         }
 
         // Settle on the target at once and hold.
