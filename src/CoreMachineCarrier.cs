@@ -196,7 +196,7 @@ namespace InternetCafeIdle
                     CoreMachineMesh tm = new CoreMachineMesh(art, Scale);
                     // The track spans x ±0.14 around TrackX 0.62. Its inner face at 0.48 is 0.01
                     // clear of the hull's 0.47 half-width.
-                    tm.ExtrudeX(-0.14f, TrackHalfWidth, set,
+                    tm.ExtrudeX(-TrackHalfWidth, TrackHalfWidth, set,
                         dir > 0 ? lattice : plain, dir > 0 ? plain : lattice,
                         new CoreMachinePaint[]
                         {
