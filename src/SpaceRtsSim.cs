@@ -437,8 +437,8 @@ namespace InternetCafeIdle
         }
 
         /// <summary>
-        /// Deaths after this tick's damage: queued research flags are cleared, then the entity
-        /// is killed with credit to its last attacker.
+        /// Deaths after this tick's damage: the entity is killed with credit to its last
+        /// attacker (Despawn clears its queued research flags).
         /// </summary>
         void TickDeaths()
         {
@@ -446,14 +446,6 @@ namespace InternetCafeIdle
             {
                 ref SpaceRtsEntity e = ref entities[s];
                 if (e.Id == 0 || e.Hp > 0) continue;
-                // A destroyed building's queued upgrades stop counting as in research.
-                if (e.Class == SpaceRtsEntityClass.Building)
-                    for (int k = 0; k < e.QueueCount; k++)
-                    {
-                        var p = (SpaceRtsProduct)queue[s * QueueSize + k];
-                        if (p == SpaceRtsProduct.UpgradeWeapons) players[e.Owner].ResearchingWeapons = false;
-                        else if (p == SpaceRtsProduct.UpgradeArmour) players[e.Owner].ResearchingArmour = false;
-                    }
                 int killer = e.LastAttacker;
                 // With no recorded attacker there is no kill credit (player -1).
                 Kill(s, killer, killer != 0 ? lastHitPlayer[s] : -1);
@@ -1038,14 +1030,15 @@ namespace InternetCafeIdle
                 players[owner].AliveBuildings--;
                 // Only complete buildings were counted, so only they are removed from the count.
                 if (e.Complete) completeCount[owner * 6 + (int)e.Building]--;
-                // Queued items are dropped without refund; queued upgrades stop counting as in research.
-                for (int k = 0; k < QueueSize; k++)
+                // A destroyed or demolished building's queued upgrades stop counting as in research.
+                for (int k = 0; k < e.QueueCount; k++)
                 {
-                    var queued = (SpaceRtsProduct)queue[slot * QueueSize + k];
-                    if (k < e.QueueCount && queued == SpaceRtsProduct.UpgradeWeapons) players[owner].ResearchingWeapons = false;
-                    else if (k < e.QueueCount && queued == SpaceRtsProduct.UpgradeArmour) players[owner].ResearchingArmour = false;
-                    queue[slot * QueueSize + k] = 0;
+                    var p = (SpaceRtsProduct)queue[slot * QueueSize + k];
+                    if (p == SpaceRtsProduct.UpgradeWeapons) players[owner].ResearchingWeapons = false;
+                    else if (p == SpaceRtsProduct.UpgradeArmour) players[owner].ResearchingArmour = false;
                 }
+                // Queued items are dropped without refund.
+                for (int k = 0; k < QueueSize; k++) queue[slot * QueueSize + k] = 0;
             }
             else
             {
