@@ -253,9 +253,7 @@ namespace InternetCafeIdle.Tests
                 new SpaceRtsSimCommand { Building = kind, TileX = tx, TileY = ty }));
             for (int i = 0; i < 600 && sim.CompleteCount(Human, kind) == 0; i++) sim.Tick();
             Assert.Equal(1, sim.CompleteCount(Human, kind));
-            foreach (int s in Slots(sim, Human, SpaceRtsEntityClass.Building))
-                if (sim.Entity(s).Building == kind) return s;
-            return -1;
+            return Slots(sim, Human, SpaceRtsEntityClass.Building).Find(s => sim.Entity(s).Building == kind);
         }
 
         [Fact]
