@@ -311,7 +311,8 @@ namespace InternetCafeIdle
             float[] u = new float[n], vv = new float[n];
             for (int i = 0; i < n; i++)
             {
-                Dunk98Vec3 q = pos[v[i]];
+                // pos is scaled by V, the box is in unscaled units like the points it came from.
+                Dunk98Vec3 q = pos[v[i]] * (1f / scale);
                 // Clamped, so a vertex outside the box, such as one on a wider bottom ring,
                 // samples the rectangle's edge rather than neighbouring atlas art.
                 u[i] = p.U0 + Shooter98Util.Clamp((q.X - xMin) / (xMax - xMin), 0f, 1f) * (p.U1 - p.U0);

@@ -4,8 +4,8 @@ using Xunit;
 namespace InternetCafeIdle.Tests
 {
     /// <summary>
-    /// The CORE definition as the Shooter98 shell uses it: its level end rule and the line it
-    /// prints at the sealed blast door.
+    /// The CORE definition as the Shooter98 shell uses it: its level end rule, the line it
+    /// prints at the sealed blast door, and the prop and machine meshes it loads.
     /// </summary>
     public class CoreGameDefinitionTests
     {
@@ -51,6 +51,24 @@ namespace InternetCafeIdle.Tests
                 X = def.Mission.X(col), Z = def.Mission.Z(row),
             };
             Assert.Equal(key, def.MessageKey(in e));
+        }
+
+        [Fact]
+        public void ScaledTurretTopSamplesTheSameArtAsUnscaled()
+        {
+            var art = CorePalette.Create().Machines;
+            float[] hex = { 0f, 0.46f, 0.38f, 0.22f, 0.38f, -0.3f, 0f, -0.42f, -0.38f, -0.3f, -0.38f, 0.22f };
+            var one = new CoreMachineMesh(art);
+            var big = new CoreMachineMesh(art, CoreMachineCarrier.Scale);
+            foreach (var mm in new[] { one, big })
+            {
+                var band = CoreMachinePaint.Flat(art.S(3));
+                mm.Frustum(0f, 0f, 0f, 0.3f, 0.8f, hex, CoreMachinePaint.Tex(CoreMachineArt.TurretTop),
+                    default(CoreMachinePaint), band, band, band, band, band, band);
+            }
+            float[] a = one.Mesh.Finish().TriUv, b = big.Mesh.Finish().TriUv;
+            Assert.Equal(a.Length, b.Length);
+            for (int i = 0; i < a.Length; i++) Assert.Equal(a[i], b[i], 3);
         }
     }
 }
