@@ -388,12 +388,13 @@ namespace InternetCafeIdle
                     0f, v[i + 1], 64f, v[i + 1], 64f, v[i], 0f, v[i],
                     nr, 0, 0);
             }
-            // Each end cap is a fan of n - 2 triangles from profile point 0.
+            // Each end cap is a fan of n - 2 triangles from profile point 2, the +z knee, which
+            // sees the whole concave profile; a fan from point 0 would reach past the sloped face.
             for (int i = 1; i + 1 < n; i++)
             {
-                m.TriFacing(right[0], right[i], right[i + 1], pal.C(4),
+                m.TriFacing(right[2], right[(i + 2) % n], right[(i + 3) % n], pal.C(4),
                     new Dunk98Vec3(1, 0, 0), 0);
-                m.TriFacing(left[0], left[i], left[i + 1], pal.C(5),
+                m.TriFacing(left[2], left[(i + 2) % n], left[(i + 3) % n], pal.C(5),
                     new Dunk98Vec3(-1, 0, 0), 0);
             }
             return m.Finish();

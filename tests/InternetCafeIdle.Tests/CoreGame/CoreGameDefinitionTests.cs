@@ -70,5 +70,20 @@ namespace InternetCafeIdle.Tests
             Assert.Equal(a.Length, b.Length);
             for (int i = 0; i < a.Length; i++) Assert.Equal(a[i], b[i], 3);
         }
+
+        [Fact]
+        public void BarrierEndCapCoversOnlyItsProfile()
+        {
+            var m = new CoreLevelProps(CorePalette.Create()).Barrier;
+            // The jersey profile's area in (z, y) is 0.2424; the +x cap's triangles must add up to it.
+            float area = 0f;
+            for (int t = 0; t < m.TriangleCount; t++)
+            {
+                int a = m.Index[t * 3], b = m.Index[t * 3 + 1], c = m.Index[t * 3 + 2];
+                if (m.VX[a] < 1f || m.VX[b] < 1f || m.VX[c] < 1f) continue;
+                area += System.Math.Abs((m.VZ[b] - m.VZ[a]) * (m.VY[c] - m.VY[a]) - (m.VY[b] - m.VY[a]) * (m.VZ[c] - m.VZ[a])) * 0.5f;
+            }
+            Assert.Equal(0.2424f, area, 4);
+        }
     }
 }
