@@ -1124,15 +1124,17 @@ namespace InternetCafeIdle
             }
 
             bool hadContext = context != null;
-            context = runtimeContext;
             shownGame = null;
             // On a switch, the dialog belonged to the previous context's game, so it is forgotten
-            // and the window is closed. A first bind leaves the window as it is.
+            // and the window is closed while that context is still bound, so Close acts on the
+            // game it showed. A first bind leaves the window as it is.
             if (hadContext)
             {
                 dialogGame = null;
                 Close();
             }
+
+            context = runtimeContext;
 
             var service = Service;
             if (service != null && windowRoot != null)

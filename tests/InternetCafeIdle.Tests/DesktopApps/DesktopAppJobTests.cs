@@ -53,6 +53,25 @@ namespace InternetCafeIdle.Tests
         }
 
         [Fact]
+        public void ANewCafeClosesSolitaireAndSettlesTheVegasHandItShowed()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            GameStart.ResearchThrough(context, "SolitaireVegas");
+            var layer = new GameObject("Desktop", typeof(RectTransform));
+            SolitaireWindowView window = SolitaireWindowView.Create(layer.transform, 0);
+            window.Open();
+            StandInPlayer.Frame(0.05f);
+            FindButton(window, "ScoringButton").onClick.Invoke();
+            Assert.True(context.Solitaire.Draw());
+            SolitaireGame hand = context.Solitaire.Game;
+
+            Assert.True(InternetCafeGameRoot.Instance.StartNewGameWithCafeName("Other Cafe").Succeeded);
+
+            Assert.False(window.IsVisible);
+            Assert.NotSame(hand, context.Solitaire.Game);
+        }
+
+        [Fact]
         public void ASyveTraBubbleFilledToTenPaysItsShareIntoTheWallet()
         {
             InternetCafeGameContext context = GameStart.OpenCafe();
