@@ -457,6 +457,9 @@ namespace InternetCafeIdle
             renderedBombCounterValue = int.MinValue;
             // Cells must exist before the grid is configured and before RenderCells walks them.
             EnsureCells(board.Width * board.Height);
+            // The board replaces the picker before the grid is fitted, so the fit measures the
+            // window with the board in it.
+            ApplyLayoutState();
             ConfigureGrid();
             RenderAll();
         }
