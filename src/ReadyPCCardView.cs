@@ -64,6 +64,7 @@ namespace InternetCafeIdle
         private ReadyPcOffer offer;
         private PcVisualDefaultsProvider visualDefaultsProvider;
         private bool locked;
+        private bool improvesRevenue;
         private bool warnedMissingButton;
         private TooltipTriggerView traitTooltip;
         /// <summary>
@@ -151,6 +152,7 @@ namespace InternetCafeIdle
         public void Render(ReadyPcOffer readyPcOffer, bool selected, IReadOnlyList<PCStoreImpactTagModel> impactTags, string lockedReason)
         {
             offer = readyPcOffer;
+            improvesRevenue = HasRevenueGain(impactTags);
             selectedNameAnimator.SetText(offer != null ? offer.DisplayName : string.Empty);
             SetIcon(GetOfferIcon(offer));
             SetQuality(offer != null ? offer.OverallQuality : 0);
@@ -380,9 +382,9 @@ namespace InternetCafeIdle
 
         public void SetAffordable(bool affordable)
         {
-            // The upgrade badge also depends on the offer and lock state from the last Render, so
-            // call this after Render. Pinned starter offers never show it.
-            SetUpgradeAvailable(affordable && offer != null && !locked && !offer.IsPinnedStarter);
+            // The upgrade badge also depends on the offer, lock state and impact tags from the last
+            // Render, so call this after Render. Pinned starter offers never show it.
+            SetUpgradeAvailable(affordable && offer != null && !locked && !offer.IsPinnedStarter && improvesRevenue);
 
             if (PCPrice_TXT == null)
             {
@@ -397,6 +399,23 @@ namespace InternetCafeIdle
 
             // A true value restores the price colour captured before the first recolour.
             PCPrice_TXT.color = affordable ? priceBaseColor : PCStorePriceStyle.UnaffordablePriceColor;
+        }
+
+        /// <summary>
+        /// The impact analyzer gives the manual-impact tag to every offer that raises the selected
+        /// PC's revenue, and to no other.
+        /// </summary>
+        private static bool HasRevenueGain(IReadOnlyList<PCStoreImpactTagModel> impactTags)
+        {
+            for (int i = 0; impactTags != null && i < impactTags.Count; i++)
+            {
+                if (impactTags[i] != null && impactTags[i].Tag == PCStoreImpactTag.ManualImpact)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private void SetUpgradeAvailable(bool available)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using InternetCafeIdle.Numbers;
 using UnityEngine;
 using Xunit;
@@ -85,6 +86,27 @@ namespace InternetCafeIdle.Tests
 
             Assert.NotEmpty(offers);
             Assert.All(offers, o => Assert.True(o.Price > BigDouble.Zero, o.OfferId));
+        }
+
+        [Fact]
+        public void AReadyPcCardShowsTheUpgradeBadgeOnlyForAGainOnTheChosenDesk()
+        {
+            InternetCafeGameContext context = GameStart.OpenCafe();
+            var config = Resources.Load<ReadyPcGenerationConfig>("Configs/ReadyPcGenerationConfig");
+            var offers = new List<ReadyPcOffer> { context.ReadyPcs.GenerateIfNeeded(config)[0] };
+            var card = new GameObject("Card").AddComponent<ReadyPCCardView>();
+            var badge = new GameObject("Upgrade");
+            // The prefab wires the badge.
+            typeof(ReadyPCCardView).GetField("upgradeAvailableVisual", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(card, badge);
+
+            // With no desk chosen there is no PC to improve.
+            card.Render(offers[0], false, PCStoreImpactAnalyzer.AnalyzeReadyPcOptions(context, -1, offers, context.Research)[offers[0].OfferId]);
+            card.SetAffordable(true);
+            Assert.False(badge.activeSelf);
+
+            card.Render(offers[0], false, PCStoreImpactAnalyzer.AnalyzeReadyPcOptions(context, 0, offers, context.Research)[offers[0].OfferId]);
+            card.SetAffordable(true);
+            Assert.True(badge.activeSelf);
         }
 
         [Fact]
